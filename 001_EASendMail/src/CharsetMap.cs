@@ -1,0 +1,416 @@
+/// <summary>
+/// Maps between charset names and code pages in both directions; unknown keys in either direction
+/// fall back to UTF-8 (65001, "utf-8").
+/// </summary>
+internal sealed class CharsetMap
+{
+	/// <summary>
+	/// Lookups ignore case, so "UTF-8" and "utf-8" match the same entry.
+	/// </summary>
+	private static readonly System.Collections.Generic.Dictionary<string, int> NameToCodePage = new System.Collections.Generic.Dictionary<string, int>(System.StringComparer.InvariantCultureIgnoreCase)
+	{
+		{
+			"DIN_66003",
+			20106
+		},
+		{
+			"NS_4551-1",
+			20108
+		},
+		{
+			"SEN_850200_B",
+			20107
+		},
+		{
+			"_autodetect",
+			50932
+		},
+		{
+			"_autodetect_kr",
+			50949
+		},
+		{
+			"big5",
+			950
+		},
+		{
+			"csISO2022JP",
+			50221
+		},
+		{
+			"euc-kr",
+			51949
+		},
+		{
+			"gb2312",
+			936
+		},
+		{
+			"ibm852",
+			852
+		},
+		{
+			"ibm866",
+			866
+		},
+		{
+			"irv",
+			20105
+		},
+		{
+			"iso-2022-jp",
+			50222
+		},
+		{
+			"iso-2022-kr",
+			50225
+		},
+		{
+			"iso-8859-1",
+			28591
+		},
+		{
+			"iso-8859-2",
+			28592
+		},
+		{
+			"iso-8859-3",
+			28593
+		},
+		{
+			"iso-8859-4",
+			28594
+		},
+		{
+			"iso-8859-5",
+			28595
+		},
+		{
+			"iso-8859-6",
+			28596
+		},
+		{
+			"iso-8859-7",
+			28597
+		},
+		{
+			"iso-8859-8",
+			28598
+		},
+		{
+			"iso-8859-9",
+			28599
+		},
+		{
+			"iso-8859-15",
+			28605
+		},
+		{
+			"koi8-r",
+			20866
+		},
+		{
+			"ks_c_5601",
+			949
+		},
+		{
+			"ks_c_5601-1987",
+			949
+		},
+		{
+			"shift-jis",
+			932
+		},
+		{
+			"unicode",
+			1200
+		},
+		{
+			"unicodeFEFF",
+			1201
+		},
+		{
+			"utf-7",
+			65000
+		},
+		{
+			"utf-8",
+			65001
+		},
+		{
+			"windows-1250",
+			1250
+		},
+		{
+			"windows-1251",
+			1251
+		},
+		{
+			"windows-1252",
+			1252
+		},
+		{
+			"windows-1253",
+			1253
+		},
+		{
+			"windows-1254",
+			1254
+		},
+		{
+			"windows-1255",
+			1255
+		},
+		{
+			"windows-1256",
+			1256
+		},
+		{
+			"windows-1257",
+			1257
+		},
+		{
+			"windows-1258",
+			1258
+		},
+		{
+			"windows-874",
+			874
+		},
+		{
+			"gb18030",
+			54936
+		},
+		{
+			"hz-gb-2312",
+			52936
+		},
+		{
+			"x-euc",
+			51932
+		}
+	};
+
+	/// <summary>
+	/// This table is not a plain inverse of the name table: 949 returns "ks_c_5601", never the
+	/// "-1987" alias, and both 50220 and 50222 return "iso-2022-jp".
+	/// </summary>
+	private static readonly System.Collections.Generic.Dictionary<int, string> CodePageToName;
+
+	private static readonly int DefaultCodePage;
+
+	private static readonly string DefaultCharsetName;
+
+	public static string GetCharsetName(int codePage)
+	{
+		if (!CharsetMap.CodePageToName.ContainsKey(codePage))
+		{
+			return CharsetMap.DefaultCharsetName;
+		}
+		return CharsetMap.CodePageToName[codePage];
+	}
+
+	/// <summary>
+	/// A null name reaches ContainsKey, which throws rather than falling back.
+	/// </summary>
+	public static int GetCodePage(string charsetName)
+	{
+		if (!CharsetMap.NameToCodePage.ContainsKey(charsetName))
+		{
+			return CharsetMap.DefaultCodePage;
+		}
+		return CharsetMap.NameToCodePage[charsetName];
+	}
+
+	static CharsetMap()
+	{
+		// Keep both tables in step when adding a charset; a pair present in only one breaks round
+		// trips.
+		CharsetMap.CodePageToName = new System.Collections.Generic.Dictionary<int, string>
+		{
+			{
+				20106,
+				"DIN_66003"
+			},
+			{
+				20108,
+				"NS_4551-1"
+			},
+			{
+				20107,
+				"SEN_850200_B"
+			},
+			{
+				50932,
+				"_autodetect"
+			},
+			{
+				50949,
+				"_autodetect_kr"
+			},
+			{
+				950,
+				"big5"
+			},
+			{
+				50221,
+				"csISO2022JP"
+			},
+			{
+				51949,
+				"euc-kr"
+			},
+			{
+				936,
+				"gb2312"
+			},
+			{
+				852,
+				"ibm852"
+			},
+			{
+				866,
+				"ibm866"
+			},
+			{
+				20105,
+				"irv"
+			},
+			{
+				50222,
+				"iso-2022-jp"
+			},
+			{
+				50220,
+				"iso-2022-jp"
+			},
+			{
+				50225,
+				"iso-2022-kr"
+			},
+			{
+				28591,
+				"iso-8859-1"
+			},
+			{
+				28592,
+				"iso-8859-2"
+			},
+			{
+				28593,
+				"iso-8859-3"
+			},
+			{
+				28594,
+				"iso-8859-4"
+			},
+			{
+				28595,
+				"iso-8859-5"
+			},
+			{
+				28596,
+				"iso-8859-6"
+			},
+			{
+				28597,
+				"iso-8859-7"
+			},
+			{
+				28598,
+				"iso-8859-8"
+			},
+			{
+				28599,
+				"iso-8859-9"
+			},
+			{
+				28605,
+				"iso-8859-15"
+			},
+			{
+				20866,
+				"koi8-r"
+			},
+			{
+				949,
+				"ks_c_5601"
+			},
+			{
+				932,
+				"shift-jis"
+			},
+			{
+				1200,
+				"unicode"
+			},
+			{
+				1201,
+				"unicodeFEFF"
+			},
+			{
+				65000,
+				"utf-7"
+			},
+			{
+				65001,
+				"utf-8"
+			},
+			{
+				1250,
+				"windows-1250"
+			},
+			{
+				1251,
+				"windows-1251"
+			},
+			{
+				1252,
+				"windows-1252"
+			},
+			{
+				1253,
+				"windows-1253"
+			},
+			{
+				1254,
+				"windows-1254"
+			},
+			{
+				1255,
+				"windows-1255"
+			},
+			{
+				1256,
+				"windows-1256"
+			},
+			{
+				1257,
+				"windows-1257"
+			},
+			{
+				1258,
+				"windows-1258"
+			},
+			{
+				874,
+				"windows-874"
+			},
+			{
+				54936,
+				"gb18030"
+			},
+			{
+				52936,
+				"hz-gb-2312"
+			},
+			{
+				51932,
+				"x-euc"
+			}
+		};
+		// These values are set only here and serve as the fallback for both lookups.
+		CharsetMap.DefaultCodePage = 65001;
+		CharsetMap.DefaultCharsetName = "utf-8";
+	}
+}

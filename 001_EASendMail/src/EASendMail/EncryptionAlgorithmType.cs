@@ -1,0 +1,22 @@
+namespace EASendMail;
+
+/// <summary>
+/// The first seven are symmetric ciphers. The RAES members pair RSA key transport with AES key
+/// sizes.
+/// </summary>
+public enum EncryptionAlgorithmType
+{
+	ENCRYPTION_ALGORITHM_RC2,
+	ENCRYPTION_ALGORITHM_RC4,
+	ENCRYPTION_ALGORITHM_DES,
+	ENCRYPTION_ALGORITHM_3DES,
+	ENCRYPTION_ALGORITHM_AES128,
+	ENCRYPTION_ALGORITHM_AES192,
+	ENCRYPTION_ALGORITHM_AES256,
+	RAES_PKCS1_v15_128,
+	RAES_PKCS1_v15_192,
+	RAES_PKCS1_v15_256,
+	RAES_OAEP_128,
+	RAES_OAEP_192,
+	RAES_OAEP_256
+}

@@ -1,0 +1,11 @@
+namespace EASendMail;
+
+/// <summary>
+/// EASendMailStyle is 0 and is the default value.
+/// </summary>
+public enum MailStyle
+{
+	EASendMailStyle,
+	OutlookExpressStyle,
+	OutlookStyle
+}

@@ -1,0 +1,9 @@
+namespace EASendMail
+{
+    class MimeHeaderCodecHelper
+    {
+
+        public MimeHeaderCodecHelper()
+        { }
+    }
+}

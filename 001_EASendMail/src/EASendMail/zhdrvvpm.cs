@@ -1,0 +1,9 @@
+namespace EASendMail
+{
+    /// <summary>
+    /// Declares no members, so it holds no state and no behaviour.
+    /// </summary>
+    internal class zhdrvvpm
+    {
+    }
+}

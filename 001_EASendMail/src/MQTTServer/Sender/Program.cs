@@ -1,0 +1,19 @@
+using MQTTnet;
+using MQTTnet.Client;
+using MQTTnet.Protocol;
+using MQTTnet.Server;
+using Newtonsoft.Json.Linq;
+
+namespace MQTTServer.Sender
+{
+    class Program
+    {
+        private static async Task Main(string[] args)
+        {
+            Email sender = new Email();
+            await sender.Iniciar();
+            // Keeps the process alive so messages keep arriving until Enter is pressed.
+            Console.ReadLine();
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using EASendMail;
+
+/// <summary>
+/// Splits a raw message's header block into unfolded header lines and parses each into a name/value
+/// item.
+/// </summary>
+internal sealed class zhdrvvpt
+{
+    public static HeaderCollection zlneqwth(byte[] data, int offset, int count)
+    {
+        HeaderCollection headerCol = new HeaderCollection();
+        HeaderItem headerItem;
+
+        int end = offset + count;
+        int startPos = offset;
+
+        // A header line ends at LF only when the next byte is not a space or tab; a leading space
+        // or tab marks a folded continuation, so the line keeps growing.
+        while(offset < end)
+        {
+            if(data[offset++] != 10)
+                continue;
+
+            if( offset >= end ||
+                ( data[offset] != ' ' 
+                    && data[offset] != 9 ))
+            {
+                zhdrvvol line = new zhdrvvol(
+                                        data,
+                                        startPos,
+                                        offset - startPos);
+                startPos = offset;
+                // The check stops parsing at this line, so nothing after it is read as a header.
+                if( zhdrvvol.zgxsulpy(line) )
+                {
+                    offset = end;
+                    break;
+                }
+                else
+                {
+                    if( ParseHeaderLine(line, out headerItem) == true)
+                        headerCol.Add(headerItem);
+                }
+            }
+
+        }
+
+        // Bytes left after the last LF with no following line form a final header without a
+        // trailing newline.
+        if( offset < end )
+        {
+            zhdrvvol line = new zhdrvvol(
+                                    data,
+                                    offset,
+                                    end - offset);
+
+            if( ParseHeaderLine(line, out headerItem) == true )
+                headerCol.Add(headerItem);
+        }
+
+        return headerCol;
+    }
+
+    /// <summary>
+    /// Splits at the first colon, so a value may itself contain colons. Lines with no colon or an
+    /// empty trimmed name are dropped, not treated as errors.
+    /// </summary>
+    private static bool ParseHeaderLine(zhdrvvol line, out HeaderItem item)
+    {
+        zhdrvvol name, value;
+        item = null;
+
+        int colonPos = line.zgxsulqn(':');
+        if( colonPos == -1 )
+            return false;
+
+        name = line.zgxsulqz(0, colonPos).zgxsulpu();                      
+        value = line.zgxsulqy(colonPos+1).zgxsulpu();
+
+        if( name.zywqikof == 0)
+            return false;
+
+        item = new HeaderItem(name.ToString(), value.ToString());
+
+        return true;
+    }
+}

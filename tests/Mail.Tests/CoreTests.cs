@@ -1,0 +1,8 @@
+using Xunit;
+
+namespace Mail.Tests
+{
+    public class CoreTests
+    {
+    }
+}

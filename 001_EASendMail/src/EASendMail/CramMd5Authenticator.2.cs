@@ -31,7 +31,7 @@ internal class CramMd5Authenticator : ISmtpAuthenticator
         // If no space is found, index is -1 and the whole response is decoded.
         int index = serverResponse.IndexOf(" ");
         byte[] challenge = Convert.FromBase64String(serverResponse.Substring(index + 1).Trim());
-        string digest = CryptoHelper.HmacMd5Hex(Encoding.Default.GetBytes(this.password), challenge);
+        string digest = HMACMD5Core.GetHashString(Encoding.Default.GetBytes(this.password), challenge);
         string reply = string.Format("{0} {1}", this.userName, digest);
         this.responded = true;
         return string.Format("{0}\r\n", Convert.ToBase64String(Encoding.Default.GetBytes(reply)));

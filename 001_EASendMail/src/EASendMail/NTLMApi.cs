@@ -113,6 +113,7 @@ namespace EASendMail
 
 		public static readonly uint SECPKG_ATTR_ISSUER_LIST_EX		= 0x00000059;
 		public static readonly int TLS1_ALERT_FATAL				= 2;
+		public static readonly int SEC_WINNT_AUTH_IDENTITY_UNICODE	= 2;
 
 		public struct SecPkgInfo
 		{

@@ -8,6 +8,9 @@ using System.Text;
 
 namespace EASendMail
 {
+    // The signing hash enum CNGSign takes.
+    using HashAlgorithmType = SignatureHashAlgorithmType;
+
     /// <summary>
     /// Minimal JSON parser for OAuth2 token responses.
     /// Extracts string, number, boolean, and array fields using simple text search.
@@ -52,7 +55,7 @@ namespace EASendMail
                 s = s.Substring(0, s.Length - 1);
             }
 
-            char[] startChars = { '{', '[', '"' };
+            char[] startChars = { '{', '[', '"', ',' };
             while ((pos = s.IndexOfAny(startChars, pos)) != -1)
             {
                 cActChar = s[pos];
@@ -344,7 +347,7 @@ namespace EASendMail
         public static string SignRs256WithPrivateKey(string rsaPrivateKey, string playload)
         {
             byte[] data = System.Text.Encoding.UTF8.GetBytes(playload);
-            string signature = RSAInterop.SignWithRsaPrivateKey(rsaPrivateKey, data, 0, data.Length).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            string signature = DkimSigner.SignSha256(rsaPrivateKey, data, 0, data.Length).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             return signature;
         }
 
@@ -486,7 +489,7 @@ namespace EASendMail
                 s = s.Substring(0, s.Length - 1);
             }
 
-            char[] startChars = {'{', '[', '"' };
+            char[] startChars = {'{', '[', '"', ',' };
             while ((pos = s.IndexOfAny(startChars, pos)) != -1)
             {
                 cActChar = s[pos];
@@ -655,7 +658,7 @@ namespace EASendMail
 
                 sValue = s.Substring(pos + 1);
 
-                sKey = sKey.Trim(MailConnection.keyspace_array);
+                sKey = sKey.Trim(MailConnection.eq_array);
 
                 return true;
             }

@@ -4,6 +4,10 @@ using System.Runtime.InteropServices;
 
 namespace EASendMail;
 
+// The secur32 declarations and buffer packer this class calls, under their names in this build.
+using NativeMethods = NTLMApi;
+using SecBufferDescBuilder = SspiHandler;
+
 /// <summary>
 /// Client side of an SSPI handshake. Release frees every native buffer, handle and BSTR, so callers
 /// must call it once the exchange ends.
@@ -120,13 +124,13 @@ internal sealed class SspiClient
                 inputToken = Marshal.AllocHGlobal(input.Length + 1);
                 Marshal.Copy(input, 0, inputToken, input.Length);
                 SecBufferDescBuilder inputBuilder = new SecBufferDescBuilder();
-                inputBuilder.Add(new NativeMethods.SecBuffer()
+                inputBuilder.AddMultiSz(new NativeMethods.SecBuffer()
                 {
                     cbBuffer = (uint)input.Length,
                     BufferType = NativeMethods.SECBUFFER_TOKEN,
                     pvBuffer = inputToken
                 });
-                inputDesc = inputBuilder.Build(0U);
+                inputDesc = inputBuilder.NativeMultiSz(0U);
             }
             SecBufferDescBuilder outputBuilder = new SecBufferDescBuilder();
             NativeMethods.SecBuffer outputBuffer = new NativeMethods.SecBuffer();
@@ -135,12 +139,12 @@ internal sealed class SspiClient
             outputBuffer.cbBuffer = this.maxTokenSize;
             outputBuffer.BufferType = NativeMethods.SECBUFFER_TOKEN;
             outputBuffer.pvBuffer = this.tokenBuffer;
-            outputBuilder.Add(outputBuffer);
-            outputDesc = outputBuilder.Build(0U);
+            outputBuilder.AddMultiSz(outputBuffer);
+            outputDesc = outputBuilder.NativeMultiSz(0U);
             // Only later rounds pass the existing context and the challenge; the first round
             // creates the context with no input.
             if (this.contextStarted)
-                status = NativeMethods.InitializeSecurityContextNext(ref this.credentialHandle, ref this.contextHandle, IntPtr.Zero, contextRequirements, 0U, NativeMethods.SECURITY_NATIVE_DREP, inputDesc, 0U, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
+                status = NativeMethods.InitializeSecurityContext(ref this.credentialHandle, ref this.contextHandle, IntPtr.Zero, contextRequirements, 0U, NativeMethods.SECURITY_NATIVE_DREP, inputDesc, 0U, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
             else
                 status = NativeMethods.InitializeSecurityContext(ref this.credentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequirements, 0U, NativeMethods.SECURITY_NATIVE_DREP, IntPtr.Zero, 0U, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
             if (status < 0)
@@ -167,9 +171,9 @@ internal sealed class SspiClient
         finally
         {
             if (inputDesc != IntPtr.Zero)
-                SecBufferDescBuilder.Free(ref inputDesc);
+                SecBufferDescBuilder.FreeUnmangedData(ref inputDesc);
             if (outputDesc != IntPtr.Zero)
-                SecBufferDescBuilder.Free(ref outputDesc);
+                SecBufferDescBuilder.FreeUnmangedData(ref outputDesc);
             if (inputToken != IntPtr.Zero)
                 Marshal.FreeHGlobal(inputToken);
         }

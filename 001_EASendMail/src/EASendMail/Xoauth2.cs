@@ -18,7 +18,7 @@ namespace EASendMail
         {
             StringBuilder sb = new StringBuilder();
             // The closing double \x01 marks the end of the field list, so it must stay.
-            sb.AppendFormat("user={0}\x01auth=Bearer {1}\x01\x01", account, accessToken);
+            sb.AppendFormat("user={0}\x0001auth=Bearer {1}\x0001\x0001", account, accessToken);
             return sb.ToString();
         }
     }

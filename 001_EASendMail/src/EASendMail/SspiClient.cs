@@ -4,9 +4,8 @@ using System.Runtime.InteropServices;
 
 namespace EASendMail;
 
-// The secur32 declarations and buffer packer this class calls, under their names in this build.
+// The secur32 declarations this class calls, under their name in this build.
 using NativeMethods = NTLMApi;
-using SecBufferDescBuilder = SspiHandler;
 
 /// <summary>
 /// Client side of an SSPI handshake. Release frees every native buffer, handle and BSTR, so callers
@@ -123,7 +122,7 @@ internal sealed class SspiClient
             {
                 inputToken = Marshal.AllocHGlobal(input.Length + 1);
                 Marshal.Copy(input, 0, inputToken, input.Length);
-                SecBufferDescBuilder inputBuilder = new SecBufferDescBuilder();
+                SspiHandler inputBuilder = new SspiHandler();
                 inputBuilder.AddMultiSz(new NativeMethods.SecBuffer()
                 {
                     cbBuffer = (uint)input.Length,
@@ -132,7 +131,7 @@ internal sealed class SspiClient
                 });
                 inputDesc = inputBuilder.NativeMultiSz(0U);
             }
-            SecBufferDescBuilder outputBuilder = new SecBufferDescBuilder();
+            SspiHandler outputBuilder = new SspiHandler();
             NativeMethods.SecBuffer outputBuffer = new NativeMethods.SecBuffer();
             // Reset to the full capacity each call, since SSPI overwrites cbBuffer with the length
             // actually written.
@@ -171,9 +170,9 @@ internal sealed class SspiClient
         finally
         {
             if (inputDesc != IntPtr.Zero)
-                SecBufferDescBuilder.FreeUnmangedData(ref inputDesc);
+                SspiHandler.FreeUnmangedData(ref inputDesc);
             if (outputDesc != IntPtr.Zero)
-                SecBufferDescBuilder.FreeUnmangedData(ref outputDesc);
+                SspiHandler.FreeUnmangedData(ref outputDesc);
             if (inputToken != IntPtr.Zero)
                 Marshal.FreeHGlobal(inputToken);
         }

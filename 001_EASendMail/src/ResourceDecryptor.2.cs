@@ -97,7 +97,7 @@ class ResourceDecryptor
                 // end.
                 result.Position = 0;
                 MemoryStream unpacked = new MemoryStream();
-                kfkkesa.zkqothvd(result, unpacked);
+                DeflateDecoder.Decompress(result, unpacked);
                 result = unpacked;
             }
         }
@@ -107,7 +107,7 @@ class ResourceDecryptor
             // copies the raw bytes.
             if (flags == 1)
             {
-                kfkkesa.zkqothvd(sourceReader.BaseStream, result);
+                DeflateDecoder.Decompress(sourceReader.BaseStream, result);
             }
             else
             {
@@ -144,7 +144,7 @@ class ResourceDecryptor
                 return RC2.Create();
 
             case 6:
-                return new kfkkesb();
+                return new XorCipher();
 
             default:
                 throw new NotSupportedException(String.Format("Not supported encryption code {0}", algorithmId));

@@ -6,14 +6,14 @@ using System.Reflection.Emit;
 using System.Collections;
 
 
-internal sealed class StringTable
+internal sealed class exxurir // exxur build's string table (its callers' name)
 {
     private static string m_file;
     private static InitDelegate m_decoder;
 
     private delegate string InitDelegate(int _b);
 
-    static StringTable()
+    static exxurir()
     {
         Assembly currentAssembly = Assembly.GetExecutingAssembly();
         m_decoder = new InitDelegate(DecodeName);
@@ -21,7 +21,7 @@ internal sealed class StringTable
         m_file = new TableLoader().Load(resourceStream);
     }
 
-    public static string GetString(int _b)
+    public static string zgmntffc(int _b)
     {
         Hashtable _map = (Hashtable)AppDomain.CurrentDomain.GetData(m_file);
         return (string)_map[_b];

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
+#if LEFT_OUT // repeat of SspiNative: the copy built is SspiNative.8.cs
 internal class SspiNative
 {
   /// <summary>
@@ -422,6 +423,7 @@ internal class SspiNative
     HandshakeBufferCount = 2;
   }
 }
+#endif
 
 internal sealed class EmbeddedStrings
 {

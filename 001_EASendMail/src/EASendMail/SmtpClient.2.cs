@@ -490,7 +490,7 @@ namespace EASendMail
 			{
 				// With smtpOnly set, any protocol other than ESMTP is refused before
 				// server.Validate runs.
-				if (server.Protocol != SmtpProtocol.ESMTP)
+				if (server.Protocol != ServerProtocol.SMTP)
 					throw new System.NotSupportedException(hdrvvqk.zowyhdpz(29726));
 			}
 			

@@ -1,0 +1,54 @@
+using System;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Mail.Tests
+{
+    public class TextTests
+    {
+        [Fact]
+        public void QuotedPrintableBodyBreaksSoftlyAt76AndDecodesBack()
+        {
+            byte[] body = Encoding.ASCII.GetBytes(new string('a', 100) + "=\r\nend \r\n");
+            string encoded = QuotedPrintable.Encode(body, 0, body.Length, true, 76);
+
+            string[] lines = encoded.Split("\r\n");
+            Assert.Equal(new string('a', 75) + "=", lines[0]);
+            Assert.Equal(new string('a', 25) + "=3D", lines[1]);
+            Assert.Equal("end=20", lines[2]);
+            Assert.All(lines, l => Assert.True(l.Length <= 76));
+
+            byte[] ascii = Encoding.ASCII.GetBytes(encoded);
+            Assert.Equal(body, QuotedPrintable.Decode(ascii, 0, ascii.Length));
+        }
+
+        [Fact]
+        public void QuotedPrintableWordEscapesDelimitersAndSpace()
+        {
+            byte[] text = Encoding.UTF8.GetBytes("a b?c=_é");
+            Assert.Equal("a=20b=3Fc=3D=5F=C3=A9", QuotedPrintable.Encode(text, 0, text.Length));
+        }
+
+        [Fact]
+        public void Base64WrapsAt76AndSkipsLineBreaksWhenDecoding()
+        {
+            byte[] data = Enumerable.Range(0, 114).Select(i => (byte)i).ToArray();
+            string encoded = Base64Codec.Encode(data, 0, data.Length, true, 76);
+
+            Assert.Equal(new[] { 76, 76 }, encoded.Split("\r\n").Select(l => l.Length));
+            Assert.Equal(Convert.ToBase64String(data), encoded.Replace("\r\n", ""));
+            byte[] ascii = encoded.ToAsciiBytes();
+            Assert.Equal(data, Base64Codec.Decode(ascii, 0, ascii.Length));
+        }
+
+        [Fact]
+        public void CharsetLookupBothWaysWithUtf8Fallback()
+        {
+            Assert.Equal(28591, CharsetCodePageMap.GetCodePage("iso-8859-1"));
+            Assert.Equal("ISO-8859-1", CharsetCodePageMap.GetCharsetName(28591));
+            Assert.Equal(65001, CharsetCodePageMap.GetCodePage("no-such-charset"));
+            Assert.Equal("UTF-8", CharsetCodePageMap.GetCharsetName(1));
+        }
+    }
+}

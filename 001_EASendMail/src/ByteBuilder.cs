@@ -132,14 +132,17 @@ internal sealed class ByteBuilder
 		Append(bytes, 0, bytes.Length);
 	}
 
-	public void AppendFrom(zwcymdsi sb)
+	// Append under the name the built DkimSigner.3.cs calls.
+	public void AppendBytes(byte[] bytes) { Append(bytes); }
+
+	public void AppendRest(BytePointer sb)
 	{
-		Append(sb.zlcwpfay, sb.zlcwpfaz, sb.zlcwpfay.Length - sb.zlcwpfaz);
+		Append(sb.Data, sb.Offset, sb.Data.Length - sb.Offset);
 	}
 
-	public void AppendFrom(zwcymdsi sb, int nCount)
+	public void AppendRange(BytePointer sb, int nCount)
 	{
-		Append(sb.zlcwpfay, sb.zlcwpfaz, nCount);
+		Append(sb.Data, sb.Offset, nCount);
 	}
 
 	public void AppendByte(byte b)

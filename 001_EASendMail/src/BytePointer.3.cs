@@ -234,6 +234,15 @@ internal sealed class BytePointer
         get { return buffer.Length - position; }
     }
 
+    // The same members under the names the built DkimSigner.3.cs calls (another pass of this class).
+    public byte[] Buffer { get { return buffer; } }
+    public byte[] Bytes { get { return buffer; } }
+    public int Length { get { return Remaining; } }
+    public byte[] ToArray() { return ReadToEnd(); }
+    public BytePointer TrimEndCrlf() { return AfterBlankLine(); }
+    public BytePointer FindAny(string str) { return FindAnyOf(str); }
+    public static int Compare(BytePointer p1, string p2, int repeat) { return CompareN(p1, p2, repeat); }
+
     public BytePointer FindChar(char ch)
     {
         return Find(System.Convert.ToByte(ch));

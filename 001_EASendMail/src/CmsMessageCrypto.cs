@@ -76,7 +76,7 @@ internal class CmsMessageCrypto
 
         for (int i = 0; i < flags.Length; ++i)
         {
-            if (CryptoNative.CryptAcquireContext(ref context, null, providerName, providerType, flags[i]))
+            if (CryptoNative.CryptAcquireContextW(ref context, null, providerName, providerType, flags[i]))
                 return context;
         }
 
@@ -131,7 +131,7 @@ internal class CmsMessageCrypto
             Marshal.StructureToPtr(keyTrans, keyTransPtr, false);
             // pKeyTrans points into a separate allocation kept in allocations. The copied
             // recipient records stay valid only while those allocations live.
-            recipient.Recipient.pKeyTrans = keyTransPtr;
+            recipient.Value.pKeyTrans = keyTransPtr;
 
             IntPtr recipientPtr = Marshal.AllocHGlobal(recipientSize + 1);
             allocations[allocationIndex] = recipientPtr;
@@ -174,7 +174,7 @@ internal class CmsMessageCrypto
 
             envelopedInfo.cbSize = (uint)Marshal.SizeOf(typeof(CryptoNative.CMSG_ENVELOPED_ENCODE_INFO));
             envelopedInfo.hCryptProv = context;
-            envelopedInfo.ContentEncryptionAlgorithm.pszObjId = CryptoOid.GetEncryptionAlgorithmOid(encryptionAlgorithm);
+            envelopedInfo.ContentEncryptionAlgorithm.pszObjId = SmimeOid.AlgorithmOID(encryptionAlgorithm);
             envelopedInfo.cRecipients = (uint)certificates.Length;
 
             CryptoNative.CERT_INFO[] certInfos = new CryptoNative.CERT_INFO[certificates.Length];
@@ -285,7 +285,7 @@ internal class CmsMessageCrypto
 
         uint providerType = CryptoNative.PROV_RSA_FULL;
         string providerName = null;
-        string algorithmOid = CryptoOid.GetEncryptionAlgorithmOid(encryptionAlgorithm);
+        string algorithmOid = SmimeOid.AlgorithmOID(encryptionAlgorithm);
 
         // Algorithm values of 4 and above need the AES-capable provider. Lower values use the
         // default full RSA provider.
@@ -374,25 +374,25 @@ internal class CmsMessageCrypto
     /// Signs content with the signing certificate and embeds that certificate plus its chain. When
     /// detached is true, the content is left out of the output and only the signature is produced.
     /// </summary>
-    public static byte[] Sign(SignerParameters signer, byte[] content, bool detached)
+    public static byte[] Sign(SmimeSignerHandle signer, byte[] content, bool detached)
     {
         CryptoNative.CRYPT_SIGN_MESSAGE_PARA parameters = new CryptoNative.CRYPT_SIGN_MESSAGE_PARA();
         parameters.cbSize = (uint)Marshal.SizeOf(typeof(CryptoNative.CRYPT_SIGN_MESSAGE_PARA));
         parameters.dwMsgEncodingType = CryptoNative.ENCODING_TYPE;
-        parameters.pSigningCert = signer.SigningCertificate;
-        parameters.HashAlgorithm.pszObjId = CryptoOid.GetHashAlgorithmOid(signer.HashAlgorithm);
+        parameters.pSigningCert = signer.Certificate;
+        parameters.HashAlgorithm.pszObjId = SmimeOid.DigestOID(signer.SignatureHashAlgorithm);
         parameters.HashAlgorithm.Parameters.cbData = 0;
         parameters.HashAlgorithm.Parameters.pbData = IntPtr.Zero;
         // The signing certificate sits at index 0 and the chain follows. For example, a chain of 2
         // gives cMsgCert 3 and a 3-pointer array.
-        parameters.cMsgCert = (uint)(1 + signer.ChainCertificates.Length);
+        parameters.cMsgCert = (uint)(1 + signer.SignatureCertificates.Length);
 
-        IntPtr certificates = Marshal.AllocHGlobal((1 + signer.ChainCertificates.Length) * Marshal.SizeOf(typeof(IntPtr)));
-        Marshal.WriteIntPtr(certificates, signer.SigningCertificate);
+        IntPtr certificates = Marshal.AllocHGlobal((1 + signer.SignatureCertificates.Length) * Marshal.SizeOf(typeof(IntPtr)));
+        Marshal.WriteIntPtr(certificates, signer.Certificate);
 
-        for (int i = 0; i < signer.ChainCertificates.Length; ++i)
+        for (int i = 0; i < signer.SignatureCertificates.Length; ++i)
         {
-            Marshal.WriteIntPtr(certificates, IntPtr.Size * (i + 1), signer.ChainCertificates[i]);
+            Marshal.WriteIntPtr(certificates, IntPtr.Size * (i + 1), signer.SignatureCertificates[i]);
         }
 
         parameters.rgpMsgCert = certificates;
@@ -441,11 +441,11 @@ internal class CmsMessageCrypto
 
             // Any nonzero HashEncryption selects RSA-PSS. Only RSA_SSA_PSS_WITH_PARAMETER attaches
             // an explicit parameter blob; otherwise the parameters stay empty.
-            if ((int)signer.HashEncryption != 0)
+            if ((int)signer.SignatureHashEncryption != 0)
             {
                 parameters.HashEncryptionAlgorithm.pszObjId = CryptoNative.szOID_RSA_SSA_PSS;
 
-                if (signer.HashEncryption == EASendMail.SignatureHashEncryptionType.RSA_SSA_PSS_WITH_PARAMETER)
+                if (signer.SignatureHashEncryption == EASendMail.SignatureHashEncryptionType.RSA_SSA_PSS_WITH_PARAMETER)
                 {
                     byte[] emptySequence = new byte[] { 48, 0 };
                     pssParameters = Marshal.AllocHGlobal((int)pssParametersLength + 1);

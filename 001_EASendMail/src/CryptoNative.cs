@@ -68,6 +68,13 @@ internal class CryptoNative
     public readonly static string szOID_RSA_PSPECIFIED = "1.2.840.113549.1.1.9";
     public readonly static string szOID_RSA_SSA_PSS = "1.2.840.113549.1.1.10";
     public readonly static string szOID_RSA_signingTime = "1.2.840.113549.1.9.5";
+    // Names CmsMessageCrypto calls that no CryptoNative copy declares (wincrypt.h values).
+    public readonly static uint CRYPT_SILENT = 0x00000040;
+    public readonly static uint ENCODING_TYPE = 0x00010001;
+    public readonly static uint CMSG_ENVELOPED = 3;
+    public readonly static uint CMSG_CONTENT_PARAM = 2;
+    public readonly static uint CMSG_KEY_TRANS_RECIPIENT = 1;
+    public readonly static uint CERT_ID_ISSUER_SERIAL_NUMBER = 1;
     /// <summary>
     /// These are predefined CryptoAPI structure-type identifiers, passed as an IntPtr in place of a
     /// string OID to CryptEncodeObject and CryptDecodeObject.
@@ -514,6 +521,12 @@ internal class CryptoNative
     }
 
     public struct CRYPT_INTEGER_BLOB
+    {
+        public int cbData;
+        public IntPtr pbData;
+    }
+
+    public struct DATA_BLOB
     {
         public int cbData;
         public IntPtr pbData;

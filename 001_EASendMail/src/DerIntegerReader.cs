@@ -8,7 +8,7 @@ using System.Collections.Generic;
 internal class DerIntegerReader
 {
 	private Stream stream;
-	public List<byte[]> Integers = new List<byte[]>();
+	public List<byte[]> Items = new List<byte[]>();
 	
 	/// <summary>
 	/// reads INTEGER values from DER encoded data
@@ -19,7 +19,7 @@ internal class DerIntegerReader
 	{
 		int i = 0;
 		int tag, length = 0;
-		Integers.Clear();
+		Items.Clear();
 		bool ReplaceFirstZeroByte = true;
 		try
 		{
@@ -76,7 +76,7 @@ internal class DerIntegerReader
 						}
 					}
 
-					Integers.Add(buffer);
+					Items.Add(buffer);
 					i++;
 				}
 			}

@@ -69,13 +69,13 @@ class DkimSigner
         ByteBuilder tRealHeader = new ByteBuilder();
         tRealHeader.AppendBytes(headerBytes);
 
-        if (m_Config.CanonAlgorithm == EASendMail.DkimCanonMethod.Relaxed)
+        if (m_Config.CanonAlgorithm != EASendMail.DkimCanonMethod.Simple)
         {
             // In relaxed form the signature header is hashed with a lowercase name and the folding
             // whitespace trimmed from its ends. The text still ends in an empty "b=", as the
             // signature cannot cover itself.
             string headerCanLine = "dkim-signature:" + header.Substring("dkim-signature:".Length).Trim(" \t\r\n".ToCharArray());
-            tRealHeader = HeaderBuilder.FromBytes(System.Text.Encoding.Default.GetBytes(headerCanLine));
+            tRealHeader = CompressWhitespace(UnfoldHeader(System.Text.Encoding.Default.GetBytes(headerCanLine)).ToArray());
             // The signature header is the last thing hashed, and it is hashed without a trailing
             // CRLF.
             tRealHeader.TrimEnd("\r\n");
@@ -188,13 +188,13 @@ class DkimSigner
         ByteBuilder temp1 = new ByteBuilder();
         temp1.AppendBytes(headerBytes);
 
-        if(dkimConfig.CanonAlgorithm == EASendMail.DkimCanonMethod.Relaxed)
+        if(dkimConfig.CanonAlgorithm != EASendMail.DkimCanonMethod.Simple)
         {
             string headerCanLine = "dkim-signature:" + header.Substring("dkim-signature:".Length).Trim(" \t\r\n".ToCharArray());
             // In relaxed form the signature header is hashed with a lowercase name and the folding
             // whitespace trimmed from its ends. The text still ends in an empty "b=", as the
             // signature cannot cover itself.
-            temp1 = HeaderBuilder.FromBytes(System.Text.Encoding.Default.GetBytes(headerCanLine));
+            temp1 = CompressWhitespace(UnfoldHeader(System.Text.Encoding.Default.GetBytes(headerCanLine)).ToArray());
             // The signature header is the last thing hashed, and it is hashed without a trailing
             // CRLF.
             temp1.TrimEnd("\r\n");
@@ -250,7 +250,7 @@ class DkimSigner
     /// </summary>
     public static string SignSha256(string privateKey, byte[] bSrc, int start, int size)
     {
-        RsaKeyInfo key = PemKeyReader.ReadPrivateKey(privateKey);
+        RsaKeyInfo key = RsaKeyHelper.ParseKey(privateKey);
         RSAParameters rp = new RSAParameters();
         rp.DQ = key.DQ;
         rp.D = key.D;
@@ -288,7 +288,7 @@ class DkimSigner
     }
     private static RSAParameters ReadRsaParameters(string privateKey)
     {
-        RsaKeyInfo key = PemKeyReader.ReadPrivateKey(privateKey);
+        RsaKeyInfo key = RsaKeyHelper.ParseKey(privateKey);
         RSAParameters rp = new RSAParameters();
         rp.Modulus = key.Modulus;
         rp.Exponent = key.Exponent;
@@ -529,7 +529,7 @@ class DkimSigner
             // The array is one byte longer than the content, so len, not msgCRLF.Length, bounds
             // the next pass.
             msgCRLF = new byte[final.Length + 1];
-            System.Buffer.BlockCopy(final.Buffer, 0, msgCRLF, 0, final.Length);
+            System.Buffer.BlockCopy(final.m_buffer, 0, msgCRLF, 0, final.Length);
             len = final.Length;
         }
         else

@@ -94,19 +94,19 @@ internal class SmimeCms
 
 	private static byte[] SignWithPss(SmimeSignerHandle signer, byte[] content, bool detached)
 	{
-		return CngSmime.SignWithPss(signer, content, detached);
+		return CmsMessageCrypto.Sign(signer, content, detached);
 	}
 
 	private static byte[] SignWithPss(SmimeSigner signer, byte[] content, bool detached)
 	{
 		// The native helper takes raw handles, so the managed signer is converted first; the
 		// handles stay valid only while the X509Certificate2 objects are alive.
-		return CngSmime.SignWithPss(signer.ToHandle(), content, detached);
+		return CmsMessageCrypto.Sign(signer.ToHandle(), content, detached);
 	}
 
 	private static byte[] EncryptWithOaep(X509Certificate2[] recipients, byte[] content, EncryptionAlgorithmType algorithm, OaepHashAlgorithmType oaepHash)
 	{
-		return CngSmime.EncryptWithOaep(recipients, content, algorithm, oaepHash);
+		return CmsMessageCrypto.Encrypt(recipients, content, algorithm, oaepHash);
 	}
 
 	public static byte[] SmimeSign(SmimeSigner signer, byte[] content, bool detached)

@@ -1,5 +1,5 @@
 using System;
-
+using Asn1Reader = DerIntegerReader; // the DER integer reader, under the name this class calls
 using System.IO;
 using System.Text;
 
@@ -257,22 +257,22 @@ public static RsaKeyInfo ParseRsaPublicKey(byte[] der)
 
 public static byte[] EncodePrivateKeyInfo(RsaKeyInfo key)
 {
-    return RsaKeyEncoder.EncodePrivateKeyInfo(key);
+    return EASendMail.ASNEncoder.GetPrivateKeyInfo(key);
 }
 
 public static byte[] EncodePublicKeyInfo(RsaKeyInfo key)
 {
-    return RsaKeyEncoder.EncodePublicKey(key);
+    return EASendMail.ASNEncoder.GetRsaPublicKey(key);
 }
 
 public static byte[] EncodeRsaPrivateKey(RsaKeyInfo key)
 {
-    return RsaKeyEncoder.EncodeRsaPrivateKey(key);
+    return EASendMail.ASNEncoder.GetRsaPrivateKey(key);
 }
 
 public static byte[] EncodeRsaPublicKey(RsaKeyInfo key)
 {
-    return RsaKeyEncoder.EncodePublicKey(key);
+    return EASendMail.ASNEncoder.GetRsaPublicKey(key);
 }
 
 public static byte[] ToPrivateKeyBlob(RsaKeyInfo key)

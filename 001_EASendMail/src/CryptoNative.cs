@@ -4,7 +4,7 @@ using System.Runtime.Versioning;
 using System.Security;
 using System.ComponentModel;
 
-internal class CryptoNative
+internal partial class CryptoNative
 {
     public static readonly uint PRIVATEKEYBLOB = 7;
 

@@ -16,7 +16,7 @@ internal class SessionLog
 		}
 	}
 
-	public void Begin()
+	public void zdawctff()
 	{
 		// Only the in-memory buffer is reset; an existing log file keeps earlier sessions and gets
 		// the new header appended.
@@ -31,40 +31,40 @@ internal class SessionLog
 		this.WriteText(string.Format("#Version: 7.9.2.7 - {0}\r\n", SessionLog.FormatTimestamp(false)));
 	}
 
-	public void WriteVerbose(string message)
+	public void zdawctfg(string message)
 	{
 		this.WriteText(string.Format("[{0}:Verbose] {1}\r\n", SessionLog.FormatTimestamp(true), message.Trim()));
 	}
 
-	public void WriteException(string message)
+	public void zdawctfh(string message)
 	{
 		this.WriteText(string.Format("{0}[Exception] {1}\r\n", SessionLog.FormatTimestamp(true), message.Trim()));
 	}
 
-	public void WriteRaw(string message)
+	public void zdawctfi(string message)
 	{
 		this.WriteText(message);
 	}
 
-	public void WriteSection(string message)
+	public void zdawctfj(string message)
 	{
 		this.WriteSeparator();
 		this.WriteText(message);
 		this.WriteSeparator();
 	}
 
-	public void WriteClient(string message)
+	public void zdawctfk(string message)
 	{
 		this.WriteText(string.Format("[{0}:C] {1}", SessionLog.FormatTimestamp(true), message));
 	}
 
-	public void WriteServer(string message)
+	public void zdawctfl(string message)
 	{
 		// Unlike the single-line form, the server text begins on the line after the timestamp.
 		this.WriteText(string.Format("[{0}:S]\r\n{1}", SessionLog.FormatTimestamp(true), message));
 	}
 
-	public void WriteServerLines(string[] lines)
+	public void zdawctfm(string[] lines)
 	{
 		// A single-line reply stays on the timestamp line; multi-line replies start on a fresh
 		// line and are joined with no separator, so each line must carry its own line ending.
@@ -174,7 +174,7 @@ internal class SessionLog
 		}
 	}
 
-	public int Length
+	public int znymjvth
 	{
 		get
 		{
@@ -185,7 +185,7 @@ internal class SessionLog
 		}
 	}
 
-	public void Clear()
+	public void zdawctfr()
 	{
 		lock (this)
 		{
@@ -193,7 +193,7 @@ internal class SessionLog
 		}
 	}
 
-	public string GetText()
+	public string zdawctfs()
 	{
 		lock (this)
 		{

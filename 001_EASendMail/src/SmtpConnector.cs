@@ -3,11 +3,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Collections.Generic;
+using zhdrvvol = ByteString; // the hdrvv build's byte string is ByteString (ByteString.5.cs)
 
 internal class SmtpConnector
 {
 	private EASendMail.SmtpClient smtpClient;
-	private zhdrvvqd connectedStream;
+	private EASendMail.SmtpStream connectedStream;
 	private Socket socket;
 	/// <summary>
 	/// 当前正在连接的 SMTP 服务器
@@ -56,7 +57,7 @@ internal class SmtpConnector
 	/// <param name="smtpClient">关联的 SMTP 客户端对象</param>
 	/// <param name="smtpServer">要连接的 SMTP 服务器</param>
 	/// <returns>成功连接后返回用于后续操作的流对象</returns>
-	public static zhdrvvqd ConnectServer(EASendMail.SmtpClient smtpClient, EASendMail.SmtpServer smtpServer)
+	public static EASendMail.SmtpStream ConnectServer(EASendMail.SmtpClient smtpClient, EASendMail.SmtpServer smtpServer)
 	{
 		SmtpConnector connector = new SmtpConnector(smtpClient);
 		try
@@ -78,7 +79,7 @@ internal class SmtpConnector
 	/// <param name="smtpClient">关联的 SMTP 客户端对象</param>
 	/// <param name="smtpServerArray">要连接的 SMTP 服务器</param>
 	/// <returns>成功连接后返回用于后续操作的流对象</returns>
-	public static zhdrvvqd ConnectServers(EASendMail.SmtpClient smtpClient, EASendMail.SmtpServer[] smtpServerArray)
+	public static EASendMail.SmtpStream ConnectServers(EASendMail.SmtpClient smtpClient, EASendMail.SmtpServer[] smtpServerArray)
 	{
 		SmtpConnector connector = new SmtpConnector(smtpClient);
 		try
@@ -96,7 +97,7 @@ internal class SmtpConnector
 	/// 获取连接成功的流对象
 	/// </summary>
 	/// <returns>连接成功的流对象</returns>
-	private zhdrvvqd TakeStream()
+	private EASendMail.SmtpStream TakeStream()
 	{
 		if (this.connectedStream == null)
 		{
@@ -105,7 +106,7 @@ internal class SmtpConnector
 			throw new SocketException((int)SocketError.NotConnected);
 		}
 
-		zhdrvvqd stream;
+		EASendMail.SmtpStream stream;
 		stream = this.connectedStream;
 		// The field is cleared before returning so the ReleaseResources call in the caller's
 		// finally block does not dispose the stream being handed out.
@@ -155,7 +156,7 @@ internal class SmtpConnector
 	private void ConnectHost(string strHost, int nPort)
 	{
 		IPAddress address;
-		if (zhdrvvpd.zvbxtedx(strHost, out address))
+		if (ParseHelper.TryParseIPAddress(strHost, out address))
 		{
 			this.ConnectAddress(address, nPort);
 		}
@@ -181,7 +182,7 @@ internal class SmtpConnector
 	private static IPAddress[] SortAddresses(IPAddress[] ips, EASendMail.IPv6PolicyOptions policies)
 	{
 		// Ignore keeps the resolver's order and returns the same array instance.
-		if (policies == EASendMail.IPv6PolicyOptions.Ignore)
+		if (policies == EASendMail.IPv6PolicyOptions.Default)
 		{
 			return ips;
 		}
@@ -292,14 +293,14 @@ internal class SmtpConnector
 		// 等待连接完成，每 100 毫秒通知一次客户端
 		while (!ar.AsyncWaitHandle.WaitOne(100, false))
 		{
-			this.smtpClient.zvmcqvyv();
+			this.smtpClient.RaiseIdle();
 		}
 
 		// EndConnect rethrows any connect failure as a SocketException, which the retry loops
 		// above catch.
 		this.socket.EndConnect(ar);
 
-		this.connectedStream = zhdrvvqd.zhfwmnxo(this.smtpClient, this.socket, this.currentServer);
+		this.connectedStream = EASendMail.SmtpStream.Create(this.smtpClient, this.socket, this.currentServer);
 		// The socket now belongs to the new stream. Clearing the field keeps ReleaseResources from
 		// shutting it down while the stream is still in use.
 		this.socket = null;
@@ -437,7 +438,7 @@ internal class SmtpConnector
 	private void ConnectSocks4(EASendMail.SmtpServer server)
 	{
 		IPAddress iPAddress;
-		if (zhdrvvpd.zvbxtedx(server.Server, out iPAddress))
+		if (ParseHelper.TryParseIPAddress(server.Server, out iPAddress))
 		{
 			// SOCKS 4 不支持IPV6
 			if (iPAddress.AddressFamily != AddressFamily.InterNetwork)
@@ -620,13 +621,13 @@ internal class SmtpConnector
 
 		byte[] recvBuffer;
 
-		this.connectedStream.zhfwmnxp(request,
+		this.connectedStream.Write(request,
 			0, request.Length);
 
 		// A SOCKS4 reply is always 8 bytes and is read whole, so the stream is left at the start
 		// of the relayed data.
 		recvBuffer = new byte[8];
-		this.connectedStream.zhfwmnyg(recvBuffer, 0, recvBuffer.Length, true);
+		this.connectedStream.ReadBytes(recvBuffer, 0, recvBuffer.Length, true);
 
 		this.CheckSocks4Reply(recvBuffer);
 	}
@@ -649,12 +650,12 @@ internal class SmtpConnector
 		clientAuth = this.BuildSocks5MethodRequest((server.SocksProxyUser.Length > 0
 			&& server.SocksProxyUser.Length > 0));
 
-		this.connectedStream.zhfwmnxp(clientAuth,
+		this.connectedStream.Write(clientAuth,
 			0, clientAuth.Length);
 
 		// Receive the server selction package
 		retBuf = new byte[2];
-		this.connectedStream.zhfwmnyg(retBuf, 0, retBuf.Length, true);
+		this.connectedStream.ReadBytes(retBuf, 0, retBuf.Length, true);
 
 		// 0xFF 表示代理服务器不支持请求的验证方式
 		if (retBuf[1] == 0xff)
@@ -674,11 +675,11 @@ internal class SmtpConnector
 
 			serverAuth = this.BuildSocks5AuthRequest(server);
 
-			this.connectedStream.zhfwmnxp(serverAuth,
+			this.connectedStream.Write(serverAuth,
 				0, serverAuth.Length);
 
 			retBuf = new byte[2];
-			this.connectedStream.zhfwmnyg(retBuf, 0, retBuf.Length, true);
+			this.connectedStream.ReadBytes(retBuf, 0, retBuf.Length, true);
 
 			// verify the validation
 			// 0 means authenticated
@@ -691,13 +692,13 @@ internal class SmtpConnector
 		// At last, request the proxy
 		clientProxyReq = this.BuildSocks5ConnectRequest(server);
 
-		this.connectedStream.zhfwmnxp(clientProxyReq,
+		this.connectedStream.Write(clientProxyReq,
 			0, clientProxyReq.Length);
 
 		// Read the first five bytes of the reply
 		// YYYY and ZZZZZZ vary in size in attempt of IPv6 compatibility
 		retBuf = new byte[5];
-		this.connectedStream.zhfwmnyg(retBuf, 0, retBuf.Length, true);
+		this.connectedStream.ReadBytes(retBuf, 0, retBuf.Length, true);
 
 		this.CheckSocks5Reply(retBuf);
 
@@ -705,7 +706,7 @@ internal class SmtpConnector
 		retBuf = new byte[GetSocks5RemainingLength(retBuf)];
 		// The bound address and port are read and discarded so later SMTP reads start at the
 		// server's greeting.
-		this.connectedStream.zhfwmnyg(retBuf, 0, retBuf.Length, true);
+		this.connectedStream.ReadBytes(retBuf, 0, retBuf.Length, true);
 	}
 
 	/// <summary>
@@ -801,7 +802,7 @@ internal class SmtpConnector
 
 		IPAddress ip;
 		// just a single address, not a server list
-		if (zhdrvvpd.zvbxtedx(server.Server, out ip))
+		if (ParseHelper.TryParseIPAddress(server.Server, out ip))
 		{
 			// 目的主机是 IP 地址
 			if (ip.AddressFamily != AddressFamily.InterNetwork
@@ -998,14 +999,14 @@ internal class SmtpConnector
 		// send proxy request
 		clientProxyReq = this.BuildHttpConnectRequest(server, this.BuildHttpProxyAuthHeader(server));
 
-		this.connectedStream.zhfwmnxp(clientProxyReq,
+		this.connectedStream.Write(clientProxyReq,
 			0, clientProxyReq.Length);
 
 		// http response first line
 		httpResultMessage = this.ReadHttpResponse();
 
 		strRespLine = httpResultMessage[0].ToString();
-		nResultCode = GetStatusCode(httpResultMessage[0].zgxsulra());
+		nResultCode = GetStatusCode(httpResultMessage[0].GetBuffer());
 
 		// Only a 4xx reply with both user name and password set leads to an authenticated retry.
 		// Anything else fails with the proxy's status line.
@@ -1057,32 +1058,32 @@ internal class SmtpConnector
 		// check the length headers of the reply
 		foreach (zhdrvvol responeLine in responeLines)
 		{
-			if (zhdrvvol.zgxsulqw(
+			if (zhdrvvol.CompareRange(
 				responeLine,
 				0,
 				contentLengthIdentifier,
 				0,
-				contentLengthIdentifier.zywqikof,
+				contentLengthIdentifier.Length,
 				true) == 0)
 			{
-				zhdrvvol lengthValue = responeLine.zgxsulqy(
-					contentLengthIdentifier.zywqikof).zgxsulpu();
-				if (zhdrvvol.zgxsulqu(lengthValue, (zhdrvvol)"0", true) == 0)
+				zhdrvvol lengthValue = responeLine.Substring(
+					contentLengthIdentifier.Length).Trim();
+				if (zhdrvvol.Compare(lengthValue, (zhdrvvol)"0", true) == 0)
 				{
 					return true;
 				}
 			}
-			else if (zhdrvvol.zgxsulqw(
+			else if (zhdrvvol.CompareRange(
 				responeLine,
 				0,
 				transferEncodingIdentifier,
 				0,
-				transferEncodingIdentifier.zywqikof,
+				transferEncodingIdentifier.Length,
 				true) == 0)
 			{
-				zhdrvvol transferEncodingValue = responeLine.zgxsulqy(
-					transferEncodingIdentifier.zywqikof).zgxsulpu();
-				if (zhdrvvol.zgxsulqu(transferEncodingValue, (zhdrvvol)"0", true) == 0)
+				zhdrvvol transferEncodingValue = responeLine.Substring(
+					transferEncodingIdentifier.Length).Trim();
+				if (zhdrvvol.Compare(transferEncodingValue, (zhdrvvol)"0", true) == 0)
 				{
 					return true;
 				}
@@ -1138,14 +1139,14 @@ internal class SmtpConnector
 		clientProxyReq = this.BuildHttpConnectRequest(server, strProxyAuth);
 
 		// send proxy request
-		this.connectedStream.zhfwmnxp(clientProxyReq,
+		this.connectedStream.Write(clientProxyReq,
 			0, clientProxyReq.Length);
 
 		// http response first line
 		respMsg = this.ReadHttpResponse();
 
 		strRespLine = respMsg[0].ToString();
-		nResultCode = GetStatusCode(respMsg[0].zgxsulra());
+		nResultCode = GetStatusCode(respMsg[0].GetBuffer());
 
 		if (nResultCode != 200)
 		{
@@ -1166,30 +1167,30 @@ internal class SmtpConnector
 		foreach (zhdrvvol responeLine in responeLines)
 		{
 			// find the Authentication mode line, such as "Proxy-Authentication: NTLM"
-			if (zhdrvvol.zgxsulqw(
+			if (zhdrvvol.CompareRange(
 				responeLine,
 				0,
 				strAuthStr,
 				0,
-				strAuthStr.zywqikof,
+				strAuthStr.Length,
 				true) == 0)
 			{
-				zhdrvvol authCode = responeLine.zgxsulqy(
-					strAuthStr.zywqikof).zgxsulpu();
+				zhdrvvol authCode = responeLine.Substring(
+					strAuthStr.Length).Trim();
 
 				// 32 is the space character. Only the text after the scheme name is kept, so
 				// "Basic realm=x" gives "realm=x". With no space the whole value is kept.
-				nIndex = authCode.zgxsulqn(32);
+				nIndex = authCode.IndexOfByte(32);
 				if (nIndex != -1)
 				{
-					authCode = authCode.zgxsulqy(nIndex + 1);
+					authCode = authCode.Substring(nIndex + 1);
 				}
 
 				return authCode;
 			}
 		}
 
-		return zhdrvvol.zsfdtwee;
+		return zhdrvvol.Empty;
 	}
 
 	/// <summary>
@@ -1204,29 +1205,29 @@ internal class SmtpConnector
 		string strRespLine;
 		int nResultCode;
 
-		zhdrvvou authenticationModule = new zhdrvvou();
+		EASendMail.SspiClient authenticationModule = new EASendMail.SspiClient();
 		try
 		{
-			authenticationModule.zppxgous(
+			authenticationModule.Initialize(
 				"BASIC",
 				server.SocksProxyUser,
 				server.SocksProxyPassword);
 
-			byte[] input = authenticationModule.zppxgouv(null);
+			byte[] input = authenticationModule.NextToken(null);
 			string strProxyAuth = string.Format("Proxy-authorization: Basic {0}\r\n",
 				zhdrvvpi.zkevskbd(input, 0, input.Length, false, 76));
 
 			clientProxyReq = this.BuildHttpConnectRequest(server, strProxyAuth);
 
 			// send proxy request
-			this.connectedStream.zhfwmnxp(clientProxyReq,
+			this.connectedStream.Write(clientProxyReq,
 				0, clientProxyReq.Length);
 
 			// http response first line
 			httpResultMessage = this.ReadHttpResponse();
 
 			strRespLine = httpResultMessage[0].ToString();
-			nResultCode = GetStatusCode(httpResultMessage[0].zgxsulra());
+			nResultCode = GetStatusCode(httpResultMessage[0].GetBuffer());
 
 			// 200 means the tunnel is open and connectedStream now leads to the SMTP server.
 			if (nResultCode == 200)
@@ -1243,14 +1244,14 @@ internal class SmtpConnector
 					= this.GetProxyAuthParameter(httpResultMessage);
 				// Without a challenge parameter there is nothing to answer, so the reply is
 				// reported as a failure.
-				if (zhdrvvol.zgxsulpx(authModuleParameter))
+				if (zhdrvvol.IsNullOrEmpty(authModuleParameter))
 				{
 					throw new EASendMail.ProxyServerException(nResultCode, strRespLine);
 				}
 
-				input = authenticationModule.zppxgouv(
-					zhdrvvpi.zkevskbn(authModuleParameter.zgxsulra(),
-						0, authModuleParameter.zywqikof)
+				input = authenticationModule.NextToken(
+					zhdrvvpi.zkevskbn(authModuleParameter.GetBuffer(),
+						0, authModuleParameter.Length)
 					);
 
 				strProxyAuth = string.Format("Proxy-authorization: Basic {0}\r\n",
@@ -1259,14 +1260,14 @@ internal class SmtpConnector
 				clientProxyReq = this.BuildHttpConnectRequest(server, strProxyAuth);
 
 				// send proxy request
-				this.connectedStream.zhfwmnxp(clientProxyReq,
+				this.connectedStream.Write(clientProxyReq,
 					0, clientProxyReq.Length);
 
 				// http response first line
 				httpResultMessage = this.ReadHttpResponse();
 
 				strRespLine = httpResultMessage[0].ToString();
-				nResultCode = GetStatusCode(httpResultMessage[0].zgxsulra());
+				nResultCode = GetStatusCode(httpResultMessage[0].GetBuffer());
 
 				if (nResultCode != 200)
 				{
@@ -1281,7 +1282,7 @@ internal class SmtpConnector
 		finally
 		{
 			// Runs on every path, including the throws above.
-			authenticationModule.zppxgouw();
+			authenticationModule.Release();
 		}
 	}
 
@@ -1299,16 +1300,16 @@ internal class SmtpConnector
 		foreach (zhdrvvol responeLine in responeLines)
 		{
 			// find the Authentication mode line, such as "Proxy-Authentication: NTLM"
-			if (zhdrvvol.zgxsulqw(
+			if (zhdrvvol.CompareRange(
 				responeLine,
 				0,
 				strAuthStr,
 				0,
-				strAuthStr.zywqikof,
+				strAuthStr.Length,
 				true) == 0)
 			{
-				strPercent += responeLine.zgxsulqy(
-					strAuthStr.zywqikof).zgxsulpu().ToString().ToUpper();
+				strPercent += responeLine.Substring(
+					strAuthStr.Length).Trim().ToString().ToUpper();
 				strPercent += ";";
 			}
 		}
@@ -1329,7 +1330,7 @@ internal class SmtpConnector
 
 		// Space or tab separates the fields. For "HTTP/1.0 407 Proxy Authentication Required" the
 		// code is 407, and a line with only "HTTP/1.0 407" also gives 407.
-		int firstSpace = responeLineStr.zgxsulqe(new byte[] { 0x20, 0x09 });
+		int firstSpace = responeLineStr.IndexOfAny(new byte[] { 0x20, 0x09 });
 		if (firstSpace == -1)
 		{
 			return nRetCode;
@@ -1337,14 +1338,14 @@ internal class SmtpConnector
 		else
 		{
 			// 跳过 HTTP/1.1 空格
-			responeLineStr = responeLineStr.zgxsulqy(firstSpace + 1).zgxsulpu();
+			responeLineStr = responeLineStr.Substring(firstSpace + 1).Trim();
 		}
 
 		string strResult;
-		int secondSpace = responeLineStr.zgxsulqe(new byte[] { 0x20, 0x09 });
+		int secondSpace = responeLineStr.IndexOfAny(new byte[] { 0x20, 0x09 });
 		if (secondSpace != -1)
 		{
-			strResult = responeLineStr.zgxsulqz(0, secondSpace).ToString();
+			strResult = responeLineStr.Substring(0, secondSpace).ToString();
 		}
 		else
 		{
@@ -1352,7 +1353,7 @@ internal class SmtpConnector
 			strResult = responeLineStr.ToString();
 		}
 
-		if (zhdrvvpd.zvbxtedy(strResult, out nRetCode))
+		if (ParseHelper.TryParseInt32(strResult, out nRetCode))
 		{
 			return nRetCode;
 		}
@@ -1380,26 +1381,26 @@ internal class SmtpConnector
 		zhdrvvol respLine;
 		for (; ; )
 		{
-			respLine = this.connectedStream.zhfwmnye();
+			respLine = this.connectedStream.ReadLine();
 
-			if (zhdrvvol.zgxsulpy(respLine))
+			if (zhdrvvol.IsNewLine(respLine))
 			{
 				break;
 			}
 
 			// 计算后续数据的长度
-			if (zhdrvvol.zgxsulqw(
+			if (zhdrvvol.CompareRange(
 			respLine,
 			0,
 			statusIdentifier,
 			0,
-			statusIdentifier.zywqikof,
+			statusIdentifier.Length,
 			true) == 0)
 			{
 				// A later matching header overwrites an earlier one's value.
-				if (zhdrvvpd.zvbxtedy(
-					respLine.zgxsulqy(
-						statusIdentifier.zywqikof).zgxsulpu().ToString(),
+				if (ParseHelper.TryParseInt32(
+					respLine.Substring(
+						statusIdentifier.Length).Trim().ToString(),
 					out blength) == false)
 				{
 					// 忽略了数据的长度
@@ -1411,7 +1412,7 @@ internal class SmtpConnector
 		}
 
 		// 释放末端响应行 "\r\n"
-		this.connectedStream.zhfwmnyf();
+		this.connectedStream.RestoreBufferedData();
 
 
 		// 忽略响应正文
@@ -1423,7 +1424,7 @@ internal class SmtpConnector
 			// 读取响应体
 			// 最多不超过 4096 字符
 			byte[] buffer = new byte[4096 + 1];
-			int read = this.connectedStream.zhfwmnxy(
+			int read = this.connectedStream.Read(
 				buffer, 0, (nNeedRead > 4096) ? 4096 : nNeedRead);
 
 			nNeedRead -= read;

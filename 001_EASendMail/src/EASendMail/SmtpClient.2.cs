@@ -44,7 +44,7 @@ namespace EASendMail
                     // A rejected recipient goes into RecipientsFailed before the decision is made.
                     // The session aborts only when zvmcqvzc returns false for this reply and
                     // address.
-                    if(!zvmcqvzc(sResponseMsg,to.Address))
+                    if(!RaiseRcptToError(sResponseMsg,to.Address))
                         ThrowServerException(sResponse,sResponseMsg);
                 }                
                 nProcessedCount++;
@@ -117,7 +117,7 @@ namespace EASendMail
                     // Index 0 is the sender command, so reply i belongs to recipients[i - 1]. The
                     // last index is the closing command and never maps to a recipient.
                     RecipientsFailed.Add(recipients[i - 1]);
-                    if (!zvmcqvzc(sResponseMsg, recipients[i - 1].Address))
+                    if (!RaiseRcptToError(sResponseMsg, recipients[i - 1].Address))
                     {
                         ThrowServerException(sResponse, sResponseMsg);
                         break;
@@ -179,7 +179,7 @@ namespace EASendMail
 
                 zblcvitj = hdrvvqk.zowyhdpz(30623);
                 zvmcqwar();
-                zvmcqvzb();
+                RaiseQuit();
 
                 // Shortened only for reading the reply, after the command is written and zvmcqvzb
                 // has run. The finally block restores the caller's value before closing.
@@ -511,17 +511,17 @@ namespace EASendMail
             {
                 if (mail.Recipients.Count == 0)
                     throw new System.Exception(hdrvvqk.zowyhdpz(29797));
-                zblcvitk = zhdrvvqe.zuqlrfbp(this, zvmcqwap(server, mail.Recipients[0].Address));
+                zblcvitk = SmtpConnector.ConnectServers(this, zvmcqwap(server, mail.Recipients[0].Address));
             }
 			else
-			     zblcvitk = zhdrvvqe.zuqlrfbo(this, server);
+			     zblcvitk = SmtpConnector.ConnectServer(this, server);
 		}
 
 		private void OpenServerConnection(SmtpServer server)
 		{
 			IsSSLConnection = false;
 			RecipientsFailed.Clear();
-			zblcvitk = zhdrvvqe.zuqlrfbo(this, server);
+			zblcvitk = SmtpConnector.ConnectServer(this, server);
 		}
 
         private void OpenConnectionForRecipient(SmtpServer server,string recipient)
@@ -536,10 +536,10 @@ namespace EASendMail
 				if (string.IsNullOrEmpty(recipient))
 					throw new System.Exception(hdrvvqk.zowyhdpz(29767));
 
-				zblcvitk = zhdrvvqe.zuqlrfbp(this, zvmcqwap(server, recipient));
+				zblcvitk = SmtpConnector.ConnectServers(this, zvmcqwap(server, recipient));
 			}
 			else
-				zblcvitk = zhdrvvqe.zuqlrfbo(this, server);
+				zblcvitk = SmtpConnector.ConnectServer(this, server);
 		}
 		
 		private void ReadPositiveResponse()
@@ -605,22 +605,22 @@ namespace EASendMail
 
 		private void StartSslLayer()
 		{
-            zvmcqvyx();
+            RaiseSecuring();
 
 			// EnabledSslProtocols is passed as its integer flag value. IsSSLConnection is set
 			// before zvmcqvyy runs.
-			zblcvitk.zhfwmnyh(NativeSSLMode,(int)zblcvitn);
+			zblcvitk.StartTls(NativeSSLMode,(int)zblcvitn);
 			IsSSLConnection = true;
 
             if (NativeSSLMode)
             {
                 // In native mode no stream is handed on. Otherwise the stream is cast with as,
                 // which gives null if it is not an SslStream.
-                zvmcqvyy(null);
+                RaiseSecured(null);
             }
             else
             {
-                zvmcqvyy(zblcvitk.zbwksyme as SslStream);
+                RaiseSecured(zblcvitk.BaseStream as SslStream);
             }
 		}
 

@@ -17,21 +17,21 @@ namespace EASendMail
     /// </summary>
     public partial class SmtpClient : IDisposable
     {
-        private bool SendHELO(bool throwOnError)
+        private bool zvmcqwaf(bool throwOnError)
         {
             zblcvitj = String.Format(StringTable.Get(26961), CurrentSmtpServer.HeloDomain);
 
-            SendCommand();
+            zvmcqwar();
 
             string sCode;
             string sResp;
-            string[] resps = GetResponse(out sCode, out sResp);
+            string[] resps = zvmcqwas(out sCode, out sResp);
 
             if (sCode[0] != '2')
             {
                 // Returns false only when neither the caller nor ShouldThrowOnError asks for an
                 // exception. This lets the caller react without an exception.
-                if (!throwOnError && !ShouldThrowOnError())
+                if (!throwOnError && !RequiresEhlo())
                 {
                     return false;
                 }
@@ -42,19 +42,19 @@ namespace EASendMail
 
             // Parsed only after a 2xx reply, so a failed greeting leaves the parsed state
             // untouched.
-            ParseHeloResponse(resps);
+            ParseEhloResponse(resps);
 
             return true;
         }
 
-        private void SendEHLO()
+        private void zvmcqwag()
         {
             zblcvitj = String.Format(StringTable.Get(27067), CurrentSmtpServer.HeloDomain);
             
-            SendCommand();
+            zvmcqwar();
 
 	        string sCode; string sResp;
-	        GetResponse(out sCode,out sResp);
+	        zvmcqwas(out sCode,out sResp);
 
 	        // Unlike SendHELO, this has no non-throwing path, and the reply lines are not parsed
 	        // here.
@@ -177,7 +177,7 @@ namespace EASendMail
             return authSession;
         }
 
-        private void Authenticate()
+        private void zvmcqwal()
         {
             String user, password;
             SmtpServer server = CurrentSmtpServer;
@@ -214,13 +214,13 @@ namespace EASendMail
 
                 zblcvitj = authSession.PostUser(user, password);
 
-                SendCommand();
+                zvmcqwar();
 
                 while (true)
                 {
                     string sCode; string sResp;
 
-                    GetResponse(out sCode, out sResp);
+                    zvmcqwas(out sCode, out sResp);
 
                     // A 3xx reply means the server wants another step, which is answered from the
                     // session using the reply line. A 2xx reply ends the loop as authenticated.
@@ -229,7 +229,7 @@ namespace EASendMail
                     {                     
                         if (sCode[0] == '2')
                         {
-                            OnAuthenticated();
+                            RaiseAuthorized();
                             return;
                         }
 
@@ -239,7 +239,7 @@ namespace EASendMail
                     {
                         zblcvitj = authSession.PostPwd(sResp);
                         // send 334 base64 data command.
-                        SendCommand();
+                        zvmcqwar();
                     }
 
                 }
@@ -255,7 +255,7 @@ namespace EASendMail
             }
         }
 
-        private string ReturnMailFrom(MailAddress sender)
+        private string zvmcqwam(MailAddress sender)
         {
             string mailFrom = CurrentSmtpServer.MailFrom;
 
@@ -278,7 +278,7 @@ namespace EASendMail
             return string.Format(StringTable.Get(28128), mailFrom);
         }
 
-        private string ReturnRcptTo(MailAddress recipient, DeliveryNotificationOptions options)
+        private string zvmcqwan(MailAddress recipient, DeliveryNotificationOptions options)
         {
             string notify = ReturnNotifyParam(options);
 
@@ -335,9 +335,9 @@ namespace EASendMail
             return string.Format(StringTable.Get(25649), notify.ToString(0, notify.Length - 1));
         }
 
-        private SmtpServer[] QueryMXServers(SmtpServer template, string domain)
+        private SmtpServer[] zvmcqwap(SmtpServer template, string domain)
         {
-            ztnncsge.Write(string.Format(StringTable.Get(26072), domain));
+            ztnncsge.zdawctfg(string.Format(StringTable.Get(26072), domain));
 
             // Uses the system resolver unless DnsServerIP names a DNS server.
             SmtpServer[] servers = string.IsNullOrEmpty(DnsServerIP)
@@ -376,20 +376,20 @@ namespace EASendMail
             }
         }
 
-        private void SendCommand()
+        private void zvmcqwar()
         {
             CheckConnected();
 
-            TraceCommand(zblcvitj);
-            zblcvitk.SendLine(zblcvitj);
+            RaiseSendCommand(zblcvitj);
+            zblcvitk.WriteString(zblcvitj);
         }
 
-        private string[] GetResponse(out string sCode, out string sResp)
+        private string[] zvmcqwas(out string sCode, out string sResp)
         {
             CheckConnected();
 
             string[] lines = zblcvitk.ReadResponse();
-            TraceResponse(lines);
+            RaiseReceiveResponse(lines);
 
             // Assumes ReadResponse returns at least one line.
             string lastLine = lines[lines.Length - 1];
@@ -468,7 +468,7 @@ namespace EASendMail
                         Tag = null;
                     }
 
-                    ztnncsge.Close();
+                    ztnncsge.zdawctfr();
                 }
                 zblcvitt = true;
             }

@@ -12,6 +12,7 @@ namespace EASendMail
 {
 	public partial class SmtpClient : IDisposable
 	{
+#if LEFT_OUT // repeats of the seven async wrappers built from SmtpClient.3.cs
 		/// <summary>
 		/// Wraps the blocking SendMail in Task.Run so the caller's thread stays free; any exception
 		/// SendMail throws surfaces when the returned task is awaited.
@@ -85,6 +86,8 @@ namespace EASendMail
 			});
 		}
 
+#endif
+
 		public async Task SendRawCommandAsync(string command)
 		{
 			string command2 = command;
@@ -119,12 +122,12 @@ namespace EASendMail
 		private bool _autoReset = true;
 		private string _tag = "";
 		private string _logFileName = "";
-		private zhdrvvpp _sessionState = new zhdrvvpp();
+		internal SessionLog ztnncsge = new SessionLog();
 		/// <summary>
 		/// TLS 1.0 through 1.2 are all allowed by default, so the handshake can settle on the
 		/// highest version both sides support; SSL 3.0 is excluded.
 		/// </summary>
-		private SslProtocols _sslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+		private SslProtocols zblcvitn = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
 		private string _userAgent = "";
 
 		public SmtpClient()

@@ -293,7 +293,7 @@ namespace EASendMail
         /// Handing over the connection: reading this property gives the caller the current object
         /// and clears the field, so a second read returns null until a new value is set.
         /// </summary>
-        internal zhdrvvqd Transport
+        internal SmtpStream Transport
         {
             set
             {
@@ -301,7 +301,7 @@ namespace EASendMail
                 // client never keeps two at once; assigning null just releases the current one.
                 if (zblcvitk != null)
                 {
-                    zblcvitk.zhfwmnym();
+                    zblcvitk.Close();
                     zblcvitk = null;
                 }
 
@@ -311,7 +311,7 @@ namespace EASendMail
             // the returned object, and the caller must do so.
             get
             {
-                zhdrvvqd h = zblcvitk;
+                SmtpStream h = zblcvitk;
                 zblcvitk = null;
                 return h;
             }

@@ -6,6 +6,7 @@ using System.Security.Authentication;
 using System.Text;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
+using zqrduved = ByteString; // the qrduv build's byte string is ByteString (ByteString.5.cs)
 
 namespace EASendMail
 {
@@ -13,7 +14,7 @@ namespace EASendMail
     {
         private SmtpClient _client;
         private Stream _stream;
-        private zqrduvfy _nativeSsl;
+        private SchannelContext _nativeSsl;
         private bool _useNativeSsl = false;
         private bool _isSecure = false;
         private SmtpServer _server;
@@ -26,11 +27,11 @@ namespace EASendMail
         {
             _client = client;
 
-            _client.zbmgmlkk.zcagnrou("Create SmtpStream.");
+            _client.ztnncsge.zdawctfg("Create SmtpStream.");
             _server = server;
             // The stream owns the socket, so disposing the stream also closes the socket.
             _stream = new NetworkStream(socket, true);
-            _client.zbmgmlkk.zcagnrou("Set stream timeout");
+            _client.ztnncsge.zdawctfg("Set stream timeout");
             // The client's Timeout is in seconds, while stream timeouts are in milliseconds, so 30
             // becomes 30000.
             _stream.ReadTimeout = client.Timeout * 1000;
@@ -106,7 +107,7 @@ namespace EASendMail
 
             while (true)
             {
-                String line = ReadLine().zbokwuod(SmtpClient.ResponseDecoding);
+                String line = ReadLine().GetString(SmtpClient.ResponseDecoding);
 
                 int separator;
 
@@ -163,17 +164,17 @@ namespace EASendMail
             skipFolded = false;
             lineStart = 0;
 
-            while ((lineEnd = source.zbokwunq(10, lineStart)) != -1)
+            while ((lineEnd = source.IndexOfByte(10, lineStart)) != -1)
             {
                 lineEnd++;
-                line = source.zbokwuoa(lineStart, lineEnd - lineStart);
+                line = source.Substring(lineStart, lineEnd - lineStart);
                 lineStart = lineEnd;
 
                 if (!headersEnded)
                 {
                     // A blank line marks the end of the headers; Bcc removal and folded-line
                     // skipping stop there for the rest of the message.
-                    if (zqrduved.zbokwumz(line))
+                    if (zqrduved.IsNewLine(line))
                     {
                         headersEnded = true;
                         skipFolded = false;
@@ -187,8 +188,8 @@ namespace EASendMail
                 {
                     if (line[0] == ' ' || line[0] == '\t')
                     {
-                        _progress.AdjustTotal(-line.zkanyxds);
-                        line.zbokwumc();
+                        _progress.AdjustTotal(-line.Length);
+                        line.Clear();
                         continue;
                     }
                 }
@@ -199,30 +200,30 @@ namespace EASendMail
                 {
                     // Matches lines that start with "Bcc:" through the library's compare; such a
                     // header is dropped whole and its length taken off the total.
-                    if (zqrduved.zbokwunw(bccHeader, 0, line, 0, bccHeader.zkanyxds) == 0)
+                    if (zqrduved.CompareRange(bccHeader, 0, line, 0, bccHeader.Length) == 0)
                     {
-                        _progress.AdjustTotal(-line.zkanyxds);
-                        line.zbokwumc();
+                        _progress.AdjustTotal(-line.Length);
+                        line.Clear();
                         skipFolded = true;
                         continue;
                     }
                 }
 
-                bufferLength = AppendLine(buffer, 8192, bufferLength, line.zbokwuob());
+                bufferLength = AppendLine(buffer, 8192, bufferLength, line.GetBuffer());
             }
 
             // The data may end without a final LF, so the leftover bytes are handled as one last
             // line; AppendLine then gives it a CRLF ending.
-            if (lineStart < source.zkanyxds)
+            if (lineStart < source.Length)
             {
-                zqrduved tail = source.zbokwunz(lineStart);
+                zqrduved tail = source.Substring(lineStart);
 
                 if (!headersEnded && removeBcc)
                 {
-                    if (zqrduved.zbokwunw(bccHeader, 0, tail, 0, bccHeader.zkanyxds) == 0)
+                    if (zqrduved.CompareRange(bccHeader, 0, tail, 0, bccHeader.Length) == 0)
                     {
-                        _progress.AdjustTotal(-tail.zkanyxds);
-                        tail.zbokwumc();
+                        _progress.AdjustTotal(-tail.Length);
+                        tail.Clear();
                     }
                 }
                 else
@@ -231,12 +232,12 @@ namespace EASendMail
                     {
                         if (tail[0] == ' ' || tail[0] == '\t')
                         {
-                            _progress.AdjustTotal(-tail.zkanyxds);
-                            tail.zbokwumc();
+                            _progress.AdjustTotal(-tail.Length);
+                            tail.Clear();
                         }
                     }
                 }
-                bufferLength = AppendLine(buffer, 8192, bufferLength, tail.zbokwuob());
+                bufferLength = AppendLine(buffer, 8192, bufferLength, tail.GetBuffer());
             }
 
             // add "\r\n.\r\n"
@@ -250,7 +251,7 @@ namespace EASendMail
             Write(buffer, 0, bufferLength);
             // The data itself already went out with its terminator; this passes the dot line to
             // the client separately.
-            _client.zqianebs(".\r\n");
+            _client.RaiseSendCommand(".\r\n");
         }
 
         private int AppendLine(byte[] buffer, int limit, int length, byte[] line)
@@ -316,11 +317,11 @@ namespace EASendMail
         {
             // Bytes left over from an earlier larger read are returned first, and no more than
             // count, before the socket is read again.
-            if (_pendingData.zkanyxds > 0)
+            if (_pendingData.Length > 0)
             {
-                int copied = (_pendingData.zkanyxds < count ? _pendingData.zkanyxds : count);
-                Buffer.BlockCopy(_pendingData.zkanyxdt, 0, buffer, offset, copied);
-                _pendingData = _pendingData.zbokwunz(copied);
+                int copied = (_pendingData.Length < count ? _pendingData.Length : count);
+                Buffer.BlockCopy(_pendingData.Bytes, 0, buffer, offset, copied);
+                _pendingData = _pendingData.Substring(copied);
                 return copied;
             }
 
@@ -338,13 +339,13 @@ namespace EASendMail
 
         private void WriteEncrypted(byte[] buffer, int offset, int count)
         {
-            int maxChunk = _nativeSsl.zoampapn();
+            int maxChunk = _nativeSsl.GetMaxMessageSize();
             // Plaintext is split into pieces no larger than the provider's maximum, each encrypted
             // and written on its own; a count of zero writes nothing.
             for (int remaining = count; remaining > 0; remaining -= maxChunk)
             {
                 int chunk = remaining > maxChunk ? maxChunk : remaining;
-                byte[] encrypted = _nativeSsl.zoampapo(buffer, offset, chunk);
+                byte[] encrypted = _nativeSsl.Encrypt(buffer, offset, chunk);
                 WriteStream(encrypted, 0, encrypted.Length);
                 offset += chunk;
             }
@@ -354,14 +355,14 @@ namespace EASendMail
         {
             int copied;
 
-            if (_pendingData.zkanyxds > 0)
+            if (_pendingData.Length > 0)
             {
-                copied = _pendingData.zkanyxds < count ?
-                    _pendingData.zkanyxds : count;
-                Buffer.BlockCopy(_pendingData.zkanyxdt,
+                copied = _pendingData.Length < count ?
+                    _pendingData.Length : count;
+                Buffer.BlockCopy(_pendingData.Bytes,
                     0, buffer, offset, copied);
 
-                _pendingData = _pendingData.zbokwunz(copied);
+                _pendingData = _pendingData.Substring(copied);
                 return copied;
             }
 
@@ -373,14 +374,14 @@ namespace EASendMail
                 {
                     // Input held by the provider (ztjsfjns) is taken before the socket is read, so
                     // bytes it keeps after a record are not lost.
-                    if (_nativeSsl.ztjsfjns)
+                    if (_nativeSsl.HasExtraData)
                     {
                         received.Write(
-                            _nativeSsl.ztjsfjnt,
+                            _nativeSsl.ExtraData,
                             0,
-                            _nativeSsl.ztjsfjnt.Length);
+                            _nativeSsl.ExtraData.Length);
 
-                        _nativeSsl.zoampapl();
+                        _nativeSsl.ClearExtraData();
                     }
                     else
                     {
@@ -394,7 +395,7 @@ namespace EASendMail
 
                     // Received bytes pile up in this buffer until the provider can return a whole
                     // decrypted record; clearInput tells when they were used up.
-                    byte[] decrypted = _nativeSsl.zoampapp(received.ToArray(),
+                    byte[] decrypted = _nativeSsl.Decrypt(received.ToArray(),
                         0, (int)received.Length, ref clearInput);
 
                     if (decrypted != null)
@@ -434,18 +435,18 @@ namespace EASendMail
         {
             while (true)
             {
-                int lineEnd = _lineBuffer.zbokwuno(10);
+                int lineEnd = _lineBuffer.IndexOfByte(10);
                 if (lineEnd != -1)
                 {
-                    zqrduved line = _lineBuffer.zbokwuoa(0, lineEnd + 1);
-                    _lineBuffer = _lineBuffer.zbokwunz(lineEnd + 1);
+                    zqrduved line = _lineBuffer.Substring(0, lineEnd + 1);
+                    _lineBuffer = _lineBuffer.Substring(lineEnd + 1);
                     return line;
                 }
 
                 byte[] chunk = new byte[2048 + 1];
 
                 int read = Read(chunk, 0, 2048);
-                _lineBuffer = zqrduved.zbokwune(_lineBuffer, chunk, 0, read);
+                _lineBuffer = zqrduved.ConcatRange(_lineBuffer, chunk, 0, read);
             }
         }
 
@@ -455,10 +456,10 @@ namespace EASendMail
         /// </summary>
         public void RestoreBufferedData()
         {
-            if (_lineBuffer.zkanyxds <= 0)
+            if (_lineBuffer.Length <= 0)
                 return;
-            _pendingData = zqrduved.zbokwunc(_lineBuffer, _pendingData);
-            _lineBuffer.zbokwumc();
+            _pendingData = zqrduved.Concat(_lineBuffer, _pendingData);
+            _lineBuffer.Clear();
         }
 
         /// <summary>
@@ -495,12 +496,12 @@ namespace EASendMail
 
         private void StartNativeTls()
         {
-            _client.zbmgmlkk.zcagnrou("Upgrade to native SSL/TLS connection V2.");
-            _nativeSsl = new zqrduvfy();
-            _nativeSsl.zoampaph(IntPtr.Zero, _server.Server, this, _client);
-            _client.zbmgmlkk.zcagnrou("Start to client handshake.");
-            _nativeSsl.zoampapj();
-            _client.zbmgmlkk.zcagnrou("SSL/TLS connection is established.");
+            _client.ztnncsge.zdawctfg("Upgrade to native SSL/TLS connection V2.");
+            _nativeSsl = new SchannelContext();
+            _nativeSsl.AcquireCredentials(IntPtr.Zero, _server.Server, this, _client);
+            _client.ztnncsge.zdawctfg("Start to client handshake.");
+            _nativeSsl.Handshake();
+            _client.ztnncsge.zdawctfg("SSL/TLS connection is established.");
             _useNativeSsl = true;
             IsSecure = true;
         }
@@ -544,7 +545,7 @@ namespace EASendMail
 
         private bool ValidateServerCertificate(Object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
-            return _client.zqianebz(sender, certificate, chain, errors);
+            return _client.RaiseValidateServerCertificate(sender, certificate, chain, errors);
         }
 
         /// <summary>
@@ -561,7 +562,7 @@ namespace EASendMail
                 {
                     throw new SocketException(10060);
                 }
-                _client.zqianebv();
+                _client.RaiseIdle();
             }
         }
 
@@ -611,7 +612,7 @@ namespace EASendMail
 
                 if (_nativeSsl != null)
                 {
-                    _nativeSsl.zoampapq();
+                    _nativeSsl.Release();
                     _nativeSsl = null;
                 }
             }
@@ -633,7 +634,7 @@ namespace EASendMail
             {
                 _total = total;
                 _client = client;
-                _client.zqianeca(0, total);
+                _client.RaiseSendingDataStream(0, total);
             }
 
             public void Report(byte[] buffer, int offset, int count)
@@ -645,9 +646,9 @@ namespace EASendMail
                     _total = _sent;
                 }
 
-                _client.zqianebt(buffer, offset, count);
+                _client.RaiseSendData(buffer, offset, count);
 
-                _client.zqianeca(_sent, _total);
+                _client.RaiseSendingDataStream(_sent, _total);
             }
 
             public void AdjustTotal(int delta)

@@ -43,6 +43,14 @@ namespace Mail.Tests
         }
 
         [Fact]
+        public void MimeTypeLookupStopsAtTheHiddenTable()
+        {
+            // Every extension, content type and both defaults are hidden strings (hdrvvqk), read in
+            // the static constructor; the resource is not in the repo, so any lookup stops there.
+            Assert.Throws<TypeInitializationException>(() => MimeTypeMap.GetMimeType("report.pdf"));
+        }
+
+        [Fact]
         public void CharsetLookupBothWaysWithUtf8Fallback()
         {
             Assert.Equal(28591, CharsetCodePageMap.GetCodePage("iso-8859-1"));

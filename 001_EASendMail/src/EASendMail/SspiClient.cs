@@ -4,6 +4,9 @@ using System.Runtime.InteropServices;
 
 namespace EASendMail;
 
+// The secur32 declarations this class calls, under their name in this build.
+using NativeMethods = NTLMApi;
+
 /// <summary>
 /// Client side of an SSPI handshake. Release frees every native buffer, handle and BSTR, so callers
 /// must call it once the exchange ends.
@@ -119,28 +122,28 @@ internal sealed class SspiClient
             {
                 inputToken = Marshal.AllocHGlobal(input.Length + 1);
                 Marshal.Copy(input, 0, inputToken, input.Length);
-                SecBufferDescBuilder inputBuilder = new SecBufferDescBuilder();
-                inputBuilder.Add(new NativeMethods.SecBuffer()
+                SspiHandler inputBuilder = new SspiHandler();
+                inputBuilder.AddMultiSz(new NativeMethods.SecBuffer()
                 {
                     cbBuffer = (uint)input.Length,
                     BufferType = NativeMethods.SECBUFFER_TOKEN,
                     pvBuffer = inputToken
                 });
-                inputDesc = inputBuilder.Build(0U);
+                inputDesc = inputBuilder.NativeMultiSz(0U);
             }
-            SecBufferDescBuilder outputBuilder = new SecBufferDescBuilder();
+            SspiHandler outputBuilder = new SspiHandler();
             NativeMethods.SecBuffer outputBuffer = new NativeMethods.SecBuffer();
             // Reset to the full capacity each call, since SSPI overwrites cbBuffer with the length
             // actually written.
             outputBuffer.cbBuffer = this.maxTokenSize;
             outputBuffer.BufferType = NativeMethods.SECBUFFER_TOKEN;
             outputBuffer.pvBuffer = this.tokenBuffer;
-            outputBuilder.Add(outputBuffer);
-            outputDesc = outputBuilder.Build(0U);
+            outputBuilder.AddMultiSz(outputBuffer);
+            outputDesc = outputBuilder.NativeMultiSz(0U);
             // Only later rounds pass the existing context and the challenge; the first round
             // creates the context with no input.
             if (this.contextStarted)
-                status = NativeMethods.InitializeSecurityContextNext(ref this.credentialHandle, ref this.contextHandle, IntPtr.Zero, contextRequirements, 0U, NativeMethods.SECURITY_NATIVE_DREP, inputDesc, 0U, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
+                status = NativeMethods.InitializeSecurityContext(ref this.credentialHandle, ref this.contextHandle, IntPtr.Zero, contextRequirements, 0U, NativeMethods.SECURITY_NATIVE_DREP, inputDesc, 0U, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
             else
                 status = NativeMethods.InitializeSecurityContext(ref this.credentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequirements, 0U, NativeMethods.SECURITY_NATIVE_DREP, IntPtr.Zero, 0U, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
             if (status < 0)
@@ -167,9 +170,9 @@ internal sealed class SspiClient
         finally
         {
             if (inputDesc != IntPtr.Zero)
-                SecBufferDescBuilder.Free(ref inputDesc);
+                SspiHandler.FreeUnmangedData(ref inputDesc);
             if (outputDesc != IntPtr.Zero)
-                SecBufferDescBuilder.Free(ref outputDesc);
+                SspiHandler.FreeUnmangedData(ref outputDesc);
             if (inputToken != IntPtr.Zero)
                 Marshal.FreeHGlobal(inputToken);
         }

@@ -2,51 +2,51 @@
 /// Growable in-memory byte buffer; every read returns a fresh copy of the bytes written so far, so
 /// later writes never alter earlier results.
 /// </summary>
-internal sealed class ByteBuffer {
+internal sealed class zhdrvvom { // hdrvv build's byte builder (the name its callers use)
 
     private System.IO.MemoryStream stream;
 
-    public ByteBuffer() {
+    public zhdrvvom() {
         stream = new System.IO.MemoryStream();
     }
 
-    public ByteBuffer(int capacity) {
+    public zhdrvvom(int capacity) {
         stream = new System.IO.MemoryStream(capacity);
     }
 
-    public void Append(zhdrvvol block) {
-        Write(block.zywqikog, 0, block.zywqikof);
+    public void zwpawxll(ByteString block) {
+        zwpawxlm(block.Bytes, 0, block.Length);
     }
 
-    public void Write(byte[] data, int offset, int count) {
+    public void zwpawxlm(byte[] data, int offset, int count) {
         stream.Write(data, offset, count);
     }
 
-    public void Write(byte[] data) {
+    public void zwpawxln(byte[] data) {
         stream.Write(data, 0, data.Length);
     }
 
-    public void WriteByte(byte value) {
+    public void zwpawxlo(byte value) {
         stream.WriteByte(value);
     }
 
-    public int Length {
+    public int zjrbrium {
         get {
             // Narrowed to int, so lengths past int.MaxValue would not be reported correctly.
             return (int)stream.Length;
         }
     }
 
-    public zhdrvvol ToBlock() {
-        return new zhdrvvol(stream.ToArray());
+    public ByteString zwpawxlp() {
+        return new ByteString(stream.ToArray());
     }
 
-    public string GetString(System.Text.Encoding encoding) {
+    public string zwpawxlq(System.Text.Encoding encoding) {
         byte[] data = stream.ToArray();
         return encoding.GetString(data, 0, data.Length);
     }
 
-    public byte[] ToArray() {
+    public byte[] zwpawxlr() {
         return stream.ToArray();
     }
 
@@ -54,7 +54,7 @@ internal sealed class ByteBuffer {
     /// Rewinds before truncating so the next write starts at offset zero rather than past the old
     /// end.
     /// </summary>
-    public void Clear() {
+    public void zwpawxls() {
         stream.Seek(0, System.IO.SeekOrigin.Begin);
         stream.SetLength(0);
     }

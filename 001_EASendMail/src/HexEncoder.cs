@@ -10,9 +10,9 @@ internal sealed class HexEncoder {
     public static string Encode(byte[] input, int startIndex, int length, bool lowerCase) {
         return EncodeBytes(input, startIndex, length, lowerCase).ToString();
     }
-    public static zgbybyjs EncodeBytes(byte[] input, int startIndex, int length, bool lowerCase) {
+    public static ByteString EncodeBytes(byte[] input, int startIndex, int length, bool lowerCase) {
         HexEncoder encoder = new HexEncoder(lowerCase);
-        return (zgbybyjs)encoder.EncodeCore(input, startIndex, length);
+        return (ByteString)encoder.EncodeCore(input, startIndex, length);
     }
     public static string EscapeString(string value, bool lowerCase) {
         System.Text.StringBuilder builder = new System.Text.StringBuilder();

@@ -142,7 +142,7 @@ internal class LicenseValidator
     {
         byte[] data = System.Text.Encoding.UTF8.GetBytes(str);
         byte[] shaOut = SHA1.Create().ComputeHash(data, 0, data.Length);
-        return HexUtility.BytesToHex(shaOut, 0, shaOut.Length, true);
+        return HexEncoder.Encode(shaOut, 0, shaOut.Length, true);
     }
 	private bool IsValidLicenseInfo(string str)
 	{
@@ -349,7 +349,7 @@ internal class LicenseValidator
 	
 	private static byte[] GetToken(byte[] data)
 	{
-	    return MD5.GetMd5Hash(data);
+	    return EASendMail.MD5Core.GetHash(data);
 	}
 
 	private static string BytesToHex(byte[] bytes)

@@ -46,9 +46,9 @@ namespace EASendMail
             sb.zwpawxln(utf8Encoding);
             // Produces the Base64 payload of one encoded word without line breaks; the whole value
             // stays on one line whatever its length.
-            sb.zwpawxll((zhdrvvol)zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
+            sb.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
             sb.zwpawxln(EncodedWordEnd);
-            return sb.zwpawxlp().zgxsulra();
+            return sb.zwpawxlp().GetBuffer();
         }
 
         /// <summary>
@@ -73,9 +73,9 @@ namespace EASendMail
             byte[] utf8Encoding = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingQuotedPrintable);
             zhdrvvom sb = new();
             sb.zwpawxln(utf8Encoding);
-            sb.zwpawxll((zhdrvvol)zhdrvvpk.zgbgxdcf(bytes, 0, bytes.Length));
+            sb.zwpawxll((ByteString)QuotedPrintable.Encode(bytes, 0, bytes.Length));
             sb.zwpawxln(EncodedWordEnd);
-            return sb.zwpawxlp().zgxsulra();
+            return sb.zwpawxlp().GetBuffer();
         }
 
         /// <summary>
@@ -187,15 +187,15 @@ namespace EASendMail
                 // boundaries; other charsets use the Word variants, which do not look at character
                 // boundaries.
                 if (bUTF8)
-                    return EncodeQuotedPrintableLines(startPos, bytes, bytes.Length).zgxsulra();
+                    return EncodeQuotedPrintableLines(startPos, bytes, bytes.Length).GetBuffer();
                 else
-                    return EncodeQuotedPrintableWord(startPos, bytes, bytes.Length, strCharset).zgxsulra();
+                    return EncodeQuotedPrintableWord(startPos, bytes, bytes.Length, strCharset).GetBuffer();
             }
 
             if (bUTF8)
-                return EncodeBase64Lines(startPos, bytes, bytes.Length).zgxsulra();
+                return EncodeBase64Lines(startPos, bytes, bytes.Length).GetBuffer();
 
-            return EncodeBase64Word(startPos, bytes, bytes.Length, strCharset).zgxsulra();
+            return EncodeBase64Word(startPos, bytes, bytes.Length, strCharset).GetBuffer();
         }
 
         /// <summary>
@@ -214,21 +214,21 @@ namespace EASendMail
             return zvlkxbxc(startPos, bytes, strCharset, encodingType, bMultiBytes);
         }
 
-        private static zhdrvvol EncodeQuotedPrintableWord(int startPos, byte[] bytes, int len, string strCharset)
+        private static ByteString EncodeQuotedPrintableWord(int startPos, byte[] bytes, int len, string strCharset)
         {
             zhdrvvom sb = new();
             byte[] textPrefix = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingQuotedPrintable);
             sb.zwpawxln(textPrefix);
             // startPos and len are not used here: the whole array becomes one word and is not
             // folded.
-            sb.zwpawxll((zhdrvvol)zhdrvvpk.zgbgxdcf(bytes, 0, bytes.Length));
+            sb.zwpawxll((ByteString)QuotedPrintable.Encode(bytes, 0, bytes.Length));
             sb.zwpawxln(EncodedWordEnd);
-            zhdrvvol charWord = sb.zwpawxlp();
+            ByteString charWord = sb.zwpawxlp();
             return charWord;
         }
 
         // 按UTF-8字符分段进行QP编码
-        private static zhdrvvol EncodeQuotedPrintableLines(int startPos, byte[] bytes, int len)
+        private static ByteString EncodeQuotedPrintableLines(int startPos, byte[] bytes, int len)
         {
             int len2 = 0;
             int nEnd = len2 + len;
@@ -254,7 +254,7 @@ namespace EASendMail
                 if (nLeft + lineLen >= maxLen)
                 {
                     sb.zwpawxln(org);
-                    sb.zwpawxll((zhdrvvol)zhdrvvpk.zgbgxdcf(bOrg, 0, orgIndex));
+                    sb.zwpawxll((ByteString)QuotedPrintable.Encode(bOrg, 0, orgIndex));
                     sb.zwpawxln(EncodedWordEnd);
                     sb.zwpawxln(zgbcxtww);
                     maxLen = 72 - prefixTail - zgbcxtww.Length;
@@ -275,7 +275,7 @@ namespace EASendMail
             if (orgIndex > 0)
             {
                 sb.zwpawxln(org);
-                sb.zwpawxll((zhdrvvol)zhdrvvpk.zgbgxdcf(bOrg, 0, orgIndex));
+                sb.zwpawxll((ByteString)QuotedPrintable.Encode(bOrg, 0, orgIndex));
                 sb.zwpawxln(EncodedWordEnd);
             }
 
@@ -307,17 +307,17 @@ namespace EASendMail
             return nsum;
         }
 
-        private static zhdrvvol EncodeBase64Word(int startPos, byte[] bytes, int len, string strCharset)
+        private static ByteString EncodeBase64Word(int startPos, byte[] bytes, int len, string strCharset)
         {
             zhdrvvom sb = new();
             byte[] textPrefix = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingBase64);
             sb.zwpawxln(textPrefix);
-            sb.zwpawxll((zhdrvvol)zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
+            sb.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
             sb.zwpawxln(EncodedWordEnd);
-            zhdrvvol beginner = sb.zwpawxlp();
+            ByteString beginner = sb.zwpawxlp();
             // The complete encoded word, prefix and delimiter included, is cut into chunks by
             // character count, so a fold can fall inside the Base64 payload or the prefix.
-            int total = beginner.zywqikof;
+            int total = beginner.Length;
             int maxLen = 72;
             // Two extra columns are reserved only on the first line; later chunks get the full
             // width of 72.
@@ -328,7 +328,7 @@ namespace EASendMail
             {
                 int l = maxLen - endc;
                 int count = total > l ? l : total;
-                ob.zwpawxll(beginner.zgxsulqz(offset, count));
+                ob.zwpawxll(beginner.Substring(offset, count));
                 offset += count;
                 total -= count;
                 if (total > 0)
@@ -340,7 +340,7 @@ namespace EASendMail
         }
 
         // 按UTF-8字符分段进行Base64编码
-        private static zhdrvvol EncodeBase64Lines(int startPos, byte[] bytes, int len)
+        private static ByteString EncodeBase64Lines(int startPos, byte[] bytes, int len)
         {
             int nsum = 0;
             int nEnd = nsum + len;
@@ -363,7 +363,7 @@ namespace EASendMail
                 if ((index + chType + 2) / 3 * 4 >= maxLen)
                 {
                     ob.zwpawxln(org);
-                    ob.zwpawxll((zhdrvvol)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
                     ob.zwpawxln(EncodedWordEnd);
                     ob.zwpawxln(zgbcxtww);
                     // Continuation lines start after the fold separator, so its length comes out
@@ -385,7 +385,7 @@ namespace EASendMail
             if (index > 0)
             {
                 ob.zwpawxln(org);
-                ob.zwpawxll((zhdrvvol)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
                 ob.zwpawxln(EncodedWordEnd);
             }
 
@@ -503,7 +503,7 @@ namespace EASendMail
             StringBuilder sbText = new();
             // Folded lines are joined before searching, so encoded words split over several lines
             // are found whole.
-            zhdrvvol text = UnfoldLines(bytes, startPos, len);
+            ByteString text = UnfoldLines(bytes, startPos, len);
 
             Encoding enc = Encoding.UTF8;
             try
@@ -519,12 +519,12 @@ namespace EASendMail
             int index1;
             // Text before each encoded word is decoded with the current charset and flushed before
             // the word is handled.
-            while ((index1 = text.zgxsulqj((zhdrvvol)hdrvvqk.zowyhdpz(22498), index)) != -1)
+            while ((index1 = text.IndexOf((ByteString)hdrvvqk.zowyhdpz(22498), index)) != -1)
             {
                 if (index1 > index)
                 {
-                    enData.zwpawxll(text.zgxsulqz(index, index1 - index));
-                    byte[] plainBytes = enData.zwpawxlp().zywqikog;
+                    enData.zwpawxll(text.Substring(index, index1 - index));
+                    byte[] plainBytes = enData.zwpawxlp().Bytes;
                     sbText.Append(enc.GetString(plainBytes, 0, plainBytes.Length));
                     enData.zwpawxls();
                 }
@@ -532,43 +532,43 @@ namespace EASendMail
                 index = index1;
 
                 //=?<charset>?<b/q>?[content]?=
-                int index2 = text.zgxsulqj((zhdrvvol)hdrvvqk.zowyhdpz(22521), index + 2);
+                int index2 = text.IndexOf((ByteString)hdrvvqk.zowyhdpz(22521), index + 2);
                 if (index2 != -1)
                 {
                     int next = index2 + 1;
-                    index2 = text.zgxsulqj((zhdrvvol)hdrvvqk.zowyhdpz(22521), next);
+                    index2 = text.IndexOf((ByteString)hdrvvqk.zowyhdpz(22521), next);
                     if (index2 != -1)
                         next = index2 + 1;
 
-                    index2 = text.zgxsulqj((zhdrvvol)hdrvvqk.zowyhdpz(22503), next);
+                    index2 = text.IndexOf((ByteString)hdrvvqk.zowyhdpz(22503), next);
                 }
 
                 // If no closing delimiter is found, the rest of the text is taken as one word and
                 // the loop ends.
-                zhdrvvol words = index2 != -1 ? text.zgxsulqz(index, index2 - index) : text.zgxsulqy(index);
-                index = index2 != -1 ? index2 + 2 : text.zywqikof;
+                ByteString words = index2 != -1 ? text.Substring(index, index2 - index) : text.Substring(index);
+                index = index2 != -1 ? index2 + 2 : text.Length;
 
                 string charset;
-                zhdrvvol decoded = DecodeWord(words, out charset);
+                ByteString decoded = DecodeWord(words, out charset);
                 // Decoded bytes stay buffered while the charset is unchanged, so adjacent words in
                 // one charset that split a multi-byte character are still joined before decoding.
                 ChangeCharset(ref enc, ref defaultCharset, sbText, enData, charset);
                 enData.zwpawxll(decoded);
             }
 
-            if (index < text.zywqikof)
+            if (index < text.Length)
             {
                 string charset;
                 // Trailing text after the last encoded word goes through DecodeWord too; with no
                 // question mark it comes back unchanged.
-                zhdrvvol decoded = DecodeWord(text.zgxsulqy(index), out charset);
+                ByteString decoded = DecodeWord(text.Substring(index), out charset);
                 ChangeCharset(ref enc, ref defaultCharset, sbText, enData, charset);
                 enData.zwpawxll(decoded);
             }
 
             if (enData.zjrbrium > 0)
             {
-                byte[] srcBytes = enData.zwpawxlp().zywqikog;
+                byte[] srcBytes = enData.zwpawxlp().Bytes;
                 sbText.Append(enc.GetString(srcBytes, 0, srcBytes.Length));
             }
 
@@ -590,7 +590,7 @@ namespace EASendMail
 
             // Pending bytes are decoded with the old encoding before switching, so each run is
             // read in its own charset.
-            byte[] srcBytes = enData.zwpawxlp().zywqikog;
+            byte[] srcBytes = enData.zwpawxlp().Bytes;
             sbText.Append(enc.GetString(srcBytes, 0, srcBytes.Length));
             enData.zwpawxls();
             try
@@ -603,14 +603,14 @@ namespace EASendMail
             catch{ }
         }
 
-        private static zhdrvvol DecodeWord(zhdrvvol words, out string csWord)
+        private static ByteString DecodeWord(ByteString words, out string csWord)
         {
             int start = 0;
             int end;
 
             csWord = "";
 
-            end = words.zgxsulqp(63, start);
+            end = words.IndexOfByte(63, start);
             // Input that is not a well-formed encoded word comes back unchanged, so plain text
             // passes through.
             if (end == -1)
@@ -618,15 +618,15 @@ namespace EASendMail
 
             end++;
             start = end;
-            end = words.zgxsulqp(63, start);
+            end = words.IndexOfByte(63, start);
             if (end == -1)
                 return words;
 
-            csWord = words.zgxsulqz(start, end - start).ToString();
+            csWord = words.Substring(start, end - start).ToString();
             end++;
             start = end;
 
-            if (words.zywqikof - start < 2)
+            if (words.Length - start < 2)
                 return words;
 
             if (words[start + 1] != '?')
@@ -634,47 +634,47 @@ namespace EASendMail
 
             if (words[start] == 'b' || words[start] == 'B')
             {
-                return zhdrvvpi.zkevskbm(words.zywqikog, start + 2, words.zywqikof - start - 2);
+                return zhdrvvpi.zkevskbm(words.Bytes, start + 2, words.Length - start - 2);
             }
 
             if (words[start] == 'q' || words[start] == 'Q')
             {
-                return zhdrvvpk.zgbgxdcr(words.zywqikog, start + 2, words.zywqikof - start - 2);
+                return QuotedPrintable.Decode(words.Bytes, start + 2, words.Length - start - 2);
             }
 
             // An unknown encoding letter returns the raw payload without decoding it.
-            return words.zgxsulqy(start + 2);
+            return words.Substring(start + 2);
         }
 
-        private static zhdrvvol UnfoldLines(byte[] bytes, int startPos, int len)
+        private static ByteString UnfoldLines(byte[] bytes, int startPos, int len)
         {
             //=?<source charset>?Q?[content]?=CRLFTAB
-            zhdrvvol[] lines = new zhdrvvol(bytes, startPos, len).zgxsulpd(10, true);
+            ByteString[] lines = new ByteString(bytes, startPos, len).Split(10, true);
 
             // Empty input unfolds to an empty value.
             if (lines.Length == 0)
-                return new zhdrvvol();
+                return new ByteString();
 
             zhdrvvom sb = new();
 
             for (int i = 0; i < lines.Length - 1; i++)
             {
-                zhdrvvol line = lines[i].zgxsulpu();
+                ByteString line = lines[i].Trim();
                 sb.zwpawxll(line);
 
                 // No space is added where the current or the next line contains this marker, so
                 // encoded words that follow each other join without a gap.
-                if (line.zgxsulqh((zhdrvvol)hdrvvqk.zowyhdpz(21585)) != -1)
+                if (line.IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1)
                     continue;
 
-                if (lines[i + 1].zgxsulqh((zhdrvvol)hdrvvqk.zowyhdpz(21585)) != -1)
+                if (lines[i + 1].IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1)
                     continue;
 
                 //merge
                 sb.zwpawxlo(32);
             }
             //add last line
-            sb.zwpawxll(lines[lines.Length - 1].zgxsulpu());
+            sb.zwpawxll(lines[lines.Length - 1].Trim());
             return sb.zwpawxlp();
         }
     }

@@ -19,7 +19,7 @@ namespace Mail.Tests
 
             Assert.Contains("Subject: Report\r\n", msg);
             Assert.Contains("MIME-Version: 1.0\r\n", msg);
-            Assert.Contains("multipart/alternative", msg);
+            Assert.Contains("multipart/alternative\r\n\t; boundary=", msg);
             Assert.Contains("Content-Type: text/plain;", msg);
             Assert.Contains("Content-Type: text/html;", msg);
             Assert.Contains("Content-Transfer-Encoding: quoted-printable", msg);

@@ -33,7 +33,7 @@ namespace EASendMail
 			{
 				if (sb.Length > 0)
 				{
-					sb.Append(",").Append(MimePart.FoldingBreak).Append("\t");
+					sb.Append(",").Append(MimePart.FoldingBreak);
 				}
 				sb.Append(address.ToEncodedString(encodingType, charset));
 			}

@@ -17,7 +17,7 @@ namespace EASendMail
       /// <summary>
         /// Line feed character need be folded
         /// </summary>
-        public static string FoldingBreak = "\r\n";
+        public static string FoldingBreak = "\r\n\t";
 
         protected HeaderCollection _headers = new HeaderCollection();
         /// <summary>

@@ -1,7 +1,8 @@
 namespace EASendMail
 {
 	/// <summary>
-	/// Text helpers MimePart calls, written from its calls.
+	/// Text helpers MimePart calls, written from its calls; what the utility class MailHelper
+	/// has is handed on to it.
 	/// </summary>
 	internal static class EmailUtil
 	{
@@ -9,30 +10,11 @@ namespace EASendMail
 		public static readonly string LineBreak = "\n";
 
 		/// <summary>The line break of a MIME message.</summary>
-		public static readonly string NormalizedLineBreak = "\r\n";
+		public static readonly string NormalizedLineBreak = MailHelper.NewLine;
 
-		/// <summary>Charset of new parts.</summary>
-		public static string GetDefaultCharset()
-		{
-			return "utf-8";
-		}
+		public static string GetDefaultCharset() => MailHelper.GetDefaultCharset();
 
-		/// <summary>The Content-Transfer-Encoding token; the no-wrap variant is written as 8bit.</summary>
-		public static string TransferEncodingToString(TransferEncodingType encoding)
-		{
-			switch (encoding)
-			{
-				case TransferEncodingType.EncodingBase64:
-					return "base64";
-				case TransferEncodingType.EncodingQuotedPrintable:
-					return "quoted-printable";
-				case TransferEncodingType.Encoding8bit:
-				case TransferEncodingType.Encoding8bitNoWrap:
-					return "8bit";
-				default:
-					return "7bit";
-			}
-		}
+		public static string TransferEncodingToString(TransferEncodingType encoding) => MailHelper.GetTransferEncodingName(encoding);
 
 		/// <summary>
 		/// Replaces every find with replacement; a find that already stands inside a replacement
@@ -48,19 +30,12 @@ namespace EASendMail
 		}
 
 		/// <summary>
-		/// The main value of a structured header: "multipart/alternative" of
-		/// "multipart/alternative; boundary=...". False when the header is empty.
+		/// The main value of a structured header ("multipart/alternative" of
+		/// "multipart/alternative; boundary=..."), read by MailHelper.GetMainValue.
 		/// </summary>
 		public static bool TryDecodeStructuredHeaderValueToUnicode(string headerValue, ref string value)
 		{
-			value = "";
-			if (string.IsNullOrEmpty(headerValue))
-			{
-				return false;
-			}
-			int end = headerValue.IndexOf(';');
-			value = (end == -1 ? headerValue : headerValue.Substring(0, end)).Trim(" \r\n\t;".ToCharArray());
-			return true;
+			return MailHelper.GetMainValue(headerValue, ref value);
 		}
 	}
 }

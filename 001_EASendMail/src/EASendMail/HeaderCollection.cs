@@ -97,7 +97,7 @@ namespace EASendMail
 				{
 					continue;
 				}
-				sb.Append(item.HeaderKey).Append(": ").Append(item.HeaderValue).Append(EmailUtil.NormalizedLineBreak);
+				sb.Append(item.HeaderKey).Append(": ").Append(item.HeaderValue).Append(MailHelper.NewLine);
 			}
 			return sb.ToString();
 		}

@@ -53,12 +53,12 @@ namespace EASendMail
 
 		internal static bool ValidateLicense(string licenseCode, string productName, bool enabled)
 		{
-			return LicenseValidator.Validate(licenseCode);
+			return LicenseValidator.IsLicenseCode(licenseCode);
 		}
 
 		internal static bool RegisterLicense(string licenseCode, Type type)
 		{
-			new LicenseValidator().Register(licenseCode);
+			new LicenseValidator().CheckValid(licenseCode);
 			return false;
 		}
 
@@ -78,13 +78,13 @@ namespace EASendMail
 			current += offset;
 			BytePointer end = current.Clone();
 			end += length;
-			while (current.Position != end.Position)
+			while (current.Offset != end.Offset)
 			{
 				byte[] array = new byte[4];
 				int count = 0;
 				do
 				{
-					byte b = current.GetByte();
+					byte b = current.Current;
 					current++;
 					// A backtick stands for value 0 and becomes zero after the minus 32 below.
 					if (b == 96)
@@ -96,7 +96,7 @@ namespace EASendMail
 						// The byte after CR or LF is skipped as well, which assumes a CRLF pair; a
 						// zero byte there ends the data.
 						current++;
-						if (current.GetByte() == 0)
+						if (current.Current == 0)
 						{
 							break;
 						}
@@ -169,7 +169,7 @@ namespace EASendMail
 			string host = string.IsNullOrEmpty(domain) ? GetHostName() : domain;
 			string text = $"{ticks}{sequence}";
 			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.Append(HashHelper.GetHashString(text));
+			stringBuilder.Append(MD5Core.GetHashString(text));
 			// The sequence as three hex digits replaces characters 24 to 26, for example sequence
 			// 26 gives "01a"; only the low three hex digits of a larger sequence fit without
 			// lengthening the string.
@@ -228,7 +228,7 @@ namespace EASendMail
 				{
 					text = text.Substring(0, 64);
 				}
-				text = HostNameEncoder.Encode(text, true).Trim(".- \t".ToCharArray());
+				text = HexEncoder.EscapeString(text, true).Trim(".- \t".ToCharArray());
 				if (text.Length == 0)
 				{
 					text = "host";
@@ -431,7 +431,7 @@ namespace EASendMail
 		public static bool GetMainValue(BytePointer source, ref string value)
 		{
 			value = "";
-			if (source.IsEmpty())
+			if (source.IsNull())
 			{
 				return false;
 			}
@@ -450,7 +450,7 @@ namespace EASendMail
 		public static bool GetParameterValue(BytePointer source, string name, ref string value)
 		{
 			value = "";
-			if (source.IsEmpty() || name.Length == 0)
+			if (source.IsNull() || name.Length == 0)
 			{
 				return false;
 			}
@@ -461,7 +461,7 @@ namespace EASendMail
 			}
 			while ((current = current.Find(59)) != null)
 			{
-				while (current.Value == 59 || current.Value == 32 || current.Value == 9 || current.Value == 13 || current.Value == 10)
+				while (current.Current == 59 || current.Current == 32 || current.Current == 9 || current.Current == 13 || current.Current == 10)
 				{
 					current++;
 				}
@@ -474,7 +474,7 @@ namespace EASendMail
 					continue;
 				}
 				current += name.Length;
-				while (current.Value == 32 || current.Value == 9 || current.Value == 13 || current.Value == 10)
+				while (current.Current == 32 || current.Current == 9 || current.Current == 13 || current.Current == 10)
 				{
 					current++;
 				}
@@ -484,12 +484,12 @@ namespace EASendMail
 				}
 				// A name that is only a prefix of a longer one, or that has no '=' (61) after it,
 				// moves the search on to the next ';'.
-				if (current.Value != 61)
+				if (current.Current != 61)
 				{
 					continue;
 				}
 				current++;
-				while (current.Value == 32 || current.Value == 9 || current.Value == 13 || current.Value == 10)
+				while (current.Current == 32 || current.Current == 9 || current.Current == 13 || current.Current == 10)
 				{
 					current++;
 				}
@@ -500,7 +500,7 @@ namespace EASendMail
 				byte terminator = 59;
 				// A value in double quotes (34) ends at the closing quote; an unquoted value ends
 				// at the next ';'.
-				if (current.Value == 34)
+				if (current.Current == 34)
 				{
 					current++;
 					terminator = 34;
@@ -531,7 +531,7 @@ namespace EASendMail
 			BytePointer current = source.Clone();
 			value = "";
 			name = "";
-			if (current.IsEmpty())
+			if (current.IsNull())
 			{
 				return false;
 			}
@@ -554,12 +554,12 @@ namespace EASendMail
 					}
 				}
 				first = false;
-				if (current.Value == 10)
+				if (current.Current == 10)
 				{
 					current++;
 					// A line starting with space or tab is a continuation of the previous field,
 					// so it is not read as a new field.
-					if (current.Value == 32 || current.Value == 9)
+					if (current.Current == 32 || current.Current == 9)
 					{
 						continue;
 					}
@@ -577,7 +577,7 @@ namespace EASendMail
 				}
 				name = current.GetString(colon - current);
 				current = colon.Clone();
-				if (current.Value != 58)
+				if (current.Current != 58)
 				{
 					continue;
 				}
@@ -600,7 +600,7 @@ namespace EASendMail
 				next++;
 				// The value takes in each following line that starts with space or tab, keeping
 				// folded fields whole.
-				if (next.Value != 32 && next.Value != 9)
+				if (next.Current != 32 && next.Current != 9)
 				{
 					value = current.GetString(next - current);
 					break;
@@ -626,7 +626,7 @@ namespace EASendMail
 			{
 				return false;
 			}
-			if (current.IsEmpty())
+			if (current.IsNull())
 			{
 				return false;
 			}
@@ -643,11 +643,11 @@ namespace EASendMail
 					{
 						return false;
 					}
-					if (current.Value == 32 || current.Value == 9)
+					if (current.Current == 32 || current.Current == 9)
 					{
 						continue;
 					}
-					if (current.Value == 13 || current.Value == 10)
+					if (current.Current == 13 || current.Current == 10)
 					{
 						return false;
 					}
@@ -657,11 +657,11 @@ namespace EASendMail
 				{
 					continue;
 				}
-				start = current.Position;
+				start = current.Offset;
 				current += name.Length;
 				// A name followed by anything other than ':' (58) is only a prefix of another
 				// field and is skipped.
-				if (current.Value != 58)
+				if (current.Current != 58)
 				{
 					continue;
 				}
@@ -676,7 +676,7 @@ namespace EASendMail
 					}
 					else
 					{
-						if (next.Value == 32 || next.Value == 9)
+						if (next.Current == 32 || next.Current == 9)
 						{
 							line = next.Clone();
 							continue;

@@ -29,16 +29,16 @@ namespace EASendMail
 		private bool _ignoreDeliveryNotificationError;
 
 		/// <summary>
-		/// A new message. The licence code goes to the licence check: a full licence code that
-		/// passes its format check is accepted, any other code is validated and refused by an
-		/// exception when it is not valid.
+		/// A new message. The licence code goes to the licence check (MailHelper): a code that
+		/// passes CheckLicense is accepted, any other goes to RegisterLicense, which throws when
+		/// the code is not valid.
 		/// </summary>
 		public SmtpMail(string licenseCode)
 			: this()
 		{
-			if (!LicenseValidator.IsLicenseCode(licenseCode))
+			if (!MailHelper.CheckLicense(licenseCode, typeof(SmtpMail).FullName, true))
 			{
-				new LicenseValidator().CheckValid(licenseCode);
+				MailHelper.RegisterLicense(licenseCode, typeof(SmtpMail));
 			}
 		}
 

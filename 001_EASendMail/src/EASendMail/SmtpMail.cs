@@ -18,9 +18,9 @@ namespace EASendMail
 		private MailAddress _sender = new MailAddress("");
 		private MailAddress _replyTo = new MailAddress("");
 		private MailAddress _returnPath = new MailAddress("");
-		private AddressCollection _to = new AddressCollection();
-		private AddressCollection _cc = new AddressCollection();
-		private AddressCollection _bcc = new AddressCollection();
+		private readonly AddressCollection _to = new AddressCollection();
+		private readonly AddressCollection _cc = new AddressCollection();
+		private readonly AddressCollection _bcc = new AddressCollection();
 		private string _subject = "";
 		private string _textBody = "";
 		private string _htmlBody = "";
@@ -74,19 +74,16 @@ namespace EASendMail
 		public AddressCollection To
 		{
 			get { return _to; }
-			set { _to = value ?? new AddressCollection(); }
 		}
 
 		public AddressCollection Cc
 		{
 			get { return _cc; }
-			set { _cc = value ?? new AddressCollection(); }
 		}
 
 		public AddressCollection Bcc
 		{
 			get { return _bcc; }
-			set { _bcc = value ?? new AddressCollection(); }
 		}
 
 		/// <summary>All recipients: To, then Cc, then Bcc.</summary>

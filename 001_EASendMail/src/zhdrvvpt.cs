@@ -1,4 +1,5 @@
 using EASendMail;
+using zhdrvvol = ByteString; // the hdrvv build's byte string is ByteString (ByteString.5.cs)
 
 /// <summary>
 /// Splits a raw message's header block into unfolded header lines and parses each into a name/value
@@ -31,7 +32,7 @@ internal sealed class zhdrvvpt
                                         offset - startPos);
                 startPos = offset;
                 // The check stops parsing at this line, so nothing after it is read as a header.
-                if( zhdrvvol.zgxsulpy(line) )
+                if( zhdrvvol.IsNewLine(line) )
                 {
                     offset = end;
                     break;
@@ -70,14 +71,14 @@ internal sealed class zhdrvvpt
         zhdrvvol name, value;
         item = null;
 
-        int colonPos = line.zgxsulqn(':');
+        int colonPos = line.IndexOfByte((byte)':');
         if( colonPos == -1 )
             return false;
 
-        name = line.zgxsulqz(0, colonPos).zgxsulpu();                      
-        value = line.zgxsulqy(colonPos+1).zgxsulpu();
+        name = line.Substring(0, colonPos).Trim();                      
+        value = line.Substring(colonPos+1).Trim();
 
-        if( name.zywqikof == 0)
+        if( name.Length == 0)
             return false;
 
         item = new HeaderItem(name.ToString(), value.ToString());

@@ -24,10 +24,23 @@ namespace Mail.Tests
         }
 
         [Fact]
-        public void QuotedPrintableWordEscapesDelimitersAndSpace()
+        public void Rfc2047WordPayloadsRoundTripThroughTheCodersTheHeaderCodecCalls()
         {
-            byte[] text = Encoding.UTF8.GetBytes("a b?c=_é");
-            Assert.Equal("a=20b=3Fc=3D=5F=C3=A9", QuotedPrintable.Encode(text, 0, text.Length));
+            // zhdrvvpl (the header word codec) encodes Q words with zhdrvvpk.zgbgxdcf = QuotedPrintable.Encode
+            // and B words with zhdrvvpi.zkevskbc (no line wrap); it decodes with the matching Decode.
+            byte[] text = Encoding.UTF8.GetBytes("Grüße a b?c=_ 世界");
+
+            string q = QuotedPrintable.Encode(text, 0, text.Length);
+            Assert.StartsWith("Gr=C3=BC=C3=9Fe=20a=20b=3Fc=3D=5F=20", q);
+            Assert.DoesNotContain(' ', q);
+            byte[] qBytes = Encoding.ASCII.GetBytes(q);
+            Assert.Equal(text, QuotedPrintable.Decode(qBytes, 0, qBytes.Length));
+
+            byte[] longText = Encoding.UTF8.GetBytes(new string('é', 80));
+            string b = zhdrvvpi.zkevskbc(longText, 0, longText.Length, false, 76);
+            Assert.DoesNotContain("\r\n", b);
+            byte[] bBytes = Encoding.ASCII.GetBytes(b);
+            Assert.Equal(longText, zhdrvvpi.zkevskbm(bBytes, 0, bBytes.Length));
         }
 
         [Fact]

@@ -3,58 +3,58 @@ using System.Runtime.InteropServices;
 
 internal sealed class SchannelContext
 {
-    private zqrduvga.zkwcally _credentialHandle; //SecHandle
-    private zqrduvga.zkwcally _contextHandle; //SecHandle
+    private EASendMail.SspiNative.SecHandle _credentialHandle; //SecHandle
+    private EASendMail.SspiNative.SecHandle _contextHandle; //SecHandle
     private bool _hasCredential = false;
     private bool _hasContext = false;
 
     private IntPtr _expiryPtr = IntPtr.Zero; //allocated memory pointers.
     private string _targetName = "";
 
-    private zqrduvfv _stream; //stream for exchanging data.
+    private EASendMail.SmtpStream _stream; //stream for exchanging data.
     private zqrduved _extraData = new zqrduved(); //Used to store extra data from server.
     private EASendMail.SmtpClient _client;
-    private zqrduvga.zkwcalls _streamSizes;
+    private EASendMail.SspiNative.StreamSizes _streamSizes;
 
-    public void AcquireCredentials(IntPtr clientCertificate, string targetName, zqrduvfv stream, EASendMail.SmtpClient client)
+    public void AcquireCredentials(IntPtr clientCertificate, string targetName, EASendMail.SmtpStream stream, EASendMail.SmtpClient client)
     {
         _client = client;
 
         // Space for two expiry structures is allocated and kept for the lifetime of this object.
         // The same pointer is reused by every later context call and is freed only in Release.
         this._expiryPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(
-                System.Runtime.InteropServices.Marshal.SizeOf(typeof(zqrduvga.zkwcallz)) * 2);
+                System.Runtime.InteropServices.Marshal.SizeOf(typeof(EASendMail.SspiNative.SecHandle)) * 2);
 
         this._hasCredential = false;
         this._hasContext = false;
         this._targetName = targetName;
         this._stream = stream;
 
-        zqrduvga.zkwcallt pAuthData = new zqrduvga.zkwcallt();
+        EASendMail.SspiNative.SchannelCred pAuthData = new EASendMail.SspiNative.SchannelCred();
 
         if (clientCertificate != IntPtr.Zero)
         {
-            pAuthData.zqkoxoxq = 1u;
-            pAuthData.zqkoxoxr = System.Runtime.InteropServices.Marshal.AllocHGlobal(
+            pAuthData.CredCount = 1u;
+            pAuthData.Creds = System.Runtime.InteropServices.Marshal.AllocHGlobal(
             System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr)));
-            System.Runtime.InteropServices.Marshal.WriteIntPtr(pAuthData.zqkoxoxr, clientCertificate);
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(pAuthData.Creds, clientCertificate);
         }
-        pAuthData.zqkoxoxp = zqrduvga.zfacubtb;
-        pAuthData.zqkoxoxx = 0u;
-        pAuthData.zqkoxoxv = 0u;
-        pAuthData.zqkoxoxw = IntPtr.Zero;
-        pAuthData.zqkoxoyb = zqrduvga.zfacubsw | zqrduvga.zfacubsx;
+        pAuthData.Version = EASendMail.SspiNative.SchannelCredVersion;
+        pAuthData.EnabledProtocols = 0u;
+        pAuthData.SupportedAlgCount = 0u;
+        pAuthData.SupportedAlgs = IntPtr.Zero;
+        pAuthData.Flags = EASendMail.SspiNative.NoDefaultCreds | EASendMail.SspiNative.ManualCredValidation;
 
-        zqrduvga.zkwcallu fCred = new zqrduvga.zkwcallu();
+        EASendMail.SspiNative.SchCredentials fCred = new EASendMail.SspiNative.SchCredentials();
 
-        fCred.zfgawbrv = zqrduvga.zfacubtc;
-        fCred.zfgawbsd = zqrduvga.zfacubsw | zqrduvga.zfacubsx;
+        fCred.Version = EASendMail.SspiNative.SchCredentialsVersion;
+        fCred.Flags = EASendMail.SspiNative.NoDefaultCreds | EASendMail.SspiNative.ManualCredValidation;
 
         int ts;
-        ts = zqrduvga.zqlhpqxr(
+        ts = EASendMail.SspiNative.AcquireSchCredentialsHandle(
             null, //Username
-            zqrduvga.zfacubsp,
-            zqrduvga.zfacubss,
+            EASendMail.SspiNative.UnispName,
+            EASendMail.SspiNative.CredOutbound,
             IntPtr.Zero,
             ref fCred,
             IntPtr.Zero,
@@ -65,12 +65,12 @@ internal sealed class SchannelContext
         // The first credential call uses a different structure. If it does not return the success
         // code, the older authentication-data structure is tried with the same arguments. Its
         // result replaces ts, so only the second call's result is checked.
-        if (ts != (int)zqrduvga.zfacubtj)
+        if (ts != (int)EASendMail.SspiNative.SecEOk)
         {
-            ts = zqrduvga.zqlhpqxq(
+            ts = EASendMail.SspiNative.AcquireSchannelCredentialsHandle(
                 null,
-                zqrduvga.zfacubsp,
-                zqrduvga.zfacubss,
+                EASendMail.SspiNative.UnispName,
+                EASendMail.SspiNative.CredOutbound,
                 IntPtr.Zero,
                 ref pAuthData,
                 IntPtr.Zero,
@@ -84,9 +84,9 @@ internal sealed class SchannelContext
         // the result has been checked.
         if (clientCertificate != IntPtr.Zero)
         {
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(pAuthData.zqkoxoxr);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(pAuthData.Creds);
         }
-        if (ts != (int)zqrduvga.zfacubtj)
+        if (ts != (int)EASendMail.SspiNative.SecEOk)
         {
             throw new System.ComponentModel.Win32Exception(ts);
         }
@@ -98,35 +98,35 @@ internal sealed class SchannelContext
     /// This works like AcquireCredentials but goes straight to the authentication-data structure,
     /// with no fallback attempt.
     /// </summary>
-    public void AcquireLegacyCredentials(IntPtr clientCertificate, string targetName, zqrduvfv stream, EASendMail.SmtpClient client)
+    public void AcquireLegacyCredentials(IntPtr clientCertificate, string targetName, EASendMail.SmtpStream stream, EASendMail.SmtpClient client)
     {
         _client = client;
         this._hasCredential = false;
         this._hasContext = false;
         this._expiryPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(
-            System.Runtime.InteropServices.Marshal.SizeOf(typeof(zqrduvga.zkwcallz)) * 2);
-        zqrduvga.zkwcallt AuthData = new zqrduvga.zkwcallt();
+            System.Runtime.InteropServices.Marshal.SizeOf(typeof(EASendMail.SspiNative.SecHandle)) * 2);
+        EASendMail.SspiNative.SchannelCred AuthData = new EASendMail.SspiNative.SchannelCred();
 
         if (clientCertificate != IntPtr.Zero)
         {
-            AuthData.zqkoxoxq = 1u;
-            AuthData.zqkoxoxr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr)));
-            System.Runtime.InteropServices.Marshal.WriteIntPtr(AuthData.zqkoxoxr, clientCertificate);
+            AuthData.CredCount = 1u;
+            AuthData.Creds = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(typeof(IntPtr)));
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(AuthData.Creds, clientCertificate);
         }
 
         this._targetName = targetName;
         this._stream = stream;
 
-        AuthData.zqkoxoxp = zqrduvga.zfacubtb;
-        AuthData.zqkoxoxx = 0u;
-        AuthData.zqkoxoxv = 0u;
-        AuthData.zqkoxoxw = IntPtr.Zero;
-        AuthData.zqkoxoyb = zqrduvga.zfacubsw | zqrduvga.zfacubsx;
+        AuthData.Version = EASendMail.SspiNative.SchannelCredVersion;
+        AuthData.EnabledProtocols = 0u;
+        AuthData.SupportedAlgCount = 0u;
+        AuthData.SupportedAlgs = IntPtr.Zero;
+        AuthData.Flags = EASendMail.SspiNative.NoDefaultCreds | EASendMail.SspiNative.ManualCredValidation;
 
-        int ts = zqrduvga.zqlhpqxq(
+        int ts = EASendMail.SspiNative.AcquireSchannelCredentialsHandle(
             null,  //Use default account.
-            zqrduvga.zfacubsp,
-            zqrduvga.zfacubss,
+            EASendMail.SspiNative.UnispName,
+            EASendMail.SspiNative.CredOutbound,
             IntPtr.Zero,
             ref AuthData,
             IntPtr.Zero,
@@ -137,9 +137,9 @@ internal sealed class SchannelContext
         if (clientCertificate != IntPtr.Zero)
         {
             //Only needed if authdata is not null.
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(AuthData.zqkoxoxr);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(AuthData.Creds);
         }
-        if (ts != (int)zqrduvga.zfacubtj)
+        if (ts != (int)EASendMail.SspiNative.SecEOk)
         {
             throw new System.ComponentModel.Win32Exception(ts);
         }
@@ -151,7 +151,7 @@ internal sealed class SchannelContext
     {
         byte[] bt = InitializeContext();
         //send authorization blob
-        _stream.zelpnnpt(bt, 0, bt.Length);
+        _stream.WriteTransport(bt, 0, bt.Length);
         _client.zbmgmlkk.zcagnrou("Start to client handshake loop.");
         HandshakeLoop(null);
     }
@@ -184,17 +184,17 @@ internal sealed class SchannelContext
                 ioBufferPos = initialData.Length;
             }
 
-            int ret = (int)zqrduvga.zfacubtl;
+            int ret = (int)EASendMail.SspiNative.SecIContinueNeeded;
             do
             {
                 // New data is read only when nothing is buffered or the last call reported an
                 // incomplete message. Otherwise bytes left over from the previous step are
                 // processed first. A read always appends at ioBufferPos, so a partial record grows
                 // until it is complete.
-                if (ioBufferPos == 0 || ret == (int)zqrduvga.zfacubto) //SEC_E_INCOMPLETE_MESSAGE)
+                if (ioBufferPos == 0 || ret == (int)EASendMail.SspiNative.SecEIncompleteMessage) //SEC_E_INCOMPLETE_MESSAGE)
                 {
                     //Receive raw data from server.
-                    ioBufferPos += _stream.zelpnnpu(ioBuffer, ioBufferPos, bufferSize - ioBufferPos);
+                    ioBufferPos += _stream.ReadTransport(ioBuffer, ioBufferPos, bufferSize - ioBufferPos);
                     _client.zbmgmlkk.zcagnrou(string.Format("Total {0} bytes in IoBuffer.", ioBufferPos));
                 }
 
@@ -215,67 +215,67 @@ internal sealed class SchannelContext
                 if (inptr != IntPtr.Zero)
                 {
                     _client.zbmgmlkk.zcagnrou("SecBufferList.FreeSecBufferDescPtr(ref inptr)");
-                    zqrduvfz.zcoytxgd(ref inptr);
+                    EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref inptr);
                 }
 
                 if (outptr != IntPtr.Zero)
                 {
                     _client.zbmgmlkk.zcagnrou("SecBufferList.FreeSecBufferDescPtr(ref outptr)");
-                    zqrduvfz.zcoytxgd(ref outptr);
+                    EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref outptr);
                 }
 
                 //Pack indata into SecBufferDesc.
-                zqrduvfz secBufferInList = new zqrduvfz();
+                EASendMail.SecBufferDescBuilder secBufferInList = new EASendMail.SecBufferDescBuilder();
 
-                secBufferInList.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer
-                    zuxirgge = zqrduvga.zfacubue, //BufType.Token
-                    zuxirggd = (uint)ioBufferPos,
-                    zuxirggf = indataPtr
+                secBufferInList.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer
+                    BufferType = EASendMail.SspiNative.SecBufferToken, //BufType.Token
+                    Size = (uint)ioBufferPos,
+                    Data = indataPtr
                 });
 
-                secBufferInList.zcoytxfy(new zqrduvga.zkwcallw {
-                    zuxirgge = zqrduvga.zfacubuc,
-                    zuxirggd = 0,
-                    zuxirggf = System.IntPtr.Zero
+                secBufferInList.AddBuffer(new EASendMail.SspiNative.SecBuffer {
+                    BufferType = EASendMail.SspiNative.SecBufferEmpty,
+                    Size = 0,
+                    Data = System.IntPtr.Zero
                 });
 
                 _client.zbmgmlkk.zcagnrou("secBufferInList.ToPtr inptr");
                 // The descriptor holds the received bytes as a token buffer plus an empty buffer.
                 // The package marks unconsumed bytes in the second slot, which the branches below
                 // read back.
-                inptr = secBufferInList.zcoytxga(zqrduvga.zfacubub); //SEC_BUFFER_DESC_VERSION
+                inptr = secBufferInList.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion); //SEC_BUFFER_DESC_VERSION
 
                 dwFlags =
-                    zqrduvga.zfacubtu |
-                    zqrduvga.zfacubtv |
-                    zqrduvga.zfacubtw |
-                    zqrduvga.zfacubty |
-                    zqrduvga.zfacubtx |
-                    zqrduvga.zfacubtz;
+                    EASendMail.SspiNative.IscReqSequenceDetect |
+                    EASendMail.SspiNative.IscReqReplayDetect |
+                    EASendMail.SspiNative.IscReqConfidentiality |
+                    EASendMail.SspiNative.IscReqExtendedError |
+                    EASendMail.SspiNative.IscReqAllocateMemory |
+                    EASendMail.SspiNative.IscReqStream;
 
                 //Prepare output buffer.
-                zqrduvfz secBufferOutList = new zqrduvfz();
+                EASendMail.SecBufferDescBuilder secBufferOutList = new EASendMail.SecBufferDescBuilder();
 
-                secBufferOutList.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer
-                    zuxirgge = zqrduvga.zfacubue,//Token
-                    zuxirggd = 0,
-                    zuxirggf = System.IntPtr.Zero //pvBuffer
+                secBufferOutList.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer
+                    BufferType = EASendMail.SspiNative.SecBufferToken,//Token
+                    Size = 0,
+                    Data = System.IntPtr.Zero //pvBuffer
                 });
 
                 _client.zbmgmlkk.zcagnrou("secBufferOutList.ToPtr outptr");
-                outptr = secBufferOutList.zcoytxga(zqrduvga.zfacubub);
+                outptr = secBufferOutList.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion);
 
                 _client.zbmgmlkk.zcagnrou("Invoke InitializeSecurityContextW");
                 pfContextAttr = 0;
                 // Later calls pass the existing context handle as both input and output and no
                 // target name. Only the first call, in InitializeContext, supplies _targetName.
-                ret = zqrduvga.zqlhpqxu(
+                ret = EASendMail.SspiNative.InitializeSecurityContextContinue(
                    ref _credentialHandle, //credential
                    ref _contextHandle, //context
                    IntPtr.Zero, //serverName
                    dwFlags,
                    0,
-                   zqrduvga.zfacubua, //SECURITY_NATIVE_DREP
+                   EASendMail.SspiNative.SecurityNativeDrep, //SECURITY_NATIVE_DREP
                    inptr, //input buffer from server
                    0,
                    ref _contextHandle,
@@ -286,54 +286,54 @@ internal sealed class SchannelContext
                 _client.zbmgmlkk.zcagnrou(string.Format("InitializeSecurityContextW return {0}", ret));
 
                 //Resovle output buffer
-                if (ret == (int)zqrduvga.zfacubtj || ret == (int)zqrduvga.zfacubtl ||
-                    (ret < 0 && (pfContextAttr & zqrduvga.zfacubty) != 0))
+                if (ret == (int)EASendMail.SspiNative.SecEOk || ret == (int)EASendMail.SspiNative.SecIContinueNeeded ||
+                    (ret < 0 && (pfContextAttr & EASendMail.SspiNative.IscReqExtendedError) != 0))
                 {
                     _client.zbmgmlkk.zcagnrou("SecBufferList.Decode(outptr)");
 
                     //Resolve output to managed
-                    zqrduvga.zkwcallw[] outbuffers = zqrduvfz.zcoytxge(outptr);
+                    EASendMail.SspiNative.SecBuffer[] outbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(outptr);
                     _client.zbmgmlkk.zcagnrou("outptr decoded");
-                    if (outbuffers.Length > 0 && outbuffers[0].zuxirggf != System.IntPtr.Zero && outbuffers[0].zuxirggd > 0)
+                    if (outbuffers.Length > 0 && outbuffers[0].Data != System.IntPtr.Zero && outbuffers[0].Size > 0)
                     {
-                        byte[] outbuffer = new byte[outbuffers[0].zuxirggd];
-                        System.Runtime.InteropServices.Marshal.Copy(outbuffers[0].zuxirggf, outbuffer, 0, outbuffer.Length);
+                        byte[] outbuffer = new byte[outbuffers[0].Size];
+                        System.Runtime.InteropServices.Marshal.Copy(outbuffers[0].Data, outbuffer, 0, outbuffer.Length);
 
                         _client.zbmgmlkk.zcagnrou("FreeContextBuffer buffers[0].pvBuffer");
                         // The output token is allocated by the security package and has to be
                         // released with its own free call rather than FreeHGlobal. The bytes are
                         // copied out first.
-                        zqrduvga.zqlhpqxo(outbuffers[0].zuxirggf);
+                        EASendMail.SspiNative.FreeContextBuffer(outbuffers[0].Data);
 
                         _client.zbmgmlkk.zcagnrou("Send raw data");
                         //Send auth data to server.
-                        _stream.zelpnnpt(outbuffer, 0, outbuffer.Length);
+                        _stream.WriteTransport(outbuffer, 0, outbuffer.Length);
                     }
                     _client.zbmgmlkk.zcagnrou("ss completed");
                 }
 
-                if (ret == (int)zqrduvga.zfacubto) //SEC_E_INCOMPLETE_MESSAGE
+                if (ret == (int)EASendMail.SspiNative.SecEIncompleteMessage) //SEC_E_INCOMPLETE_MESSAGE
                 {
                     _client.zbmgmlkk.zcagnrou("SEC_E_INCOMPLETE_MESSAGE, continue to receive data");
                 }
-                else if (ret == (int)zqrduvga.zfacubtj)
+                else if (ret == (int)EASendMail.SspiNative.SecEOk)
                 {
                     //Read buffer.
                     _client.zbmgmlkk.zcagnrou("SecBufferList.Decode(inptr)");
-                    zqrduvga.zkwcallw[] inbuffers = zqrduvfz.zcoytxge(inptr);
+                    EASendMail.SspiNative.SecBuffer[] inbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(inptr);
                     _client.zbmgmlkk.zcagnrou("inptr decoded");
-                    if (inbuffers.Length > 1 && inbuffers[1].zuxirgge == zqrduvga.zfacubuf && inbuffers[1].zuxirggd > 0)
+                    if (inbuffers.Length > 1 && inbuffers[1].BufferType == EASendMail.SspiNative.SecBufferExtra && inbuffers[1].Size > 0)
                     {
                         _client.zbmgmlkk.zcagnrou("Copy remain data from ioBuffer to extraBuffer");
                         //Copy remain data to extra buffer.
-                        zqrduvga.zkwcallw remain = inbuffers[1];
+                        EASendMail.SspiNative.SecBuffer remain = inbuffers[1];
 
-                        byte[] extraBuffer = new byte[remain.zuxirggd];
+                        byte[] extraBuffer = new byte[remain.Size];
                         // The extra bytes are the tail of what was read: with 500 bytes in
                         // ioBuffer and an extra count of 120, they are copied from offset 380.
                         // They are kept in _extraData so the caller can decrypt them as
                         // application data after the handshake.
-                        System.Buffer.BlockCopy(ioBuffer, (int)(ioBufferPos - remain.zuxirggd), extraBuffer, 0, extraBuffer.Length);
+                        System.Buffer.BlockCopy(ioBuffer, (int)(ioBufferPos - remain.Size), extraBuffer, 0, extraBuffer.Length);
                         // This replaces any earlier extra data rather than adding to it.
                         this._extraData = (zqrduved)extraBuffer;
 
@@ -352,9 +352,9 @@ internal sealed class SchannelContext
                 {
                     throw new System.ComponentModel.Win32Exception(ret);
                 }
-                else if (ret == (int)zqrduvga.zfacubtp)
+                else if (ret == (int)EASendMail.SspiNative.SecIIncompleteCredentials)
                 {
-                    ret = (int)zqrduvga.zfacubtl;
+                    ret = (int)EASendMail.SspiNative.SecIContinueNeeded;
                     _client.zbmgmlkk.zcagnrou("SEC_I_CONTINUE_NEEDED, continue to receive data");
                 }
                 else //Receive extra data from server
@@ -362,21 +362,21 @@ internal sealed class SchannelContext
                     _client.zbmgmlkk.zcagnrou("Clear extra buffer");
                     this._extraData.zbokwumc();
                     _client.zbmgmlkk.zcagnrou("SecBufferList.Decode(inptr).1");
-                    zqrduvga.zkwcallw[] inbuffers = zqrduvfz.zcoytxge(inptr);
+                    EASendMail.SspiNative.SecBuffer[] inbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(inptr);
 
                     _client.zbmgmlkk.zcagnrou("inptr decoded");
 
                     //Copy remain data to extra buffer.
-                    if (inbuffers.Length > 1 && inbuffers[1].zuxirgge == zqrduvga.zfacubuf && inbuffers[1].zuxirggd > 0)
+                    if (inbuffers.Length > 1 && inbuffers[1].BufferType == EASendMail.SspiNative.SecBufferExtra && inbuffers[1].Size > 0)
                     {
                         _client.zbmgmlkk.zcagnrou("Copy extra data to ioBuffer");
-                        zqrduvga.zkwcallw remain = inbuffers[1];
+                        EASendMail.SspiNative.SecBuffer remain = inbuffers[1];
 
                         //Store extra data into buffer for reuse
-                        byte[] extraBuffer = new byte[remain.zuxirggd];
+                        byte[] extraBuffer = new byte[remain.Size];
 
                         //Copy extra buffer
-                        System.Buffer.BlockCopy(ioBuffer, (int)(ioBufferPos - remain.zuxirggd), extraBuffer, 0, extraBuffer.Length);
+                        System.Buffer.BlockCopy(ioBuffer, (int)(ioBufferPos - remain.Size), extraBuffer, 0, extraBuffer.Length);
 
                         ioBufferPos = extraBuffer.Length;
 
@@ -390,7 +390,7 @@ internal sealed class SchannelContext
                         ioBufferPos = 0;
                     }
                 }
-            } while (ret == (int)zqrduvga.zfacubtl || ret == (int)zqrduvga.zfacubto || ret == (int)zqrduvga.zfacubtp);
+            } while (ret == (int)EASendMail.SspiNative.SecIContinueNeeded || ret == (int)EASendMail.SspiNative.SecEIncompleteMessage || ret == (int)EASendMail.SspiNative.SecIIncompleteCredentials);
         }
         finally
         {
@@ -405,14 +405,14 @@ internal sealed class SchannelContext
             if (inptr != IntPtr.Zero)
             {
                 _client.zbmgmlkk.zcagnrou("FreeHGlobal inptr");
-                zqrduvfz.zcoytxgd(ref inptr);
+                EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref inptr);
                 _client.zbmgmlkk.zcagnrou("Free completed");
             }
 
             if (outptr != IntPtr.Zero)
             {
                 _client.zbmgmlkk.zcagnrou("FreeSecBufferDescPtr ref outptr");
-                zqrduvfz.zcoytxgd(ref outptr);
+                EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref outptr);
                 _client.zbmgmlkk.zcagnrou("Free completed");
             }
         }
@@ -453,34 +453,34 @@ internal sealed class SchannelContext
 
         try
         {
-            zqrduvfz rgsecbuff = new zqrduvfz();
+            EASendMail.SecBufferDescBuilder rgsecbuff = new EASendMail.SecBufferDescBuilder();
 
-            rgsecbuff.zcoytxfy(new zqrduvga.zkwcallw
+            rgsecbuff.AddBuffer(new EASendMail.SspiNative.SecBuffer
             {
-                zuxirggd = 0, //The byte count of the output buffer.
-                zuxirgge = zqrduvga.zfacubue, //Token
-                zuxirggf = IntPtr.Zero //The pvBuffer.
+                Size = 0, //The byte count of the output buffer.
+                BufferType = EASendMail.SspiNative.SecBufferToken, //Token
+                Data = IntPtr.Zero //The pvBuffer.
             });
 
-            psecdesc = rgsecbuff.zcoytxga(zqrduvga.zfacubub); //SEC_BUFFER_DESC_VERSION
+            psecdesc = rgsecbuff.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion); //SEC_BUFFER_DESC_VERSION
 
             dwSSPIFlags =
-                  zqrduvga.zfacubtu |
-                  zqrduvga.zfacubtv |
-                  zqrduvga.zfacubtw |
-                  zqrduvga.zfacubty |
-                  zqrduvga.zfacubtx |
-                  zqrduvga.zfacubtz;
+                  EASendMail.SspiNative.IscReqSequenceDetect |
+                  EASendMail.SspiNative.IscReqReplayDetect |
+                  EASendMail.SspiNative.IscReqConfidentiality |
+                  EASendMail.SspiNative.IscReqExtendedError |
+                  EASendMail.SspiNative.IscReqAllocateMemory |
+                  EASendMail.SspiNative.IscReqStream;
 
             _client.zbmgmlkk.zcagnrou("InitializeSecurityContext");
             pfContextAttr = 0;
-            ss = zqrduvga.zqlhpqxs(
+            ss = EASendMail.SspiNative.InitializeSecurityContext(
                 ref _credentialHandle,//fCred
                 IntPtr.Zero, //context
                 _targetName,
                 dwSSPIFlags,
                 0,
-                zqrduvga.zfacubua, //SECURITY_NATIVE_DREP
+                EASendMail.SspiNative.SecurityNativeDrep, //SECURITY_NATIVE_DREP
                 IntPtr.Zero,
                 0,
                 ref _contextHandle,//context
@@ -491,7 +491,7 @@ internal sealed class SchannelContext
             // The first call has to return the specific continuation result. Any other result,
             // success included, is thrown as an error, so _hasContext is set only after a valid
             // start.
-            if (ss != (int)zqrduvga.zfacubtl)
+            if (ss != (int)EASendMail.SspiNative.SecIContinueNeeded)
             {
                 throw new System.ComponentModel.Win32Exception(ss);
             }
@@ -500,13 +500,13 @@ internal sealed class SchannelContext
             _client.zbmgmlkk.zcagnrou("InitializeSecurityContext completed successfully, SecBufferList.Decode");
 
             //Resolve output data.
-            zqrduvga.zkwcallw[] outbuffers = zqrduvfz.zcoytxge(psecdesc);
+            EASendMail.SspiNative.SecBuffer[] outbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(psecdesc);
 
-            if (outbuffers.Length > 0 && outbuffers[0].zuxirggd > 0 && outbuffers[0].zuxirggf != IntPtr.Zero)
+            if (outbuffers.Length > 0 && outbuffers[0].Size > 0 && outbuffers[0].Data != IntPtr.Zero)
             {
-                byte[] token = new byte[outbuffers[0].zuxirggd];
-                System.Runtime.InteropServices.Marshal.Copy(outbuffers[0].zuxirggf, token, 0, (int)outbuffers[0].zuxirggd);
-                zqrduvga.zqlhpqxo(outbuffers[0].zuxirggf);
+                byte[] token = new byte[outbuffers[0].Size];
+                System.Runtime.InteropServices.Marshal.Copy(outbuffers[0].Data, token, 0, (int)outbuffers[0].Size);
+                EASendMail.SspiNative.FreeContextBuffer(outbuffers[0].Data);
                 r = token;
             }
             else
@@ -516,7 +516,7 @@ internal sealed class SchannelContext
                 // When the first call produces no token there is nothing to send, so this is
                 // reported as an error instead of returning null to Handshake, which would fail on
                 // bt.Length.
-                throw new System.ComponentModel.Win32Exception((int)zqrduvga.zfacubtp);
+                throw new System.ComponentModel.Win32Exception((int)EASendMail.SspiNative.SecIIncompleteCredentials);
             }
         }
         finally
@@ -524,7 +524,7 @@ internal sealed class SchannelContext
             if (psecdesc != IntPtr.Zero)
             {
                 _client.zbmgmlkk.zcagnrou("SecBufferList.FreeSecBufferDescPtr");
-                zqrduvfz.zcoytxgd(ref psecdesc);
+                EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref psecdesc);
                 psecdesc = IntPtr.Zero;
             }
         }
@@ -533,7 +533,7 @@ internal sealed class SchannelContext
 
     public int GetMaxMessageSize()
     {
-        int ts = zqrduvga.zqlhpqxy(ref _contextHandle, zqrduvga.zfacubts, ref _streamSizes);
+        int ts = EASendMail.SspiNative.QueryContextAttributes(ref _contextHandle, EASendMail.SspiNative.AttrStreamSizes, ref _streamSizes);
         if (ts < 0)
         {
             throw new System.ComponentModel.Win32Exception(ts);
@@ -541,7 +541,7 @@ internal sealed class SchannelContext
 
         // One byte less than the reported maximum is returned, which matches the limit that
         // Encrypt enforces.
-        return (int)_streamSizes.zomerepi - 1;
+        return (int)_streamSizes.MaximumMessage - 1;
     }
 
     public byte[] Encrypt(byte[] buffer, int offset, int count)
@@ -555,7 +555,7 @@ internal sealed class SchannelContext
 
             // count must be at most the maximum message size minus one. A larger count is rejected
             // before any unmanaged memory is allocated.
-            if (messageSize > _streamSizes.zomerepi - 1)
+            if (messageSize > _streamSizes.MaximumMessage - 1)
             {
                 throw new ArgumentOutOfRangeException("input");
             }
@@ -564,48 +564,48 @@ internal sealed class SchannelContext
             // buffers below point into it, so the encrypted record can be copied out in one run
             // from ioBuffer.
             ioBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(
-                (int)(_streamSizes.zomerepg + _streamSizes.zomerepi + _streamSizes.zomereph));
+                (int)(_streamSizes.Header + _streamSizes.MaximumMessage + _streamSizes.Trailer));
 
-            IntPtr dataPtr = new IntPtr(ioBuffer.ToInt64() + _streamSizes.zomerepg);
+            IntPtr dataPtr = new IntPtr(ioBuffer.ToInt64() + _streamSizes.Header);
             System.Runtime.InteropServices.Marshal.Copy(buffer, offset, dataPtr, messageSize);
 
-            zqrduvfz secBufferList1 = new zqrduvfz();
+            EASendMail.SecBufferDescBuilder secBufferList1 = new EASendMail.SecBufferDescBuilder();
 
-            secBufferList1.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer
-                zuxirgge = zqrduvga.zfacubuh,
-                zuxirggd = _streamSizes.zomerepg,
-                zuxirggf = ioBuffer
+            secBufferList1.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer
+                BufferType = EASendMail.SspiNative.SecBufferStreamHeader,
+                Size = _streamSizes.Header,
+                Data = ioBuffer
             });
-            secBufferList1.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer,
-                zuxirgge = zqrduvga.zfacubud, //BufType.Data
-                zuxirggd = (uint)messageSize,
-                zuxirggf = dataPtr
+            secBufferList1.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer,
+                BufferType = EASendMail.SspiNative.SecBufferData, //BufType.Data
+                Size = (uint)messageSize,
+                Data = dataPtr
             });
-            secBufferList1.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer,
-                zuxirgge = zqrduvga.zfacubug,
-                zuxirggd = _streamSizes.zomereph,
-                zuxirggf = new IntPtr(dataPtr.ToInt64() + messageSize)
+            secBufferList1.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer,
+                BufferType = EASendMail.SspiNative.SecBufferStreamTrailer,
+                Size = _streamSizes.Trailer,
+                Data = new IntPtr(dataPtr.ToInt64() + messageSize)
             });
-            secBufferList1.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer,
-                zuxirgge = zqrduvga.zfacubuc, //BufType.Empty
-                zuxirggd = 0,
-                zuxirggf = IntPtr.Zero
+            secBufferList1.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer,
+                BufferType = EASendMail.SspiNative.SecBufferEmpty, //BufType.Empty
+                Size = 0,
+                Data = IntPtr.Zero
             });
-            secBufferList = secBufferList1.zcoytxga(zqrduvga.zfacubub); //SEC_BUFFER_DESC_VERSION
+            secBufferList = secBufferList1.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion); //SEC_BUFFER_DESC_VERSION
 
-            int ss = zqrduvga.zqlhpqxz(ref _contextHandle, 0, secBufferList, 0);
+            int ss = EASendMail.SspiNative.EncryptMessage(ref _contextHandle, 0, secBufferList, 0);
 
             if (ss < 0)
             {
                 throw new System.ComponentModel.Win32Exception(ss);
             }
 
-            zqrduvga.zkwcallw[] outsecbuffers = zqrduvfz.zcoytxge(secBufferList);
+            EASendMail.SspiNative.SecBuffer[] outsecbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(secBufferList);
 
             // The result length is taken from the sizes after the call, because the package may
             // shrink the header or trailer. For example, header 5 + data 100 + trailer 36 gives
             // 141 bytes.
-            int msgLength = (int)(outsecbuffers[0].zuxirggd + outsecbuffers[1].zuxirggd + outsecbuffers[2].zuxirggd);
+            int msgLength = (int)(outsecbuffers[0].Size + outsecbuffers[1].Size + outsecbuffers[2].Size);
             byte[] wrappedData = new byte[msgLength];
 
             Marshal.Copy(ioBuffer, wrappedData, 0, msgLength);
@@ -620,7 +620,7 @@ internal sealed class SchannelContext
 
             if (secBufferList != IntPtr.Zero)
             {
-                zqrduvfz.zcoytxgd(ref secBufferList);
+                EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref secBufferList);
             }
         }
     }
@@ -640,30 +640,30 @@ internal sealed class SchannelContext
 
             Marshal.Copy(buffer, offset, ioBuffer, count);
 
-            zqrduvfz bufferList = new zqrduvfz();
+            EASendMail.SecBufferDescBuilder bufferList = new EASendMail.SecBufferDescBuilder();
 
-            bufferList.zcoytxfy(new zqrduvga.zkwcallw { //SecBuffer,
-                zuxirgge = zqrduvga.zfacubud, //BufType.Data
-                zuxirggd = (uint)count,
-                zuxirggf = ioBuffer
+            bufferList.AddBuffer(new EASendMail.SspiNative.SecBuffer { //SecBuffer,
+                BufferType = EASendMail.SspiNative.SecBufferData, //BufType.Data
+                Size = (uint)count,
+                Data = ioBuffer
             });
 
             // Three empty buffers follow the data buffer. The package can fill them with header,
             // trailer and extra entries, which the scan below picks out by type.
             for (int n = 1; n <= 3; n++)
             {
-                bufferList.zcoytxfy(new zqrduvga.zkwcallw {
-                    zuxirgge = zqrduvga.zfacubuc,//BufType.Empty,
-                    zuxirggd = 0,
-                    zuxirggf = IntPtr.Zero
+                bufferList.AddBuffer(new EASendMail.SspiNative.SecBuffer {
+                    BufferType = EASendMail.SspiNative.SecBufferEmpty,//BufType.Empty,
+                    Size = 0,
+                    Data = IntPtr.Zero
                 });
             }
 
-            secBufferList = bufferList.zcoytxga(zqrduvga.zfacubub); //SecBuffer.SEC_BUFFER_DESC_VERSION
+            secBufferList = bufferList.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion); //SecBuffer.SEC_BUFFER_DESC_VERSION
 
             //Decrypt 
             uint qop = 0;
-            int ss = zqrduvga.zqlhpqya(
+            int ss = EASendMail.SspiNative.DecryptMessage(
                 ref _contextHandle, //Sechandle
                 secBufferList,
                 0,
@@ -671,15 +671,15 @@ internal sealed class SchannelContext
 
             // An incomplete record returns null without touching _extraData. The caller is
             // expected to read more bytes and pass the whole record again.
-            if (ss == (int)zqrduvga.zfacubto)
+            if (ss == (int)EASendMail.SspiNative.SecEIncompleteMessage)
             {
                 //SEC_E_INCOMPLETE_MESSAGE (Less than buffer size to that awaited by the SecPkg.)
                 return null;
             }
 
             // Success and the two informational results are accepted. Every other result throws.
-            if (ss != (int)zqrduvga.zfacubtj && ss != (int)zqrduvga.zfacubtq &&
-                ss != (int)zqrduvga.zfacubtr)
+            if (ss != (int)EASendMail.SspiNative.SecEOk && ss != (int)EASendMail.SspiNative.SecIRenegotiate &&
+                ss != (int)EASendMail.SspiNative.SecIContextExpired)
             {
                 //Throw an exception if failed
                 throw new System.ComponentModel.Win32Exception(ss);
@@ -689,34 +689,34 @@ internal sealed class SchannelContext
             byte[] extraData = null;
 
             //Locate encrypted data and padding.
-            zqrduvga.zkwcallw[] securityBufferDescriptor = zqrduvfz.zcoytxge(secBufferList);
+            EASendMail.SspiNative.SecBuffer[] securityBufferDescriptor = EASendMail.SecBufferDescBuilder.GetBuffers(secBufferList);
 
             for (int i = 0; i < securityBufferDescriptor.Length; i++)
             {
-                zqrduvga.zkwcallw nSecBuffer = securityBufferDescriptor[i];
+                EASendMail.SspiNative.SecBuffer nSecBuffer = securityBufferDescriptor[i];
 
                 // Only the first non-empty data buffer and the first non-empty extra buffer are
                 // taken. Both are copied to managed memory before the descriptor and ioBuffer are
                 // freed in the finally block.
-                if (decryptedData == null && nSecBuffer.zuxirgge == zqrduvga.zfacubud
-                    /*BufType.Data*/ && nSecBuffer.zuxirggd > 0 && nSecBuffer.zuxirggf != IntPtr.Zero)
+                if (decryptedData == null && nSecBuffer.BufferType == EASendMail.SspiNative.SecBufferData
+                    /*BufType.Data*/ && nSecBuffer.Size > 0 && nSecBuffer.Data != IntPtr.Zero)
                 {
                     //Generate buffer for decrypted data
-                    decryptedData = new byte[nSecBuffer.zuxirggd];
-                    System.Runtime.InteropServices.Marshal.Copy(nSecBuffer.zuxirggf, decryptedData, 0, decryptedData.Length);
+                    decryptedData = new byte[nSecBuffer.Size];
+                    System.Runtime.InteropServices.Marshal.Copy(nSecBuffer.Data, decryptedData, 0, decryptedData.Length);
                 }
-                else if (extraData == null && nSecBuffer.zuxirgge == zqrduvga.zfacubuf/*BufType.Extra*/
-                    && nSecBuffer.zuxirggd > 0 && nSecBuffer.zuxirggf != IntPtr.Zero)
+                else if (extraData == null && nSecBuffer.BufferType == EASendMail.SspiNative.SecBufferExtra/*BufType.Extra*/
+                    && nSecBuffer.Size > 0 && nSecBuffer.Data != IntPtr.Zero)
                 {
-                    extraData = new byte[nSecBuffer.zuxirggd];
-                    Marshal.Copy(nSecBuffer.zuxirggf, extraData, 0, extraData.Length);
+                    extraData = new byte[nSecBuffer.Size];
+                    Marshal.Copy(nSecBuffer.Data, extraData, 0, extraData.Length);
                 }
             } //decryption completed.
 
             // On renegotiation any decrypted bytes are dropped. The leftover extra bytes start the
             // new handshake, and null is returned with renegotiated set so the caller knows to
             // read again.
-            if (ss == (int)zqrduvga.zfacubtq) //SEC_I_RENEGOTIATE
+            if (ss == (int)EASendMail.SspiNative.SecIRenegotiate) //SEC_I_RENEGOTIATE
             {
                 //Initialize securitycontext with renegotiation.
                 HandshakeLoop(extraData);
@@ -747,7 +747,7 @@ internal sealed class SchannelContext
 
             if (secBufferList != IntPtr.Zero)
             {
-                zqrduvfz.zcoytxgd(ref secBufferList);
+                EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref secBufferList);
             }
         }
     }
@@ -767,12 +767,12 @@ internal sealed class SchannelContext
 
         if (this._hasContext)
         {
-            zqrduvga.zqlhpqxw(ref _contextHandle);
+            EASendMail.SspiNative.DeleteSecurityContext(ref _contextHandle);
             this._hasContext = false;
         }
         if (this._hasCredential)
         {
-            zqrduvga.zqlhpqxx(ref _credentialHandle);
+            EASendMail.SspiNative.FreeCredentialsHandle(ref _credentialHandle);
             this._hasCredential = false;
         }
     }

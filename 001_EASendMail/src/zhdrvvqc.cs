@@ -133,48 +133,48 @@ internal class zhdrvvqc
     }
     public static void zxygtamr(SmtpClient client, SmtpServer server, SmtpMail mail, string extra)
     {
-        zhdrvvqb writer = new zhdrvvqb();
+        InstancePipeClient writer = new InstancePipeClient();
 
-        writer.zlvbbdag();
-        writer.zlvbbdal();
+        writer.Connect();
+        writer.ReadResponse();
 
         if (!String.IsNullOrEmpty(extra))
         {
-            writer.zlvbbdai(extra);
+            writer.CheckInstance(extra);
         }
 
         // The payload block is the same one PostRequest sends, built by BuildPayload. It is
         // followed by an empty block of a different kind.
-        writer.zlvbbdan(zhdrvvqb.zmdngqwm.ztltgotr, BuildPayload(client, server, mail));
+        writer.SendRequest(InstancePipeClient.PipeAction.InstanceDump, BuildPayload(client, server, mail));
 
-        writer.zlvbbdal();
+        writer.ReadResponse();
 
-        writer.zlvbbdan(zhdrvvqb.zmdngqwm.ztltgotv, new byte[] { });
+        writer.SendRequest(InstancePipeClient.PipeAction.Heartbeat, new byte[] { });
 
-        writer.zlvbbdah();
+        writer.Close();
     }
     public static void zxygtams(string value, string extra)
     {
-        zhdrvvqb writer = new zhdrvvqb();
+        InstancePipeClient writer = new InstancePipeClient();
 
-        writer.zlvbbdag();
-        writer.zlvbbdal();
+        writer.Connect();
+        writer.ReadResponse();
 
         if (!String.IsNullOrEmpty(extra))
         {
-            writer.zlvbbdai(extra);
+            writer.CheckInstance(extra);
         }
 
         // Surrounding characters are trimmed from the value before it is formatted into the block.
         string text = String.Format(hdrvvqk.zowyhdpz(27200), value.Trim(hdrvvqk.zowyhdpz(27473).ToCharArray()));
 
-        writer.zlvbbdan(zhdrvvqb.zmdngqwm.ztltgotw, Encoding.UTF8.GetBytes(text));
+        writer.SendRequest(InstancePipeClient.PipeAction.InstanceLogRow, Encoding.UTF8.GetBytes(text));
 
-        writer.zlvbbdal();
+        writer.ReadResponse();
 
-        writer.zlvbbdan(zhdrvvqb.zmdngqwm.ztltgotv, new byte[] { });
+        writer.SendRequest(InstancePipeClient.PipeAction.Heartbeat, new byte[] { });
 
-        writer.zlvbbdah();
+        writer.Close();
     }
     private static string BuildDkimSection(ref SmtpMail mail)
     {

@@ -7,7 +7,7 @@ namespace EASendMail
     /// Shares one mail array among threadCount workers; each index is claimed exactly once under a
     /// lock.
     /// </summary>
-    class ParallelMailSender
+    class zhdrvvpz
     {
         private int threadCount = 1;
         private SmtpClient ownerClient;
@@ -16,7 +16,7 @@ namespace EASendMail
         private int nextIndex;
         private bool stopped;
 
-        public ParallelMailSender(SmtpClient client, int count, SmtpServer [] serverList, SmtpMail [] mailList)
+        public zhdrvvpz(SmtpClient client, int count, SmtpServer [] serverList, SmtpMail [] mailList)
         {
             this.ownerClient = client;
             this.threadCount = count;
@@ -24,14 +24,14 @@ namespace EASendMail
             this.mails = mailList;
         }
 
-        ~ParallelMailSender()
+        ~zhdrvvpz()
         {
             this.servers = null;
             this.mails = null;
             this.ownerClient = null;
         }
 
-        public void Start()
+        public void zupiudiy()
         {
             this.stopped = false;
 
@@ -109,13 +109,13 @@ namespace EASendMail
                 client.Timeout = this.ownerClient.Timeout;
                 client.RcptToErrorContinue = this.ownerClient.RcptToErrorContinue;
                 client.SendMail(server, mail);
-                stop = this.ownerClient.ProcessSendResult(client, server, mail, null);
+                stop = this.ownerClient.RaiseBatchSendMail(client, server, mail, null);
             }
             catch (Exception ex)
             {
                 // Failures reach the owner with the exception, so it alone decides whether the
                 // batch stops.
-                stop = this.ownerClient.ProcessSendResult(client, server, mail, ex);
+                stop = this.ownerClient.RaiseBatchSendMail(client, server, mail, ex);
             }
 
             return stop;

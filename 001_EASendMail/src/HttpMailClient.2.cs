@@ -108,7 +108,7 @@ internal class HttpMailClient {
 
     public void Send()
     {
-        this.client.Logger.WriteConversation(this.server.ToConversationString());
+        this.client.ztnncsge.zdawctfj(this.server.ToConversationString());
         if (this.server.Protocol == EASendMail.ServerProtocol.ExchangeWebDav)
         {
             this.SendByWebDav();
@@ -257,7 +257,7 @@ internal class HttpMailClient {
 
     private void HandleWebException(ref System.Net.WebException ex)
     {
-        this.client.Logger.WriteError(ex.Message);
+        this.client.ztnncsge.zdawctfh(ex.Message);
         if (ex.Status == System.Net.WebExceptionStatus.ProtocolError)
         {
             // Only protocol errors carry an HTTP response; other statuses return without
@@ -272,7 +272,7 @@ internal class HttpMailClient {
                         string body = streamReader.ReadToEnd();
                         if (!string.IsNullOrEmpty(body))
                         {
-                            this.client.Logger.WriteConversation(body);
+                            this.client.ztnncsge.zdawctfj(body);
                         }
                         if (body == null)
                         {
@@ -289,12 +289,12 @@ internal class HttpMailClient {
 
     private void HandleResponse(string response)
     {
-        this.client.Logger.WriteResponse(response);
+        this.client.ztnncsge.zdawctfl(response);
         if (this.server.Protocol == EASendMail.ServerProtocol.ExchangeEWS)
         {
             this.CheckEwsResponse(response);
         }
-        this.client.Logger.WriteStatus("The email has been submitted to server successfully, task completed.");
+        this.client.ztnncsge.zdawctfg("The email has been submitted to server successfully, task completed.");
     }
 
     private void CheckEwsResponse(string response)
@@ -331,7 +331,7 @@ internal class HttpMailClient {
     private void CreateRequest(string url = "")
     {
         string a = string.IsNullOrEmpty(url) ? this.GetServiceUrl() : url;
-        this.client.Logger.WriteStatus(string.Format("Connecting {0} ...", a));
+        this.client.ztnncsge.zdawctfg(string.Format("Connecting {0} ...", a));
         this.request = System.Net.WebRequest.Create(a) as System.Net.HttpWebRequest;
         // Client Timeout is in seconds; HttpWebRequest takes milliseconds.
         this.request.Timeout = this.client.Timeout * 1000;
@@ -508,7 +508,7 @@ internal class HttpMailClient {
             int count = remaining > UploadChunkSize ? UploadChunkSize : remaining;
             byte[] chunk = new byte[count];
             System.Buffer.BlockCopy(content, offset, chunk, 0, count);
-            this.client.Logger.WriteStatus(string.Format("Connecting {0} ...", uploadUrl));
+            this.client.ztnncsge.zdawctfg(string.Format("Connecting {0} ...", uploadUrl));
             // Each chunk request is built directly instead of through CreateRequest, so no
             // Authorization header or credentials are set on the upload URL, only the proxy.
             this.request = System.Net.WebRequest.Create(uploadUrl) as System.Net.HttpWebRequest;
@@ -570,7 +570,7 @@ internal class HttpMailClient {
         this.request.ContentType = contentType;
         this.request.ContentLength = (long)data.Length;
         this.reportProgress = true;
-        this.client.Logger.WriteStatus(string.Format("Posting data [size:{0}] to server ...", data.Length));
+        this.client.ztnncsge.zdawctfg(string.Format("Posting data [size:{0}] to server ...", data.Length));
         System.IAsyncResult a = this.request.BeginGetRequestStream(null, null);
         this.WaitForCompletion(a);
         // In multi-request flows connected and authorized are raised only for the first request
@@ -618,7 +618,7 @@ internal class HttpMailClient {
         byte[] data = this.BuildRequestBody();
         this.request.ContentLength = (long)data.Length;
         this.reportProgress = true;
-        this.client.Logger.WriteStatus(string.Format("Posting data [size:{0}] to server ...", data.Length));
+        this.client.ztnncsge.zdawctfg(string.Format("Posting data [size:{0}] to server ...", data.Length));
         System.IAsyncResult result = this.request.BeginGetRequestStream(null, null);
         this.WaitForCompletion(result);
         // Obtaining the request stream is taken as both connected and authorized, and is raised on
@@ -720,8 +720,8 @@ internal class HttpMailClient {
             string anchorMailbox = this.GetAnchorMailbox();
             return Encoding.UTF8.GetBytes(
                 this.rawContent == null 
-                ? EwsRequestBuilder.CreateItemRequest(this.mail, anchorMailbox, saveCopy) 
-                : EwsRequestBuilder.CreateItemRequestFromContent(this.rawContent, anchorMailbox, saveCopy));
+                ? EwsCreateItemXml.BuildFromMail(this.mail, anchorMailbox, saveCopy) 
+                : EwsCreateItemXml.BuildFromContent(this.rawContent, anchorMailbox, saveCopy));
         case EASendMail.ServerProtocol.MsGraphApi:
             return Encoding.UTF8.GetBytes(Convert.ToBase64String(
                 this.rawContent == null ? this.mail.EncodedContent : this.rawContent));

@@ -354,6 +354,6 @@ internal class zhdrvvqc
 
         mail.DkimSignerConfig = dkimConfig;
 
-        return builder.zwpawxlp().zywqikog;
+        return builder.zwpawxlp().Bytes;
     }
 }

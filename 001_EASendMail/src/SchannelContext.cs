@@ -1,3 +1,4 @@
+using zqrduved = ByteString; // the qrduv build's byte string is ByteString (ByteString.5.cs)
 using System;
 using System.Runtime.InteropServices;
 
@@ -152,7 +153,7 @@ internal sealed class SchannelContext
         byte[] bt = InitializeContext();
         //send authorization blob
         _stream.WriteTransport(bt, 0, bt.Length);
-        _client.zbmgmlkk.zcagnrou("Start to client handshake loop.");
+        _client.ztnncsge.zdawctfg("Start to client handshake loop.");
         HandshakeLoop(null);
     }
 
@@ -195,32 +196,32 @@ internal sealed class SchannelContext
                 {
                     //Receive raw data from server.
                     ioBufferPos += _stream.ReadTransport(ioBuffer, ioBufferPos, bufferSize - ioBufferPos);
-                    _client.zbmgmlkk.zcagnrou(string.Format("Total {0} bytes in IoBuffer.", ioBufferPos));
+                    _client.ztnncsge.zdawctfg(string.Format("Total {0} bytes in IoBuffer.", ioBufferPos));
                 }
 
                 //Free prev data
                 if (indataPtr != IntPtr.Zero)
                 {
-                    _client.zbmgmlkk.zcagnrou("Free indataPtr");
+                    _client.ztnncsge.zdawctfg("Free indataPtr");
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(indataPtr);
                     indataPtr = IntPtr.Zero;
                 }
 
                 //Copy data into unmanaged memory.
-                _client.zbmgmlkk.zcagnrou("AllocHGlobal for indataPtr");
+                _client.ztnncsge.zdawctfg("AllocHGlobal for indataPtr");
                 indataPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(ioBufferPos);
                 System.Runtime.InteropServices.Marshal.Copy(ioBuffer, 0, indataPtr, ioBufferPos);
 
                 //Prepare input data.
                 if (inptr != IntPtr.Zero)
                 {
-                    _client.zbmgmlkk.zcagnrou("SecBufferList.FreeSecBufferDescPtr(ref inptr)");
+                    _client.ztnncsge.zdawctfg("SecBufferList.FreeSecBufferDescPtr(ref inptr)");
                     EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref inptr);
                 }
 
                 if (outptr != IntPtr.Zero)
                 {
-                    _client.zbmgmlkk.zcagnrou("SecBufferList.FreeSecBufferDescPtr(ref outptr)");
+                    _client.ztnncsge.zdawctfg("SecBufferList.FreeSecBufferDescPtr(ref outptr)");
                     EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref outptr);
                 }
 
@@ -239,7 +240,7 @@ internal sealed class SchannelContext
                     Data = System.IntPtr.Zero
                 });
 
-                _client.zbmgmlkk.zcagnrou("secBufferInList.ToPtr inptr");
+                _client.ztnncsge.zdawctfg("secBufferInList.ToPtr inptr");
                 // The descriptor holds the received bytes as a token buffer plus an empty buffer.
                 // The package marks unconsumed bytes in the second slot, which the branches below
                 // read back.
@@ -262,10 +263,10 @@ internal sealed class SchannelContext
                     Data = System.IntPtr.Zero //pvBuffer
                 });
 
-                _client.zbmgmlkk.zcagnrou("secBufferOutList.ToPtr outptr");
+                _client.ztnncsge.zdawctfg("secBufferOutList.ToPtr outptr");
                 outptr = secBufferOutList.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion);
 
-                _client.zbmgmlkk.zcagnrou("Invoke InitializeSecurityContextW");
+                _client.ztnncsge.zdawctfg("Invoke InitializeSecurityContextW");
                 pfContextAttr = 0;
                 // Later calls pass the existing context handle as both input and output and no
                 // target name. Only the first call, in InitializeContext, supplies _targetName.
@@ -283,48 +284,48 @@ internal sealed class SchannelContext
                    ref pfContextAttr,
                    _expiryPtr);
 
-                _client.zbmgmlkk.zcagnrou(string.Format("InitializeSecurityContextW return {0}", ret));
+                _client.ztnncsge.zdawctfg(string.Format("InitializeSecurityContextW return {0}", ret));
 
                 //Resovle output buffer
                 if (ret == (int)EASendMail.SspiNative.SecEOk || ret == (int)EASendMail.SspiNative.SecIContinueNeeded ||
                     (ret < 0 && (pfContextAttr & EASendMail.SspiNative.IscReqExtendedError) != 0))
                 {
-                    _client.zbmgmlkk.zcagnrou("SecBufferList.Decode(outptr)");
+                    _client.ztnncsge.zdawctfg("SecBufferList.Decode(outptr)");
 
                     //Resolve output to managed
                     EASendMail.SspiNative.SecBuffer[] outbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(outptr);
-                    _client.zbmgmlkk.zcagnrou("outptr decoded");
+                    _client.ztnncsge.zdawctfg("outptr decoded");
                     if (outbuffers.Length > 0 && outbuffers[0].Data != System.IntPtr.Zero && outbuffers[0].Size > 0)
                     {
                         byte[] outbuffer = new byte[outbuffers[0].Size];
                         System.Runtime.InteropServices.Marshal.Copy(outbuffers[0].Data, outbuffer, 0, outbuffer.Length);
 
-                        _client.zbmgmlkk.zcagnrou("FreeContextBuffer buffers[0].pvBuffer");
+                        _client.ztnncsge.zdawctfg("FreeContextBuffer buffers[0].pvBuffer");
                         // The output token is allocated by the security package and has to be
                         // released with its own free call rather than FreeHGlobal. The bytes are
                         // copied out first.
                         EASendMail.SspiNative.FreeContextBuffer(outbuffers[0].Data);
 
-                        _client.zbmgmlkk.zcagnrou("Send raw data");
+                        _client.ztnncsge.zdawctfg("Send raw data");
                         //Send auth data to server.
                         _stream.WriteTransport(outbuffer, 0, outbuffer.Length);
                     }
-                    _client.zbmgmlkk.zcagnrou("ss completed");
+                    _client.ztnncsge.zdawctfg("ss completed");
                 }
 
                 if (ret == (int)EASendMail.SspiNative.SecEIncompleteMessage) //SEC_E_INCOMPLETE_MESSAGE
                 {
-                    _client.zbmgmlkk.zcagnrou("SEC_E_INCOMPLETE_MESSAGE, continue to receive data");
+                    _client.ztnncsge.zdawctfg("SEC_E_INCOMPLETE_MESSAGE, continue to receive data");
                 }
                 else if (ret == (int)EASendMail.SspiNative.SecEOk)
                 {
                     //Read buffer.
-                    _client.zbmgmlkk.zcagnrou("SecBufferList.Decode(inptr)");
+                    _client.ztnncsge.zdawctfg("SecBufferList.Decode(inptr)");
                     EASendMail.SspiNative.SecBuffer[] inbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(inptr);
-                    _client.zbmgmlkk.zcagnrou("inptr decoded");
+                    _client.ztnncsge.zdawctfg("inptr decoded");
                     if (inbuffers.Length > 1 && inbuffers[1].BufferType == EASendMail.SspiNative.SecBufferExtra && inbuffers[1].Size > 0)
                     {
-                        _client.zbmgmlkk.zcagnrou("Copy remain data from ioBuffer to extraBuffer");
+                        _client.ztnncsge.zdawctfg("Copy remain data from ioBuffer to extraBuffer");
                         //Copy remain data to extra buffer.
                         EASendMail.SspiNative.SecBuffer remain = inbuffers[1];
 
@@ -337,14 +338,14 @@ internal sealed class SchannelContext
                         // This replaces any earlier extra data rather than adding to it.
                         this._extraData = (zqrduved)extraBuffer;
 
-                        _client.zbmgmlkk.zcagnrou("Reset extraBuffer");
+                        _client.ztnncsge.zdawctfg("Reset extraBuffer");
                     }
                     else
                     {
-                        _client.zbmgmlkk.zcagnrou("Clear extra buffer");
+                        _client.ztnncsge.zdawctfg("Clear extra buffer");
                         // A completed handshake with no trailing bytes clears stale extra data
                         // left from earlier calls.
-                        this._extraData.zbokwumc();
+                        this._extraData.Clear();
                     }
                     break; //Authenticate completed.
                 }
@@ -355,21 +356,21 @@ internal sealed class SchannelContext
                 else if (ret == (int)EASendMail.SspiNative.SecIIncompleteCredentials)
                 {
                     ret = (int)EASendMail.SspiNative.SecIContinueNeeded;
-                    _client.zbmgmlkk.zcagnrou("SEC_I_CONTINUE_NEEDED, continue to receive data");
+                    _client.ztnncsge.zdawctfg("SEC_I_CONTINUE_NEEDED, continue to receive data");
                 }
                 else //Receive extra data from server
                 {
-                    _client.zbmgmlkk.zcagnrou("Clear extra buffer");
-                    this._extraData.zbokwumc();
-                    _client.zbmgmlkk.zcagnrou("SecBufferList.Decode(inptr).1");
+                    _client.ztnncsge.zdawctfg("Clear extra buffer");
+                    this._extraData.Clear();
+                    _client.ztnncsge.zdawctfg("SecBufferList.Decode(inptr).1");
                     EASendMail.SspiNative.SecBuffer[] inbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(inptr);
 
-                    _client.zbmgmlkk.zcagnrou("inptr decoded");
+                    _client.ztnncsge.zdawctfg("inptr decoded");
 
                     //Copy remain data to extra buffer.
                     if (inbuffers.Length > 1 && inbuffers[1].BufferType == EASendMail.SspiNative.SecBufferExtra && inbuffers[1].Size > 0)
                     {
-                        _client.zbmgmlkk.zcagnrou("Copy extra data to ioBuffer");
+                        _client.ztnncsge.zdawctfg("Copy extra data to ioBuffer");
                         EASendMail.SspiNative.SecBuffer remain = inbuffers[1];
 
                         //Store extra data into buffer for reuse
@@ -382,7 +383,7 @@ internal sealed class SchannelContext
 
                         //Reserve extra data to buffer and process in next loop.
                         System.Buffer.BlockCopy(extraBuffer, 0, ioBuffer, 0, ioBufferPos);
-                        _client.zbmgmlkk.zcagnrou("Copy extra data to ioBuffer completed");
+                        _client.ztnncsge.zdawctfg("Copy extra data to ioBuffer completed");
                     }
                     else
                     {
@@ -397,23 +398,23 @@ internal sealed class SchannelContext
             //Clean up heap memory.
             if (indataPtr != IntPtr.Zero)
             {
-                _client.zbmgmlkk.zcagnrou("FreeHGlobal indataPtr");
+                _client.ztnncsge.zdawctfg("FreeHGlobal indataPtr");
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(indataPtr);
-                _client.zbmgmlkk.zcagnrou("Free completed");
+                _client.ztnncsge.zdawctfg("Free completed");
             }
 
             if (inptr != IntPtr.Zero)
             {
-                _client.zbmgmlkk.zcagnrou("FreeHGlobal inptr");
+                _client.ztnncsge.zdawctfg("FreeHGlobal inptr");
                 EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref inptr);
-                _client.zbmgmlkk.zcagnrou("Free completed");
+                _client.ztnncsge.zdawctfg("Free completed");
             }
 
             if (outptr != IntPtr.Zero)
             {
-                _client.zbmgmlkk.zcagnrou("FreeSecBufferDescPtr ref outptr");
+                _client.ztnncsge.zdawctfg("FreeSecBufferDescPtr ref outptr");
                 EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref outptr);
-                _client.zbmgmlkk.zcagnrou("Free completed");
+                _client.ztnncsge.zdawctfg("Free completed");
             }
         }
     }
@@ -425,7 +426,7 @@ internal sealed class SchannelContext
         {
             // This is true while bytes received beyond the last complete record or handshake
             // message are still held.
-            return (this._extraData.zkanyxds > 0);
+            return (this._extraData.Length > 0);
         }
     }
 
@@ -433,13 +434,13 @@ internal sealed class SchannelContext
     {
         get
         {
-            return this._extraData.zkanyxdt;
+            return this._extraData.Bytes;
         }
     }
 
     public void ClearExtraData()
     {
-        this._extraData.zbokwumc();
+        this._extraData.Clear();
     }
 
     private byte[] InitializeContext()
@@ -472,7 +473,7 @@ internal sealed class SchannelContext
                   EASendMail.SspiNative.IscReqAllocateMemory |
                   EASendMail.SspiNative.IscReqStream;
 
-            _client.zbmgmlkk.zcagnrou("InitializeSecurityContext");
+            _client.ztnncsge.zdawctfg("InitializeSecurityContext");
             pfContextAttr = 0;
             ss = EASendMail.SspiNative.InitializeSecurityContext(
                 ref _credentialHandle,//fCred
@@ -497,7 +498,7 @@ internal sealed class SchannelContext
             }
             _hasContext = true;
 
-            _client.zbmgmlkk.zcagnrou("InitializeSecurityContext completed successfully, SecBufferList.Decode");
+            _client.ztnncsge.zdawctfg("InitializeSecurityContext completed successfully, SecBufferList.Decode");
 
             //Resolve output data.
             EASendMail.SspiNative.SecBuffer[] outbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(psecdesc);
@@ -512,7 +513,7 @@ internal sealed class SchannelContext
             else
             {
                 //Authentication failed
-                _client.zbmgmlkk.zcagnrou("Incomplete credentials");
+                _client.ztnncsge.zdawctfg("Incomplete credentials");
                 // When the first call produces no token there is nothing to send, so this is
                 // reported as an error instead of returning null to Handshake, which would fail on
                 // bt.Length.
@@ -523,7 +524,7 @@ internal sealed class SchannelContext
         {
             if (psecdesc != IntPtr.Zero)
             {
-                _client.zbmgmlkk.zcagnrou("SecBufferList.FreeSecBufferDescPtr");
+                _client.ztnncsge.zdawctfg("SecBufferList.FreeSecBufferDescPtr");
                 EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref psecdesc);
                 psecdesc = IntPtr.Zero;
             }
@@ -732,7 +733,7 @@ internal sealed class SchannelContext
                 {
                     // Extra bytes are appended to any data already held, so unread leftovers from
                     // earlier calls are kept in order.
-                    this._extraData = zqrduved.zbokwune(this._extraData, extraData, 0, extraData.Length);
+                    this._extraData = zqrduved.ConcatRange(this._extraData, extraData, 0, extraData.Length);
                 }
 
                 return decryptedData;

@@ -1,0 +1,134 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using EASendMail;
+using Xunit;
+
+namespace Mail.Tests;
+
+public class TransportTests
+{
+    // A one-connection peer on 127.0.0.1: for each step it reads `read` bytes (-1: up to a blank
+    // line) and answers `reply`; it hands back everything the library sent, in order.
+    private static (int port, Task<byte[]> got) Peer(params (int read, byte[] reply)[] steps)
+        => PeerOn(0, steps);
+
+    private static (int port, Task<byte[]> got) PeerOn(int port, params (int read, byte[] reply)[] steps)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        int bound = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var task = Task.Run(() =>
+        {
+            var all = new MemoryStream();
+            try
+            {
+                using var sock = listener.AcceptSocket();
+                sock.ReceiveTimeout = 4000;
+                foreach (var (read, reply) in steps)
+                {
+                    var step = new List<byte>();
+                    var one = new byte[1];
+                    while (read < 0 ? !EndsWithBlankLine(step) : step.Count < read)
+                    {
+                        if (sock.Receive(one) == 0) break;
+                        step.Add(one[0]);
+                    }
+                    all.Write(step.ToArray());
+                    if (reply != null) sock.Send(reply);
+                }
+            }
+            catch (SocketException) { }
+            finally { listener.Stop(); }
+            return all.ToArray();
+        });
+        return (bound, task);
+    }
+
+    private static bool EndsWithBlankLine(List<byte> b)
+        => b.Count >= 4 && b[^4] == 13 && b[^3] == 10 && b[^2] == 13 && b[^1] == 10;
+
+    private static SmtpServer ViaProxy(int proxyPort, SocksProxyProtocol protocol, string user = "", string password = "")
+        => new SmtpServer("127.0.0.1")
+        {
+            Port = 25,
+            SocksProxyServer = "127.0.0.1",
+            SocksProxyPort = proxyPort,
+            SocksProxyUser = user,
+            SocksProxyPassword = password,
+            ProxyProtocol = protocol
+        };
+
+    [Fact]
+    public void Socks4_sends_connect_request_and_accepts_grant()
+    {
+        var (port, got) = Peer((11, new byte[] { 0, 0x5a, 0, 0, 0, 0, 0, 0 }));
+        using (SmtpConnector.ConnectServer(new SmtpClient(), ViaProxy(port, SocksProxyProtocol.Socks4, "ab"))) { }
+        Assert.Equal(new byte[] { 4, 1, 0, 25, 127, 0, 0, 1, (byte)'a', (byte)'b', 0 }, got.Result);
+    }
+
+    [Fact]
+    public void Socks5_negotiates_user_password_then_connects()
+    {
+        var (port, got) = Peer(
+            (4, new byte[] { 5, 2 }),
+            (6, new byte[] { 1, 0 }),
+            (10, new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, 0, 25 }));
+        using (SmtpConnector.ConnectServer(new SmtpClient(), ViaProxy(port, SocksProxyProtocol.Socks5, "u", "pw"))) { }
+        Assert.Equal(new byte[] {
+            5, 2, 0, 2,
+            1, 1, (byte)'u', 2, (byte)'p', (byte)'w',
+            5, 1, 0, 1, 127, 0, 0, 1, 0, 25 }, got.Result);
+    }
+
+    [Fact]
+    public void Socks5_refusal_throws_ProxyServerException_with_reply_code()
+    {
+        var (port, got) = Peer(
+            (3, new byte[] { 5, 0 }),
+            (10, new byte[] { 5, 5, 0, 1, 0, 0, 0, 0, 0, 0 }));
+        var ex = Assert.Throws<ProxyServerException>(
+            () => SmtpConnector.ConnectServer(new SmtpClient(), ViaProxy(port, SocksProxyProtocol.Socks5)));
+        Assert.Equal(5, ex.ErrorCode);
+    }
+
+    [Fact]
+    public void Http_connect_request_and_200_reply()
+    {
+        var (port, got) = Peer((-1, Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\n")));
+        using (SmtpConnector.ConnectServer(new SmtpClient(), ViaProxy(port, SocksProxyProtocol.Http))) { }
+        Assert.Equal("CONNECT 127.0.0.1:25 HTTP/1.0\r\nHost: 127.0.0.1:25\r\n\r\n", Encoding.ASCII.GetString(got.Result));
+    }
+
+    private static SmtpStream Direct(int port)
+    {
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket.Connect(IPAddress.Loopback, port);
+        return SmtpStream.Create(new SmtpClient(), socket, new SmtpServer("127.0.0.1") { Port = port });
+    }
+
+    [Fact]
+    public void Multi_line_reply_is_read_up_to_the_line_with_a_space()
+    {
+        var (port, _) = Peer((0, Encoding.ASCII.GetBytes("250-one\r\n250-two\r\n250 three\r\n220 next\r\n")));
+        using var stream = Direct(port);
+        string[] lines = stream.ReadResponse();
+        Assert.Equal(3, lines.Length);
+        Assert.StartsWith("250 three", lines[2]);
+    }
+
+    [Fact]
+    public void Data_is_dot_stuffed_and_terminated()
+    {
+        byte[] message = Encoding.ASCII.GetBytes("Subject: x\r\n\r\n.hidden\r\nend\n");
+        string expected = "Subject: x\r\n\r\n..hidden\r\nend\r\n\r\n.\r\n";
+        var (port, got) = Peer((expected.Length, null));
+        using (var stream = Direct(port))
+            stream.SendData(message, 0, message.Length, false);
+        Assert.Equal(expected, Encoding.ASCII.GetString(got.Result));
+    }
+}

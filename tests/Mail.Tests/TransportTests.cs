@@ -131,4 +131,67 @@ public class TransportTests
             stream.SendData(message, 0, message.Length, false);
         Assert.Equal(expected, Encoding.ASCII.GetString(got.Result));
     }
+
+    [Fact]
+    public void SslAuto_starts_tls_at_once_on_a_port_other_than_25_587_2525()
+    {
+        var (port, got) = Peer((1, null));
+        var server = new SmtpServer("127.0.0.1") { Port = port, ConnectType = SmtpConnectType.ConnectSSLAuto };
+        Assert.ThrowsAny<Exception>(() => new SmtpClient().Connect(server));
+        Assert.Equal(new byte[] { 0x16 }, got.Result); // first byte of a TLS handshake record
+    }
+
+    [Fact]
+    public void SslAuto_reads_the_plain_greeting_first_on_port_2525()
+    {
+        var (_, got) = PeerOn(2525, (0, Encoding.ASCII.GetBytes("554 no service\r\n")));
+        var server = new SmtpServer("127.0.0.1") { Port = 2525, ConnectType = SmtpConnectType.ConnectSSLAuto };
+        var ex = Assert.Throws<SmtpServerException>(() => new SmtpClient().Connect(server));
+        Assert.StartsWith("554", ex.ErrorCode);
+        Assert.Empty(got.Result);
+    }
+
+    // A TLS peer with a throw-away self-signed certificate; it greets with 554 over TLS.
+    private static (int port, Task done) TlsPeer()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
+        var cert = X509CertificateLoader.LoadPkcs12(
+            request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var task = Task.Run(() =>
+        {
+            try
+            {
+                using var client = listener.AcceptTcpClient();
+                using var tls = new SslStream(client.GetStream());
+                tls.AuthenticateAsServer(cert);
+                tls.Write(Encoding.ASCII.GetBytes("554 no service\r\n"));
+                tls.Flush();
+            }
+            catch (Exception) { }
+            finally { listener.Stop(); }
+        });
+        return (port, task);
+    }
+
+    [Fact]
+    public void OnValidateServerCertificate_decides_whether_a_self_signed_server_is_accepted()
+    {
+        var (port, done) = TlsPeer();
+        var server = new SmtpServer("127.0.0.1") { Port = port, ConnectType = SmtpConnectType.ConnectDirectSSL };
+        var client = new SmtpClient();
+        client.OnValidateServerCertificate += (sender, stream, certificate, chain, errors) => true;
+        // Accepted: the greeting is then read over TLS.
+        Assert.StartsWith("554", Assert.Throws<SmtpServerException>(() => client.Connect(server)).ErrorCode);
+        done.Wait(5000);
+
+        (port, done) = TlsPeer();
+        server.Port = port;
+        // No handler: the policy errors of a self-signed certificate refuse it.
+        Assert.Throws<AuthenticationException>(() => new SmtpClient().Connect(server));
+        done.Wait(5000);
+    }
 }

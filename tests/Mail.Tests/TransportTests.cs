@@ -194,4 +194,22 @@ public class TransportTests
         Assert.Throws<AuthenticationException>(() => new SmtpClient().Connect(server));
         done.Wait(5000);
     }
+
+    [Fact]
+    public void BindEndPoint_sets_the_local_end_of_an_IPv4_connection()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int localPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var accepted = listener.AcceptSocketAsync();
+        var client = new SmtpClient { BindEndPoint = new IPEndPoint(IPAddress.Loopback, localPort) };
+        var server = new SmtpServer("127.0.0.1") { Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+        using (SmtpConnector.ConnectServer(client, server))
+        using (var peer = accepted.Result)
+            Assert.Equal(localPort, ((IPEndPoint)peer.RemoteEndPoint).Port);
+        listener.Stop();
+    }
 }

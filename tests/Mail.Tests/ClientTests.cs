@@ -62,7 +62,7 @@ namespace Mail.Tests
         }
 
         [Fact]
-        public void SendRawMail_ConnectsReadsGreetingAndStopsAtHiddenHelloString()
+        public void SendMail_ConnectsReadsGreetingAndStopsAtHiddenHelloString()
         {
             using Peer peer = new Peer("220 localhost ESMTP test\r\n");
             string log = Path.GetTempFileName();
@@ -72,11 +72,13 @@ namespace Mail.Tests
             string reply = null;
             client.OnConnected += (object sender, ref bool cancel) => connected = true;
             client.OnReceiveResponse += (object sender, byte[] data, ref bool cancel) => reply = Encoding.UTF8.GetString(data);
+            // SmtpMail(string) runs the licence check; the test starts behind it.
+            SmtpMail mail = new SmtpMail { From = new MailAddress("from@example.com"), Subject = "t", TextBody = "body" };
+            mail.To.Add(new MailAddress("to@example.com"));
 
             // The EHLO command text is a hidden string: its table is not in the repo, so the
             // send stops there and the connection is closed.
-            Assert.ThrowsAny<Exception>(() => client.SendRawMail(peer.Server, Encoding.ASCII.GetBytes("Subject: t\r\n\r\nbody\r\n"),
-                new MailAddress("from@example.com"), Recipients("to@example.com")));
+            Assert.Throws<TypeInitializationException>(() => client.SendMail(peer.Server, mail));
 
             Assert.True(connected);
             Assert.Equal("220 localhost ESMTP test\r\n", reply);

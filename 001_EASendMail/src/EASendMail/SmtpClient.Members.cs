@@ -218,7 +218,7 @@ namespace EASendMail
 			}
 
 			MailAddress sender = (mail.ReturnPath.Address.Length == 0) ? mail.From : mail.ReturnPath;
-			SendSession(server, mail, mail.EncodedContent, sender, mail.Recipients, mail.DeliveryNotification);
+			SendSession(server, mail, null, sender, mail.Recipients, mail.DeliveryNotification);
 		}
 
 		/// <summary>
@@ -327,7 +327,8 @@ namespace EASendMail
 
 		/// <summary>
 		/// One SMTP delivery: opens and negotiates a session unless one is open, sends the envelope
-		/// and the data, then quits. Any failure closes the connection.
+		/// and the data (mail.EncodedContent when data is null), then quits. Any failure closes the
+		/// connection.
 		/// </summary>
 		private void SendSession(SmtpServer server, SmtpMail mail, byte[] data, MailAddress sender, AddressCollection recipients, DeliveryNotificationOptions notification)
 		{
@@ -355,6 +356,9 @@ namespace EASendMail
 				else
 					SendEnvelope(sender, recipients, notification);
 
+				// The message is encoded only once the server has accepted the envelope.
+				if (data == null)
+					data = mail.EncodedContent;
 				zblcvitk.SendData(data, 0, data.Length, true);
 				ReadPositiveResponse();
 			}

@@ -175,6 +175,17 @@ namespace Mail.Tests
         }
 
         [Fact]
+        public void NotifyParameterIsEmptyWithoutSuccessFailureOrDelayFlags()
+        {
+            // The NOTIFY pieces themselves are hidden strings; only the empty cases run here.
+            System.Reflection.MethodInfo notify = typeof(SmtpClient).GetMethod("ReturnNotifyParam",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+            Assert.Equal("", notify.Invoke(null, new object[] { DeliveryNotificationOptions.None }));
+            Assert.Equal("", notify.Invoke(null, new object[] { (DeliveryNotificationOptions)1 }));
+        }
+
+        [Fact]
         public void SendingDataStreamNeverReportsMoreThanTheTotal()
         {
             SmtpClient client = new SmtpClient();

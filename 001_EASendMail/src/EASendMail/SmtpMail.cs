@@ -143,7 +143,7 @@ namespace EASendMail
 		/// <summary>The whole message: header fields, a blank line, then the MIME body.</summary>
 		public override byte[] EncodedContent
 		{
-			get { return Compose(true); }
+			get { return new DkimSigner(_dkimSignerConfig).Sign(Compose(true)); }
 		}
 
 		/// <summary>The message without its attachments (their parts are left out).</summary>

@@ -635,7 +635,7 @@ class DkimSigner
 
         // ReadField reads one header at the current position, and h_len is its full length
         // including folded lines.
-        while (MimeHeaderReader.ReadField(
+        while (EASendMail.MailHelper.GetHeader(
                 headers.Clone(),
                 ref field,
                 ref field_part,

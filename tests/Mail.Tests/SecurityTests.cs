@@ -29,7 +29,9 @@ namespace Mail.Tests
         [Fact]
         public void SmimeSign_EnvelopedSignature_VerifiesWithSignedCms()
         {
-            var signer = new SmimeSigner { Certificate = Cert, SignatureHashAlgorithm = SignatureHashAlgorithmType.SHA256 };
+            // the signer's certificate comes from where the code keeps it: MailAddress.Certificate2
+            var from = new MailAddress("joe@example.com") { Certificate2 = Cert };
+            var signer = new SmimeSigner { Certificate = from.Certificate2, SignatureHashAlgorithm = SignatureHashAlgorithmType.SHA256 };
             byte[] p7 = SmimeCms.SmimeSign(signer, Mime, false);
 
             var cms = new SignedCms();
@@ -43,7 +45,7 @@ namespace Mail.Tests
         }
 
         [Fact]
-        public void SmimeSign_Detached_VerifiesOnlyWithTheContent()
+        public void SmimeSign_DetachedWithoutSigningTime_VerifiesOnlyWithTheContent()
         {
             var signer = new SmimeSigner { Certificate = Cert, IncludeSigningTime = false };
             byte[] p7 = SmimeCms.SmimeSign(signer, Mime, true);
@@ -51,6 +53,8 @@ namespace Mail.Tests
             var cms = new SignedCms(new ContentInfo(Mime), true);
             cms.Decode(p7);
             cms.CheckSignature(true);
+            Assert.Empty(cms.SignerInfos[0].SignedAttributes.Cast<CryptographicAttributeObject>()
+                .Where(a => a.Oid.Value == "1.2.840.113549.1.9.5"));
 
             var other = new SignedCms(new ContentInfo(Encoding.ASCII.GetBytes("changed")), true);
             other.Decode(p7);
@@ -60,7 +64,8 @@ namespace Mail.Tests
         [Fact]
         public void SmimeEncrypt_Aes256_DecryptsWithEnvelopedCms()
         {
-            byte[] p7 = SmimeCms.SmimeEncrypt(new[] { Cert }, Mime, EncryptionAlgorithmType.ENCRYPTION_ALGORITHM_AES256, OaepHashAlgorithmType.SHA1);
+            var to = new MailAddress("ann@example.org") { Certificate2 = Cert };
+            byte[] p7 = SmimeCms.SmimeEncrypt(new[] { to.Certificate2 }, Mime, EncryptionAlgorithmType.ENCRYPTION_ALGORITHM_AES256, OaepHashAlgorithmType.SHA1);
 
             var env = new EnvelopedCms();
             env.Decode(p7);

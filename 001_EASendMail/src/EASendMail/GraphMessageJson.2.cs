@@ -127,7 +127,7 @@ namespace EASendMail
 
             // The content type comes from the file name's extension, not from the part's own
             // header.
-            stringBuilder.Append(BuildProperty("contentType", ContentTypeHelper.GetContentType(part.Name)));
+            stringBuilder.Append(BuildProperty("contentType", MimeTypeMap.GetMimeType(part.Name)));
             stringBuilder.Append(",");
             stringBuilder.Append(BuildProperty("isInline", IsInlineImage(part.ContentID, part.Name) ? "true" : "false"));
             return stringBuilder.ToString();

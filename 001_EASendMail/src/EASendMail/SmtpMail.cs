@@ -18,9 +18,9 @@ namespace EASendMail
 		private MailAddress _sender = new MailAddress("");
 		private MailAddress _replyTo = new MailAddress("");
 		private MailAddress _returnPath = new MailAddress("");
-		private AddressCollection _to = new AddressCollection();
-		private AddressCollection _cc = new AddressCollection();
-		private AddressCollection _bcc = new AddressCollection();
+		private readonly AddressCollection _to = new AddressCollection();
+		private readonly AddressCollection _cc = new AddressCollection();
+		private readonly AddressCollection _bcc = new AddressCollection();
 		private string _subject = "";
 		private string _textBody = "";
 		private string _htmlBody = "";
@@ -29,16 +29,16 @@ namespace EASendMail
 		private bool _ignoreDeliveryNotificationError;
 
 		/// <summary>
-		/// A new message. The licence code goes to the licence check: a full licence code that
-		/// passes its format check is accepted, any other code is validated and refused by an
-		/// exception when it is not valid.
+		/// A new message. The licence code goes to the licence check (MailHelper): a code that
+		/// passes CheckLicense is accepted, any other goes to RegisterLicense, which throws when
+		/// the code is not valid.
 		/// </summary>
 		public SmtpMail(string licenseCode)
 			: this()
 		{
-			if (!LicenseValidator.IsLicenseCode(licenseCode))
+			if (!MailHelper.CheckLicense(licenseCode, typeof(SmtpMail).FullName, true))
 			{
-				new LicenseValidator().CheckValid(licenseCode);
+				MailHelper.RegisterLicense(licenseCode, typeof(SmtpMail));
 			}
 		}
 
@@ -74,19 +74,16 @@ namespace EASendMail
 		public AddressCollection To
 		{
 			get { return _to; }
-			set { _to = value ?? new AddressCollection(); }
 		}
 
 		public AddressCollection Cc
 		{
 			get { return _cc; }
-			set { _cc = value ?? new AddressCollection(); }
 		}
 
 		public AddressCollection Bcc
 		{
 			get { return _bcc; }
-			set { _bcc = value ?? new AddressCollection(); }
 		}
 
 		/// <summary>All recipients: To, then Cc, then Bcc.</summary>
@@ -143,7 +140,7 @@ namespace EASendMail
 		/// <summary>The whole message: header fields, a blank line, then the MIME body.</summary>
 		public override byte[] EncodedContent
 		{
-			get { return Compose(true); }
+			get { return new DkimSigner(_dkimSignerConfig).Sign(Compose(true)); }
 		}
 
 		/// <summary>The message without its attachments (their parts are left out).</summary>

@@ -69,5 +69,31 @@ namespace Mail.Tests
                 .TrimEnd('=').Replace('+', '-').Replace('/', '_');
             Assert.Equal(expected, OAuthCodeChallenge.GenerateCodeChallenge(verifier));
         }
+
+        [Fact]
+        public void JsonParserReadsTokenResponseFields()
+        {
+            string json = "{ \"access_token\": \"a\\/b\", \"expires_in\": 3599, \"ok\": true, \"user\": { \"name\": \"tim\" }, \"scope\": [\"x\", \"y\"] }";
+            Assert.Equal("a/b", SimpleJsonParser.GetJsonString(json, "access_token"));
+            Assert.Equal(3599, SimpleJsonParser.GetJsonInt(json, "expires_in"));
+            Assert.True(SimpleJsonParser.GetJsonBool(json, "ok"));
+            Assert.Equal("tim", SimpleJsonParser.GetJsonString(json, "user.name"));
+            Assert.Equal(2, SimpleJsonParser.ParseArray(SimpleJsonParser.GetJsonValue(json, "scope")).Length);
+            Assert.Equal("", SimpleJsonParser.GetJsonString(json, "missing"));
+        }
+
+        [Fact]
+        public void ClientAssertionIsSignedWithTheRsaKey()
+        {
+            using RSA rsa = RSA.Create(2048);
+            string jwt = SimpleJsonParser.CreateAzureClientAssertion(rsa.ExportPkcs8PrivateKeyPem(), "thumb", "client-1", "tenant-1");
+            string[] parts = jwt.Split('.');
+            Assert.Equal(3, parts.Length);
+            string payload = SimpleJsonParser.DecodeJwtPlayload(jwt);
+            Assert.Equal("client-1", SimpleJsonParser.GetJsonString(payload, "iss"));
+            Assert.EndsWith("/tenant-1/oauth2/v2.0/token", SimpleJsonParser.GetJsonString(payload, "aud"));
+            byte[] signed = Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]);
+            Assert.True(rsa.VerifyData(signed, SimpleJsonParser.JwtBase64UrlDecode(parts[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
     }
 }

@@ -211,9 +211,7 @@ namespace EASendMail
 		{
 			if (server != null && server.Protocol != ServerProtocol.SMTP)
 			{
-#if HTTP_JOINED // TEMPORARY: on until the http part lands HttpMailClient (cyclic dependency)
 				HttpMailClient.Create(this, server, mail).Send();
-#endif
 				return;
 			}
 
@@ -236,9 +234,7 @@ namespace EASendMail
 		{
 			if (server != null && server.Protocol != ServerProtocol.SMTP)
 			{
-#if HTTP_JOINED // TEMPORARY: on until the http part lands HttpMailClient (cyclic dependency)
 				HttpMailClient.CreateFromRawContent(this, server, mailData).Send();
-#endif
 				return;
 			}
 
@@ -259,9 +255,7 @@ namespace EASendMail
 		/// </summary>
 		public void SaveAsDraft(SmtpServer server, SmtpMail mail)
 		{
-#if HTTP_JOINED // TEMPORARY: on until the http part lands HttpMailClient (cyclic dependency)
 			HttpMailClient.Create(this, server, mail).SaveAsDraft();
-#endif
 		}
 
 		/// <summary>

@@ -119,9 +119,11 @@ namespace Mail.Tests
         {
             const string reply = "<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:m=\"http://schemas.microsoft.com/exchange/services/2006/messages\"><s:Body><m:CreateItemResponse><m:ResponseMessages><m:CreateItemResponseMessage><m:MessageText>Mailbox is full</m:MessageText><m:ResponseCode>ErrorQuotaExceeded</m:ResponseCode></m:CreateItemResponseMessage></m:ResponseMessages></m:CreateItemResponse></s:Body></s:Envelope>";
             using var http = new Listener(_ => (200, reply));
-            var server = new SmtpServer(http.Url + "/ews/exchange.asmx") { Protocol = ServerProtocol.ExchangeEWS, User = "u", Password = "p" };
+            // A bare host gets the code's EWS path.
+            var server = new SmtpServer("127.0.0.1:" + http.Port) { Protocol = ServerProtocol.ExchangeEWS, User = "u", Password = "p" };
 
             var ex = Assert.Throws<SmtpServerException>(() => SendRaw(Client(), server, Raw));
+            Assert.Equal("/ews/exchange.asmx", Assert.Single(http.Requests).Path);
             Assert.Equal("ErrorQuotaExceeded", ex.ErrorCode);
             Assert.Equal("Mailbox is full", ex.Message);
         }
@@ -158,7 +160,8 @@ namespace Mail.Tests
         {
             // The drafts-folder SEARCH fails, so the code falls back to <mailbox>/Drafts.
             using var http = new Listener(r => r.Method == "SEARCH" ? (404, "") : (201, ""));
-            var server = new SmtpServer(http.Url + "/exchange/") { Protocol = ServerProtocol.ExchangeWebDav, User = "DOM\\jane", Password = "p" };
+            // A bare host gets the code's /exchange/ path and, with ConnectNormal, http; Alias names the mailbox.
+            var server = new SmtpServer("127.0.0.1:" + http.Port) { Protocol = ServerProtocol.ExchangeWebDav, User = "u", Alias = "DOM\\jane", Password = "p" };
             var mail = NewMail();
             Client().SendMail(server, mail);
 

@@ -276,10 +276,8 @@ namespace EASendMail
 			if( maxThreads <= 0 )
 				maxThreads = 1;
 
-#if QUEUE_JOINED // TEMPORARY: on until the queue part lands zhdrvvqc/zhdrvvpz (cyclic dependency)
             zhdrvvpz zThreadGroup = new zhdrvvpz(this, maxThreads, servers, mails);
             zThreadGroup.zupiudiy();
-#endif
 		}
 
         /// <summary>
@@ -448,9 +446,7 @@ namespace EASendMail
 		/// <param name="mail">mail object</param>
         public void SendMailToQueueEx(string instance, SmtpServer server, SmtpMail mail)
 		{
-#if QUEUE_JOINED // TEMPORARY: on until the queue part lands zhdrvvqc/zhdrvvpz (cyclic dependency)
 			zhdrvvqc.zxygtamr(this, server, mail, instance);
-#endif
 		}
 
 		/// <summary>
@@ -461,9 +457,7 @@ namespace EASendMail
 		/// <param name="mail">mail object</param>
         public void SendMailToQueue(SmtpServer server, SmtpMail mail)
 		{
-#if QUEUE_JOINED // TEMPORARY: on until the queue part lands zhdrvvqc/zhdrvvpz (cyclic dependency)
 			zhdrvvqc.zxygtamr(this, server, mail, "");
-#endif
 		}
 
 		/// <summary>
@@ -473,9 +467,7 @@ namespace EASendMail
 		/// <param name="instance">Queue Instance name</param>
         public void CancelMailInQueue(string messageId, string instance)
 		{
-#if QUEUE_JOINED // TEMPORARY: on until the queue part lands zhdrvvqc/zhdrvvpz (cyclic dependency)
 			zhdrvvqc.zxygtams(messageId, instance);
-#endif
 		}
 
         /// <summary>
@@ -486,9 +478,7 @@ namespace EASendMail
         /// <param name="password">the password to access the service</param>
         public void PostToRemoteQueue(SmtpServer server, SmtpMail mail, string instance, string url, string user, string password)
         {
-#if QUEUE_JOINED // TEMPORARY: on until the queue part lands zhdrvvqc/zhdrvvpz (cyclic dependency)
             zhdrvvqc.zxygtamo(this, server, mail, instance, url, user, password);
-#endif
         }
 
 		private void ValidateServer(SmtpServer server,bool smtpOnly)

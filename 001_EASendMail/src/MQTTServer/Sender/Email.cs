@@ -1,6 +1,5 @@
 using EASendMail;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Newtonsoft.Json.Linq;
 using System.Text;
@@ -13,7 +12,7 @@ namespace MQTTServer.Sender
     /// </summary>
     public class Email
     {
-        private MqttFactory _factory;
+        private MqttClientFactory _factory;
         private IMqttClient _mqttClient;
         private List<string> _topic;
 
@@ -22,7 +21,7 @@ namespace MQTTServer.Sender
         /// </summary>
         public Email()
         {
-            _factory = new MqttFactory();
+            _factory = new MqttClientFactory();
             _mqttClient = _factory.CreateMqttClient();
             _topic = new List<string>();
         }
@@ -89,12 +88,13 @@ namespace MQTTServer.Sender
 
         private async Task Send(string topic, string payloadRecibido)
         {
-            SmtpServer oServer = new SmtpServer("smtp.gmail.com");
+            // SMTP_SERVER and SMTP_PORT point a run at another server (e.g. a local sink); the named host stays the default.
+            SmtpServer oServer = new SmtpServer(Environment.GetEnvironmentVariable("SMTP_SERVER") ?? "smtp.gmail.com");
 
             // User and password for ESMTP authentication
             oServer.User = "remitente@correo.example";
             oServer.Password = "<SMTP_PASSWORD>";
-            oServer.Port = 587;
+            oServer.Port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587");
             oServer.ConnectType = SmtpConnectType.ConnectSSLAuto;
 
             string destinatario = "destinatario@correo.example";

@@ -1,7 +1,5 @@
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
-using MQTTnet.Server;
 using Newtonsoft.Json.Linq;
 
 namespace MQTTServer.Sender

@@ -71,5 +71,28 @@ namespace Mail.Tests
             Assert.Equal(65001, CharsetCodePageMap.GetCodePage("no-such-charset"));
             Assert.Equal("UTF-8", CharsetCodePageMap.GetCharsetName(1));
         }
+
+        [Fact]
+        public void HeaderParserKeepsFoldedAndEncodedValuesAndStopsAtTheBlankLine()
+        {
+            string raw = "Subject: =?utf-8?B?R3LDvMOfZQ==?=\r\n"
+                + "To: a@b.example,\r\n\tc@d.example\r\n"
+                + "no colon here\r\n"
+                + "X-Empty:\r\n"
+                + "\r\n"
+                + "Body: not a header\r\n";
+            byte[] data = Encoding.ASCII.GetBytes(raw);
+
+            EASendMail.HeaderCollection headers = zhdrvvpt.zlneqwth(data, 0, data.Length);
+
+            Assert.Equal(3, headers.Count);
+            Assert.Equal("a@b.example,\r\n\tc@d.example", headers.GetValueOfKey("to"));
+            Assert.Equal("", headers.GetValueOfKey("X-Empty"));
+            Assert.Equal("", headers.GetValueOfKey("Body"));
+            string subject = headers.GetValueOfKey("Subject");
+            Assert.Equal("=?utf-8?B?R3LDvMOfZQ==?=", subject);
+            byte[] payload = Encoding.ASCII.GetBytes(subject.Substring(10, subject.Length - 12));
+            Assert.Equal("Grüße", Encoding.UTF8.GetString(zhdrvvpi.zkevskbm(payload, 0, payload.Length)));
+        }
     }
 }

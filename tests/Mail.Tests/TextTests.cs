@@ -94,5 +94,13 @@ namespace Mail.Tests
             byte[] payload = Encoding.ASCII.GetBytes(subject.Substring(10, subject.Length - 12));
             Assert.Equal("Grüße", Encoding.UTF8.GetString(zhdrvvpi.zkevskbm(payload, 0, payload.Length)));
         }
+
+        [Fact]
+        public void Sha1HashPadsALongTailIntoTwoFinalBlocks()
+        {
+            // 60 bytes leave no room for the length in the last block, so padding runs into a second one.
+            byte[] data = Encoding.ASCII.GetBytes(new string('a', 60));
+            Assert.Equal(System.Security.Cryptography.SHA1.HashData(data), Sha1Hash.ComputeHash(data));
+        }
     }
 }

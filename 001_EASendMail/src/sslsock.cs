@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using EASendMail;
 
+#if LEFT_OUT // repeat of the mail utility class: the copy built is EASendMail/MailHelper.cs (core)
 internal sealed class MailUtility 
 {
     /// <summary>
@@ -678,6 +679,7 @@ internal sealed class MailUtility
 	{
 	}
 }
+#endif
 
 // converts internationalized mail addresses and domain names (punycode)
 internal sealed class IdnConvert

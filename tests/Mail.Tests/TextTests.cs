@@ -102,5 +102,12 @@ namespace Mail.Tests
             byte[] data = Encoding.ASCII.GetBytes(new string('a', 60));
             Assert.Equal(System.Security.Cryptography.SHA1.HashData(data), Sha1Hash.ComputeHash(data));
         }
+
+        [Fact]
+        public void IdnConvertPunycodesEachPartAndKeepsAsciiParts()
+        {
+            Assert.Equal("Joe@xn--bcher-kva.example", IdnConvert.ToAscii("Joe@b\u00fccher.example"));
+            Assert.Equal("joe@b\u00fccher.example", IdnConvert.ToUnicode("joe@xn--bcher-kva.example"));
+        }
     }
 }

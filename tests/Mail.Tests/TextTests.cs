@@ -109,5 +109,16 @@ namespace Mail.Tests
             Assert.Equal("Joe@xn--bcher-kva.example", IdnConvert.ToAscii("Joe@b\u00fccher.example"));
             Assert.Equal("joe@b\u00fccher.example", IdnConvert.ToUnicode("joe@xn--bcher-kva.example"));
         }
+
+        [Fact]
+        public void DkimSettingsTextSkipsTheByteOrderMarkAndReadsKeysBySuffix()
+        {
+            string text = "\ufeffdk_d2: example.com\r\ndk_s2: sel\r\ndk_s: other\r\nSignPart2: 5\r\nSignLength2: many\r\n\r\n";
+            EASendMail.DKSign sign = EASendMail.DKSign.Parse(text, "2");
+            Assert.Equal("sel", sign.Selector);
+            Assert.Equal("example.com", sign.DomainName);
+            Assert.True(sign.SignPart);
+            Assert.Equal(0, sign.SignLength);
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace EASendMail {
         /// </summary>
         public static DKSign Parse(string text, string suffix) {
             DKSign sign = new DKSign();
-            ByteBuffer buffer = (ByteBuffer)text;
+            BytePointer buffer = (BytePointer)text;
             string selector = "";
             string domainName = "";
             string signedHeader = "";
@@ -35,37 +35,37 @@ namespace EASendMail {
             int length = 0;
 
             // skip a UTF-8 byte order mark
-            if (buffer.Length > 3 && buffer.GetByte(0) == 239 && buffer.GetByte(1) == 187 && buffer.GetByte(2) == 191) {
+            if (buffer.Length > 3 && buffer.PeekAt(0) == 239 && buffer.PeekAt(1) == 187 && buffer.PeekAt(2) == 191) {
                 buffer += 3;
             }
 
-            ConfigReader.ReadValue(buffer, string.Format("dk_s{0}", suffix), ref selector, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("dk_s{0}", suffix), ref selector, ref position, ref length);
             sign.Selector = selector;
 
-            ConfigReader.ReadValue(buffer, string.Format("dk_d{0}", suffix), ref domainName, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("dk_d{0}", suffix), ref domainName, ref position, ref length);
             sign.DomainName = domainName;
 
-            ConfigReader.ReadValue(buffer, string.Format("PFXPath{0}", suffix), ref pfxPath, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("PFXPath{0}", suffix), ref pfxPath, ref position, ref length);
             sign.PfxPath = pfxPath;
 
-            ConfigReader.ReadValue(buffer, string.Format("PFXPassword{0}", suffix), ref pfxPassword, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("PFXPassword{0}", suffix), ref pfxPassword, ref position, ref length);
             sign.PfxPassword = pfxPassword;
 
-            ConfigReader.ReadValue(buffer, string.Format("CertStore{0}", suffix), ref certStore, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("CertStore{0}", suffix), ref certStore, ref position, ref length);
             sign.CertStore = certStore;
 
-            ConfigReader.ReadValue(buffer, string.Format("CertStoreName{0}", suffix), ref certStoreName, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("CertStoreName{0}", suffix), ref certStoreName, ref position, ref length);
             sign.CertStoreName = certStoreName;
 
-            ConfigReader.ReadValue(buffer, string.Format("CertSubjectName{0}", suffix), ref certSubjectName, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("CertSubjectName{0}", suffix), ref certSubjectName, ref position, ref length);
             sign.CertSubjectName = certSubjectName;
 
             // method starts as "nofws", so a text without this key still yields that method rather
             // than an empty one.
-            ConfigReader.ReadValue(buffer, string.Format("method{0}", suffix), ref method, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("method{0}", suffix), ref method, ref position, ref length);
             sign.Method = method;
 
-            ConfigReader.ReadValue(buffer, string.Format("SignPart{0}", suffix), ref signPart, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("SignPart{0}", suffix), ref signPart, ref position, ref length);
             sign.SignPart = false;
             // Any value that is missing, empty or not an integer turns partial signing off; only a
             // positive integer turns it on, e.g. "1" gives true, "0" or "-3" false.
@@ -75,11 +75,11 @@ namespace EASendMail {
                 sign.SignPart = false;
             }
 
-            ConfigReader.ReadValue(buffer, string.Format("SignedHeader{0}", suffix), ref signedHeader, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("SignedHeader{0}", suffix), ref signedHeader, ref position, ref length);
             sign.SignedHeader = signedHeader;
 
             string signLength = "";
-            ConfigReader.ReadValue(buffer, string.Format("SignLength{0}", suffix), ref signLength, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("SignLength{0}", suffix), ref signLength, ref position, ref length);
             sign.SignLength = 0;
             // An unparsable or missing length falls back to 0; negative numbers are kept as given.
             try {
@@ -91,7 +91,7 @@ namespace EASendMail {
             // Read last, but lookup is by key name, so the order of entries in the text should not
             // matter.
             string rsaType = "";
-            ConfigReader.ReadValue(buffer, string.Format("RSAType{0}", suffix), ref rsaType, ref position, ref length);
+            MailHelper.FindHeader(buffer, string.Format("RSAType{0}", suffix), ref rsaType, ref position, ref length);
             sign.RsaType = rsaType;
 
             return sign;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-#if LEFT_OUT // repeat of SspiNative: the copy built is SspiNative.8.cs
+#if LEFT_OUT // repeat of SspiNative: the copy built is EASendMail/SspiNative.cs
 internal class SspiNative
 {
   /// <summary>

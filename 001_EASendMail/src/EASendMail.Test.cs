@@ -30,6 +30,7 @@ class OpaqueValueTable
 		return -1; 
 	}
 }
+#if LEFT_OUT // repeat of the EWS CreateItem request builder: the copy built is EwsCreateItemXml.cs (http)
 class SendItemRequestBuilder
 {
 	/// <summary>
@@ -127,3 +128,4 @@ class SendItemRequestBuilder
 	}
 		
 }
+#endif

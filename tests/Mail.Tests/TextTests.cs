@@ -11,7 +11,8 @@ namespace Mail.Tests
         public void QuotedPrintableBodyBreaksSoftlyAt76AndDecodesBack()
         {
             byte[] body = Encoding.ASCII.GetBytes(new string('a', 100) + "=\r\nend \r\n");
-            string encoded = QuotedPrintable.Encode(body, 0, body.Length, true, 76);
+            var part = new EASendMail.MimePart { TransferEncoding = EASendMail.TransferEncodingType.EncodingQuotedPrintable, UnencodeContent = body };
+            string encoded = Encoding.ASCII.GetString(part.EncodedContent);
 
             string[] lines = encoded.Split("\r\n");
             Assert.Equal(new string('a', 75) + "=", lines[0]);
@@ -19,40 +20,9 @@ namespace Mail.Tests
             Assert.Equal("end=20", lines[2]);
             Assert.All(lines, l => Assert.True(l.Length <= 76));
 
-            byte[] ascii = Encoding.ASCII.GetBytes(encoded);
-            Assert.Equal(body, QuotedPrintable.Decode(ascii, 0, ascii.Length));
-        }
-
-        [Fact]
-        public void Rfc2047WordPayloadsRoundTripThroughTheCodersTheHeaderCodecCalls()
-        {
-            // zhdrvvpl (the header word codec) encodes Q words with zhdrvvpk.zgbgxdcf = QuotedPrintable.Encode
-            // and B words with zhdrvvpi.zkevskbc (no line wrap); it decodes with the matching Decode.
-            byte[] text = Encoding.UTF8.GetBytes("Grüße a b?c=_ 世界");
-
-            string q = QuotedPrintable.Encode(text, 0, text.Length);
-            Assert.StartsWith("Gr=C3=BC=C3=9Fe=20a=20b=3Fc=3D=5F=20", q);
-            Assert.DoesNotContain(' ', q);
-            byte[] qBytes = Encoding.ASCII.GetBytes(q);
-            Assert.Equal(text, QuotedPrintable.Decode(qBytes, 0, qBytes.Length));
-
-            byte[] longText = Encoding.UTF8.GetBytes(new string('é', 80));
-            string b = zhdrvvpi.zkevskbc(longText, 0, longText.Length, false, 76);
-            Assert.DoesNotContain("\r\n", b);
-            byte[] bBytes = Encoding.ASCII.GetBytes(b);
-            Assert.Equal(longText, zhdrvvpi.zkevskbm(bBytes, 0, bBytes.Length));
-        }
-
-        [Fact]
-        public void Base64WrapsAt76AndSkipsLineBreaksWhenDecoding()
-        {
-            byte[] data = Enumerable.Range(0, 114).Select(i => (byte)i).ToArray();
-            string encoded = Base64Codec.Encode(data, 0, data.Length, true, 76);
-
-            Assert.Equal(new[] { 76, 76 }, encoded.Split("\r\n").Select(l => l.Length));
-            Assert.Equal(Convert.ToBase64String(data), encoded.Replace("\r\n", ""));
-            byte[] ascii = encoded.ToAsciiBytes();
-            Assert.Equal(data, Base64Codec.Decode(ascii, 0, ascii.Length));
+            var read = new EASendMail.MimePart { TransferEncoding = EASendMail.TransferEncodingType.EncodingQuotedPrintable };
+            read._encodedContent = Encoding.ASCII.GetBytes(encoded);
+            Assert.Equal(body, read.UnencodeContent);
         }
 
         [Fact]

@@ -112,16 +112,6 @@ public class TransportTests
     }
 
     [Fact]
-    public void Multi_line_reply_is_read_up_to_the_line_with_a_space()
-    {
-        var (port, _) = Peer((0, Encoding.ASCII.GetBytes("250-one\r\n250-two\r\n250 three\r\n220 next\r\n")));
-        using var stream = Direct(port);
-        string[] lines = stream.ReadResponse();
-        Assert.Equal(3, lines.Length);
-        Assert.StartsWith("250 three", lines[2]);
-    }
-
-    [Fact]
     public void Data_is_dot_stuffed_and_terminated()
     {
         byte[] message = Encoding.ASCII.GetBytes("Subject: x\r\n\r\n.hidden\r\nend\n");

@@ -20,7 +20,6 @@ namespace EASendMail
 		public new MailAddress this[int index]
 		{
 			get { return (MailAddress)base[index]; }
-			set { base[index] = value; }
 		}
 
 		/// <summary>

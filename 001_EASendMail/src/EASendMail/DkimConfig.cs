@@ -15,27 +15,27 @@ namespace EASendMail
 		public string Domain
 		{
 			get { return _domain; }
-			set { _domain = (value == null) ? "" : value.Trim(); }
+			set { _domain = value; }
 		}
 
 		public string Selector
 		{
 			get { return _selector; }
-			set { _selector = (value == null) ? "" : value.Trim(); }
+			set { _selector = value; }
 		}
 
 		/// <summary>The RSA private key (PEM or base64).</summary>
 		public string PrivateKey
 		{
 			get { return _privateKey; }
-			set { _privateKey = (value == null) ? "" : value; }
+			set { _privateKey = value; }
 		}
 
 		/// <summary>Header names to sign, separated by ':'.</summary>
 		public string HeadersToSign
 		{
 			get { return _headersToSign; }
-			set { _headersToSign = (value == null) ? "" : value; }
+			set { _headersToSign = value; }
 		}
 
 		public DkimCanonMethod CanonAlgorithm { get; set; } = DkimCanonMethod.Simple;

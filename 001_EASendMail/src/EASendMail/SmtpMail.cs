@@ -49,26 +49,26 @@ namespace EASendMail
 		public MailAddress From
 		{
 			get { return _from; }
-			set { _from = value ?? new MailAddress(""); }
+			set { _from = value; }
 		}
 
 		public MailAddress Sender
 		{
 			get { return _sender; }
-			set { _sender = value ?? new MailAddress(""); }
+			set { _sender = value; }
 		}
 
 		public MailAddress ReplyTo
 		{
 			get { return _replyTo; }
-			set { _replyTo = value ?? new MailAddress(""); }
+			set { _replyTo = value; }
 		}
 
 		/// <summary>Address that bounces go to (MAIL FROM); empty means From.</summary>
 		public MailAddress ReturnPath
 		{
 			get { return _returnPath; }
-			set { _returnPath = value ?? new MailAddress(""); }
+			set { _returnPath = value; }
 		}
 
 		public AddressCollection To
@@ -102,19 +102,19 @@ namespace EASendMail
 		public string Subject
 		{
 			get { return _subject; }
-			set { _subject = value ?? ""; }
+			set { _subject = value; }
 		}
 
 		public string TextBody
 		{
 			get { return _textBody; }
-			set { _textBody = value ?? ""; }
+			set { _textBody = value; }
 		}
 
 		public string HtmlBody
 		{
 			get { return _htmlBody; }
-			set { _htmlBody = value ?? ""; }
+			set { _htmlBody = value; }
 		}
 
 		/// <summary>DKIM signature settings; null means the message is not signed.</summary>

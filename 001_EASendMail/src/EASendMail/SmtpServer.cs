@@ -43,11 +43,11 @@ namespace EASendMail
 			return new SmtpServer(server);
 		}
 
-		/// <summary>Host, or the URL for the HTTP protocols. Null becomes "".</summary>
+		/// <summary>Host, or the URL for the HTTP protocols.</summary>
 		public string Server
 		{
 			get { return _server; }
-			set { _server = (value == null) ? "" : value.Trim(); }
+			set { _server = value; }
 		}
 
 		public int Port
@@ -59,14 +59,14 @@ namespace EASendMail
 		public string User
 		{
 			get { return _user; }
-			set { _user = (value == null) ? "" : value; }
+			set { _user = value; }
 		}
 
 		/// <summary>Password, or the access token for XOAUTH2.</summary>
 		public string Password
 		{
 			get { return _password; }
-			set { _password = (value == null) ? "" : value; }
+			set { _password = value; }
 		}
 
 		public SmtpAuthType AuthType
@@ -111,14 +111,14 @@ namespace EASendMail
 		public string HeloDomain
 		{
 			get { return _heloDomain; }
-			set { _heloDomain = (value == null) ? "" : value.Trim(); }
+			set { _heloDomain = value; }
 		}
 
 		/// <summary>Address for MAIL FROM in place of the message's sender, when not empty.</summary>
 		public string MailFrom
 		{
 			get { return _mailFrom; }
-			set { _mailFrom = (value == null) ? "" : value.Trim(); }
+			set { _mailFrom = value; }
 		}
 
 		public DeliveryNotificationOptions DeliveryNotification
@@ -137,7 +137,7 @@ namespace EASendMail
 		public string SocksProxyServer
 		{
 			get { return _socksProxyServer; }
-			set { _socksProxyServer = (value == null) ? "" : value.Trim(); }
+			set { _socksProxyServer = value; }
 		}
 
 		public int SocksProxyPort
@@ -149,13 +149,13 @@ namespace EASendMail
 		public string SocksProxyUser
 		{
 			get { return _socksProxyUser; }
-			set { _socksProxyUser = (value == null) ? "" : value; }
+			set { _socksProxyUser = value; }
 		}
 
 		public string SocksProxyPassword
 		{
 			get { return _socksProxyPassword; }
-			set { _socksProxyPassword = (value == null) ? "" : value; }
+			set { _socksProxyPassword = value; }
 		}
 
 		public SocksProxyProtocol ProxyProtocol
@@ -168,21 +168,21 @@ namespace EASendMail
 		public string Alias
 		{
 			get { return _alias; }
-			set { _alias = (value == null) ? "" : value.Trim(); }
+			set { _alias = value; }
 		}
 
 		/// <summary>Drafts folder.</summary>
 		public string Drafts
 		{
 			get { return _drafts; }
-			set { _drafts = (value == null) ? "" : value.Trim(); }
+			set { _drafts = value; }
 		}
 
 		/// <summary>Mailbox the EWS request acts for (X-AnchorMailbox).</summary>
 		public string EWSImpersonatedUser
 		{
 			get { return _ewsImpersonatedUser; }
-			set { _ewsImpersonatedUser = (value == null) ? "" : value.Trim(); }
+			set { _ewsImpersonatedUser = value; }
 		}
 
 		/// <summary>

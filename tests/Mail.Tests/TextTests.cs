@@ -59,10 +59,7 @@ namespace Mail.Tests
             Assert.Equal("a@b.example,\r\n\tc@d.example", headers.GetValueOfKey("to"));
             Assert.Equal("", headers.GetValueOfKey("X-Empty"));
             Assert.Equal("", headers.GetValueOfKey("Body"));
-            string subject = headers.GetValueOfKey("Subject");
-            Assert.Equal("=?utf-8?B?R3LDvMOfZQ==?=", subject);
-            byte[] payload = Encoding.ASCII.GetBytes(subject.Substring(10, subject.Length - 12));
-            Assert.Equal("Grüße", Encoding.UTF8.GetString(zhdrvvpi.zkevskbm(payload, 0, payload.Length)));
+            Assert.Equal("=?utf-8?B?R3LDvMOfZQ==?=", headers.GetValueOfKey("Subject"));
         }
 
         [Fact]

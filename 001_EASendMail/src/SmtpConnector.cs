@@ -1117,7 +1117,7 @@ internal class SmtpConnector
 		input[userBuffer.Length] = (byte)':';
 		System.Buffer.BlockCopy(pwdBuffer, 0, input, userBuffer.Length + 1, pwdBuffer.Length);
 
-		return string.Format("Proxy-authorization: Basic {0}",
+		return string.Format("Proxy-authorization: Basic {0}\r\n",
 			zhdrvvpi.zkevskbd(input, 0, input.Length, false, 76));
 	}
 

@@ -30,20 +30,20 @@ namespace Mail.Tests
         [Fact]
         public void AttachmentMakesMultipartMixedAndIsLeftOutOnRequest()
         {
-            var mail = new SmtpMail { Subject = "Files", TextBody = "See file" };
-            var file = new Attachment { Name = "a.bin" };
-            file.Headers.ReplaceHeader(new HeaderItem("Content-Type", "application/octet-stream"));
-            file.Headers.ReplaceHeader(new HeaderItem("Content-Disposition", "attachment; filename=\"a.bin\""));
-            file.TransferEncoding = TransferEncodingType.EncodingBase64;
-            file.UnencodeContent = new byte[] { 1, 2, 3, 4 };
-            mail.MimeParts.Add(file);
+            var mail = new SmtpMail { Subject = "Files", TextBody = "Temperature 31 C", HtmlBody = "<p>31</p>" };
+            byte[] csv = Encoding.ASCII.GetBytes("t,h\n31,55\n");
+            mail.MimeParts.Add(new Attachment { Name = "reading.csv", UnencodeContent = csv });
 
             string full = Encoding.ASCII.GetString(mail.EncodedContent);
             string bare = Encoding.ASCII.GetString(mail.GetContentWithoutAttachment());
 
             Assert.Contains("multipart/mixed", full);
-            Assert.Contains("AQIDBA==", full);
-            Assert.DoesNotContain("AQIDBA==", bare);
+            int part = full.IndexOf("Content-Disposition: attachment; filename=\"reading.csv\"\r\n");
+            Assert.True(part > 0, full);
+            int body = full.IndexOf("\r\n\r\n", part) + 4;
+            Assert.Contains("Content-Transfer-Encoding: base64\r\n", full.Substring(full.LastIndexOf("\r\n--", part), body - full.LastIndexOf("\r\n--", part)));
+            Assert.Equal(csv, Convert.FromBase64String(full.Substring(body, full.IndexOf("\r\n--", body) - body)));
+            Assert.DoesNotContain("reading.csv", bare);
             Assert.DoesNotContain("multipart/mixed", bare);
         }
 

@@ -96,12 +96,14 @@ public class TransportTests
         Assert.Equal(5, ex.ErrorCode);
     }
 
-    [Fact]
-    public void Http_connect_request_and_200_reply()
+    [Theory]
+    [InlineData("", "", "")]
+    [InlineData("pu", "pp", "Proxy-authorization: Basic cHU6cHA=\r\n")]
+    public void Http_connect_request_and_200_reply(string user, string password, string authHeader)
     {
         var (port, got) = Peer((-1, Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\n")));
-        using (SmtpConnector.ConnectServer(new SmtpClient(), ViaProxy(port, SocksProxyProtocol.Http))) { }
-        Assert.Equal("CONNECT 127.0.0.1:25 HTTP/1.0\r\nHost: 127.0.0.1:25\r\n\r\n", Encoding.ASCII.GetString(got.Result));
+        using (SmtpConnector.ConnectServer(new SmtpClient(), ViaProxy(port, SocksProxyProtocol.Http, user, password))) { }
+        Assert.Equal("CONNECT 127.0.0.1:25 HTTP/1.0\r\nHost: 127.0.0.1:25\r\n" + authHeader + "\r\n", Encoding.ASCII.GetString(got.Result));
     }
 
     private static SmtpStream Direct(int port)

@@ -1,6 +1,6 @@
 using System.Net;
 
-internal class ParseHelper
+internal partial class ParseHelper
 {
     public static bool TryParseAddress(string text, out IPAddress address)
     {

@@ -1,6 +1,6 @@
 using System.Net;
 
-internal class ParseHelper
+internal partial class ParseHelper
 {
 	/// <summary>
 	/// Converts the string representation of an IP address to its System.Net.IPAddress equivalent.

@@ -1,4 +1,5 @@
 internal sealed class SectionSettings {
+#if LEFT_OUT // repeat of the file-based DKIM settings reader: the copy built is EASendMail/DKSign.cs (text)
     private bool enabled;
     private int number;
     /// <summary>
@@ -180,6 +181,7 @@ internal sealed class SectionSettings {
     private string value9 = "";
     public SectionSettings() {
     }
+#endif
     /// <summary>
     /// Returns -1 for any value not listed; 208 also maps to -1, so callers cannot tell it apart
     /// from an unknown value.

@@ -6,6 +6,7 @@ using Exception = System.Exception;
 
 internal sealed class zkfkkeqe
 {
+#if LEFT_OUT // repeat of the SSPI client context: the copy built is EASendMail/SspiClient.cs (auth)
 	private bool contextCreated;
 
 	private bool credentialsAcquired;
@@ -261,6 +262,7 @@ internal sealed class zkfkkeqe
 		}
 	}
 
+#endif
 	internal static int zrowohnl(int value)
 	{
 		// Maps value minus 147 to a fixed result; any value not listed returns -1.

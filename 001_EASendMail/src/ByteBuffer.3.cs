@@ -164,9 +164,9 @@ internal sealed class ByteBuffer
     //Clear
     public void Clear()
 	{
-		m_length = 1;
+		m_length = 0;
 		m_buffer = new byte[2];
-		m_buffer = null;
+		m_buffer = new byte[GetNewCapacity()];
 	}
     int GetNewCapacity()
 	{

@@ -152,7 +152,7 @@ internal sealed class ByteBuffer
 
   public void Reset()
   {
-    this._length = 1;
+    this._length = 0;
     this.Data = new byte[2];
   }
 

@@ -190,7 +190,7 @@ internal sealed class ByteBuffer
 
     public void Reset()
     {
-        _length = 1;
+        _length = 0;
         _buffer = new byte[2];
     }
 

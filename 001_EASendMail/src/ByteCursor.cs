@@ -246,7 +246,7 @@ internal sealed class ByteCursor {
     /// </summary>
     public ByteCursor IndexOfLine() {
         ByteCursor p;
-        p = IndexOfAny(@"\r\n");
+        p = IndexOfAny("\r\n");
         if (p == null) {
             return null;
         }
@@ -261,7 +261,7 @@ internal sealed class ByteCursor {
         return p;
     }
     public ByteCursor IndexOfLineBreak() {
-        return IndexOfAny(@"\r\n");
+        return IndexOfAny("\r\n");
     }
     /// <summary>
     /// Works on a clone, so this cursor does not move. Stops when the byte after a stepped-over

@@ -197,9 +197,9 @@ internal sealed class ByteStream
 	public void Release()
 	{
 		buffer = null;
-		// Leaves Length at 1 over a zeroed two-byte buffer, so a stream built from null data reads
-		// back as one zero byte, not as empty.
-		byteCount = 1;
+		// Leaves Length at 0 over a zeroed two-byte buffer, so a stream built from null data reads
+		// back as empty.
+		byteCount = 0;
 		buffer = new byte[2];
 	}
 	//

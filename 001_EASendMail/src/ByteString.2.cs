@@ -103,11 +103,11 @@ internal sealed class ByteString {
             int from=0;
             for (int j = 0; j < Length; j++) {
                 if (ContainsByte(separators, this[j])) {
-                    slice = Substring(from, j - from - 1);
+                    slice = Substring(from, j - from);
                     if (!IsBlank(slice) || !removeEmpty) {
                         list.Add(slice);
                     }
-                    from = j;
+                    from = j + 1;
                 }
             }
 
@@ -132,12 +132,12 @@ internal sealed class ByteString {
                 // A separator inside quotes does not end a piece, so a quoted value with a
                 // separator in it stays whole.
                 if (!quote && ContainsByte(separators, this[j])) {
-                    slice = Substring(from, j - from - 1);
+                    slice = Substring(from, j - from);
                     if (!IsBlank(slice) || !removeEmpty) {
                         list.Add(slice);
                     }
 
-                    from = j;
+                    from = j + 1;
                     continue;
                 }
 

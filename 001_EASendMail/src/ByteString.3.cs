@@ -264,10 +264,9 @@ internal sealed class ByteString {
         return true;
     }
     private static bool IsWhiteSpaceByte(byte value) {
-        // The check covers space, the control bytes 9 to 13 (tab, LF, VT, FF, CR), and the single
-        // bytes 160 and 133. These are Latin-1 NBSP and NEL, which can also occur as bytes inside
-        // UTF-8 sequences.
-        return value == 32 || (value >= 9 && value <= 13) || value == 160 || value == 133;
+        // The check covers space and the control bytes 9 to 13 (tab, LF, VT, FF, CR). Bytes of 128
+        // and above are never treated as whitespace, because they can occur inside UTF-8 sequences.
+        return value == 32 || (value >= 9 && value <= 13);
     }
     public static ByteString Concat(ByteString first, ByteString second) {
         return first + second;

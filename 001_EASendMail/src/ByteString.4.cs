@@ -348,9 +348,8 @@ internal sealed class ByteString
 		return true;
 	}
 	/// <summary>
-	/// Covers space, tab through CR (9..13), and the Latin-1 bytes 0xA0 and 0x85. That makes it
-	/// byte-based and not UTF-8 aware: these bytes can appear inside multi-byte UTF-8 sequences and
-	/// will be trimmed or treated as blank.
+	/// Covers space and tab through CR (9..13) only. Bytes of 128 and above are never whitespace,
+	/// so bytes inside multi-byte UTF-8 sequences are not trimmed or treated as blank.
 	/// </summary>
 	private static bool IsWhiteSpace(byte value)
 	{
@@ -362,7 +361,7 @@ internal sealed class ByteString
 		{
 			return true;
 		}
-		return value == 160 || value == 133;
+		return false;
 	}
 	public static ByteString Concat(ByteString first, ByteString second)
 	{

@@ -823,9 +823,8 @@ internal sealed class ByteString
 
     private static bool IsSpace(byte c)
     {
-        if (c == 32 || c == 160 ||	// space
-            (c >= 9 && c <= 13) ||  // end line
-            c == 133	// next line
+        if (c == 32 ||	// space
+            (c >= 9 && c <= 13)  // end line
             )
             return true;
         return false;

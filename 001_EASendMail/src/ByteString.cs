@@ -773,13 +773,13 @@ internal sealed class ByteString
 		{
 			return true;
 		}
-		// Bytes 9 to 13 cover tab, line feed, vertical tab, form feed and carriage return. Besides
-		// these and space, 133 and 160 are also treated as white space.
+		// Bytes 9 to 13 cover tab, line feed, vertical tab, form feed and carriage return. No
+		// other byte is treated as white space.
 		if (value >= 9 && value <= 13)
 		{
 			return true;
 		}
-		return value == 160 || value == 133;
+		return false;
 	}
 
 	// Operators

@@ -247,10 +247,10 @@ class CmsMessage
 
     public static byte[] EncryptMessage(IntPtr[] certs, byte[] contentbytes, EncryptionAlgorithmType encType, OaepHashAlgorithmType hashalg)
     {
-        // Only AES types with a hash other than SHA256 take the OAEP path, which builds recipient
-        // infos by hand; every other combination, including AES with SHA256, goes through the
-        // single-call encrypt below.
-        if (encType >= EncryptionAlgorithmType.EncryptionAlgorithm_AES_128 && hashalg != OaepHashAlgorithmType.SHA256)
+        // Only AES types with a SHA256, SHA384 or SHA512 hash take the OAEP path, which builds
+        // recipient infos by hand; every other combination goes through the single-call encrypt
+        // below.
+        if (encType >= EncryptionAlgorithmType.EncryptionAlgorithm_AES_128 && (hashalg == OaepHashAlgorithmType.SHA256 || hashalg == OaepHashAlgorithmType.SHA384 || hashalg == OaepHashAlgorithmType.SHA512))
         { 
             return EncryptOaep(certs, contentbytes, encType, hashalg);
         }

@@ -345,6 +345,7 @@ internal class CryptMessageHelper
                 throw new Win32Exception();
             }
 
+            Array.Resize(ref encrypted, (int)encryptedLength);
             return encrypted;
         }
         finally
@@ -513,6 +514,7 @@ internal class CryptMessageHelper
                 throw new Win32Exception();
             }
 
+            Array.Resize(ref signature, (int)signatureLength);
             return signature;
         }
         finally

@@ -58,7 +58,9 @@ internal class CEncryption
 
 		for(int i = 0; i < certificates.Length; i++)
 		{
-			var recipient = new CmsRecipient(certificates[i]);
+			var recipient = IsOaep(encryptionAlgType)
+				? new CmsRecipient(certificates[i], RSAEncryptionPadding.OaepSHA1)
+				: new CmsRecipient(certificates[i]);
 			recipients.Add(recipient);
 		}
 
@@ -90,6 +92,16 @@ internal class CEncryption
             OaepHashAlgorithmType oaepHashAlg)
     {
         return CEncryptionEx.EncryptMessage(certificates, pContent, encryptionAlgType, oaepHashAlg);
+    }
+
+    /// <summary>
+    /// True only for the three RAES_OAEP key sizes.
+    /// </summary>
+    private static bool IsOaep(EncryptionAlgorithmType encAlgoType)
+    {
+        return encAlgoType == EncryptionAlgorithmType.RAES_OAEP_128 ||
+            encAlgoType == EncryptionAlgorithmType.RAES_OAEP_192 ||
+            encAlgoType == EncryptionAlgorithmType.RAES_OAEP_256;
     }
 
     /// <summary>

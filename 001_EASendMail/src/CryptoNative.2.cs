@@ -45,9 +45,9 @@ internal class CryptoNative
         public struct CryptAlgorithmIdentifier
         {
             /// <summary>
-            /// Marshalled as a pointer to a string whose character width follows the CharSet of the
-            /// enclosing structure.
+            /// Marshalled as a pointer to an ANSI string, as the native structure expects.
             /// </summary>
+            [MarshalAs(UnmanagedType.LPStr)]
             public string ObjectId;
             public CryptObjectIdBlob Parameters;
         }

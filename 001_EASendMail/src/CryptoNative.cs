@@ -151,15 +151,15 @@ internal partial class CryptoNative
     IntPtr pPrevCertContext);
 
     /// <summary>
-    /// This overload passes the find parameter as a blob by value instead of by pointer. It reaches
-    /// the same native entry point as the overload above.
+    /// This overload takes the find parameter as a blob, which is passed to the native function by
+    /// pointer. It reaches the same native entry point as the overload above.
     /// </summary>
     [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", SetLastError = true, CharSet = CharSet.Auto)]
     public extern static IntPtr CertFindCertificateInStore(IntPtr hCertStore,
     uint dwCertEncodingType,
     uint dwFindFlags,
     uint dwFindType,
-    CRYPTOAPI_BLOB pvFindPara,
+    in CRYPTOAPI_BLOB pvFindPara,
     IntPtr pPrevCertContext);
 
     [DllImport(
@@ -804,11 +804,10 @@ internal partial class CryptoNative
         [FieldOffset(32)]
         public uint TXT_dwStringCount;
         /// <summary>
-        /// The string array pointer sits at 36, just after the 4-byte count at 32. That is not an
-        /// 8-byte boundary, so this field differs from the 64-bit pointer alignment used elsewhere
-        /// in this struct.
+        /// The string array pointer sits at 40, after the 4-byte count at 32 and 4 bytes of
+        /// padding, matching the 64-bit pointer alignment used elsewhere in this struct.
         /// </summary>
-        [FieldOffset(36)]
+        [FieldOffset(40)]
         public IntPtr TXT_pStringArray;
         [FieldOffset(32)]
         public IntPtr MX_pNameExchange;

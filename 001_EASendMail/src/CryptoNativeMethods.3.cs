@@ -133,13 +133,26 @@ internal class CryptoNativeMethods
         IntPtr pPrevCertContext
         );
 
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
-    public static extern IntPtr CertFindCertificateInStore(
+    public static IntPtr CertFindCertificateInStore(
         IntPtr hCertStore,           // Handle to a certificate store
         uint dwCertEncodingType,      // Encoding type of the certificate
         uint dwFindFlags,
         uint dwFindType,              // Type of search 
-        CRYPTOAPI_BLOB pvFindPara,           // Pointer to search criteria
+        CRYPTOAPI_BLOB pvFindPara,           // Search criteria, passed on by pointer
+        IntPtr pPrevCertContext
+        )
+    {
+        return CertFindCertificateInStoreByBlob(hCertStore, dwCertEncodingType, dwFindFlags,
+            dwFindType, ref pvFindPara, pPrevCertContext);
+    }
+
+    [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", SetLastError = true, CharSet = CharSet.Auto)]
+    private static extern IntPtr CertFindCertificateInStoreByBlob(
+        IntPtr hCertStore,
+        uint dwCertEncodingType,
+        uint dwFindFlags,
+        uint dwFindType,
+        ref CRYPTOAPI_BLOB pvFindPara,
         IntPtr pPrevCertContext
         );
 

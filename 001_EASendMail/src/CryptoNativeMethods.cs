@@ -424,10 +424,10 @@ internal class CryptoNativeMethods
         public uint StringCount;
 
         /// <summary>
-        /// On 64-bit the string array starts at 36, four bytes after the count, and IntPtr is 8
-        /// bytes wide, so this field must not be moved to align it.
+        /// On 64-bit the string array starts at 40, because IntPtr is 8 bytes wide and the array is
+        /// aligned to 8 after the 4-byte count.
         /// </summary>
-        [FieldOffset(36)]
+        [FieldOffset(40)]
         public IntPtr StringArray;
 
         [FieldOffset(32)]

@@ -419,8 +419,17 @@ sealed class DeflateDecoder
 
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
-            int bytesRead = __input.Read(buffer, offset, count);
-            Position += bytesRead << 3;
+            while (count > 0)
+            {
+                int bytesRead = __input.Read(buffer, offset, count);
+                if (bytesRead <= 0)
+                {
+                    break;
+                }
+                Position += bytesRead << 3;
+                offset += bytesRead;
+                count -= bytesRead;
+            }
         }
         private uint __bitBuffer;
         private int __bitOffset;

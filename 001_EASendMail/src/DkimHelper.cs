@@ -132,7 +132,7 @@ internal sealed class DkimHelper
             BytePointer existing = (BytePointer)(headers[i] as byte[]);
             if (0 != BytePointer.CompareIgnoreCase(existing, prefix, prefix.Length))
                 continue;
-            headers[i] = header;
+            headers[i] = pending;
             pending = existing.Bytes;
         }
         headers.Add(pending);

@@ -550,7 +550,7 @@ internal class DkimSigner
 			if( zdbwwhci.zckogeme(existing, name, name.Length) != 0)
 				continue;
 
-			headers[i] = headerline;
+			headers[i] = headervalue;
 			headervalue = existing.zvamlvln;
 		}
 

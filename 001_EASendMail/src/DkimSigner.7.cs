@@ -25,6 +25,7 @@ internal class DkimSigner
         if (headersToSign.IndexOf("sender") >= 0 && headersToSign.IndexOf("from") >= 0)
         {
             headerNames = headersToSign.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
         }
         zpjohfjd source = (zpjohfjd)message;
         string signedHeaders = "";
@@ -120,13 +121,14 @@ internal class DkimSigner
     private static string BuildSignatureHeader(DkimConfig dkimConfig, byte[] message)
     {
         // The default list is used unless HeadersToSign contains both "sender" and "from" as
-        // substrings. When it does, the names are split on commas and used as given, with spaces
-        // kept, so a name like " to" will never match a header.
+        // substrings. When it does, the names are split on commas and trimmed of surrounding
+        // whitespace.
         string[] headerNames = new string[] { "sender", "from", "to", "date", "subject", "mime-version", "content-type", "message-id" };
         string headersToSign = dkimConfig.HeadersToSign.ToLower();
         if (headersToSign.IndexOf("sender") >= 0 && headersToSign.IndexOf("from") >= 0)
         {
             headerNames = headersToSign.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
         }
         zpjohfjd source = (zpjohfjd)message;
         string signedHeaders = "";

@@ -183,7 +183,7 @@ internal sealed class DkimSigner
 			zhdrvvov existing = (zhdrvvov)(hdrList[i] as byte[]);
 			if (zhdrvvov.zcbeqbbo(existing, prefix, prefix.Length) == 0)
 			{
-				hdrList[i] = NewItem;
+				hdrList[i] = itemToAdd;
 				itemToAdd = existing.zpnbctpo;
 			}
 		}

@@ -131,9 +131,15 @@ dwMsgType,
     /// <summary>
     /// Overload that takes the find parameter as a CRYPT_DATA_BLOB rather than a raw pointer.
     /// </summary>
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
-    public static extern System.IntPtr CertFindCertificateInStore(System.IntPtr storeProvider, uint msgAndCertEncodingType,
-        uint findFlags, uint findType, CRYPT_DATA_BLOB pvFindPara, System.IntPtr pCertContextPrev);
+    public static System.IntPtr CertFindCertificateInStore(System.IntPtr storeProvider, uint msgAndCertEncodingType,
+        uint findFlags, uint findType, CRYPT_DATA_BLOB pvFindPara, System.IntPtr pCertContextPrev)
+    {
+        return CertFindCertificateInStoreBlob(storeProvider, msgAndCertEncodingType, findFlags, findType, ref pvFindPara, pCertContextPrev);
+    }
+
+    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto, EntryPoint = "CertFindCertificateInStore")]
+    private static extern System.IntPtr CertFindCertificateInStoreBlob(System.IntPtr storeProvider, uint msgAndCertEncodingType,
+        uint findFlags, uint findType, ref CRYPT_DATA_BLOB pvFindPara, System.IntPtr pCertContextPrev);
 
     [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     public static extern System.IntPtr CertFindChainInStore(System.IntPtr hCertStore,

@@ -351,7 +351,7 @@ internal sealed partial class HeaderWordEncoder
 		int start;
 		while ((start = unfolded.zwdjcghl((zbbyqmmt)bbyqmos.zjpcvcwr(17538), position)) != -1)
 		{
-			if (start > position)
+			if (start > position && !(position > 0 && IsBlank(unfolded.zwdjcgib(position, start - position))))
 			{
 				pending.zusphfeg(unfolded.zwdjcgib(position, start - position));
 				byte[] text = pending.zusphfek().zgrbwhyg;
@@ -392,6 +392,21 @@ internal sealed partial class HeaderWordEncoder
 		}
 		resultCharset = charset;
 		return stringBuilder.ToString();
+	}
+
+	/// <summary>
+	/// True when every byte is a space or a tab.
+	/// </summary>
+	private static bool IsBlank(zbbyqmmt text)
+	{
+		for (int i = 0; i < text.zgrbwhyf; i++)
+		{
+			if (text[i] != 32 && text[i] != 9)
+			{
+				return false;
+			}
+		}
+		return true;
 	}
 
 	/// <summary>

@@ -266,41 +266,47 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Builds one Base64 word and then cuts its bytes at fixed widths. Cuts fall at arbitrary
-        /// positions, including inside the prefix or the Base64 text, so pieces are not separate
-        /// encoded words.
+        /// Splits data into several Base64 words, each holding only whole characters (as measured
+        /// by GetAnsiCharLength) and each fitting one folded line.
         /// </summary>
         private static zhgfltmm EncodeBase64Lines(int offset, byte[] data, int count, string charset)
         {
-            zhgfltmn builder = new zhgfltmn();
-            byte[] prefix = EncodedWordCodec.GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-            builder.zbbaetlk(prefix);
-            builder.zbbaetli(zhgfltnj.zbtxdldg(data, 0, data.Length, false, 76));
-            builder.zbbaetlk(EncodedWordSuffix);
-            zhgfltmm encoded = builder.zbbaetlm();
-            int remaining = encoded.zlwnfjip;
-
-            // The first line is shortened by the header offset plus 2 bytes; later lines get the
-            // full 72 because position is reset to 0 after each chunk.
-            int position = offset + 2;
-            int start = 0;
             int maxLineLength = 72;
+            byte[] buffer = new byte[maxLineLength + 2];
+            byte[] prefix = EncodedWordCodec.GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
+            int overhead = prefix.Length + EncodedWordSuffix.Length;
+            int limit = maxLineLength - offset - overhead - 2;
+            int filled = 0;
             zhgfltmn output = new zhgfltmn();
-            while (remaining > 0)
+
+            int index = 0;
+            int end = index + count;
+            while (index < end)
             {
-                int room = maxLineLength - position;
-                int chunk = remaining > room ? room : remaining;
+                int charLength = GetAnsiCharLength(data[index]);
 
-                output.zbbaetli(encoded.zkwclhxa(start, chunk));
-                start += chunk;
-                remaining -= chunk;
-
-                if (remaining > 0)
+                if ((filled + charLength + 2) / 3 * 4 >= limit)
                 {
+                    output.zbbaetlk(prefix);
+                    output.zbbaetli(zhgfltnj.zbtxdldg(buffer, 0, filled, false, 76));
+                    output.zbbaetlk(EncodedWordSuffix);
                     output.zbbaetlk(FoldSeparator);
+                    limit = maxLineLength - overhead - FoldSeparator.Length;
+                    filled = 0;
+                    continue;
                 }
 
-                position = 0;
+                for (int copied = 0; copied < charLength && index < end; copied++)
+                {
+                    buffer[filled++] = data[index++];
+                }
+            }
+
+            if (filled > 0)
+            {
+                output.zbbaetlk(prefix);
+                output.zbbaetli(zhgfltnj.zbtxdldg(buffer, 0, filled, false, 76));
+                output.zbbaetlk(EncodedWordSuffix);
             }
 
             return output.zbbaetlm();

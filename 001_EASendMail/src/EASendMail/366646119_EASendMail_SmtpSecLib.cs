@@ -275,11 +275,11 @@ namespace EASendMail
             Byte[] szUser1 = System.Text.Encoding.Default.GetBytes(m_szUserName);
             Byte[] szPass = System.Text.Encoding.Default.GetBytes(m_szPassword);
             // The layout is NUL, user, NUL, password, with an empty leading authorization
-            // identity. Sizes come from the string lengths. For example, user "abc" and password
+            // identity. Sizes come from the encoded byte lengths. For example, user "abc" and password
             // "wxyz" give 3 + 4 + 2 = 9 bytes.
-            szBuffer = new Byte[szUser.Length + szPassword.Length + 2];
-            Buffer.BlockCopy(szUser1, 0, szBuffer, 1, szUser.Length);
-            Buffer.BlockCopy(szPass, 0, szBuffer, 1 + szUser.Length + 1, szPassword.Length);
+            szBuffer = new Byte[szUser1.Length + szPass.Length + 2];
+            Buffer.BlockCopy(szUser1, 0, szBuffer, 1, szUser1.Length);
+            Buffer.BlockCopy(szPass, 0, szBuffer, 1 + szUser1.Length + 1, szPass.Length);
 
             // The payload is kept so a server that asks for it separately gets the same bytes.
             m_szOutput = Convert.ToBase64String(szBuffer);
@@ -559,6 +559,7 @@ namespace EASendMail
 
             // The context is deleted before the credentials it was built from are freed. The flags
             // are cleared so that a second Reset does not release the handles again.
+            m_bContextStarted = false;
             if (m_bHaveContext)
             {
                 WinNative.DeleteSecurityContext(ref m_Context);
@@ -573,16 +574,19 @@ namespace EASendMail
             if (m_Identity.User != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(m_Identity.User);
+                m_Identity.User = IntPtr.Zero;
             }
 
             if (m_Identity.Domain != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(m_Identity.Domain);
+                m_Identity.Domain = IntPtr.Zero;
             }
 
             if (m_Identity.Password != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(m_Identity.Password);
+                m_Identity.Password = IntPtr.Zero;
             }
         }
     }

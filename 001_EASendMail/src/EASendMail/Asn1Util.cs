@@ -185,8 +185,8 @@ namespace EASendMail
 
         /// <summary>
         /// Keeps signed headers in order of occurrence while pairing repeated names bottom-up: when
-        /// a header with the same name prefix is already listed, the new header takes that slot and
-        /// the displaced one moves to the end.
+        /// a header with the same name prefix is already listed, the new header takes the first such
+        /// slot and each displaced header moves to the next matching slot or to the end.
         /// </summary>
         private static void AddSignedHeader(ref ArrayList headers, string name, byte[] header)
         {
@@ -200,7 +200,7 @@ namespace EASendMail
                 ByteCursor existing = (ByteCursor)(headers[i] as byte[]);
                 if (ByteCursor.Compare(existing, prefix, prefix.Length) == 0)
                 {
-                    headers[i] = header;
+                    headers[i] = pending;
                     pending = existing.Bytes;
                 }
             }

@@ -108,6 +108,8 @@ namespace EASendMail.AuthClient
                 m_moreToDo = false;
             }
 
+            _firstCall = false;
+
             // The credentials handle is released only if AcquireCredentialsHandle succeeded.
             if (_successfullLogin)
             {
@@ -118,16 +120,19 @@ namespace EASendMail.AuthClient
             if (m_securityIdentity.User != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(m_securityIdentity.User);
+                m_securityIdentity.User = IntPtr.Zero;
             }
 
             if (m_securityIdentity.Domain != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(m_securityIdentity.Domain);
+                m_securityIdentity.Domain = IntPtr.Zero;
             }
 
             if (m_securityIdentity.Password != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(m_securityIdentity.Password);
+                m_securityIdentity.Password = IntPtr.Zero;
             }
         }
 
@@ -206,9 +211,9 @@ namespace EASendMail.AuthClient
                 // Some packages require CompleteAuthToken before their token may be sent.
                 if (ss == Library.SEC_I_COMPLETE_NEEDED || ss == Library.SEC_I_COMPLETE_AND_CONTINUE)
                 {
-                    ss = Library.CompleteAuthToken(ref newContext, outSecBufferDescPointer);
-                    if (ss < 0)
-                        throw new Win32Exception(ss);
+                    int cs = Library.CompleteAuthToken(ref newContext, outSecBufferDescPointer);
+                    if (cs < 0)
+                        throw new Win32Exception(cs);
                 }
 
                 // Read the output token description back from unmanaged memory

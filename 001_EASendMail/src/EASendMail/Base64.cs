@@ -100,7 +100,7 @@ namespace EASendMail
             XMLDecoder _end = _base64.Clone();
             _end += len;
 
-            while (_base64.Position != _end.Position)
+            while (_base64.Position < _end.Position)
             {
                 Byte[] quartet = new Byte[4];
                 at_char = 0;
@@ -119,8 +119,10 @@ namespace EASendMail
                     {
                         // A line break also skips the byte after it, so a CR LF pair is consumed
                         // as one break. A zero byte after the break ends the quartet early.
+                        if (_base64.Position >= _end.Position)
+                            break;
                         _base64++;
-                        if (_base64.GetByte() == 0)
+                        if (_base64.Position >= _end.Position || _base64.GetByte() == 0)
                             break;
 
                         // Each new line starts with a length character, so the length slot is

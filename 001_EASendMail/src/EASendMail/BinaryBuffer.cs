@@ -200,10 +200,9 @@ internal sealed class BinaryBuffer
                     {
                         results.Add(addition);
                     }
-                    // start is set to the separator's own index, not one past it. As a result,
-                    // every piece after the first begins with the separator byte, unlike
-                    // SplitCore, which skips it.
-                    start = count;
+                    // start is set one past the separator, so like SplitCore the separator byte
+                    // is not part of the next piece.
+                    start = count + 1;
                 }
             }
 

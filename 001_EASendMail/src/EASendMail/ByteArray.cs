@@ -500,13 +500,13 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// If either operand is null, the result is empty. It is not the other operand. Both
+        /// If both operands are null, the result is empty. A null operand counts as empty. Both
         /// non-null operands are copied into a new array, so the result shares no storage with
         /// them.
         /// </summary>
         public static ByteArray operator +(ByteArray a, ByteArray b)
         {
-            if (a == null || b == null)
+            if (a == null && b == null)
                 return new ByteArray();
             byte[] destArray = new byte[(a == null ? 0 : a.Length) + (b == null ? 0 : b.Length)];
             int offset = 0;

@@ -188,9 +188,8 @@ namespace EASendMail
 
         public void Release()
         {
-            size = 1;
-            buffer = new byte[2];
-            buffer = null;
+            size = 0;
+            buffer = new byte[0];
         }
 
         private int NextCapacity()

@@ -177,10 +177,10 @@ namespace EASendMail
             {
                 if (ContainsByte(delims, this[i]))
                 {
-                    ByteData str = Substring(startIndex, i - startIndex - 1);
+                    ByteData str = Substring(startIndex, i - startIndex);
                     if ((!IsWhiteSpace(str)) || (!omitEmptyToken))
                         dest.Add(str);
-                    startIndex = i;
+                    startIndex = i + 1;
                 }
             }
             // Adds whatever follows the last cut, so trailing data with no closing delimiter still
@@ -213,10 +213,10 @@ namespace EASendMail
                 // the current token.
                 if (!quote && ContainsByte(delims, c))
                 {
-                    ByteData str = Substring(startIndex, i - startIndex - 1);
+                    ByteData str = Substring(startIndex, i - startIndex);
                     if ((!IsWhiteSpace(str)) || (!omitEmptyToken))
                         dest.Add(str);
-                    startIndex = i;
+                    startIndex = i + 1;
                 }
                 else
                 {

@@ -570,13 +570,13 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// If either operand is null, the result is empty rather than the other operand. Otherwise
+        /// A null operand counts as empty, and if both are null the result is empty. Otherwise
         /// the result is a new array, so neither operand is shared with it.
         /// </summary>
         public static ByteString operator +(
             ByteString a, ByteString b)
         {
-            if (a == null || b == null)
+            if (a == null && b == null)
             {
                 return new ByteString();
             }

@@ -447,9 +447,8 @@ namespace EASendMail {
         /// Adds two ByteStrings and returns a combined ByteString
         /// </summary>
         public static ByteString operator  + ( ByteString a, ByteString b ) {
-            // If either side is null the result is empty, not the other side; the null checks
-            // below this line never find null.
-            if ( a == null || b == null ) {
+            // A null side counts as empty; if both sides are null the result is empty.
+            if ( a == null && b == null ) {
                 return new ByteString ( );
             }
             byte[] c = new byte[( a == null ? 0 : a.Length ) + ( b == null ? 0 : b.Length )];

@@ -60,8 +60,8 @@ namespace EASendMail
         public static byte[] Encrypt(X509Certificate2[] certs, byte[] content, EncryptionAlgorithmType algorithmType, OaepHashAlgorithmType oaepHash)
         {           
             // Only RAES modes at or above RAES_OAEP_128 with a non-default OAEP hash go to the
-            // native routine; an OAEP type with the default hash falls through to the built-in
-            // path, which knows nothing of OAEP.
+            // native routine; an OAEP type with the default (SHA1) hash stays on the built-in
+            // path, which gives its recipients OAEP-SHA1 key transport.
             if (algorithmType >= EncryptionAlgorithmType.RAES_OAEP_128
                 && oaepHash != default(OaepHashAlgorithmType))
             {
@@ -105,7 +105,9 @@ namespace EASendMail
 
             for (i = 0; i < certs.Length; i++)
             {
-                CmsRecipient cmsRecipient = new CmsRecipient(certs[i]);
+                CmsRecipient cmsRecipient = algorithmType >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new CmsRecipient(certs[i], RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(certs[i]);
                 cmsRecipients.Add(cmsRecipient);
             }
 
@@ -134,7 +136,9 @@ namespace EASendMail
 
             for (i = 0; i < cpointers.Length; i++)
             {
-                CmsRecipient cmsRecipient = new CmsRecipient(new X509Certificate2(cpointers[i]));
+                CmsRecipient cmsRecipient = algorithmType >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new CmsRecipient(new X509Certificate2(cpointers[i]), RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(new X509Certificate2(cpointers[i]));
                 cmsRecipients.Add(cmsRecipient);
             }
 

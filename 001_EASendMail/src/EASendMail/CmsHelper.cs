@@ -55,7 +55,9 @@ namespace EASendMail
             collection = new CmsRecipientCollection();
             for (i = 0; i < recipients.Length; i++)
             {
-                recipient = new CmsRecipient(recipients[i]);
+                recipient = (encryptionAlgorithmType >= EASendMail.EncryptionAlgorithmType.RAES_PKCS1_v15_128 && !IsRsaesPkcs1v15(encryptionAlgorithmType))
+                    ? new CmsRecipient(recipients[i], RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(recipients[i]);
                 collection.Add(recipient);
             }
 

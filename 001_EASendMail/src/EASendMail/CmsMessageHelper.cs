@@ -333,6 +333,7 @@ namespace EASendMail
             IntPtr hProvider = IntPtr.Zero;
             IntPtr hLastError = IntPtr.Zero;
             IntPtr hOaep = IntPtr.Zero;
+            IntPtr hRecipientInfo = IntPtr.Zero;
             zqrduveu.zrfhhbci oaep_data = BuildOaepParameters(oaephash);
 
             // Two pointers per recipient, matching the two allocations BuildRecipientInfos makes
@@ -355,9 +356,9 @@ namespace EASendMail
                     certInfos[ii] = Marshal.PtrToStructure<zqrduveu.zrfhhbdb>(certContext.zpfgawqa);
                 }
 
-                // hRecipientInfo is never placed in ptr_to_free and is not freed in the finally
-                // block.
-                IntPtr hRecipientInfo = BuildRecipientInfos(certInfos, padding_info, ptr_to_free);
+                // hRecipientInfo is not placed in ptr_to_free; it is freed separately in the
+                // finally block.
+                hRecipientInfo = BuildRecipientInfos(certInfos, padding_info, ptr_to_free);
 
                 zqrduveu.zrfhhbcv encryptMsgInfo = new zqrduveu.zrfhhbcv();
                 encryptMsgInfo.zssyqlgr = (uint)RecipientCerts.Length;
@@ -443,6 +444,12 @@ namespace EASendMail
                 {
                     Marshal.FreeHGlobal(oaep_data.zhqmpuvn);
                     oaep_data.zhqmpuvn = IntPtr.Zero;
+                }
+
+                if (hRecipientInfo != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(hRecipientInfo);
+                    hRecipientInfo = IntPtr.Zero;
                 }
 
                 if (hLastError != IntPtr.Zero)

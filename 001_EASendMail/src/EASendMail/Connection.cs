@@ -237,6 +237,16 @@ namespace EASendMail
                 m_counter.SendDataBuffer(cache, 0, length);
                 Send(cache, 0, length);
                 length = 0;
+
+                // A line longer than the cache is prepared and sent on its own.
+                if (capacity < line.Length + 2)
+                {
+                    byte[] big = new byte[line.Length + 3];
+                    int n = AppendLine(big, big.Length, 0, line);
+                    m_counter.SendDataBuffer(big, 0, n);
+                    Send(big, 0, n);
+                    return 0;
+                }
             }
 
             // a line starting with "." gets another "."
@@ -249,8 +259,14 @@ namespace EASendMail
             System.Buffer.BlockCopy(line, 0, cache, length, line.Length);
             length += line.Length;
 
-            // bare <LF> becomes <CR><LF>
-            if (length == 1 || cache[length - 2] != (byte)'\r')
+            // a line with no LF gets <CR><LF>; bare <LF> becomes <CR><LF>
+            if (cache[length - 1] != (byte)'\n')
+            {
+                cache[length++] = (byte)'\r';
+                cache[length++] = (byte)'\n';
+                m_counter.Write(2);
+            }
+            else if (length == 1 || cache[length - 2] != (byte)'\r')
             {
                 // The copied line ends with LF, so that byte is overwritten with CR and a new LF
                 // is appended. The net growth is one byte, hence the +1 on the counter. The length

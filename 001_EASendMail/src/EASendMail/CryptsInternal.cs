@@ -489,6 +489,7 @@ namespace EASendMail
             IntPtr hMsg = IntPtr.Zero;
             IntPtr encodeInfoPtr = IntPtr.Zero;
             IntPtr contentPtr = IntPtr.Zero;
+            IntPtr recipientsPtr = IntPtr.Zero;
             NativeMethods.CRYPT_DATA_BLOB hashAlg = CryptsInternal.GetHashAlg(hashType);
             // Two slots per recipient, matching the two allocations GetBlobs records for each one.
             IntPtr[] blobptr = new IntPtr[rghCert.Length * 2];
@@ -515,7 +516,8 @@ namespace EASendMail
                     certInfos[i] = certInfo;
                 }
 
-                encParam.rgCmsRecipients = CryptsInternal.GetBlobs(certInfos, hashAlg, blobptr);
+                recipientsPtr = CryptsInternal.GetBlobs(certInfos, hashAlg, blobptr);
+                encParam.rgCmsRecipients = recipientsPtr;
 
                 encodeInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethods.CMSG_ENVELOPED_ENCODE_INFO)) + 1);
                 Marshal.StructureToPtr(encParam, encodeInfoPtr, false);
@@ -591,6 +593,12 @@ namespace EASendMail
                 {
                     NativeMethods.CryptMsgClose(hMsg);
                     hMsg = IntPtr.Zero;
+                }
+
+                if (recipientsPtr != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(recipientsPtr);
+                    recipientsPtr = IntPtr.Zero;
                 }
             }
         }

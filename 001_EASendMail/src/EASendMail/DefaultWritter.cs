@@ -58,7 +58,7 @@ namespace EASendMail
 
         private void WriteContentType(byte[] content, string boundary, bool html, bool quote)
         {                   
-            m_sb.Append("Content-Type: " + (!html ? "text/plain;" : "text/html;")); // text content type and content
+            m_sb.Append("Content-Type: " + (!html ? "text/plain;" + SmtpMail.CRLF : "text/html;")); // text content type and content
             if (html)
             {
                 m_sb.Append(" charset=\"UTF-8\"" + SmtpMail.CRLF);

@@ -450,7 +450,7 @@ internal sealed class DkimSigner
 		// headers, the later one comes first.
 		if (ByteCursor.Compare(existing, prefix, prefix.Length) == 0)
 		{
-			headers[i] = header;
+			headers[i] = pending;
 			pending = existing.Bytes;
 		}
 	}

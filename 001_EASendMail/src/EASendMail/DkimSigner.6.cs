@@ -623,7 +623,7 @@ namespace EASendMail
                 // only starts with the key does not match.
                 if (zxwdieto.zynnoojb(x, prefix, prefix.Length) == 0)
                 {
-                    ehdr[n] = hdrvalue;
+                    ehdr[n] = value;
                     value = x.zkxsviiz;
                 }
 

@@ -73,7 +73,7 @@ namespace EASendMail
 
 			string strTemp = "";
 			byte[] baHeader = MakeHeader(oDkimConfig.CanonAlgorithm, (MailData)baMail, strHeaderNames, ref strTemp).ToArray();
-			string strVersion = strTemp.TrimEnd(" \r\n".ToCharArray());
+			string strVersion = strTemp.TrimEnd(" \r\n:".ToCharArray());
 
 			// A limit of 0 signs no body bytes and writes l=0; -1 means the whole body with no l=
 			// tag.

@@ -224,10 +224,10 @@ namespace EASendMail
                 isRelaxedCanon = true;
             }
 
-            if (!isRelaxedCanon)
+            if (isRelaxedCanon)
             {
                 string dup = "dkim-signature:" + pub.Substring("dkim-signature:".Length).Trim(" \t\r\n".ToCharArray());
-                sa = SafeArrayFactory.FromBytes(Encoding.Default.GetBytes(dup));
+                sa = CanonMessageHeaderRelaxed(CanonMessageSimple(Encoding.Default.GetBytes(dup)).ToByte());
                 sa.TrimEnd("\r\n");
             }
 

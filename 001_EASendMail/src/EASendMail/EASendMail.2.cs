@@ -253,29 +253,28 @@ namespace EASendMail
           
           private static ByteBuffer EncodeBase64Split(int headerOffset, byte[] data, int count, string charset)
           {
-            ByteBuilder whole = new ByteBuilder();
             byte[] header = GetWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-            whole.Write(header);
-            whole.Write((ByteBuffer)Base64Codec.Encode(data, 0, data.Length, false, 76));
-            whole.Write(WordEnd);
-            ByteBuffer encoded = whole.ToBuffer();
+            int overhead = header.Length + WordEnd.Length;
 
             int maxLen = 72;
             // The first line already holds headerOffset bytes plus 2. Later lines count from 0, so
             // each later chunk takes the full 72 bytes.
             int used = headerOffset + 2;
             int offset = 0;
-            int remaining = encoded.Length;
+            int remaining = count;
             ByteBuilder word = new ByteBuilder();
 
             while (remaining > 0)
             {
-              int room = maxLen - used;
-              int part = remaining > room ? room : remaining;
-              // The finished word is cut at fixed byte positions. A fold can therefore fall inside
-              // the prefix, the Base64 text or the ?= suffix, and is not tied to any character
-              // boundary.
-              word.Write(encoded.Slice(offset, part));
+              int room = maxLen - used - overhead;
+              int part = room / 4 * 3;
+              if (part < 3) part = 3;
+              if (part > remaining) part = remaining;
+              // Each line holds a complete encoded word, so folds fall only between words. The
+              // raw bytes are cut at fixed positions, not tied to any character boundary.
+              word.Write(header);
+              word.Write((ByteBuffer)Base64Codec.Encode(data, offset, part, false, 76));
+              word.Write(WordEnd);
               offset += part;
               remaining -= part;
 

@@ -184,9 +184,10 @@ namespace EASendMail
                 if (oMail != null)
                 {
                     SmtpServer oServer = GetServer(index);
-                    // Each send overwrites the shared flag, so a later false result from another
-                    // worker can clear a stop requested by an earlier one.
-                    cancelled = SendOne(oServer, oMail);
+                    // Only a stop request sets the shared flag; a later false result from another
+                    // worker leaves it set.
+                    if (SendOne(oServer, oMail))
+                        cancelled = true;
                 }
             }
         }

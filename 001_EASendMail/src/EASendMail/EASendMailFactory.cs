@@ -111,8 +111,9 @@ namespace EASendMail
                     {
                         // A CR or LF ends the line, so the next character is read as a new length
                         // character.
-                        b++;
-                        if (b.GetByte() == 0)
+                        if (c0 == 13 && b < end && b.GetByte() == 10)
+                            b++;
+                        if (!(b < end) || b.GetByte() == 0)
                             break;
 
                         pad = 0;
@@ -174,10 +175,15 @@ namespace EASendMail
                 int br;
 
                 br = 0;
+                Decoder decoder = encoding.GetDecoder();
+                char[] chars = new char[encoding.GetMaxCharCount(f.Length)];
                 while ((br = s.Read(f, 0, f.Length)) > 0)
                 {
-                    stringBuilderw.Append(encoding.GetString(f, 0, br));
+                    int cc = decoder.GetChars(f, 0, br, chars, 0);
+                    stringBuilderw.Append(chars, 0, cc);
                 }
+                int rest = decoder.GetChars(f, 0, 0, chars, 0, true);
+                stringBuilderw.Append(chars, 0, rest);
                 
                 s.Close();
                 response.Close();

@@ -13,9 +13,9 @@ namespace EASendMail
         /// </summary>
         static public byte[] SMIMEMail_Encrypt(X509Certificate2[] recipients, byte[] content, EASendMail.EncryptionAlgorithmType algorithm, EASendMail.OaepHashAlgorithmType hashAlgorithm)
         {
-            // OAEP with SHA-1 is not sent to the padding helper; it falls through to the core
-            // path, which builds the envelope with the platform's default key transport.
-            if ((algorithm == EASendMail.EncryptionAlgorithmType.RAES_OAEP_128 || algorithm == EASendMail.EncryptionAlgorithmType.RAES_OAEP_192 || algorithm == EASendMail.EncryptionAlgorithmType.RAES_OAEP_256) && hashAlgorithm != EASendMail.OaepHashAlgorithmType.SHA1)
+            // Every OAEP variant, including SHA-1, is sent to the padding helper; other values go
+            // to the core path, which builds the envelope with the platform's default key transport.
+            if (algorithm == EASendMail.EncryptionAlgorithmType.RAES_OAEP_128 || algorithm == EASendMail.EncryptionAlgorithmType.RAES_OAEP_192 || algorithm == EASendMail.EncryptionAlgorithmType.RAES_OAEP_256)
             {
                 return SMIMEMail_Encrypt_WithOaepPadding(recipients, content, algorithm, hashAlgorithm);
             }

@@ -339,7 +339,7 @@ namespace EASendMail
                 LogFinialResult(GetResponse());
 
                 // step 2 move the message to submission uri to send it
-                string destPath = string.Format(@"{0}/##DavMailSubmissionURI##/", uploadUrl);
+                string destPath = string.Format(@"{0}/##DavMailSubmissionURI##/", GetUserUrl());
                 // A new request is needed for each call because an HttpWebRequest cannot be reused
                 // once its response has been read.
                 CreateRequest(uploadUrl);
@@ -406,7 +406,7 @@ namespace EASendMail
             m_oRequest.ContentType = "application/x-www-form-urlencoded";
 
             byte[] bytes = Encoding.UTF8.GetBytes(string.Format("destination={0}&username={1}&password={2}",
-                userUrl, m_oServer.User, m_oServer.Password));
+                Uri.EscapeDataString(userUrl), Uri.EscapeDataString(m_oServer.User), Uri.EscapeDataString(m_oServer.Password)));
 
             m_oRequest.ContentLength = bytes.Length;
 
@@ -514,9 +514,9 @@ namespace EASendMail
 
         private void SetProxy()
         {
-            // Only non-HTTP proxy settings with a server are applied, through WebProxy; an empty
-            // server or an HTTP proxy type leaves the default proxy.
-            if (m_oServer.ProxyProtocol == SocksProxyProtocol.Http ||
+            // Only HTTP proxy settings with a server are applied, through WebProxy; an empty
+            // server or a non-HTTP proxy type leaves the default proxy.
+            if (m_oServer.ProxyProtocol != SocksProxyProtocol.Http ||
                 m_oServer.SocksProxyServer.Length == 0)
             {
                 return;

@@ -22,7 +22,7 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Passes true as the fourth argument, so the raw message is always embedded as Base64.
+        /// Passes true as the fourth argument, so the page always uses the short header.
         /// </summary>
         public static string ToSummaryHTML(byte[] rfc822, string extHtml, bool bInlineImg)
         {
@@ -31,8 +31,7 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Passes false as the fourth argument, so the page always carries the no-images notice
-        /// instead of the message.
+        /// Passes false as the fourth argument, so the page always carries the full header.
         /// </summary>
         public static string ToHTML(SmtpMail oMail, string extHtml, bool bInlineImg)
         {
@@ -61,7 +60,7 @@ namespace EASendMail
             internalBuilder.Append(SR.GetString(SR.HTMLConv_UsedBy));
             BuildHTML(extHtml);
             internalBuilder.Append(SR.GetString(SR.HTMLConv_FavIcon));
-            BuildHTML(rfc822, extHtml, bInlineImg, bHeaderOnly);
+            BuildHTML(rfc822, extHtml, bHeaderOnly, bInlineImg);
             internalBuilder.Append(SR.GetString(SR.HTMLConv_CSS));
             return internalBuilder.ToString();
         }

@@ -230,34 +230,35 @@ internal sealed class Encoder
 	{
 		var ms = new SliceBuilder();
 		var header = HeaderPrefix(decCode, HeaderEncodingType.EncodingBase64);
-		ms.Append(header);
+		var wrapLength = header.Length + EncodedWordSuffix.Length;
 
 		ms.Append((Slice) Base64.Encode(buffer, 0, buffer.Length, false, 76));
 
-		ms.Append(EncodedWordSuffix);
 		var outbuf = ms.ToSlice();
 
 		var outLen = outbuf.Length;
 		var lineLength = 72;
-		// The first chunk is shortened by the existing header text plus two. Later chunks get the
-		// full line because used is reset to zero.
-		var used = length + 2;
+		// The first chunk is shortened by the existing header text plus two. Later chunks are
+		// shortened by the folding CRLF and tab. Every chunk also carries its own prefix and suffix.
+		var used = length + 2 + wrapLength;
 		var i = 0;
 		var res = new SliceBuilder();
 		while (outLen > 0)
 		{
-			var l = lineLength - used;
+			var l = Math.Max(4, (lineLength - used) / 4 * 4);
 			var count = outLen > l ? l : outLen;
 
-			// This splits the finished encoded word at fixed byte counts, so a CRLF and tab can
-			// fall inside the encoded text.
+			// Each chunk is a whole number of Base64 groups wrapped as its own encoded word, so a
+			// CRLF and tab only fall between encoded words.
+			res.Append(header);
 			res.Append(outbuf.Substring(i, count));
+			res.Append(EncodedWordSuffix);
 			i += count;
 			outLen -= count;
 			if (outLen > 0)
 				res.Append(CrLfTab);
 
-			used = 0;
+			used = CrLfTab.Length + wrapLength;
 		}
 
 		return res.ToSlice();
@@ -565,18 +566,32 @@ internal sealed class Encoder
 			return new Slice();
 
 		var code = new SliceBuilder();
+		var dropFold = false;
 		for (var i = 0; i < linearArray.Length - 1; i++)
 		{
 			var line = linearArray[i].TrimEnd();
+			if (dropFold)
+				line = TrimFoldStart(line);
 			code.Append(line);
 			// Folded lines are joined with a space only when neither line holds an encoded word.
 			// Whitespace between adjacent encoded words is dropped, so their decoded text runs
 			// together.
 			if (line.IndexOf((Slice) "=?") == -1 && linearArray[i + 1].IndexOf((Slice) "=?") == -1)
 				code.Append((byte) ' ');
+			dropFold = line.Length >= 2 && line.IndexOf((Slice) "?=", line.Length - 2) != -1 &&
+			           TrimFoldStart(linearArray[i + 1]).IndexOf((Slice) "=?") == 0;
 		}
 
-		code.Append(linearArray[linearArray.Length - 1].TrimEnd());
+		var last = linearArray[linearArray.Length - 1].TrimEnd();
+		code.Append(dropFold ? TrimFoldStart(last) : last);
 		return code.ToSlice();
+	}
+
+	private static Slice TrimFoldStart(Slice line)
+	{
+		var k = 0;
+		while (k < line.Length && (line[k] == ' ' || line[k] == '\t'))
+			k++;
+		return line.Substring(k);
 	}
 }

@@ -83,7 +83,7 @@ namespace EASendMail
                 // the caller's own.
                 if (strDomain.Length > 0)
                 {
-                    sb.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", strDomain));
+                    sb.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", strDomain.Trim(" \t<>".ToCharArray())));
                 }
                 sb.Append("</t:DistinguishedFolderId>");
                 sb.Append("</SavedItemFolderId>");

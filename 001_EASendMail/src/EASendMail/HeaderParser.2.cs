@@ -51,6 +51,7 @@ namespace EASendMail
                 if (zdblaayu.zhdviymo(currLine))
                 {
                     nOffset = nLength;
+                    nFile = nLength;
                     break;
                 }
 
@@ -61,9 +62,9 @@ namespace EASendMail
             }
 
             // Bytes left after the last newline form a final line without a terminator.
-            if (nOffset < nLength)
+            if (nFile < nLength)
             {
-                if (TryParseLine(new zdblaayu(buffer, nOffset, nLength - nOffset), out HeaderItem lastItem) == true)
+                if (TryParseLine(new zdblaayu(buffer, nFile, nLength - nFile), out HeaderItem lastItem) == true)
                 {
                     headers.Add(lastItem);
                 }

@@ -41,9 +41,9 @@ namespace EASendMail
                     // a blank line ends the header block
                     if (ByteBuffer.IsEmptyLine(line))
                     {
-                        // Moving nPos to end keeps the trailing parse below from treating body
+                        // Moving nLogStart to end keeps the trailing parse below from treating body
                         // bytes as a header field.
-                        nPos = end;
+                        nLogStart = end;
                         break;
                     }
 
@@ -56,9 +56,9 @@ namespace EASendMail
 
             // Handles a last field that has no closing newline. Without this step that field would
             // be dropped.
-            if (nPos < end)
+            if (nLogStart < end)
             {
-                if (ParseHeaderLine(new ByteBuffer(buffer, nPos, end - nPos), out headerItem))
+                if (ParseHeaderLine(new ByteBuffer(buffer, nLogStart, end - nLogStart), out headerItem))
                 {
                     headerItems.Add(headerItem);
                 }

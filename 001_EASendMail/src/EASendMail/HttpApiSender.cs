@@ -333,7 +333,7 @@ namespace EASendMail
             _request.ContentType = exxurir.zgmntffc(15006);
 
             string body = string.Format(exxurir.zgmntffc(15068), 
-                sServer, _server.User, _server.Password);
+                sServer, WebUtility.UrlEncode(_server.User), WebUtility.UrlEncode(_server.Password));
             Encoding enc = Encoding.UTF8;
             byte[] buffer = enc.GetBytes(body);
             _request.ContentLength = buffer.Length;
@@ -569,12 +569,12 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// The proxy is applied only for proxy protocols other than Http and only when a proxy host
+        /// The proxy is applied only for the Http proxy protocol and only when a proxy host
         /// is set. Otherwise the system default proxy stays.
         /// </summary>
         private void ApplyProxy()
         {
-            if (_server.ProxyProtocol != SocksProxyProtocol.Http && _server.SocksProxyServer.Length > 0)
+            if (_server.ProxyProtocol == SocksProxyProtocol.Http && _server.SocksProxyServer.Length > 0)
             {
                 WebProxy proxy = new WebProxy(_server.SocksProxyServer, _server.SocksProxyPort);
                 proxy.UseDefaultCredentials = false;

@@ -114,7 +114,7 @@ namespace EASendMail
 
             if (m_oServer.Protocol == ServerProtocol.MsGraphApi)
             {
-                if (m_oClient.UseSessionFileInGraphApi && HasLargeAttachment())
+                if (m_oClient.UseSessionFileInGraphApi && m_oMail != null && HasLargeAttachment())
                 {
                     m_bWriteLog = false;
                     UploadInSession(false);
@@ -169,7 +169,7 @@ namespace EASendMail
                 ShowResponseContent(ExecHttpCommand());
 
                 // Move the message to the submission uri
-                string strDestination = string.Format("{0}/##DavMailSubmissionURI##/", strDraftsUrl);
+                string strDestination = string.Format("{0}/##DavMailSubmissionURI##/", GetMailBoxUrl());
                 PrepareConnection(strDraftsUrl);
                 AddCookies();
                 m_webReq.Method = "MOVE";
@@ -385,7 +385,7 @@ namespace EASendMail
 
         private void SetupProxy()
         {
-            if (m_oServer.ProxyProtocol == SocksProxyProtocol.Http ||
+            if (m_oServer.ProxyProtocol != SocksProxyProtocol.Http ||
                     m_oServer.SocksProxyServer.Length == 0)
             {
                 return;
@@ -941,7 +941,7 @@ namespace EASendMail
 
             if (string.Compare(strUrl, "https://graph.microsoft.com/v1.0/users/", true) == 0)
             {
-                return string.Format("{0}/{1}/", strUrl,
+                return string.Format("{0}{1}/", strUrl,
             string.IsNullOrEmpty(m_oServer.Alias) ? m_oServer.User : m_oServer.Alias);
             }
 

@@ -143,7 +143,7 @@ namespace EASendMail
             {
                 if (client.UseSessionFileInGraphApi)
                 {
-                    if (HasLargeAttachments())
+                    if (m_mail != null && HasLargeAttachments())
                     {
                         m_connectedEventFired = false;
                         SendWithAttachments(false);
@@ -211,7 +211,7 @@ namespace EASendMail
                 HandleResponse(FinishRequest());
 
                 // move to the message submission uri
-                destUrl = string.Format("{0}/##DavMailSubmissionURI##/", strUri);
+                destUrl = string.Format("{0}/##DavMailSubmissionURI##/", GetMailFolderUri());
 
                 InitWebRequest(strUri);
                 AttachLoginCookies();
@@ -389,7 +389,7 @@ namespace EASendMail
             // get the draft path url
             XmlNode oDrafts = oDoc.DocumentElement.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", nm);
 
-            return oDrafts.InnerText;
+            return oDrafts == null ? string.Empty : oDrafts.InnerText;
         }
 
         /// <summary>
@@ -508,12 +508,12 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// With an HTTP proxy type or an empty proxy host, no proxy is set on the request.
+        /// With a non-HTTP proxy type or an empty proxy host, no proxy is set on the request.
         /// Credentials are set only when both a proxy user and a proxy password are given.
         /// </summary>
         private void ApplyProxySettings()
         {
-            if (m_server.ProxyProtocol == SocksProxyProtocol.Http ||
+            if (m_server.ProxyProtocol != SocksProxyProtocol.Http ||
                 m_server.SocksProxyServer.Length == 0)
             {
                 return;
@@ -1132,7 +1132,7 @@ namespace EASendMail
 
             if (String.Compare(subChild, "https://graph.microsoft.com/v1.0/users/", true) == 0)
             {
-                return string.Format("{0}/{1}/", subChild, String.IsNullOrEmpty(m_server.Alias) ? m_server.User : m_server.Alias);
+                return string.Format("{0}{1}/", subChild, String.IsNullOrEmpty(m_server.Alias) ? m_server.User : m_server.Alias);
             }
 
             // when the server is only a host name, append the users path.

@@ -139,7 +139,7 @@ namespace EASendMail
 
                 // Graph takes the MIME message as base64 text, so the byte count sent is about 4/3
                 // of EncodedContent.
-                byte[] content = Encoding.UTF8.GetBytes(Convert.ToBase64String(_mail.EncodedContent));
+                byte[] content = Encoding.UTF8.GetBytes(Convert.ToBase64String(_rawContent != null ? _rawContent : _mail.EncodedContent));
                 _totalBytes += content.Length;
                 _sentBytes = 0;
                 CreateDraftMessage(content);
@@ -540,9 +540,9 @@ namespace EASendMail
 
         private void SetWebProxy()
         {
-            // A WebProxy is set only when ProxyProtocol is not Http and SocksProxyServer is
+            // A WebProxy is set only when ProxyProtocol is Http and SocksProxyServer is
             // non-empty. Credentials are added only when both user and password are non-empty.
-            if (_server.ProxyProtocol == SocksProxyProtocol.Http || _server.SocksProxyServer.Length == 0)
+            if (_server.ProxyProtocol != SocksProxyProtocol.Http || _server.SocksProxyServer.Length == 0)
             {
                 return;
             }
@@ -615,6 +615,10 @@ namespace EASendMail
         private bool HasLargeAttachments()
         {
             _totalBytes = 0;
+            if (_mail == null)
+            {
+                return false;
+            }
 
             MimePartCollection parts = _mail.MimeParts;
             int attachmentSize = 0;

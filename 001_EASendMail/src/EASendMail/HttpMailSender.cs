@@ -170,7 +170,7 @@ namespace EASendMail
 
             if (server.Protocol == ServerProtocol.MsGraphApi)
             {
-                if (client.UseSessionFileInGraphApi &&
+                if (mail != null && client.UseSessionFileInGraphApi &&
                     HasLargeAttachment())
                 {
                     uploadStarted = false;
@@ -518,9 +518,9 @@ namespace EASendMail
 
         private void ApplyProxy()
         {
-            // A proxy is set only when ProxyProtocol is not Http and a server name is given.
+            // A proxy is set only when ProxyProtocol is Http and a server name is given.
             // Credentials are attached only when both the user and the password are non-empty.
-            if (server.ProxyProtocol != SocksProxyProtocol.Http && server.SocksProxyServer.Length > 0)
+            if (server.ProxyProtocol == SocksProxyProtocol.Http && server.SocksProxyServer.Length > 0)
             {
                 WebProxy webProxy = new WebProxy(server.SocksProxyServer, server.SocksProxyPort);
                 if (server.SocksProxyUser.Length > 0 && server.SocksProxyPassword.Length > 0)

@@ -253,8 +253,8 @@ namespace EASendMail
                 }
                 System.Globalization.IdnMapping mapping = new System.Globalization.IdnMapping();
                 // Under STD3 rules a label may hold only letters, digits and hyphens. A local part
-                // such as "joe_x" makes GetAscii throw, and then the whole address, domain
-                // included, is kept as given.
+                // such as "joe_x" makes GetAscii throw; such a local part is kept as given while
+                // the domain is still converted.
                 mapping.UseStd3AsciiRules = true;
                 // The split is at the first '@', unlike GetAddressDomain, which uses the last one.
                 // Both the local part and the domain go through IdnMapping, so "joe@中国" is stored
@@ -267,7 +267,16 @@ namespace EASendMail
                     domain = address.Substring(at + 1);
 
                     if (user.Length > 0)
-                        user = mapping.GetAscii(user);
+                    {
+                        try
+                        {
+                            user = mapping.GetAscii(user);
+                        }
+                        catch (ArgumentException)
+                        {
+                            // Local part left as given.
+                        }
+                    }
                     if (domain.Length > 0)
                         domain = mapping.GetAscii(domain);
 

@@ -74,7 +74,7 @@ namespace EASendMail
                     SmtpServer smtpServer = GetSmtpServer(emailIndex);
                     // A true result from the owning client stops every thread before its next
                     // claim; emails already in flight still finish.
-                    stopped = SendOne(smtpServer, email);
+                    if (SendOne(smtpServer, email)) stopped = true;
                 }               
             } // while
         }

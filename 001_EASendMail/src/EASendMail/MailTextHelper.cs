@@ -92,8 +92,10 @@ namespace EASendMail
 			        if (tempByte == '`') { 
 				        tempByte = 0x20; 
 			        } else if(tempByte == '\r' || tempByte == '\n') { 
-				        txtCurrent++; 
-				        if(txtCurrent.zdoqbswf() == 0x00) {
+				        if(tempByte == '\r' && txtCurrent < txtEnd && txtCurrent.zdoqbswf() == '\n') {
+				            txtCurrent++; 
+				        }
+				        if(!(txtCurrent < txtEnd) || txtCurrent.zdoqbswf() == 0x00) {
                             break;
                         }
 				        // each line starts with its length

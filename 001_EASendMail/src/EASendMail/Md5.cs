@@ -204,7 +204,7 @@ namespace EASendMail {
 
             // Zero bytes needed so the length lands on 56 mod 64; e.g. 3 input bytes give 53, and
             // 3+53+8 = 64.
-            long padding = (56 - ((inputArray != null ? inputArray.Length : 0) % 64) + 64) % 64;
+            long padding = (55 - ((inputArray != null ? inputArray.Length : 0) % 64) + 64) % 64 + 1;
 
             byte[] resultArray = new byte[(int)((inputArray != null ? inputArray.Length : 0) + padding + 8)];
 

@@ -238,36 +238,39 @@ namespace EASendMail
         {
             ByteBuilder wordBuilder = new ByteBuilder();
             byte[] prefix = GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-            wordBuilder.Append(prefix);
             wordBuilder.Append((ByteString)Base64Codec.Encode(data, 0, data.Length, false, 76));
-            wordBuilder.Append(EncodedWordSuffix);
             ByteString encoded = wordBuilder.ToByteString();
 
             int maxLineLength = 72;
             // The first line is shortened by the header name plus 2, matching the reserve used in
             // the UTF-8 folders.
-            int used = prefixLength + 2;
+            int used = prefixLength + 2 + prefix.Length + EncodedWordSuffix.Length;
             int position = 0;
             int remaining = encoded.Length;
             ByteBuilder builder = new ByteBuilder();
 
             while (remaining > 0)
             {
-                int room = maxLineLength - used;
+                int room = (maxLineLength - used) / 4 * 4;
+                if (room < 4)
+                {
+                    room = 4;
+                }
                 int take = remaining > room ? room : remaining;
-                // Cutting the finished encoded word at fixed offsets may split the "=?charset?B?"
-                // prefix or the "?=" suffix across lines.
+                // The Base64 text is cut at multiples of 4 and each piece is wrapped in its own
+                // "=?charset?B?" prefix and "?=" suffix.
+                builder.Append(prefix);
                 builder.Append(encoded.Substring(position, take));
+                builder.Append(EncodedWordSuffix);
                 position += take;
                 remaining -= take;
                 if (remaining > 0)
                 {
                     builder.Append(FoldingWhitespace);
                 }
-                // After the first piece each line holds only encoded text, so the whole 72 bytes
-                // are free; this single word is cut at fixed widths, with no regard to character
-                // boundaries.
-                used = 0;
+                // After the first piece each line starts after the folding whitespace and carries
+                // no header name; the pieces are cut with no regard to character boundaries.
+                used = prefix.Length + EncodedWordSuffix.Length + FoldingWhitespace.Length;
             }
             return builder.ToByteString();
         }
@@ -435,10 +438,12 @@ namespace EASendMail
             // split across adjacent encoded words in the same charset is rebuilt.
             while ((start = header.IndexOf((ByteString)"=?", position)) != -1)
             {
-                if (start > position)
+                ByteString between = start > position ? header.Substring(position, start - position) : null;
+                // whitespace only between two encoded words is dropped
+                if (between != null && (position == 0 || between.Trim().Length > 0))
                 {
                     // plain text before the encoded word
-                    pending.Append(header.Substring(position, start - position));
+                    pending.Append(between);
                     byte[] plain = pending.ToByteString().Bytes;
                     text.Append(encoding.GetString(plain, 0, plain.Length));
                     pending.Clear();
@@ -567,7 +572,7 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Joins folded header lines; no space is put between lines that hold encoded words.
+        /// Joins folded header lines with a single space.
         /// </summary>
         private static ByteString UnfoldHeader(byte[] data, int offset, int count)
         {
@@ -583,12 +588,9 @@ namespace EASendMail
             {
                 ByteString line = lines[i].Trim();
                 builder.Append(line);
-                // Lines that hold encoded words are joined with no space, because whitespace
-                // between adjacent encoded words is dropped; plain lines get back a single space.
-                if (line.IndexOf((ByteString)"=?") == -1 && lines[i + 1].IndexOf((ByteString)"=?") == -1)
-                {
-                    builder.Append((byte)32);
-                }
+                // Every line gets back a single space; whitespace between adjacent encoded words
+                // is dropped later when the words are decoded.
+                builder.Append((byte)32);
             }
             builder.Append(lines[lines.Length - 1].Trim());
             return builder.ToByteString();

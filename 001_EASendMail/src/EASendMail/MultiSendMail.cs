@@ -84,7 +84,10 @@ namespace EASendMail
                     oServer = GetServer(i);
                     // Once TestReturn reports true, threads stop claiming more mails; sends
                     // already under way still run.
-                    m_bFinished = SendMail(oServer, oMail);
+                    if (SendMail(oServer, oMail))
+                    {
+                        m_bFinished = true;
+                    }
                 }
             }
         }

@@ -75,7 +75,10 @@ namespace EASendMail
                     SmtpServer server = GetServer(currentIndex);
                     // A true result stops every worker after its current send; mails already taken
                     // still finish.
-                    _stopped = SendOne(server, mail);
+                    if (SendOne(server, mail))
+                    {
+                        _stopped = true;
+                    }
                 }
             }
         }

@@ -72,8 +72,11 @@ namespace EASendMail
                 {
                     server = this.GetServer(index);
                     // A true result from any worker ends every loop after its current send; a
-                    // later false can overwrite it.
-                    this.stopped = this.SendOne(server, mail);
+                    // later false leaves it set.
+                    if (this.SendOne(server, mail))
+                    {
+                        this.stopped = true;
+                    }
                 }
             }
         }

@@ -70,7 +70,8 @@ internal class ParallelMailSender
         // Any thread whose result callback returns true sets the shared stop flag. The other
         // threads stop before claiming their next mail, but sends already in progress still
         // finish.
-        this._stopped = this.SendOne(server, mail);
+        if (this.SendOne(server, mail))
+          this._stopped = true;
       }
     }
   }

@@ -70,7 +70,10 @@ namespace EASendMail
                     server = this.GetServer(num);
                     // A true result from one worker also ends the others at their next loop test,
                     // but mails they have already claimed are still sent.
-                    this.stopRequested = this.SendOne(server, mail);
+                    if (this.SendOne(server, mail))
+                    {
+                        this.stopRequested = true;
+                    }
                 }
             }
             while (!this.stopRequested);

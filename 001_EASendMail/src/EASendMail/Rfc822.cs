@@ -53,9 +53,10 @@ namespace EASendMail
 
                     if(ByteBuffer.IsBlankLine(line))
                     {
-                        // Setting offset to endpos after the blank line means the trailing-text
+                        // Setting offset and begpos to endpos after the blank line means the trailing-text
                         // check below does not treat the body as a header.
                         offset = endpos;
+                        begpos = endpos;
                         break;
                     }
 
@@ -69,9 +70,9 @@ namespace EASendMail
 
             // Text after the last '\n' with no line break of its own is still parsed as a final
             // header line.
-            if(offset < endpos)
+            if(begpos < endpos)
             {
-                if(DoParse(new ByteBuffer(header,offset,endpos-offset),out item))
+                if(DoParse(new ByteBuffer(header,begpos,endpos-begpos),out item))
                 {
                     headerList.Add(item);
                 }

@@ -56,6 +56,8 @@ namespace EASendMail
             SecurityDll.SCH_CREDENTIALS schCredentials = new SecurityDll.SCH_CREDENTIALS();
             schCredentials.dwVersion = SecurityDll.SCH_CREDENTIALS_VERSION;
             schCredentials.dwFlags = SecurityDll.SCH_CRED_NO_DEFAULT_CREDS;
+            schCredentials.cCreds = schannelCred.cCreds;
+            schCredentials.paCred = schannelCred.paCred;
 
             // The newer SCH_CREDENTIALS form is tried first; if it fails, the older SCHANNEL_CRED
             // form is tried with the same handle.

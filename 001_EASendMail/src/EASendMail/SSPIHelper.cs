@@ -44,9 +44,10 @@ namespace EASendMail
             schCredentials.dwFlags = SSPIInvoker.SCH_CRED_NO_DEFAULT_CREDS;
 
             int result = (int)SSPIInvoker.SEC_E_UNSUPPORTED_FUNCTION;
-            // The newer SCH_CREDENTIALS structure is tried first; if the provider rejects it the
-            // older SCHANNEL_CRED form is used, which is the only one carrying the client
-            // certificate.
+            // The newer SCH_CREDENTIALS structure is tried first when no client certificate is
+            // given; otherwise, or if the provider rejects it, the older SCHANNEL_CRED form is
+            // used, which is the only one carrying the client certificate.
+            if (pCertContext == IntPtr.Zero)
             result = SSPIInvoker.AcquireCredentialsHandle(
                 null,
                 SSPIInvoker.UNISP_NAME,
@@ -193,7 +194,12 @@ namespace EASendMail
                     {
                         // The read is capped at bufferSize minus what is held, so a handshake that
                         // never completes within 131072 bytes leaves no room to grow.
-                        bytesReceived += _stream.Read(recvBuffer, bytesReceived, bufferSize - bytesReceived);
+                        int bytesRead = _stream.Read(recvBuffer, bytesReceived, bufferSize - bytesReceived);
+                        if (bytesRead == 0)
+                        {
+                            throw new Win32Exception((int)SSPIInvoker.SEC_E_INCOMPLETE_MESSAGE);
+                        }
+                        bytesReceived += bytesRead;
                         smtp.IOPipe.Write(string.Format(StringTable.Get(9693), bytesReceived));
                     }
 

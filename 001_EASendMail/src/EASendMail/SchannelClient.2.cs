@@ -46,10 +46,12 @@ namespace EASendMail
 			schCredentials.dwFlags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS;
 			schCredentials.dwVersion = SspiNative.SCH_CREDENTIALS_VERSION;
 
-			// The newer SCH_CREDENTIALS structure is tried first. Any failure status falls through
+			// The newer SCH_CREDENTIALS structure is tried first when no client certificate is given. A
+			// client certificate or any failure status falls through
 			// to the legacy SCHANNEL_CRED call below, which reuses the same credential handle and
 			// expiry output.
-			status = SspiNative.AcquireSchCredentialsHandle(null,
+			if (certContext == IntPtr.Zero)
+				status = SspiNative.AcquireSchCredentialsHandle(null,
 							SspiNative.UNISP_NAME,
 							SspiNative.SECPKG_CRED_OUTBOUND,
 							IntPtr.Zero,
@@ -60,7 +62,7 @@ namespace EASendMail
 							expiryPtr);
 
 			// fall back to the legacy credential structure
-			if (status != (int)SspiNative.SEC_E_OK)
+			if (certContext != IntPtr.Zero || status != (int)SspiNative.SEC_E_OK)
 			{
 				status = SspiNative.AcquireCredentialsHandle(null,
 								SspiNative.UNISP_NAME,
@@ -192,6 +194,10 @@ namespace EASendMail
 						// New bytes are appended after any kept bytes, so a partial record grows
 						// until it is complete.
 						int receivedBytes = stream.Read( IoBuffer, bytesReceived, IO_BUFFER_SIZE - bytesReceived );
+						if (receivedBytes == 0)
+						{
+							throw new System.IO.IOException("The connection was closed by the remote host.");
+						}
 
 						bytesReceived += receivedBytes;
 

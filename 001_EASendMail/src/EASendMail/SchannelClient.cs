@@ -197,7 +197,12 @@ namespace EASendMail
                         // More bytes are read only when nothing is buffered or the last status
                         // said the message was incomplete. Data is appended after what is already
                         // held, and at most BufferSize bytes are held in total.
-                        buffersize += connection.zmwjjvwe(buffer, buffersize, BufferSize - buffersize);
+                        int received = connection.zmwjjvwe(buffer, buffersize, BufferSize - buffersize);
+                        if (received <= 0)
+                        {
+                            throw new System.IO.IOException("No more handshake data could be received.");
+                        }
+                        buffersize += received;
 
                         client.zkxjruhi.zvhedten(String.Format("Total {0} bytes in IoBuffer.", buffersize));
                     }

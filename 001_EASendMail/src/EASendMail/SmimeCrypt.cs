@@ -195,6 +195,7 @@ namespace EASendMail
             IntPtr hMsg = IntPtr.Zero;
             IntPtr envelopedInfoPtr = IntPtr.Zero;
             IntPtr encoded = IntPtr.Zero;
+            IntPtr recipientInfos = IntPtr.Zero;
             zkquxurd.zjngsdgx oaepParams = CreateOaepParameters(oaepHash);
 
             // Sized to two allocations per recipient, which matches what BuildRecipientEncodeInfos
@@ -223,7 +224,8 @@ namespace EASendMail
                                                 typeof(zkquxurd.zjngsdhq));
                 }
 
-                envelopedInfo.zytkjkdq = BuildRecipientEncodeInfos(certInfos, oaepParams, allocations);
+                recipientInfos = BuildRecipientEncodeInfos(certInfos, oaepParams, allocations);
+                envelopedInfo.zytkjkdq = recipientInfos;
 
                 envelopedInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zkquxurd.zjngsdhk)) + 1);
                 Marshal.StructureToPtr(envelopedInfo, envelopedInfoPtr, false);
@@ -308,6 +310,12 @@ namespace EASendMail
                 {
                     zkquxurd.zflarwkp(hMsg);
                     hMsg = IntPtr.Zero;
+                }
+
+                if (recipientInfos != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(recipientInfos);
+                    recipientInfos = IntPtr.Zero;
                 }
             }
         }

@@ -654,6 +654,8 @@ namespace EASendMail
 				StartSslLayer();
 				zvmcqwaf(true);
 			}
+			else
+				ThrowServerException(sResponse,sResponseMsg);
 			
 			zvmcqwal();
 		}

@@ -113,15 +113,15 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// A null value becomes an empty header. CR and LF are trimmed from the ends only, so a
-        /// value cannot add a trailing blank line, but inner line breaks pass through.
+        /// A null value becomes an empty header. CR and LF are trimmed from the ends and removed
+        /// from inside, so a value cannot add a line break.
         /// </summary>
         private string ComposeHeaderValue(string headerName, string val)
         {
             if (val == null)
                 val = "";
             // append header
-            return headerName + ":" + val.Trim('\r','\n') + "\r\n";
+            return headerName + ":" + val.Trim('\r','\n').Replace("\r", "").Replace("\n", "") + "\r\n";
         }
     }
 }

@@ -211,11 +211,11 @@ namespace EASendMail
 				line = ReadLine().ToString(EASendMail.SmtpClient.ResponseDecoding);
 
 				index = line.IndexOfAny(
-					"-".ToCharArray());
+					" -".ToCharArray());
 
 				lines.Add(line);
 
-				// A reply line with no '-' ends the reply; any line containing '-' is read as a
+				// The first space or '-' decides: a space, or neither, ends the reply; a '-' marks a
 				// continuation of a multi-line reply.
 				if(index == -1 || line[index] == ' ')
 				{
@@ -374,6 +374,15 @@ namespace EASendMail
 				
 				//Reset base til buffer is empty.
 				position = 0;
+
+				if (size < line.Length + 2)
+				{
+					byte[] large = new byte[line.Length + 3];
+					int length = AppendLine(large, large.Length, 0, line);
+					m_Limit.WriteData(large, 0, length);
+					SendData(large, 0, length);
+					return 0;
+				}
 			}
 			// Dot-stuffing: a line starting with '.' gets an extra dot so the server does not read
 			// it as the end of data; the extra byte is added to the expected total.
@@ -384,6 +393,15 @@ namespace EASendMail
 			}
 			Buffer.BlockCopy(line, 0, buffer, position, line.Length);
 			position += line.Length;
+
+			// line has no LF at all
+			if (buffer[position - 1] != 10)
+			{
+				buffer[position++] = 13;
+				buffer[position++] = 10;
+				m_Limit.WriteSpace(2);
+				return position;
+			}
 
 			// line already ends with CRLF
 			if (position != 1 && buffer[position - 2] == 13)

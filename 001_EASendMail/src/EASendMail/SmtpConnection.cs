@@ -363,14 +363,32 @@ namespace EASendMail
                 dataWriter.AdjustTotal(1); // update message len to reflect added '.'
             }
 
+            if (line.Length + 2 > capacity)
+            {
+                int head = line.Length - 2;
+                dataWriter.Write(buffer, 0, offset);
+                Write(buffer, 0, offset);
+                dataWriter.Write(line, 0, head);
+                Write(line, 0, head);
+                byte[] tail = new byte[2];
+                Buffer.BlockCopy(line, head, tail, 0, 2);
+                line = tail;
+                offset = 0;
+            }
+
             Buffer.BlockCopy(line, 0, buffer, offset, line.Length);
             offset += line.Length;
 
             // A line that is only "\n" (offset 1) or ends in LF without a preceding CR is
             // rewritten in place: the LF becomes CR and a new LF follows, so every line leaves as
-            // CRLF. A line without any LF, such as the trailing fragment, also gets its last byte
-            // overwritten by CR.
-            if (offset == 1 || buffer[offset - 2] != '\r') // bare LF, complete it to CRLF
+            // CRLF. A line without any LF, such as the trailing fragment, gets CRLF appended.
+            if (buffer[offset - 1] != '\n')
+            {
+                buffer[offset++] = (byte)'\r';
+                buffer[offset++] = (byte)'\n';
+                dataWriter.AdjustTotal(2);
+            }
+            else if (offset == 1 || buffer[offset - 2] != '\r') // bare LF, complete it to CRLF
             {
                 buffer[offset - 1] = (byte)'\r';
                 buffer[offset++] = (byte)'\n';

@@ -343,9 +343,12 @@ namespace EASendMail
             }
         
             // Body
-            builder.Append(FormatBody(mail));
-            // Subject follows the body directly, with no comma between them.
-            builder.Append(FormatField(@"Subject",mail.Subject));
+            string body = FormatBody(mail);
+            builder.Append(body);
+            // A comma separates the body from Subject when a body is written.
+            if (body.Length > 0)
+                builder.Append(",");
+            builder.Append(FormatField(@"""Subject"": ",mail.Subject));
             builder.Append(@"}");
             builder.Append(@",");
             // The response is fixed text chosen only by succeeded, not the server's real reply.
@@ -379,7 +382,7 @@ namespace EASendMail
             StringBuilder builder = new StringBuilder();
 
             // Every part is logged with this same media type, whatever its real content is.
-            builder.Append(FormatField(@"""MediaType"": ", @"""TEXT/TXT"""));
+            builder.Append(FormatField(@"""MediaType"": ", @"TEXT/TXT"));
             builder.Append(@",");
 
             // The encoded bytes are read as UTF-8 text before they are escaped.
@@ -399,7 +402,7 @@ namespace EASendMail
             builder.Append(FormatField(@"""FileName"": ", zwcymdtf.zlkgfouc(part.Name)));
             builder.Append(@",");
 
-            builder.Append(FormatField(@"""InLine"": ", (IsInlineImage(part.ContentID, part.Name)) ? 
+            builder.Append(@"""InLine"": " + ((IsInlineImage(part.ContentID, part.Name)) ? 
                 @"true" : @"false"));
 
             return builder.ToString();
@@ -439,7 +442,7 @@ namespace EASendMail
         private static string FormatField(string label, string value)
         {
             // Each field ends with CRLF after the escaped value.
-            return String.Format("{0}{1}\r\n",
+            return String.Format("{0}\"{1}\"\r\n",
                 label, EscapeJson(value));
         }
 
@@ -448,11 +451,8 @@ namespace EASendMail
             StringBuilder builder = new StringBuilder();
             for (int ix = 0; ix < addresses.Count; ix++)
             {
-                builder.Append(@"{");
                 builder.Append(FormatAddress(addresses[ix]));
-                builder.Append(@"}");
-                // A comma goes only between entries. Each entry is also wrapped in an extra pair
-                // of braces around FormatAddress's own braces.
+                // A comma goes only between entries. FormatAddress supplies each entry's braces.
                 if (ix < addresses.Count - 1)
                     builder.Append(@",");
             }
@@ -465,13 +465,13 @@ namespace EASendMail
             // The Name key is omitted when the name is empty.
             if (address.Name.Length > 0)
             {
-                return String.Format(@"{{ ""Address"":{0},""Name"":{1} }}",
+                return String.Format(@"{{ ""Address"":""{0}"",""Name"":""{1}"" }}",
                     EscapeJson(address.Address),
                     EscapeJson(address.Name));
             }
             else
             {
-                return String.Format(@"{{ ""Address"":{0} }}",
+                return String.Format(@"{{ ""Address"":""{0}"" }}",
                     EscapeJson(address.Address));
             }
         }
@@ -489,12 +489,12 @@ namespace EASendMail
             // neither is set and there are no parts, an empty HtmlBody is written.
             if (mail.TextBody.Length > 0 && mail.HtmlBody.Length == 0)
             {
-                return String.Format(@"""TextBody"": {0}",
+                return String.Format(@"""TextBody"": ""{0}""",
                     EscapeJson(mail.TextBody));
             }
             else
             {
-                return String.Format(@"""HtmlBody"": {0}",
+                return String.Format(@"""HtmlBody"": ""{0}""",
                     EscapeJson(mail.HtmlBody));
             }
         }

@@ -242,7 +242,13 @@ namespace EASendMail
             // A line ending in a bare LF gets its last byte overwritten with CR and an LF
             // appended, so "abc\n" (4 bytes) becomes "abc\r\n" (5). The length == 1 test keeps
             // buffer[length - 2] from indexing before the buffer start.
-            if ((length == 1) || (buffer[length - 2] != '\r'))
+            if (buffer[length - 1] != '\n')
+            {
+                buffer[length++] = (byte)'\r';
+                buffer[length++] = (byte)'\n';
+                _progress.AdjustTotal(2);
+            }
+            else if ((length == 1) || (buffer[length - 2] != '\r'))
             {
                 buffer[length - 1] = (byte)'\r';
                 buffer[length++] = (byte)'\n';

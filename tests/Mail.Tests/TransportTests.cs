@@ -113,10 +113,12 @@ public class TransportTests
         return SmtpStream.Create(new SmtpClient(), socket, new SmtpServer("127.0.0.1") { Port = port });
     }
 
-    [Fact]
-    public void Data_is_dot_stuffed_and_terminated()
+    [Theory]
+    [InlineData("end\n")]
+    [InlineData("end")] // the last line keeps its last byte and gets a CRLF
+    public void Data_is_dot_stuffed_and_terminated(string lastLine)
     {
-        byte[] message = Encoding.ASCII.GetBytes("Subject: x\r\n\r\n.hidden\r\nend\n");
+        byte[] message = Encoding.ASCII.GetBytes("Subject: x\r\n\r\n.hidden\r\n" + lastLine);
         string expected = "Subject: x\r\n\r\n..hidden\r\nend\r\n\r\n.\r\n";
         var (port, got) = Peer((expected.Length, null));
         using (var stream = Direct(port))

@@ -284,7 +284,19 @@ namespace EASendMail
             // The line was copied with a bare LF ending, so its last byte is overwritten with CR
             // and LF is appended, turning "abc\n" into "abc\r\n"; the total grows by one for the
             // added byte.
-            if (length == 1 || buffer[length - 2] != 13)
+            if (buffer[length - 1] == 13)
+            {
+                // A last line that ends in CR only gets the LF, so no bare CR is sent.
+                buffer[length++] = 10;
+                _progress.AdjustTotal(1);
+            }
+            else if (buffer[length - 1] != 10)
+            {
+                buffer[length++] = 13;
+                buffer[length++] = 10;
+                _progress.AdjustTotal(2);
+            }
+            else if (length == 1 || buffer[length - 2] != 13)
             {
                 buffer[length - 1] = 13;
                 buffer[length++] = 10;

@@ -262,13 +262,22 @@ namespace EASendMail
 
             // Flushes the pending bytes when the line plus two possible extra bytes (a stuffed dot
             // and an added CR) would not fit into the capacity. The buffer is larger than the
-            // capacity, so a single line longer than the capacity still has to fit into that extra
-            // room.
+            // capacity, and a single line longer than the capacity is prepared in its own buffer
+            // and sent at once.
             if (capacity - pos < line.Length + 2)
             {
                 mprogress.Write(buffer, 0, pos);
                 Write(buffer, 0, pos);
                 pos = 0;
+            }
+
+            if (line.Length + 2 > capacity)
+            {
+                var big = new byte[line.Length + 2];
+                var bigPos = Write2Buffer(big, big.Length, 0, line);
+                mprogress.Write(big, 0, bigPos);
+                Write(big, 0, bigPos);
+                return 0;
             }
 
             // Dot-stuffing: a line starting with '.' gets an extra '.' in front so the server does

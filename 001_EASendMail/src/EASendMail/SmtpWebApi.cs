@@ -213,7 +213,7 @@ namespace EASendMail
 
                 // The Destination header tells the server to move the stored item to the mail
                 // submission URI, which submits it.
-                destination = string.Format("{0}/##DavMailSubmissionURI##/", url);
+                destination = string.Format("{0}/##DavMailSubmissionURI##/", GetWebDavPath());
                 CreateRequest(url);
                 FillCookies();
                 _httpPost.Method = "MOVE";
@@ -299,7 +299,7 @@ namespace EASendMail
             // response.Cookies.
             _httpPost.CookieContainer = new CookieContainer();
             _httpPost.ContentType = "application/x-www-form-urlencoded";
-            string postData = string.Format("LogonName={0}&AdditionalLogonName={1}&Password={2}&SubmitCreds=Log On&trusted=4", token, _server.User, _server.Password);
+            string postData = string.Format("LogonName={0}&AdditionalLogonName={1}&Password={2}&SubmitCreds=Log On&trusted=4", Uri.EscapeDataString(token), Uri.EscapeDataString(_server.User), Uri.EscapeDataString(_server.Password));
             byte[] content = System.Text.Encoding.UTF8.GetBytes(postData);
 
             _httpPost.ContentLength = content.Length;
@@ -375,7 +375,8 @@ namespace EASendMail
             nsmgr.AddNamespace("d", "urn:schemas:httpmail:");
             nsmgr.AddNamespace("b", "urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/");
             // Returns the text of the first drafts element in the reply.
-            return doc.DocumentElement.SelectSingleNode("//d:drafts", nsmgr).InnerText;
+            XmlNode draftsNode = doc.DocumentElement.SelectSingleNode("//d:drafts", nsmgr);
+            return draftsNode == null ? string.Empty : draftsNode.InnerText;
         }
 
         /// <summary>
@@ -485,8 +486,8 @@ namespace EASendMail
 
         private void SetupProxy()
         {
-            // A proxy is set only when a proxy server is given and the protocol is not Http.
-            if (_server.ProxyProtocol == SocksProxyProtocol.Http || _server.SocksProxyServer.Length == 0)
+            // A proxy is set only when a proxy server is given and the protocol is Http.
+            if (_server.ProxyProtocol != SocksProxyProtocol.Http || _server.SocksProxyServer.Length == 0)
                 return;
 
             System.Net.WebProxy proxy = new System.Net.WebProxy(_server.SocksProxyServer, _server.SocksProxyPort);
@@ -768,8 +769,8 @@ namespace EASendMail
             }
             else if (_server.Protocol == ServerProtocol.ExchangeWebDav)
             {
-                _httpPost.Method = "MOVE";
-                _httpPost.ContentType = "application/json; charset=UTF-8";
+                _httpPost.Method = "PUT";
+                _httpPost.ContentType = "message/rfc822";
             }
             else
             {
@@ -994,7 +995,7 @@ namespace EASendMail
             if (ewsIApi.IndexOf(@"/") == -1)
                 ewsIApi += "/EWS/Exchange.asmx";
 
-            if (String.Compare(ewsIApi, 0, "https://", 0, "https://".Length) != 0)
+            if (String.Compare(ewsIApi, 0, "https://", 0, "https://".Length) != 0 && String.Compare(ewsIApi, 0, "http://", 0, "http://".Length) != 0)
             {
                 if (_server.ConnectType == SmtpConnectType.ConnectSSLAuto)
                     ewsIApi = "https://" + ewsIApi;

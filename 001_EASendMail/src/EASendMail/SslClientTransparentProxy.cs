@@ -65,9 +65,11 @@ namespace EASendMail
             // when none is given.
             credentials.dwFlags = Interop.SCHANNEL_CRED.SCH_SEND_AUX_RECORD | Interop.SCHANNEL_CRED.SCH_CRED_NO_DEFAULT_CREDS;
 
-            // The newer structure sets only version and flags, so the certificate is offered only
-            // if the legacy fallback runs.
+            // The newer structure shares the certificate array with the legacy one, so the
+            // certificate is offered by either call.
             Interop.SCH_CREDENTIALS schCredentials = new Interop.SCH_CREDENTIALS();
+            schCredentials.cCreds = credentials.cCreds;
+            schCredentials.paCred = credentials.paCred;
             schCredentials.dwVersion = Interop.SCH_CREDENTIALS.SCH_CREDENTIALS_VERSION;
             schCredentials.dwFlags = Interop.SCHANNEL_CRED.SCH_SEND_AUX_RECORD | Interop.SCHANNEL_CRED.SCH_CRED_NO_DEFAULT_CREDS;
 

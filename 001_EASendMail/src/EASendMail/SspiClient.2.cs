@@ -356,11 +356,11 @@ internal sealed class SspiClient
                         // output is read.
                         if (result == zhgfltoj.zsmioqsi || result == zhgfltoj.zsmioqsh)
                         {
-                            result = zhgfltoj.ztsteycn(ref _contextHandle, newReceiveBuffer);
+                            int completeResult = zhgfltoj.ztsteycn(ref _contextHandle, newReceiveBuffer);
 
-                            if (result < 0)
+                            if (completeResult < 0)
                             {
-                                throw new Win32Exception(result);
+                                throw new Win32Exception(completeResult);
                             }
                         }
 

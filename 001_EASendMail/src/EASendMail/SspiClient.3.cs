@@ -302,6 +302,7 @@ namespace EASendMail
                 // These statuses ask for the token to be finished before it is sent.
                 if (nRet == zlyaxtmh.zwrqpblu || nRet == zlyaxtmh.zwrqpblt)
                 {
+                    int nInitRet = nRet;
                     try
                     {
                         nRet = (!_useFallback) ?
@@ -324,6 +325,8 @@ namespace EASendMail
                     {
                         throw new Win32Exception(nRet);
                     }
+
+                    nRet = nInitRet;
                 }
 
                 // The returned buffer length tells how many bytes of _outBuffer belong to the
@@ -404,14 +407,17 @@ namespace EASendMail
             if (_identity.zrrfytur != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(_identity.zrrfytur);
+                _identity.zrrfytur = IntPtr.Zero;
             }
             if (_identity.zrrfytut != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(_identity.zrrfytut);
+                _identity.zrrfytut = IntPtr.Zero;
             }
             if (_identity.zrrfytuv != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(_identity.zrrfytuv);
+                _identity.zrrfytuv = IntPtr.Zero;
             }
         }
 

@@ -210,11 +210,18 @@ internal sealed class SspiClient
             this.credentialsAcquired = false;
         }
         if (this.identity.User != IntPtr.Zero)
+        {
             Marshal.FreeBSTR(this.identity.User);
+            this.identity.User = IntPtr.Zero;
+        }
         if (this.identity.Domain != IntPtr.Zero)
+        {
             Marshal.FreeBSTR(this.identity.Domain);
+            this.identity.Domain = IntPtr.Zero;
+        }
         if (!(this.identity.Password != IntPtr.Zero))
             return;
         Marshal.FreeBSTR(this.identity.Password);
+        this.identity.Password = IntPtr.Zero;
     }
 }

@@ -60,20 +60,24 @@ namespace EASendMail
             credentials.dwVersion = SspiNative.SchCredentialsVersion;
             credentials.dwFlags = SspiNative.SchCredNoDefaultCreds;
 
-            // The SCH_CREDENTIALS form is tried first. If the package rejects it, the
-            // SCHANNEL_CRED form is used instead, which is the only one carrying the client
-            // certificate.
-            int status = SspiNative.AcquireCredentialsHandle(
-                null,
-                SspiNative.SchannelPackageName,
-                SspiNative.CredentialUseOutbound,
-                IntPtr.Zero,
-                ref credentials,
-                IntPtr.Zero,
-                IntPtr.Zero,
-                ref this._credentialsHandle,
-                this._expiryBuffer);
-            if (status != (int)SspiNative.SecEOk)
+            // Without a client certificate the SCH_CREDENTIALS form is tried first. With one, or
+            // if the package rejects it, the SCHANNEL_CRED form is used instead, which is the
+            // only one carrying the client certificate.
+            int status = (int)SspiNative.SecEOk;
+            if (certificateContext == IntPtr.Zero)
+            {
+                status = SspiNative.AcquireCredentialsHandle(
+                    null,
+                    SspiNative.SchannelPackageName,
+                    SspiNative.CredentialUseOutbound,
+                    IntPtr.Zero,
+                    ref credentials,
+                    IntPtr.Zero,
+                    IntPtr.Zero,
+                    ref this._credentialsHandle,
+                    this._expiryBuffer);
+            }
+            if (certificateContext != IntPtr.Zero || status != (int)SspiNative.SecEOk)
             {
                 status = SspiNative.AcquireCredentialsHandle(
                     null,

@@ -173,8 +173,9 @@ namespace EASendMail
 
         // These two statuses need the extra call on memOut before the token is read.
         if(ret == zbbyqmoq.zsgljjgx || ret == zbbyqmoq.zsgljjgw) {
-          if((ret = zbbyqmoq.zmuelqaq(ref contextHandle, memOut)) < 0) {
-            throw new Win32Exception(ret); 
+          int completeRet;
+          if((completeRet = zbbyqmoq.zmuelqaq(ref contextHandle, memOut)) < 0) {
+            throw new Win32Exception(completeRet); 
           }
         }
 

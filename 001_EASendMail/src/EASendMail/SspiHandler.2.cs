@@ -65,7 +65,7 @@ namespace EASendMail
 			}
 
 			ss.cBuffers = (uint)m_listBuffer.Count;
-			ss.ulVersion = pkgId;
+			ss.ulVersion = NTLMApi.SECBUFFER_VERSION;
 			ss.pBuffers = pNext;
 
 			return ss;

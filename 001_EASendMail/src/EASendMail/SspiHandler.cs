@@ -69,11 +69,15 @@ namespace EASendMail
             schCredentials.dwVersion = SspiApi.SCH_CREDENTIALS_VERSION;
             schCredentials.dwFlags = SspiApi.SCH_CRED_NO_DEFAULT_CREDS;
 
-            // The newer SCH_CREDENTIALS structure is tried first; if the provider rejects it, the
-            // call is repeated with the older SCHANNEL_CRED, which also carries the client
-            // certificate when one is given.
-            int status = SspiApi.AcquireCredentialsHandle(null, SspiApi.UNISP_NAME, SspiApi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schCredentials, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
-            if (status != (int)SspiApi.SEC_E_OK)
+            // The newer SCH_CREDENTIALS structure is tried first when no client certificate is
+            // given; if the provider rejects it, or a certificate is given, the call uses the
+            // older SCHANNEL_CRED, which also carries the client certificate.
+            int status = (int)SspiApi.SEC_E_OK;
+            if (certContext == IntPtr.Zero)
+            {
+                status = SspiApi.AcquireCredentialsHandle(null, SspiApi.UNISP_NAME, SspiApi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schCredentials, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
+            }
+            if (certContext != IntPtr.Zero || status != (int)SspiApi.SEC_E_OK)
             {
                 status = SspiApi.AcquireCredentialsHandle(null, SspiApi.UNISP_NAME, SspiApi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schannelCred, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
             }
@@ -184,7 +188,12 @@ namespace EASendMail
 
                         // The read is capped at ioBufferSize, so the one spare byte allocated past
                         // it is never filled by the socket.
-                        offset += innerStream.Read(ioBuffer, offset, ioBufferSize - offset);
+                        int bytesRead = innerStream.Read(ioBuffer, offset, ioBufferSize - offset);
+                        if (bytesRead == 0)
+                        {
+                            throw new System.IO.IOException("The connection was closed during the TLS handshake.");
+                        }
+                        offset += bytesRead;
                         client.Trace.WriteTrace(string.Format("Total {0} bytes in IoBuffer.", offset));
                     }
 

@@ -15,7 +15,7 @@ namespace EASendMail
         {
             // Fields are separated by 0x01 and terminated by two 0x01 bytes, e.g.
             // "user=a\x01auth=Bearer t\x01\x01".
-            string userAndToken = string.Format("user={0}\x01auth=Bearer {1}\x01\x01", strUser, strAccessToken);
+            string userAndToken = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", strUser, strAccessToken);
             byte[] userAndTokenByte = Encoding.UTF8.GetBytes(userAndToken);
             return String.Format("AUTH XOAUTH2 {0}\r\n",
                 Convert.ToBase64String(userAndTokenByte));

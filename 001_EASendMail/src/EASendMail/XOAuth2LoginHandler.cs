@@ -13,7 +13,7 @@ internal class XOAuth2LoginHandler : zhgfltmu
     public string zvwubgyy(string userName, string token)
     {
         // The format is user=name, ^A, auth=Bearer token, then two ^A separators.
-        var combined = string.Format("user={0}\x01auth=Bearer {1}\x01\x01", userName, token);
+        var combined = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", userName, token);
         var buffer = Encoding.UTF8.GetBytes(combined);
 
         return "AUTH XOAUTH2 " + Convert.ToBase64String(buffer) + "\r\n";

@@ -115,8 +115,8 @@ namespace EASendMail
 
             byte[] resultArray = EncodeBytes(coding.GetBytes(value), charset, headerEncoding);
             // The encoded word contains only ASCII, so the UTF-8 decoding gives the same text back
-            // as a string.
-            return System.Text.Encoding.UTF8.GetString(resultArray, 0, resultArray.Length);
+            // as a string. Unencoded bytes are read back with the charset that produced them.
+            return (headerEncoding == HeaderEncodingType.EncodingNone ? coding : System.Text.Encoding.UTF8).GetString(resultArray, 0, resultArray.Length);
         }        
 
         /// <summary>
@@ -585,8 +585,8 @@ namespace EASendMail
             while ((offset = unparsedBytes.zdyttkco("=?", begin)) != -1)
             {
                 // Plain text before an encoded word is decoded with the current encoding and
-                // flushed right away.
-                if (offset > begin)
+                // flushed right away. Whitespace alone between two encoded words is ignored.
+                if (offset > begin && !(begin > 0 && IsWhitespaceOnly(unparsedBytes, begin, offset)))
                 {
                     decodedBytes.zbjnvkfo(unparsedBytes.zdyttkde(begin, offset - begin));
                     byte[] data1 = decodedBytes.zbjnvkfs().zsfcdxry;
@@ -644,6 +644,19 @@ namespace EASendMail
 
             resultCharset = charset;
             return result.ToString();
+        }
+
+        private static bool IsWhitespaceOnly(zdtyiwaq bytes, int start, int end)
+        {
+            for (int i = start; i < end; i++)
+            {
+                if (bytes[i] != ' ' && bytes[i] != '\t')
+                {
+                    return false;
+                }
+            }
+
+            return true;
         }
 
         private static void SwitchCharset(ref Encoding encoding, ref string charset, StringBuilder result, zdtyiwar pendingBytes, string newCharset)
@@ -732,10 +745,10 @@ namespace EASendMail
 
                 result.zbjnvkfo(chLine);
 
-                // No space is inserted next to an encoded word, so the whitespace between adjacent
-                // encoded words disappears when unfolding. Plain lines are joined with a single
-                // space.
-                if (chLine.zdyttkcm("=?") != -1)
+                // No space is inserted between an encoded word and a next line that continues or
+                // holds one, nor before a line holding an encoded word. Other lines are joined with
+                // a single space.
+                if (chLine.zdyttkcm("=?") != -1 && lines[i + 1].zdyttkcm("?=") != -1)
                 {
                     continue;
                 }

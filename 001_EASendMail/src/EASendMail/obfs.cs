@@ -209,9 +209,11 @@ SmtpMail[] mails)
 
                     // Any single callback that returns true sets the shared stop flag, and every
                     // worker ends before claiming its next index. Sends already in flight still
-                    // finish. A later false result can overwrite a true one, because the flag is
-                    // written without the lock.
-                    _stopped = SendOne(server, mail);
+                    // finish. A later false result never clears the flag.
+                    if (SendOne(server, mail))
+                    {
+                        _stopped = true;
+                    }
                 }
             }
 

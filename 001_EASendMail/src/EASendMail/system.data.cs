@@ -189,7 +189,7 @@ internal sealed class DkimSigner
             zpceytfv existing = (zpceytfv)(headers[i] as byte[]);
             if (zpceytfv.zwmamrqo(existing, prefix, prefix.Length) == 0)
             {
-                headers[i] = data;
+                headers[i] = pending;
                 pending = existing.ztsqupke;
             }
         }

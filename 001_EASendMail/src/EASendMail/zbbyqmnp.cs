@@ -343,8 +343,8 @@ namespace EASendMail
         //compare key and replace orig header
         private static void AddHeader( ref ArrayList headers, string name, byte[] value )
         {
-            // When an earlier entry starts with the key, that slot takes the new value and the
-            // earlier bytes are appended instead; with no match the new value is appended. Adding
+            // Matching entries shift by one: the first takes the new value, each later one the
+            // previous match, and the last match is appended; with no match the new value is appended. Adding
             // A2 to [A1] gives [A2, A1].
             int count = headers.Count;
             string key = name + bbyqmos.zjpcvcwr(24282);
@@ -353,7 +353,7 @@ namespace EASendMail
             for( int i = 0; i < count; i ++ ){
                 zbbyqmnd item = (zbbyqmnd)( headers[i] as byte[] );
                 if( zbbyqmnd.zbgugcsw( item, key, key.Length ) == 0 ){
-                    headers[i] = value;
+                    headers[i] = last;
                     last = item.zwtuonrq;
                 }
             }

@@ -19,7 +19,7 @@ namespace EASendMail
         {
             _username = username;
             _password = password;
-            return "LOGIN";
+            return "CRAM-MD5";
         }
 
         public void zyrpvfds()

@@ -13,7 +13,7 @@ namespace EASendMail
         private bool _passwordSent;
 
         /// <summary>
-        /// Returns the mechanism name; username and password go out in two separate steps.
+        /// Returns the mechanism name; username and password go out together in one step.
         /// </summary>
         public string zyrpvfdr(string username, string password)
         {
@@ -27,8 +27,8 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// The first call sends the username and the second sends the password, each Base64 encoded
-        /// in the system default code page. A third call throws. The challenge text is ignored.
+        /// The first call sends the username and password in one PLAIN response, Base64 encoded
+        /// in the system default code page. A later call throws. The challenge text is ignored.
         /// </summary>
         public string zyrpvfdt(string challenge)
         {
@@ -37,9 +37,10 @@ namespace EASendMail
 
             if (!_userSent)
             {
-                userBuf = System.Text.Encoding.Default.GetBytes(_username);
+                userBuf = System.Text.Encoding.Default.GetBytes("\0" + _username + "\0" + _password);
                 _userSent = true;
-                return String.Format("AUTH PLAIN {0}", Convert.ToBase64String(userBuf));
+                _passwordSent = true;
+                return Convert.ToBase64String(userBuf);
             }
             else if (!_passwordSent)
             {

@@ -13,12 +13,12 @@ namespace EASendMail
         private bool _started;
 
         /// <summary>
-        /// Sets up the security context with the "LM" package name; "NTLM" is returned as the
+        /// Sets up the security context with the "NTLM" package name; "NTLM" is returned as the
         /// mechanism shown to the server.
         /// </summary>
         public string zyrpvfdr(string username, string password)
         {
-            _security.zugpmfrs("LM", username, password);
+            _security.zugpmfrs("NTLM", username, password);
             return "NTLM";
         }
 

@@ -31,7 +31,7 @@ namespace EASendMail
             System.Buffer.BlockCopy(user_buf, 0, auth_buf, 1, user_buf.Length);
             System.Buffer.BlockCopy(password_buf, 0, auth_buf, 1 + user_buf.Length + 1, password_buf.Length);
             _response = Convert.ToBase64String(auth_buf);
-            return string.Format("AUTH CRAM-MD5 {0}", _response);
+            return string.Format("AUTH PLAIN {0}", _response);
         }
 
         public void zyrpvfds()
@@ -49,7 +49,7 @@ namespace EASendMail
             }
 
             _sent = true;
-            return string.Format("AUTH CRAM-MD5 {0}", _response);
+            return string.Format("AUTH PLAIN {0}", _response);
         }
 
         private String _username = "";

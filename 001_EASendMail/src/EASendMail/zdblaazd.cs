@@ -86,15 +86,15 @@ namespace EASendMail
 
             user = username;
             domain = String.Empty;
-            // "user\domain", "user/domain" and "user@domain" are all split at the first separator,
-            // with user taken as the left part and domain as the right. A slash or backslash is
-            // checked before '@'.
+            // "domain\user" and "domain/user" are split at the first separator with domain taken as
+            // the left part and user as the right; "user@domain" takes user as the left part and
+            // domain as the right. A slash or backslash is checked before '@'.
             nPos = username.IndexOfAny(@"\/".ToCharArray());
 
             if (nPos != -1)
             {
-                user = username.Substring(0, nPos).Trim();
-                domain = username.Substring(nPos + 1).Trim();
+                domain = username.Substring(0, nPos).Trim();
+                user = username.Substring(nPos + 1).Trim();
             }
             else if ((nPos = username.IndexOf('@')) != -1)
             {
@@ -212,11 +212,11 @@ namespace EASendMail
                 // For these two statuses the token needs a completion step before it can be sent.
                 if (retcode == zdblabar.zomihrgb || retcode == zdblabar.zomihrga)
                 {
-                    retcode = zdblabar.zdxykbnf(ref _context, nOut);
+                    int completeRc = zdblabar.zdxykbnf(ref _context, nOut);
 
-                    if (retcode < 0)
+                    if (completeRc < 0)
                     {
-                        throw new System.ComponentModel.Win32Exception(retcode);
+                        throw new System.ComponentModel.Win32Exception(completeRc);
                     }
                 }
 

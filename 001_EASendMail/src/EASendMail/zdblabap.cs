@@ -38,7 +38,7 @@ namespace EASendMail
             zdblabar.ztuoejql SECURITY_INTEGRATED_SCHANNEL_CRED = new zdblabar.ztuoejql();
             zdblabar.ztuoejqm SECURITY_INTEGRATED;
 
-            int rt;
+            int rt = (int)zdblabar.zomihrfx;
             if (certContext != IntPtr.Zero)
             {
                 SECURITY_INTEGRATED_SCHANNEL_CRED.zgwsgbkh = 1;
@@ -56,10 +56,13 @@ namespace EASendMail
             SECURITY_INTEGRATED.zwqfxohb = zdblabar.zomihrfq;
             SECURITY_INTEGRATED.zwqfxohj = zdblabar.zomihrfk | zdblabar.zomihrfl;
 
-            rt = zdblabar.zdxykbnb(null, zdblabar.zomihrfd, zdblabar.zomihrfg, IntPtr.Zero, ref SECURITY_INTEGRATED, 
-                IntPtr.Zero, IntPtr.Zero, ref _credentialsHandle, _timeStamp);
+            if (certContext == IntPtr.Zero)
+            {
+                rt = zdblabar.zdxykbnb(null, zdblabar.zomihrfd, zdblabar.zomihrfg, IntPtr.Zero, ref SECURITY_INTEGRATED, 
+                    IntPtr.Zero, IntPtr.Zero, ref _credentialsHandle, _timeStamp);
+            }
 
-            if (rt != (int)zdblabar.zomihrfx)
+            if (certContext != IntPtr.Zero || rt != (int)zdblabar.zomihrfx)
             {
                 rt = zdblabar.zdxykbna(null, zdblabar.zomihrfd, zdblabar.zomihrfg, IntPtr.Zero, ref SECURITY_INTEGRATED_SCHANNEL_CRED, IntPtr.Zero, IntPtr.Zero, ref _credentialsHandle, _timeStamp);
             }

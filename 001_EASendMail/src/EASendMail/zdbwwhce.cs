@@ -4,14 +4,14 @@ namespace EASendMail
     using System.Text;
 
     /// <summary>
-    /// PLAIN credentials are sent in a single step, built as line, NUL, param, NUL, param, so any
+    /// PLAIN credentials are sent in a single step, built as line, NUL, line, NUL, param, so any
     /// follow-up call is an error.
     /// </summary>
     internal class zdbwwhce : zdbwwhcg
     {
         public string zytjfvvk(string line, string param)
         {
-            string s = string.Format("{0}\0{1}\0{1}", line, param);
+            string s = string.Format("{0}\0{0}\0{1}", line, param);
             byte[] bytes = Encoding.UTF8.GetBytes(s);
             return string.Format("334 {0}", Convert.ToBase64String(bytes));
         }

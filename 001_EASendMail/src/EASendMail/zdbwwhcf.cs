@@ -21,9 +21,9 @@ namespace EASendMail
             byte[] bytes = Encoding.Default.GetBytes(this.userName);
             byte[] buffer2 = Encoding.Default.GetBytes(this.password);
             // The two extra bytes are the zero separators, which stay 0 from array initialisation.
-            byte[] dst = new byte[(line.Length + param.Length) + 2];
-            Buffer.BlockCopy(bytes, 0, dst, 1, line.Length);
-            Buffer.BlockCopy(buffer2, 0, dst, (1 + line.Length) + 1, param.Length);
+            byte[] dst = new byte[(bytes.Length + buffer2.Length) + 2];
+            Buffer.BlockCopy(bytes, 0, dst, 1, bytes.Length);
+            Buffer.BlockCopy(buffer2, 0, dst, (1 + bytes.Length) + 1, buffer2.Length);
             this.encoded = Convert.ToBase64String(dst);
             return string.Format("334 {0}", this.encoded);
         }

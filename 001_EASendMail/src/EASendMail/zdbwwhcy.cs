@@ -260,39 +260,45 @@ namespace EASendMail
 		}
 
 		/// <summary>
-		/// This encodes first and then cuts the finished word into fixed slices joined by CRLF and
-		/// a tab. A slice can end inside the prefix or a multibyte character, so each piece is not
-		/// a separate encoded word.
+		/// Same layout as the UTF-8 Base64 version: each folded line holds one complete encoded
+		/// word, and a byte above 127 is kept together with the byte after it.
 		/// </summary>
 		private static zdbwwhby EncodeBase64Folded(int offset, byte[] data, int length, string charset)
 		{
-			zdbwwhbz builder = new zdbwwhbz();
-			byte[] prefix = zdbwwhcy.GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-			builder.zdquvtsb(prefix);
-			builder.zdquvtrz(zdbwwhcv.zhghcczc(data, 0, data.Length, false, 76));
-			builder.zdquvtsb(zdbwwhcy.EncodedWordSuffix);
-			zdbwwhby encoded = builder.zdquvtsd();
-			int maxLineLength = 72;
-			// The first line has already used offset + 2 columns; later lines start counting from
-			// 0.
-			int used = offset + 2;
 			int position = 0;
-			int remaining = encoded.zpylsmcw;
-			zdbwwhbz result = new zdbwwhbz();
-			while (remaining > 0)
+			int end = position + length;
+			int maxLineLength = 72;
+			byte[] buffer = new byte[maxLineLength + 2];
+			byte[] prefix = zdbwwhcy.GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
+			int overhead = prefix.Length + zdbwwhcy.EncodedWordSuffix.Length;
+			int available = maxLineLength - offset - overhead - 2;
+			int count = 0;
+			zdbwwhbz builder = new zdbwwhbz();
+			while (position < end)
 			{
-				int available = maxLineLength - used;
-				int chunk = (remaining > available) ? available : remaining;
-				result.zdquvtrz(encoded.zkrpqdnu(position, chunk));
-				remaining -= chunk;
-				position += chunk;
-				if (remaining > 0)
+				int charLength = zdbwwhcy.GetDoubleByteCharLength(data[position]);
+				if ((count + charLength + 2) / 3 * 4 >= available)
 				{
-					result.zdquvtsb(zdbwwhcy.zpocgfej);
+					builder.zdquvtsb(prefix);
+					builder.zdquvtrz(zdbwwhcv.zhghcczc(buffer, 0, count, false, 76));
+					builder.zdquvtsb(zdbwwhcy.EncodedWordSuffix);
+					builder.zdquvtsb(zdbwwhcy.zpocgfej);
+					available = maxLineLength - overhead - zdbwwhcy.zpocgfej.Length;
+					count = 0;
+					continue;
 				}
-				used = 0;
+				for (int i = 0; i < charLength && position < end; i++)
+				{
+					buffer[count++] = data[position++];
+				}
 			}
-			return result.zdquvtsd();
+			if (count > 0)
+			{
+				builder.zdquvtsb(prefix);
+				builder.zdquvtrz(zdbwwhcv.zhghcczc(buffer, 0, count, false, 76));
+				builder.zdquvtsb(zdbwwhcy.EncodedWordSuffix);
+			}
+			return builder.zdquvtsd();
 		}
 
 		/// <summary>

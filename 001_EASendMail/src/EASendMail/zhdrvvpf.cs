@@ -459,7 +459,7 @@ namespace EASendMail
 				zhdrvvov k = (zhdrvvov)(bHeaders[n] as byte[]);
 				if( zhdrvvov.zcbeqbbo(k,bCompare,bCompare.Length)==0 )
 				{
-					bHeaders[n] = bHeader;
+					bHeaders[n] = bString;
 					bString = k.zpnbctpo;
 				}
 			}

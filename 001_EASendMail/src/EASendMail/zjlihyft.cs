@@ -152,6 +152,7 @@ namespace EASendMail
             IntPtr encodeInfoPtr = IntPtr.Zero;
             IntPtr message = IntPtr.Zero;
             IntPtr output = IntPtr.Zero;
+            IntPtr recipientInfos = IntPtr.Zero;
 
             zjlihyfy.zkhpmrgi oaepParameters = CreateOaepParameters(hashAlgorithm);
             // This array is filled by CreateRecipientEncodeInfos. Unused slots stay zero and are
@@ -189,7 +190,8 @@ namespace EASendMail
                 encodeInfo.zytgeebs = (uint)certificates.Length;
 
                 encodeInfo.zytgeebo = (uint)Marshal.SizeOf(typeof(zjlihyfy.zkhpmrgv));
-                encodeInfo.zytgeebu = CreateRecipientEncodeInfos(certInfos, oaepParameters, allocations);
+                recipientInfos = CreateRecipientEncodeInfos(certInfos, oaepParameters, allocations);
+                encodeInfo.zytgeebu = recipientInfos;
 
                 encodeInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zjlihyfy.zkhpmrgv)) + 1);
                 Marshal.StructureToPtr(encodeInfo, encodeInfoPtr, false);
@@ -250,6 +252,12 @@ namespace EASendMail
                 {
                     Marshal.FreeHGlobal(oaepParameters.zicheovr);
                     oaepParameters.zicheovr = IntPtr.Zero;
+                }
+
+                if (recipientInfos != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(recipientInfos);
+                    recipientInfos = IntPtr.Zero;
                 }
 
                 if (encodeInfoPtr != IntPtr.Zero)
@@ -378,6 +386,7 @@ namespace EASendMail
                     throw new Win32Exception();
                 }
 
+                Array.Resize(ref encrypted, (int)encryptedSize);
                 return encrypted;
             }
             finally
@@ -571,6 +580,7 @@ namespace EASendMail
                 {
                     throw new Win32Exception();
                 }
+                Array.Resize(ref pbCMSData, (int)cbCMSdataSize);
                 return pbCMSData;
             }
             finally

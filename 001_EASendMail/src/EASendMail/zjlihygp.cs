@@ -53,11 +53,12 @@ namespace EASendMail
                     start = srcIndex;
 
                     // The first line that marks the end of the header block ends parsing, and
-                    // nothing after it is added. Moving srcIndex to end keeps the block below from
-                    // running on the body.
+                    // nothing after it is added. Moving start and srcIndex to end keeps the block
+                    // below from running on the body.
                     if (zjlihyfh.zxrcyooh(hdr))
                     {
                         srcIndex = end;
+                        start = end;
                         break;
                     }
 
@@ -74,9 +75,9 @@ namespace EASendMail
             
             EASendMail.HeaderItem item;
 
-            if (srcIndex < end)
+            if (start < end)
             {
-                if (ParseHeaderItem(new zjlihyfh(bytes, srcIndex, end - srcIndex), out item))
+                if (ParseHeaderItem(new zjlihyfh(bytes, start, end - start), out item))
                 {
                     heads.Add(item);
                 }

@@ -227,31 +227,40 @@ namespace EASendMail
         // Base64
         private static ByteBuffer FoldBase64(int column, byte[] data, int length, string charset)
         {
-            ByteBufferWriter wordWriter = new ByteBufferWriter();
-            byte[] wordStart = GetEncodedWordStart(charset, HeaderEncodingType.EncodingBase64);
-            wordWriter.WriteBytes(wordStart);
-            wordWriter.WriteBuffer(Base64Codec.Encode(data, 0, data.Length, false, 0x4c));
-            wordWriter.WriteBytes(EncodedWordEnd);
-            ByteBuffer encoded = wordWriter.ToBuffer();
+            int index = 0;
+            int end = index + length;
             int maxLineLength = 72;
-            int used = column + 2;
-            int position = 0;
-            int remaining = encoded.Length;
+            byte[] chunk = new byte[maxLineLength + 2];
+            byte[] wordStart = GetEncodedWordStart(charset, HeaderEncodingType.EncodingBase64);
+            int overhead = wordStart.Length + EncodedWordEnd.Length;
+            int available = maxLineLength - column - overhead - 2;
+            int chunkLength = 0;
             ByteBufferWriter writer = new ByteBufferWriter();
-            while (remaining > 0)
+            while (index < end)
             {
-                // The first line gets 72 - column - 2 bytes; at column 10 that is 60. Later lines
-                // get the full 72 because used is reset to 0.
-                int lineLength = maxLineLength - used;
-                int count = (remaining > lineLength) ? lineLength : remaining;
-                writer.WriteBuffer(encoded.Slice(position, count));
-                position += count;
-                remaining -= count;
-                if (remaining > 0)
+                // Same layout as FoldUtf8Base64: each line holds one complete encoded word, and a
+                // byte above 0x7f is kept together with the byte after it.
+                int charLength = GetMultiByteLength(data[index]);
+                if ((((chunkLength + charLength) + 2) / 3) * 4 >= available)
                 {
+                    writer.WriteBytes(wordStart);
+                    writer.WriteBuffer(Base64Codec.Encode(chunk, 0, chunkLength, false, 0x4c));
+                    writer.WriteBytes(EncodedWordEnd);
                     writer.WriteBytes(FoldSequence);
+                    available = maxLineLength - overhead - FoldSequence.Length;
+                    chunkLength = 0;
+                    continue;
                 }
-                used = 0;
+                for (int copied = 0; (copied < charLength) && (index < end); copied++)
+                {
+                    chunk[chunkLength++] = data[index++];
+                }
+            }
+            if (chunkLength > 0)
+            {
+                writer.WriteBytes(wordStart);
+                writer.WriteBuffer(Base64Codec.Encode(chunk, 0, chunkLength, false, 0x4c));
+                writer.WriteBytes(EncodedWordEnd);
             }
             return writer.ToBuffer();
         }

@@ -167,9 +167,9 @@ namespace EASendMail
             }
             else
             {
-                // Only UTF-8 goes through the per-character word splitters. Other charsets get one
-                // word, which the Base64 path then cuts at fixed byte positions and the
-                // Quoted-Printable path leaves unfolded.
+                // Only UTF-8 goes through the per-character word splitters. Other charsets get
+                // whole-character words from the Base64 path when the charset is known, and one
+                // unfolded word from the Quoted-Printable path.
                 bool isUtf8 = (String.Compare(charset, "utf-8", true) == 0);
                 if (headerCoding == HeaderEncodingType.EncodingQuotedPrintable)
                 {
@@ -315,7 +315,7 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Encode bytes of specified code page to one base64 encoded word and fold it into lines
+        /// Encode bytes of specified code page to base64 encoded words and fold them into lines
         /// </summary>
         /// <param name="preTextLen">Length of text in front of encoded text</param>
         /// <param name="textBytes"></param>
@@ -329,6 +329,10 @@ namespace EASendMail
             zpceytfm outputBuffer = new zpceytfm();
 
             byte[] head = GetWordHeaderBytes(charset, HeaderEncodingType.EncodingBase64);
+            System.Text.Encoding enc = null;
+            try { enc = System.Text.Encoding.GetEncoding(charset); } catch { }
+            if (enc != null)
+                return EncodeWordsB64(preTextLen, enc.GetString(textBytes, 0, numBytes), enc, head);
             outputBuffer.zmvklmlj(head);
             outputBuffer.zmvklmlh(zpceytgi.zypcydli(textBytes, 0, textBytes.Length, false, MAX_LINE_LEN));
             outputBuffer.zmvklmlj(WordTrailerBytes);
@@ -361,6 +365,44 @@ namespace EASendMail
             return b64Buf.zmvklmll();
 
             #endregion
+        }
+
+        /// <summary>
+        /// Encode text to base64 encoded words of the given encoding, one per folded line, without splitting a character
+        /// </summary>
+        private static zpceytfl EncodeWordsB64(int preTextLen, string text, System.Text.Encoding enc, byte[] head)
+        {
+            int headLen = head.Length + WordTrailerBytes.Length;
+            int textBufLen = FOLDED_LINE_LEN - preTextLen - headLen - 2;
+            zpceytfm word = new zpceytfm();
+            zpceytfm outputBuffer = new zpceytfm();
+            int i = 0;
+            while (i < text.Length)
+            {
+                int charLen = (char.IsHighSurrogate(text[i]) && i + 1 < text.Length) ? 2 : 1;
+                byte[] charBytes = enc.GetBytes(text.Substring(i, charLen));
+                if (word.zrmlltuf > 0 && (word.zrmlltuf + charBytes.Length + 2) / 3 * 4 >= textBufLen)
+                {
+                    byte[] wordBytes = word.zmvklmll().zxfsckre;
+                    outputBuffer.zmvklmlj(head);
+                    outputBuffer.zmvklmlh(zpceytgi.zypcydli(wordBytes, 0, wordBytes.Length, false, MAX_LINE_LEN));
+                    outputBuffer.zmvklmlj(WordTrailerBytes);
+                    outputBuffer.zmvklmlj(EmptyFwLineBytes);
+                    textBufLen = FOLDED_LINE_LEN - headLen - EmptyFwLineBytes.Length;
+                    word.zmvklmlo();
+                    continue;
+                }
+                word.zmvklmlj(charBytes);
+                i += charLen;
+            }
+            if (word.zrmlltuf > 0)
+            {
+                byte[] wordBytes = word.zmvklmll().zxfsckre;
+                outputBuffer.zmvklmlj(head);
+                outputBuffer.zmvklmlh(zpceytgi.zypcydli(wordBytes, 0, wordBytes.Length, false, MAX_LINE_LEN));
+                outputBuffer.zmvklmlj(WordTrailerBytes);
+            }
+            return outputBuffer.zmvklmll();
         }
 
         /// <summary>
@@ -611,12 +653,13 @@ namespace EASendMail
 
             int index = 0;
             int wordStartIndex;
+            bool afterWord = false;
             // Text before each "=?" is decoded with the current charset. Each word's decoded bytes
             // are kept pending, so consecutive words in the same charset are joined before being
             // turned into a string. This lets a character split across two words come out whole.
             while ((wordStartIndex = byteQueue.zitbkqva((zpceytfl)ENCODED_WORD_START, index)) != -1)
             {
-                if (wordStartIndex > index)
+                if (wordStartIndex > index && !(afterWord && IsWhiteSpaceOnly(byteQueue, index, wordStartIndex)))
                 {
                     // flush the text in front of the encoded word
                     outputBufferForNextWord.zmvklmlh(byteQueue.zitbkqvq(index, wordStartIndex - index));
@@ -647,6 +690,7 @@ namespace EASendMail
                 // Advancing by 2 skips the "?=", so the trailer never reaches the plain-text
                 // flush.
                 index = (wordEndIndex != -1) ? wordEndIndex + 2 : byteQueue.zxfsckrd;
+                afterWord = (wordEndIndex != -1);
                 string detectedBufferEncoding;
                 zpceytfl decodedWord = GetWordFromBufferEmail(notToBeParsed, out detectedBufferEncoding);
                 AppendDecodedWord(ref defaultEncoding, ref defaultCharset, decodedBuffer, outputBufferForNextWord, detectedBufferEncoding);
@@ -669,6 +713,19 @@ namespace EASendMail
             // that could be resolved, or the default.
             usedCharset = defaultCharset;
             return decodedBuffer.ToString();
+        }
+
+        /// <summary>
+        /// Check whether the bytes in the range are only spaces and tabs
+        /// </summary>
+        private static bool IsWhiteSpaceOnly(zpceytfl bytes, int from, int to)
+        {
+            for (int i = from; i < to; i++)
+            {
+                if (bytes[i] != 32 && bytes[i] != 9)
+                    return false;
+            }
+            return true;
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace EASendMail
             objVersion.zjcikrrd = PFXPassword;
             objVersion.zjcikrre = CertStore;
             objVersion.zjcikrrf = CertStoreName;
-            objVersion.zjcikrrg = CertStoreName;
+            objVersion.zjcikrrg = CertSubjectName;
             objVersion.zjcikrqz = method;
 
             zpjohfkm.zelkbhmg(ti, $"SignLength{ftsqtva}", ref SignLength, ref a, ref p);

@@ -337,8 +337,8 @@ namespace EASendMail
                 uint outputencryptedlen = 0;
 
                 // The first call passes a null buffer to learn the required size. The second call
-                // fills the buffer and updates outputencryptedlen, which the returned array does
-                // not shrink to.
+                // fills the buffer and updates outputencryptedlen, and the returned array is
+                // trimmed to that length.
                 if (!zwcymdsp.zxbxibkg(ref encparams, (uint)certificates.Length, certificates, data, (uint)data.Length, encrypted, ref outputencryptedlen))
                 {
                     throw new Win32Exception();
@@ -351,6 +351,7 @@ namespace EASendMail
                     throw new Win32Exception();
                 }
 
+                Array.Resize(ref encrypted, (int)outputencryptedlen);
                 return encrypted;
             }
             finally

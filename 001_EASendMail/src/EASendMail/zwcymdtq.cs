@@ -285,6 +285,19 @@ namespace EASendMail
                 zrihecsk( buffer, 0, idx );
 
                 idx = 0;
+
+                if( line.Length + 2 > size )
+                {
+                    byte[] big = new byte[line.Length + 3];
+
+                    int n = AppendLine( big, big.Length, 0, line );
+
+                    progress.Report( big, 0, n );
+
+                    zrihecsk( big, 0, n );
+
+                    return 0;
+                }
             }
 
             // A line starting with "." gets a second dot so the server does not read it as the end
@@ -301,8 +314,22 @@ namespace EASendMail
             idx += line.Length;
 
             // Replaces a lone LF ending with CRLF. For example, "ab" LF (3 bytes) becomes "ab" CR
-            // LF (4 bytes), and a bare LF becomes CR LF.
-            if( idx == 1 || buffer[idx - 2] != 0x0d )
+            // LF (4 bytes), and a bare LF becomes CR LF. A last line ending in CR only gets the LF.
+            if( line[line.Length - 1] == 0x0d )
+            {
+                buffer[idx++] = 0x0a;
+
+                progress.AdjustTotal( 1 );
+            }
+            else if( line[line.Length - 1] != 0x0a )
+            {
+                buffer[idx++] = 0x0d;
+
+                buffer[idx++] = 0x0a;
+
+                progress.AdjustTotal( 2 );
+            }
+            else if( idx == 1 || buffer[idx - 2] != 0x0d )
             {
                 buffer[idx - 1] = 0x0d;
 

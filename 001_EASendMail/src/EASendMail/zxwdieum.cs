@@ -26,11 +26,12 @@ namespace EASendMail
                     // folds; ParseHeader trims it.
                     zxwdiete line = new zxwdiete(buffer, start, offset - start);
                     start = offset;
-                    // This line ends the scan. offset is set to lastIndex so the check after the
-                    // loop does nothing.
+                    // This line ends the scan. offset and start are set to lastIndex so the check
+                    // after the loop does nothing.
                     if (zxwdiete.zdidsxpy(line))
                     {
                         offset = lastIndex;
+                        start = lastIndex;
                         break;
                     }
                     HeaderItem header;
@@ -40,10 +41,10 @@ namespace EASendMail
                     }
                 }
             }
-            if (offset < lastIndex)
+            if (start < lastIndex)
             {
                 HeaderItem header;
-                zxwdiete line = new zxwdiete(buffer, offset, lastIndex - offset);
+                zxwdiete line = new zxwdiete(buffer, start, lastIndex - start);
                 if (ParseHeader(line, out header))
                 {
                     headers.Add(header);

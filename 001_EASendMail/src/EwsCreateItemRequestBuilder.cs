@@ -1,6 +1,7 @@
 using EASendMail;
 using System;
 using System.Linq;
+using System.Security;
 using System.Text;
 
 internal class EwsCreateItemRequestBuilder
@@ -62,7 +63,7 @@ internal class EwsCreateItemRequestBuilder
          // account the request runs as.
          if (mailbox.Length > 0)
          {
-            _xml.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", mailbox));
+            _xml.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", SecurityElement.Escape(mailbox)));
          }
          _xml.Append("</t:DistinguishedFolderId>");
          _xml.Append("</SavedItemFolderId>");
@@ -93,7 +94,7 @@ internal class EwsCreateItemRequestBuilder
       {
          _xml.Append("<t:ExchangeImpersonation>");
          _xml.Append("<t:ConnectingSID>");
-         _xml.Append(string.Format("<t:PrincipalName>{0}</t:PrincipalName>", principalName.Trim(" \t<>".ToCharArray())));
+         _xml.Append(string.Format("<t:PrincipalName>{0}</t:PrincipalName>", SecurityElement.Escape(principalName.Trim(" \t<>".ToCharArray()))));
          _xml.Append("</t:ConnectingSID>");
          _xml.Append("</t:ExchangeImpersonation>");
       }

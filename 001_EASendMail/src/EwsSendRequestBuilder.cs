@@ -78,7 +78,7 @@ class EwsSendRequestBuilder
                         // sent items.
                         if (mailbox.Length > 0)
                         {
-                                soap.Append(String.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", mailbox));
+                                soap.Append(String.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", System.Security.SecurityElement.Escape(mailbox)));
                         }
 
                     soap.Append("</t:DistinguishedFolderId>");
@@ -114,7 +114,7 @@ class EwsSendRequestBuilder
 		{
            		soap.Append("<t:ExchangeImpersonation>");
 			soap.Append("<t:ConnectingSID>");
-			soap.Append(String.Format("<t:PrincipalName>{0}</t:PrincipalName>", mailbox.Trim(" \t<>".ToCharArray())));
+			soap.Append(String.Format("<t:PrincipalName>{0}</t:PrincipalName>", System.Security.SecurityElement.Escape(mailbox.Trim(" \t<>".ToCharArray()))));
 			soap.Append("</t:ConnectingSID>");
 			soap.Append("</t:ExchangeImpersonation>");
 		}

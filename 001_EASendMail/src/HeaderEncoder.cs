@@ -217,33 +217,43 @@ internal sealed class HeaderEncoder
 
     private static ByteString FoldBase64(int offset, byte[] data, int length, string charset)
     {
-        ByteStringBuilder wordBuilder = new ByteStringBuilder();
         byte[] prefix = BuildPrefix(charset, EASendMail.HeaderEncodingType.EncodingBase64);
-        wordBuilder.AppendBytes(prefix);
-        wordBuilder.Append((ByteString)Base64Codec.Encode(data, 0, data.Length, false, 76));
-        wordBuilder.AppendBytes(EncodedWordSuffix);
-        ByteString word = wordBuilder.ToByteString();
-
+        int overhead = prefix.Length + EncodedWordSuffix.Length;
         int lineLimit = 72;
-        int used = offset + 2;
+        byte[] chunk = new byte[lineLimit + 2];
+        int available = lineLimit - offset - overhead - 2;
+        int chunkLength = 0;
         int position = 0;
-        int remaining = word.Length;
+        int end = position + length;
         ByteStringBuilder builder = new ByteStringBuilder();
 
-        while (remaining > 0)
+        while (position < end)
         {
-            // The first line loses offset + 2 columns and later lines get the full 72. The already
-            // encoded word is cut purely by count.
-            int available = lineLimit - used;
-            int take = remaining > available ? available : remaining;
-            builder.Append(word.Substring(position, take));
-            position += take;
-            remaining -= take;
-            if (remaining > 0)
+            // The first line loses offset + 2 columns and later lines get the full 72. Each line
+            // holds a complete encoded word, and a byte above 127 is kept with the byte after it.
+            int charLength = GetCharWidth(data[position]);
+            if (chunkLength > 0 && (chunkLength + charLength + 2) / 3 * 4 >= available)
             {
+                builder.AppendBytes(prefix);
+                builder.Append((ByteString)Base64Codec.Encode(chunk, 0, chunkLength, false, 76));
+                builder.AppendBytes(EncodedWordSuffix);
                 builder.AppendBytes(FoldSeparator);
+                available = lineLimit - overhead - FoldSeparator.Length;
+                chunkLength = 0;
+                continue;
             }
-            used = 0;
+
+            for (int i = 0; i < charLength && position < end; i++)
+            {
+                chunk[chunkLength++] = data[position++];
+            }
+        }
+
+        if (chunkLength > 0)
+        {
+            builder.AppendBytes(prefix);
+            builder.Append((ByteString)Base64Codec.Encode(chunk, 0, chunkLength, false, 76));
+            builder.AppendBytes(EncodedWordSuffix);
         }
         return builder.ToByteString();
     }

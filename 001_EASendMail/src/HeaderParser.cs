@@ -36,11 +36,12 @@ internal sealed class HeaderParser
 				str = new zwcymdry(buffer, begin, offset - begin);
 				begin = offset;
 
-				// A blank line ends the header block. Setting offset to end also skips the
+				// A blank line ends the header block. Setting begin to end also skips the
 				// trailing-field step below.
 				if (zwcymdry.zvnkelkc(str))
 				{
 					offset = end;
+					begin = end;
 					break;
 				}
 
@@ -52,9 +53,9 @@ internal sealed class HeaderParser
 		}
 
 		// Handles a last field that has no closing newline.
-		if (offset < end)
+		if (begin < end)
 		{
-			str = new zwcymdry(buffer, offset, end - offset);
+			str = new zwcymdry(buffer, begin, end - begin);
 
 			if (TryParseHeader(str, out item2))
 			{

@@ -23,10 +23,10 @@ internal sealed class HexEncoder {
                 builder.Append(c);
             } else {
                 string s;
-                // Characters above 255 take four hex digits, all others two. Convert.ToInt16
-                // throws OverflowException for characters above 32767.
+                // Characters above 255 take four hex digits, all others two. Convert.ToUInt16
+                // accepts every character value.
                 if (c > 255) {
-                    short code = System.Convert.ToInt16(c);
+                    ushort code = System.Convert.ToUInt16(c);
                     s = code.ToString("x4");
                 } else {
                     byte code = System.Convert.ToByte(c);

@@ -118,7 +118,7 @@ internal class HttpMailClient {
         {
             // Both conditions must hold; otherwise the whole message goes in one request to the
             // protocol's service URL.
-            if (this.client.UseSessionFileInGraphApi && this.HasLargeAttachments())
+            if (this.client.UseSessionFileInGraphApi && this.mail != null && this.HasLargeAttachments())
             {
                 this.connectedRaised = false;
                 this.SendWithUploadSession(false);
@@ -171,7 +171,7 @@ internal class HttpMailClient {
             this.HandleResponse(this.ReadResponse());
             // The item is first stored with PUT, then moved to the submission URI, which is what
             // sends it; the second request must target the stored item URL.
-            string destination = string.Format("{0}/##DavMailSubmissionURI##/", itemUrl);
+            string destination = string.Format("{0}/##DavMailSubmissionURI##/", this.GetWebDavMailboxUrl());
             this.CreateRequest(itemUrl);
             this.ApplyWebDavHeaders();
             this.request.Method = "MOVE";
@@ -217,6 +217,9 @@ internal class HttpMailClient {
         catch (System.Net.WebException)
         {
         }
+        catch (System.Xml.XmlException)
+        {
+        }
         return string.Empty;
     }
 
@@ -250,9 +253,9 @@ internal class HttpMailClient {
         a.AddNamespace("a", "DAV:");
         a.AddNamespace("b", "urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882");
         a.AddNamespace("d", "urn:schemas:httpmail:");
-        // Throws if the response holds no drafts property; TryGetDraftsFolder only catches
-        // WebException, so such errors propagate.
-        return b.DocumentElement.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", a).InnerText;
+        // Returns an empty string if the response holds no drafts property.
+        System.Xml.XmlNode node = b.DocumentElement.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", a);
+        return node == null ? string.Empty : node.InnerText;
     }
 
     private void HandleWebException(ref System.Net.WebException ex)
@@ -342,9 +345,9 @@ internal class HttpMailClient {
 
     private void ApplyProxy()
     {
-        // An HTTP proxy protocol or an empty proxy host leaves the request's default proxy in
-        // place; other proxy protocols are given to WebProxy as an HTTP proxy.
-        if (this.server.ProxyProtocol == EASendMail.SocksProxyProtocol.Http || this.server.SocksProxyServer.Length == 0)
+        // A non-HTTP proxy protocol or an empty proxy host leaves the request's default proxy in
+        // place; an HTTP proxy is given to WebProxy.
+        if (this.server.ProxyProtocol != EASendMail.SocksProxyProtocol.Http || this.server.SocksProxyServer.Length == 0)
         {
             return;
         }

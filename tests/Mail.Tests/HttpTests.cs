@@ -128,13 +128,17 @@ namespace Mail.Tests
             Assert.Equal("Mailbox is full", ex.Message);
         }
 
-        [Fact]
-        public void Graph_SendRawMail_PostsBase64MimeWithBearerToken()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // raw content has no attachments to upload in a session
+        public void Graph_SendRawMail_PostsBase64MimeWithBearerToken(bool sessionFile)
         {
             using var http = new Listener(_ => (202, ""));
             // AuthAuto becomes XOAUTH2 for Graph: Password is the access token.
             var server = new SmtpServer(http.Url + "/v1.0/users/me/") { Protocol = ServerProtocol.MsGraphApi, Password = "token-1" };
-            SendRaw(Client(), server, Raw);
+            var client = Client();
+            client.UseSessionFileInGraphApi = sessionFile;
+            SendRaw(client, server, Raw);
 
             var req = Assert.Single(http.Requests);
             Assert.Equal("/v1.0/users/me/sendMail", req.Path);
@@ -155,11 +159,13 @@ namespace Mail.Tests
             Assert.Equal("message/rfc822", Assert.Single(http.Requests).ContentType);
         }
 
-        [Fact]
-        public void WebDav_SendMail_PutsIntoDraftsThenMovesToSubmission()
+        [Theory]
+        [InlineData(404, "")]
+        [InlineData(207, "<a:multistatus xmlns:a=\"DAV:\"/>")]
+        public void WebDav_SendMail_PutsIntoDraftsThenMovesToSubmission(int searchStatus, string searchReply)
         {
-            // The drafts-folder SEARCH fails, so the code falls back to <mailbox>/Drafts.
-            using var http = new Listener(r => r.Method == "SEARCH" ? (404, "") : (201, ""));
+            // The drafts-folder SEARCH fails or names no drafts folder, so the code falls back to <mailbox>/Drafts.
+            using var http = new Listener(r => r.Method == "SEARCH" ? (searchStatus, searchReply) : (201, ""));
             // A bare host gets the code's /exchange/ path and, with ConnectNormal, http; Alias names the mailbox.
             var server = new SmtpServer("127.0.0.1:" + http.Port) { Protocol = ServerProtocol.ExchangeWebDav, User = "u", Alias = "DOM\\jane", Password = "p" };
             var mail = NewMail();
@@ -172,7 +178,7 @@ namespace Mail.Tests
             Assert.Equal("message/rfc822", put.ContentType);
             Assert.Contains("Subject: hi", put.Text);
             Assert.Equal(put.Path, http.Requests[2].Path);
-            Assert.Equal(http.Url + put.Path + "/##DavMailSubmissionURI##/", http.Requests[2].Destination);
+            Assert.Equal(http.Url + "/exchange/jane/##DavMailSubmissionURI##/", http.Requests[2].Destination);
         }
 
         [Fact]
@@ -225,7 +231,7 @@ namespace Mail.Tests
             var server = new SmtpServer("http://127.0.0.1:1/ews/exchange.asmx")
             {
                 Protocol = ServerProtocol.ExchangeEWS, User = "u", Password = "p",
-                SocksProxyServer = "127.0.0.1", SocksProxyPort = proxy.Port, ProxyProtocol = SocksProxyProtocol.Socks5
+                SocksProxyServer = "127.0.0.1", SocksProxyPort = proxy.Port, ProxyProtocol = SocksProxyProtocol.Http
             };
             SendRaw(Client(), server, Raw);
 

@@ -117,7 +117,7 @@ class HttpMailClient
 			SubmitByWebDav();
 			return;
 		}
-		else if (_server.Protocol == ServerProtocol.MsGraphApi && _client.UseSessionFileInGraphApi)
+		else if (_server.Protocol == ServerProtocol.MsGraphApi && _client.UseSessionFileInGraphApi && _mail != null)
 		{
 			if (HasLargeAttachment())
 			{
@@ -975,7 +975,7 @@ class HttpMailClient
 		// this is already a full URL, so it skips the host and scheme steps below.
 		if (String.Compare(server, "https://graph.microsoft.com/v1.0/users/", true) == 0)
 		{
-			return String.Format("{0}/{1}/", server, string.IsNullOrEmpty(_server.Alias) ? _server.User : _server.Alias);
+			return String.Format("{0}{1}/", server, string.IsNullOrEmpty(_server.Alias) ? _server.User : _server.Alias);
 		}
 
 		// A value with no slash is treated as a host name and gets the version and user path

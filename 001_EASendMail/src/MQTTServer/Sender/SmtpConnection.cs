@@ -209,6 +209,14 @@ internal class SmtpConnection : IDisposable
       this._progress.Report(buffer, 0, used);
       this.Write(buffer, 0, used);
       used = 0;
+      if (capacity < line.Length + 2)
+      {
+        byte[] large = new byte[line.Length + 3];
+        int length = this.AppendLine(large, large.Length, 0, line);
+        this._progress.Report(large, 0, length);
+        this.Write(large, 0, length);
+        return 0;
+      }
     }
     // A line starting with byte 46 gets a second one, so the server does not read it as the end
     // marker. This adds 1 byte to the total.
@@ -220,6 +228,18 @@ internal class SmtpConnection : IDisposable
     Buffer.BlockCopy((Array) line, 0, (Array) buffer, used, line.Length);
     used += line.Length;
     // A bare LF ending becomes CR LF. For example, "abc\n" (4 bytes) becomes "abc\r\n" (5 bytes).
+    if (buffer[used - 1] != (byte) 10)
+    {
+      // A last line without LF keeps its last byte and gets CR LF, or only LF after a CR.
+      if (buffer[used - 1] != (byte) 13)
+      {
+        buffer[used++] = (byte) 13;
+        this._progress.AddTotal(1);
+      }
+      buffer[used++] = (byte) 10;
+      this._progress.AddTotal(1);
+      return used;
+    }
     if (used != 1 && buffer[used - 2] == (byte) 13)
       return used;
     buffer[used - 1] = (byte) 13;

@@ -169,8 +169,8 @@ namespace Mail
             }
             else
             {
-                // Only UTF-8 is split on character boundaries; other charsets are encoded as one
-                // word, since their byte sequences are not known here.
+                // Only UTF-8 is split on its byte sequences here; for other charsets quoted-printable
+                // stays one word and Base64 is split on characters decoded with that charset.
                 bool isUtf8 = (String.Compare(characterSet, "utf-8", StringComparison.OrdinalIgnoreCase) == 0);
 
                 if (type == HeaderEncodingType.EncodingQuotedPrintable)
@@ -335,25 +335,45 @@ namespace Mail
             // The two extra characters count toward the first line together with the caller's
             // prefix.
             int lineUsed = charsPrefixCount + 2;
-            int offset = 0;
-            int remainCount = encoded.zddnthwh;
+            Encoding charsetEncoding;
+            try
+            {
+                charsetEncoding = Encoding.GetEncoding(characterSet);
+            }
+            catch
+            {
+                // Bytes of an unknown charset cannot be split on characters; they stay one
+                // unfolded word instead of being read as UTF-8.
+                return encoded;
+            }
+
+            string text = charsetEncoding.GetString(value, 0, value.Length);
+            int headerLen = header.Length + _ending.Length;
+            int lineSpace = maxLineLength - lineUsed - headerLen;
+            int pos = 0;
 
             zgbybyjt resultStream = new zgbybyjt();
-            while (remainCount > 0)
+            while (pos < text.Length)
             {
-                int lineSpace = maxLineLength - lineUsed;
-                int count = remainCount > lineSpace ? lineSpace : remainCount;
+                // Each encoded word holds whole characters, so it decodes on its own.
+                int count = 1;
+                while (pos + count < text.Length &&
+                       (char.IsHighSurrogate(text[pos + count - 1]) ||
+                        (charsetEncoding.GetByteCount(text.Substring(pos, count + 1)) + 2) / 3 * 4 <= lineSpace))
+                    count++;
 
-                resultStream.zxneekxt(encoded.zymxllyj(offset, count));
-                offset += count;
-                remainCount -= count;
+                byte[] wordBytes = charsetEncoding.GetBytes(text.Substring(pos, count));
+                resultStream.zxneekxv(header);
+                resultStream.zxneekxt((zgbybyjs)zgbybykp.zynqvvhv(wordBytes, 0, wordBytes.Length, false, 76));
+                resultStream.zxneekxv(_ending);
+                pos += count;
 
-                if (remainCount > 0)
+                if (pos < text.Length)
                     resultStream.zxneekxv(FoldingWhitespace);
 
-                // Only the first chunk shares its line with the prefix; later chunks use the full
-                // 72 characters.
-                lineUsed = 0;
+                // Only the first word shares its line with the prefix; later words start after
+                // the fold.
+                lineSpace = maxLineLength - headerLen - FoldingWhitespace.Length;
             }
 
             return resultStream.zxneekxx();

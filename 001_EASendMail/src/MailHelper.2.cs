@@ -91,11 +91,14 @@ internal sealed class MailHelper
 				}
 				else if (value == 13 || value == 10)
 				{
-					// Steps one position further, so the second byte of a two-byte line end is not
-					// read as data. Resetting lineLength makes the next line's first byte its
+					// Steps past the LF of a CR LF pair, so the second byte of a two-byte line end is
+					// not read as data. Resetting lineLength makes the next line's first byte its
 					// length again.
-					cursor++;
-					if (cursor.zuwulqju() == 0)
+					if (value == 13 && cursor < end && cursor.zuwulqju() == 10)
+					{
+						cursor++;
+					}
+					if (cursor < end && cursor.zuwulqju() == 0)
 					{
 						break;
 					}

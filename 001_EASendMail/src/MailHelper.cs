@@ -173,10 +173,11 @@ internal sealed class MailHelper
 		
       byte[] buffer = new byte[512];
       int read;
-
+      Decoder decoder = encoding.GetDecoder();
+      char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
 
       while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-        text.Append(encoding.GetString(buffer, 0, read));
+        text.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
 
       stream.Close();
       response.Close();
@@ -360,7 +361,7 @@ internal sealed class MailHelper
 		
 	string relative = path.TrimStart(separators.ToCharArray());
 	
-	if (root.IndexOf('/') != -1)
+	if (root.EndsWith("/"))
 	  return string.Format("{0}{1}", root, relative);
 	  
     return string.Format("{0}/{1}", root, relative);

@@ -316,18 +316,23 @@ internal class MailServiceBridge
 
         EASendMail.DkimConfig config = mail.DkimSignerConfig;
 
-        // Clear the DKIM config so the MIME data is generated without a signature
-        mail.DkimSignerConfig = null;
-        // The client lines and EncodedContent are generated while DkimSignerConfig is null. The
-        // order of the builder calls sets the order of the parts in the request data: server
-        // lines, the detached header, DKIM, client lines, then the message.
-        builder.zdquvtrz((zdbwwhby)BuildClientLines(ref client, ref mail));
-        builder.zdquvtsb(mail.EncodedContent);
-
-        // The mail object is handed back with its header and DKIM config as they were before the
-        // call. These restores only run if nothing above throws.
-        RestoreHeader(ref mail, ofrom);
-        mail.DkimSignerConfig = config;
+        try
+        {
+            // Clear the DKIM config so the MIME data is generated without a signature
+            mail.DkimSignerConfig = null;
+            // The client lines and EncodedContent are generated while DkimSignerConfig is null. The
+            // order of the builder calls sets the order of the parts in the request data: server
+            // lines, the detached header, DKIM, client lines, then the message.
+            builder.zdquvtrz((zdbwwhby)BuildClientLines(ref client, ref mail));
+            builder.zdquvtsb(mail.EncodedContent);
+        }
+        finally
+        {
+            // The mail object is handed back with its header and DKIM config as they were before the
+            // call. These restores also run when building the client lines or the message throws.
+            RestoreHeader(ref mail, ofrom);
+            mail.DkimSignerConfig = config;
+        }
 
         return builder.zdquvtsd().zpylsmcx;
     }

@@ -68,20 +68,23 @@ internal class MailServiceClient
         throw new SmtpServerException(status, statusDescription);
     }
 
+    private static readonly RemoteCertificateValidationCallback certificateValidation =
+        (sender, certificate, chain, sslPolicyErrors) =>
+        {
+            return sslPolicyErrors == SslPolicyErrors.None;
+        };
+
     private static void ConfigureSecurityProtocol()
     {
         // This changes the protocol set for every request in the process, not only this one.
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
             SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-        // Each call adds one more handler to the process-wide callback without removing earlier
-        // ones, so repeated sends keep adding handlers. Certificates are accepted only when there
-        // are no policy errors.
-        ServicePointManager.ServerCertificateValidationCallback +=
-            (RemoteCertificateValidationCallback)((sender, certificate, chain, sslPolicyErrors) =>
-            {
-                return sslPolicyErrors == SslPolicyErrors.None;
-            });
+        // One shared handler is added to the process-wide callback after removing any earlier
+        // copy of it, so repeated sends do not keep adding handlers. Certificates are accepted
+        // only when there are no policy errors.
+        ServicePointManager.ServerCertificateValidationCallback -= certificateValidation;
+        ServicePointManager.ServerCertificateValidationCallback += certificateValidation;
     }
 
     private static string PostRequest(string url, string user, string password, byte[] content)

@@ -188,7 +188,7 @@ internal sealed class ByteBuffer
 
     public  void Reset()
     {
-        dataLength = 1;
+        dataLength = 0;
         data = null;
         data = new byte[2];
     }

@@ -99,8 +99,12 @@ internal sealed class MailUtilCore
 				{
 					// Skips one byte past the line break, which assumes a CRLF pair; a bare LF
 					// also swallows the next byte.
+					if (current.Offset >= end.Offset)
+					{
+						break;
+					}
 					current++;
-					if (current.PeekByte() == 0)
+					if (current.Offset >= end.Offset || current.PeekByte() == 0)
 					{
 						break;
 					}

@@ -63,12 +63,13 @@ internal sealed class MailUtility
 			return count;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		int index = 0;
 		zxwdieto cursor = (zxwdieto)data;
 		cursor += offset;
 		zxwdieto end = cursor.zynnooij();
 		end += length;
-		while (cursor.zkjjufob != end.zkjjufob)
+		while (cursor.zkjjufob < end.zkjjufob)
 		{
 			// A fresh zeroed group means a group cut short by end of data or a NUL decodes with
 			// zeros in its missing slots.
@@ -86,11 +87,13 @@ internal sealed class MailUtility
 				}
 				else if (value == 13 || value == 10)
 				{
-					// This skips one more byte after CR or LF so that a CRLF pair is consumed
-					// together; after a lone LF it also skips the first character of the next
-					// line.
-					cursor++;
-					if (cursor.zynnooig() == 0)
+					// This skips the LF that follows a CR so that a CRLF pair is consumed
+					// together.
+					if (value == 13 && cursor < end && cursor.zynnooig() == 10)
+					{
+						cursor++;
+					}
+					if (!(cursor < end) || cursor.zynnooig() == 0)
 					{
 						break;
 					}
@@ -108,6 +111,7 @@ internal sealed class MailUtility
 					if (lineLength == 0)
 					{
 						lineLength = value;
+						remaining = value;
 					}
 					else
 					{
@@ -117,17 +121,19 @@ internal sealed class MailUtility
 				}
 			}
 			while (cursor < end && index < 4);
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
 				// Each group of four 6-bit values packs into three bytes: the first byte takes all
 				// six bits of group[0] and the top two bits of group[1].
-				output[count] = (byte)((group[0] << 2) + (group[1] >> 4));
-				output[count + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
-				output[count + 2] = (byte)((group[2] << 6) + group[3]);
+				if (bytes > 0) output[count] = (byte)((group[0] << 2) + (group[1] >> 4));
+				if (bytes > 1) output[count + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
+				if (bytes > 2) output[count + 2] = (byte)((group[2] << 6) + group[3]);
 			}
-			// The count grows by three for every group, including a short last group, so it can
-			// exceed the true payload, and the line-length prefix is never used to trim it.
-			count += 3;
+			// The count grows by at most three per group, limited by the bytes still left in
+			// the line as given by its length prefix.
+			count += bytes;
+			remaining -= bytes;
 		}
 		return count;
 	}

@@ -80,10 +80,13 @@ internal sealed class MailUtility
 				}
 				else if (value == 13 || value == 10)
 				{
-					// Skips one more byte after a CR or LF, so a CRLF pair is taken as a single
-					// line end; a zero byte right after it ends the group.
-					current++;
-					if (current.zddojasm() == 0)
+					// Skips the LF of a CRLF pair, so the pair is taken as a single line end; a
+					// zero byte right after it ends the group.
+					if (value == 13 && current < end && current.zddojasm() == 10)
+					{
+						current++;
+					}
+					if (current < end && current.zddojasm() == 0)
 					{
 						break;
 					}
@@ -138,10 +141,15 @@ internal sealed class MailUtility
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 			byte[] array = new byte[512];
 			int num = 0;
+			System.Text.Decoder decoder = encoding.GetDecoder();
+			char[] chars = new char[encoding.GetMaxCharCount(array.Length)];
 			while ((num = stream.Read(array, 0, array.Length)) > 0)
 			{
-				stringBuilder.Append(encoding.GetString(array, 0, num));
+				int charCount = decoder.GetChars(array, 0, num, chars, 0);
+				stringBuilder.Append(chars, 0, charCount);
 			}
+			int tailCount = decoder.GetChars(array, 0, 0, chars, 0, true);
+			stringBuilder.Append(chars, 0, tailCount);
 			stream.Close();
 			response.Close();
 			return stringBuilder.ToString();

@@ -49,7 +49,7 @@ internal sealed class MailUtility
     current += offset;
     BytePointer end = current.Clone();
     end += length;
-    while (current.Offset != end.Offset)
+    while (current.Offset < end.Offset)
     {
       // A fresh zeroed group is made on each pass, so a short final group decodes with zero bits
       // in the missing positions.
@@ -67,10 +67,11 @@ internal sealed class MailUtility
         }
         else if (value == (byte) 13 || value == (byte) 10)
         {
-          // After a CR or LF one more byte is skipped, which handles a CRLF pair; a zero byte
-          // after the break ends the group.
-          ++current;
-          if (current.GetByte() == (byte) 0)
+          // The LF of a CRLF pair is skipped as well; the end of the data or a zero byte after
+          // the break ends the group.
+          if (value == (byte) 13 && current < end && current.GetByte() == (byte) 10)
+            ++current;
+          if (!(current < end) || current.GetByte() == (byte) 0)
             break;
           lineLength = 0;
         }

@@ -246,7 +246,7 @@ class Md5Helper
 	private static byte[] Pad(byte[] data)
 	{
 		long length = (data != null) ? data.Length : 0;
-		long padding = (56 - length % 64 + 64) % 64;
+		long padding = (55 - length % 64 + 64) % 64 + 1;
 		byte[] padded = new byte[length + padding + 8];
 
 		if (length > 0)

@@ -504,9 +504,9 @@ internal class WebApiMailSender
 
     private void SetProxy()
     {
-        // HTTP proxies are skipped here, and so is an empty proxy host. Only the other proxy types
-        // are mapped to a WebProxy.
-        if (server.ProxyProtocol == SocksProxyProtocol.Http || server.SocksProxyServer.Length == 0)
+        // Other proxy types are skipped here, and so is an empty proxy host. Only an HTTP proxy
+        // is mapped to a WebProxy.
+        if (server.ProxyProtocol != SocksProxyProtocol.Http || server.SocksProxyServer.Length == 0)
         {
             return;
         }

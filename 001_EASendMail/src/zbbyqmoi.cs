@@ -633,13 +633,13 @@ internal class zbbyqmoi {
         }
 
         /// <summary>
-        /// A proxy is set only when a proxy server is named and ProxyProtocol is not Http;
+        /// A proxy is set only when a proxy server is named and ProxyProtocol is Http;
         /// otherwise the default proxy stays. Proxy credentials are set only when both user and
         /// password are non-empty.
         /// </summary>
         private void ApplyProxy() {
             //set up proxy
-            if (server.ProxyProtocol == EASendMail.SocksProxyProtocol.Http || server.SocksProxyServer.Length == 0)
+            if (server.ProxyProtocol != EASendMail.SocksProxyProtocol.Http || server.SocksProxyServer.Length == 0)
                 return;
 
             System.Net.WebProxy proxy =

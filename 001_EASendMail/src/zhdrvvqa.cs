@@ -519,13 +519,13 @@ internal class zhdrvvqa
     }
 
     /// <summary>
-    /// No WebProxy is set when the proxy protocol is Http or the proxy server is empty, so the
+    /// No WebProxy is set when the proxy protocol is not Http or the proxy server is empty, so the
     /// request keeps its default proxy. Proxy credentials are attached only when both user and
     /// password are non-empty.
     /// </summary>
     private void SetProxy()
     {
-        if (m_smtpServer.ProxyProtocol == EASendMail.SocksProxyProtocol.Http ||
+        if (m_smtpServer.ProxyProtocol != EASendMail.SocksProxyProtocol.Http ||
             m_smtpServer.SocksProxyServer.Length == 0)
         {
             return;

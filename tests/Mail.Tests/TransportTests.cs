@@ -114,12 +114,15 @@ public class TransportTests
     }
 
     [Theory]
-    [InlineData("end\n")]
-    [InlineData("end")] // the last line keeps its last byte and gets a CRLF
-    public void Data_is_dot_stuffed_and_terminated(string lastLine)
+    [InlineData("end\n", 0)]
+    [InlineData("end", 0)] // the last line keeps its last byte and gets a CRLF
+    [InlineData("end\r", 0)]
+    [InlineData("end\n", 9000)] // a line longer than the 8 KB buffer
+    public void Data_is_dot_stuffed_and_terminated(string lastLine, int longLine)
     {
-        byte[] message = Encoding.ASCII.GetBytes("Subject: x\r\n\r\n.hidden\r\n" + lastLine);
-        string expected = "Subject: x\r\n\r\n..hidden\r\nend\r\n\r\n.\r\n";
+        string line = new string('x', longLine) + "\r\n";
+        byte[] message = Encoding.ASCII.GetBytes("Subject: x\r\n\r\n" + line + ".hidden\r\n" + lastLine);
+        string expected = "Subject: x\r\n\r\n" + line + "..hidden\r\nend\r\n\r\n.\r\n";
         var (port, got) = Peer((expected.Length, null));
         using (var stream = Direct(port))
             stream.SendData(message, 0, message.Length, false);

@@ -35,6 +35,7 @@ internal sealed class zhdrvvpt
                 if( zhdrvvol.IsNewLine(line) )
                 {
                     offset = end;
+                    startPos = end;
                     break;
                 }
                 else
@@ -48,12 +49,12 @@ internal sealed class zhdrvvpt
 
         // Bytes left after the last LF with no following line form a final header without a
         // trailing newline.
-        if( offset < end )
+        if( startPos < end )
         {
             zhdrvvol line = new zhdrvvol(
                                     data,
-                                    offset,
-                                    end - offset);
+                                    startPos,
+                                    end - startPos);
 
             if( ParseHeaderLine(line, out headerItem) == true )
                 headerCol.Add(headerItem);

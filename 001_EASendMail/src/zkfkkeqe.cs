@@ -182,10 +182,10 @@ internal sealed class zkfkkeqe
 			// be read; any negative result there aborts the step.
 			if (status == zkfkkers.zbbrdctj || status == zkfkkers.zbbrdcti)
 			{
-				status = zkfkkers.znbrgxhu(ref contextHandle, outputDesc);
-				if (status < 0)
+				int completeStatus = zkfkkers.znbrgxhu(ref contextHandle, outputDesc);
+				if (completeStatus < 0)
 				{
-					throw new Win32Exception(status);
+					throw new Win32Exception(completeStatus);
 				}
 			}
 			zkfkkers.zkolbbhp outputBufferDesc = (zkfkkers.zkolbbhp)Marshal.PtrToStructure(outputDesc, typeof(zkfkkers.zkolbbhp));

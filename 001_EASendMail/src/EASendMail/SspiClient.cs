@@ -152,9 +152,9 @@ internal sealed class SspiClient
             this.contextCreated = true;
             if (status == (int)NativeMethods.SEC_I_COMPLETE_NEEDED || status == (int)NativeMethods.SEC_I_COMPLETE_AND_CONTINUE)
             {
-                status = NativeMethods.CompleteAuthToken(ref this.contextHandle, outputDesc);
-                if (status < 0)
-                    throw new Win32Exception(status);
+                int completeStatus = NativeMethods.CompleteAuthToken(ref this.contextHandle, outputDesc);
+                if (completeStatus < 0)
+                    throw new Win32Exception(completeStatus);
             }
             // Reads back the descriptor to get the length SSPI wrote into the output buffer.
             NativeMethods.SecBufferDesc descriptor = (NativeMethods.SecBufferDesc)Marshal.PtrToStructure(outputDesc, typeof(NativeMethods.SecBufferDesc));

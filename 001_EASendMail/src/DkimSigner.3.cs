@@ -27,6 +27,8 @@ class DkimSigner
 			// otherwise, the mail server might reject you.
 			signheaders = tempHeaders.Split((",").ToCharArray(),
                                 StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < signheaders.Length; i++)
+				signheaders[i] = signheaders[i].Trim();
         }
 
         BytePointer psota = (BytePointer)body;
@@ -147,6 +149,8 @@ class DkimSigner
 			// otherwise, the mail server might reject you.
 			signheaders = tempHeaders.Split((",").ToCharArray(),
                                 StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < signheaders.Length; i++)
+				signheaders[i] = signheaders[i].Trim();
         }
 
         BytePointer psota = (BytePointer)body;
@@ -447,8 +451,8 @@ class DkimSigner
     }
 
     /// <summary>
-    /// Every entry that starts with "field:" is overwritten with raw. After that, the last
-    /// overwritten entry, or raw itself when none matched, is appended.
+    /// Each entry that starts with "field:" takes the value held before it (raw for the first), so
+    /// the instances shift one slot and the oldest, or raw itself when none matched, is appended.
     /// </summary>
     private static void ReplaceHeader(ref ArrayList headers, string field, byte[] raw)
     {
@@ -465,7 +469,7 @@ class DkimSigner
             if (BytePointer.Compare(psotc, name, name.Length) != 0)
                 continue;
 
-            headers[i] = raw;
+            headers[i] = old;
 
             old = psotc.Bytes;
         }

@@ -191,6 +191,24 @@ namespace Mail.Tests
         }
 
         [Fact]
+        public void Dkim_HeaderListWithSpacesAndRepeatedHeaders_SignatureVerifies()
+        {
+            const string msg = "From: joe@example.com\r\nX-A: 1\r\nTo: ann@example.org\r\nX-A: 2\r\nX-A: 3\r\n\r\nHi\r\n";
+            DkimConfig config = Config(DkimCanonMethod.Nofws, DkimHashAlgorithm.Sha256, DkimKey.ExportRSAPrivateKeyPem());
+            config.HeadersToSign = "sender, from, to, x-a";
+            string header = SignedHeaderOf(new DkimSigner(config).Sign(Encoding.ASCII.GetBytes(msg)), msg);
+
+            Assert.Equal("from:x-a:to:x-a:x-a", Tag(header, "h"));
+            // repeated names are signed from the last instance up
+            byte[] headers = Encoding.ASCII.GetBytes(Relaxed("From", "joe@example.com") + Relaxed("X-A", "3")
+                + Relaxed("To", "ann@example.org") + Relaxed("X-A", "2") + Relaxed("X-A", "1"));
+            string sigHeader = header.Substring(0, header.LastIndexOf("b=") + 2);
+            string relaxedSig = Relaxed("dkim-signature", sigHeader.Substring("DKIM-Signature:".Length)).TrimEnd('\r', '\n');
+            byte[] sig = Convert.FromBase64String(Tag(header, "b"));
+            Assert.True(DkimKey.VerifyData(headers.Concat(Encoding.ASCII.GetBytes(relaxedSig)).ToArray(), sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        [Fact]
         public void Dkim_SiblingChain_OneHeaderPerConfigInChainOrder()
         {
             DkimConfig first = Config(DkimCanonMethod.Simple, DkimHashAlgorithm.Sha256, DkimKey.ExportRSAPrivateKeyPem());

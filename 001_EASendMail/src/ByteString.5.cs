@@ -523,17 +523,14 @@ internal sealed class ByteString
     }
 
     /// <summary>
-    /// The test works on single bytes. It covers 9 through 13, space, and 133 and 160, which are
-    /// whitespace only when the text is read one byte per character. The bytes of a multi-byte
-    /// UTF-8 character are never treated as whitespace.
+    /// The test works on single bytes. It covers 9 through 13 and space only, so the bytes of a
+    /// multi-byte UTF-8 character are never treated as whitespace.
     /// </summary>
     private static bool IsWhiteSpace( byte value )
     {
          switch( value )
         {
             case 32:
-            case 133:
-            case 160:
             case 13:
             case 10:
             case 9:
@@ -582,12 +579,11 @@ internal sealed class ByteString
     }
  
     /// <summary>
-    /// If either operand is null, the result is an empty string, not the other operand. The null
-    /// checks below that after this point can never be true.
+    /// A null operand counts as empty; if both are null the result is an empty string.
     /// </summary>
     public static ByteString operator +( ByteString left, ByteString right)
     {
-        if( left == null || right == null ) 
+        if( left == null && right == null ) 
         {
             return new ByteString();
         }

@@ -167,7 +167,7 @@ internal sealed class ByteBuilder
 
 	public void Release()
 	{
-		m_length = 1;
+		m_length = 0;
 		m_buffer = new byte[2];
 	}
 

@@ -325,6 +325,7 @@ internal class CmsMessageCrypto
             if (!CryptoNative.CryptEncryptMessage(ref parameters, (uint)certificates.Length, certificates, content, (uint)content.Length, encrypted, ref encryptedLength))
                 throw new Win32Exception();
 
+            Array.Resize(ref encrypted, (int)encryptedLength);
             return encrypted;
         }
         finally
@@ -475,6 +476,7 @@ internal class CmsMessageCrypto
             if (!CryptoNative.CryptSignMessage(ref parameters, detached, 1, contents, contentLengths, signature, ref signatureLength))
                 throw new Win32Exception();
 
+            Array.Resize(ref signature, (int)signatureLength);
             return signature;
         }
         finally

@@ -49,12 +49,14 @@ internal class SmimeCms
 		CmsRecipientCollection recipientCollection = new CmsRecipientCollection();
 		for(int i = 0; i < recipients.Length; i++)
 		{
-			CmsRecipient recipient = new CmsRecipient(recipients[i]);
+			// OAEP types reach here only with the default (SHA1) OAEP hash.
+			CmsRecipient recipient = algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+				? new CmsRecipient(recipients[i], RSAEncryptionPadding.OaepSHA1)
+				: new CmsRecipient(recipients[i]);
 			recipientCollection.Add(recipient);
 		}
 
-		// The content cipher comes from the algorithm type; the recipient key-transport padding is
-		// left to the CmsRecipient defaults here.
+		// The content cipher comes from the algorithm type.
 		EnvelopedCms envelope = new EnvelopedCms(contentInfo, new AlgorithmIdentifier(new Oid(SmimeOid.AlgorithmOID(algorithm))));
 
 		// Only the PKCS#1 v1.5 AES types carry this unprotected document-name attribute; the older
@@ -76,7 +78,9 @@ internal class SmimeCms
 		CmsRecipientCollection recipientCollection = new CmsRecipientCollection();
 		for(int i = 0; i < recipients.Length; i++)
 		{
-			CmsRecipient recipient = new CmsRecipient(new X509Certificate2(recipients[i]));
+			CmsRecipient recipient = algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+				? new CmsRecipient(new X509Certificate2(recipients[i]), RSAEncryptionPadding.OaepSHA1)
+				: new CmsRecipient(new X509Certificate2(recipients[i]));
 			recipientCollection.Add(recipient);
 		}
 

@@ -61,15 +61,18 @@ namespace Mail.Tests
             Assert.ThrowsAny<CryptographicException>(() => other.CheckSignature(true));
         }
 
-        [Fact]
-        public void SmimeEncrypt_Aes256_DecryptsWithEnvelopedCms()
+        [Theory]
+        [InlineData(EncryptionAlgorithmType.ENCRYPTION_ALGORITHM_AES256, "2.16.840.1.101.3.4.1.42", "1.2.840.113549.1.1.1")]
+        [InlineData(EncryptionAlgorithmType.RAES_OAEP_128, "2.16.840.1.101.3.4.1.2", "1.2.840.113549.1.1.7")] // OAEP with the default SHA1 hash
+        public void SmimeEncrypt_DecryptsWithEnvelopedCms(EncryptionAlgorithmType algorithm, string contentOid, string keyOid)
         {
             var to = new MailAddress("ann@example.org") { Certificate2 = Cert };
-            byte[] p7 = SmimeCms.SmimeEncrypt(new[] { to.Certificate2 }, Mime, EncryptionAlgorithmType.ENCRYPTION_ALGORITHM_AES256, OaepHashAlgorithmType.SHA1);
+            byte[] p7 = SmimeCms.SmimeEncrypt(new[] { to.Certificate2 }, Mime, algorithm, OaepHashAlgorithmType.SHA1);
 
             var env = new EnvelopedCms();
             env.Decode(p7);
-            Assert.Equal("2.16.840.1.101.3.4.1.42", env.ContentEncryptionAlgorithm.Oid.Value);
+            Assert.Equal(contentOid, env.ContentEncryptionAlgorithm.Oid.Value);
+            Assert.Equal(keyOid, env.RecipientInfos[0].KeyEncryptionAlgorithm.Oid.Value);
             Assert.Empty(env.UnprotectedAttributes);
             env.Decrypt(new X509Certificate2Collection(Cert));
             Assert.Equal(Mime, env.ContentInfo.Content);

@@ -102,8 +102,8 @@ namespace EASendMail
 
             byte[] ret = zvlkxbxb(utf8.GetBytes(bytes), strCharset, encodingType);
             // The encoded result contains only ASCII-range bytes, so reading it as UTF-8 gives the
-            // same text.
-            return Encoding.UTF8.GetString(ret, 0, ret.Length);
+            // same text. Unencoded bytes are read back with the charset that produced them.
+            return (encodingType == HeaderEncodingType.EncodingNone ? utf8 : Encoding.UTF8).GetString(ret, 0, ret.Length);
         }
 
         /// <summary>
@@ -309,31 +309,46 @@ namespace EASendMail
 
         private static ByteString EncodeBase64Word(int startPos, byte[] bytes, int len, string strCharset)
         {
-            zhdrvvom sb = new();
-            byte[] textPrefix = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingBase64);
-            sb.zwpawxln(textPrefix);
-            sb.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
-            sb.zwpawxln(EncodedWordEnd);
-            ByteString beginner = sb.zwpawxlp();
-            // The complete encoded word, prefix and delimiter included, is cut into chunks by
-            // character count, so a fold can fall inside the Base64 payload or the prefix.
-            int total = beginner.Length;
-            int maxLen = 72;
-            // Two extra columns are reserved only on the first line; later chunks get the full
-            // width of 72.
-            int endc = startPos + 2;
-            int offset = 0;
+            int nsum = 0;
+            int nEnd = nsum + len;
+
+            byte[] bOrg = new byte[72 + 2];
+            int index = 0;
+            byte[] org = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingBase64);
+
+            // Each folded line holds a complete encoded word, and a byte above 127 is kept with
+            // the byte after it, so no fold falls inside a word or a double-byte character.
+            int prefixTail = org.Length + EncodedWordEnd.Length;
+            int maxLen = 72 - startPos - prefixTail - 2;
             zhdrvvom ob = new();
-            while (total > 0)
+
+            while (nsum < nEnd)
             {
-                int l = maxLen - endc;
-                int count = total > l ? l : total;
-                ob.zwpawxll(beginner.Substring(offset, count));
-                offset += count;
-                total -= count;
-                if (total > 0)
+                int chType = GetAnsiCharLength(bytes[nsum]);
+                if (index > 0 && (index + chType + 2) / 3 * 4 >= maxLen)
+                {
+                    ob.zwpawxln(org);
+                    ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.zwpawxln(EncodedWordEnd);
                     ob.zwpawxln(zgbcxtww);
-                endc = 0;
+                    maxLen = 72 - prefixTail - zgbcxtww.Length;
+                    index = 0;
+                    continue;
+                }
+
+                int hits = 0;
+                while (hits < chType && nsum < nEnd)
+                {
+                    bOrg[index++] = bytes[nsum++];
+                    hits++;
+                }
+            }
+
+            if (index > 0)
+            {
+                ob.zwpawxln(org);
+                ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.zwpawxln(EncodedWordEnd);
             }
 
             return ob.zwpawxlp();
@@ -517,11 +532,14 @@ namespace EASendMail
 
             int index = 0;
             int index1;
+            bool afterWord = false;
             // Text before each encoded word is decoded with the current charset and flushed before
             // the word is handled.
             while ((index1 = text.IndexOf((ByteString)hdrvvqk.zowyhdpz(22498), index)) != -1)
             {
-                if (index1 > index)
+                // Spaces or tabs alone between two encoded words are dropped (RFC 2047), so the
+                // pending bytes of the first word stay buffered for the next one.
+                if (index1 > index && !(afterWord && IsBlank(text.Substring(index, index1 - index))))
                 {
                     enData.zwpawxll(text.Substring(index, index1 - index));
                     byte[] plainBytes = enData.zwpawxlp().Bytes;
@@ -547,6 +565,7 @@ namespace EASendMail
                 // the loop ends.
                 ByteString words = index2 != -1 ? text.Substring(index, index2 - index) : text.Substring(index);
                 index = index2 != -1 ? index2 + 2 : text.Length;
+                afterWord = index2 != -1;
 
                 string charset;
                 ByteString decoded = DecodeWord(words, out charset);
@@ -576,6 +595,18 @@ namespace EASendMail
             // successfully.
             strFinalCharset = defaultCharset;
             return sbText.ToString();
+        }
+
+        // True when every byte is a space or a tab.
+        private static bool IsBlank(ByteString text)
+        {
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (text[i] != 32 && text[i] != 9)
+                    return false;
+            }
+
+            return true;
         }
 
         private static void ChangeCharset(ref Encoding enc, ref string defaultCharset, StringBuilder sbText, zhdrvvom enData, string csWord)
@@ -662,9 +693,11 @@ namespace EASendMail
                 ByteString line = lines[i].Trim();
                 sb.zwpawxll(line);
 
-                // No space is added where the current or the next line contains this marker, so
-                // encoded words that follow each other join without a gap.
-                if (line.IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1)
+                // No space is added where the current line contains this marker and the next line
+                // holds an encoded-word end, or where the next line contains the marker, so encoded
+                // words that follow each other join without a gap.
+                if (line.IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1
+                    && lines[i + 1].IndexOf((ByteString)EncodedWordEnd) != -1)
                     continue;
 
                 if (lines[i + 1].IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1)

@@ -74,6 +74,7 @@ namespace EASendMail
 				return num;
 			}
 			int lineLength = 0;
+			int remaining = 0;
 			BytePointer current = source;
 			current += offset;
 			BytePointer end = current.Clone();
@@ -93,10 +94,13 @@ namespace EASendMail
 					}
 					else if (b == 13 || b == 10)
 					{
-						// The byte after CR or LF is skipped as well, which assumes a CRLF pair; a
-						// zero byte there ends the data.
-						current++;
-						if (current.Current == 0)
+						// The LF of a CRLF pair is skipped as well; the end of the data or a zero
+						// byte after the line break ends the data.
+						if (b == 13 && current < end && current.Current == 10)
+						{
+							current++;
+						}
+						if (!(current < end) || current.Current == 0)
 						{
 							break;
 						}
@@ -114,6 +118,7 @@ namespace EASendMail
 						if (lineLength == 0)
 						{
 							lineLength = b;
+							remaining = b;
 						}
 						else
 						{
@@ -123,15 +128,17 @@ namespace EASendMail
 					}
 				}
 				while (current < end && count < 4);
-				// A short final group keeps zeros in its unfilled slots, so its extra bytes come
-				// out as zero bits.
+				// Only the bytes still left in the line, as given by its length character, are
+				// written and counted, so a short final group adds no padding bytes.
+				int bytes = Math.Min(remaining, 3);
 				if (output != null)
 				{
-					output[num] = (byte)((array[0] << 2) + (array[1] >> 4));
-					output[num + 1] = (byte)((array[1] << 4) + (array[2] >> 2));
-					output[num + 2] = (byte)((array[2] << 6) + array[3]);
+					if (bytes > 0) output[num] = (byte)((array[0] << 2) + (array[1] >> 4));
+					if (bytes > 1) output[num + 1] = (byte)((array[1] << 4) + (array[2] >> 2));
+					if (bytes > 2) output[num + 2] = (byte)((array[2] << 6) + array[3]);
 				}
-				num += 3;
+				num += bytes;
+				remaining -= bytes;
 			}
 			return num;
 		}
@@ -146,10 +153,14 @@ namespace EASendMail
 				StringBuilder stringBuilder = new StringBuilder();
 				byte[] array = new byte[512];
 				int num;
+				// One decoder for the whole stream keeps a character split between two reads.
+				Decoder decoder = encoding.GetDecoder();
+				char[] chars = new char[encoding.GetMaxCharCount(array.Length)];
 				while ((num = responseStream.Read(array, 0, array.Length)) > 0)
 				{
-					stringBuilder.Append(encoding.GetString(array, 0, num));
+					stringBuilder.Append(chars, 0, decoder.GetChars(array, 0, num, chars, 0));
 				}
+				stringBuilder.Append(chars, 0, decoder.GetChars(array, 0, 0, chars, 0, true));
 				responseStream.Close();
 				response.Close();
 				return stringBuilder.ToString();

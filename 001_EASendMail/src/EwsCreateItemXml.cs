@@ -62,7 +62,7 @@ internal class EwsCreateItemXml
             // here and in the header.
             if (mailbox.Length > 0)
             {
-                _builder.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", SecurityElement.Escape(mailbox)));
+                _builder.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", SecurityElement.Escape(mailbox.Trim(" \t<>".ToCharArray()))));
             }
             _builder.Append("</t:DistinguishedFolderId>");
             _builder.Append("</SavedItemFolderId>");

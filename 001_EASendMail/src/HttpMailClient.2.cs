@@ -836,10 +836,10 @@ internal class HttpMailClient {
             return string.Format("https://graph.microsoft.com/v1.0/users/{0}/", (string.IsNullOrEmpty(this.server.Alias) ? this.server.User : this.server.Alias));
         }
         // An exact match on the bare users root (ignoring case) gets the mailbox appended; that
-        // root already ends in a slash, so the result has a double slash before the mailbox.
+        // root already ends in a slash, so none is added before the mailbox.
         if (string.Compare(a, "https://graph.microsoft.com/v1.0/users/", true) == 0)
         {
-            return string.Format("{0}/{1}/", a, (string.IsNullOrEmpty(this.server.Alias) ? this.server.User : this.server.Alias));
+            return string.Format("{0}{1}/", a, (string.IsNullOrEmpty(this.server.Alias) ? this.server.User : this.server.Alias));
         }
         // A value with no slash is taken as a host name only and is given the full v1.0 users path
         // for the Alias, or for User when Alias is empty.

@@ -343,16 +343,22 @@ internal class zhdrvvqc
 
         // The DKIM config is cleared before the encoded content is read, so the signer settings
         // travel only in the DKIM section and not again inside the message. It is put back at 324.
-        mail.DkimSignerConfig = null;
+        try
+        {
+            mail.DkimSignerConfig = null;
 
-        builder.zwpawxll(BuildClientSection(ref client, ref mail));
+            builder.zwpawxll(BuildClientSection(ref client, ref mail));
 
-        builder.zwpawxln(mail.EncodedContent);
+            builder.zwpawxln(mail.EncodedContent);
+        }
+        finally
+        {
+            // The header is restored only if it was present, so an absent header stays absent.
+            // Both restores also run when the client section or the content throws.
+            RestoreHeader(ref mail, headerSection);
 
-        // The header is restored only if it was present, so an absent header stays absent.
-        RestoreHeader(ref mail, headerSection);
-
-        mail.DkimSignerConfig = dkimConfig;
+            mail.DkimSignerConfig = dkimConfig;
+        }
 
         return builder.zwpawxlp().Bytes;
     }

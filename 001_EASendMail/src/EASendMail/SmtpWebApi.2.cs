@@ -375,7 +375,8 @@ namespace EASendMail
             nsmgr.AddNamespace("d", "urn:schemas:httpmail:");
             nsmgr.AddNamespace("b", "urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/");
             // Returns the text of the first drafts element in the reply.
-            return doc.DocumentElement.SelectSingleNode("//d:drafts", nsmgr).InnerText;
+            XmlNode draftsNode = doc.DocumentElement.SelectSingleNode("//d:drafts", nsmgr);
+            return draftsNode == null ? string.Empty : draftsNode.InnerText;
         }
 
         /// <summary>
@@ -994,7 +995,7 @@ namespace EASendMail
             if (ewsIApi.IndexOf(@"/") == -1)
                 ewsIApi += "/EWS/Exchange.asmx";
 
-            if (String.Compare(ewsIApi, 0, "https://", 0, "https://".Length) != 0)
+            if (String.Compare(ewsIApi, 0, "https://", 0, "https://".Length) != 0 && String.Compare(ewsIApi, 0, "http://", 0, "http://".Length) != 0)
             {
                 if (_server.ConnectType == SmtpConnectType.ConnectSSLAuto)
                     ewsIApi = "https://" + ewsIApi;

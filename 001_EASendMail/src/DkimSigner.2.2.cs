@@ -115,10 +115,10 @@ internal sealed class DkimSigner {
         return result;
     }
     /// <summary>
-    /// When a header with the same name prefix is already collected, every such earlier entry is
-    /// overwritten with the newest header, and the previous value of the last match is appended at
-    /// the end. Repeated headers are therefore reordered instead of collected in the order they
-    /// were first seen.
+    /// When a header with the same name prefix is already collected, each such earlier entry takes
+    /// the value displaced before it (the newest header for the first), and the previous value of
+    /// the last match is appended at the end. Repeated headers are therefore reordered instead of
+    /// collected in the order they were first seen.
     /// </summary>
     private static void AddHeader(ref System.Collections.ArrayList headers, string name, byte[] header) {
         int count = headers.Count;
@@ -128,7 +128,7 @@ internal sealed class DkimSigner {
         for (int i = 0; i < count; i++) {
             zdbwwhci existing = (zdbwwhci)(headers[i] as byte[]);
             if (zdbwwhci.zckogeme(existing, prefix, prefix.Length) == 0) {
-                headers[i] = (object)header;
+                headers[i] = (object)last;
                 last = existing.zvamlvln;
             }
         }

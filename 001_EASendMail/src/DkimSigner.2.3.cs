@@ -192,7 +192,7 @@ internal sealed class DkimSigner
                       fieldname,
                       fieldname.Length) == 0)
             {
-                strLines[i] = optExtValue;
+                strLines[i] = value;
                 value = line.zdvojstk;
             }
         }

@@ -151,9 +151,9 @@ internal sealed class DkimSigner
     }
 
     /// <summary>
-    /// Replaces any earlier entry with the same "name:" prefix by the new header and moves the
-    /// earlier value to the end. Repeated headers are therefore kept in bottom-up order with the
-    /// newest one first.
+    /// Replaces the first earlier entry with the same "name:" prefix by the new header, each later
+    /// one by the value displaced before it, and moves the last displaced value to the end.
+    /// Repeated headers are therefore kept in bottom-up order with the newest one first.
     /// </summary>
     private static void AddHeader(ref System.Collections.ArrayList headers, string name, byte[] header)
     {
@@ -167,7 +167,7 @@ internal sealed class DkimSigner
             zgbybykc existing = (zgbybykc)(headers[i] as byte[]);
             if (zgbybykc.zastgeqt(existing, prefix, prefix.Length) == 0)
             {
-                headers[i] = header;
+                headers[i] = pending;
                 pending = existing.zqtrrkhw;
             }
         }

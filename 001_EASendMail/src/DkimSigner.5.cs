@@ -347,7 +347,7 @@ internal class DkimSigner {
         for (int i = 0; i < count; i++) {
             zwcymdsi existing = (zwcymdsi)(headers[i] as byte[]);
             if (zwcymdsi.zdgktwzx(existing, prefix, prefix.Length) == 0) {
-                headers[i] = value;
+                headers[i] = pending;
                 pending = existing.zlcwpfay;
             }
         }

@@ -118,7 +118,7 @@ internal sealed class DkimSigner {
         for (int i = 0; i < count; i++) {
             zkquxuqw current = (zkquxuqw)(headers[i] as byte[]);
             if (0 == zkquxuqw.zuwulqkp(current, prefix, prefix.Length)) {
-                headers[i] = header;
+                headers[i] = item;
                 item = current.ztnolegu;
             }
         }

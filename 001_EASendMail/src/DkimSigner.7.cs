@@ -403,7 +403,7 @@ internal class DkimSigner
             zpjohfjd existing = (zpjohfjd)(headers[i] as byte[]);
             if (zpjohfjd.zutclhgh(existing, prefix, prefix.Length) == 0)
             {
-                headers[i] = header;
+                headers[i] = pending;
                 pending = existing.zkkowave;
             }
         }

@@ -485,7 +485,7 @@ internal class DkimSigner
    existing = (BytePointer)(headers[i] as byte[]);
    if(0 == BytePointer.Compare(existing, prefix, prefix.Length))
    {
-    headers[i] = header;
+    headers[i] = toAdd;
     toAdd = existing.Source;
    }
   }

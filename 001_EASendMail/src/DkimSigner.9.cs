@@ -414,8 +414,9 @@ class DkimSigner {
     }
 
     /// <summary>
-    /// Looks entries up by the prefix "name:". On a repeat the new header overwrites each matching
-    /// slot and the last displaced entry is appended, so [A1] plus A2 becomes [A2, A1].
+    /// Looks entries up by the prefix "name:". On a repeat each matching slot takes the entry
+    /// displaced before it (the new header for the first) and the last displaced entry is appended,
+    /// so [A1] plus A2 becomes [A2, A1].
     /// </summary>
     private static void AddHeader(ref ArrayList headers, string name, byte[] header) {
         int pos = headers.Count;
@@ -429,7 +430,7 @@ class DkimSigner {
         while (i < pos) {
             zb = (zbbyqmnd)(headers[i] as byte[]);
             if (zbbyqmnd.zbgugcsw(zb, hInfo, hInfo.Length) == 0) {
-                headers[i] = header;
+                headers[i] = orgi;
                 orgi = zb.zwtuonrq;
             }
 

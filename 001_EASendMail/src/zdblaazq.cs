@@ -150,7 +150,7 @@ internal sealed class zdblaazq
                 // A later header with the same name takes the slot of the earlier one and the
                 // earlier value moves to the end of the list; after the loop the new entry is
                 // added, or the displaced one if a match was found.
-                entries[i] = entry;
+                entries[i] = pending;
                 pending = existing.zaeplhqq;
             }
         }

@@ -183,7 +183,7 @@ internal sealed class zexxurho
             zexxurhc current = (zexxurhc)(headers[i] as byte[]);
             if (zexxurhc.zkgkcblp(current, prefix, prefix.Length) == 0)
             {
-                headers[i] = header;
+                headers[i] = last;
                 last = current.zjctwvnu;
             }
         }

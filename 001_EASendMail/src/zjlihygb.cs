@@ -449,9 +449,9 @@ class zjlihygb
     }
 
     /// <summary>
-    /// Each earlier entry whose text starts with "name:" is replaced by the new header. The list
-    /// always grows by one entry, so its length equals the number of matching occurrences. The h=
-    /// list relies on this.
+    /// Each earlier entry whose text starts with "name:" is replaced by the entry displaced before
+    /// it, the first by the new header. The list always grows by one entry, so its length equals
+    /// the number of matching occurrences. The h= list relies on this.
     /// </summary>
     static void FindHeader( ref ArrayList headers, String sHeader, byte[] header)
     {
@@ -468,7 +468,7 @@ class zjlihygb
 
             if (zjlihyfr.zufiandv( sourceHeader, sPrefix, sPrefix.Length) == 0)
             {
-                headers[i] = header;
+                headers[i] = lastHeader;
                 lastHeader = sourceHeader.zoulgdan;
             }
         }

@@ -117,7 +117,7 @@ internal sealed class zjlihygd {
             // adding X2 gives [X2, X1].
             if ( zjlihyfr.zufiandv( p, szHdrNameLocal, szHdrNameLocal.Length ) != 0 )
                 continue;
-            haHdrs[i] = pNewHdr;
+            haHdrs[i] = pHdrValue;
             pHdrValue = p.zoulgdan;
         }
         haHdrs.Add( pHdrValue );

@@ -467,7 +467,7 @@ internal sealed class DkimSigner
 
             if(zxwdieto.zynnoojb(pVar, hVariable, hVariable.Length) == 0)
             {
-                intList[i] = varValue;
+                intList[i] = hValue;
                 hValue = pVar.zkxsviiz;   
             }           
         }

@@ -156,9 +156,9 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Replaces every earlier copy of the header with the new value and appends the last
-        /// previous copy at the end, so the list grows by one entry per match and the most recent
-        /// repeat moves to the end.
+        /// Replaces every earlier copy of the header with the copy displaced before it (the first
+        /// with the new value) and appends the last previous copy at the end, so the list grows by
+        /// one entry per match and the most recent repeat moves to the end.
         /// </summary>
         private static void AddHeader(ref ArrayList headers, string name, byte[] value)
         {
@@ -171,7 +171,7 @@ namespace EASendMail
                 zqrduven header = (zqrduven)(headers[index] as byte[]);
                 if (zqrduven.znvjexxc(header, prefix, prefix.Length) == 0)
                 {
-                    headers[index] = value;
+                    headers[index] = last;
                     last = header.ztfvirkf;
                 }
                 index++;

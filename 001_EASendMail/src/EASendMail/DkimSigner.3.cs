@@ -583,7 +583,7 @@ class DkimSigner
             BytePointer pos1 = (BytePointer)(coll[i] as byte[]);
             if (BytePointer.Compare(pos1, search, search.Length) == 0)
             {
-                coll[i] = val;
+                coll[i] = entry;
                 entry = pos1.Bytes;
             }
         }

@@ -419,9 +419,9 @@ namespace EASendMail
 				// length of that prefix only.
 				if (BytePointer.Compare(existing, prefix, prefix.Length) == 0)
 				{
-					// Each match swaps places: the new header takes the earlier slot, and the
-					// displaced one becomes the candidate to add at the end.
-					headers[i] = header;
+					// Each match swaps places: the pending header takes the earlier slot, and the
+					// displaced one becomes the candidate for the next match or the end.
+					headers[i] = pending;
 					pending = existing.Bytes;
 				}
 			}

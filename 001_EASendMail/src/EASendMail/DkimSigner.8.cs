@@ -183,10 +183,10 @@ namespace EASendMail
                 zhgfltmw existing = (zhgfltmw)(headers[i] as byte[]);
                 if (0 == zhgfltmw.zutkatqo(existing, prefix, prefix.Length))
                 {
-                    // Only the last stored header with this name prefix is replaced; the newer
-                    // header takes its slot and the one it displaced is appended at the end. With
-                    // no match, the header is just appended.
-                    headers[i] = (object)header;
+                    // Each stored header with this name prefix takes the one displaced before it
+                    // (the newer header for the first), and the last one displaced is appended at
+                    // the end. With no match, the header is just appended.
+                    headers[i] = (object)toAdd;
                     toAdd = existing.zpaqoucu;
                 }
             }

@@ -430,7 +430,7 @@ namespace EASendMail
 
                 if (zexxurhc.zkgkcblp(existing, prefix, prefix.Length) == 0)
                 {
-                    headers[i] = header;
+                    headers[i] = last;
 
                     last = existing.zjctwvnu;
                 }

@@ -1042,9 +1042,8 @@ namespace EASendMail
             // unchanged.
             if (string.Compare(userMessageUrl, "https://graph.microsoft.com/v1.0/users/", true) == 0)
             {
-                // The root already ends with a slash, so this yields a double slash before the
-                // mailbox name.
-                return string.Format("{0}/{1}/",
+                // The root already ends with a slash, so none is added before the mailbox name.
+                return string.Format("{0}{1}/",
                     userMessageUrl, string.IsNullOrEmpty(m_oServer.Alias) ? m_oServer.User : m_oServer.Alias);
             }
 

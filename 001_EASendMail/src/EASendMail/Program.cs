@@ -349,8 +349,8 @@ namespace EASendMail
 
         /// <summary>
         /// Every existing entry whose start matches the name plus separator is overwritten with the
-        /// new header. The last entry it displaced is appended at the end. For a single earlier
-        /// copy [A1], adding A2 yields [A2, A1].
+        /// entry displaced before it, the first with the new header. The last entry displaced is
+        /// appended at the end. For a single earlier copy [A1], adding A2 yields [A2, A1].
         /// </summary>
         private static void AddHeader(ref ArrayList headers, string name, byte[] header)
         {
@@ -363,7 +363,7 @@ namespace EASendMail
                 BytePointer existing = (BytePointer)(headers[i] as byte[]);
                 if (BytePointer.Compare(existing, prefix, prefix.Length) == 0)
                 {
-                    headers[i] = header;
+                    headers[i] = pending;
                     pending = existing.Bytes;
                 }
             }

@@ -294,6 +294,7 @@ internal class CmsHelper
             {
                 throw new System.ComponentModel.Win32Exception();
             }
+            System.Array.Resize(ref encrypted, (int)length);
             return encrypted;
         }
         finally
@@ -434,6 +435,7 @@ internal class CmsHelper
             {
                 throw new System.ComponentModel.Win32Exception();
             }
+            System.Array.Resize(ref signed, (int)length);
             return signed;
         }
         finally

@@ -165,12 +165,12 @@ internal sealed class ByteBuffer {
             this.Append(other.buffer, 0, other.Length);
         }
         /// <summary>
-        /// Leaves length at 1 over a two-byte zeroed array, so a buffer built from null input
-        /// reports one zero byte rather than being empty.
+        /// Leaves length at 0 over a two-byte zeroed array, so a buffer built from null input is
+        /// empty.
         /// </summary>
         public void Reset()
         {
-            this.length = 1;
+            this.length = 0;
             this.buffer = new byte[2];
         }
         /// <summary>

@@ -122,7 +122,7 @@ internal sealed class ByteBuffer {
         AppendRange(other.buffer, 0, other.Length);
     }
     public void Reset() {
-        length = 1;
+        length = 0;
         buffer = new byte[2];
     }
     /// <summary>

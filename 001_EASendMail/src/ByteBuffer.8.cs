@@ -180,12 +180,11 @@ internal sealed class ByteBuffer
 	}
 
 	/// <summary>
-	/// Leaves length at 1 over a two-byte zeroed array, so the released buffer still reports one
-	/// byte.
+	/// Leaves length at 0 over a two-byte zeroed array, so the released buffer is empty.
 	/// </summary>
 	public void Release()
 	{
-		length = 1; 
+		length = 0; 
 		buffer = new byte[2]; 
 	}
 

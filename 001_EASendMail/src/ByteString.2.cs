@@ -369,21 +369,13 @@ internal sealed class ByteString {
         }
 
         /// <summary>
-        /// Treats space, 160, 133 and the control range 9 to 13 (tab, line feed, vertical tab, form
-        /// feed, carriage return) as whitespace. The test is on single bytes, so in UTF-8 text 160
-        /// and 133 can also match continuation bytes of longer characters.
+        /// Treats space and the control range 9 to 13 (tab, line feed, vertical tab, form feed,
+        /// carriage return) as whitespace. Bytes of 128 and above are never whitespace, because they
+        /// can occur inside UTF-8 sequences.
         /// </summary>
         private static bool IsWhiteSpace(byte value)
         {
             if (value == 32) {
-                return true;
-            }
-
-            if (value == 160) {
-                return true;
-            }
-
-            if (value == 133) {
                 return true;
             }
 
@@ -422,7 +414,7 @@ internal sealed class ByteString {
 
         public static ByteString operator +(ByteString a, ByteString b)
         {
-            if (a == null || b == null) {
+            if (a == null && b == null) {
                 return new ByteString();
             }
 

@@ -285,11 +285,9 @@ internal sealed class ByteString {
         return new ByteString(value);
     }
     public static ByteString operator +(ByteString a, ByteString b) {
-        // If either side is null, the result is an empty string, not the other side. So null +
-        // "abc" is empty.
-        if (a == null || b == null) {
-            return new ByteString();
-        }
+        // A null side counts as empty, so null + "abc" is "abc".
+        a = a ?? new ByteString();
+        b = b ?? new ByteString();
         byte[] result = new byte[a.Length + b.Length];
         int offset = 0;
         if (a.Length > 0) {

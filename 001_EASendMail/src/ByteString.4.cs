@@ -389,9 +389,8 @@ internal sealed class ByteString
 	}
 	public static ByteString operator +(ByteString a, ByteString b)
 	{
-		// If either side is null the result is empty, not the other operand. Because of this early
-		// return, the null checks below never take their null branch.
-		if (a == null || b == null)
+		// A null side counts as empty; if both sides are null the result is empty.
+		if (a == null && b == null)
 		{
 			return new ByteString();
 		}

@@ -433,8 +433,8 @@ internal sealed class ByteString
         }
 
         /// <summary>
-        /// Bytes 0x09 to 0x0D, space, 0x85 and 0xA0 count as white space. Each byte is tested by
-        /// itself, so multi-byte encoded spaces are not recognised.
+        /// Bytes 0x09 to 0x0D and space count as white space. Each byte is tested by itself, so
+        /// multi-byte encoded spaces are not recognised and bytes inside them are never white space.
         /// </summary>
         private static bool IsWhiteSpace(byte vchr)
         {
@@ -443,8 +443,7 @@ internal sealed class ByteString
                 case (byte)' ':
                     return true;
                 default:
-                    if (vchr >= (byte)0xA && vchr <= (byte)0xD
-                        || vchr == (byte)0x85 || vchr == (byte)0xa0 ||
+                    if (vchr >= (byte)0xA && vchr <= (byte)0xD ||
                       (vchr >= (byte)0x9 && vchr <= (byte)0xD))
                         return true;
 
@@ -491,12 +490,12 @@ internal sealed class ByteString
         }
 
         /// <summary>
-        /// If either operand is null, the result is empty rather than the other operand. The result
+        /// A null operand counts as empty, and if both are null the result is empty. The result
         /// always gets a fresh array, so neither input is shared with it.
         /// </summary>
         public static ByteString operator +(ByteString a, ByteString b)
         {
-            if ((a == null) || (b == null))
+            if ((a == null) && (b == null))
             {
                 return new ByteString();
             }

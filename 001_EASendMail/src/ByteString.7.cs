@@ -481,15 +481,13 @@ internal sealed class ByteString
     }
 
     /// <summary>
-    /// If either operand is null, the result is empty. It is not the other operand. == here
-    /// compares references, since the class defines no equality operator.
+    /// A null operand counts as empty. == here compares references, since the class defines no
+    /// equality operator.
     /// </summary>
     public static ByteString operator +(ByteString a, ByteString b)
     {
-        if (a == null || b == null)
-        {
-            return new ByteString();
-        }
+        a = a ?? new ByteString();
+        b = b ?? new ByteString();
 
         byte[] bytes = new byte[a.Length + b.Length];
         if (a.Length > 0)

@@ -65,15 +65,15 @@ internal sealed class ByteString
 	/// </param>
 	/// <returns>
 	/// A buffer whose content is composed by the concatenation of the contents
-	/// of <paramref name="a"/> and <paramref name="b"/>, in that order; or an
-	/// empty buffer if either of them is <c>null</c>.
+	/// of <paramref name="a"/> and <paramref name="b"/>, in that order; a
+	/// <c>null</c> operand counts as empty.
 	/// </returns>
 	/// <seealso cref="Concat(ByteString, ByteString)"/>
 	public static ByteString operator +(ByteString a, ByteString b)
 	{
-		// If either operand is null the result is empty, not the other operand. When both are
-		// non-null a new array is always allocated, even if one side is empty.
-		if (a == null || b == null)
+		// A null operand counts as empty; if both are null the result is empty. Otherwise a new
+		// array is always allocated, even if one side is empty.
+		if (a == null && b == null)
 		{
 			return new ByteString();
 		}

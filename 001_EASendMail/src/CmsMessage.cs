@@ -120,7 +120,7 @@ class CmsMessage
 
     private static byte[] EncryptOaep(IntPtr[] certhandles, byte[] contentbytes, EncryptionAlgorithmType encType, OaepHashAlgorithmType hashalg)
     {
-        IntPtr enveloped = IntPtr.Zero, provinfo = IntPtr.Zero, mcu = IntPtr.Zero, enc = IntPtr.Zero;
+        IntPtr enveloped = IntPtr.Zero, provinfo = IntPtr.Zero, mcu = IntPtr.Zero, enc = IntPtr.Zero, recipientInfos = IntPtr.Zero;
         zdtyiwbh.zriyljay oid = GetOaepParameters(hashalg); // OAEP parameters of the hashing algorithm
         // Sized to exactly two entries per certificate to match what CreateRecipientInfos stores;
         // changing the allocation count there requires changing this.
@@ -161,9 +161,10 @@ class CmsMessage
                 
             }
 
-            // The recipient array itself is not added to cmhandles, so only the per-recipient
-            // allocations are released in the finally block.
-            msg.zvjwaawr = CreateRecipientInfos(enrolleds, oid, cmhandles);
+            // The recipient array itself is not added to cmhandles; it is released separately in
+            // the finally block.
+            recipientInfos = CreateRecipientInfos(enrolleds, oid, cmhandles);
+            msg.zvjwaawr = recipientInfos;
 
 
             mcu = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zdtyiwbh.zriyljbl)) + 1);
@@ -211,6 +212,12 @@ class CmsMessage
             {
                 Marshal.FreeHGlobal(mcu);
                 mcu = IntPtr.Zero;
+            }
+
+            if (recipientInfos != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(recipientInfos);
+                recipientInfos = IntPtr.Zero;
             }
 
             if (provinfo != IntPtr.Zero)
@@ -297,10 +304,11 @@ class CmsMessage
             ret = new byte[encryptedBlobByteLen];
 
             // The length is passed by ref again and may come back smaller than the first estimate;
-            // ret is returned at its first allocated size.
+            // ret is trimmed to it before it is returned.
             if (!zdtyiwbh.zjufnpcj(ref msg, (uint)certs.Length, certs, contentbytes, (uint)contentbytes.Length, ret, ref encryptedBlobByteLen))
                 throw new System.ComponentModel.Win32Exception();
 
+            Array.Resize(ref ret, (int)encryptedBlobByteLen);
             return ret;
         }
         finally
@@ -439,6 +447,7 @@ class CmsMessage
                 if (!zdtyiwbh.zjufnpci(ref signPara, defdetached, 1, contentPtrs, contentLengths, result, ref signedLen))
                     throw new System.ComponentModel.Win32Exception();
 
+                Array.Resize(ref result, (int)signedLen);
                 return result;
             }
             else

@@ -129,6 +129,7 @@ internal class CngSmime
         IntPtr ivb = IntPtr.Zero;
         IntPtr key = IntPtr.Zero;
         IntPtr paddingInfo = IntPtr.Zero;
+        IntPtr recipientInfos = IntPtr.Zero;
         uint flags = zbbyqmnk.zndbsfov;
         string pszAlgID = zbbyqmnk.zndbsfow;
         zbbyqmnk.zsnouhrd oaepLabel = CreateOaepParameters(oaepHash);
@@ -161,7 +162,8 @@ internal class CngSmime
                 index++;
             }
 
-            encryptAlgo.zynmdeor = CreateRecipientInfos(encryptionCertStructs, oaepLabel, pEncryptionCertificatesNative);
+            recipientInfos = CreateRecipientInfos(encryptionCertStructs, oaepLabel, pEncryptionCertificatesNative);
+            encryptAlgo.zynmdeor = recipientInfos;
 
             // The native call receives a pointer to this copy. Its nested pointers, the recipient
             // array and the OAEP parameters, must stay valid until the message is closed.
@@ -223,6 +225,12 @@ internal class CngSmime
             {
                 Marshal.FreeHGlobal(paddingInfo);
                 paddingInfo = IntPtr.Zero;
+            }
+
+            if (recipientInfos != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(recipientInfos);
+                recipientInfos = IntPtr.Zero;
             }
 
             if (ivb != IntPtr.Zero)
@@ -333,6 +341,7 @@ internal class CngSmime
             {
                 throw new Win32Exception();
             }
+            Array.Resize(ref returnBytes, (int)outputLength);
             return returnBytes;
         }
         finally
@@ -505,6 +514,7 @@ internal class CngSmime
                 throw new Win32Exception();
             }
 
+            Array.Resize(ref pbOutput, (int)cbData);
             return pbOutput;
         }
         finally

@@ -431,7 +431,7 @@ class CryptApi
         uint certEncodingType,  // in
         uint findFlags,  // in
         uint findType,  // in
-        CRYPT_DATA_BLOB findPara,   // in
+        in CRYPT_DATA_BLOB findPara,   // in
         IntPtr prevCertContext // in
         );
 

@@ -286,6 +286,7 @@ internal class CryptMessage
 			{
 				throw new Win32Exception();
 			}
+			Array.Resize(ref encrypted, (int)length);
 			result = encrypted;
 		}
 		finally
@@ -434,6 +435,7 @@ internal class CryptMessage
 			{
 				throw new Win32Exception();
 			}
+			Array.Resize(ref signature, (int)length);
 			result = signature;
 		}
 		finally

@@ -349,8 +349,8 @@ internal class CryptoNative
             );
 
         /// <summary>
-        /// This overload passes the blob by value, while the native parameter is a pointer. It has
-        /// the same entry point as the nint overload above, which takes a pointer the caller has
+        /// This overload passes the blob by pointer, as the native parameter expects. It has the
+        /// same entry point as the nint overload above, which takes a pointer the caller has
         /// already marshalled.
         /// </summary>
         [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
@@ -359,7 +359,7 @@ internal class CryptoNative
             uint encodingType,
             uint findFlags,
             uint findType,
-            CryptDataBlob findParameter,
+            in CryptDataBlob findParameter,
             nint previousCertificate);
 
         [DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", CharSet = CharSet.Auto, SetLastError = true)]

@@ -206,9 +206,8 @@ internal class CryptoNativeMethods
         IntPtr pPrevCertContext);
 
     /// <summary>
-    /// This overload passes the blob by value. The native function takes a pointer for pvFindPara,
-    /// so callers with a blob argument such as a SHA-1 hash usually use the IntPtr overload with a
-    /// pinned or marshaled blob.
+    /// This overload passes the blob by pointer, as the native function expects for pvFindPara,
+    /// so callers with a blob argument such as a SHA-1 hash can use it directly.
     /// </summary>
     [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern IntPtr CertFindCertificateInStore(
@@ -216,7 +215,7 @@ internal class CryptoNativeMethods
         uint dwCertEncodingType,
         uint dwFindFlags,
         uint dwFindType,
-        CRYPTOAPI_BLOB pvFindPara,
+        in CRYPTOAPI_BLOB pvFindPara,
         IntPtr pPrevCertContext);
 
 
@@ -739,10 +738,10 @@ internal class CryptoNativeMethods
         [FieldOffset(32)]
         public uint dwStringCount;
         /// <summary>
-        /// With 8-byte pointers in front, the TXT string array follows the 4-byte count at 32 + 4 =
-        /// 36.
+        /// With 8-byte pointers in front, the TXT string array follows the 4-byte count at 32 and 4
+        /// bytes of padding, at 40.
         /// </summary>
-        [FieldOffset(36)]
+        [FieldOffset(40)]
         public IntPtr pStringArray;
         [FieldOffset(32)]
         public IntPtr pNameExchange;

@@ -593,11 +593,11 @@ internal class CryptoNativeMethods
     public static extern nint CertFindCertificateInStore(nint store, uint encodingType, uint findFlags, uint findType, nint findParameter, nint previousContext);
 
     /// <summary>
-    /// This overload passes the find parameter as a DataBlob by value, for search types that take a
-    /// blob, such as a SHA-1 hash lookup.
+    /// This overload passes the find parameter as a DataBlob by pointer, for search types that take
+    /// a blob, such as a SHA-1 hash lookup.
     /// </summary>
     [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", PreserveSig = true, CharSet = CharSet.Auto, SetLastError = true)]
-    public static extern nint CertFindCertificateInStore(nint store, uint encodingType, uint findFlags, uint findType, DataBlob findParameter, nint previousContext);
+    public static extern nint CertFindCertificateInStore(nint store, uint encodingType, uint findFlags, uint findType, in DataBlob findParameter, nint previousContext);
 
     [DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", PreserveSig = true, CharSet = CharSet.Auto, SetLastError = true)]
     public static extern nint CertFindChainInStore(nint store, uint encodingType, uint findFlags, uint findType, nint findParameter, nint previousChainContext);

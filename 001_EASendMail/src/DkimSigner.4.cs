@@ -35,6 +35,7 @@ internal class DkimSigner
 			&& headerstosign.IndexOf( dbwwhdx.zwpxxbil(27297) ) >= 0)
 		{
 			headernames = headerstosign.Split((dbwwhdx.zwpxxbil(27534)).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < headernames.Length; i++) headernames[i] = headernames[i].Trim();
 		}
 
 		zdbwwhci msgbuf = (zdbwwhci)message;
@@ -178,6 +179,7 @@ internal class DkimSigner
 			&& headerstosign.IndexOf( dbwwhdx.zwpxxbil(28112) ) >= 0)
 		{
 			headernames = headerstosign.Split((dbwwhdx.zwpxxbil(29408)).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < headernames.Length; i++) headernames[i] = headernames[i].Trim();
 		}
 
 		zdbwwhci msgbuf = (zdbwwhci)message;

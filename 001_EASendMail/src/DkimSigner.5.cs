@@ -12,6 +12,7 @@ internal class DkimSigner {
         // two defaults. Otherwise the defaults are signed.
         if (headersToSign.IndexOf(wcymdtx.zgnkpfjh(39865)) >= 0 && headersToSign.IndexOf(wcymdtx.zgnkpfjh(39858)) >= 0) {
             headers = headersToSign.Split(wcymdtx.zgnkpfjh(39800).ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < headers.Length; i++) headers[i] = headers[i].Trim();
         }
 
         zwcymdsi source = (zwcymdsi)message;
@@ -96,6 +97,7 @@ internal class DkimSigner {
         string headersToSign = dkimConfig.HeadersToSign.ToLower();
         if (headersToSign.IndexOf(wcymdtx.zgnkpfjh(34259)) >= 0 && headersToSign.IndexOf(wcymdtx.zgnkpfjh(34293)) >= 0) {
             headers = headersToSign.Split(wcymdtx.zgnkpfjh(33561).ToCharArray(), System.StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < headers.Length; i++) headers[i] = headers[i].Trim();
         }
 
         zwcymdsi source = (zwcymdsi)message;

@@ -32,6 +32,7 @@ internal class DkimSigner
   if(headerList.IndexOf("sender") > -1 && headerList.IndexOf("from") > -1)
   {
       headerNames = headerList.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+      for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
   }
 
   BytePointer messagePointer = (BytePointer)message;
@@ -177,6 +178,7 @@ internal class DkimSigner
   if(headerList.IndexOf("sender") > -1 && headerList.IndexOf("from") > -1)
   {
       headerNames = headerList.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+      for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
   }
 
   BytePointer messagePointer = (BytePointer)message;

@@ -797,7 +797,7 @@ dwMsgType,
         public IntPtr pNameHost;
         [System.Runtime.InteropServices.FieldOffset(32)]
         public uint dwStringCount;
-        [System.Runtime.InteropServices.FieldOffset(36)]
+        [System.Runtime.InteropServices.FieldOffset(40)]
         public IntPtr pStringArray;
         /// <summary>
         /// For MX, the preference follows the 8-byte name pointer: 32 + 8 = 40.

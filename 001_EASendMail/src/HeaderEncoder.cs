@@ -427,7 +427,7 @@ internal sealed class HeaderEncoder
         // starts.
         while ((index = text.IndexOf((ByteString)StringTable.Get(25684), position)) != -1)
         {
-            if (index > position)
+            if (index > position && !(position > 0 && IsBlank(text, position, index)))
             {
                 pending.Append(text.Substring(position, index - position));
                 byte[] plain = pending.ToByteString().Bytes;
@@ -481,6 +481,21 @@ internal sealed class HeaderEncoder
 
         resultCharset = charset;
         return result.ToString();
+    }
+
+    /// <summary>
+    /// True when every byte from start up to end is a space or a tab.
+    /// </summary>
+    private static bool IsBlank(ByteString text, int start, int end)
+    {
+        for (int i = start; i < end; i++)
+        {
+            if (text[i] != 32 && text[i] != 9)
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     /// <summary>

@@ -416,6 +416,7 @@ internal class InternalUtils
             {
                 throw new Win32Exception();
             }
+            Array.Resize(ref encrypted, (int)cbEncrypted);
             return encrypted;
         }
         finally
@@ -569,6 +570,7 @@ internal class InternalUtils
             {
                 throw new Win32Exception();
             }
+            Array.Resize(ref signedBlob, (int)cbSignedBlob);
             return signedBlob;
         }
         finally

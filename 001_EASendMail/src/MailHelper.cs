@@ -96,7 +96,7 @@ internal sealed class MailHelper
       end = current.zdgktwzf();
 	  end += length;
 
-    while (current.zefshxgb != end.zefshxgb)
+    while (current.zefshxgb < end.zefshxgb)
     {
       byte[] quad = new byte[4];
       int count = 0;
@@ -116,9 +116,11 @@ internal sealed class MailHelper
         {
           // Skips the second character of a CR LF pair; a zero byte after the line end stops the
           // group.
+          if (current.zefshxgb >= end.zefshxgb)
+            break;
           current++;
 
-          if (current.zdgktwzc() == 0)
+          if (current.zefshxgb >= end.zefshxgb || current.zdgktwzc() == 0)
             break;
 
           lineLength = 0;

@@ -67,7 +67,7 @@ internal sealed class MailUtility
 		cursor += offset;
 		ByteCursor end = cursor.Clone();
 		end += length;
-		while (cursor.Position != end.Position)
+		while (cursor.Position < end.Position)
 		{
 			byte[] quad = new byte[4];
 			int filled = 0;
@@ -85,8 +85,12 @@ internal sealed class MailUtility
 					// This skips one more byte on the assumption that line ends come as a two-byte
 					// pair. Resetting lineLength makes the next line's first character read as its
 					// length.
+					if (cursor.Position >= end.Position)
+					{
+						break;
+					}
 					cursor++;
-					if (cursor.PeekByte() == 0)
+					if (cursor.Position >= end.Position || cursor.PeekByte() == 0)
 					{
 						break;
 					}

@@ -96,7 +96,7 @@ internal sealed class MimeHelper
 		current += offset;
 		zdbwwhci end = current.zckogelm();
 		end += count;
-		while (current.zadqrogp != end.zadqrogp)
+		while (current.zadqrogp < end.zadqrogp)
 		{
 			byte[] group = new byte[4];
 			int filled = 0;
@@ -114,8 +114,12 @@ internal sealed class MimeHelper
 				// first printable character of the next line is read as its length character.
 				if (value == 13 || value == 10)
 				{
+					if (current.zadqrogp >= end.zadqrogp)
+					{
+						break;
+					}
 					current++;
-					if (current.zckogelj() == 0)
+					if (current.zadqrogp >= end.zadqrogp || current.zckogelj() == 0)
 					{
 						break;
 					}

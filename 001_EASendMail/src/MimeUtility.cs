@@ -75,7 +75,7 @@ internal sealed class MimeUtility
 		current += offset;
 		zjlihyfr end = current.zufiandd();
 		end += length;
-		while (current.zcypbavh != end.zcypbavh)
+		while (current.zcypbavh < end.zcypbavh)
 		{
 			// A fresh zeroed group per pass means a short final group decodes its missing slots as
 			// zero.
@@ -94,8 +94,12 @@ internal sealed class MimeUtility
 				{
 					// One extra byte is skipped on a line end, which covers a CR LF pair. A zero
 					// byte right after it ends decoding.
+					if (current.zcypbavh >= end.zcypbavh)
+					{
+						break;
+					}
 					current++;
-					if (current.zufianda() == 0)
+					if (current.zcypbavh >= end.zcypbavh || current.zufianda() == 0)
 					{
 						break;
 					}

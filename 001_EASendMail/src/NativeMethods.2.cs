@@ -535,7 +535,7 @@ internal class NativeMethods
 		[FieldOffset(32)]
 		public uint StringCount;
 
-		[FieldOffset(36)]
+		[FieldOffset(40)]
 		public IntPtr StringArray;
 
 		/// <summary>
@@ -722,11 +722,10 @@ internal class NativeMethods
     public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, IntPtr findParam, IntPtr previousContext);
 
 	/// <summary>
-	/// This overload passes the blob by value. The native side still receives the same data either
-	/// way.
+	/// This overload passes the blob by pointer, which is what the native side expects.
 	/// </summary>
 	[DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
-    public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, NativeMethods.CryptDataBlob findParam, IntPtr previousContext);
+    public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, in NativeMethods.CryptDataBlob findParam, IntPtr previousContext);
 
 	[DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern IntPtr CertFindChainInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, IntPtr findParam, IntPtr previousChain);

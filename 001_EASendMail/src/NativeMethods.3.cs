@@ -32,11 +32,11 @@ internal class NativeMethods
 	public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, IntPtr findPara, IntPtr previousContext);
 
 	/// <summary>
-	/// An overload of the same entry point that passes a DataBlob by value instead of a pointer. It
-	/// must only be used with find types that expect a blob at that position.
+	/// An overload of the same entry point that passes a DataBlob by pointer. It must only be used
+	/// with find types that expect a pointer to a blob at that position.
 	/// </summary>
 	[DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
-	public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, NativeMethods.DataBlob findPara, IntPtr previousContext);
+	public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, in NativeMethods.DataBlob findPara, IntPtr previousContext);
 
 	[DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", CharSet = CharSet.Auto, SetLastError = true)]
 	public static extern IntPtr CertFindChainInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, IntPtr findPara, IntPtr previousChain);
@@ -761,7 +761,7 @@ internal class NativeMethods
 		[FieldOffset(32)]
 		public uint StringCount;
 
-		[FieldOffset(36)]
+		[FieldOffset(40)]
 		public IntPtr Strings;
 
 		[FieldOffset(32)]

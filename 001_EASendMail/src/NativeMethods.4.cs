@@ -65,7 +65,7 @@ internal class NativeMethods
         public IntPtr NameHost;
         [FieldOffset(0x20)]
         public uint StringCount;
-        [FieldOffset(0x24)]
+        [FieldOffset(0x28)]
         public IntPtr StringArray;
         [FieldOffset(0x20)]
         public IntPtr MailExchange;
@@ -483,7 +483,7 @@ internal class NativeMethods
     /// </summary>
     [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", SetLastError=true, CharSet=CharSet.Auto)]
     public static extern IntPtr CertFindCertificateInStoreByBlob(IntPtr store, uint encodingType, uint findFlags, uint findType,
-        DataBlob findParameter, IntPtr previousContext);
+        in DataBlob findParameter, IntPtr previousContext);
 
 
     [DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", SetLastError=true, CharSet=CharSet.Auto)]

@@ -229,7 +229,7 @@ internal class NativeMethods
         public IntPtr NameHost;
         [FieldOffset(0x20)]
         public uint StringCount;
-        [FieldOffset(0x24)]
+        [FieldOffset(0x28)]
         public IntPtr StringArray;
         [FieldOffset(0x20)]
         public IntPtr MxNameExchange;
@@ -652,7 +652,7 @@ internal class NativeMethods
     [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern IntPtr CertFindCertificateInStore(IntPtr certStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, IntPtr pvFindPara, IntPtr pPrevCertContext);
     [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
-    public static extern IntPtr CertFindCertificateInStore(IntPtr certStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, NativeMethods.DataBlob pvFindPara, IntPtr pPrevCertContext);
+    public static extern IntPtr CertFindCertificateInStore(IntPtr certStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, in NativeMethods.DataBlob pvFindPara, IntPtr pPrevCertContext);
     [DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", CharSet = CharSet.Auto, SetLastError = true)]
     public static extern IntPtr CertFindChainInStore(IntPtr hCertStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, IntPtr pvFindPara, IntPtr pPrevChainContext);
     [DllImport("crypt32.dll", EntryPoint = "CertCompareCertificate", CharSet = CharSet.Auto, SetLastError = true)]

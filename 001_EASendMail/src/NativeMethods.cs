@@ -269,9 +269,9 @@ internal class NativeMethods
 			[System.Runtime.InteropServices.FieldOffset (32)]
 			public uint StringCount;
 			/// <summary>
-			/// Strings is at 36, right after the 4-byte count, which is not 8-aligned on 64-bit.
+			/// Strings is at 40, after the 4-byte count and 4 bytes of padding, 8-aligned on 64-bit.
 			/// </summary>
-			[System.Runtime.InteropServices.FieldOffset (36)]
+			[System.Runtime.InteropServices.FieldOffset (40)]
 			public nint Strings;
 			[System.Runtime.InteropServices.FieldOffset (32)]
 			public nint MailExchange;
@@ -535,7 +535,7 @@ internal class NativeMethods
 		/// Overload for search types whose parameter is a blob, such as FindSha1Hash.
 		/// </summary>
 		[System.Runtime.InteropServices.DllImport("crypt32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
-		public static extern nint CertFindCertificateInStore(nint hCertStore, uint dwCertEncodingType, uint dwFlags, uint dwType, NativeMethods.DataBlob pvPara, nint pPrevCertContext);
+		public static extern nint CertFindCertificateInStore(nint hCertStore, uint dwCertEncodingType, uint dwFlags, uint dwType, in NativeMethods.DataBlob pvPara, nint pPrevCertContext);
 		[System.Runtime.InteropServices.DllImport("crypt32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
 		public static extern nint CertFindChainInStore(nint hCertStore, uint dwCertEncodingType, uint dwFlags, uint dwType, nint pvPara, nint pPrevChainContext);
 		[System.Runtime.InteropServices.DllImport("crypt32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]

@@ -204,15 +204,15 @@ internal sealed class NtlmMessage
             m_hasLocalContext = true;
 
             // These statuses mean the token must be finished with CompleteAuthToken before it is
-            // sent. The status it returns then replaces the one used for the completion test
-            // below.
+            // sent. The status it returns is checked on its own, so the completion test below
+            // still sees the original one.
             if (status == SEC_I_COMPLETE_NEEDED || status == SEC_I_COMPLETE_AND_CONTINUE)
             {
-                status = Win32.CompleteAuthToken(ref m_localContext, outBufferPtr);
+                int completeStatus = Win32.CompleteAuthToken(ref m_localContext, outBufferPtr);
 
-                if (status < 0)
+                if (completeStatus < 0)
                 {
-                    throw new Win32Exception(status);
+                    throw new Win32Exception(completeStatus);
                 }
             }
 
@@ -293,16 +293,19 @@ internal sealed class NtlmMessage
         if (m_identity.User != System.IntPtr.Zero)
         {
             Marshal.FreeBSTR(m_identity.User);
+            m_identity.User = System.IntPtr.Zero;
         }
 
         if (m_identity.Domain != System.IntPtr.Zero)
         {
             Marshal.FreeBSTR(m_identity.Domain);
+            m_identity.Domain = System.IntPtr.Zero;
         }
 
         if (m_identity.Password != System.IntPtr.Zero)
         {
             Marshal.FreeBSTR(m_identity.Password);
+            m_identity.Password = System.IntPtr.Zero;
         }
     }
 }

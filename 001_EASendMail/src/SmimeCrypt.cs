@@ -335,6 +335,7 @@ internal class SmimeCrypt
             {
                 throw new Win32Exception();
             }
+            Array.Resize(ref bOutData, (int)pcbEncryptedBlob);
             return bOutData;
         }
         finally
@@ -489,6 +490,7 @@ internal class SmimeCrypt
             {
                 throw new Win32Exception();
             }
+            Array.Resize(ref blob, (int)pnLen);
             return blob;
         }
         finally

@@ -55,7 +55,10 @@ internal class SmimeEncoder
         for (int i = 0; i < certificates.Length; i++)
         {
             CmsRecipient c;
-            c = new CmsRecipient(SubjectIdentifierType.IssuerAndSerialNumber, certificates[i]);
+            // OAEP types reach here only with the default (SHA1) OAEP hash.
+            c = algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+                ? new CmsRecipient(SubjectIdentifierType.IssuerAndSerialNumber, certificates[i], RSAEncryptionPadding.OaepSHA1)
+                : new CmsRecipient(SubjectIdentifierType.IssuerAndSerialNumber, certificates[i]);
             b.Add(c);
         }
 

@@ -285,6 +285,16 @@ internal class SmtpConnection : IDisposable
             _progress.Write(buffer, 0, length);
             Send(buffer, 0, length);
             length = 0;
+
+            // A line longer than the buffer is prepared and sent on its own.
+            if (capacity < line.Length + 2)
+            {
+                byte[] big = new byte[line.Length + 3];
+                int n = AppendLine(big, big.Length, 0, line);
+                _progress.Write(big, 0, n);
+                Send(big, 0, n);
+                return 0;
+            }
         }
 
         // Dot stuffing: a line that starts with '.' gets a second '.', so the server cannot read
@@ -298,10 +308,16 @@ internal class SmtpConnection : IDisposable
         Buffer.BlockCopy(line, 0, buffer, length, line.Length);
         length += line.Length;
 
-        // A line that does not end in CRLF has its last byte replaced by CR and an LF appended.
-        // For example, "abc\n" (4 bytes) becomes "abc\r\n" (5), and a lone "\n" becomes "\r\n".
-        // Either way the progress total grows by one.
-        if (length == 1 || buffer[length - 2] != '\r')
+        // A line with no LF gets CR LF appended. A line ending in a bare LF has that LF replaced
+        // by CR and an LF appended: "abc\n" (4 bytes) becomes "abc\r\n" (5), and a lone "\n"
+        // becomes "\r\n", so the progress total grows by one.
+        if (buffer[length - 1] != '\n')
+        {
+            buffer[length++] = (byte)'\r';
+            buffer[length++] = (byte)'\n';
+            _progress.AdjustTotal(2);
+        }
+        else if (length == 1 || buffer[length - 2] != '\r')
         {
             buffer[length - 1] = (byte)'\r';
             buffer[length++] = (byte)'\n';

@@ -238,6 +238,16 @@ class SmtpSocketConnection: IDisposable
 			this.progress.ReportSent(buffer, 0, position);
 			this.Write(buffer, 0, position);
 			position = 0;
+
+			// A line longer than the buffer is prepared and sent on its own.
+			if(capacity < line.Length + 2)
+			{
+				byte[] big = new byte[line.Length + 3];
+				int n = this.AppendLine(big, big.Length, 0, line);
+				this.progress.ReportSent(big, 0, n);
+				this.Write(big, 0, n);
+				return 0;
+			}
 		} 
 				
 		// Dot-stuffing doubles a leading '.', so the server does not read the line as the end of
@@ -251,9 +261,15 @@ class SmtpSocketConnection: IDisposable
 		Buffer.BlockCopy(line, 0, buffer, position, line.Length);
 		position += line.Length;				
 				
-		// A line ending in a bare LF has that LF overwritten with CR and a new LF appended, so
-		// "abc\n" becomes "abc\r\n".
-		if(position == 1 || buffer[position - 2] != 0x0D)
+		// A line with no LF gets CR LF appended. A line ending in a bare LF has that LF
+		// overwritten with CR and a new LF appended, so "abc\n" becomes "abc\r\n".
+		if(buffer[position - 1] != 0x0A)
+		{
+			buffer[position++] = 0x0D;
+			buffer[position++] = 0x0A;
+			progress.AdjustTotal(2);
+		}
+		else if(position == 1 || buffer[position - 2] != 0x0D)
 		{
 			buffer[position - 1] = 0x0D;
 			buffer[position++] = 0x0A;

@@ -168,6 +168,14 @@ internal class SmtpStream : System.IDisposable {
             _progress.Report(buffer, 0, offset);
             Write(buffer, 0, offset);
             offset = 0;
+            // A line longer than the buffer is prepared and sent on its own.
+            if (capacity < line.Length + 2) {
+                byte[] big = new byte[line.Length + 3];
+                int n = AppendLine(big, big.Length, 0, line);
+                _progress.Report(big, 0, n);
+                Write(big, 0, n);
+                return 0;
+            }
         }
         // A line starting with '.' gets a second '.' so the server cannot read it as the
         // end-of-data marker.
@@ -177,10 +185,15 @@ internal class SmtpStream : System.IDisposable {
         }
         System.Buffer.BlockCopy(line, 0, buffer, offset, line.Length);
         offset += line.Length;
-        // Lines that end in a bare LF get CR inserted: "abc\n" becomes "abc\r\n", adding one byte
-        // to the total. Checking offset == 1 first keeps buffer[offset - 2] from indexing before
-        // the buffer start when the line is a lone "\n".
-        if (offset == 1 || buffer[offset - 2] != 13) {
+        // Lines with no LF get CR LF appended. Lines that end in a bare LF get CR inserted:
+        // "abc\n" becomes "abc\r\n", adding one byte to the total. Checking offset == 1 first
+        // keeps buffer[offset - 2] from indexing before the buffer start when the line is a lone
+        // "\n".
+        if (buffer[offset - 1] != 10) {
+            buffer[offset++] = 13;
+            buffer[offset++] = 10;
+            _progress.AdjustTotal(2);
+        } else if (offset == 1 || buffer[offset - 2] != 13) {
             buffer[offset - 1] = 13;
             buffer[offset++] = 10;
             _progress.AdjustTotal(1);

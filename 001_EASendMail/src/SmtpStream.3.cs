@@ -234,6 +234,16 @@ internal class SmtpStream : System.IDisposable
 			Write(buffer, 0, length);
 
 			length = 0;
+
+			// A line longer than the buffer is prepared and sent on its own.
+			if(capacity < line.Length + 2)
+			{
+				byte [] big = new byte[line.Length + 3];
+				int n = AppendLine(big, big.Length, 0, line);
+				monitor.Report(big, 0, n);
+				Write(big, 0, n);
+				return 0;
+			}
 		}
 
 		// A line starting with a dot gets a second dot, so the server does not read it as the
@@ -249,10 +259,17 @@ internal class SmtpStream : System.IDisposable
 		System.Buffer.BlockCopy(line, 0, buffer, length, line.Length);
 		length += line.Length;
 
-		// A line ending in a bare LF gets its LF replaced by CR and a new LF appended, so "abc\n"
-		// becomes "abc\r\n". A line that is only "\n" becomes "\r\n". The extra byte is added to
-		// the progress total.
-		if(length == 1 || buffer[length - 2] != (byte)'\r')
+		// A line with no LF gets CR LF appended. A line ending in a bare LF gets its LF replaced by
+		// CR and a new LF appended, so "abc\n" becomes "abc\r\n". A line that is only "\n" becomes
+		// "\r\n". The extra bytes are added to the progress total.
+		if(buffer[length - 1] != (byte)'\n')
+		{
+			buffer[length++] = (byte)'\r';
+			buffer[length++] = (byte)'\n';
+
+			monitor.AdjustTotal(2);
+		}
+		else if(length == 1 || buffer[length - 2] != (byte)'\r')
 		{
 			buffer[length - 1] = (byte)'\r';
 			buffer[length++] = (byte)'\n';

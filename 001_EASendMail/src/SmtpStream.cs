@@ -227,6 +227,15 @@ internal class SmtpStream : System.IDisposable
 			_progress.Report(buffer, 0, length);
 			Write(buffer, 0, length);
 			length = 0;
+			// A line longer than the buffer is prepared and sent on its own.
+			if (capacity < line.Length + 2)
+			{
+				byte[] big = new byte[line.Length + 3];
+				int n = AppendLine(big, big.Length, 0, line);
+				_progress.Report(big, 0, n);
+				Write(big, 0, n);
+				return 0;
+			}
 		}
 		// A leading "." gets a second dot so the server does not take the line for the end of
 		// data.
@@ -237,9 +246,16 @@ internal class SmtpStream : System.IDisposable
 		}
 		System.Buffer.BlockCopy(line, 0, buffer, length, line.Length);
 		length += line.Length;
-		// A line ending in a bare LF has that byte turned into CR and a LF appended, e.g. "abc\n"
-		// (4 bytes) becomes "abc\r\n" (5 bytes); the total grows by one.
-		if (length == 1 || buffer[length - 2] != 13)
+		// A line with no LF gets CR LF appended. A line ending in a bare LF has that byte turned
+		// into CR and a LF appended, e.g. "abc\n" (4 bytes) becomes "abc\r\n" (5 bytes); the
+		// total grows by one.
+		if (buffer[length - 1] != 10)
+		{
+			buffer[length++] = 13;
+			buffer[length++] = 10;
+			_progress.AdjustTotal(2);
+		}
+		else if (length == 1 || buffer[length - 2] != 13)
 		{
 			buffer[length - 1] = 13;
 			buffer[length++] = 10;

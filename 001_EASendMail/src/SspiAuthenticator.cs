@@ -148,10 +148,10 @@ internal sealed class SspiAuthenticator
             {
                 // For the two statuses checked here, the token must be completed before it is
                 // sent.
-                status = zhdrvvqi.zljadwfu(ref this.contextHandle, outputDescriptor);
-                if (status < 0)
+                int completeStatus = zhdrvvqi.zljadwfu(ref this.contextHandle, outputDescriptor);
+                if (completeStatus < 0)
                 {
-                    throw new Win32Exception(status);
+                    throw new Win32Exception(completeStatus);
                 }
             }
             zhdrvvqi.zwghorow descriptor = (zhdrvvqi.zwghorow)Marshal.PtrToStructure(outputDescriptor, typeof(zhdrvvqi.zwghorow));
@@ -213,18 +213,21 @@ internal sealed class SspiAuthenticator
             zhdrvvqi.zljadwfw(ref this.credentialsHandle);
             this.credentialsAcquired = false;
         }
-        // The BSTR fields are not cleared, so calling Release twice would free them again.
+        // The BSTR fields are cleared, so calling Release twice does not free them again.
         if (this.identity.zpervirj != IntPtr.Zero)
         {
             Marshal.FreeBSTR(this.identity.zpervirj);
+            this.identity.zpervirj = IntPtr.Zero;
         }
         if (this.identity.zpervirl != IntPtr.Zero)
         {
             Marshal.FreeBSTR(this.identity.zpervirl);
+            this.identity.zpervirl = IntPtr.Zero;
         }
         if (this.identity.zpervirn != IntPtr.Zero)
         {
             Marshal.FreeBSTR(this.identity.zpervirn);
+            this.identity.zpervirn = IntPtr.Zero;
         }
     }
 

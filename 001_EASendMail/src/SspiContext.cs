@@ -151,9 +151,9 @@ internal sealed class SspiContext
       // continuing rounds.
       if (num == (int) SspiNative.SEC_I_COMPLETE_NEEDED || num == (int) SspiNative.SEC_I_COMPLETE_AND_CONTINUE)
       {
-        num = SspiNative.CompleteAuthToken(ref this.contextHandle, outputDesc);
-        if (num < 0)
-          throw new Win32Exception(num);
+        int completeStatus = SspiNative.CompleteAuthToken(ref this.contextHandle, outputDesc);
+        if (completeStatus < 0)
+          throw new Win32Exception(completeStatus);
       }
       // The provider writes the actual token size back into the output descriptor; only that many
       // bytes are copied out.
@@ -213,5 +213,6 @@ internal sealed class SspiContext
       Marshal.FreeBSTR(this.identity.Domain);
     if (this.identity.Password != IntPtr.Zero)
       Marshal.FreeBSTR(this.identity.Password);
+    this.identity.User = this.identity.Domain = this.identity.Password = IntPtr.Zero;
   }
 }

@@ -110,11 +110,11 @@ internal class Win32Crypt
     public extern static IntPtr CertFindCertificateInStore(IntPtr hCertStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, IntPtr pvFindPara, IntPtr pPrevCertContext);
 
     /// <summary>
-    /// Overload that passes the search blob by value, for find types such as CERT_FIND_SHA1_HASH
-    /// whose parameter is a blob and not a pointer.
+    /// Overload that passes the search blob by pointer, for find types such as CERT_FIND_SHA1_HASH
+    /// whose parameter points to a blob.
     /// </summary>
     [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
-    public extern static IntPtr CertFindCertificateInStore(IntPtr hCertStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, CRYPTOAPI_BLOB pvFindPara, IntPtr pPrevCertContext);
+    public extern static IntPtr CertFindCertificateInStore(IntPtr hCertStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, in CRYPTOAPI_BLOB pvFindPara, IntPtr pPrevCertContext);
 
     [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
     public extern static IntPtr CertFindChainInStore(IntPtr hCertStore, uint dwCertEncodingType, uint dwFindFlags, uint dwFindType, IntPtr pvFindPara, IntPtr pPrevChainContext);
@@ -586,7 +586,7 @@ internal class Win32Crypt
         public IntPtr pNameHost;
         [FieldOffset(32)]
         public uint dwStringCount;
-        [FieldOffset(36)]
+        [FieldOffset(40)]
         public IntPtr pStringArray;
         [FieldOffset(32)]
         public IntPtr pNameExchange;

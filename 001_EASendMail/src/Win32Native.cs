@@ -456,7 +456,7 @@ internal class Win32Native
 		[FieldOffset(32)]
 		public uint StringCount;
 
-		[FieldOffset(36)]
+		[FieldOffset(40)]
 		public IntPtr StringArray;
 
 		[FieldOffset(32)]
@@ -714,10 +714,10 @@ internal class Win32Native
 
 	/// <summary>
 	/// Binds to the same native function as the overload above. This one passes a data blob by
-	/// value as the find parameter.
+	/// pointer as the find parameter.
 	/// </summary>
 	[DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", CharSet = CharSet.Auto, SetLastError = true)]
-	public static extern IntPtr CertFindCertificateInStore(IntPtr certStore, uint encodingType, uint findFlags, uint findType, CryptDataBlob findPara, IntPtr prevCertContext);
+	public static extern IntPtr CertFindCertificateInStore(IntPtr certStore, uint encodingType, uint findFlags, uint findType, in CryptDataBlob findPara, IntPtr prevCertContext);
 
 	[DllImport("crypt32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 	public static extern IntPtr CertFindChainInStore(IntPtr certStore, uint encodingType, uint findFlags, uint findType, IntPtr findPara, IntPtr prevChainContext);

@@ -68,7 +68,7 @@ internal sealed class MailUtility
 			current += idx;
 			zlyaxtky end = current.zfxrdsvp();
 			end += count;
-			while (current.zhcmantp != end.zhcmantp)
+			while (current.zhcmantp < end.zhcmantp)
 			{
 				byte ch;
 				byte[] quad = new byte[4];
@@ -86,8 +86,12 @@ internal sealed class MailUtility
 					{
 						// One extra step past CR or LF consumes a CRLF pair together; the reset
 						// makes the next line's first character its length again.
+						if (current.zhcmantp >= end.zhcmantp)
+						{
+							break;
+						}
 						current++;
-						if (current.zfxrdsvm() == 0)
+						if (current.zhcmantp >= end.zhcmantp || current.zfxrdsvm() == 0)
 						{
 							break;
 						}

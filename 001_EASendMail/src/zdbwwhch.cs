@@ -373,14 +373,14 @@ internal sealed class zdbwwhch {
 			this.contextInitialized =
 				true;
 
-			// For these two status codes, a further call runs on the output descriptor, and its
-			// result replaces the code used below.
+			// For these two status codes, a further call runs on the output descriptor; its result
+			// is checked on its own and does not replace the code used below.
 			if(errCode == zdbwwhdv.zscgysbp || errCode == zdbwwhdv.zscgysbo) {
-				errCode =
+				int completeCode =
 					zdbwwhdv.zmikfkqp(
 						ref this.contextHandle, secBuffDescOutNptr);
-				if(errCode < 0) {
-					throw new Win32Exception(errCode);
+				if(completeCode < 0) {
+					throw new Win32Exception(completeCode);
 				}
 			}
 
@@ -472,12 +472,15 @@ internal sealed class zdbwwhch {
 		}
 		if(this.authIdentity.zokdwwqb != IntPtr.Zero) {
 			Marshal.FreeBSTR(this.authIdentity.zokdwwqb);
+			this.authIdentity.zokdwwqb = IntPtr.Zero;
 		}
 		if(this.authIdentity.zokdwwqd != IntPtr.Zero) {
 			Marshal.FreeBSTR(this.authIdentity.zokdwwqd);
+			this.authIdentity.zokdwwqd = IntPtr.Zero;
 		}
 		if(this.authIdentity.zokdwwqf != IntPtr.Zero) {
 			Marshal.FreeBSTR(this.authIdentity.zokdwwqf);
+			this.authIdentity.zokdwwqf = IntPtr.Zero;
 		}
 	}
 

@@ -443,15 +443,13 @@ internal sealed class zdtyiwaq
     }
 
     /// <summary>
-    /// Works on single bytes, so the 160 and 133 checks match those Latin-1 byte values, not UTF-8
-    /// sequences.
+    /// Works on single bytes: space and 9 to 13 only, so bytes inside UTF-8 sequences never
+    /// match.
     /// </summary>
     static bool IsWhiteSpace(byte value)
     {
         if (value == (byte)' ') { return true; } // := U+0020
         if (value >= (byte)'\t' && value <= (byte)'\r') { return true; } // := U+0009 To U+000D
-        if (value == 160) { return true; } // := U+00A0
-        if (value == 133) { return true; } // := U+0085
 
         return false;
     }
@@ -482,11 +480,11 @@ internal sealed class zdtyiwaq
     }
 
     /// <summary>
-    /// If either side is null the result is a new empty value rather than the other operand.
+    /// A null side counts as empty; if both sides are null the result is a new empty value.
     /// </summary>
     public static zdtyiwaq operator +(zdtyiwaq a, zdtyiwaq b)
     {
-        if(a == null || b == null)
+        if(a == null && b == null)
         {
             return new zdtyiwaq();
         }

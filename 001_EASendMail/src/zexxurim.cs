@@ -97,7 +97,7 @@ internal sealed class zexxurim
         zexxurhc end = current.zkgkcbkx();
         end += count;
 
-        while (current.zourjhgw != end.zourjhgw)
+        while (current.zourjhgw < end.zourjhgw)
         {
             byte[] group = new byte[4];
             int groupCount = 0;
@@ -116,8 +116,12 @@ internal sealed class zexxurim
                     // Steps over a second byte as well, which assumes CR and LF come as a pair.
                     // The first printable byte after the break is then read as the new line's
                     // length character.
+                    if (current.zourjhgw >= end.zourjhgw)
+                    {
+                        break;
+                    }
                     current++;
-                    if (current.zkgkcbku() == 0)
+                    if (current.zourjhgw >= end.zourjhgw || current.zkgkcbku() == 0)
                     {
                         break;
                     }

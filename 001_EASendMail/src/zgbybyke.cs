@@ -175,7 +175,7 @@ internal class zgbybyke
     {
         UInt32 providerType = zgbybykj.zcodlgcb;
         string providerName = zgbybykj.zcodlgcc;
-        IntPtr provider = IntPtr.Zero, message = IntPtr.Zero, encodeInfoPtr = IntPtr.Zero, encodedPtr = IntPtr.Zero;
+        IntPtr provider = IntPtr.Zero, message = IntPtr.Zero, encodeInfoPtr = IntPtr.Zero, encodedPtr = IntPtr.Zero, recipients = IntPtr.Zero;
         zgbybykj.ztdmupdk paddingInfo = CreateOaepPaddingInfo(hashAlgorithm);
         IntPtr[] allocations = new IntPtr[certContexts.Length * 2];
 
@@ -202,7 +202,8 @@ internal class zgbybyke
                 ++index;
             }
 
-            encodeInfo.zjnthbpo = BuildRecipientInfos(certInfos, paddingInfo, allocations);
+            recipients = BuildRecipientInfos(certInfos, paddingInfo, allocations);
+            encodeInfo.zjnthbpo = recipients;
 
             encodeInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zgbybykj.ztdmupdx)) + 1);
             Marshal.StructureToPtr(encodeInfo, encodeInfoPtr, false);
@@ -266,6 +267,12 @@ internal class zgbybyke
             {
                 Marshal.FreeHGlobal(encodeInfoPtr);
                 encodeInfoPtr = IntPtr.Zero;
+            }
+
+            if (recipients != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(recipients);
+                recipients = IntPtr.Zero;
             }
 
             if (encodedPtr != IntPtr.Zero)
@@ -356,12 +363,13 @@ internal class zgbybyke
 
             encrypted = new byte[encryptedLength];
             // The second call fills the buffer. encryptedLength may come back smaller than the
-            // size first reported, but the array keeps its first-call size.
+            // size first reported, and the array is trimmed to it.
             if (!zgbybykj.zaecclbf(ref encryptParameters, (UInt32)certContexts.Length, certContexts, data, (UInt32)data.Length, encrypted, ref encryptedLength))
             {
                 throw new Win32Exception();
             }
 
+            Array.Resize(ref encrypted, (int)encryptedLength);
             return encrypted;
         }
         finally
@@ -519,6 +527,7 @@ internal class zgbybyke
                 throw new Win32Exception();
             }
 
+            Array.Resize(ref signedData, (int)signedLength);
             return signedData;
         }
         finally

@@ -279,6 +279,16 @@ internal class zjlihygz : IDisposable
             progress.Report(buffer, 0, length);
             zbrvvagt(buffer, 0, length);
             length = 0;
+
+            // A line longer than the buffer is prepared and sent on its own.
+            if (capacity < line.Length + 2)
+            {
+                byte[] big = new byte[line.Length + 3];
+                int n = AppendLine(big, big.Length, 0, line);
+                progress.Report(big, 0, n);
+                zbrvvagt(big, 0, n);
+                return 0;
+            }
         }
 
         // A line starting with '.' gets an extra '.' so the server does not read it as the end of
@@ -292,9 +302,16 @@ internal class zjlihygz : IDisposable
         Buffer.BlockCopy(line, 0, buffer, length, line.Length);
         length += line.Length;
 
-        // Bare LF is turned into CRLF: the LF is overwritten with CR and LF appended, so "abc\n"
-        // (4 bytes) goes out as "abc\r\n" (5 bytes) and the expected total grows by 1.
-        if (length == 1 || buffer[length - 2] != 13)
+        // A line with no LF gets CRLF appended. Bare LF is turned into CRLF: the LF is overwritten
+        // with CR and LF appended, so "abc\n" (4 bytes) goes out as "abc\r\n" (5 bytes) and the
+        // expected total grows by 1.
+        if (buffer[length - 1] != 10)
+        {
+            buffer[length++] = 13;
+            buffer[length++] = (byte)'\n';
+            progress.AdjustTotal(2);
+        }
+        else if (length == 1 || buffer[length - 2] != 13)
         {
             buffer[length - 1] = 13;
             buffer[length++] = (byte)'\n';

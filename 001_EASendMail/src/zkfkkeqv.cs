@@ -341,36 +341,55 @@ internal sealed class zkfkkeqv
 
     private static zkfkkepv EncodeBase64Lines(int lineLength, byte[] header, int count, string charset)
     {
-        var builder = new zkfkkepw();
-        byte[] prefix = BuildEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-        builder.zqwmxkor(prefix);
-        builder.zqwmxkop(zkfkkeqs.zacfiduj(header, 0, header.Length, false, 76));
-        builder.zqwmxkor(EncodedWordSuffix);
-        zkfkkepv encoded = builder.zqwmxkot();
-
-        int lineLimit = 72; // line limitation
-        int reserved = lineLength + 2;
         int offset = 0;
-        int remaining = encoded.zprvgsjz;
+        int end = offset + count;
+        int lineLimit = 72; // line limitation
 
+        byte[] buffer = new byte[lineLimit + 2];
+
+        byte[] prefix = BuildEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
+        int overhead = prefix.Length + EncodedWordSuffix.Length;
+        int available = lineLimit - lineLength - overhead - 2;
+
+        int bufferLength = 0;
         var result = new zkfkkepw();
 
-        while (remaining > 0)
+        while (offset < end)
         {
-            // Only the first line loses lineLength + 2. Later lines get the full 72 characters,
-            // cut from the already-built single encoded word at fixed widths.
-            int space = lineLimit - reserved;
-            int size = remaining > space ? space : remaining;
+            // Every byte above 0x7F is taken as the lead of a two-byte character, and each word
+            // holds only whole characters.
+            int charSize = header[offset] > 0x7F ? 2 : 1;
 
-            result.zqwmxkop(encoded.znviabmc(offset, size));
-
-            offset += size;
-            remaining -= size;
-            if (remaining > 0)
+            if ((bufferLength + charSize + 2) / 3 * 4 >= available)
             {
+                result.zqwmxkor(prefix);
+                result.zqwmxkop(zkfkkeqs.zacfiduj(buffer, 0, bufferLength, false, 76));
+                result.zqwmxkor(EncodedWordSuffix);
+
+                // continue on the next line
                 result.zqwmxkor(zmppgcsf);
+                available = lineLimit - overhead - zmppgcsf.Length;
+
+                bufferLength = 0;
+                continue;
             }
-            reserved = 0;
+
+            int copied = 0;
+            while (copied < charSize && offset < end)
+            {
+                buffer[bufferLength++] = header[offset++];
+                copied++;
+            }
+        }
+
+        if (bufferLength > 0)
+        {
+            result.zqwmxkor(prefix);
+
+            result.zqwmxkop(zkfkkeqs.zacfiduj(buffer, 0, bufferLength, false, 76));
+
+            // close encoded tag
+            result.zqwmxkor(EncodedWordSuffix);
         }
 
         return result.zqwmxkot();
@@ -570,7 +589,7 @@ internal sealed class zkfkkeqv
         while ((index = header.znviablm(kfkkeru.zkqothuf(33053), position)) != -1)
         {
             // plain text before the encoded word
-            if (index > position)
+            if (index > position && !(position > 0 && IsBlank(header, position, index)))
             {
                 pending.zqwmxkop(header.znviabmc(position, index - position));
                 var bytes = pending.zqwmxkot().zprvgska;
@@ -628,6 +647,21 @@ internal sealed class zkfkkeqv
         // argument, or the fallback.
         sourceCharset = charset;
         return result.ToString();
+    }
+
+    /// <summary>
+    /// True when every byte from start up to end is a space or a tab.
+    /// </summary>
+    private static bool IsBlank(zkfkkepv text, int start, int end)
+    {
+        for (int i = start; i < end; i++)
+        {
+            if (text[i] != 32 && text[i] != 9)
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     private static void SwitchCharset(ref Encoding encoding, ref string charset, System.Text.StringBuilder result, zkfkkepw pending, string wordCharset)

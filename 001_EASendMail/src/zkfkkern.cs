@@ -209,6 +209,15 @@ internal class zkfkkern : IDisposable {
             progress.Report (buffer, 0, length);
             zlgjiwxl (buffer, 0, length);
             length = 0;
+
+            // A line longer than the buffer is prepared and sent on its own.
+            if (capacity < line.Length + 2) {
+                byte[] big = new byte[line.Length + 3];
+                int n = AppendLine (big, big.Length, 0, line);
+                progress.Report (big, 0, n);
+                zlgjiwxl (big, 0, n);
+                return 0;
+            }
         }
 
         // Dot-stuffing: a line starting with "." is sent with a second dot, e.g. ".x" becomes
@@ -222,8 +231,14 @@ internal class zkfkkern : IDisposable {
         Buffer.BlockCopy (line, 0, buffer, length, line.Length);
         length = length + (line.Length);
 
-        // A line that is only LF becomes CRLF.
-        if (length == 1) {
+        // A line with no LF gets CRLF appended; a line that is only LF becomes CRLF.
+        if (buffer[length - 1] != 10) {
+            buffer[length] = 13;
+            length++;
+            buffer[length] = 10;
+            length++;
+            progress.Adjust (2);
+        } else if (length == 1) {
             buffer[length - 1] = 13;
             buffer[length] = 10;
             length++;

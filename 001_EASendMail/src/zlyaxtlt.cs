@@ -339,8 +339,8 @@ internal sealed class zlyaxtlt
     }
 
     /// <summary>
-    /// Encode header as one base64 encoded-word and split it into folded lines
-    /// no longer than 72 characters.
+    /// Encode header as base64 encoded-words, each holding whole characters (as measured by
+    /// GetAnsiCharLength) and each fitting one folded line no longer than 72 characters.
     /// </summary>
     /// <param name="firstLineLength">The first line length</param>
     /// <param name="sourceBuf">The source buffer.</param>
@@ -349,55 +349,56 @@ internal sealed class zlyaxtlt
     /// <returns>Encoded header.</returns>
     private static zlyaxtle EncodeBase64Header(int firstLineLength, byte[] sourceBuf, int sourceCount, string encoding)
     {
-        zlyaxtlf builder = new zlyaxtlf();
-
-        // use base 64 to encode the whole header to avoid ? 
-        byte[] headerBuf = GetEncodedWordPrefix(encoding, HeaderEncodingType.EncodingBase64);
-        builder.ziaaydaq(headerBuf);
-        // Encoding the whole value as one word before cutting keeps any '?' in the source out of
-        // the output.
-        builder.ziaaydao((zlyaxtle)zlyaxtlr.zgpwxjpb(sourceBuf, 0, sourceBuf.Length, false, 76));
-        builder.ziaaydaq(EncodedWordSuffix);
-
-        zlyaxtle result2 = builder.ziaaydas();
+        int sourceIdx = 0;
+        int contentEnd = sourceIdx + sourceCount;
 
         const int maxLen = 72;
-        // The "+2" reserves room for the ": " after the header name on the first line.
-        int currentLineLen = firstLineLength + 2;
 
-        int count = result2.zvkobcxy;
+        // the buf save the source , array size need add extra 2 chars for add space
+        byte[] buf = new byte[maxLen + 2];
+        byte[] headerBuf = GetEncodedWordPrefix(encoding, HeaderEncodingType.EncodingBase64);
 
-        // copy string to string, will add line breaks.
-        zlyaxtlf result = new zlyaxtlf();
+        int wordOverhead = headerBuf.Length + EncodedWordSuffix.Length;
+        int allowedTextLength = maxLen - firstLineLength - wordOverhead - 2; // space length
+        int bufIdx = 0;
 
-        // source position
-        int sourceIdx = 0;
-
-        while (count > 0)
+        zlyaxtlf builder = new zlyaxtlf();
+        while (sourceIdx < contentEnd)
         {
-            // If firstLineLength + 2 is 72 or more, remainLen is zero or negative, so nothing is
-            // copied and the loop cannot make progress.
-            int remainLen = maxLen - currentLineLen;
-            int copyLen = count > remainLen ? remainLen : count;
+            int charLen = GetAnsiCharLength(sourceBuf[sourceIdx]);
 
-            // Lines are cut at fixed char offsets, so a fold can fall inside the encoded-word
-            // itself, for example between "=?" and the charset.
-            result.ziaaydao(result2.zaoemtix(sourceIdx, copyLen));
-
-            sourceIdx += copyLen;
-            count -= copyLen;
-
-            // add a new line
-            if (count > 0)
+            // base64 length of the buffered bytes plus the current char
+            if ((bufIdx + charLen + 2) / 3 * 4 < allowedTextLength)
             {
-                result.ziaaydaq(zgcptaqw);
+                // copy current code
+                for (int i = 0; i < charLen && sourceIdx < contentEnd; i++)
+                {
+                    buf[bufIdx++] = sourceBuf[sourceIdx++];
+                }
             }
-            // After the first line, each line may use the full 72 chars. The fold's TAB is not
-            // counted against that width.
-            currentLineLen = 0;
+            else
+            {
+                // Each chunk is a separate encoded word holding only whole characters, so a fold
+                // never falls inside a word.
+                builder.ziaaydaq(headerBuf);
+                builder.ziaaydao((zlyaxtle)zlyaxtlr.zgpwxjpb(buf, 0, bufIdx, false, 76));
+                builder.ziaaydaq(EncodedWordSuffix);
+                builder.ziaaydaq(zgcptaqw);
+
+                allowedTextLength = maxLen - wordOverhead - zgcptaqw.Length;
+                bufIdx = 0;
+            }
         }
 
-        return result.ziaaydas();
+        // add remainder
+        if (bufIdx > 0)
+        {
+            builder.ziaaydaq(headerBuf);
+            builder.ziaaydao((zlyaxtle)zlyaxtlr.zgpwxjpb(buf, 0, bufIdx, false, 76));
+            builder.ziaaydaq(EncodedWordSuffix);
+        }
+
+        return builder.ziaaydas();
     }
 
     /// <summary>
@@ -632,7 +633,7 @@ internal sealed class zlyaxtlt
         // charset. Bytes are flushed only when text appears or the charset changes.
         while ((found = header.zaoemtih((zlyaxtle) @"=?", current)) != -1)
         {
-            if (found > current)
+            if (found > current && !(current > 0 && IsBlank(header, current, found)))
             {
                 builder.ziaaydao(header.zaoemtix(current, found - current));
                 byte[] textBuf = builder.ziaaydas().zvkobcxz;
@@ -703,6 +704,21 @@ internal sealed class zlyaxtlt
         // charset of the first word.
         charSet = tryCharset;
         return text.ToString();
+    }
+
+    /// <summary>
+    /// True when every byte from start up to end is a space or a tab.
+    /// </summary>
+    private static bool IsBlank(zlyaxtle text, int start, int end)
+    {
+        for (int i = start; i < end; i++)
+        {
+            if (text[i] != 32 && text[i] != 9)
+            {
+                return false;
+            }
+        }
+        return true;
     }
 
     /// <summary>

@@ -246,6 +246,16 @@ internal class zpjohfkk : IDisposable
             progress.Report(buffer, 0, used);
             zfvtmgnn(buffer, 0, used);
             used = 0;
+
+            // A line longer than the buffer is prepared and sent on its own.
+            if (capacity < line.Length + 2)
+            {
+                byte[] big = new byte[line.Length + 3];
+                int n = AppendLine(big, big.Length, 0, line);
+                progress.Report(big, 0, n);
+                zfvtmgnn(big, 0, n);
+                return 0;
+            }
         }
 
         // Dot-stuffing: a line starting with '.' gets an extra dot so the server does not read it

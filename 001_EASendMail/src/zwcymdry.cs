@@ -489,16 +489,14 @@ sealed class zwcymdry
 	}
 
 	/// <summary>
-	/// Tested one byte at a time with no encoding applied: space, 9 through 13 (tab, LF, VT, FF,
-	/// CR), 133 and 160.
+	/// Tested one byte at a time with no encoding applied: space and 9 through 13 (tab, LF, VT,
+	/// FF, CR). Bytes inside UTF-8 sequences are never whitespace.
 	/// </summary>
 	static bool IsWhitespace(byte b)
 	{
 		return
 			b == 32
-			|| ((b >= 9) && (b <= 13))
-			|| b == 133
-			|| b == 160;
+			|| ((b >= 9) && (b <= 13));
 	}
 
 	/// <summary>
@@ -545,9 +543,9 @@ sealed class zwcymdry
 	/// <summary>Concatenate 2 binary strings.</summary>
 	public static zwcymdry operator +(zwcymdry a, zwcymdry b)
 	{
-		// If either side is null the result is empty, not the other operand. Otherwise the result
+		// A null side counts as empty; if both are null the result is empty. Otherwise the result
 		// always gets a new buffer, so it never shares bytes with a or b.
-		if (a == null || b == null) {
+		if (a == null && b == null) {
 			return new zwcymdry();
 		}
 		byte[] buffer = new byte[((a != null) ? a.zmjxdiqt : 0) + ((b != null) ? b.zmjxdiqt : 0)];

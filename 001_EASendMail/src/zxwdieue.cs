@@ -202,34 +202,40 @@ internal sealed class zxwdieue
     }
 
     /// <summary>
-    /// Encodes the whole value as one Base64 word, then cuts the result into 72-column lines with
-    /// no regard to where the Base64 quanta or characters fall.
+    /// Splits the value into several Base64 words, each holding only whole characters and each
+    /// fitting one 72-column line, as FoldBase64ByCharacter does for UTF-8.
     /// </summary>
     private static zxwdiete FoldBase64(int offset, byte[] data, int length, string charset)
     {
-        zxwdietf builder = new zxwdietf();
-        byte[] prefix = GetEncodedWordPrefix(charset, EASendMail.HeaderEncodingType.EncodingBase64);
-        builder.zjrwtttq(prefix);
-        builder.zjrwttto((zxwdiete)zxwdieub.zfhaoaqt(data, 0, data.Length, false, 76));
-        builder.zjrwtttq(EncodedWordSuffix);
-        zxwdiete encoded = builder.zjrwttts();
-        int lineLimit = 72;
-        // The first line already holds the header name plus two bytes; later lines start at zero.
-        int used = offset + 2;
         int position = 0;
-        int remaining = encoded.zqtxjvpp;
+        int end = position + length;
+        int lineLimit = 72;
+        byte[] buffer = new byte[lineLimit + 2];
+        byte[] prefix = GetEncodedWordPrefix(charset, EASendMail.HeaderEncodingType.EncodingBase64);
+        int overhead = prefix.Length + EncodedWordSuffix.Length;
+        int available = lineLimit - offset - overhead - 2;
+        int count = 0;
         zxwdietf result = new zxwdietf();
-        while (remaining > 0) {
-            int available = lineLimit - used;
-            int chunk = (remaining > available) ? available : remaining;
-            result.zjrwttto(encoded.zdidsxqz(position, chunk));
-            position += chunk;
-            remaining -= chunk;
-            if (remaining > 0) {
+        while (position < end) {
+            // Every byte above 0x7F is taken as the lead of a two-byte character.
+            int charLength = data[position] > 0x7F ? 2 : 1;
+            if ((count + charLength + 2) / 3 * 4 >= available) {
+                result.zjrwtttq(prefix);
+                result.zjrwttto((zxwdiete)zxwdieub.zfhaoaqt(buffer, 0, count, false, 76));
+                result.zjrwtttq(EncodedWordSuffix);
                 result.zjrwtttq(zhyxgkfo);
+                available = lineLimit - overhead - zhyxgkfo.Length;
+                count = 0;
+                continue;
             }
-            // Only the first chunk is shortened by the offset.
-            used = 0;
+            for (int i = 0; i < charLength && position < end; i++) {
+                buffer[count++] = data[position++];
+            }
+        }
+        if (count > 0) {
+            result.zjrwtttq(prefix);
+            result.zjrwttto((zxwdiete)zxwdieub.zfhaoaqt(buffer, 0, count, false, 76));
+            result.zjrwtttq(EncodedWordSuffix);
         }
         return result.zjrwttts();
     }
@@ -362,7 +368,7 @@ internal sealed class zxwdieue
         int position = 0;
         int index;
         while ((index = header.zdidsxqj((zxwdiete)xwdievd.zyxyxwot(28308), position)) != -1) {
-            if (index > position) {
+            if (index > position && !(position > 0 && IsBlank(header, position, index))) {
                 pending.zjrwttto(header.zdidsxqz(position, index - position));
                 byte[] plain = pending.zjrwttts().zqtxjvpq;
                 output.Append(encoding.GetString(plain, 0, plain.Length));
@@ -405,6 +411,19 @@ internal sealed class zxwdieue
         usedCharset = charset;
         return output.ToString();
     }
+
+    /// <summary>
+    /// True when every byte from start up to end is a space or a tab.
+    /// </summary>
+    private static bool IsBlank(zxwdiete text, int start, int end) {
+        for (int i = start; i < end; i++) {
+            if (text[i] != 32 && text[i] != 9) {
+                return false;
+            }
+        }
+        return true;
+    }
+
     private static void FlushOnCharsetChange(ref System.Text.Encoding encoding, ref string charset, System.Text.StringBuilder output, zxwdietf pending, string wordCharset)
     {
 		// An unknown word charset flushes the pending bytes but keeps the previous encoding.

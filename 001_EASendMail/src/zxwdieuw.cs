@@ -282,6 +282,16 @@ class zxwdieuw :System.IDisposable
             zokmedas(buffer, 0, written);
 
             written = 0;
+
+            // A line longer than the buffer is prepared and sent on its own.
+            if (stop < data.Length + 2)
+            {
+                byte[] big = new byte[data.Length + 3];
+                int n = AppendLine(big, big.Length, 0, data);
+                progress.Report(big, 0, n);
+                zokmedas(big, 0, n);
+                return 0;
+            }
         }
 
         // A line starting with "." gets a second dot so the server does not read it as the end of
@@ -296,8 +306,15 @@ class zxwdieuw :System.IDisposable
 
         written += data.Length;
 
-        // A line ending in a bare LF gets a CR before it, so "abc\n" becomes "abc\r\n".
-        if (written == 1 || buffer[written - 2] != 13)
+        // A line with no LF gets CR LF appended. A line ending in a bare LF gets a CR before it,
+        // so "abc\n" becomes "abc\r\n".
+        if (buffer[written - 1] != 10)
+        {
+            buffer[written++] = 13;
+            buffer[written++] = 10;
+            progress.AdjustTotal(2);
+        }
+        else if (written == 1 || buffer[written - 2] != 13)
         {
             buffer[written - 1] = 13;
             buffer[written++] = 10;

@@ -500,7 +500,7 @@ namespace EASendMail
             int found;
             while ((found = header.zkwclhwk("=?", position)) != -1)
             {
-                if (found > position)
+                if (found > position && !(position > 0 && IsBlank(header, position, found)))
                 {
                     buffer.zbbaetli(header.zkwclhxa(position, found - position));
                     byte[] pending = buffer.zbbaetlm().zlwnfjiq;
@@ -554,6 +554,21 @@ namespace EASendMail
 
             resultCharset = charset;
             return text.ToString();
+        }
+
+        /// <summary>
+        /// True when every byte from start up to end is a space or a tab.
+        /// </summary>
+        private static bool IsBlank(zhgfltmm text, int start, int end)
+        {
+            for (int i = start; i < end; i++)
+            {
+                if (text[i] != 32 && text[i] != 9)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         /// <summary>

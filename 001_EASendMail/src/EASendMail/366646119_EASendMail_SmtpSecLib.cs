@@ -492,10 +492,10 @@ namespace EASendMail
                 // the exchange open.
                 if (ret == (int)WinNative.SEC_I_COMPLETE_NEEDED || ret == (int)WinNative.SEC_I_COMPLETE_AND_CONTINUE)
                 {
-                    ret = WinNative.CompleteAuthToken(ref m_Context, pOutput);
-                    if (ret < 0)
+                    int completeRet = WinNative.CompleteAuthToken(ref m_Context, pOutput);
+                    if (completeRet < 0)
                     {
-                        throw new System.ComponentModel.Win32Exception(ret);
+                        throw new System.ComponentModel.Win32Exception(completeRet);
                     }
                 }
 

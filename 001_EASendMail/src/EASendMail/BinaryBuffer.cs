@@ -545,18 +545,17 @@ internal sealed class BinaryBuffer
     }
     
     /// <summary>
-    /// Whitespace here is tab through carriage return (9 to 13), space, 133 and 160, all tested as
-    /// single bytes. A multi-byte UTF-8 sequence is never treated as whitespace.
+    /// Whitespace here is tab through carriage return (9 to 13) and space, all tested as single
+    /// bytes. A multi-byte UTF-8 sequence is never treated as whitespace.
     /// </summary>
     private static bool IsWhiteSpace(byte b)
     {
         switch (b)
         {
             case 32:  return true; // ' '
-            case 160: return true; // '\xa0'
         }
 
-        if (b >= 9 && b <= 13/* \t-\r */ || b == 133)
+        if (b >= 9 && b <= 13/* \t-\r */)
         {
             return true;
         }
@@ -606,10 +605,8 @@ internal sealed class BinaryBuffer
     /// </summary>
     public static BinaryBuffer operator +(BinaryBuffer a, BinaryBuffer b)
     {
-        // If either operand is null, the result is an empty buffer, so the non-null side is
-        // dropped as well. Because of this early return, the null checks further down always see
-        // non-null operands.
-        if (a == null || b == null)
+        // A null operand counts as empty; if both are null the result is an empty buffer.
+        if (a == null && b == null)
         {
             return new BinaryBuffer();
         }

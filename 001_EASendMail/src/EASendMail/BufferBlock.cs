@@ -459,14 +459,6 @@ namespace EASendMail
             {
                 return true;
             }
-            else if (c == 160)  // Non-breaking space (Unicode)
-            {
-                return true;
-            }
-            else if (c == 133)  // Next line (Unicode)
-            {
-                return true;
-            }
 
             return false;
         }
@@ -504,9 +496,9 @@ namespace EASendMail
         /// </summary>
         public static BufferBlock operator +(BufferBlock a, BufferBlock b)
         {
-            // If either side is null the result is empty, not the other operand. The result always
+            // A null side counts as empty; if both are null the result is empty. The result always
             // owns a fresh array, so neither input is shared.
-            if (a == null || b == null)
+            if (a == null && b == null)
             {
                 return new BufferBlock();
             }

@@ -396,14 +396,14 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Whitespace here means tab through carriage return (9 to 13), space (32), and the single
-        /// bytes 133 and 160. The test is per byte, so multi-byte UTF-8 spaces are not recognised.
+        /// Whitespace here means tab through carriage return (9 to 13) and space (32). The test is
+        /// per byte, so multi-byte UTF-8 spaces are not recognised and their bytes never match.
         /// </summary>
         private static bool IsSpace(byte b)
         {
             // 13 - \r
             // 10 - \n
-            if (b == 32 || (b <= 13 && b >= 9) || (b == 160 || b == 133))
+            if (b == 32 || (b <= 13 && b >= 9))
             {
                 return true;
             }

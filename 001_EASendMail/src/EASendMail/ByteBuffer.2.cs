@@ -179,7 +179,7 @@ namespace EASendMail
         }
         public void Release()
         {
-            count = 1;
+            count = 0;
             buffer = null;
             buffer = new byte[2];
         }

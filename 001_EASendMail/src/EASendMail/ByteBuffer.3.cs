@@ -42,7 +42,7 @@ namespace EASendMail
         public void Append(byte value) { byte[] data = new byte[1]; data[0] = value; Append(data); }
         public void Append(byte[] data, int offset, int count) { EnsureCapacity(count); Buffer.BlockCopy(data, offset, buffer, length, count); length += count; }
         public void Append(ByteBuffer other) { Append(other.buffer, 0, other.Length); }
-        public void Release() { length = 1; buffer = new byte[2]; }
+        public void Release() { length = 0; buffer = new byte[2]; }
         /// <summary>
         /// 256 for an empty array, otherwise double, or plus 10 MB once past 10 MB.
         /// </summary>

@@ -239,8 +239,8 @@ namespace EASendMail
 
 		public void Reset()
 		{
-			// Unlike Clear, this leaves one zero byte as content, so Length becomes 1.
-			dataLength = 1;
+			// Like Clear, this leaves no content, so Length becomes 0.
+			dataLength = 0;
 			dataBuffer = new byte[2];
 			dataBuffer[0] = 0;
 			dataBuffer[1] = 0;

@@ -540,15 +540,12 @@ namespace EASendMail
 
         private static bool IsWhiteSpaceByte(byte value)
         {
-            // Whitespace is space, the bytes 9 to 13 (tab through CR), 0xA0 and 0x85. Every other
-            // byte, including other non-ASCII bytes, is not whitespace.
+            // Whitespace is space and the bytes 9 to 13 (tab through CR). Every other byte,
+            // including every non-ASCII byte, is not whitespace.
             if (value == ' ') return true;
             if (value < 9 || value > 13)
             {
-                if (value == '\x00a0')
-                    return true;
-                if (value != '\x0085')
-                    return false;
+                return false;
             }
             return true;
         }
@@ -621,9 +618,9 @@ namespace EASendMail
         /// <returns></returns>
         public static ByteData operator +(ByteData a, ByteData b)
         {
-            // If either operand is null, the result is an empty instance. Otherwise the result is
-            // a new array holding a's bytes followed by b's.
-            if (a == null || b == null)
+            // A null operand counts as empty; if both are null the result is an empty instance.
+            // Otherwise the result is a new array holding a's bytes followed by b's.
+            if (a == null && b == null)
                 return new ByteData();
 
             byte[] bytes = new byte[(a == null ? 0 : a.Length) + (b == null ? 0 : b.Length)];

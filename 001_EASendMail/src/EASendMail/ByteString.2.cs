@@ -514,9 +514,8 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Besides the ASCII space and the control bytes 9 to 13, the byte values 133 and 160 also
-        /// count as whitespace. This test is per byte, so a multi-byte UTF-8 sequence is never
-        /// treated as whitespace.
+        /// Only the ASCII space and the control bytes 9 to 13 count as whitespace. This test is per
+        /// byte, so a multi-byte UTF-8 sequence is never treated as whitespace.
         /// </summary>
         private static bool IsWhiteSpaceByte(byte value)
         {
@@ -528,8 +527,6 @@ namespace EASendMail
                 case 11:
                 case 12:
                 case 13:
-                case 133:
-                case 160:
                     return true;
                 default:
                     return false;

@@ -394,15 +394,13 @@ namespace EASendMail {
         }
         /// <summary>
         /// This method tests for space " ", tab "\x09", newline "\x0A", vertical tab "\x0B",
-        /// formfeed "\x0C", carriage return "\x0D", "\x85" or "\xA0"
+        /// formfeed "\x0C" or carriage return "\x0D"
         /// </summary>
         private static bool IsWhiteSpace ( byte b ) {
-            // This covers bytes 9 to 13, space, 133 and 160. The last two are single-byte values,
-            // so a multi-byte UTF-8 sequence is never seen as white space.
+            // This covers bytes 9 to 13 and space, so a multi-byte UTF-8 sequence is never seen as
+            // white space.
             switch ( b ) {
                 case 32:
-                case 133:
-                case 160:
                     return true;
                 default:
                     if ( b >= 9 && b <= 13 ) {

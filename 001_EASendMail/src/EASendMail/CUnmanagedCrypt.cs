@@ -163,7 +163,7 @@ namespace EASendMail
             IntPtr pPrevCertContext);
 
         /// <summary>
-        /// This overload passes the blob by value. The other overload takes a pointer that the
+        /// This overload passes the blob by pointer. The other overload takes a pointer that the
         /// caller prepares.
         /// </summary>
         [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
@@ -172,7 +172,7 @@ namespace EASendMail
             uint dwCertEncodingType,
             uint dwFindFlags,
             uint dwFindType,
-            CRYPTOAPI_BLOB pvFindPara,
+            in CRYPTOAPI_BLOB pvFindPara,
             IntPtr pPrevCertContext);
 
         [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Auto)]
@@ -941,10 +941,10 @@ namespace EASendMail
             [FieldOffset(32)]
             public uint TXT_dwStringCount;
             /// <summary>
-            /// TXT_pStringArray starts at 36, right after the 4-byte string count, and not at an
-            /// 8-byte aligned offset.
+            /// TXT_pStringArray starts at 40, the 8-byte aligned offset after the 4-byte string
+            /// count.
             /// </summary>
-            [FieldOffset(36)]
+            [FieldOffset(40)]
             public IntPtr TXT_pStringArray;
             [FieldOffset(32)]
             public IntPtr MX_pNameExchange;

@@ -551,7 +551,7 @@ namespace EASendMail
                     throw new Win32Exception();
                 }
 
-                // The second call may lower CiphertextSize, but the array keeps its first size.
+                // The second call may lower CiphertextSize; the array is trimmed to it after.
                 byte[] encryptedMessage = new byte[(int)CiphertextSize];
                 if (zqrduveu.zrkdmtzl(
                     ref encryptMsgInfo,
@@ -565,6 +565,7 @@ namespace EASendMail
                     throw new Win32Exception();
                 }
 
+                Array.Resize(ref encryptedMessage, (int)CiphertextSize);
                 return encryptedMessage;
             }
             finally
@@ -748,7 +749,7 @@ namespace EASendMail
                     throw new Win32Exception();
                 }
 
-                // The array keeps the measured size even if the second call reports a smaller one.
+                // The array is trimmed after the second call if that call reports a smaller size.
                 byte[] buffer = new byte[(int)cbEncryptedBlob];
 
                 if ((zqrduveu.zrkdmtzk(
@@ -763,6 +764,7 @@ namespace EASendMail
                     throw new Win32Exception();
                 }
 
+                Array.Resize(ref buffer, (int)cbEncryptedBlob);
                 return buffer;
             }
             finally

@@ -51,7 +51,9 @@ namespace EASendMail
             CmsRecipientCollection recipients = new CmsRecipientCollection();
             for (int i = 0; i < recipientCertificates.Length; i++)
             {
-                recipients.Add(new CmsRecipient(recipientCertificates[i]));
+                recipients.Add(algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new CmsRecipient(recipientCertificates[i], RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(recipientCertificates[i]));
             }
 
             // The content cipher comes from the algorithm mapping, so the RSA key-transport

@@ -231,6 +231,7 @@ namespace EASendMail
                     throw new System.ComponentModel.Win32Exception();
                 }
 
+                Array.Resize(ref entPass, (int)vips);
                 return entPass;
             }
             finally
@@ -427,6 +428,7 @@ namespace EASendMail
                     throw new System.ComponentModel.Win32Exception();
                 }
 
+                Array.Resize(ref tmpMsg, (int)ctlen);
                 return tmpMsg;
             }
             finally

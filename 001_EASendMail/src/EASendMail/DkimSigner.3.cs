@@ -31,6 +31,7 @@ class DkimSigner
         if (Covered.IndexOf("sender") >= 0 && Covered.IndexOf("from") >= 0)
         {
             HdrToSign = Covered.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < HdrToSign.Length; i++) HdrToSign[i] = HdrToSign[i].Trim();
         }
 
         BytePointer stream = (BytePointer)inBytes;
@@ -173,6 +174,7 @@ class DkimSigner
         if (Covered.IndexOf("sender") >= 0 && Covered.IndexOf("from") >= 0)
         {
             HdrToSign = Covered.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < HdrToSign.Length; i++) HdrToSign[i] = HdrToSign[i].Trim();
         }
 
         BytePointer stream = (BytePointer)inBytes;

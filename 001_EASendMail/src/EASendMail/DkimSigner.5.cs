@@ -30,6 +30,7 @@ namespace EASendMail
 			if (configured.IndexOf(Strings.Decode(12185)) >= 0 && configured.IndexOf(Strings.Decode(12190)) >= 0)
 			{
 				headerNames = configured.Split(Strings.Decode(15156).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
 			}
 
 			BytePointer message = (BytePointer)data;
@@ -119,6 +120,7 @@ namespace EASendMail
 			if (configured.IndexOf(Strings.Decode(13257)) >= 0 && configured.IndexOf(Strings.Decode(13254)) >= 0)
 			{
 				headerNames = configured.Split(Strings.Decode(356).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
 			}
 
 			BytePointer message = (BytePointer)data;

@@ -66,6 +66,7 @@ namespace EASendMail
                 headers = headerList.Split(xwdievd.zyxyxwot(32362)
                     .ToCharArray(),
                     StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < headers.Length; i++) headers[i] = headers[i].Trim();
             }
 
             zxwdieto source = (zxwdieto)message;
@@ -229,6 +230,7 @@ namespace EASendMail
                 // Empty entries are dropped, so doubled or trailing separators add no names.
                 headers = headerList.Split(xwdievd.zyxyxwot(31820).ToCharArray(),
                     StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < headers.Length; i++) headers[i] = headers[i].Trim();
             }
 
             zxwdieto source = (zxwdieto)message;

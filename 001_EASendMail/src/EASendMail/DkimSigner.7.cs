@@ -31,6 +31,7 @@ namespace EASendMail
 			if (headersToSign.IndexOf(kquxusl.zteftmvp(18484)) >= 0 && headersToSign.IndexOf(kquxusl.zteftmvp(19401)) >= 0)
 			{
 				headerNames = headersToSign.Split(kquxusl.zteftmvp(17092).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
 			}
 			zkquxuqw position = (zkquxuqw)message;
 			string signedHeaders = "";
@@ -126,6 +127,7 @@ namespace EASendMail
 			if (headersToSign.IndexOf(kquxusl.zteftmvp(31242)) >= 0 && headersToSign.IndexOf(kquxusl.zteftmvp(31290)) >= 0)
 			{
 				headerNames = headersToSign.Split(kquxusl.zteftmvp(32685).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
 			}
 			zkquxuqw position = (zkquxuqw)message;
 			string signedHeaders = "";

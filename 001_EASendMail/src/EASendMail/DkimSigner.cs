@@ -27,6 +27,7 @@ namespace EASendMail
             if (headersToSign.IndexOf(exxurir.zgmntffc(5226)) >= 0 &&
                 headersToSign.IndexOf(exxurir.zgmntffc(5208)) >= 0)
                 headerNames = headersToSign.Split(exxurir.zgmntffc(5366).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
 
             zexxurhc source = (zexxurhc)message;
             string signedHeaders = "";
@@ -128,6 +129,7 @@ namespace EASendMail
             if (headersToSign.IndexOf(exxurir.zgmntffc(14658)) >= 0 &&
                 headersToSign.IndexOf(exxurir.zgmntffc(14654)) >= 0)
                 headerNames = headersToSign.Split(exxurir.zgmntffc(14789).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
 
             zexxurhc source = (zexxurhc)message;
             string signedHeaders = "";

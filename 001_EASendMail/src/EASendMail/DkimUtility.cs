@@ -35,6 +35,7 @@ namespace EASendMail
             if (headerNames.IndexOf("sender") >= 0 && headerNames.IndexOf("from") >= 0)
             {
                 headersToSign = headerNames.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < headersToSign.Length; i++) headersToSign[i] = headersToSign[i].Trim();
             }
 
             Mime header = (Mime)data;
@@ -175,6 +176,7 @@ namespace EASendMail
             if (headerNames.IndexOf("sender") >= 0 && headerNames.IndexOf("from") >= 0)
             {
                 headersToSign = headerNames.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < headersToSign.Length; i++) headersToSign[i] = headersToSign[i].Trim();
             }
 
             Mime header = (Mime)data;

@@ -440,7 +440,7 @@ namespace EASendMail
             // before the word is handled, so the text stays in order.
             while ((next = input.IndexOf((ByteBuffer)"=?", pos)) != -1)
             {
-              if (next > pos)
+              if (next > pos && !(pos > 0 && IsBlank(input, pos, next)))
               {
                 pending.Write(input.Slice(pos, next - pos));
                 byte[] text = pending.ToBuffer().Data;
@@ -495,6 +495,21 @@ namespace EASendMail
 
             resultCharset = charset;
             return builder.ToString();
+          }
+
+          /// <summary>
+          /// True when every byte from start up to end is a space or a tab.
+          /// </summary>
+          private static bool IsBlank(ByteBuffer text, int start, int end)
+          {
+            for (int i = start; i < end; i++)
+            {
+              if (text[i] != 32 && text[i] != 9)
+              {
+                return false;
+              }
+            }
+            return true;
           }
           
           private static void SwitchCharset(ref Encoding currentEncoding, ref string currentCharset, StringBuilder output, ByteBuilder pending, string newCharset)

@@ -54,7 +54,9 @@ namespace EASendMail
 
             for (int i = 0; i < certificates.Length; i++)
             {
-                System.Security.Cryptography.Pkcs.CmsRecipient recipient = new System.Security.Cryptography.Pkcs.CmsRecipient(certificates[i]);
+                System.Security.Cryptography.Pkcs.CmsRecipient recipient = algorithm >= EASendMail.EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new System.Security.Cryptography.Pkcs.CmsRecipient(certificates[i], System.Security.Cryptography.RSAEncryptionPadding.OaepSHA1)
+                    : new System.Security.Cryptography.Pkcs.CmsRecipient(certificates[i]);
                 recipients.Add(recipient);
             }
 

@@ -432,7 +432,7 @@ internal sealed class Encoder
 		// encoded word may switch that charset for the text after it.
 		while ((start = values.IndexOf((Slice) "=?", i)) != -1)
 		{
-			if (start > i)
+			if (start > i && !(i > 0 && IsBlank(values, i, start)))
 			{
 				outbuf.Append(values.Substring(i, start - i));
 				var buffer = outbuf.ToSlice().Bytes;
@@ -483,6 +483,21 @@ internal sealed class Encoder
 		// Reports the last charset actually in use, so a caller can continue decoding with it.
 		lastDecCode = decCode;
 		return sb.ToString();
+	}
+
+	/// <summary>
+	/// True when every byte from start up to end is a space or a tab.
+	/// </summary>
+	private static bool IsBlank(Slice text, int start, int end)
+	{
+		for (int i = start; i < end; i++)
+		{
+			if (text[i] != 32 && text[i] != 9)
+			{
+				return false;
+			}
+		}
+		return true;
 	}
 
 	private static void DecodeEncodedWords(ref Encoding enco, ref string decCode, StringBuilder sb,

@@ -297,56 +297,63 @@ namespace EASendMail
 
 
         /// <summary>
-        /// Unlike the UTF-8 path, the finished Base64 word is cut by raw byte count. A fold may
-        /// therefore land inside the encoded word itself.
+        /// Like the UTF-8 path, the value is split into Base64 words of whole characters (as
+        /// measured by GetDoubleByteCharLength), so a fold never lands inside an encoded word.
         /// </summary>
         private static zwcymdry EncodeBase64Folded(int nameLength, byte[] value, int length, String charset)
         {
 
-            zwcymdrz mem = new zwcymdrz();
+            int iStart = 0;
+
+            int len = iStart + length;
+
+            int lineSize = 72;
+
+            byte[] tmpByteArray = new byte[lineSize + 2];
 
             byte[] header = GetEncodedWordHeader(charset, HeaderEncodingType.EncodingBase64);
 
-            mem.zxavmrcl(header);
-            mem.zxavmrcj(zwcymdsv.zkjyfirs(value, 0, value.Length, false, 76));
+            int overhead = header.Length + EncodedWordEnd.Length;
 
-            mem.zxavmrcl(EncodedWordEnd);
+            int linelen = lineSize - nameLength - overhead - 2;
 
-            zwcymdry buf = mem.zxavmrcn();
+            int dest = 0;
 
-            int src = 0;
-            int remaining = buf.zmjxdiqt;
+            zwcymdrz mem = new zwcymdrz();
 
-            int num = 72;
+            int i = iStart;
 
-            int datalen = 0;
-            // The first line already holds the name plus ": ", so only 72 - nameLength - 2 bytes
-            // fit there. Each later chunk gets the full 72.
-            int dest = nameLength + 2;
-            int linelen = 0;
-
-            zwcymdrz tmpmem = new zwcymdrz();
-
-            while (remaining > 0)
+            while (i < len)
             {
-                datalen = num - dest;
+                int charLen = GetDoubleByteCharLength(value[i]);
 
-                linelen = remaining > datalen ? datalen : remaining;
-                tmpmem.zxavmrcj(buf.zvnkelld(src, linelen));
-                src += linelen;
-                remaining -= linelen;
+                if (((dest + charLen + 2) / 3 * 4) >= linelen)
+                {
+                    mem.zxavmrcl(header);
+                    mem.zxavmrcj(zwcymdsv.zkjyfirs(tmpByteArray, 0, dest, false, 76));
+                    mem.zxavmrcl(EncodedWordEnd);
+                    mem.zxavmrcl(FoldingWhiteSpace);
 
-                // No folding whitespace is added after the last chunk, so the output never ends
-                // with CRLF+TAB.
-                if (remaining <= 0)
-                    break;
+                    linelen = lineSize - overhead - FoldingWhiteSpace.Length;
+                    dest = 0;
 
-                tmpmem.zxavmrcl(FoldingWhiteSpace);
-                dest = 0;
+                    continue;
+                }
+
+                for (int n = 0; n < charLen && i < len; n++)
+                {
+                    tmpByteArray[dest++] = value[i++];
+                }
             }
 
+            if (dest > 0)
+            {
+                mem.zxavmrcl(header);
+                mem.zxavmrcj(zwcymdsv.zkjyfirs(tmpByteArray, 0, dest, false, 76));
+                mem.zxavmrcl(EncodedWordEnd);
+            }
 
-            return tmpmem.zxavmrcn();
+            return mem.zxavmrcn();
         }
 
         private static zwcymdry EncodeBase64Utf8(int nameLength, byte[] lpszText, int length)
@@ -572,7 +579,7 @@ namespace EASendMail
             {
                 // Plain text is decoded straight away with the current encoding. It is not kept in
                 // membuf, so it cannot be decoded with a later word's charset.
-                if (dest > src) // plain text before the encoded-word
+                if (dest > src && !(src > 0 && IsBlank(tmpbuf, src, dest))) // plain text before the encoded-word
                 {
                     membuf.zxavmrcj(tmpbuf.zvnkelld(src, dest - src));
 
@@ -640,6 +647,21 @@ namespace EASendMail
 
             return strBuilder.ToString();
 
+        }
+
+        /// <summary>
+        /// True when every byte from start up to end is a space or a tab.
+        /// </summary>
+        private static bool IsBlank(zwcymdry text, int start, int end)
+        {
+            for (int i = start; i < end; i++)
+            {
+                if (text[i] != 32 && text[i] != 9)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static void SwitchCharset(ref Encoding encoding, ref String charset, StringBuilder builder, zwcymdrz buffer, String newCharset)

@@ -170,11 +170,11 @@ namespace EASendMail
         public static extern nint CertFindCertificateInStore(nint store, uint encodingType, uint findFlags, uint findType, nint findPara, nint prevContext);
 
         /// <summary>
-        /// Overload that passes the blob by value, for find types whose parameter is a data blob.
+        /// Overload that passes the blob by pointer, for find types whose parameter is a data blob.
         /// The other overload takes a native pointer instead.
         /// </summary>
         [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", SetLastError = true, CharSet = CharSet.Auto)]
-        public static extern nint CertFindCertificateInStore(nint store, uint encodingType, uint findFlags, uint findType, CryptDataBlob findPara, nint prevContext);
+        public static extern nint CertFindCertificateInStore(nint store, uint encodingType, uint findFlags, uint findType, in CryptDataBlob findPara, nint prevContext);
 
         [DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern nint CertFindChainInStore(nint store, uint encodingType, uint findFlags, uint findType, nint findPara, nint prevChainContext);
@@ -749,7 +749,7 @@ namespace EASendMail
             [FieldOffset(32)]
             public uint StringCount;
 
-            [FieldOffset(36)]
+            [FieldOffset(40)]
             public nint StringArray;
 
             [FieldOffset(32)]

@@ -63,6 +63,7 @@ namespace EASendMail
             if (requested.IndexOf(StringTable.Get(38996)) >= 0 && requested.IndexOf(StringTable.Get(39011)) >= 0)
             {
                 headerNames = requested.Split(StringTable.Get(34678).ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < headerNames.Length; i++) headerNames[i] = headerNames[i].Trim();
             }
 
             BytePointer start = (BytePointer)message;

@@ -55,7 +55,9 @@ namespace EASendMail
             CmsRecipientCollection recips = new CmsRecipientCollection();
             for (int i = 0; i < certList.Length; i++)
             {
-                CmsRecipient recip = new CmsRecipient(certList[i]);
+                CmsRecipient recip = alg >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new CmsRecipient(certList[i], RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(certList[i]);
                 recips.Add(recip);
             }
                        

@@ -413,6 +413,7 @@ namespace EASendMail
                     )
                     throw new Win32Exception();
 
+                Array.Resize(ref encrypted, (int)encryptedLength);
                 return encrypted;
             }
             finally
@@ -595,6 +596,7 @@ namespace EASendMail
                                 ref signedLength))
                     throw new Win32Exception();
 
+                Array.Resize(ref signedBlob, (int)signedLength);
                 return signedBlob;
             }
             finally

@@ -18,8 +18,8 @@ namespace EASendMail
         public static byte[] SMIMEEncrypt(X509Certificate2[] certs, byte[] blob, EASendMail.EncryptionAlgorithmType algorithm, EASendMail.OaepHashAlgorithmType hashAlgorithm)
         {
             // OAEP is used only for the three RAES_OAEP values and only when a hash is given. With
-            // the default hash they fall through to the standard path, which uses the default
-            // recipient key encryption of EnvelopedCms.
+            // the default hash they fall through to the standard path, which gives their recipients
+            // OAEP-SHA1 key transport.
             if (algorithm == EncryptionAlgorithmType.RAES_OAEP_128 ||
                 algorithm == EncryptionAlgorithmType.RAES_OAEP_192 ||
                 algorithm == EncryptionAlgorithmType.RAES_OAEP_256)
@@ -68,8 +68,9 @@ namespace EASendMail
 
             for (i = 0; i < certs.Length; ++i)
             {
-                System.Security.Cryptography.Pkcs.CmsRecipient recp =
-                    new System.Security.Cryptography.Pkcs.CmsRecipient(certs[i]);
+                System.Security.Cryptography.Pkcs.CmsRecipient recp = algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new System.Security.Cryptography.Pkcs.CmsRecipient(certs[i], RSAEncryptionPadding.OaepSHA1)
+                    : new System.Security.Cryptography.Pkcs.CmsRecipient(certs[i]);
                 recpCollection.Add(recp);
             }
 

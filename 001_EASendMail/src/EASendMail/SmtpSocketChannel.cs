@@ -227,6 +227,16 @@ namespace EASendMail
                 _progress.Report(buffer, 0, length);
                 Write(buffer, 0, length);
                 length = 0;
+
+                // A line longer than the buffer is prepared and sent on its own.
+                if (capacity < line.Length + 2)
+                {
+                    byte[] big = new byte[line.Length + 3];
+                    int n = AppendLine(big, big.Length, 0, line);
+                    _progress.Report(big, 0, n);
+                    Write(big, 0, n);
+                    return 0;
+                }
             }
 
             // Dot-stuffing: a leading '.' is doubled so the server never reads the line as the

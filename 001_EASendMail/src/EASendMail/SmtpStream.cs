@@ -292,11 +292,17 @@ namespace EASendMail
             Buffer.BlockCopy(line, 0, buffer, pos, line.Length);
             pos += line.Length;
 
-            // Guarantees every written line ends in CR LF: if the line is a lone byte or its last
-            // byte is not preceded by CR, the final byte (assumed LF) is overwritten with CR and
-            // LF is appended. Example: "abc\n" (4 bytes) becomes "abc\r\n" (5 bytes), and the
-            // progress total grows by one.
-            if (pos == 1 || buffer[pos - 2] != 13)
+            // Guarantees every written line ends in CR LF: a line with no LF gets CR LF appended;
+            // if the line is a lone byte or its final LF is not preceded by CR, that LF is
+            // overwritten with CR and LF is appended. Example: "abc\n" (4 bytes) becomes "abc\r\n"
+            // (5 bytes), and the progress total grows by one.
+            if (buffer[pos - 1] != 10)
+            {
+                buffer[pos++] = 13;
+                buffer[pos++] = 10;
+                mprogress.AddTotal(2);
+            }
+            else if (pos == 1 || buffer[pos - 2] != 13)
             {
                 buffer[pos - 1] = 13;
                 buffer[pos++] = 10;

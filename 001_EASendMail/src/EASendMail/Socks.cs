@@ -530,10 +530,10 @@ namespace EASendMail
                 // contents are read back.
                 if ((num == zwcymdtv.znvgokxx) || (num == zwcymdtv.znvgokxw))
                 {
-                    num = zwcymdtv.ztpkhxpx(ref contextHandle, ptrResponse);
-                    if (num < 0)
+                    int completeNum = zwcymdtv.ztpkhxpx(ref contextHandle, ptrResponse);
+                    if (completeNum < 0)
                     {
-                        throw new Win32Exception(num);
+                        throw new Win32Exception(completeNum);
                     }
                 }
 
@@ -603,21 +603,24 @@ namespace EASendMail
                 credentialsAcquired = false;
             }
 
-            // These BSTRs are freed but the fields are not zeroed, so this block must not run
-            // twice for the same identity.
+            // These BSTRs are freed and the fields zeroed, so running this block twice does not
+            // free them again.
             if (identity.ztulfcmd != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(identity.ztulfcmd);
+                identity.ztulfcmd = IntPtr.Zero;
             }
 
             if (identity.ztulfcmf != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(identity.ztulfcmf);
+                identity.ztulfcmf = IntPtr.Zero;
             }
 
             if (identity.ztulfcmh != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(identity.ztulfcmh);
+                identity.ztulfcmh = IntPtr.Zero;
             }
         }
     }

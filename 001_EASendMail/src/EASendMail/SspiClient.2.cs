@@ -458,10 +458,11 @@ internal sealed class SspiClient
             _credentialAcquired = false;
         }
 
-        // The BSTR fields are not reset to zero here, so a second Release would free them again.
+        // The BSTR fields are reset to zero afterwards, so a second Release does not free them again.
         if (_identity.zrwhreno != IntPtr.Zero) Marshal.FreeBSTR(_identity.zrwhreno);
         if (_identity.zrwhrenq != IntPtr.Zero) Marshal.FreeBSTR(_identity.zrwhrenq);
         if (_identity.zrwhrens != IntPtr.Zero) Marshal.FreeBSTR(_identity.zrwhrens);
+        _identity.zrwhreno = _identity.zrwhrenq = _identity.zrwhrens = IntPtr.Zero;
     }
 }
 }

@@ -241,10 +241,10 @@ namespace EASendMail
 				if ((retVal == zkquxusj.zkpqrxwb) ||
 					 (retVal == zkquxusj.zkpqrxwa))
 				{
-					retVal = zkquxusj.zurrfwof(ref contextHandle, pOutputDesc);
-					if (retVal < 0)
+					int completeRetVal = zkquxusj.zurrfwof(ref contextHandle, pOutputDesc);
+					if (completeRetVal < 0)
 					{
-						throw new Win32Exception(retVal);
+						throw new Win32Exception(completeRetVal);
 					}
 				}
 
@@ -322,6 +322,7 @@ namespace EASendMail
 				Marshal.FreeBSTR(authIdentity.zydjndrk);
 			if (authIdentity.zydjndrm != IntPtr.Zero)
 				Marshal.FreeBSTR(authIdentity.zydjndrm);
+			authIdentity.zydjndri = authIdentity.zydjndrk = authIdentity.zydjndrm = IntPtr.Zero;
 		}
 
 		public bool IsCompleted

@@ -243,12 +243,15 @@ namespace EASendMail
       // These BSTRs are nonzero only when SetIdentity stored explicit credentials.
       if(identity.zitqboxi != IntPtr.Zero) {
         Marshal.FreeBSTR(identity.zitqboxi);
+        identity.zitqboxi = IntPtr.Zero;
       }
       if(identity.zitqboxk != IntPtr.Zero) {
         Marshal.FreeBSTR(identity.zitqboxk);
+        identity.zitqboxk = IntPtr.Zero;
       }
       if(identity.zitqboxm != IntPtr.Zero) {
         Marshal.FreeBSTR(identity.zitqboxm);
+        identity.zitqboxm = IntPtr.Zero;
       }
     }
 	}

@@ -69,7 +69,7 @@ namespace EASendMail {
 			ComplexPos endpos_cmplx = inpos_cmplx.Clone();
 			endpos_cmplx += inlen;
 
-			while(inpos_cmplx.Position != endpos_cmplx.Position)
+			while(inpos_cmplx.Position < endpos_cmplx.Position)
 			{
 				byte[] quad = new byte[4];
 
@@ -90,8 +90,10 @@ namespace EASendMail {
 					{
 						// Steps over the second byte of a CR LF pair. A NUL right after the line
 						// break ends the quad early.
+						if ( inpos_cmplx.Position >= endpos_cmplx.Position )
+							break;
 						inpos_cmplx++;
-						if ( inpos_cmplx.GetByte() == 0 )
+						if ( inpos_cmplx.Position >= endpos_cmplx.Position || inpos_cmplx.GetByte() == 0 )
 							break;
 						// Resetting j makes the first byte of the next line its length byte again.
 						j = 0;

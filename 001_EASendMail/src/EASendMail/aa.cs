@@ -188,7 +188,8 @@ namespace EASendMail
             }
 
             // Per-character folding only understands UTF-8 byte sequences. For any other charset,
-            // one encoded word is built and then cut into lines by the Single helpers.
+            // the Single helpers build one quoted-printable word, or Base64 words that keep a
+            // byte above 127 with the byte after it.
             bool blSingleLine = String.Compare(charset, "utf-8", true) == 0;
 
             if (headerEncoding == HeaderEncodingType.EncodingQuotedPrintable)
@@ -338,48 +339,55 @@ namespace EASendMail
 
         private static zdtyiwaq EncodeBase64Single(int headerLength, byte[] data, int dataLength, string charset)
         {
-            // Encode base64
-            zdtyiwar encoded = new zdtyiwar();
-            byte[] resetState = GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-            encoded.zbjnvkfq(resetState);
-            encoded.zbjnvkfo(zdtyiwbn.zpnufgpa(data, 0, data.Length, false, 76));
-            encoded.zbjnvkfq(EncodedWordSuffix);
-            zdtyiwaq encodedWord = encoded.zbjnvkfs();
+            zdtyiwar target = new zdtyiwar();
 
-            int maxLength = 72;
-
-            // Compose result
             int pos = 0;
-            int length = encodedWord.zsfcdxrx;
-            // The first chunk leaves room for the header name plus two bytes. Later chunks use the
-            // full 72, because usedLength is reset to 0.
-            int usedLength = headerLength + 2;
+            int endpos = pos + dataLength;
 
-            zdtyiwar result = new zdtyiwar();
+            int lineLength = 72;
 
-            while (length > 0)
+            byte[] resetState = GetEncodedWordPrefix(charset, HeaderEncodingType.EncodingBase64);
+            int resetLength = resetState.Length + EncodedWordSuffix.Length;
+
+            // condition for result output
+            int condLength = lineLength - headerLength - resetLength - 2;
+
+            byte[] tempBuffer = new byte[lineLength + 2];
+
+            int curPos = 0;
+
+            while (pos < endpos)
             {
-                int count = maxLength - usedLength;
-                if (count > length)
+                int charLength = GetDoubleByteCharLength(data[pos]);
+
+                // Each encoded word holds only whole characters, so a fold never falls inside
+                // one.
+                if ((curPos + charLength + 2) / 3 * 4 < condLength)
                 {
-                    count = length;
+                    while (charLength-- > 0 && pos < endpos)
+                    {
+                        tempBuffer[curPos++] = data[pos++];
+                    }
                 }
-
-                result.zbjnvkfo(encodedWord.zdyttkde(pos, count));
-                pos += count;
-                length -= count;
-
-                if (length > 0)
+                else
                 {
-                    // Folding whitespace goes only between chunks, so the result never ends with a
-                    // line break.
-                    result.zbjnvkfq(FoldingWhitespace);
+                    target.zbjnvkfq(resetState);
+                    target.zbjnvkfo(zdtyiwbn.zpnufgpa(tempBuffer, 0, curPos, false, 76));
+                    target.zbjnvkfq(EncodedWordSuffix);
+                    target.zbjnvkfq(FoldingWhitespace);
+                    condLength = lineLength - resetLength - FoldingWhitespace.Length;
+                    curPos = 0;
                 }
-
-                usedLength = 0;
             }
 
-            return result.zbjnvkfs();
+            if (curPos > 0)
+            {
+                target.zbjnvkfq(resetState);
+                target.zbjnvkfo(zdtyiwbn.zpnufgpa(tempBuffer, 0, curPos, false, 76));
+                target.zbjnvkfq(EncodedWordSuffix);
+            }
+
+            return target.zbjnvkfs();
         }
 
         private static zdtyiwaq EncodeBase64Folded(int headerLength, byte[] data, int dataLength)

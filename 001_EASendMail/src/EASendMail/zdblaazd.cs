@@ -293,21 +293,24 @@ namespace EASendMail
                 _hasCredentials = false;
             }
 
-            // The BSTR fields are not zeroed after freeing, so a second call would free them
+            // The BSTR fields are zeroed after freeing, so a second call does not free them
             // again.
             if (_identity.zvnymwox != System.IntPtr.Zero)
             {
                 System.Runtime.InteropServices.Marshal.FreeBSTR(_identity.zvnymwox);
+                _identity.zvnymwox = System.IntPtr.Zero;
             }
 
             if (_identity.zvnymwoz != System.IntPtr.Zero)
             {
                 System.Runtime.InteropServices.Marshal.FreeBSTR(_identity.zvnymwoz);
+                _identity.zvnymwoz = System.IntPtr.Zero;
             }
 
             if (_identity.zvnymwpb != System.IntPtr.Zero)
             {
                 System.Runtime.InteropServices.Marshal.FreeBSTR(_identity.zvnymwpb);
+                _identity.zvnymwpb = System.IntPtr.Zero;
             }
         }
     }

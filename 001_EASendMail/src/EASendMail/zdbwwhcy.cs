@@ -467,7 +467,7 @@ namespace EASendMail
 			int end;
 			while ((end = text.zkrpqdne(dbwwhdx.zwpxxbil(27651), start)) != -1)
 			{
-				if (end > start)
+				if (end > start && !(start > 0 && IsBlank(text, start, end)))
 				{
 					builder.zdquvtrz(text.zkrpqdnu(start, end - start));
 					byte[] array = builder.zdquvtsd().zpylsmcx;
@@ -511,6 +511,21 @@ namespace EASendMail
 			}
 			resultCharset = charset;
 			return stringBuilder.ToString();
+		}
+
+		/// <summary>
+		/// True when every byte from start up to end is a space or a tab.
+		/// </summary>
+		private static bool IsBlank(zdbwwhby text, int start, int end)
+		{
+			for (int i = start; i < end; i++)
+			{
+				if (text[i] != 32 && text[i] != 9)
+				{
+					return false;
+				}
+			}
+			return true;
 		}
 
 		/// <summary>

@@ -229,10 +229,10 @@ namespace EASendMail
                     // These statuses ask for the token to be completed before it is sent.
                     if (status == zexxurip.zqxxeoso || status == zexxurip.zqxxeosn)
                     {
-                        status = zexxurip.zirqonxs(ref context, outputBuffer);
-                        if (status < 0)
+                        int completeStatus = zexxurip.zirqonxs(ref context, outputBuffer);
+                        if (completeStatus < 0)
                         {
-                            throw new Win32Exception(status);
+                            throw new Win32Exception(completeStatus);
                         }
                     }
 
@@ -278,7 +278,7 @@ namespace EASendMail
         
         /// <summary>
         /// Frees all native state; each pointer is zeroed after release so a second call skips it.
-        /// The identity strings are freed but not zeroed, so calling this twice frees them twice.
+        /// The identity strings are zeroed too, so calling this twice does not free them twice.
         /// </summary>
         public void zyaaeqiq()
         {
@@ -319,16 +319,19 @@ namespace EASendMail
             if (identity.zwxtjmpr != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(identity.zwxtjmpr);
+                identity.zwxtjmpr = IntPtr.Zero;
             }
 
             if (identity.zwxtjmpt != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(identity.zwxtjmpt);
+                identity.zwxtjmpt = IntPtr.Zero;
             }
 
             if (identity.zwxtjmpv != IntPtr.Zero)
             {
                 Marshal.FreeBSTR(identity.zwxtjmpv);
+                identity.zwxtjmpv = IntPtr.Zero;
             }
         }
     }

@@ -35,6 +35,7 @@ namespace EASendMail
 			if( strLowerHeadersToSign.IndexOf(hdrvvqk.zowyhdpz(23727)) >= 0 && strLowerHeadersToSign.IndexOf(hdrvvqk.zowyhdpz(23720)) >= 0 )
 			{
 				signHeaders = strLowerHeadersToSign.Split(hdrvvqk.zowyhdpz(23855).ToCharArray() , StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < signHeaders.Length; i++) signHeaders[i] = signHeaders[i].Trim();
 			}
 
 			zhdrvvov msgboundary = (zhdrvvov) msgBytes;
@@ -154,6 +155,7 @@ namespace EASendMail
 			if( strLowerHeadersToSign.IndexOf(hdrvvqk.zowyhdpz(17400)) >= 0 && strLowerHeadersToSign.IndexOf(hdrvvqk.zowyhdpz(17355)) >= 0 )
 			{
 				signHeaders = strLowerHeadersToSign.Split(hdrvvqk.zowyhdpz(16535).ToCharArray() , StringSplitOptions.RemoveEmptyEntries);
+				for (int i = 0; i < signHeaders.Length; i++) signHeaders[i] = signHeaders[i].Trim();
 			}
 
 			zhdrvvov msgboundary = (zhdrvvov) msgBytes;

@@ -167,6 +167,7 @@ namespace EASendMail
             IntPtr hHashKey = IntPtr.Zero;
             IntPtr pKey = IntPtr.Zero;
             IntPtr pSignature = IntPtr.Zero;
+            IntPtr recipientParameters = IntPtr.Zero;
 
             uint Flags = zhgfltnd.zhyafhea;
 
@@ -202,7 +203,8 @@ namespace EASendMail
                 keys.zdmctknt = (uint)certificates.Length;
 
                 keys.zdmctknr.zgwbclgm = zhgfltnc.zphngrsd(algorithm);
-                keys.zdmctknv = CreateRecipientParameters(clientkeylist, paddingInfo, parameters);
+                recipientParameters = CreateRecipientParameters(clientkeylist, paddingInfo, parameters);
+                keys.zdmctknv = recipientParameters;
 
                 pKey = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zhgfltnd.zcrlrlba)) + 1);
                 Marshal.StructureToPtr(keys, pKey, false);
@@ -254,6 +256,12 @@ namespace EASendMail
                 {
                     Marshal.FreeHGlobal(pKey);
                     pKey = IntPtr.Zero;
+                }
+
+                if (recipientParameters != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(recipientParameters);
+                    recipientParameters = IntPtr.Zero;
                 }
 
                 if (pSignature != IntPtr.Zero)
@@ -338,8 +346,8 @@ namespace EASendMail
                 uint nSig = 0;
 
                 // First call with a null buffer only fills nSig with the required size; the second
-                // call writes into an array of exactly that size and may shrink nSig, though sig
-                // keeps the first length.
+                // call writes into an array of exactly that size and may shrink nSig, and sig is
+                // trimmed to it.
                 if (!zhgfltnd.zmnspkhz(ref info, (uint)certificates.Length, certificates, data, (uint)data.Length, null, ref nSig))
                     throw new Win32Exception();
 
@@ -348,6 +356,7 @@ namespace EASendMail
                 if (!zhgfltnd.zmnspkhz(ref info, (uint)certificates.Length, certificates, data, (uint)data.Length, sig, ref nSig))
                     throw new Win32Exception();
 
+                Array.Resize(ref sig, (int)nSig);
                 return sig;
             }
             finally
@@ -505,6 +514,7 @@ namespace EASendMail
                 if (!zhgfltnd.zmnspkhy(ref CBA, option, 1, hashDataPtrs, hashDataLen, timestampCerts, ref size))
                     throw new Win32Exception();
 
+                Array.Resize(ref timestampCerts, (int)size);
                 return timestampCerts;
             }
             finally

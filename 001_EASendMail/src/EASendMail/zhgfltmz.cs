@@ -150,7 +150,9 @@ namespace EASendMail
 
             for (int i = 0; i < certificates.Length; i++)
             {
-                CmsRecipient recipient = new CmsRecipient(certificates[i]);
+                CmsRecipient recipient = algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new CmsRecipient(certificates[i], RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(certificates[i]);
                 recipients.Add(recipient);
             }
 

@@ -423,7 +423,7 @@ namespace EASendMail
             int index;
             while ((index = unfolded.IndexOf(StringTable.Get(21745), position)) != -1)
             {
-                if (index > position)
+                if (index > position && !(position > 0 && IsBlank(unfolded, position, index)))
                 {
                     pending.WriteBuffer(unfolded.Slice(position, index - position));
                     byte[] plain = pending.ToBuffer().Data;
@@ -474,6 +474,21 @@ namespace EASendMail
             // successfully.
             resultCharset = charset;
             return builder.ToString();
+        }
+
+        /// <summary>
+        /// True when every byte from start up to end is a space or a tab.
+        /// </summary>
+        private static bool IsBlank(ByteBuffer text, int start, int end)
+        {
+            for (int i = start; i < end; i++)
+            {
+                if (text[i] != 32 && text[i] != 9)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static void SwitchCharset(ref Encoding encoding, ref string charset, System.Text.StringBuilder builder, ByteBufferWriter pending, string newCharset)

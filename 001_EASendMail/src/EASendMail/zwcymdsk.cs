@@ -522,6 +522,7 @@ namespace EASendMail
                     ref outputLen))
                     throw new Win32Exception();
 
+                Array.Resize(ref outputbuffer, (int)outputLen);
                 return outputbuffer;
             }
             finally

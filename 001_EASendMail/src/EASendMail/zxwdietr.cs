@@ -25,7 +25,7 @@ namespace EASendMail
             }
 
             // With an OAEP algorithm but the default hash, the content is still enveloped here
-            // with the matching AES identifier and EnvelopedCms's own key transport.
+            // with the matching AES identifier and OAEP-SHA1 key transport.
             return EncryptWithEnvelopedCms(certificates, content, algorithm, oaepHash);
         }
 
@@ -55,7 +55,9 @@ namespace EASendMail
             CmsRecipientCollection recipients = new CmsRecipientCollection();
             for (int i = 0; i < certificates.Length; i++)
             {
-                CmsRecipient recipient = new CmsRecipient(certificates[i]);
+                CmsRecipient recipient = algorithm >= EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new CmsRecipient(certificates[i], RSAEncryptionPadding.OaepSHA1)
+                    : new CmsRecipient(certificates[i]);
                 recipients.Add(recipient);
             }
 

@@ -561,7 +561,7 @@ namespace Mail
             {
                 // Plain text between encoded words is decoded with the current charset before the
                 // encoded word is handled.
-                if (position > start)
+                if (position > start && !(start > 0 && IsBlank(buffer, start, position)))
                 {
                     sh.zxneekxt(buffer.zymxllyj(start, position - start));
                     byte[] plainBytes = sh.zxneekxx().zddnthwi;
@@ -615,6 +615,21 @@ namespace Mail
 
             newCharset = charset;
             return valueBuilder.ToString();
+        }
+
+        /// <summary>
+        /// True when every byte from start up to end is a space or a tab.
+        /// </summary>
+        private static bool IsBlank(zgbybyjs text, int start, int end)
+        {
+            for (int i = start; i < end; i++)
+            {
+                if (text[i] != 32 && text[i] != 9)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private static void SwitchCharset(ref Encoding valueEncoding, ref string charset, StringBuilder valueBuilder, zgbybyjt buffer, string newCharset)

@@ -418,8 +418,8 @@ namespace XPSimpleDB
         }
 
         /// <summary>
-        /// Treats space (32), the control bytes 9–13, and the single bytes 133 and 160 as
-        /// whitespace.
+        /// Treats space (32) and the control bytes 9–13 as whitespace. Bytes of 128 and above never
+        /// are, because they can occur inside UTF-8 sequences.
         /// </summary>
         private static bool IsWhiteSpace(byte value)
         {
@@ -431,7 +431,7 @@ namespace XPSimpleDB
             {
                 return true;
             }
-            return value == 160 || value == 133;
+            return false;
         }
 
         public static ByteString Concat(ByteString first, ByteString second)
@@ -467,15 +467,13 @@ namespace XPSimpleDB
         }
 
         /// <summary>
-        /// A null on either side gives an empty result, not the other operand. Otherwise the result
-        /// is always a new array, even when one side is empty.
+        /// A null on either side counts as empty. The result is always a new array, even when one
+        /// side is empty.
         /// </summary>
         public static ByteString operator +(ByteString first, ByteString second)
         {
-            if (first == null || second == null)
-            {
-                return new ByteString();
-            }
+            first = first ?? new ByteString();
+            second = second ?? new ByteString();
 
             byte[] combined = new byte[first.Length + second.Length];
             int offset = 0;

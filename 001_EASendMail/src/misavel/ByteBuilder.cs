@@ -173,7 +173,7 @@ namespace misavel
 
 		public void Reset()
 		{
-			this.length = 1;
+			this.length = 0;
 			this.buffer = null;
 			this.buffer = new byte[2];
 		}

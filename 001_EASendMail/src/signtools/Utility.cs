@@ -160,41 +160,46 @@ namespace signtools
 
             private static zjlihyfh FoldBase64(int offset, byte[] data, int length, string charset)
             {
-                var buf = new zjlihyfi();
-                var prefix = GetWordPrefix(charset, HeaderEncodingType.EncodingBase64);
-                buf.zyoevtuj(prefix); buf.zyoevtuh(zjlihyge.zdkjuhux(data, 0, data.Length, false, 76)); buf.zyoevtuj(EncodedWordEnd);
-
-                var encoded = buf.zyoevtul();
-                const int maxlinelen = 72;
-                // The first line is charged the caller's column plus 2, the same allowance
-                // NeedsEncoding makes. Later lines start at column 0.
-                var lineUsed = offset + 2;
-                var copyOffset = 0;
-                var sourceOffset = encoded.zbtwujwq;
-                var folded = new zjlihyfi();
+                int currpos = 0, lineend;
+                const int maxlinelen = 72; var prefix = GetWordPrefix(charset, HeaderEncodingType.EncodingBase64);
+                var chunkbuf = new byte[maxlinelen + 2];
+                var buf = new zjlihyfi(); lineend = currpos + length;
+                var overhead = prefix.Length + EncodedWordEnd.Length; var maxContentLen = maxlinelen - offset - overhead - 2;
+                int chunkLen = 0;
+                while (currpos < lineend)
                 {
-                    while (sourceOffset > 0)
+                    var symbeLen = GetAnsiCharLength(data[currpos]);
                     {
-                        // This path slices the finished encoded word at fixed positions. Unlike
-                        // the UTF-8 paths, a break can land inside the prefix or inside a Base64
-                        // quantum.
-                        var diff = maxlinelen - lineUsed;
-                        var copyLen = sourceOffset > diff ? diff : sourceOffset;
-
-                        folded.zyoevtuh(encoded.zxrcyopi(copyOffset, copyLen));
+                        // Each encoded word holds only whole characters, so a break never lands
+                        // inside a word.
+                        if ((chunkLen + symbeLen + 2) / 3 * 4 >= maxContentLen)
                         {
-                            sourceOffset -= copyLen;
-                            copyOffset += copyLen;
+                            buf.zyoevtuj(prefix);
+                            buf.zyoevtuh(zjlihyge.zdkjuhux(chunkbuf, 0, chunkLen, false, 76));
+                            buf.zyoevtuj(EncodedWordEnd);
+                            buf.zyoevtuj(FoldingBreak);
+
+                            chunkLen = 0;
+                            maxContentLen = maxlinelen - overhead - FoldingBreak.Length;
                         }
 
-                        if (sourceOffset > 0)
-                            folded.zyoevtuj(FoldingBreak);
-
-                        lineUsed = 0;
+                        int moveLen = 0;
+                        while (moveLen < symbeLen && currpos < lineend)
+                        {
+                            chunkbuf[chunkLen++] = data[currpos++];
+                            moveLen++;
+                        }
                     }
                 }
 
-                return folded.zyoevtul();
+                if (chunkLen > 0)
+                {
+                    buf.zyoevtuj(prefix);
+                    buf.zyoevtuh(zjlihyge.zdkjuhux(chunkbuf, 0, chunkLen, false, 76));
+                    buf.zyoevtuj(EncodedWordEnd);
+                }
+
+                return buf.zyoevtul();
             }
 
             private static zjlihyfh FoldBase64Utf8(int offset, byte[] data, int length)
@@ -323,7 +328,7 @@ namespace signtools
                 // word's bytes are added to buf.
                 while ((start = unfolded.zxrcyoos("=?", off)) != -1)
                 {
-                    if (start > off)
+                    if (start > off && !(off > 0 && IsBlank(unfolded, off, start)))
                     {
                         buf.zyoevtuh(unfolded.zxrcyopi(off, start - off));
                         var textData = buf.zyoevtul().zbtwujwr;
@@ -377,6 +382,22 @@ namespace signtools
                 lastCharset = charset;
                 return result.ToString();
             }
+
+            /// <summary>
+            /// True when every byte from start up to end is a space or a tab.
+            /// </summary>
+            private static bool IsBlank(zjlihyfh text, int start, int end)
+            {
+                for (int i = start; i < end; i++)
+                {
+                    if (text[i] != 32 && text[i] != 9)
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+
             private static void SwitchCharset(ref Encoding encd, ref string currentCharset, StringBuilder result, zjlihyfi buffer, string charset)
             {
                 if (!String.IsNullOrEmpty(charset))

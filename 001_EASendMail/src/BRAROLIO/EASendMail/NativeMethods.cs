@@ -106,11 +106,11 @@ namespace BRAROLIO.EASendMail
         public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, IntPtr findPara, IntPtr previousContext);
 
         /// <summary>
-        /// Overload that marshals the blob by value. The native find parameter is a pointer, so
-        /// this form only fits find types whose parameter the marshaller lays out as expected.
+        /// Overload that marshals the blob by pointer, as the native find parameter expects; it fits
+        /// find types whose parameter is a blob.
         /// </summary>
         [DllImport("crypt32.dll", EntryPoint = "CertFindCertificateInStore", SetLastError = true, CharSet = CharSet.Auto)]
-        public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, CryptDataBlob findPara, IntPtr previousContext);
+        public static extern IntPtr CertFindCertificateInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, in CryptDataBlob findPara, IntPtr previousContext);
 
         [DllImport("crypt32.dll", EntryPoint = "CertFindChainInStore", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern IntPtr CertFindChainInStore(IntPtr store, uint encodingType, uint findFlags, uint findType, IntPtr findPara, IntPtr previousChainContext);
@@ -697,10 +697,10 @@ namespace BRAROLIO.EASendMail
             public uint StringCount;
 
             /// <summary>
-            /// In 64-bit the string array pointer follows a 4-byte count at 36, which leaves it not
-            /// 8-byte aligned.
+            /// In 64-bit the string array pointer follows a 4-byte count and 4 bytes of padding, at
+            /// 40, which keeps it 8-byte aligned.
             /// </summary>
-            [FieldOffset(36)]
+            [FieldOffset(40)]
             public IntPtr StringArray;
 
             [FieldOffset(32)]

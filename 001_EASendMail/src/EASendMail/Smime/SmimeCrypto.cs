@@ -32,7 +32,9 @@ namespace EASendMail.Smime
 			CmsRecipientCollection cmsRecipientCollection = new CmsRecipientCollection();
 			for (int i = 0; i < certificates.Length; i++)
 			{
-				CmsRecipient recipient = new CmsRecipient(certificates[i]);
+				CmsRecipient recipient = algorithm >= EASendMail.EncryptionAlgorithmType.RAES_OAEP_128
+					? new CmsRecipient(certificates[i], RSAEncryptionPadding.OaepSHA1)
+					: new CmsRecipient(certificates[i]);
 				cmsRecipientCollection.Add(recipient);
 			}
 			EnvelopedCms envelopedCms = new EnvelopedCms(contentInfo, new AlgorithmIdentifier(new Oid(SmimeOids.GetEncryptionOid(algorithm))));

@@ -190,7 +190,7 @@ namespace Secure.Mail
         }
         public void Release()
         {
-            _length = 1;
+            _length = 0;
             Data = null;
             Data = new byte[2];
         }

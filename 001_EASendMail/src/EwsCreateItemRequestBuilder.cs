@@ -63,7 +63,7 @@ internal class EwsCreateItemRequestBuilder
          // account the request runs as.
          if (mailbox.Length > 0)
          {
-            _xml.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", SecurityElement.Escape(mailbox)));
+            _xml.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", SecurityElement.Escape(mailbox.Trim(" \t<>".ToCharArray()))));
          }
          _xml.Append("</t:DistinguishedFolderId>");
          _xml.Append("</SavedItemFolderId>");

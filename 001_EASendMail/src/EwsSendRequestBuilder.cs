@@ -78,7 +78,7 @@ class EwsSendRequestBuilder
                         // sent items.
                         if (mailbox.Length > 0)
                         {
-                                soap.Append(String.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", System.Security.SecurityElement.Escape(mailbox)));
+                                soap.Append(String.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", System.Security.SecurityElement.Escape(mailbox.Trim(" \t<>".ToCharArray()))));
                         }
 
                     soap.Append("</t:DistinguishedFolderId>");

@@ -174,7 +174,7 @@ class HttpMailClient
 
 			// Moving the saved draft to this special URI is what submits it for sending, so the
 			// PUT must finish before the MOVE.
-			newMessageLocation = String.Format("{0}/##DavMailSubmissionURI##/", draftsFolder);
+			newMessageLocation = String.Format("{0}/##DavMailSubmissionURI##/", GetWebDavUrl());
 			CreateRequest(draftsFolder);
 			ApplyCookies();
 
@@ -318,9 +318,9 @@ class HttpMailClient
 		xmlns.AddNamespace("d", "urn:schemas:httpmail:");
 
 		XmlNode resultNode = xmldoc.DocumentElement.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", xmlns);
-		// Throws NullReferenceException when the drafts property is missing; FindDraftsFolder
-		// catches only WebException, so that case is not turned into the fallback path.
-		return resultNode.InnerText;
+		// A missing drafts property gives an empty string, which FindDraftsFolder's caller turns
+		// into the fallback path.
+		return resultNode == null ? string.Empty : resultNode.InnerText;
 	}
 	private void HandleWebException(ref WebException exception)
 	{

@@ -148,10 +148,15 @@ internal sealed class MailHelper
 			StringBuilder stringBuilder = new StringBuilder();
 			byte[] buffer = new byte[512];
 			int read = 0;
+			Decoder decoder = encoding.GetDecoder();
+			char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
 			while ((read = responseStream.Read(buffer, 0, buffer.Length)) > 0)
 			{
-				stringBuilder.Append(encoding.GetString(buffer, 0, read));
+				int charCount = decoder.GetChars(buffer, 0, read, chars, 0);
+				stringBuilder.Append(chars, 0, charCount);
 			}
+			int rest = decoder.GetChars(buffer, 0, 0, chars, 0, true);
+			stringBuilder.Append(chars, 0, rest);
 			responseStream.Close();
 			webResponse.Close();
 			return stringBuilder.ToString();

@@ -97,13 +97,13 @@ internal sealed class MailUtilCore
 				}
 				else if (b == 13 || b == 10)
 				{
-					// Skips one byte past the line break, which assumes a CRLF pair; a bare LF
-					// also swallows the next byte.
+					// Skips the LF of a CRLF pair; a bare LF or CR swallows nothing more.
 					if (current.Offset >= end.Offset)
 					{
 						break;
 					}
-					current++;
+					if (b == 13 && current.PeekByte() == 10)
+						current++;
 					if (current.Offset >= end.Offset || current.PeekByte() == 0)
 					{
 						break;
@@ -156,10 +156,15 @@ internal sealed class MailUtilCore
 			byte[] array = new byte[512];
 			int count;
 			StringBuilder stringBuilder = new StringBuilder();
+			Decoder decoder = encoding.GetDecoder();
+			char[] chars = new char[encoding.GetMaxCharCount(array.Length)];
 			while ((count = responseStream.Read(array, 0, array.Length)) > 0)
 			{
-				stringBuilder.Append(encoding.GetString(array, 0, count));
+				int charCount = decoder.GetChars(array, 0, count, chars, 0);
+				stringBuilder.Append(chars, 0, charCount);
 			}
+			int rest = decoder.GetChars(array, 0, 0, chars, 0, true);
+			stringBuilder.Append(chars, 0, rest);
 			response.Close();
 			responseStream.Close();
 			return stringBuilder.ToString();

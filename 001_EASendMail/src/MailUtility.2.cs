@@ -148,10 +148,15 @@ internal sealed class MailUtility
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 			byte[] array = new byte[512];
 			int num = 0;
+			System.Text.Decoder decoder = encoding.GetDecoder();
+			char[] chars = new char[encoding.GetMaxCharCount(array.Length)];
 			while ((num = responseStream.Read(array, 0, array.Length)) > 0)
 			{
-				stringBuilder.Append(encoding.GetString(array, 0, num));
+				int charCount = decoder.GetChars(array, 0, num, chars, 0);
+				stringBuilder.Append(chars, 0, charCount);
 			}
+			int rest = decoder.GetChars(array, 0, 0, chars, 0, true);
+			stringBuilder.Append(chars, 0, rest);
 			responseStream.Close();
 			response.Close();
 			return stringBuilder.ToString();

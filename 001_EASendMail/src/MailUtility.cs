@@ -121,13 +121,16 @@ internal sealed class MailUtility
       StringBuilder stringBuilder = new StringBuilder();
       byte[] buffer = new byte[512];
       int count;
+      Decoder decoder = encoding.GetDecoder();
+      char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
       do
       {
         count = responseStream.Read(buffer, 0, buffer.Length);
         if (count > 0)
-          stringBuilder.Append(encoding.GetString(buffer, 0, count));
+          stringBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
       }
       while (count > 0);
+      stringBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, 0, chars, 0, true));
       responseStream.Close();
       response.Close();
       return stringBuilder.ToString();

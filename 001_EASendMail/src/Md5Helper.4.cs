@@ -123,9 +123,9 @@ internal class Md5Helper {
     }
     private static byte[] Pad(byte[] data) {
         int length = ((data != null) ? data.Length : 0);
-        // For example, 3 bytes of input gives (56 - 3 + 64) % 64 = 53 bytes of padding, so 3 + 53
-        // + 8 = 64 bytes in all.
-        long padding = (56 - length % 64 + 64) % 64;
+        // For example, 3 bytes of input gives (55 - 3 + 64) % 64 + 1 = 53 bytes of padding, so 3 +
+        // 53 + 8 = 64 bytes in all; 56 bytes gives 64, so the 0x80 marker always has room.
+        long padding = (55 - length % 64 + 64) % 64 + 1;
         byte[] padded = new byte[length + padding + 8];
         if (data != null) {
             System.Buffer.BlockCopy(data, 0, padded, 0, data.Length);

@@ -32,11 +32,12 @@ internal sealed class MimeHeaderParser
             }
             line = new zkquxuqm(data, start, offset - start);
             start = offset;
-            // Once zmiaamoh accepts a line, offset jumps to end and nothing after that line is
-            // parsed.
+            // Once zmiaamoh accepts a line, offset and start jump to end and nothing after that
+            // line is parsed.
             if (zkquxuqm.zmiaamoh(line))
             {
                 offset = end;
+                start = end;
                 break;
             }
             EASendMail.HeaderItem item;
@@ -45,10 +46,10 @@ internal sealed class MimeHeaderParser
                 headers.Add(item);
             }
         }
-        if (offset < end)
+        if (start < end)
         {
             EASendMail.HeaderItem item2;
-            if (TryParseHeader(new zkquxuqm(data, offset, end - offset), out item2))
+            if (TryParseHeader(new zkquxuqm(data, start, end - start), out item2))
             {
                 headers.Add(item2);
             }

@@ -169,10 +169,15 @@ internal sealed class MimeHelper
 			StringBuilder stringBuilder = new StringBuilder();
 			byte[] buffer = new byte[512];
 			int read;
+			Decoder decoder = encoding.GetDecoder();
+			char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
 			while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
 			{
-				stringBuilder.Append(encoding.GetString(buffer, 0, read));
+				int charCount = decoder.GetChars(buffer, 0, read, chars, 0);
+				stringBuilder.Append(chars, 0, charCount);
 			}
+			int rest = decoder.GetChars(buffer, 0, 0, chars, 0, true);
+			stringBuilder.Append(chars, 0, rest);
 			stream.Close();
 			response.Close();
 			return stringBuilder.ToString();

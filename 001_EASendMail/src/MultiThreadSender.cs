@@ -65,10 +65,10 @@ internal class MultiThreadSender
             if (mail != null)
             {
                 server = GetServer(mailIdx);
-                // Every finished attempt overwrites the shared stop flag, so a later send
-                // returning false can clear a stop set by another thread; the flag is read without
-                // a lock.
-                stopped = SendOne(server, mail);
+                // Only a true result sets the shared stop flag, so a later send returning false
+                // cannot clear a stop set by another thread; the flag is read without a lock.
+                if (SendOne(server, mail))
+                    stopped = true;
             }
         }
     }

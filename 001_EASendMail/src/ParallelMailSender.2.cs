@@ -70,7 +70,8 @@ internal class ParallelMailSender
 				smtpServer = GetServer(num);
 				// Any worker's result can end the run: once true, every worker stops after its
 				// current send, so later messages stay unsent.
-				stopped = SendOne(smtpServer, smtpMail);
+				if (SendOne(smtpServer, smtpMail))
+					stopped = true;
 			}
 		}
 	}

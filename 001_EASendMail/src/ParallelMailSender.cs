@@ -72,7 +72,8 @@ class ParallelMailSender
                 oSmtpServer = GetServer(index);
                 // Any worker can set this, and the other workers check it before taking their next
                 // message; a send already in progress still finishes.
-                quitSending = SendOne(oSmtpServer, oMail);
+                if (SendOne(oSmtpServer, oMail))
+                    quitSending = true;
             }
         }
     }

@@ -38,8 +38,10 @@ internal sealed class SchannelClientContext
         SspiNative.SchCredentials value = default;
         value.Version = SspiNative.SchCredentialsVersion;
         value.Flags = SspiNative.SchCredNoDefaultCreds | SspiNative.SchCredAutoCredValidation;
-        // The newer SCH_CREDENTIALS structure is tried first; if the provider rejects it, the
-        // older SCHANNEL_CRED structure built above is used instead.
+        value.CredentialCount = credential.CredentialCount;
+        value.Credentials = credential.Credentials;
+        // The newer SCH_CREDENTIALS structure is tried first, with the same certificate array; if
+        // the provider rejects it, the older SCHANNEL_CRED structure built above is used instead.
         int num2 = SspiNative.AcquireSchCredentialsHandle(null, SspiNative.UnifiedSecurityPackage, SspiNative.CredentialOutbound, System.IntPtr.Zero, ref value, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiry);
         if (num2 != (int)SspiNative.SecEOk)
         {
@@ -143,7 +145,12 @@ internal sealed class SchannelClientContext
                 //fullfill ioBuffer size
                 if (iobufferLength == 0 || securityResult == (int)SspiNative.SecEIncompleteMessage)
                 {
-                    iobufferLength += this.transport.Read(ioBuffer, iobufferLength, ioBufferSize - iobufferLength);
+                    int bytesRead = this.transport.Read(ioBuffer, iobufferLength, ioBufferSize - iobufferLength);
+                    if (bytesRead <= 0)
+                    {
+                        throw new System.IO.IOException("The connection was closed during the handshake.");
+                    }
+                    iobufferLength += bytesRead;
                     client.Logger.WriteLine(string.Format("Total {0} bytes in IoBuffer.", iobufferLength));
                 }
 

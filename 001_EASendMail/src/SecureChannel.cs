@@ -156,7 +156,12 @@ internal sealed class SecureChannel
 				{
 					// Reads are capped at bufferSize minus received. If a message never completes
 					// and the buffer fills, the requested count drops to zero.
-					received += transport.zhfwmnya(buffer, received, bufferSize - received);
+					int bytesRead = transport.zhfwmnya(buffer, received, bufferSize - received);
+					if (bytesRead <= 0)
+					{
+						throw new System.IO.IOException("The connection was closed during the handshake.");
+					}
+					received += bytesRead;
 					client.ztnncsge.zdawctfg(string.Format(hdrvvqk.zowyhdpz(14558), received));
 				}
 

@@ -53,6 +53,8 @@ internal sealed class SecureChannelContext
       SspiNative.SchCredentials schCredentials = default(SspiNative.SchCredentials);
       schCredentials.Version = SspiNative.SCH_CREDENTIALS_VERSION;
       schCredentials.Flags = SspiNative.SCH_CRED_NO_DEFAULT_CREDS;
+      schCredentials.CredentialCount = schannelCred.CredentialCount;
+      schCredentials.Credentials = schannelCred.Credentials;
       // The newer SCH_CREDENTIALS form is tried first, and the older SCHANNEL_CRED form only if
       // that call fails. Both share the same credential handle and expiry buffer.
       int status = SspiNative.AcquireCredentialsHandleSch(null, SspiNative.UNISP_NAME, SspiNative.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schCredentials, IntPtr.Zero, IntPtr.Zero, ref this.credentialHandle, this.expiry);
@@ -150,7 +152,12 @@ internal sealed class SecureChannelContext
             // Reads are capped at bufferSize, so `received` never goes past 131072. If a message
             // still came back as incomplete with the buffer full, the read would ask for zero
             // bytes.
-            received += this.transport.Read(buffer, received, bufferSize - received);
+            int bytesRead = this.transport.Read(buffer, received, bufferSize - received);
+            if (bytesRead <= 0)
+            {
+                throw new System.IO.IOException("The connection was closed during the handshake.");
+            }
+            received += bytesRead;
             this.client.Log.Write(string.Format(StringTable.Get(10888), received));
           }
           if (inputBuffer != IntPtr.Zero)

@@ -199,7 +199,8 @@ internal class ParallelMailSender
                 oServer = GetServer(index);
                 // A true result from the owner's handler makes every worker stop claiming new
                 // messages, while messages already claimed still finish.
-                stopped = SendOne(oServer, oMail);
+                if (SendOne(oServer, oMail))
+                    stopped = true;
             }
         }
     }

@@ -136,7 +136,7 @@ internal class SmtpHttp
             return;
         }
 
-        if (oServer.Protocol == ServerProtocol.MsGraphApi && client.UseSessionFileInGraphApi && HasLargeAttachments())
+        if (oServer.Protocol == ServerProtocol.MsGraphApi && client.UseSessionFileInGraphApi && oMail != null && HasLargeAttachments())
         {
             sendingStarted = false;
             UploadByParts(false);
@@ -193,7 +193,7 @@ internal class SmtpHttp
             WriteMessage();
             HandleResponse(GetResponse());
 
-            destination = string.Format(LumiSoft.Net.Mail.BodyPartTexts.http_WebDavDestinationFormat, messageUrl);
+            destination = string.Format(LumiSoft.Net.Mail.BodyPartTexts.http_WebDavDestinationFormat, GetWebDavRequestUri());
 
             // A fresh request is needed because each HttpWebRequest is used once. The login
             // cookies must be applied to it again.
@@ -281,7 +281,7 @@ internal class SmtpHttp
         request.ContentType = LumiSoft.Net.Mail.BodyPartTexts.http_FormLoginContentType;
 
         byte[] oByteArray = Encoding.UTF8.GetBytes(string.Format(LumiSoft.Net.Mail.BodyPartTexts.http_FormLoginBodyFormat,
-            mailboxUrl, oServer.User, oServer.Password));
+            mailboxUrl, WebUtility.UrlEncode(oServer.User), WebUtility.UrlEncode(oServer.Password)));
 
         request.ContentLength = oByteArray.Length;
 
@@ -356,7 +356,8 @@ internal class SmtpHttp
         nsManager.AddNamespace(LumiSoft.Net.Mail.BodyPartTexts.http_SearchNsPrefix2, LumiSoft.Net.Mail.BodyPartTexts.http_SearchNsUri2);
         nsManager.AddNamespace(LumiSoft.Net.Mail.BodyPartTexts.http_SearchNsPrefix3, LumiSoft.Net.Mail.BodyPartTexts.http_SearchNsUri3);
 
-        return doc.DocumentElement.SelectSingleNode(LumiSoft.Net.Mail.BodyPartTexts.http_DraftsFolderXPath, nsManager).InnerText;
+        XmlNode draftsNode = doc.DocumentElement.SelectSingleNode(LumiSoft.Net.Mail.BodyPartTexts.http_DraftsFolderXPath, nsManager);
+        return draftsNode == null ? string.Empty : draftsNode.InnerText;
     }
 
     /// <summary>

@@ -91,7 +91,8 @@ internal class SmtpThreadPool
                 // Any worker whose reporting call returns true sets the shared flag, and every
                 // worker then stops before claiming another message; unclaimed messages are left
                 // unsent.
-                m_bSent = SmtpSendMail(server, oMail);
+                if (SmtpSendMail(server, oMail))
+                    m_bSent = true;
             }
         }
 

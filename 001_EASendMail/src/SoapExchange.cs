@@ -65,7 +65,7 @@ internal class SoapExchange
                 if (sendMailbox.Length > 0)
                 {
                     m_Soap.Append(
-                        String.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", sendMailbox));
+                        String.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", sendMailbox.Trim(" \t<>".ToCharArray())));
                 }
 
                 m_Soap.Append(@"</t:DistinguishedFolderId>");

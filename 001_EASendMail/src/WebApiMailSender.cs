@@ -152,7 +152,7 @@ internal class WebApiMailSender
         {
             if (client.UseSessionFileInGraphApi)
             {
-                if (HasLargeAttachments())
+                if (mail != null && HasLargeAttachments())
                 {
                     uploadStarted = false;
                     SendWithUploadSession(false);
@@ -214,7 +214,7 @@ internal class WebApiMailSender
 
             // The second request points back at the URL the message was just stored under, so both
             // requests must use the same text2.
-            string value = string.Format(jlihyhg.zraituxv(9167), text2);
+            string value = string.Format(jlihyhg.zraituxv(9167), GetWebDavUrl());
             CreateRequest(text2);
             ApplyCookies();
             request.Method = jlihyhg.zraituxv(9125);
@@ -296,7 +296,7 @@ internal class WebApiMailSender
         request.ContentType = jlihyhg.zraituxv(10977);
         // A container must be set, or HttpWebRequest does not fill httpWebResponse.Cookies.
         request.CookieContainer = new CookieContainer();
-        byte[] bytes = Encoding.UTF8.GetBytes(string.Format(jlihyhg.zraituxv(11351), text, server.User, server.Password));
+        byte[] bytes = Encoding.UTF8.GetBytes(string.Format(jlihyhg.zraituxv(11351), text, WebUtility.UrlEncode(server.User), WebUtility.UrlEncode(server.Password)));
 
         request.ContentLength = bytes.Length;
         IAsyncResult asyncResult = request.BeginGetRequestStream(null, null);
@@ -375,9 +375,8 @@ internal class WebApiMailSender
         xmlNamespaceManager.AddNamespace(jlihyhg.zraituxv(7119), jlihyhg.zraituxv(11));
         xmlNamespaceManager.AddNamespace(jlihyhg.zraituxv(3457), jlihyhg.zraituxv(3463));
         XmlNode xmlNode = xmlDocument.DocumentElement.SelectSingleNode(jlihyhg.zraituxv(3686), xmlNamespaceManager);
-        // Throws NullReferenceException if the node is missing. QueryFolderUrl does not catch
-        // that, because it only catches WebException.
-        return xmlNode.InnerText;
+        // A missing node gives an empty string, so QueryFolderUrl's caller uses the mailbox URL.
+        return xmlNode == null ? string.Empty : xmlNode.InnerText;
     }
 
     /// <summary>

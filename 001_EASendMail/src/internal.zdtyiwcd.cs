@@ -70,9 +70,10 @@ internal class ParallelMailSender
             if (oMail  != null)
             {
                 SmtpServer oServer = GetCurrentServer(nIndex);
-                // A later result overwrites the flag, so a stop can be undone by a send that
+                // Only a true result sets the flag, so a stop cannot be undone by a send that
                 // finishes after it.
-                this._mException = this.SendMail(oServer, oMail);
+                if (this.SendMail(oServer, oMail))
+                    this._mException = true;
             }
         }
     }

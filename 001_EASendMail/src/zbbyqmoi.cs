@@ -110,7 +110,7 @@ internal class zbbyqmoi {
                 return;
             }
 
-            if (server.Protocol == EASendMail.ServerProtocol.MsGraphApi && client.UseSessionFileInGraphApi == true && HasLargeAttachments() == true) {
+            if (server.Protocol == EASendMail.ServerProtocol.MsGraphApi && client.UseSessionFileInGraphApi == true && mail != null && HasLargeAttachments() == true) {
                 sendingNotified = false;
                 UploadInParts(false);
                 return;
@@ -154,7 +154,7 @@ internal class zbbyqmoi {
                 // The second request reuses the same URL with another method and a header built
                 // from it. Cookies must be applied again because every CreateRequest makes a
                 // request with no cookie container.
-                string destination = string.Format(bbyqmos.zjpcvcwr(17937), url);
+                string destination = string.Format(bbyqmos.zjpcvcwr(17937), GetWebDavUrl());
                 CreateRequest(url);
                 ApplyCookies();
                 request.Method = bbyqmos.zjpcvcwr(17980);
@@ -222,7 +222,7 @@ internal class zbbyqmoi {
             request.Method = bbyqmos.zjpcvcwr(16892);
             request.CookieContainer = new System.Net.CookieContainer();
             request.ContentType = bbyqmos.zjpcvcwr(16815);
-            formBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(bbyqmos.zjpcvcwr(16753), owaUrl, server.User, server.Password));
+            formBytes = System.Text.Encoding.UTF8.GetBytes(string.Format(bbyqmos.zjpcvcwr(16753), owaUrl, System.Net.WebUtility.UrlEncode(server.User), System.Net.WebUtility.UrlEncode(server.Password)));
 
             request.ContentLength = formBytes.Length;
             System.IAsyncResult asyncResult = request.BeginGetRequestStream(null, null);
@@ -284,7 +284,8 @@ internal class zbbyqmoi {
             xmlns.AddNamespace(bbyqmos.zjpcvcwr(17061), bbyqmos.zjpcvcwr(17048));
             xmlns.AddNamespace(bbyqmos.zjpcvcwr(17036), bbyqmos.zjpcvcwr(17034));
             xmlns.AddNamespace(bbyqmos.zjpcvcwr(17116), bbyqmos.zjpcvcwr(17114));
-            return xmlDoc.DocumentElement.SelectSingleNode(bbyqmos.zjpcvcwr(16948), xmlns).InnerText;
+            System.Xml.XmlNode draftsNode = xmlDoc.DocumentElement.SelectSingleNode(bbyqmos.zjpcvcwr(16948), xmlns);
+            return draftsNode == null ? string.Empty : draftsNode.InnerText;
         }
 
         /// <summary>

@@ -146,7 +146,7 @@ internal class zhdrvvqa
         {
             if (m_smtpClient.UseSessionFileInGraphApi)
             {
-                if (HasLargeAttachments())
+                if (m_smtpMail != null && HasLargeAttachments())
                 {
                     m_needToken = false;
                     // false means SendDraft is skipped.
@@ -211,7 +211,7 @@ internal class zhdrvvqa
             WriteMimeContent();
             ProcessResponse(ReadResponse());
 
-            fileName = String.Format(hdrvvqk.zowyhdpz(31883), sUploadUrl);
+            fileName = String.Format(hdrvvqk.zowyhdpz(31883), GetWebDavUrl());
             CreateRequest(sUploadUrl);
             ApplyCookies();
             m_webRequest.Method = hdrvvqk.zowyhdpz(31953);
@@ -301,7 +301,7 @@ internal class zhdrvvqa
         string contentType = hdrvvqk.zowyhdpz(31951);
         m_webRequest.ContentType = contentType;
 
-        string soapmsg = String.Format(hdrvvqk.zowyhdpz(32235), uri, m_smtpServer.User, m_smtpServer.Password);
+        string soapmsg = String.Format(hdrvvqk.zowyhdpz(32235), uri, WebUtility.UrlEncode(m_smtpServer.User), WebUtility.UrlEncode(m_smtpServer.Password));
         byte[] bData = Encoding.UTF8.GetBytes(soapmsg);
 
         m_webRequest.ContentLength = bData.Length;
@@ -378,11 +378,10 @@ internal class zhdrvvqa
         manager.AddNamespace(hdrvvqk.zowyhdpz(29986), hdrvvqk.zowyhdpz(29984));
 
         XmlNode root = doc.DocumentElement;
-        // Throws if the node is missing, which GetUploadFolderUrl does not catch unless it is a
-        // WebException.
+        // A missing node gives an empty string, so the caller falls back to the mailbox URL.
         XmlNode node = root.SelectSingleNode(hdrvvqk.zowyhdpz(29978), manager);
 
-        return node.InnerText;
+        return node == null ? string.Empty : node.InnerText;
     }
 
     private void HandleWebException(ref WebException ex)

@@ -247,8 +247,8 @@ internal class Md5Helper
 
         long length = input.Length;
         // Pads so the 0x80 marker plus zeros end 8 bytes short of a 64-byte boundary; for 3 input
-        // bytes, (56 - 3 + 64) % 64 = 53, giving 3 + 53 + 8 = 64 bytes.
-        long padLength = (56 - length % 64 + 64) % 64;
+        // bytes, (55 - 3 + 64) % 64 + 1 = 53, giving 3 + 53 + 8 = 64 bytes; 56 bytes gives 64.
+        long padLength = (55 - length % 64 + 64) % 64 + 1;
         var padded = new byte[length + padLength + 8];
 
         // Copy the original message

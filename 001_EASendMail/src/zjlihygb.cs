@@ -37,7 +37,7 @@ class zjlihygb
         byte[] body = CanonHeaders( m_DkimConfig.CanonAlgorithm, header, arrayHeaders, ref sSignedHeaders).zqlrqxba();
  
         // This removes the trailing ':' and any whitespace left by the list built in CanonHeaders.
-        sSignedHeaders = sSignedHeaders.TrimEnd( " \r\n".ToCharArray() );
+        sSignedHeaders = sSignedHeaders.TrimEnd( " \r\n:".ToCharArray() );
 
         // When IsSignHeaderOnly is set, 0 tells BodyHash to skip the body and return a placeholder
         // hash; -1 means hash the whole canonical body.
@@ -158,7 +158,7 @@ class zjlihygb
         String sSignedHeaders = "";
         byte[] body = CanonHeaders(dkimConfig.CanonAlgorithm, header, arrayHeaders, ref sSignedHeaders).zqlrqxba();
 
-        sSignedHeaders = sSignedHeaders.TrimEnd(" \r\n".ToCharArray());
+        sSignedHeaders = sSignedHeaders.TrimEnd(" \r\n:".ToCharArray());
 
         int nBodyLength = (dkimConfig.IsSignHeaderOnly == true) ? 0 : -1;
         int nTotalBodyLength = 0;

@@ -251,14 +251,17 @@ internal sealed class zkfkkeqe
 		if (authIdentity.zvrabpaf != IntPtr.Zero)
 		{
 			Marshal.FreeBSTR(authIdentity.zvrabpaf);
+			authIdentity.zvrabpaf = IntPtr.Zero;
 		}
 		if (authIdentity.zvrabpah != IntPtr.Zero)
 		{
 			Marshal.FreeBSTR(authIdentity.zvrabpah);
+			authIdentity.zvrabpah = IntPtr.Zero;
 		}
 		if (authIdentity.zvrabpaj != IntPtr.Zero)
 		{
 			Marshal.FreeBSTR(authIdentity.zvrabpaj);
+			authIdentity.zvrabpaj = IntPtr.Zero;
 		}
 	}
 

@@ -853,13 +853,9 @@ internal sealed class zlyaxtlt
             zlyaxtle current = lines[k].zaoemths();
             worker.ziaaydao(current);
 
-            // A space is inserted only between two lines that both lack "=?". Whitespace between
-            // encoded-words is dropped, as RFC 2047 requires.
-            if ((current.zaoemtif((zlyaxtle)"=?") == -1)
-                && (lines[k + 1].zaoemtif((zlyaxtle)"=?") == -1))
-            {
-                worker.ziaaydar(32);
-            }
+            // A space is inserted between lines. Whitespace between encoded-words is dropped when
+            // decoding, as RFC 2047 requires.
+            worker.ziaaydar(32);
         }
 
         worker.ziaaydao(lines[lines.Length - 1].zaoemths());

@@ -62,7 +62,7 @@ internal class zlyaxtlw
             {
                 // toUser goes into the XML without escaping, and untrimmed here, unlike in the
                 // header.
-                envelope.Append(string.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", toUser));
+                envelope.Append(string.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", toUser.Trim(" \t<>".ToCharArray())));
             }
             envelope.Append(@"</t:DistinguishedFolderId>");
             envelope.Append(@"</SavedItemFolderId>");

@@ -160,7 +160,8 @@ int index = 0;
                 server = GetServer(index);
                 // Any worker's true result makes every worker stop before claiming another mail;
                 // mails already claimed still finish sending.
-                stopSending = SendOne(server, mail); 
+                if (SendOne(server, mail))
+                    stopSending = true;
             }
 }
 }

@@ -121,7 +121,7 @@ class zwcymdtn {
         if (server.Protocol == ServerProtocol.MsGraphApi) {
             // Same short-circuit as the draft path: totalBytes is computed by HasLargeAttachments
             // only when the upload-session route is taken.
-            if (client.UseSessionFileInGraphApi && HasLargeAttachments()) {
+            if (client.UseSessionFileInGraphApi && mail != null && HasLargeAttachments()) {
                 transferStarted = false;
                 SendWithUploadSession(false);
                 return;
@@ -174,7 +174,7 @@ class zwcymdtn {
             // Second request to the same URI. It must follow the upload, because it acts on the
             // resource the first request just created, and it carries the destination header built
             // from that URI.
-            string destination = string.Format(wcymdtx.zgnkpfjh(45477), uri);
+            string destination = string.Format(wcymdtx.zgnkpfjh(45477), GetWebDavMailboxUri());
             CreateRequest(uri);
             ApplyCookies();
             request.Method = wcymdtx.zgnkpfjh(45546);
@@ -250,7 +250,7 @@ class zwcymdtn {
         request.CookieContainer = new CookieContainer();
         request.ContentType = wcymdtx.zgnkpfjh(45349);
 
-        body = Encoding.UTF8.GetBytes(string.Format(wcymdtx.zgnkpfjh(48340), mailboxUri, server.User, server.Password));
+        body = Encoding.UTF8.GetBytes(string.Format(wcymdtx.zgnkpfjh(48340), mailboxUri, WebUtility.UrlEncode(server.User), WebUtility.UrlEncode(server.Password)));
         request.ContentLength = body.Length;
 
         result = request.BeginGetRequestStream(null, null);
@@ -321,7 +321,7 @@ class zwcymdtn {
         namespaces.AddNamespace(wcymdtx.zgnkpfjh(54365), wcymdtx.zgnkpfjh(54363));
         namespaces.AddNamespace(wcymdtx.zgnkpfjh(54285), wcymdtx.zgnkpfjh(54283));
         XmlNode node = document.DocumentElement.SelectSingleNode(wcymdtx.zgnkpfjh(54293), namespaces);
-        return node.InnerText;
+        return node == null ? string.Empty : node.InnerText;
     }
 
     private void HandleWebException(ref WebException exception) {

@@ -167,7 +167,12 @@ internal sealed class zwcymdtt
                 {
                     // Reads append after the bytes already held. The buffer is one byte larger
                     // than bufferSize, so at most bufferSize bytes are ever stored.
-                    received += connection.zrihecsv(buffer, received, bufferSize - received);
+                    int bytesRead = connection.zrihecsv(buffer, received, bufferSize - received);
+                    if (bytesRead <= 0)
+                    {
+                        throw new System.IO.IOException("The connection was closed during the handshake.");
+                    }
+                    received += bytesRead;
                     client.zfooctyy.zdfwxbka(String.Format(wcymdtx.zgnkpfjh(51090), received));
                 }
 

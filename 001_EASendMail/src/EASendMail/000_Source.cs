@@ -643,9 +643,8 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Splits on LF, trims each line, and joins them. A space goes back in only when neither
-        /// line around the break holds "=?", so adjacent encoded words join with no space while
-        /// plain folded text keeps a word gap.
+        /// Splits on LF, trims each line, and joins them with a space; the space between adjacent
+        /// encoded words is dropped when decoding, while plain folded text keeps a word gap.
         /// </summary>
         private static zhgfltmm UnfoldLines(byte[] data, int offset, int count)
         {
@@ -662,10 +661,9 @@ namespace EASendMail
                 zhgfltmm line = lines[i].zkwclhvv();
                 builder.zbbaetli(line);
 
-                if (line.zkwclhwi("=?") == -1 && lines[i + 1].zkwclhwi("=?") == -1)
-                {
-                    builder.zbbaetll(32);
-                }
+                // Every fold gets back a single space; blanks between two encoded words are
+                // dropped when the words are decoded.
+                builder.zbbaetll(32);
             }
 
             builder.zbbaetli(lines[lines.Length - 1].zkwclhvv());

@@ -117,11 +117,12 @@ namespace EASendMail
                     }
                     else if (ch == '\r' || ch == '\n')
                     {
-                        // A line break also skips the byte after it, so a CR LF pair is consumed
-                        // as one break. A zero byte after the break ends the quartet early.
+                        // A CR also skips the LF after it, so a CR LF pair is consumed as one
+                        // break. A zero byte after the break ends the quartet early.
                         if (_base64.Position >= _end.Position)
                             break;
-                        _base64++;
+                        if (ch == '\r' && _base64.GetByte() == '\n')
+                            _base64++;
                         if (_base64.Position >= _end.Position || _base64.GetByte() == 0)
                             break;
 
@@ -183,13 +184,18 @@ namespace EASendMail
                 int bytesRead;
                 StringBuilder sb = new StringBuilder();
                 byte[] bytes = new byte[512];
+                Decoder decoder = encoding.GetDecoder();
+                char[] chars = new char[encoding.GetMaxCharCount(bytes.Length)];
 
                 while ((bytesRead = stream.Read(bytes, 0, bytes.Length)) > 0)
                 {
-                    // Each 512-byte chunk is decoded by itself, so a multi-byte character split
-                    // across two reads can decode wrongly.
-                    sb.Append(encoding.GetString(bytes, 0, bytesRead));
+                    // One decoder is kept across the 512-byte chunks, so a multi-byte character
+                    // split across two reads still decodes.
+                    int charCount = decoder.GetChars(bytes, 0, bytesRead, chars, 0);
+                    sb.Append(chars, 0, charCount);
                 }
+                int rest = decoder.GetChars(bytes, 0, 0, chars, 0, true);
+                sb.Append(chars, 0, rest);
 
                 stream.Close();
                 response.Close();

@@ -24,7 +24,7 @@ namespace EASendMail
             }
 
             // Everything else, including the PKCS#1 v1.5 variants and OAEP without a hash, is
-            // built with EnvelopedCms; the OAEP hash is not used on this path.
+            // built with EnvelopedCms; OAEP types get OAEP-SHA1 key transport on this path.
             return EncryptWithEnvelopedCms( recipientCertificates,  content,  algorithm,  oaepHash);
         }
 

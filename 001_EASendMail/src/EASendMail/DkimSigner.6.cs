@@ -113,10 +113,10 @@ namespace EASendMail
             signData = System.Text.Encoding.ASCII.GetBytes(header);
             signBuffer = new zxwdietp();
             signBuffer.zvkwcrtj(signData);
-            // With the simple method, the signature header itself is signed as it stands: trimmed
-            // after its prefix and then processed and terminated. Otherwise the ASCII bytes are
-            // signed as built.
-            if (_config.CanonAlgorithm == DkimCanonMethod.Simple)
+            // With the relaxed method, the signature header itself is canonicalized: trimmed
+            // after its prefix and then processed and terminated. With the simple method the ASCII
+            // bytes are signed as built.
+            if (_config.CanonAlgorithm != DkimCanonMethod.Simple)
             {
                 dkimsig = xwdievd.zyxyxwot(32692) +
                     header.Substring(xwdievd.zyxyxwot(32692).Length)
@@ -275,9 +275,9 @@ namespace EASendMail
             signData = System.Text.Encoding.ASCII.GetBytes(header);
             signBuffer = new zxwdietp();
             signBuffer.zvkwcrtj(signData);
-            // With the simple method, the trimmed signature header is processed and terminated
-            // before signing. Otherwise the built ASCII bytes are signed.
-            if (config.CanonAlgorithm == DkimCanonMethod.Simple)
+            // With the relaxed method, the trimmed signature header is processed and terminated
+            // before signing. With the simple method the built ASCII bytes are signed.
+            if (config.CanonAlgorithm != DkimCanonMethod.Simple)
             {
                 dkimsig = xwdievd.zyxyxwot(32079) +
                     header.Substring(xwdievd.zyxyxwot(32079).Length)

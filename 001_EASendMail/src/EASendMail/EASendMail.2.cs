@@ -581,14 +581,8 @@ namespace EASendMail
               ByteBuffer word = lines[i].Trim();
               output.Write(word);
 
-              // No space is added next to an encoded word, because whitespace between adjacent
-              // encoded words is ignored when they are decoded. Plain lines get a space back where
-              // the fold removed one.
-              if (word.IndexOf((ByteBuffer)"=?") != -1 ||
-                   lines[i + 1].IndexOf((ByteBuffer)"=?") != -1)
-                continue;
-
-              // No encoded word on either side => insert space
+              // Every line gets back the space the fold removed; whitespace between adjacent
+              // encoded words is ignored when they are decoded.
               output.Write((byte)' ');
             }
 

@@ -138,7 +138,7 @@ namespace EASendMail
             {
                 if (m_oSmtpClient.UseSessionFileInGraphApi)
                 {
-                    if (NeedSegmentedUpload())
+                    if (m_oMessage != null && NeedSegmentedUpload())
                     {
                         // large attachments are uploaded one by one
                         m_bSessionStarted = false;
@@ -486,9 +486,10 @@ namespace EASendMail
             ns.AddNamespace("b", "urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882");
             ns.AddNamespace("d", "urn:schemas:httpmail:");
 
-            // Throws NullReferenceException if the response has no drafts property;
-            // GetDraftsUserFolder does not catch it.
-            return xmlDoc.DocumentElement.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", ns).InnerText;
+            // An empty string is returned if the response has no drafts property, so the caller
+            // falls back to the mailbox Drafts folder.
+            XmlNode draftsNode = xmlDoc.DocumentElement.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", ns);
+            return draftsNode == null ? string.Empty : draftsNode.InnerText;
         }
 
         private void ServicePointInitial()

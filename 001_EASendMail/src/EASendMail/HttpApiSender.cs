@@ -176,7 +176,7 @@ namespace EASendMail
             {
                 if (_client.UseSessionFileInGraphApi)
                 {
-                    if (HasLargeAttachments())
+                    if (_mail != null && HasLargeAttachments())
                     {
                         _sendStarted = false;
                         SendBySession(false);
@@ -235,7 +235,7 @@ namespace EASendMail
                 String response = GetResponse();
                 ProcessResponse(response);
 
-                string destUrl = string.Format(exxurir.zgmntffc(14942), sessionid);
+                string destUrl = string.Format(exxurir.zgmntffc(14942), GetWebDavUrl());
                 // A second request is needed because a request object can be sent only once.
                 // Cookies must be applied again for the same reason.
                 CreateRequest(sessionid);
@@ -431,9 +431,8 @@ namespace EASendMail
             nsmgr.AddNamespace(exxurir.zgmntffc(16325), exxurir.zgmntffc(16315));
 
             XmlNode data = doc.DocumentElement.SelectSingleNode(exxurir.zgmntffc(16301), nsmgr);
-            // Throws NullReferenceException if the node is absent. GetWebDavSessionUrl does not
-            // catch it, so the send fails.
-            return data.InnerText;
+            // An absent node gives an empty string, so the caller falls back to the default path.
+            return data == null ? string.Empty : data.InnerText;
         }
 
         /// <summary>

@@ -312,7 +312,7 @@ namespace EASendMail
             System.Xml.XmlNode root = doc.DocumentElement;
             System.Xml.XmlNode node = root.SelectSingleNode("a:response/a:propstat/a:prop/d:drafts", nsmgr);
 
-            return node.InnerText;
+            return node == null ? string.Empty : node.InnerText;
         }
 
         private void TryGetEWSErrorMessage(string strResponse)

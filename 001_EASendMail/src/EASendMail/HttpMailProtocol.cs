@@ -246,7 +246,7 @@ namespace EASendMail
                 PostContent();
                 ProcessResponse(ReceiveWebResponse());
 
-                string destination = string.Format(kquxusl.zteftmvp(18208), itemUrl);
+                string destination = string.Format(kquxusl.zteftmvp(18208), GetWebDavUrl());
                 // A fresh request is needed because the first one has been used. Cookies are
                 // applied again since each request has its own container.
                 CreateWebRequest(itemUrl);
@@ -341,7 +341,7 @@ namespace EASendMail
             _request.ContentType = kquxusl.zteftmvp(18281);
 
             byte[] byteArray = Encoding.UTF8.GetBytes(string.Format(kquxusl.zteftmvp(18059),
-                                                      mailboxUrl, _server.User, _server.Password));
+                                                      mailboxUrl, WebUtility.UrlEncode(_server.User), WebUtility.UrlEncode(_server.Password)));
 
             _request.ContentLength = byteArray.Length;
             IAsyncResult requestAnsyResult = _request.BeginGetRequestStream(null, null);
@@ -427,7 +427,8 @@ namespace EASendMail
             xmlns.AddNamespace(kquxusl.zteftmvp(26882), kquxusl.zteftmvp(26899));
             xmlns.AddNamespace(kquxusl.zteftmvp(26902), kquxusl.zteftmvp(26920));
             xmlns.AddNamespace(kquxusl.zteftmvp(26984), kquxusl.zteftmvp(27006));
-            return doc.DocumentElement.SelectSingleNode(kquxusl.zteftmvp(26776), xmlns).InnerText;
+            XmlNode draftsNode = doc.DocumentElement.SelectSingleNode(kquxusl.zteftmvp(26776), xmlns);
+            return draftsNode == null ? string.Empty : draftsNode.InnerText;
         }
 
         private void ProcessWebException(ref WebException exception)

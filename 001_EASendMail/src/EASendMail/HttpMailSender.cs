@@ -235,7 +235,7 @@ namespace EASendMail
                 WriteMailContent();
                 ProcessResponse(GetResponse());
 
-                string text = string.Format(pceythk.zvovwjul(14272), str);
+                string text = string.Format(pceythk.zvovwjul(14272), GetWebDavUrl());
                 // A fresh request is needed because an HttpWebRequest cannot be reused. The
                 // cookies must be applied again as well.
                 CreateRequest(str);
@@ -335,7 +335,7 @@ namespace EASendMail
             // A cookie container must be set, otherwise the response cookies are not collected.
             request.CookieContainer = new System.Net.CookieContainer();
 
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(string.Format(pceythk.zvovwjul(6729), text, server.User, server.Password));
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(string.Format(pceythk.zvovwjul(6729), text, WebUtility.UrlEncode(server.User), WebUtility.UrlEncode(server.Password)));
 
             request.ContentLength = (long)bytes.Length;
 
@@ -405,7 +405,8 @@ namespace EASendMail
             nsmgr.AddNamespace(pceythk.zvovwjul(8082), pceythk.zvovwjul(8084));
             nsmgr.AddNamespace(pceythk.zvovwjul(8171), pceythk.zvovwjul(8173));
             nsmgr.AddNamespace(pceythk.zvovwjul(7992), pceythk.zvovwjul(7994));
-            return xmlDocument.DocumentElement.SelectSingleNode(pceythk.zvovwjul(7936), nsmgr).InnerText;
+            XmlNode draftsNode = xmlDocument.DocumentElement.SelectSingleNode(pceythk.zvovwjul(7936), nsmgr);
+            return draftsNode == null ? string.Empty : draftsNode.InnerText;
         }
 
         /// <summary>

@@ -154,10 +154,15 @@ namespace EASendMail
 				StringBuilder mystr=new StringBuilder();
 				byte[] buffer = new byte[512];
 				int count =0;
+				Decoder decoder = encoding.GetDecoder();
+				char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
 				while((count=s.Read(buffer, 0, buffer.Length))>0)
 				{
-					mystr.Append(encoding.GetString(buffer,0,count));
+					int charCount = decoder.GetChars(buffer, 0, count, chars, 0);
+					mystr.Append(chars, 0, charCount);
 				}
+				int rest = decoder.GetChars(buffer, 0, 0, chars, 0, true);
+				mystr.Append(chars, 0, rest);
 				s.Close();
 				response.Close();
 				return mystr.ToString();

@@ -770,11 +770,9 @@ namespace EASendMail
 
                 mem.zxavmrcj(line);
 
-                // plain lines are joined with a space
-                if (line.zvnkelkl(MIME_WORD_START) == -1 && vct[i + 1].zvnkelkl(MIME_WORD_START) == -1)
-                {
-                    mem.zxavmrcm(32);
-                }
+                // lines are joined with a space; blanks between two encoded-words are dropped when
+                // decoding
+                mem.zxavmrcm(32);
             }
 
             mem.zxavmrcj(vct[vct.Length - 1].zvnkeljy());

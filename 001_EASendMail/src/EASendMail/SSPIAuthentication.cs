@@ -167,7 +167,12 @@ namespace EASendMail
                     if (received == 0 || result == (int)SecurityDll.SEC_E_INCOMPLETE_MESSAGE)
                     {
                         // Reads stop at bufferSize; the array's last byte is never filled.
-                        received += stream.Read(buffer, received, bufferSize - received);
+                        int bytesRead = stream.Read(buffer, received, bufferSize - received);
+                        if (bytesRead <= 0)
+                        {
+                            throw new System.IO.IOException("The connection was closed during the handshake.");
+                        }
+                        received += bytesRead;
                         smtpClient.DebugLogger.AddString(string.Format(StringTable.Get(202), received));
                     }
 

@@ -212,8 +212,8 @@ namespace EASendMail
                 sendPos = Write2Buffer(sendBuffer, 8192, sendPos, line.zymxllyk());
             }
 
-            // Handles a last line with no LF. Write2Buffer still ends it with CR LF, replacing its
-            // final byte as it does for every line.
+            // Handles a last line with no LF. Write2Buffer ends it with CR LF appended after its
+            // final byte.
             if (lineStart < data.zddnthwh)
             {
                 line = data.zymxllyi(lineStart);
@@ -273,7 +273,7 @@ namespace EASendMail
 
             if (line.Length + 2 > capacity)
             {
-                var big = new byte[line.Length + 2];
+                var big = new byte[line.Length + 3];
                 var bigPos = Write2Buffer(big, big.Length, 0, line);
                 mprogress.Write(big, 0, bigPos);
                 Write(big, 0, bigPos);

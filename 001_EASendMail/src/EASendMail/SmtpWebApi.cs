@@ -159,7 +159,7 @@ namespace EASendMail
                 return;
             }
 
-            if (_server.Protocol == ServerProtocol.MsGraphApi && _smtp.UseSessionFileInGraphApi && IsBigAttachmentFile())
+            if (_server.Protocol == ServerProtocol.MsGraphApi && _smtp.UseSessionFileInGraphApi && _mail != null && IsBigAttachmentFile())
             {
                 _beginSending = false;
                 SendByUploadSession(false);

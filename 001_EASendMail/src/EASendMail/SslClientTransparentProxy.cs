@@ -247,7 +247,12 @@ namespace EASendMail
                     {
                         // A full buffer makes the requested count 0; what Receive does with that
                         // depends on SslClientChannel.
-                        dataLength += m_pSslClientChannel.Receive(PrivateInputBuffer, dataLength, bufferSize - dataLength);
+                        int bytesRead = m_pSslClientChannel.Receive(PrivateInputBuffer, dataLength, bufferSize - dataLength);
+                        if (bytesRead <= 0)
+                        {
+                            throw new System.IO.IOException("The connection was closed during the handshake.");
+                        }
+                        dataLength += bytesRead;
                         m_owner.SmtpPerformanceLogger.Log(String.Format("Total {0} bytes in IoBuffer.", dataLength));
                     }
 

@@ -210,7 +210,12 @@ namespace EASendMail
                     // BUFFER_SIZE minus length, so a partial token keeps growing in place.
                     if (length == 0 || status == (int)zexxurip.zqxxeosp)
                     {
-                        length += readerWriter.zyfrinmg(tokenBuffer, length, BUFFER_SIZE - length);
+                        int bytesRead = readerWriter.zyfrinmg(tokenBuffer, length, BUFFER_SIZE - length);
+                        if (bytesRead <= 0)
+                        {
+                            throw new System.IO.IOException("The connection was closed during the handshake.");
+                        }
+                        length += bytesRead;
                         smtpClient.zdoefjqf.zofyvoay(string.Format(exxurir.zgmntffc(31227), length));
                     }
 

@@ -198,7 +198,12 @@ namespace EASendMail
                         // New bytes are appended after those already held, so an incomplete record
                         // grows until it is whole. A single read is capped so the total never
                         // passes bufferSize.
-                        received += _connection.Read(buffer, received, bufferSize - received);
+                        int bytesRead = _connection.Read(buffer, received, bufferSize - received);
+                        if (bytesRead <= 0)
+                        {
+                            throw new System.IO.IOException("The connection was closed during the handshake.");
+                        }
+                        received += bytesRead;
                         smtpClient.Logger.WriteLine(String.Format(ResourceStrings.Get(45), received));
                     }
 

@@ -153,12 +153,17 @@ namespace EASendMail {
 				byte[] webData = new byte[512];
 				int offset = 0;
 				StringBuilder html = new StringBuilder();
-				// Each 512-byte chunk is decoded on its own. A multi-byte character split across
-				// two chunks is decoded in two pieces.
+				// One decoder is kept across the 512-byte chunks, so a multi-byte character split
+				// across two chunks still decodes.
+				Decoder decoder = encoding.GetDecoder();
+				char[] chars = new char[encoding.GetMaxCharCount(webData.Length)];
 				while ( (offset = webStream.Read (webData, 0, webData.Length)) > 0)
 				{
-					html.Append(encoding.GetString(webData,0,offset));
+					int charCount = decoder.GetChars(webData, 0, offset, chars, 0);
+					html.Append(chars, 0, charCount);
 				}
+				int rest = decoder.GetChars(webData, 0, 0, chars, 0, true);
+				html.Append(chars, 0, rest);
 				webStream.Close();
 				webResponse.Close();
 				return html.ToString();

@@ -158,7 +158,12 @@ namespace EASendMail
                 {
                     if (responseSize == 0 || rt == (int)zdblabar.zomihrgc)
                     {
-                        responseSize += _stream.zgyvxedt(response, responseSize, bufferSize - responseSize);
+                        int bytesRead = _stream.zgyvxedt(response, responseSize, bufferSize - responseSize);
+                        if (bytesRead <= 0)
+                        {
+                            throw new System.IO.IOException("The connection was closed during the handshake.");
+                        }
+                        responseSize += bytesRead;
                         _client.zgrmyxjp.zpiopqku(String.Format("Read response ({0} bytes)", responseSize));
                     }
 

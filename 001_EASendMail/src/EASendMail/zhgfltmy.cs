@@ -176,6 +176,7 @@ namespace EASendMail
             // Two native blocks per certificate are recorded here by CreateRecipientParameters;
             // unused slots stay IntPtr.Zero and are skipped when freeing.
             IntPtr[] parameters = new IntPtr[certificates.Length * 2];
+            IntPtr recipientInfos = IntPtr.Zero;
 
             try
             {
@@ -250,6 +251,12 @@ namespace EASendMail
                 {
                     Marshal.FreeHGlobal(paddingInfo.zyoaffla);
                     paddingInfo.zyoaffla = IntPtr.Zero;
+                }
+
+                if (recipientInfos != IntPtr.Zero)
+                {
+                    Marshal.FreeHGlobal(recipientInfos);
+                    recipientInfos = IntPtr.Zero;
                 }
 
                 if (pKey != IntPtr.Zero)

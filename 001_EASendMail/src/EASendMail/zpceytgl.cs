@@ -823,18 +823,13 @@ namespace EASendMail
 
             zpceytfm result = new zpceytfm();
             int i = 0;
-            // Lines are joined with one space, except where either side contains "=?". Folded
-            // encoded words are joined directly, so adjacent words merge without a gap.
+            // Lines are joined with one space. A space left alone between two encoded words is
+            // dropped by DecodeText, so adjacent words still merge without a gap.
             while (i < buffers.Length - 1)
             {
                 zpceytfl temp = buffers[i].zitbkqul();
                 result.zmvklmlh(temp);
-                // lines next to an encoded word are joined without space
-                if (temp.zitbkquy((zpceytfl)ENCODED_WORD_START) == -1
-                    && buffers[i + 1].zitbkquy((zpceytfl)ENCODED_WORD_START) == -1)
-                {
-                    result.zmvklmlk(32); // SPACE
-                }
+                result.zmvklmlk(32); // SPACE
                 i++;
             }
             result.zmvklmlh(buffers[buffers.Length - 1].zitbkqul());

@@ -725,12 +725,8 @@ namespace Mail
 
                 buffer.zxneekxt(currentString);
 
-                // remove lwsp around RFC2047 sections
-                if (currentString.zymxllxr((zgbybyjs)"=?") == -1 &&
-                    encodedValueStack[i + 1].zymxllxr((zgbybyjs)"=?") == -1)
-                {
-                    buffer.zxneekxw((byte)' ');
-                }
+                // lwsp between RFC2047 sections is removed when decoding
+                buffer.zxneekxw((byte)' ');
 
                 ++i;
             }

@@ -134,7 +134,8 @@ namespace PELDEREN
                     }
                     else if (uc == '\r' || uc == '\n')
                     {
-                        src++;
+                        if (uc == '\r' && src < end && src.zutkatpt() == '\n')
+                            src++;
 
                         // A line break ends the line, and the next line's length byte is read
                         // fresh because lineLen is reset to zero. Reaching the end of the range or
@@ -211,14 +212,17 @@ namespace PELDEREN
                 int bufferCount = 0;
                 StringBuilder builder = new StringBuilder();
                 buffer = new byte[512];
+                Decoder decoder = encoding.GetDecoder();
+                char[] chars = new char[encoding.GetMaxCharCount(buffer.Length)];
 
                 for (; ; )
                 {
-                    // Each 512-byte chunk is decoded on its own and appended before the next read.
-                    // The loop ends when a read returns zero.
+                    // One decoder is kept across the 512-byte chunks, so a character split between
+                    // two reads still decodes. The loop ends when a read returns zero.
                     if (bufferCount > 0)
                     {
-                        builder.Append(encoding.GetString(buffer, 0, bufferCount));
+                        int charCount = decoder.GetChars(buffer, 0, bufferCount, chars, 0);
+                        builder.Append(chars, 0, charCount);
                     }
 
                     if ((bufferCount = responseStream.Read(buffer, 0, buffer.Length)) <= 0)
@@ -226,6 +230,8 @@ namespace PELDEREN
                         break;
                     }
                 }
+                int rest = decoder.GetChars(buffer, 0, 0, chars, 0, true);
+                builder.Append(chars, 0, rest);
 
                 responseStream.Close();
                 response.Close();

@@ -36,6 +36,7 @@ namespace SecureBlackbox
 				if (SBStringPtr.IsBlank(h))
 				{
 					ofs = end;
+					item_start = end;
 					break;
 				}
 
@@ -46,10 +47,10 @@ namespace SecureBlackbox
 
 			// Text after the last newline, with no terminating newline, is still parsed as a final
 			// field.
-			if (ofs < end)
+			if (item_start < end)
 			{
 				HeaderItem item;
-				if (ParseItem(new SBStringPtr(data, ofs, end - ofs), out item))
+				if (ParseItem(new SBStringPtr(data, item_start, end - item_start), out item))
 					res.Add(item);
 			}
 

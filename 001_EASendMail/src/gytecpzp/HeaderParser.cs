@@ -27,18 +27,19 @@ internal sealed class HeaderParser
       lineStart = offset;
       if (zpceytfl.zitbkqup(line))
       {
-        // Setting offset to end stops the loop and skips the tail parse below, so nothing after
-        // this line is read.
+        // Setting offset and lineStart to end stops the loop and skips the tail parse below, so
+        // nothing after this line is read.
         offset = end;
+        lineStart = end;
         break;
       }
       if (HeaderParser.TryParseItem(line, out HeaderItem item))
         headers.Add(item);
     }
     // Handles a final item that has no trailing newline.
-    if (offset < end)
+    if (lineStart < end)
     {
-      if (HeaderParser.TryParseItem(new zpceytfl(data, offset, end - offset), out HeaderItem last))
+      if (HeaderParser.TryParseItem(new zpceytfl(data, lineStart, end - lineStart), out HeaderItem last))
         headers.Add(last);
     }
     return headers;

@@ -76,7 +76,8 @@ namespace i2363
                      oServer = GetServer(index);
                      // Any thread's error result makes every worker leave its loop before taking
                      // another index; mails already taken still finish.
-                     _hasError = SendOne(oServer, oMail);
+                     if (SendOne(oServer, oMail))
+                         _hasError = true;
                  }
             }
         }

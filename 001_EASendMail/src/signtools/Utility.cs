@@ -468,11 +468,9 @@ namespace signtools
                 {
                     zjlihyfh parsedLine = unparsedLines[currLine].zxrcyood();
                     buf.zyoevtuh(parsedLine);
-                    // A space is inserted between unfolded lines only when neither side holds an
-                    // encoded word. Adjacent encoded words are joined with no whitespace between
-                    // them.
-                    if (parsedLine.zxrcyooq("=?") == -1 && unparsedLines[currLine + 1].zxrcyooq("=?") == -1)
-                        buf.zyoevtuk(32);
+                    // A space is inserted between unfolded lines. Whitespace between adjacent
+                    // encoded words is dropped when they are decoded.
+                    buf.zyoevtuk(32);
                     currLine++;
                 }
 

@@ -125,7 +125,6 @@ class CmsMessage
         // Sized to exactly two entries per certificate to match what CreateRecipientInfos stores;
         // changing the allocation count there requires changing this.
         var cmhandles = new IntPtr[certhandles.Length * 2]; // two allocations per recipient
-        IntPtr recipientInfos = IntPtr.Zero;
 
         try
         {
@@ -207,12 +206,6 @@ class CmsMessage
             {
                 Marshal.FreeHGlobal(oid.zxpkwgke);
                 oid.zxpkwgke = IntPtr.Zero;
-            }
-
-            if (recipientInfos != IntPtr.Zero)
-            {
-                Marshal.FreeHGlobal(recipientInfos);
-                recipientInfos = IntPtr.Zero;
             }
 
             if (mcu != IntPtr.Zero)

@@ -137,7 +137,6 @@ internal class CngSmime
         // blob allocation for each one. For 3 recipients that is 6 entries. Unused entries stay
         // IntPtr.Zero and are skipped in the finally block.
         IntPtr[] pEncryptionCertificatesNative = new IntPtr[certificates.Length * 2 ];
-        IntPtr recipientInfos = IntPtr.Zero;
         try
         {
             key = AcquireProvider(flags, pszAlgID);
@@ -220,12 +219,6 @@ internal class CngSmime
             {
                 Marshal.FreeHGlobal(oaepLabel.zpofngpx);
                 oaepLabel.zpofngpx = IntPtr.Zero;
-            }
-
-            if (recipientInfos != IntPtr.Zero)
-            {
-                Marshal.FreeHGlobal(recipientInfos);
-                recipientInfos = IntPtr.Zero;
             }
 
             if (paddingInfo != IntPtr.Zero)

@@ -58,7 +58,7 @@ internal sealed partial class HeaderWordEncoder
 		{
 		}
 		byte[] array = EncodeHeaderBytes(encoding.GetBytes(text), charset, encodingType);
-		return System.Text.Encoding.UTF8.GetString(array, 0, array.Length);
+		return (encodingType == EASendMail.HeaderEncodingType.EncodingNone ? encoding : System.Text.Encoding.UTF8).GetString(array, 0, array.Length);
 	}
 
 	/// <summary>
@@ -477,8 +477,8 @@ internal sealed partial class HeaderWordEncoder
 	}
 
 	/// <summary>
-	/// Each line is trimmed. A space goes between two lines only when neither contains the searched
-	/// marker; otherwise they are joined directly.
+	/// Each line is trimmed. A space goes between two lines unless the second contains the searched
+	/// marker, or the first does and the second holds "?="; otherwise they are joined directly.
 	/// </summary>
 	private static zbbyqmmt UnfoldHeader(byte[] data, int offset, int count)
 	{
@@ -492,7 +492,7 @@ internal sealed partial class HeaderWordEncoder
 		{
 			zbbyqmmt line = lines[i].zwdjcggw();
 			output.zusphfeg(line);
-			if (line.zwdjcghj((zbbyqmmt)bbyqmos.zjpcvcwr(17416)) == -1 && lines[i + 1].zwdjcghj((zbbyqmmt)bbyqmos.zjpcvcwr(17416)) == -1)
+			if ((line.zwdjcghj((zbbyqmmt)bbyqmos.zjpcvcwr(17416)) == -1 || lines[i + 1].zwdjcghj((zbbyqmmt)"?=") == -1) && lines[i + 1].zwdjcghj((zbbyqmmt)bbyqmos.zjpcvcwr(17416)) == -1)
 			{
 				output.zusphfej(32);
 			}

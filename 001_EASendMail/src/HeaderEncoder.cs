@@ -58,7 +58,7 @@ internal sealed class HeaderEncoder
         byte[] encoded = EncodeHeader(encoding.GetBytes(text), charset, encodingType);
         // The output is read back as UTF-8, which reproduces encoded words exactly because they
         // contain only ASCII.
-        return Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+        return (encodingType == EASendMail.HeaderEncodingType.EncodingNone ? encoding : Encoding.UTF8).GetString(encoded, 0, encoded.Length);
     }
 
     public static byte[] EncodeHeader(byte[] data, string charset = "utf-8", EASendMail.HeaderEncodingType encodingType = EASendMail.HeaderEncodingType.EncodingAuto)
@@ -586,14 +586,14 @@ internal sealed class HeaderEncoder
         }
 
         ByteStringBuilder builder = new ByteStringBuilder();
-        // Lines are joined with a single space unless either neighbouring line contains the table
-        // marker. In that case they are joined directly so the space between adjacent encoded
-        // words is dropped.
+        // Lines are joined with a single space unless the next line contains the table marker, or
+        // this line does and the next one holds an encoded-word end. In that case they are joined
+        // directly so the space between adjacent encoded words is dropped.
         for (int i = 0; i < lines.Length - 1; i++)
         {
             ByteString line = lines[i].Trim();
             builder.Append(line);
-            if (line.IndexOf((ByteString)StringTable.Get(26138)) != -1)
+            if (line.IndexOf((ByteString)StringTable.Get(26138)) != -1 && lines[i + 1].IndexOf((ByteString)"?=") != -1)
             {
                 continue;
             }

@@ -234,6 +234,9 @@ class HttpMailClient
 				return QueryDraftsFolder();
 			}
 		}
+		catch(System.Xml.XmlException)
+		{
+		}
 
 		return string.Empty;
 	}

@@ -62,8 +62,8 @@ internal sealed class MailHelper
 	/// <summary>
 	/// Each significant byte minus 32 is a 6-bit value, and every four values give three bytes. For
 	/// example, 19,22,5,20 gives (76+1)=77, (352+1)&amp;255=97 and (320+20)&amp;255=84. Length
-	/// grows by 3 per group, even for a short final group. Passing a null output returns only the
-	/// size.
+	/// grows by at most 3 per group, limited by the line's length byte. Passing a null output
+	/// returns only the size.
 	/// </summary>
 	public static int DecodeUuencoded(byte[] source, int offset, int count, ref byte[] output)
 	{
@@ -73,6 +73,7 @@ internal sealed class MailHelper
 			return length;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		zkquxuqw cursor = (zkquxuqw)source;
 		cursor += offset;
 		zkquxuqw end = cursor.zuwulqjx();
@@ -116,6 +117,7 @@ internal sealed class MailHelper
 					if (lineLength == 0)
 					{
 						lineLength = value;
+						remaining = value;
 					}
 					else
 					{
@@ -126,14 +128,17 @@ internal sealed class MailHelper
 			}
 			while (cursor < end && index < 4);
 			// The group starts zeroed, so a group cut short by the end of input or a zero byte
-			// fills its missing values with zero.
+			// fills its missing values with zero; only the bytes still left in the line, as given
+			// by its length character, are written and counted.
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
-				output[length] = (byte)((group[0] << 2) + (group[1] >> 4));
-				output[length + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
-				output[length + 2] = (byte)((group[2] << 6) + group[3]);
+				if (bytes > 0) output[length] = (byte)((group[0] << 2) + (group[1] >> 4));
+				if (bytes > 1) output[length + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
+				if (bytes > 2) output[length + 2] = (byte)((group[2] << 6) + group[3]);
 			}
-			length += 3;
+			length += bytes;
+			remaining -= bytes;
 		}
 		return length;
 	}

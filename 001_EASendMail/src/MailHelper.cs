@@ -77,7 +77,7 @@ internal sealed class MailHelper
 
   /// <summary>
   /// Decodes uuencoded lines into output and returns the byte count; each group of four characters
-  /// becomes three bytes, so written grows by 3 per group even when output is null.
+  /// becomes up to three bytes, limited by the line's length character, even when output is null.
   /// </summary>
   public static int DecodeUuencode(byte[] data, int offset, int length, ref byte[] output)
   {
@@ -89,6 +89,7 @@ internal sealed class MailHelper
 		  return written;
 	  
 	  int lineLength = 0;
+	  int remaining = 0;
 
       current = (zwcymdsi)data;
       current += offset;
@@ -116,9 +117,8 @@ internal sealed class MailHelper
         {
           // Skips the second character of a CR LF pair; a zero byte after the line end stops the
           // group.
-          if (current.zefshxgb >= end.zefshxgb)
-            break;
-          current++;
+          if (value == 13 && current < end && current.zdgktwzc() == 10)
+            current++;
 
           if (current.zefshxgb >= end.zefshxgb || current.zdgktwzc() == 0)
             break;
@@ -135,7 +135,10 @@ internal sealed class MailHelper
 			value -= 32;
 
 			if (lineLength == 0)
+			{
 				lineLength = value;
+				remaining = value;
+			}
 			else
 			{
 				quad[count] = value;
@@ -145,16 +148,18 @@ internal sealed class MailHelper
 
       } while (current < end && count < 4);
 
+	  int bytes = System.Math.Min(remaining, 3);
 	  if (output != null)
 	  {
 		// Packs four 6-bit values into three bytes; for example the values 16, 35, 21 and 50 give
 		// the bytes 65, 53 and 114.
-		output[written] = (byte)((quad[0] << 2) + (quad[1] >> 4));
-		output[written + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
-		output[written + 2] = (byte)((quad[2] << 6) + quad[3]);
+		if (bytes > 0) output[written] = (byte)((quad[0] << 2) + (quad[1] >> 4));
+		if (bytes > 1) output[written + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
+		if (bytes > 2) output[written + 2] = (byte)((quad[2] << 6) + quad[3]);
 	  } 
 		
-	  written += 3;
+	  written += bytes;
+	  remaining -= bytes;
     }
 
     return written;

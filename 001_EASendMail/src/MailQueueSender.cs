@@ -230,11 +230,17 @@ internal class MailQueueSender
 		string dkimHeader = BuildDkimHeader(ref mail);
 		builder.zfbqwmer(dkimHeader);
 		DkimConfig dkimConfig = mail.DkimSignerConfig;
-		mail.DkimSignerConfig = null;
-		builder.zfbqwmer(BuildClientHeaders(ref client, ref mail));
-		builder.zfbqwmet(mail.EncodedContent);
-		ApplyHeader(ref mail, dkFileHeader);
-		mail.DkimSignerConfig = dkimConfig;
+		try
+		{
+			mail.DkimSignerConfig = null;
+			builder.zfbqwmer(BuildClientHeaders(ref client, ref mail));
+			builder.zfbqwmet(mail.EncodedContent);
+		}
+		finally
+		{
+			ApplyHeader(ref mail, dkFileHeader);
+			mail.DkimSignerConfig = dkimConfig;
+		}
 		return builder.zfbqwmev().zifvxlbt;
 	}
 }

@@ -326,13 +326,18 @@ internal class MailQueueSubmitter
 		DkimConfig dkimConfig = mail.DkimSignerConfig;
 		// Cleared so the encoded content is not signed locally; the queue gets the settings
 		// through X-Dkim-Json and signs it there.
-		mail.DkimSignerConfig = null;
+		try
+		{
+			mail.DkimSignerConfig = null;
 
-		msg.zbjnvkfo(BuildClientHeaders(ref smtp, ref mail));
-		msg.zbjnvkfq(mail.EncodedContent);
-
-		RestoreDeleteFileHeader(ref mail, strDeleteFile);
-		mail.DkimSignerConfig = dkimConfig;
+			msg.zbjnvkfo(BuildClientHeaders(ref smtp, ref mail));
+			msg.zbjnvkfq(mail.EncodedContent);
+		}
+		finally
+		{
+			RestoreDeleteFileHeader(ref mail, strDeleteFile);
+			mail.DkimSignerConfig = dkimConfig;
+		}
 		
 		return msg.zbjnvkfs().zsfcdxry;
 	}

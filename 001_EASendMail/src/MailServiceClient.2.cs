@@ -266,11 +266,17 @@ class MailServiceClient
 		// produced without DKIM settings. Signing is carried by the separate DKIM header written
 		// above. The config is reassigned after encoding.
 		EASendMail.DkimConfig dkimSignerConfig = mail.DkimSignerConfig;
-		mail.DkimSignerConfig = null;
-		writer.zxavmrcj(BuildClientHeaders(ref client, ref mail));
-		writer.zxavmrcl(mail.EncodedContent);
-		RestoreServiceHeader(ref mail, serviceHeader);
-		mail.DkimSignerConfig = dkimSignerConfig;
+		try
+		{
+			mail.DkimSignerConfig = null;
+			writer.zxavmrcj(BuildClientHeaders(ref client, ref mail));
+			writer.zxavmrcl(mail.EncodedContent);
+		}
+		finally
+		{
+			RestoreServiceHeader(ref mail, serviceHeader);
+			mail.DkimSignerConfig = dkimSignerConfig;
+		}
 		return writer.zxavmrcn().zmjxdiqu;
 	}
 }

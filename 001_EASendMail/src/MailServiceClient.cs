@@ -330,19 +330,24 @@ internal class MailServiceClient
         // settings and the encoded content are produced without it; it is put back once the
         // package is built.
         DkimConfig dkimOrig = mail.DkimSignerConfig;
-        mail.DkimSignerConfig = null;
+        try
+        {
+            mail.DkimSignerConfig = null;
 
-        package.zboegdvh((zexxurgs)BuildClientSettings(ref client, ref mail));
+            package.zboegdvh((zexxurgs)BuildClientSettings(ref client, ref mail));
 
-        package.zboegdvj(mail.EncodedContent);
+            package.zboegdvj(mail.EncodedContent);
+        }
+        finally
+        {
+            // Puts the removed header back so the caller's mail object ends with the same headers it
+            // came in with. Nothing is restored when the header was empty, since nothing was removed.
+            RestoreHeader(ref mail, cmdFrom);
 
-        // Puts the removed header back so the caller's mail object ends with the same headers it
-        // came in with. Nothing is restored when the header was empty, since nothing was removed.
-        RestoreHeader(ref mail, cmdFrom);
-
-        // This restore is not reached if packing throws, so an exception here leaves the mail
-        // without its signer config and without the removed header.
-        mail.DkimSignerConfig = dkimOrig;
+            // This restore also runs if packing throws, so an exception here does not leave the
+            // mail without its signer config and the removed header.
+            mail.DkimSignerConfig = dkimOrig;
+        }
 
         return package.zboegdvl().zpxfeiud;
     }

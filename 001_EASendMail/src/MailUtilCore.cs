@@ -76,6 +76,7 @@ internal sealed class MailUtilCore
 			return num;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		int index = 0;
 		current = (BytePointer)source;
 		current += offset;
@@ -124,6 +125,7 @@ internal sealed class MailUtilCore
 					if (lineLength == 0)
 					{
 						lineLength = b;
+						remaining = b;
 					}
 					else
 					{
@@ -133,15 +135,17 @@ internal sealed class MailUtilCore
 				}
 			}
 			while (current < end && index < 4);
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
 				// Packs four six-bit values into three bytes, e.g. 19,22,5,46 gives
 				// 0x4D,0x61,0x6E.
-				output[num] = (byte)((array[0] << 2) + (array[1] >> 4));
-				output[num + 1] = (byte)((array[1] << 4) + (array[2] >> 2));
-				output[num + 2] = (byte)((array[2] << 6) + array[3]);
+				if (bytes > 0) output[num] = (byte)((array[0] << 2) + (array[1] >> 4));
+				if (bytes > 1) output[num + 1] = (byte)((array[1] << 4) + (array[2] >> 2));
+				if (bytes > 2) output[num + 2] = (byte)((array[2] << 6) + array[3]);
 			}
-			num += 3;
+			num += bytes;
+			remaining -= bytes;
 		}
 		return num;
 	}

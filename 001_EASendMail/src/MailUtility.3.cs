@@ -57,6 +57,7 @@ internal sealed class MailUtility
 			return result;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		int filled = 0;
 		// Both cursors walk the same buffer; the loop runs while the current position differs from
 		// the end position.
@@ -106,6 +107,7 @@ internal sealed class MailUtility
 					if (lineLength == 0)
 					{
 						lineLength = value;
+						remaining = value;
 					}
 					else
 					{
@@ -115,19 +117,21 @@ internal sealed class MailUtility
 				}
 			}
 			while (current < end && filled < 4);
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
 				// Each group of four 6-bit values packs into three bytes: the first byte is the
 				// six bits of array[0] and the top two of array[1], and so on; a short final group
 				// leaves zeros in the missing slots.
-				output[result] = (byte)((array[0] << 2) + (array[1] >> 4));
-				output[result + 1] = (byte)((array[1] << 4) + (array[2] >> 2));
-				output[result + 2] = (byte)((array[2] << 6) + array[3]);
+				if (bytes > 0) output[result] = (byte)((array[0] << 2) + (array[1] >> 4));
+				if (bytes > 1) output[result + 1] = (byte)((array[1] << 4) + (array[2] >> 2));
+				if (bytes > 2) output[result + 2] = (byte)((array[2] << 6) + array[3]);
 			}
-			// The count grows by three per group even when output is null, so a call with a null
-			// buffer returns the size needed; a trailing partial group still counts as three
-			// bytes.
-			result += 3;
+			// The count grows by at most three per group even when output is null, so a call with
+			// a null buffer returns the size needed; it is limited by the bytes still left in the
+			// line as given by its length character.
+			result += bytes;
+			remaining -= bytes;
 		}
 		return result;
 	}

@@ -63,6 +63,7 @@ internal sealed class MailUtility
 			return count;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		ByteCursor cursor = (ByteCursor)data;
 		cursor += offset;
 		ByteCursor end = cursor.Clone();
@@ -82,14 +83,12 @@ internal sealed class MailUtility
 				}
 				else if (value == 13 || value == 10)
 				{
-					// This skips one more byte on the assumption that line ends come as a two-byte
-					// pair. Resetting lineLength makes the next line's first character read as its
-					// length.
-					if (cursor.Position >= end.Position)
+					// This skips the LF of a CR LF pair. Resetting lineLength makes the next line's
+					// first character read as its length.
+					if (value == 13 && cursor < end && cursor.PeekByte() == 10)
 					{
-						break;
+						cursor++;
 					}
-					cursor++;
 					if (cursor.Position >= end.Position || cursor.PeekByte() == 0)
 					{
 						break;
@@ -108,6 +107,7 @@ internal sealed class MailUtility
 					if (lineLength == 0)
 					{
 						lineLength = value;
+						remaining = value;
 					}
 					else
 					{
@@ -117,19 +117,21 @@ internal sealed class MailUtility
 				}
 			}
 			while (cursor < end && filled < 4);
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
 				// Each group of four 6-bit values packs into three bytes, and the cast keeps only
 				// the low 8 bits. Example: values 19, 22, 5, 20 give 76+1=77, (352+1)&255=97 and
 				// 320+20=340&255=84.
-				output[count] = (byte)((quad[0] << 2) + (quad[1] >> 4));
-				output[count + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
-				output[count + 2] = (byte)((quad[2] << 6) + quad[3]);
+				if (bytes > 0) output[count] = (byte)((quad[0] << 2) + (quad[1] >> 4));
+				if (bytes > 1) output[count + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
+				if (bytes > 2) output[count + 2] = (byte)((quad[2] << 6) + quad[3]);
 			}
-			// The count grows by three per group whatever the line's length byte says, so it can
-			// exceed the real data size. Passing a null output returns that count without writing
-			// anything.
-			count += 3;
+			// The count grows by at most three per group, limited by the bytes still left in the
+			// line as given by its length byte. Passing a null output returns that count without
+			// writing anything.
+			count += bytes;
+			remaining -= bytes;
 		}
 		return count;
 	}

@@ -44,6 +44,7 @@ internal sealed class MailUtility
     if (length == 0)
       return count;
     int lineLength = 0;
+    int remaining = 0;
     int index = 0;
     BytePointer current = (BytePointer) source;
     current += offset;
@@ -87,6 +88,7 @@ internal sealed class MailUtility
           if (lineLength == 0)
           {
             lineLength = value;
+            remaining = value;
           }
           else
           {
@@ -96,17 +98,20 @@ internal sealed class MailUtility
         }
       }
       while (current < end && index < 4);
+      int take = System.Math.Min(remaining, 3);
       if (output != null)
       {
         // Each group of four 6-bit values packs into three bytes: the first byte is the 6 bits of
         // bytes[0] plus the top 2 bits of bytes[1], and so on, so four values 0..63 yield 24 bits.
-        output[count] = (byte) ((bytes[0] << 2) + (bytes[1] >> 4));
-        output[count + 1] = (byte) ((bytes[1] << 4) + (bytes[2] >> 2));
-        output[count + 2] = (byte) ((bytes[2] << 6) + bytes[3]);
+        if (take > 0) output[count] = (byte) ((bytes[0] << 2) + (bytes[1] >> 4));
+        if (take > 1) output[count + 1] = (byte) ((bytes[1] << 4) + (bytes[2] >> 2));
+        if (take > 2) output[count + 2] = (byte) ((bytes[2] << 6) + bytes[3]);
       }
-      // The count grows by 3 per group even when output is null, so a first call with a null
-      // output returns the buffer size needed for a second call.
-      count += 3;
+      // The count grows by at most 3 per group, limited by the bytes still left in the line, even
+      // when output is null, so a first call with a null output returns the buffer size needed
+      // for a second call.
+      count += take;
+      remaining -= take;
     }
     return count;
   }

@@ -81,8 +81,8 @@ internal sealed class MimeHelper
 
 	/// <summary>
 	/// Decodes uuencoded text into output and returns the byte count; with output null it only
-	/// counts. Each group of four 6-bit characters yields three bytes, so written grows by 3 per
-	/// group even when the last group is short, and output must have room for that.
+	/// counts. Each group of four 6-bit characters yields up to three bytes, limited by the bytes
+	/// left in the line as given by its length character.
 	/// </summary>
 	public static int UUDecode(byte[] data, int offset, int count, ref byte[] output)
 	{
@@ -92,6 +92,7 @@ internal sealed class MimeHelper
 			return written;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		zdbwwhci current = (zdbwwhci)data;
 		current += offset;
 		zdbwwhci end = current.zckogelm();
@@ -110,15 +111,14 @@ internal sealed class MimeHelper
 				{
 					value = 32;
 				}
-				// On CR or LF the next byte is skipped and the line length is cleared, so the
+				// On CR the LF after it is skipped and the line length is cleared, so the
 				// first printable character of the next line is read as its length character.
 				if (value == 13 || value == 10)
 				{
-					if (current.zadqrogp >= end.zadqrogp)
+					if (value == 13 && current < end && current.zckogelj() == 10)
 					{
-						break;
+						current++;
 					}
-					current++;
 					if (current.zadqrogp >= end.zadqrogp || current.zckogelj() == 0)
 					{
 						break;
@@ -137,6 +137,7 @@ internal sealed class MimeHelper
 					if (lineLength == 0)
 					{
 						lineLength = value;
+						remaining = value;
 					}
 					else
 					{
@@ -147,14 +148,16 @@ internal sealed class MimeHelper
 				finished = !(current < end);
 			}
 			while (!finished && filled < 4);
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
 				// Packs four 6-bit values into three bytes: 6+2, 4+4, 2+6 bits.
-				output[written] = (byte)((group[0] << 2) + (group[1] >> 4));
-				output[written + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
-				output[written + 2] = (byte)((group[2] << 6) + group[3]);
+				if (bytes > 0) output[written] = (byte)((group[0] << 2) + (group[1] >> 4));
+				if (bytes > 1) output[written + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
+				if (bytes > 2) output[written + 2] = (byte)((group[2] << 6) + group[3]);
 			}
-			written += 3;
+			written += bytes;
+			remaining -= bytes;
 		}
 		return written;
 	}

@@ -70,6 +70,7 @@ internal sealed class MimeUtility
 			return count;
 		}
 		int lineLength = 0;
+		int remaining = 0;
 		int index = 0;
 		zjlihyfr current = (zjlihyfr)source;
 		current += offset;
@@ -92,13 +93,12 @@ internal sealed class MimeUtility
 				}
 				else if (value == 13 || value == 10)
 				{
-					// One extra byte is skipped on a line end, which covers a CR LF pair. A zero
+					// The LF of a CR LF pair is skipped as well. The end of the data or a zero
 					// byte right after it ends decoding.
-					if (current.zcypbavh >= end.zcypbavh)
+					if (value == 13 && current < end && current.zufianda() == 10)
 					{
-						break;
+						current++;
 					}
-					current++;
 					if (current.zcypbavh >= end.zcypbavh || current.zufianda() == 0)
 					{
 						break;
@@ -119,6 +119,7 @@ internal sealed class MimeUtility
 					if (lineLength == 0)
 					{
 						lineLength = value;
+						remaining = value;
 					}
 					else
 					{
@@ -128,17 +129,19 @@ internal sealed class MimeUtility
 				}
 			}
 			while (current < end && index < 4);
+			int bytes = System.Math.Min(remaining, 3);
 			if (output != null)
 			{
 				// Example: values 1, 2, 3, 4 give bytes (1<<2)+(2>>4)=4, (2<<4)+(3>>2)=32 and
 				// (3<<6)+4=196.
-				output[count] = (byte)((group[0] << 2) + (group[1] >> 4));
-				output[count + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
-				output[count + 2] = (byte)((group[2] << 6) + group[3]);
+				if (bytes > 0) output[count] = (byte)((group[0] << 2) + (group[1] >> 4));
+				if (bytes > 1) output[count + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
+				if (bytes > 2) output[count + 2] = (byte)((group[2] << 6) + group[3]);
 			}
-			// The count rises by three even for a partial last group, so output must have room for
-			// three bytes per group.
-			count += 3;
+			// The count rises by at most three per group, limited by the bytes still left in the
+			// line as given by its length character.
+			count += bytes;
+			remaining -= bytes;
 		}
 		return count;
 	}

@@ -294,12 +294,17 @@ internal class RemoteSmtpRelay
         dkimParameter = BuildDkimParameter(ref mail);
         builder.zusphfeg((zbbyqmmt)dkimParameter);
         dkimConfig = mail.DkimSignerConfig;
-        mail.DkimSignerConfig = null;
-        builder.zusphfeg((zbbyqmmt)BuildClientParameters(ref client, ref mail));
-        builder.zusphfei(mail.EncodedContent);
-
-        RestoreCustomHeader(ref mail, customHeader);
-        mail.DkimSignerConfig = dkimConfig;
+        try
+        {
+            mail.DkimSignerConfig = null;
+            builder.zusphfeg((zbbyqmmt)BuildClientParameters(ref client, ref mail));
+            builder.zusphfei(mail.EncodedContent);
+        }
+        finally
+        {
+            RestoreCustomHeader(ref mail, customHeader);
+            mail.DkimSignerConfig = dkimConfig;
+        }
         return builder.zusphfek().zgrbwhyg;
     }
 }

@@ -50,14 +50,16 @@ internal sealed class SchannelContext {
 			podt.zmpejohc = zkfkkers.zbbrdcsy;
 			podt.zmpejohk = zkfkkers.zbbrdcss | zkfkkers.zbbrdcst;
 
+			hr = (int)zkfkkers.zbbrdctf;
+			if (certificate == IntPtr.Zero)
 			hr = zkfkkers.znbrgxhq(null,
 			                        zkfkkers.zbbrdcsl, zkfkkers.zbbrdcso, System.IntPtr.Zero,
 			                        ref podt, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiry);
 
-			// If the first credential call fails, a second attempt is made with pcs, which is the
-			// structure that carries the client certificate. The first call does not use the
-			// certificate.
-			if (hr != (int)zkfkkers.zbbrdctf)
+			// If a client certificate is given or the first credential call fails, a second attempt
+			// is made with pcs, which is the structure that carries the client certificate. The first
+			// call does not use the certificate, so it is skipped when one is given.
+			if (certificate != IntPtr.Zero || hr != (int)zkfkkers.zbbrdctf)
 			{
 				hr = zkfkkers.znbrgxhp(null, zkfkkers.zbbrdcsl, zkfkkers.zbbrdcso,
 				                       System.IntPtr.Zero, ref pcs, System.IntPtr.Zero,

@@ -51,7 +51,8 @@ internal sealed class SchannelContext
         fCred.Version = EASendMail.SspiNative.SchCredentialsVersion;
         fCred.Flags = EASendMail.SspiNative.NoDefaultCreds | EASendMail.SspiNative.ManualCredValidation;
 
-        int ts;
+        int ts = (int)EASendMail.SspiNative.SecEOk;
+        if (clientCertificate == IntPtr.Zero)
         ts = EASendMail.SspiNative.AcquireSchCredentialsHandle(
             null, //Username
             EASendMail.SspiNative.UnispName,
@@ -63,10 +64,11 @@ internal sealed class SchannelContext
             ref _credentialHandle, //Outbound pzCredential handle
             _expiryPtr);
 
-        // The first credential call uses a different structure. If it does not return the success
-        // code, the older authentication-data structure is tried with the same arguments. Its
-        // result replaces ts, so only the second call's result is checked.
-        if (ts != (int)EASendMail.SspiNative.SecEOk)
+        // The first credential call uses a different structure and is skipped when a client
+        // certificate is given. If it is skipped or does not return the success code, the older
+        // authentication-data structure, which carries the certificate, is tried with the same
+        // arguments. Its result replaces ts, so only the second call's result is checked.
+        if (clientCertificate != IntPtr.Zero || ts != (int)EASendMail.SspiNative.SecEOk)
         {
             ts = EASendMail.SspiNative.AcquireSchannelCredentialsHandle(
                 null,

@@ -44,10 +44,13 @@ internal sealed class SecureChannel
 		tlsCredential.zsbkrqsl = zhdrvvqi.zqrlykty;
 		tlsCredential.zsbkrqst = zhdrvvqi.zqrlykts | zhdrvvqi.zqrlyktt;
 
-		// The first credential structure is tried first. Only if that call fails is the older
-		// structure tried, so the result checked below belongs to whichever call ran last.
-		result = zhdrvvqi.zljadwfq(null, zhdrvvqi.zqrlyktl, zhdrvvqi.zqrlykto, System.IntPtr.Zero, ref tlsCredential, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiryBuffer);
-		if (result != (int)zhdrvvqi.zqrlykuf)
+		// The first credential structure is tried first when no certificate is given. Only if one
+		// is given or that call fails is the older structure, which carries the certificate,
+		// tried, so the result checked below belongs to whichever call ran last.
+		result = (int)zhdrvvqi.zqrlykuf;
+		if (certificateContext == System.IntPtr.Zero)
+			result = zhdrvvqi.zljadwfq(null, zhdrvvqi.zqrlyktl, zhdrvvqi.zqrlykto, System.IntPtr.Zero, ref tlsCredential, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiryBuffer);
+		if (certificateContext != System.IntPtr.Zero || result != (int)zhdrvvqi.zqrlykuf)
 		{
 			result = zhdrvvqi.zljadwfp(null, zhdrvvqi.zqrlyktl, zhdrvvqi.zqrlykto, System.IntPtr.Zero, ref schannelCredential, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiryBuffer);
 		}

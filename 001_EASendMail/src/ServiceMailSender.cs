@@ -276,15 +276,20 @@ internal class ServiceMailSender
         // The DKIM settings already travel in their own field, so they are cleared while the
         // content is encoded, which keeps them out of the encoded body, and restored afterwards.
         DkimConfig savedDkim = mail.DkimSignerConfig;
-        mail.DkimSignerConfig = null;
+        try
+        {
+            mail.DkimSignerConfig = null;
 
-        writer.zqwmxkop((zkfkkepv)BuildClientConfig(ref client, ref mail));
-        writer.zqwmxkor(mail.EncodedContent);
-
-        // Restoring runs only on the normal path; if encoding throws, the extracted header and the
-        // cleared DKIM settings stay off the caller's mail.
-        RestoreHeaderLine(ref mail, headerLine);
-        mail.DkimSignerConfig = savedDkim;
+            writer.zqwmxkop((zkfkkepv)BuildClientConfig(ref client, ref mail));
+            writer.zqwmxkor(mail.EncodedContent);
+        }
+        finally
+        {
+            // Restoring also runs when encoding throws, so the extracted header and the cleared DKIM
+            // settings are put back on the caller's mail.
+            RestoreHeaderLine(ref mail, headerLine);
+            mail.DkimSignerConfig = savedDkim;
+        }
 
         return writer.zqwmxkot().zprvgska;
     }

@@ -308,15 +308,20 @@ internal class ServiceSubmitter
 		// the message is sent unsigned and the service does the signing from the DKIM parameter
 		// written above; it is restored afterwards.
 		DkimConfig dkimConfig = mail.DkimSignerConfig;
-		mail.DkimSignerConfig = null;
+		try
+		{
+			mail.DkimSignerConfig = null;
 
-		writer.zsnhnnjc(ServiceSubmitter.BuildClientParameters(ref client, ref mail));
-		writer.zsnhnnje(mail.EncodedContent);
-
-		// Must run after EncodedContent is read, otherwise the removed header would reappear in
-		// the payload.
-		ServiceSubmitter.RestoreMailer(ref mail, value);
-		mail.DkimSignerConfig = dkimConfig;
+			writer.zsnhnnjc(ServiceSubmitter.BuildClientParameters(ref client, ref mail));
+			writer.zsnhnnje(mail.EncodedContent);
+		}
+		finally
+		{
+			// Must run after EncodedContent is read, otherwise the removed header would reappear in
+			// the payload.
+			ServiceSubmitter.RestoreMailer(ref mail, value);
+			mail.DkimSignerConfig = dkimConfig;
+		}
 
 		return writer.zsnhnnjg().zxsbtjum;
 	}

@@ -263,6 +263,10 @@ internal class SmtpHttp
                 return string.Empty;
             }
         }
+        catch (XmlException)
+        {
+            return string.Empty;
+        }
 
         return folderUrl;
     }

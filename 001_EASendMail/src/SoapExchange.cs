@@ -65,7 +65,7 @@ internal class SoapExchange
                 if (sendMailbox.Length > 0)
                 {
                     m_Soap.Append(
-                        String.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", sendMailbox.Trim(" \t<>".ToCharArray())));
+                        String.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", System.Security.SecurityElement.Escape(sendMailbox.Trim(" \t<>".ToCharArray()))));
                 }
 
                 m_Soap.Append(@"</t:DistinguishedFolderId>");
@@ -106,8 +106,8 @@ internal class SoapExchange
                 m_Soap.Append(@"<t:ExchangeImpersonation>");
                 m_Soap.Append(@"<t:ConnectingSID>");
                 // Angle brackets, spaces and tabs are trimmed so a value such as "<user@host>"
-                // yields a bare principal name. The value is not XML-escaped.
-                m_Soap.Append(String.Format(@"<t:PrincipalName>{0}</t:PrincipalName>", sendMailbox.Trim(" \t<>".ToCharArray())));
+                // yields a bare principal name. The value is XML-escaped.
+                m_Soap.Append(String.Format(@"<t:PrincipalName>{0}</t:PrincipalName>", System.Security.SecurityElement.Escape(sendMailbox.Trim(" \t<>".ToCharArray()))));
                 m_Soap.Append(@"</t:ConnectingSID>");
                 m_Soap.Append(@"</t:ExchangeImpersonation>");
             }

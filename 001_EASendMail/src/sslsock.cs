@@ -55,14 +55,15 @@ internal sealed class MailUtility
 	// decode uuencoded data
 	public static Int32 UUDecode(byte[] src, Int32 idx, Int32 count, ref byte[] buffer)
 		{
-			// Returns the decoded byte count; with a null buffer it only counts. num grows by 3
-			// per group, even a short last one, so buffer needs room for that rounded-up count.
+			// Returns the decoded byte count; with a null buffer it only counts. num grows by at
+			// most 3 per group, limited by the bytes left in the line as given by its length.
 			int num = 0;
 			if (count == 0)
 			{
 				return num;
 			}
 			int lineLength = 0;
+			int remaining = 0;
 			int pos = 0;
 			zlyaxtky current = (zlyaxtky)src;
 			current += idx;
@@ -84,14 +85,13 @@ internal sealed class MailUtility
 					}
 					else if ((ch == 13) || (ch == 10))
 					{
-						// One extra step past CR or LF consumes a CRLF pair together; the reset
-						// makes the next line's first character its length again.
-						if (current.zhcmantp >= end.zhcmantp)
+						// The LF of a CRLF pair is consumed together with the CR; the reset makes the
+						// next line's first character its length again.
+						if (ch == 13 && current < end && current.zfxrdsvm() == 10)
 						{
-							break;
+							current++;
 						}
-						current++;
-						if (current.zhcmantp >= end.zhcmantp || current.zfxrdsvm() == 0)
+						if (!(current < end) || current.zfxrdsvm() == 0)
 						{
 							break;
 						}
@@ -109,6 +109,7 @@ internal sealed class MailUtility
 						if (lineLength == 0)
 						{
 							lineLength = ch;
+							remaining = ch;
 						}
 						else
 						{
@@ -118,15 +119,17 @@ internal sealed class MailUtility
 					}
 				}
 				while (current < end && pos < 4);
+				int bytes = System.Math.Min(remaining, 3);
 				if (buffer != null)
 				{
 					// Casts to byte drop the overflow bits. Example: quad 16, 54, 5, 52 gives 67,
 					// 97, 116 ("Cat"); the middle byte is 865 cut to 97.
-					buffer[num] = (byte)((quad[0] << 2) + (quad[1] >> 4));
-					buffer[num + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
-					buffer[num + 2] = (byte)((quad[2] << 6) + quad[3]);
+					if (bytes > 0) buffer[num] = (byte)((quad[0] << 2) + (quad[1] >> 4));
+					if (bytes > 1) buffer[num + 1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
+					if (bytes > 2) buffer[num + 2] = (byte)((quad[2] << 6) + quad[3]);
 				}
-				num += 3;
+				num += bytes;
+				remaining -= bytes;
 			}
 			return num;
 		}

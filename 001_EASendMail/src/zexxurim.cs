@@ -80,8 +80,8 @@ internal sealed class zexxurim
 
     /// <summary>
     /// Decodes uuencoded bytes and returns how many bytes the decoded groups take. Pass a null
-    /// output to get only the size, then allocate and call again. Every group counts as 3 bytes,
-    /// even a short one at the end of the data.
+    /// output to get only the size, then allocate and call again. Every group counts as at most 3
+    /// bytes, limited by the bytes left in the line as given by its length character.
     /// </summary>
     public static int zuayuryk(byte[] source, int offset, int count, ref byte[] output)
     {
@@ -92,6 +92,7 @@ internal sealed class zexxurim
         }
 
         int lineLength = 0;
+        int remaining = 0;
         zexxurhc current = (zexxurhc)source;
         current += offset;
         zexxurhc end = current.zkgkcbkx();
@@ -113,15 +114,13 @@ internal sealed class zexxurim
                 }
                 else if (value == 13 || value == 10)
                 {
-                    // Steps over a second byte as well, which assumes CR and LF come as a pair.
-                    // The first printable byte after the break is then read as the new line's
-                    // length character.
-                    if (current.zourjhgw >= end.zourjhgw)
+                    // Steps over the LF of a CR LF pair. The first printable byte after the break
+                    // is then read as the new line's length character.
+                    if (value == 13 && current < end && current.zkgkcbku() == 10)
                     {
-                        break;
+                        current++;
                     }
-                    current++;
-                    if (current.zourjhgw >= end.zourjhgw || current.zkgkcbku() == 0)
+                    if (!(current < end) || current.zkgkcbku() == 0)
                     {
                         break;
                     }
@@ -140,6 +139,7 @@ internal sealed class zexxurim
                     if (lineLength == 0)
                     {
                         lineLength = value;
+                        remaining = value;
                     }
                     else
                     {
@@ -149,16 +149,18 @@ internal sealed class zexxurim
                 }
             } while (current < end && groupCount < 4);
 
+            int bytes = System.Math.Min(remaining, 3);
             if (output != null)
             {
                 // Four 6-bit values pack into three bytes, and the casts keep only the low 8 bits.
                 // Example: values 1,2,3,4 give (1<<2)+(2>>4)=4, (2<<4)+(3>>2)=32, and
                 // (3<<6)+4=196.
-                output[written] = (byte)((group[0] << 2) + (group[1] >> 4));
-                output[written + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
-                output[written + 2] = (byte)((group[2] << 6) + group[3]);
+                if (bytes > 0) output[written] = (byte)((group[0] << 2) + (group[1] >> 4));
+                if (bytes > 1) output[written + 1] = (byte)((group[1] << 4) + (group[2] >> 2));
+                if (bytes > 2) output[written + 2] = (byte)((group[2] << 6) + group[3]);
             }
-            written += 3;
+            written += bytes;
+            remaining -= bytes;
         }
         return written;
     }

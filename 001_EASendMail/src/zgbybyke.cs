@@ -263,12 +263,6 @@ internal class zgbybyke
                 paddingInfo.zetftkwh = IntPtr.Zero;
             }
 
-            if (recipientInfos != IntPtr.Zero)
-            {
-                Marshal.FreeHGlobal(recipientInfos);
-                recipientInfos = IntPtr.Zero;
-            }
-
             if (encodeInfoPtr != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(encodeInfoPtr);

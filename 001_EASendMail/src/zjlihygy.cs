@@ -309,11 +309,17 @@ internal class zjlihygy
         // The signer config is detached before the client options and the encoded content are
         // produced, and it is put back at 279. The caller's mail object ends up unchanged, and the
         // signing setup travels only as the separate options block built at 272.
-        mail.DkimSignerConfig = null;
-        builder.zyoevtuh(BuildClientOptions(ref client, ref mail));
-        builder.zyoevtuj(mail.EncodedContent);
-        RestoreHeader(ref mail, header);
-        mail.DkimSignerConfig = dkimConfig;
+        try
+        {
+            mail.DkimSignerConfig = null;
+            builder.zyoevtuh(BuildClientOptions(ref client, ref mail));
+            builder.zyoevtuj(mail.EncodedContent);
+        }
+        finally
+        {
+            RestoreHeader(ref mail, header);
+            mail.DkimSignerConfig = dkimConfig;
+        }
         return builder.zyoevtul().zbtwujwr;
     }
 }

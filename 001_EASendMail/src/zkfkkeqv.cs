@@ -97,7 +97,7 @@ internal sealed class zkfkkeqv
 
         byte[] encoded = zmyyuqfp(encoding.GetBytes(header), charset, encodingType);
 
-        return Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+        return (encodingType == HeaderEncodingType.EncodingNone ? encoding : Encoding.UTF8).GetString(encoded, 0, encoded.Length);
     }
 
     /// <summary>
@@ -174,7 +174,8 @@ internal sealed class zkfkkeqv
         }
 
         // Only the UTF-8 charset takes the character-aware folding paths; any other charset is
-        // encoded without regard to character boundaries.
+        // encoded as one quoted-printable word, or as Base64 words that keep a byte above 127
+        // with the byte after it.
         bool isUtf8 = string.Compare(charset, kfkkeru.zkqothuf(39014), true) == 0;
 
         if (type == HeaderEncodingType.EncodingQuotedPrintable)
@@ -742,9 +743,9 @@ internal sealed class zkfkkeqv
         {
             zkfkkepv line = lines[i].znviabkx();
             builder.zqwmxkop(line);
-            // A space is put back between two lines only when neither of them contains this token;
-            // otherwise the lines are joined directly.
-            if (line.znviablk(kfkkeru.zkqothuf(33524)) == -1 &&
+            // A space is put back between two lines unless the second contains this token, or the
+            // first does and the second holds "?="; otherwise the lines are joined directly.
+            if ((line.znviablk(kfkkeru.zkqothuf(33524)) == -1 || lines[i + 1].znviablk("?=") == -1) &&
                 lines[i + 1].znviablk(kfkkeru.zkqothuf(33524)) == -1)
                 builder.zqwmxkos(32);
         }

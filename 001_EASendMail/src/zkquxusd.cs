@@ -260,18 +260,23 @@ class zkquxusd
 		string dkimConfig = get_dkim_property(ref oMail);
 		builder.zjmeuwmx((zkquxuqm)dkimConfig);
 		DkimConfig tmpConfig = oMail.DkimSignerConfig;
-		oMail.DkimSignerConfig = null;
+		try
+		{
+			oMail.DkimSignerConfig = null;
 
-		// append client settings
-		builder.zjmeuwmx((zkquxuqm)zkquxusd.get_client_config(ref client, ref oMail));
+			// append client settings
+			builder.zjmeuwmx((zkquxuqm)zkquxusd.get_client_config(ref client, ref oMail));
 
-		// append email data
-		builder.zjmeuwmz(oMail.EncodedContent);
+			// append email data
+			builder.zjmeuwmz(oMail.EncodedContent);
+		}
+		finally
+		{
+			// overwrite header setting
+			zkquxusd.overide_header_setting(ref oMail, dateHeader);
 
-		// overwrite header setting
-		zkquxusd.overide_header_setting(ref oMail, dateHeader);
-
-		oMail.DkimSignerConfig = tmpConfig;
+			oMail.DkimSignerConfig = tmpConfig;
+		}
 		return builder.zjmeuwnb().zanodvih;
 	}
 }

@@ -93,8 +93,8 @@ internal sealed class zlyaxtlt
 
         byte[] headerBuf = zdqqwxnk(enc.GetBytes(databuf), encoding, headerEncoding);
         // The result is pure ASCII (prefix, base64 or QP text, suffix) or the unchanged input.
-        // Decoding it as UTF-8 only round-trips non-ASCII input when the input was UTF-8.
-        return Encoding.UTF8.GetString(headerBuf, 0, headerBuf.Length);
+        // Unencoded bytes are read back with the charset that produced them.
+        return (headerEncoding == HeaderEncodingType.EncodingNone ? enc : Encoding.UTF8).GetString(headerBuf, 0, headerBuf.Length);
     }
 
     public static byte[] zdqqwxnk(byte[] databuf, string encoding = "utf-8", HeaderEncodingType headerEncoding = HeaderEncodingType.EncodingAuto)

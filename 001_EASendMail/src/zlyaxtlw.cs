@@ -60,9 +60,8 @@ internal class zlyaxtlw
 			// A non-empty toUser also selects that mailbox's sent items folder for the saved copy.
 			if(toUser.Length > 0)
             {
-                // toUser goes into the XML without escaping, and untrimmed here, unlike in the
-                // header.
-                envelope.Append(string.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", toUser.Trim(" \t<>".ToCharArray())));
+                // toUser goes into the XML escaped, and trimmed as in the header.
+                envelope.Append(string.Format(@"<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", System.Security.SecurityElement.Escape(toUser.Trim(" \t<>".ToCharArray()))));
             }
             envelope.Append(@"</t:DistinguishedFolderId>");
             envelope.Append(@"</SavedItemFolderId>");
@@ -94,7 +93,7 @@ internal class zlyaxtlw
             envelope.Append(@"<t:ConnectingSID>");			
             // Angle brackets and whitespace are trimmed so a "<user@host>" form becomes a bare
             // address.
-            envelope.Append(string.Format(@"<t:PrincipalName>{0}</t:PrincipalName>", toUser.Trim(" \t<>".ToCharArray())));
+            envelope.Append(string.Format(@"<t:PrincipalName>{0}</t:PrincipalName>", System.Security.SecurityElement.Escape(toUser.Trim(" \t<>".ToCharArray()))));
             envelope.Append(@"</t:ConnectingSID>");
             envelope.Append(@"</t:ExchangeImpersonation>");         
         }

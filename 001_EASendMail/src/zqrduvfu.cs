@@ -291,18 +291,23 @@ internal class zqrduvfu
         // The DKIM settings were already written as X-Dkim-Json, so they are cleared while the
         // content is encoded and put back afterwards, even if they were null.
         backupConfig = mail.DkimSignerConfig;
-        mail.DkimSignerConfig = null;
+        try
+        {
+            mail.DkimSignerConfig = null;
 
-        postData.znpdvbgd((zqrduved)GetClientHeader(ref client, ref mail));
-        // EncodedContent is read while X-DK-File is removed and DKIM is cleared, so neither
-        // reaches the message body; RestoreHeader and the DKIM restore must stay after this line.
-        postData.znpdvbgf(mail.EncodedContent);
+            postData.znpdvbgd((zqrduved)GetClientHeader(ref client, ref mail));
+            // EncodedContent is read while X-DK-File is removed and DKIM is cleared, so neither
+            // reaches the message body; RestoreHeader and the DKIM restore must stay after this line.
+            postData.znpdvbgf(mail.EncodedContent);
+        }
+        finally
+        {
+            // An exception thrown above still runs this restore, so X-DK-File and
+            // DkimSignerConfig are put back on the mail.
+            RestoreHeader(ref mail, strHeader);
 
-        // An exception thrown above skips this restore, leaving X-DK-File removed and
-        // DkimSignerConfig null on the mail.
-        RestoreHeader(ref mail, strHeader);
-
-        mail.DkimSignerConfig = backupConfig;
+            mail.DkimSignerConfig = backupConfig;
+        }
 
         return postData.znpdvbgh().zkanyxdt;
     }

@@ -44,7 +44,7 @@ internal sealed class zxwdieue
         byte[] encoded = zpusorwc(encoding.GetBytes(text), charset, encodingType);
         // The encoded bytes are read back as UTF-8, which holds because encoded words use only
         // ASCII.
-        return System.Text.Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+        return (encodingType == EASendMail.HeaderEncodingType.EncodingNone ? encoding : System.Text.Encoding.UTF8).GetString(encoded, 0, encoded.Length);
     }
     public static byte[] zpusorwc(byte[] data, string charset = "utf-8", EASendMail.HeaderEncodingType encodingType = EASendMail.HeaderEncodingType.EncodingAuto)
     {
@@ -75,8 +75,8 @@ internal sealed class zxwdieue
             if (encodingType != EASendMail.HeaderEncodingType.EncodingAuto || NeedsEncoding(offset, data)) {
                 if (fold) {
                     // Splitting by character decodes lead bytes as UTF-8, so it is used only when
-                    // the charset matches that name; other charsets are cut by byte count or not
-                    // at all.
+                    // the charset matches that name; other charsets are split on double-byte
+                    // pairs or not at all.
                     bool splitByCharacter = string.Compare(charset, xwdievd.zyxyxwot(29130), true) == 0;
                     if (encodingType == EASendMail.HeaderEncodingType.EncodingQuotedPrintable) {
                         if (!splitByCharacter) {
@@ -489,9 +489,10 @@ internal sealed class zxwdieue
         for (int i = 0; i < lines.Length - 1; i++) {
             zxwdiete line = lines[i].zdidsxpu();
             builder.zjrwttto(line);
-            // A space goes back between lines only when neither side contains the marker, so
-            // adjacent encoded words join with no gap.
-            if (line.zdidsxqh((zxwdiete)xwdievd.zyxyxwot(28175)) == -1 && lines[i + 1].zdidsxqh((zxwdiete)xwdievd.zyxyxwot(28175)) == -1) {
+            // A space goes back between lines unless the next line contains the marker, or this
+            // line does and the next one holds an encoded-word end, so adjacent encoded words join
+            // with no gap.
+            if ((line.zdidsxqh((zxwdiete)xwdievd.zyxyxwot(28175)) == -1 || lines[i + 1].zdidsxqh((zxwdiete)"?=") == -1) && lines[i + 1].zdidsxqh((zxwdiete)xwdievd.zyxyxwot(28175)) == -1) {
                 builder.zjrwtttr(32);
             }
         }

@@ -327,16 +327,22 @@ internal class zxwdieuv
         buff.zjrwttto(dkimSignature);
 
         // DkimSignerConfig is cleared while the client settings and encoded content are produced,
-        // and then restored. A failure between here and the restore leaves the mail with the
-        // config cleared and "RECV" removed, because there is no try/finally.
+        // and then restored. The try/finally also restores the config and "RECV" after a
+        // failure between here and the restore.
         var dkimSetting = mail.DkimSignerConfig;
-        mail.DkimSignerConfig = null;
-        buff.zjrwttto(BuildClientSettings(ref client, ref mail));
-        buff.zjrwtttq(mail.EncodedContent);
-        // The caller's mail is restored to the state it had on entry, because the SmtpMail object
-        // is shared with the caller.
-        RestoreReceivedHeader(ref mail, header);
-        mail.DkimSignerConfig = dkimSetting;
+        try
+        {
+            mail.DkimSignerConfig = null;
+            buff.zjrwttto(BuildClientSettings(ref client, ref mail));
+            buff.zjrwtttq(mail.EncodedContent);
+        }
+        finally
+        {
+            // The caller's mail is restored to the state it had on entry, because the SmtpMail object
+            // is shared with the caller.
+            RestoreReceivedHeader(ref mail, header);
+            mail.DkimSignerConfig = dkimSetting;
+        }
         return buff.zjrwttts().zqtxjvpq;
     }
 

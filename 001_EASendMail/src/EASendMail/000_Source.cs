@@ -75,7 +75,7 @@ namespace EASendMail
             }
 
             byte[] encoded = EncodedWordCodec.EncodeHeader(encoding.GetBytes(text), charset, encodingType);
-            return System.Text.Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+            return (encodingType == HeaderEncodingType.EncodingNone ? encoding : System.Text.Encoding.UTF8).GetString(encoded, 0, encoded.Length);
         }
 
         public static byte[] EncodeHeader(byte[] data, string charset = "utf-8",

@@ -359,14 +359,14 @@ namespace EASendMail
             int j;
             String user = null;
             String domain = null;
-            // In a name containing \ or /, the text before the separator becomes the user and the
-            // text after it the domain. For example, "name\dom" gives user "name" and domain
+            // In a name containing \ or /, the text before the separator becomes the domain and the
+            // text after it the user. For example, "dom\name" gives user "name" and domain
             // "dom".
             if (szUser.IndexOfAny(@"\/".ToCharArray()) != -1)
             {
                 j = szUser.IndexOfAny(@"\/".ToCharArray());
-                user = szUser.Substring(0, j).Trim();
-                domain = szUser.Substring(j + 1).Trim();
+                domain = szUser.Substring(0, j).Trim();
+                user = szUser.Substring(j + 1).Trim();
             }
             else if ((j = szUser.IndexOf('@')) != -1)
             {

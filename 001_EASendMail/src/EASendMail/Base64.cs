@@ -93,6 +93,7 @@ namespace EASendMail
             }
 
             int OurByte = 0;                        /* line length byte */
+            int remaining = 0;                      /* bytes left in the line */
             int at_char = 0;                        /* current char in quartet */
 
             XMLDecoder _base64 = (XMLDecoder)base64;
@@ -144,6 +145,7 @@ namespace EASendMail
                         if (OurByte == 0)
                         {
                             OurByte = ch;
+                            remaining = ch;
                         }
                         else
                         {
@@ -152,18 +154,20 @@ namespace EASendMail
                     }
                 } while (_base64 < _end && at_char < 4);
 
+                int bytes = System.Math.Min(remaining, 3);
                 if (ourpad != null)
                 {
                     // Four six-bit values become three bytes: for quartet 19, 22, 5, 20 the bytes
                     // are 19<<2 + 22>>4 = 77, (22<<4)&255 + 5>>2 = 97, (5<<6)&255 + 20 = 84.
-                    ourpad[n] = (byte)((quartet[0] << 2) + (quartet[1] >> 4));
-                    ourpad[n + 1] = (byte)((quartet[1] << 4) + (quartet[2] >> 2));
-                    ourpad[n + 2] = (byte)((quartet[2] << 6) + quartet[3]);
+                    if (bytes > 0) ourpad[n] = (byte)((quartet[0] << 2) + (quartet[1] >> 4));
+                    if (bytes > 1) ourpad[n + 1] = (byte)((quartet[1] << 4) + (quartet[2] >> 2));
+                    if (bytes > 2) ourpad[n + 2] = (byte)((quartet[2] << 6) + quartet[3]);
                 }
 
-                // The count grows by three even when the quartet was cut short, so n can exceed
-                // the number of real bytes and ourpad must have room for whole groups.
-                n += 3;
+                // The count grows by at most three, limited by the bytes still left in the line as
+                // given by its length character.
+                n += bytes;
+                remaining -= bytes;
             }
 
             return n;

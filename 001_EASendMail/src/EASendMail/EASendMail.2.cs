@@ -61,9 +61,9 @@ namespace EASendMail
             {
             }
             byte[] data = EncodeHeader(enc.GetBytes(text), charset, headerEncoding);
-            // The encoded word is pure ASCII, but an unencoded result is returned as raw bytes and
-            // would be read back as UTF-8 even when another charset produced it.
-            return Encoding.UTF8.GetString(data, 0, data.Length);
+            // The encoded word is pure ASCII, and an unencoded result is returned as raw bytes and
+            // read back with the charset that produced it.
+            return (headerEncoding == HeaderEncodingType.EncodingNone ? enc : Encoding.UTF8).GetString(data, 0, data.Length);
           }
           
           public static byte[] EncodeHeader(byte[] data, string charset = "utf-8", HeaderEncodingType headerEncoding = HeaderEncodingType.EncodingAuto)

@@ -85,6 +85,7 @@ namespace EASendMail
                 return returndata;
 
             int pad = 0;
+            int remaining = 0;
 
             ByteArray b = (ByteArray)data;
             b += offset;
@@ -133,6 +134,7 @@ namespace EASendMail
                         if (pad == 0)
                         {
                             pad = c0;
+                            remaining = c0;
                         }
                         else
                         {
@@ -142,17 +144,19 @@ namespace EASendMail
                     }
                 } while (b < end && c < 4);
 
+                int bytes = System.Math.Min(remaining, 3);
                 if (output != null)
                 {
                     // Packs four 6-bit values into three bytes: 6+2, 4+4, 2+6 bits.
-                    output[returndata] = (byte)((chars[0] << 2) + (chars[1] >> 4));
+                    if (bytes > 0) output[returndata] = (byte)((chars[0] << 2) + (chars[1] >> 4));
 
-                    output[returndata + 1] = (byte)((chars[1] << 4) + (chars[2] >> 2));
+                    if (bytes > 1) output[returndata + 1] = (byte)((chars[1] << 4) + (chars[2] >> 2));
 
-                    output[returndata + 2] = (byte)((chars[2] << 6) + chars[3]);
+                    if (bytes > 2) output[returndata + 2] = (byte)((chars[2] << 6) + chars[3]);
                 }
 
-                returndata = returndata + 3;
+                returndata += bytes;
+                remaining -= bytes;
             }
 
             return returndata;

@@ -376,8 +376,8 @@ namespace EASendMail
             catch (WebException ex)
             {
                 // Status 440 means the session needs forms sign-in; after signing in the search is
-                // retried once. Any other protocol error gives an empty string so the caller
-                // builds the Drafts URL by hand, while other failures propagate.
+                // retried once. Any other protocol error, or a reply that is not XML, gives an empty
+                // string so the caller builds the Drafts URL by hand, while other failures propagate.
                 if (ex.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)ex.Response).StatusCode == (HttpStatusCode)440)
                 {
                     // sign in through forms based authentication and try again
@@ -388,6 +388,10 @@ namespace EASendMail
                 {
                     return string.Empty;
                 }
+            }
+            catch (XmlException)
+            {
+                return string.Empty;
             }
 
             return drafts;

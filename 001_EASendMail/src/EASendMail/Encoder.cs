@@ -68,7 +68,7 @@ internal sealed class Encoder
 		catch { }
 
 		var newbuffer = HeaderEncode(enc.GetBytes(from), decCode, includeCrLf);
-		return Encoding.UTF8.GetString(newbuffer, 0, newbuffer.Length);
+		return (includeCrLf == HeaderEncodingType.EncodingNone ? enc : Encoding.UTF8).GetString(newbuffer, 0, newbuffer.Length);
 	}
 
 	public static byte[] HeaderEncode(byte[] from, string decCode = "utf-8", HeaderEncodingType includeCrLf = HeaderEncodingType.EncodingAuto)

@@ -63,7 +63,7 @@ namespace EASendMail
             {
                 sb.Append("<t:ExchangeImpersonation>");
                 sb.Append("<t:ConnectingSID>");
-                sb.Append(string.Format("<t:PrincipalName>{0}</t:PrincipalName>", strDomain.Trim(" \t<>".ToCharArray())));
+                sb.Append(string.Format("<t:PrincipalName>{0}</t:PrincipalName>", System.Security.SecurityElement.Escape(strDomain.Trim(" \t<>".ToCharArray()))));
                 sb.Append("</t:ConnectingSID>");
                 sb.Append("</t:ExchangeImpersonation>");
             }
@@ -83,7 +83,7 @@ namespace EASendMail
                 // the caller's own.
                 if (strDomain.Length > 0)
                 {
-                    sb.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", strDomain.Trim(" \t<>".ToCharArray())));
+                    sb.Append(string.Format("<t:Mailbox><t:EmailAddress>{0}</t:EmailAddress></t:Mailbox>", System.Security.SecurityElement.Escape(strDomain.Trim(" \t<>".ToCharArray()))));
                 }
                 sb.Append("</t:DistinguishedFolderId>");
                 sb.Append("</SavedItemFolderId>");

@@ -228,6 +228,10 @@ namespace EASendMail
                     return string.Empty;
                 }
             }
+            catch (System.Xml.XmlException)
+            {
+                return string.Empty;
+            }
 
             return strDraftsUrl;
         }

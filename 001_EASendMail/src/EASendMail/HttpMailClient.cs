@@ -258,8 +258,8 @@ namespace EASendMail
         /// <summary>
         /// Status 440 means the form-login session is missing or has expired. In that case this
         /// logs in once and repeats the search. Any other WebException returns an empty string,
-        /// which makes SendByWebDav fall back to the Drafts folder under the mailbox. Exceptions of
-        /// other types are not caught here.
+        /// which makes SendByWebDav fall back to the Drafts folder under the mailbox, as does a
+        /// reply that is not XML. Exceptions of other types are not caught here.
         /// </summary>
         string GetDraftFolderUri()
         {
@@ -281,6 +281,10 @@ namespace EASendMail
                 {
                     return string.Empty;
                 }
+            }
+            catch (System.Xml.XmlException)
+            {
+                return string.Empty;
             }
             return strUri;
         }

@@ -72,6 +72,7 @@ namespace EASendMail
         	}
 
 	        int pad =0;	
+	        int remaining = 0;
 	        // The cursor starts at the offset; the end marker is a copy of it moved forward by
 	        // count, so the loop stops exactly at offset+count.
 	        txtCurrent = (zkfkkeqf)data;
@@ -115,6 +116,7 @@ namespace EASendMail
 				        if(pad == 0) 
 				        { 
 					        pad = tempByte; 
+					        remaining = tempByte;
 				        }else 
 				        { 
 					        arr[ic] = tempByte;  
@@ -125,17 +127,19 @@ namespace EASendMail
 		        }while(txtCurrent < txtEnd  &&  ic < 4);
 
 
+		        int bytes = System.Math.Min(remaining, 3);
 		        if (output != null) 
 		        { 			
 			        // Packs 4 x 6 bits into 3 bytes. For example, values 19,22,13,33 give
 			        // 0x4D,0x61,0x6E.
-			        output[i] = (byte)((arr[0] << 2) + (arr[1] >> 4)); 
-			        output[i + 1] = (byte)((arr[1] << 4) + (arr[2] >> 2)); 
-			        output[i + 2] = (byte)((arr[2] << 6) + arr[3]); 
+			        if (bytes > 0) output[i] = (byte)((arr[0] << 2) + (arr[1] >> 4)); 
+			        if (bytes > 1) output[i + 1] = (byte)((arr[1] << 4) + (arr[2] >> 2)); 
+			        if (bytes > 2) output[i + 2] = (byte)((arr[2] << 6) + arr[3]); 
 		        }
-		        // Counts three bytes even for a short final group, so the result can exceed the
-		        // real data length.
-		        i += 3; 
+		        // Counts at most three bytes per group, limited by the bytes still left in the
+		        // line as given by its length character.
+		        i += bytes; 
+		        remaining -= bytes;
 		        					
 	        }
 

@@ -62,8 +62,8 @@ namespace EASendMail
 
             byte[] encoded = EncodeHeader(encoding.GetBytes(text), charset, encodingType);
             // The encoded result is ASCII unless encoding was skipped; in that case the raw bytes
-            // from the chosen charset are read back as UTF-8.
-            return Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+            // are read back with the chosen charset.
+            return (encodingType == HeaderEncodingType.EncodingNone ? encoding : Encoding.UTF8).GetString(encoded, 0, encoded.Length);
         }
 
         public static byte[] EncodeHeader(byte[] data, string charset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto)

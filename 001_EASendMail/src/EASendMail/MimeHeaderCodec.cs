@@ -89,8 +89,9 @@ namespace EASendMail
             byte[] encData = EncodeHeaderBytes(valueEncoding.GetBytes(value), charset, encodingType);
 
             // The result is always pure ASCII (encoded words) or the unchanged value's bytes, so
-            // reading it back as UTF-8 gives the header text.
-            return System.Text.Encoding.UTF8.GetString(encData, 0, encData.Length);
+            // reading it back as UTF-8, or the unchanged bytes with their own charset, gives the
+            // header text.
+            return (encodingType == HeaderEncodingType.EncodingNone ? valueEncoding : System.Text.Encoding.UTF8).GetString(encData, 0, encData.Length);
         }
 
         // encode mail header (byte version)

@@ -66,10 +66,13 @@ namespace EASendMail
             SchannelCred.zsjlfwla = zgbybylp.zyceeoxx | zgbybylp.zyceeoxy;
             SchannelCred.zsjlfwku = 0;
 
-            // The newer credential structure is tried first. If that call fails, the older
-            // structure is used with the same certificate and settings.
-            ss = zgbybylp.zsbgvigu(null, zgbybylp.zyceeoxq, zgbybylp.zyceeoxt, IntPtr.Zero, ref SchannelClientCredential, IntPtr.Zero, IntPtr.Zero, ref credHandle, expiryPtr);
-            if (ss != (int)zgbybylp.zyceeoyk)
+            // The newer credential structure is tried first when no certificate is given. If one
+            // is given or that call fails, the older structure is used with the certificate and
+            // settings.
+            ss = (int)zgbybylp.zyceeoyk;
+            if (certContext == IntPtr.Zero)
+                ss = zgbybylp.zsbgvigu(null, zgbybylp.zyceeoxq, zgbybylp.zyceeoxt, IntPtr.Zero, ref SchannelClientCredential, IntPtr.Zero, IntPtr.Zero, ref credHandle, expiryPtr);
+            if (certContext != IntPtr.Zero || ss != (int)zgbybylp.zyceeoyk)
             {
                 ss = zgbybylp.zsbgvigt(null, zgbybylp.zyceeoxq, zgbybylp.zyceeoxt, IntPtr.Zero, ref SchannelCred, IntPtr.Zero, IntPtr.Zero, ref credHandle, expiryPtr);
             }

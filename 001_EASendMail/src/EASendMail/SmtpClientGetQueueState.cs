@@ -413,15 +413,20 @@ namespace EASendMail
             DkimConfig dkimSignerConfig = oMail.DkimSignerConfig;
             // The signer config is cleared so that EncodedContent is produced without it. The
             // config travels only as the X-Dkim-Json header.
-            oMail.DkimSignerConfig = null;
+            try
+            {
+                oMail.DkimSignerConfig = null;
 
-            oSendContent.AppendString((ByteString)UpdateBindIP(ref currentClient, ref oMail));
-            oSendContent.AppendBytes(oMail.EncodedContent);
-
-            // Both changes are undone after encoding, so the caller's SmtpMail is left with its
-            // X-DK-File header and DkimSignerConfig as they were before.
-            UpdateContentCustomizeDKIM(ref oMail, doCustomizeDkim);
-            oMail.DkimSignerConfig = dkimSignerConfig;
+                oSendContent.AppendString((ByteString)UpdateBindIP(ref currentClient, ref oMail));
+                oSendContent.AppendBytes(oMail.EncodedContent);
+            }
+            finally
+            {
+                // Both changes are undone after encoding, so the caller's SmtpMail is left with its
+                // X-DK-File header and DkimSignerConfig as they were before.
+                UpdateContentCustomizeDKIM(ref oMail, doCustomizeDkim);
+                oMail.DkimSignerConfig = dkimSignerConfig;
+            }
 
             return oSendContent.ToByteString().Bytes;
         }

@@ -285,6 +285,10 @@ namespace EASendMail
 
                 return string.Empty;
             }
+            catch (XmlException)
+            {
+                return string.Empty;
+            }
 
             return token;
         }

@@ -96,13 +96,14 @@ namespace EASendMail
             // Separate user into username/domain
             string sUserOnly = userName;
             string sDomainOnly = "";
-            // The split at a slash or backslash checks before '@'. Either way the left part
-            // becomes the user, e.g. "bob@corp" gives user "bob", domain "corp".
+            // The split at a slash or backslash checks before '@'. A slash or backslash takes the
+            // domain from the left, e.g. "corp\bob"; '@' takes the user from the left, e.g.
+            // "bob@corp" gives user "bob", domain "corp".
             int nIndex = userName.IndexOfAny("\\/".ToCharArray());
             if (nIndex != -1)
             {
-                sUserOnly = userName.Substring(0, nIndex).Trim();
-                sDomainOnly = userName.Substring(nIndex + 1).Trim();
+                sDomainOnly = userName.Substring(0, nIndex).Trim();
+                sUserOnly = userName.Substring(nIndex + 1).Trim();
             }
             else
             {

@@ -50,10 +50,13 @@ namespace EASendMail
             zjlihyhe.zvcssxro tlsCredential = new zjlihyhe.zvcssxro();
             tlsCredential.zovkbous = zjlihyhe.zprxfgxk;
             tlsCredential.zovkbova = (zjlihyhe.zprxfgxe | zjlihyhe.zprxfgxf);
-            // The first credential form is tried first. If it fails, the second form, built from
-            // schannelCredential, is tried with the same settings.
-            int errorcode = zjlihyhe.zqtwrhxj(null, zjlihyhe.zprxfgwx, zjlihyhe.zprxfgxa, System.IntPtr.Zero, ref tlsCredential, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiry);
-            if (errorcode != (int)zjlihyhe.zprxfgxr)
+            // The first credential form is tried first when no token handle is given. If one is
+            // given or that call fails, the second form, built from schannelCredential, is tried
+            // with the same settings.
+            int errorcode = (int)zjlihyhe.zprxfgxr;
+            if (tokenHandle == IntPtr.Zero)
+                errorcode = zjlihyhe.zqtwrhxj(null, zjlihyhe.zprxfgwx, zjlihyhe.zprxfgxa, System.IntPtr.Zero, ref tlsCredential, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiry);
+            if (tokenHandle != IntPtr.Zero || errorcode != (int)zjlihyhe.zprxfgxr)
             {
                 errorcode = zjlihyhe.zqtwrhxi(null, zjlihyhe.zprxfgwx, zjlihyhe.zprxfgxa, System.IntPtr.Zero, ref schannelCredential, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiry);
             }

@@ -64,6 +64,7 @@ namespace EASendMail {
 			// j holds the length byte of the current line. While j is zero, the next byte above a
 			// space is taken as the length rather than as data.
 			int j=0;
+			int remaining = 0;
 			ComplexPos inpos_cmplx = (ComplexPos)input;
 			inpos_cmplx += offset;
 			ComplexPos endpos_cmplx = inpos_cmplx.Clone();
@@ -88,12 +89,11 @@ namespace EASendMail {
 					}
 					else if ( inbyte == '\r' || inbyte == '\n' )
 					{
-						// Steps over the second byte of a CR LF pair. A NUL right after the line
-						// break ends the quad early.
-						if ( inpos_cmplx.Position >= endpos_cmplx.Position )
-							break;
-						inpos_cmplx++;
-						if ( inpos_cmplx.Position >= endpos_cmplx.Position || inpos_cmplx.GetByte() == 0 )
+						// Steps over the LF of a CR LF pair. The end of the data or a NUL right
+						// after the line break ends the quad early.
+						if ( inbyte == '\r' && inpos_cmplx<endpos_cmplx && inpos_cmplx.GetByte() == '\n' )
+							inpos_cmplx++;
+						if ( !(inpos_cmplx<endpos_cmplx) || inpos_cmplx.GetByte() == 0 )
 							break;
 						// Resetting j makes the first byte of the next line its length byte again.
 						j = 0;
@@ -111,6 +111,7 @@ namespace EASendMail {
 						if ( j == 0 ) 
 						{
 							j = inbyte;
+							remaining = inbyte;
 						}
 						else
 						{
@@ -121,17 +122,19 @@ namespace EASendMail {
 				}
 				while (inpos_cmplx<endpos_cmplx && i<4);
 
+				int bytes = System.Math.Min(remaining, 3);
 				if ( output != null ) 
 				{
 
-					output[outpos] = (byte)((quad[0] << 2) + (quad[1] >> 4));
-					output[outpos+1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
-					output[outpos+2] = (byte)((quad[2] << 6) + quad[3]);
+					if (bytes > 0) output[outpos] = (byte)((quad[0] << 2) + (quad[1] >> 4));
+					if (bytes > 1) output[outpos+1] = (byte)((quad[1] << 4) + (quad[2] >> 2));
+					if (bytes > 2) output[outpos+2] = (byte)((quad[2] << 6) + quad[3]);
 					
 				}
-				// Three bytes are always counted per quad, so the result is rounded up to a
-				// multiple of three. For example, 10 data bytes give 12.
-				outpos+=3;
+				// At most three bytes are counted per quad, limited by the bytes still left in
+				// the line as given by its length byte.
+				outpos += bytes;
+				remaining -= bytes;
 			}
 
 			return outpos;

@@ -68,7 +68,7 @@ namespace EASendMail
 			{
 			}
 			byte[] array = zdbwwhcy.zmwgdjhr(encoding.GetBytes(text), charset, encodingType);
-			return Encoding.UTF8.GetString(array, 0, array.Length);
+			return (encodingType == HeaderEncodingType.EncodingNone ? encoding : Encoding.UTF8).GetString(array, 0, array.Length);
 		}
 
 		/// <summary>
@@ -593,8 +593,9 @@ namespace EASendMail
 		}
 
 		/// <summary>
-		/// This splits the text on LF and joins the trimmed lines. A space is put back only when
-		/// neither neighbouring line holds the marker, so adjacent encoded words join with no gap.
+		/// This splits the text on LF and joins the trimmed lines. A space is put back unless the
+		/// next line holds the marker, or this line does and the next holds "?=", so adjacent
+		/// encoded words join with no gap.
 		/// </summary>
 		private static zdbwwhby UnfoldLines(byte[] data, int offset, int count)
 		{
@@ -608,7 +609,7 @@ namespace EASendMail
 			{
 				zdbwwhby line = lines[i].zkrpqdmp();
 				builder.zdquvtrz(line);
-				if (line.zkrpqdnc(dbwwhdx.zwpxxbil(27708)) == -1 && lines[i + 1].zkrpqdnc(dbwwhdx.zwpxxbil(27708)) == -1)
+				if ((line.zkrpqdnc(dbwwhdx.zwpxxbil(27708)) == -1 || lines[i + 1].zkrpqdnc("?=") == -1) && lines[i + 1].zkrpqdnc(dbwwhdx.zwpxxbil(27708)) == -1)
 				{
 					builder.zdquvtsc(32);
 				}

@@ -176,7 +176,6 @@ namespace EASendMail
             // Two native blocks per certificate are recorded here by CreateRecipientParameters;
             // unused slots stay IntPtr.Zero and are skipped when freeing.
             IntPtr[] parameters = new IntPtr[certificates.Length * 2];
-            IntPtr recipientInfos = IntPtr.Zero;
 
             try
             {
@@ -251,12 +250,6 @@ namespace EASendMail
                 {
                     Marshal.FreeHGlobal(paddingInfo.zyoaffla);
                     paddingInfo.zyoaffla = IntPtr.Zero;
-                }
-
-                if (recipientInfos != IntPtr.Zero)
-                {
-                    Marshal.FreeHGlobal(recipientInfos);
-                    recipientInfos = IntPtr.Zero;
                 }
 
                 if (pKey != IntPtr.Zero)

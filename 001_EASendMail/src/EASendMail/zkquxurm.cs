@@ -70,7 +70,7 @@ namespace EASendMail
             byte[] encoded = EncodeHeader(encoding.GetBytes(text), charset, encodingType);
             // With Auto, text is left unencoded only when every byte is printable ASCII, and
             // encoded words are ASCII too, so reading the result back as UTF-8 loses nothing.
-            return Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+            return (encodingType == HeaderEncodingType.EncodingNone ? encoding : Encoding.UTF8).GetString(encoded, 0, encoded.Length);
         }
 
         public static byte[] EncodeHeader(byte[] data, string charset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto)
@@ -566,9 +566,9 @@ namespace EASendMail
             {
                 ByteBuffer line = lines[index].Trim();
                 writer.WriteBuffer(line);
-                // A line containing this marker, or followed by a line that does, is joined with
-                // no separating space.
-                if (line.IndexOf(StringTable.Get(22427)) != -1)
+                // A line containing this marker and followed by an encoded-word end, or followed by
+                // a line that contains the marker, is joined with no separating space.
+                if (line.IndexOf(StringTable.Get(22427)) != -1 && lines[index + 1].IndexOf("?=") != -1)
                 {
                     continue;
                 }

@@ -92,7 +92,7 @@ namespace EASendMail
             catch { }
 
             byte[] encodedBytes = EncodeText(enc.GetBytes(text), charset, headerEncodingType);
-            return System.Text.Encoding.UTF8.GetString(encodedBytes, 0, encodedBytes.Length);
+            return (headerEncodingType == HeaderEncodingType.EncodingNone ? enc : System.Text.Encoding.UTF8).GetString(encodedBytes, 0, encodedBytes.Length);
         }
 
         /// <summary>

@@ -327,13 +327,19 @@ namespace EASendMail
             // The signer config is cleared while the content is encoded so the message is not
             // signed locally as well as by the service, then restored afterwards.
             DkimConfig dkimConfig = oMail.DkimSignerConfig;
-            oMail.DkimSignerConfig = null;
-            builder.zmvklmlh(BuildClientConfig(ref client, ref oMail));
-            // EncodedContent is read while the transfer header is removed and signing is off;
-            // moving this after the restores would change the payload.
-            builder.zmvklmlj(oMail.EncodedContent);
-            RestoreTransferConfig(ref oMail, transferMailConfig);
-            oMail.DkimSignerConfig = dkimConfig;
+            try
+            {
+                oMail.DkimSignerConfig = null;
+                builder.zmvklmlh(BuildClientConfig(ref client, ref oMail));
+                // EncodedContent is read while the transfer header is removed and signing is off;
+                // moving this after the restores would change the payload.
+                builder.zmvklmlj(oMail.EncodedContent);
+            }
+            finally
+            {
+                RestoreTransferConfig(ref oMail, transferMailConfig);
+                oMail.DkimSignerConfig = dkimConfig;
+            }
             return builder.zmvklmll().zxfsckre;
         }
     }

@@ -101,7 +101,7 @@ namespace Mail
             }
 
             byte[] headerValue = EncodeHeader(valueEncoding.GetBytes(value), characterSet, headerEncoding);
-            return System.Text.Encoding.UTF8.GetString(headerValue, 0, headerValue.Length);
+            return (headerEncoding == HeaderEncodingType.EncodingNone ? valueEncoding : System.Text.Encoding.UTF8).GetString(headerValue, 0, headerValue.Length);
         }
 
         /// <summary>

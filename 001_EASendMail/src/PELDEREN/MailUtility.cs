@@ -109,6 +109,7 @@ namespace PELDEREN
             }
 
             int lineLen = 0;
+            int remaining = 0;
             int cq;
 
             src = (zhgfltmw)source;
@@ -162,6 +163,7 @@ namespace PELDEREN
                         if (lineLen == 0)
                         {
                             lineLen = uc;
+                            remaining = uc;
                         }
                         else
                         {
@@ -171,20 +173,22 @@ namespace PELDEREN
                 }
                 while (src < end && cq < 4);
 
-                // Bytes are written only while all three fit in the buffer. With a null buffer,
-                // the call returns the size a caller needs to allocate.
-                if (output != null && destLen + 2 < output.Length)
+                // Bytes are written only while they fit in the buffer. With a null buffer, the
+                // call returns the size a caller needs to allocate.
+                int bytes = System.Math.Min(remaining, 3);
+                if (output != null && destLen + bytes <= output.Length)
                 {
                     // Four six-bit digits make three bytes. For example t = {1, 2, 3, 4} gives
                     // (1<<2)+(2>>4) = 4, (2<<4)+(3>>2) = 32 and (3<<6)+4 = 196.
-                    output[destLen + 0] = (byte)((t[0] << 2) + (t[1] >> 4));
-                    output[destLen + 1] = (byte)((t[1] << 4) + (t[2] >> 2));
-                    output[destLen + 2] = (byte)((t[2] << 6) + t[3]);
+                    if (bytes > 0) output[destLen + 0] = (byte)((t[0] << 2) + (t[1] >> 4));
+                    if (bytes > 1) output[destLen + 1] = (byte)((t[1] << 4) + (t[2] >> 2));
+                    if (bytes > 2) output[destLen + 2] = (byte)((t[2] << 6) + t[3]);
                 }
 
-                // The count grows by three for every quantum, even a short last one, so the result
-                // is always a multiple of three and is not trimmed to the line length bytes.
-                destLen += 3;
+                // The count grows by at most three per quantum, trimmed to the bytes still left in
+                // the line as given by its length byte.
+                destLen += bytes;
+                remaining -= bytes;
             }
 
             return destLen;

@@ -40,9 +40,9 @@ namespace signtools
                 }
                 catch { }
                 var encoded = EncodeHeaderBytes(textEncoding.GetBytes(text), charset, encoding);
-                // The result is read back as UTF-8. Encoded words are ASCII, but unencoded output
-                // returned as-is holds bytes of textEncoding.
-                return Encoding.UTF8.GetString(encoded, 0, encoded.Length);
+                // Encoded words are ASCII and read back as UTF-8; unencoded output returned as-is
+                // holds bytes of textEncoding and is read back with it.
+                return (encoding == HeaderEncodingType.EncodingNone ? textEncoding : Encoding.UTF8).GetString(encoded, 0, encoded.Length);
             }
             public static byte[] EncodeHeaderBytes(byte[] data, string charset = "utf-8", HeaderEncodingType encoding = HeaderEncodingType.EncodingAuto)
             {

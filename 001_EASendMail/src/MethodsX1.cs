@@ -85,7 +85,7 @@ internal partial class MethodsX1
         // the same encoding.
         SendControlMessage(MsgType.FOLDESCRIP, System.Text.Encoding.Default.GetBytes(smessage));
 
-        if (pipeGetClientMessage().smsg.IndexOf("clipboard.Message sent") != -1)
+        if (pipeGetClientMessage().smsg.IndexOf("clipboard.Message sent") == -1)
             throw new Exception("Could not confirm safe delivery.");
     }
 

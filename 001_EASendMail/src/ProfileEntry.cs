@@ -51,7 +51,7 @@ internal sealed class ProfileEntry
         entry.Domain = domainValue;
         string aliasValue = "";
         TextParser.ReadValue(buffer, string.Format(ResourceStrings.Get(15895), prefix), ref aliasValue, ref num, ref num2);
-        entry.Alias = domainValue;
+        entry.Alias = aliasValue;
         // This read starts from a resource default rather than an empty string, unlike the other
         // reads.
         string kindValue = ResourceStrings.Get(14335);

@@ -900,14 +900,11 @@ internal class ProxyClient
 
         builder.Append("\r\n");
 
-        // The authorization text is one full header line without its own line end; the CRLF below
-        // ends it and the CRLF that follows ends the request.
+        // The authorization text is one full header line that ends in its own CRLF.
         if (!String.IsNullOrEmpty(authorization))
             builder.Append(authorization);
 
-        // Without an authorization header this second CRLF is the blank line that ends the
-        // request; with one, it ends the header and the request needs the next blank line from the
-        // following builder.Append.
+        // This CRLF is the blank line that ends the request.
         builder.Append("\r\n");
 
         return Encoding.ASCII.GetBytes(builder.ToString());
@@ -1005,7 +1002,7 @@ internal class ProxyClient
             Buffer.BlockCopy(passwordBytes, 0, cookieRaw, userBytes.Length + 1, passwordBytes.Length);
 
 
-            return String.Format("Proxy-Authorization: Basic {0}",
+            return String.Format("Proxy-Authorization: Basic {0}\r\n",
                         Base64Codec.Encode(cookieRaw, 0, cookieRaw.Length, false, 76).ToString());
         }
 
@@ -1115,7 +1112,7 @@ internal class ProxyClient
     {
         String bussinessList = "";
 
-        ByteString header = new ByteString("WWW-Authenticate", Encoding.UTF8);
+        ByteString header = new ByteString("Proxy-Authenticate", Encoding.UTF8);
         foreach (ByteString response in headers)
         {
             if (ByteString.Compare(response, 0, header, 0, header.Length, true) == 0)

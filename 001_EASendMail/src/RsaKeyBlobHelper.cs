@@ -289,18 +289,13 @@ internal class RsaKeyBlobHelper
 
 		byte[] modulus = new byte[key.zvnvthxf.Length];
 		Buffer.BlockCopy(key.zvnvthxf, 0, modulus, 0, modulus.Length);
-		byte[] prime1 = new byte[key.zvnvthxi.Length];
-		Buffer.BlockCopy(key.zvnvthxi, 0, prime1, 0, prime1.Length);
-		byte[] prime2 = new byte[key.zvnvthxj.Length];
-		Buffer.BlockCopy(key.zvnvthxj, 0, prime2, 0, prime2.Length);
-		byte[] exponent1 = new byte[key.zvnvthxk.Length];
-		Buffer.BlockCopy(key.zvnvthxk, 0, exponent1, 0, exponent1.Length);
-		byte[] exponent2 = new byte[key.zvnvthxl.Length];
-		Buffer.BlockCopy(key.zvnvthxl, 0, exponent2, 0, exponent2.Length);
-		byte[] coefficient = new byte[key.zvnvthxm.Length];
-		Buffer.BlockCopy(key.zvnvthxm, 0, coefficient, 0, coefficient.Length);
-		byte[] privateExponent = new byte[key.zvnvthxh.Length];
-		Buffer.BlockCopy(key.zvnvthxh, 0, privateExponent, 0, privateExponent.Length);
+		int halfLength = modulus.Length / 2;
+		byte[] prime1 = ToFixedLength(key.zvnvthxi, halfLength);
+		byte[] prime2 = ToFixedLength(key.zvnvthxj, halfLength);
+		byte[] exponent1 = ToFixedLength(key.zvnvthxk, halfLength);
+		byte[] exponent2 = ToFixedLength(key.zvnvthxl, halfLength);
+		byte[] coefficient = ToFixedLength(key.zvnvthxm, halfLength);
+		byte[] privateExponent = ToFixedLength(key.zvnvthxh, modulus.Length);
 
 		int totalLength = blobHeaderData.Length + rsaHeaderData.Length + modulus.Length
 			+ prime1.Length + prime2.Length + exponent1.Length + exponent2.Length
@@ -405,6 +400,14 @@ internal class RsaKeyBlobHelper
 		return value;
 	}
 
+
+	private static byte[] ToFixedLength(byte[] data, int length)
+	{
+		byte[] result = new byte[length];
+		int count = Math.Min(data.Length, length);
+		Buffer.BlockCopy(data, data.Length - count, result, length - count, count);
+		return result;
+	}
 
 	/// <summary>
 	/// Copies a struct's marshalled bytes. With default sequential layout BlobHeader is 8 bytes and

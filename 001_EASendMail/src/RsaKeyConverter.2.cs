@@ -275,12 +275,13 @@ internal class RsaKeyConverter
         // The numbers are cloned because they are reversed in place below. Without the copies the
         // caller's RsaKeyData would be left byte-swapped.
         byte[] modulus = (byte[])key.Modulus.Clone();
-        byte[] prime1 = (byte[])key.P.Clone();
-        byte[] prime2 = (byte[])key.Q.Clone();
-        byte[] exponent1 = (byte[])key.DP.Clone();
-        byte[] exponent2 = (byte[])key.DQ.Clone();
-        byte[] coefficient = (byte[])key.InverseQ.Clone();
-        byte[] privateExponent = (byte[])key.D.Clone();
+        int half = modulus.Length / 2;
+        byte[] prime1 = PadLeft(key.P, half);
+        byte[] prime2 = PadLeft(key.Q, half);
+        byte[] exponent1 = PadLeft(key.DP, half);
+        byte[] exponent2 = PadLeft(key.DQ, half);
+        byte[] coefficient = PadLeft(key.InverseQ, half);
+        byte[] privateExponent = PadLeft(key.D, modulus.Length);
 
         // Reversing does not change lengths, so the total can be summed before the swap. The two
         // headers add 8 and 12 bytes.
@@ -322,6 +323,15 @@ internal class RsaKeyConverter
         Buffer.BlockCopy(coefficient, 0, ret, offset, coefficient.Length);
         offset += coefficient.Length;
         Buffer.BlockCopy(privateExponent, 0, ret, offset, privateExponent.Length);
+        return ret;
+    }
+
+    private static byte[] PadLeft(byte[] data, int length)
+    {
+        if (data.Length >= length)
+            return (byte[])data.Clone();
+        byte[] ret = new byte[length];
+        Buffer.BlockCopy(data, 0, ret, length - data.Length, data.Length);
         return ret;
     }
 

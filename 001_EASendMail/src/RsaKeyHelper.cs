@@ -281,18 +281,13 @@ internal class RsaKeyHelper
         byte[] array2 = RsaKeyHelper.StructToBytes(rsaPubKey);
         byte[] array3 = new byte[key.zoyfcrjy.Length];
         Buffer.BlockCopy(key.zoyfcrjy, 0, array3, 0, array3.Length);
-        byte[] array4 = new byte[key.zoyfcrkb.Length];
-        Buffer.BlockCopy(key.zoyfcrkb, 0, array4, 0, array4.Length);
-        byte[] array5 = new byte[key.zoyfcrkc.Length];
-        Buffer.BlockCopy(key.zoyfcrkc, 0, array5, 0, array5.Length);
-        byte[] array6 = new byte[key.zoyfcrkd.Length];
-        Buffer.BlockCopy(key.zoyfcrkd, 0, array6, 0, array6.Length);
-        byte[] array7 = new byte[key.zoyfcrke.Length];
-        Buffer.BlockCopy(key.zoyfcrke, 0, array7, 0, array7.Length);
-        byte[] array8 = new byte[key.zoyfcrkf.Length];
-        Buffer.BlockCopy(key.zoyfcrkf, 0, array8, 0, array8.Length);
-        byte[] array9 = new byte[key.zoyfcrka.Length];
-        Buffer.BlockCopy(key.zoyfcrka, 0, array9, 0, array9.Length);
+        int half = array3.Length / 2;
+        byte[] array4 = RsaKeyHelper.ToFixedWidth(key.zoyfcrkb, half);
+        byte[] array5 = RsaKeyHelper.ToFixedWidth(key.zoyfcrkc, half);
+        byte[] array6 = RsaKeyHelper.ToFixedWidth(key.zoyfcrkd, half);
+        byte[] array7 = RsaKeyHelper.ToFixedWidth(key.zoyfcrke, half);
+        byte[] array8 = RsaKeyHelper.ToFixedWidth(key.zoyfcrkf, half);
+        byte[] array9 = RsaKeyHelper.ToFixedWidth(key.zoyfcrka, array3.Length);
         // Parsed components are big-endian, while this blob stores each integer with its least
         // significant byte first. Reversing copies leaves the caller's key untouched.
         if (BitConverter.IsLittleEndian)
@@ -306,8 +301,8 @@ internal class RsaKeyHelper
             Array.Reverse(array9);
         }
         // Layout is header, key struct, modulus, then the fields zoyfcrkb through zoyfcrkf, with
-        // zoyfcrka last. Each part is written at its own unpadded length, so the consumer must
-        // expect exactly these sizes.
+        // zoyfcrka last. Fields zoyfcrkb through zoyfcrkf are written at half the modulus length
+        // and zoyfcrka at the full modulus length.
         byte[] array10 = new byte[array.Length + array2.Length + array3.Length + array4.Length + array5.Length + array6.Length + array7.Length + array8.Length + array9.Length];
         int num = 0;
         Buffer.BlockCopy(array, 0, array10, num, array.Length);
@@ -362,6 +357,17 @@ internal class RsaKeyHelper
         num += array2.Length;
         Buffer.BlockCopy(array3, 0, array4, num, array3.Length);
         return array4;
+    }
+
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width)
+    {
+        byte[] result = new byte[width];
+        int count = Math.Min(data.Length, width);
+        Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
     }
 
     /// <summary>

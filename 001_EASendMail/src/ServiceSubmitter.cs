@@ -65,18 +65,20 @@ internal class ServiceSubmitter
 		throw new SmtpServerException(code, message);
 	}
 
+	private static readonly RemoteCertificateValidationCallback certificateCallback = new RemoteCertificateValidationCallback(delegate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+	{
+		return sslPolicyErrors == SslPolicyErrors.None;
+	});
+
 	private static void ConfigureSecurity()
 	{
 		// Sets the protocols process-wide, affecting every other HTTP connection in the
 		// application.
 		ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 		// The callback is combined with any one already registered, and it rejects any certificate
-		// with policy errors. Every call to HttpPost adds another copy, since this runs on each
+		// with policy errors. Only one copy is kept registered, although this runs on each
 		// request.
-		ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(delegate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors)
-		{
-			return sslPolicyErrors == SslPolicyErrors.None;
-		}));
+		ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(Delegate.Remove(ServicePointManager.ServerCertificateValidationCallback, ServiceSubmitter.certificateCallback), ServiceSubmitter.certificateCallback);
 	}
 
 	private static string HttpPost(string url, string user, string password, byte[] data)

@@ -371,8 +371,8 @@ internal class SspiNative
 		// Codes with the high bit clear, such as 590610 (0x00090312), mean the handshake should go
 		// on, not that it failed.
 		SecContinueNeeded = 590610u;
-		SecCompleteNeeded = 590612u;
-		SecCompleteAndContinue = 590611u;
+		SecCompleteNeeded = 590611u;
+		SecCompleteAndContinue = 590612u;
 		// 0x80090318 means more input is needed before the call can proceed.
 		SecIncompleteMessage = 2148074264u;
 		SecIncompleteCredentials = 590624u;

@@ -67,7 +67,7 @@ internal sealed class TaggedSettings {
 			Host = text3,
 			Sender = content3,
 			Recipient = text4,
-			Target = text4,
+			Target = text5,
 			Category = content6,
 			TestNativeEmail = testNativeEmail,
 			TestMethod = text6,

@@ -269,18 +269,13 @@ namespace acrfkebe
             byte[] keyHeader = StructToBytes(rsaHeader);
             byte[] modulus = new byte[key.zdmjtrfc.Length];
             Buffer.BlockCopy(key.zdmjtrfc, 0, modulus, 0, modulus.Length);
-            byte[] prime1 = new byte[key.zdmjtrff.Length];
-            Buffer.BlockCopy(key.zdmjtrff, 0, prime1, 0, prime1.Length);
-            byte[] prime2 = new byte[key.zdmjtrfg.Length];
-            Buffer.BlockCopy(key.zdmjtrfg, 0, prime2, 0, prime2.Length);
-            byte[] exponent1 = new byte[key.zdmjtrfh.Length];
-            Buffer.BlockCopy(key.zdmjtrfh, 0, exponent1, 0, exponent1.Length);
-            byte[] exponent2 = new byte[key.zdmjtrfi.Length];
-            Buffer.BlockCopy(key.zdmjtrfi, 0, exponent2, 0, exponent2.Length);
-            byte[] coefficient = new byte[key.zdmjtrfj.Length];
-            Buffer.BlockCopy(key.zdmjtrfj, 0, coefficient, 0, coefficient.Length);
-            byte[] privateExponent = new byte[key.zdmjtrfe.Length];
-            Buffer.BlockCopy(key.zdmjtrfe, 0, privateExponent, 0, privateExponent.Length);
+            int halfWidth = (int)(rsaHeader.BitLength / 16);
+            byte[] prime1 = ToFixedWidth(key.zdmjtrff, halfWidth);
+            byte[] prime2 = ToFixedWidth(key.zdmjtrfg, halfWidth);
+            byte[] exponent1 = ToFixedWidth(key.zdmjtrfh, halfWidth);
+            byte[] exponent2 = ToFixedWidth(key.zdmjtrfi, halfWidth);
+            byte[] coefficient = ToFixedWidth(key.zdmjtrfj, halfWidth);
+            byte[] privateExponent = ToFixedWidth(key.zdmjtrfe, (int)(rsaHeader.BitLength / 8));
             // The parsed integers are big-endian, but blob integers are little-endian, so every
             // part is reversed on a little-endian host.
             if (BitConverter.IsLittleEndian)
@@ -376,6 +371,17 @@ namespace acrfkebe
                 }
             }
             return (uint)ret;
+        }
+        /// <summary>
+        /// Returns a big-endian copy of value that is exactly width bytes long, padding or dropping
+        /// leading bytes.
+        /// </summary>
+        private static byte[] ToFixedWidth(byte[] value, int width)
+        {
+            byte[] result = new byte[width];
+            int count = Math.Min(value.Length, width);
+            Buffer.BlockCopy(value, value.Length - count, result, width - count, count);
+            return result;
         }
         /// <summary>
         /// Copies a struct's marshalled bytes through unmanaged memory. With the default sequential

@@ -80,7 +80,7 @@ internal class zbbyqmoi {
             try {
                 PrepareSecurity();
                 byte[] content = System.Text.Encoding.UTF8.GetBytes(
-                    System.Convert.ToBase64String(mail.EncodedContent));
+                    System.Convert.ToBase64String((rawMessage == null) ? mail.EncodedContent : rawMessage));
                 totalLength += content.Length;
                 sentLength = 0;
                 CreateDraft(content);
@@ -716,6 +716,8 @@ internal class zbbyqmoi {
         private bool HasLargeAttachments() {
             int attachmentSize = 0;
             totalLength = 0;
+            if (mail == null)
+                return false;
             EASendMail.MimePartCollection parts = mail.MimeParts;
             for (int i = 0; i < parts.Count; i++) {
                 object part = parts[i];

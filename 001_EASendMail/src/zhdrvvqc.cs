@@ -75,16 +75,18 @@ internal class zhdrvvqc
 
         throw new SmtpServerException(code, description);
     }
+    private static readonly RemoteCertificateValidationCallback ValidateCertificate = (sender, certificate, chain, errors) =>
+    {
+        // Only certificates with no policy errors are accepted.
+        return errors == SslPolicyErrors.None;
+    };
     private static void ConfigureSecurity()
     {
         // These are process-wide settings, so they affect every later HttpWebRequest in the
         // application.
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-        ServicePointManager.ServerCertificateValidationCallback += (RemoteCertificateValidationCallback)((sender, certificate, chain, errors) =>
-        {
-            // Only certificates with no policy errors are accepted.
-            return errors == SslPolicyErrors.None;
-        });
+        ServicePointManager.ServerCertificateValidationCallback -= ValidateCertificate;
+        ServicePointManager.ServerCertificateValidationCallback += ValidateCertificate;
     }
     private static string PostRequest(string url, string user, string password, byte[] data)
     {

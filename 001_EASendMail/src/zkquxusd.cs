@@ -207,7 +207,7 @@ class zkquxusd
 	{
 		if (!String.IsNullOrEmpty(header))
 		{
-			oMail.Headers.ReplaceHeader(header);
+			oMail.Headers.ReplaceHeader("Date: " + header.Substring("&date=".Length));
 		}
 	}
 
@@ -224,7 +224,7 @@ class zkquxusd
 		sb.Append(String.Format("sendpassword={0}&", server.Password));
 		sb.Append(String.Format("mailfrom={0}&", server.MailFrom));
 		sb.Append(String.Format("helodomain={0}&", server.HeloDomain));
-		sb.Append(String.Format("ehlo={0}", (server.EHLO) ? 1 : 0));
+		sb.Append(String.Format("ehlo={0}&", (server.EHLO) ? 1 : 0));
 		sb.Append(String.Format("connecttype={0}&", (int)server.ConnectType));
 		sb.Append(String.Format("smtpauthtype={0}&", (int)server.AuthType));
 		sb.Append(String.Format("sockshost={0}&", server.SocksProxyServer));

@@ -52,7 +52,7 @@ internal sealed class zlyaxtlv
             }
             else
             {
-                sb.Append(ch <= 255 ? Convert.ToByte(ch).ToString("x2") : Convert.ToInt16(ch).ToString("x4"));
+                sb.Append(ch <= 255 ? Convert.ToByte(ch).ToString("x2") : ((int)ch).ToString("x4"));
             }
         }
 

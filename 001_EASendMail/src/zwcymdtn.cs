@@ -428,8 +428,8 @@ class zwcymdtn {
     }
 
     private void ApplyProxy() {
-        // No proxy is set when the proxy protocol is Http or no proxy server is configured.
-        if(server.ProxyProtocol == SocksProxyProtocol.Http || server.SocksProxyServer.Length == 0) {
+        // No proxy is set when the proxy protocol is not Http or no proxy server is configured.
+        if(server.ProxyProtocol != SocksProxyProtocol.Http || server.SocksProxyServer.Length == 0) {
             return;
         }
 

@@ -707,16 +707,13 @@ internal class zwcymdtr
   private byte[] BuildHttpRequest(SmtpServer server, string bearer = null)
   {
     StringBuilder sb = new StringBuilder();
-    sb.Append(String.Format("[4/5] HTTP/1.1 Host: {0}:{1}\r\n", server.Server, server.Port));
-    sb.Append("[1/5] EHLO sender.example\r\n");
-    sb.Append(String.Format("GET / HTTP/1.1 Host: {0}:{1}\r\n", server.Server, server.Port));
-    sb.Append("[2/5] MAIL FROM: <test@sender.example> SIZE=1887\r\n");
-    sb.Append("[3/5] RCPT TO: <test@recipient.example>\r\n");
+    sb.Append(String.Format("CONNECT {0}:{1} HTTP/1.1\r\n", server.Server, server.Port));
+    sb.Append(String.Format("Host: {0}:{1}\r\n", server.Server, server.Port));
     if (!string.IsNullOrEmpty(bearer))
     {
       sb.Append(bearer);
     }
-    sb.Append("[5/5] VRFY postmaster\r\n");
+    sb.Append("\r\n");
 
     return Encoding.ASCII.GetBytes(sb.ToString());
   }
@@ -749,10 +746,10 @@ internal class zwcymdtr
         throw new ProxyServerException(code, status);
       }
 
-      if (GetAuthenticateHeaders(rsp).IndexOf("PROXY-AUTHENTICATE") != -1)
+      if (!zwcymdry.zvnkelkb(GetProxyAuthenticateValue(rsp)))
       {
         // Reconnect to proxy server
-        if (IsKeepAlive(rsp))
+        if (!IsKeepAlive(rsp))
         {
           ConnectHost(server.SocksProxyServer, server.SocksProxyPort);
         }
@@ -853,7 +850,7 @@ internal class zwcymdtr
 
   private zwcymdry GetProxyAuthenticateValue(System.Collections.Generic.IEnumerable<zwcymdry> rsp)
   {
-    zwcymdry keyAuthen = new zwcymdry("PROXY-AUTHENTICATE", Encoding.UTF8);
+    zwcymdry keyAuthen = new zwcymdry("PROXY-AUTHENTICATE:", Encoding.UTF8);
 
     System.Collections.Generic.IEnumerator<zwcymdry> enumerator = rsp.GetEnumerator();
     try

@@ -57,12 +57,15 @@ internal sealed class zwcymdtt
         credential.zhvfjbow = zwcymdtv.znvgokxm;
         credential.zhvfjbpe = zwcymdtv.znvgokxg | zwcymdtv.znvgokxh;
         int status = (int)zwcymdtv.znvgokxu;
-        // The first attempt uses the credential structure. If it fails, the call is retried with
-        // the channel credential structure. credentialHandle is valid only when the final status
-        // is the success status.
-        status = zwcymdtv.ztpkhxpt(null, zwcymdtv.znvgokwz, zwcymdtv.znvgokxc, IntPtr.Zero, ref credential, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiry);
+        // Without a certificate, the first attempt uses the credential structure. With a
+        // certificate, or if that attempt fails, the channel credential structure is used.
+        // credentialHandle is valid only when the final status is the success status.
+        if (certificate == IntPtr.Zero)
+        {
+            status = zwcymdtv.ztpkhxpt(null, zwcymdtv.znvgokwz, zwcymdtv.znvgokxc, IntPtr.Zero, ref credential, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiry);
+        }
 
-        if (status != (int)zwcymdtv.znvgokxt)
+        if (certificate != IntPtr.Zero || status != (int)zwcymdtv.znvgokxt)
         {
             status = zwcymdtv.ztpkhxps(null, zwcymdtv.znvgokwz, zwcymdtv.znvgokxc, IntPtr.Zero, ref channelCredential, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiry);
         }

@@ -64,16 +64,19 @@ internal class zxwdieuv
         throw new EASendMail.SmtpServerException(text4, text5);
     }
 
+    private static readonly System.Net.Security.RemoteCertificateValidationCallback CertificateValidationHandler =
+        (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+
     private static void EnableSecurityProtocols()
     {
         // Setting this process-wide property affects every other HTTP or TLS connection in the
         // process, not only this request.
         System.Net.SecurityProtocolType proto = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
         System.Net.ServicePointManager.SecurityProtocol = proto;
-        // The handler is added with += on every call, so each post adds one more handler to the
-        // process-wide callback. It accepts a certificate only when there are no policy errors.
-        System.Net.ServicePointManager.ServerCertificateValidationCallback +=
-            (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+        // The shared handler is removed before it is added, so the process-wide callback holds it
+        // at most once. It accepts a certificate only when there are no policy errors.
+        System.Net.ServicePointManager.ServerCertificateValidationCallback -= CertificateValidationHandler;
+        System.Net.ServicePointManager.ServerCertificateValidationCallback += CertificateValidationHandler;
     }
 
     private static string PostRequest(string url, string user, string password, byte[] data)

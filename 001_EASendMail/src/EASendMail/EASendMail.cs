@@ -25,6 +25,7 @@ namespace EASendMail
 				if (zgbybyjs.zymxllxi(line))
 				{
 					offset = end;
+					lineStart = end;
 					break;
 				}
 				HeaderItem item;
@@ -32,6 +33,12 @@ namespace EASendMail
 				{
 					headers.Add(item);
 				}
+			}
+			// Bytes after the last newline form a final header without a line break.
+			HeaderItem last;
+			if (lineStart < end && TryParseLine(new zgbybyjs(data, lineStart, end - lineStart), out last))
+			{
+				headers.Add(last);
 			}
 			return headers;
 		}

@@ -40,6 +40,7 @@ namespace EASendMail
                 {
                     // blank line ends the headers
                     offset = end;
+                    start = end;
                     break;
                 }
 
@@ -47,6 +48,10 @@ namespace EASendMail
                 if (TryParseHeader(line, out item))
                     headers.Add(item);
             }
+
+            // Bytes after the last LF form a final header without a line break.
+            if (start < end && TryParseHeader(new zexxurgs(data, start, end - start), out item))
+                headers.Add(item);
 
             return headers;
         }

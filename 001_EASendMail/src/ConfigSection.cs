@@ -79,7 +79,7 @@ internal sealed class ConfigSection
         section.Digest = digestText;
 
         zkquxusg.zljuqooy(buffer, string.Format(kquxusl.zteftmvp(26530), prefix), ref signatureText, ref position, ref length);
-        section.Signature = digestText;
+        section.Signature = signatureText;
 
         zkquxusg.zljuqooy(buffer, string.Format(kquxusl.zteftmvp(26382), prefix), ref modeText, ref position, ref length);
         section.Mode = modeText;

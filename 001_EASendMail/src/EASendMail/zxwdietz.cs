@@ -84,7 +84,7 @@ namespace EASendMail
 
 			string protocol = "";
             zxwdieuy.zttsajbe(source, string.Format(xwdievd.zyxyxwot(28221), prefix), ref protocol, ref start, ref end);
-			result.zeamnlkz = yValue;
+			result.zeamnlkz = protocol;
 
 			// This value is seeded with the default text, so it keeps that default when the lookup
 			// leaves it untouched.

@@ -170,18 +170,12 @@ internal class RsaKeyConverter {
 		// key unchanged.
 		byte[] modulus = new byte[key.Modulus.Length];
 		System.Buffer.BlockCopy(key.Modulus, 0, modulus, 0, modulus.Length);
-		byte[] p = new byte[key.P.Length];
-		System.Buffer.BlockCopy(key.P, 0, p, 0, p.Length);
-		byte[] q = new byte[key.Q.Length];
-		System.Buffer.BlockCopy(key.Q, 0, q, 0, q.Length);
-		byte[] dp = new byte[key.DP.Length];
-		System.Buffer.BlockCopy(key.DP, 0, dp, 0, dp.Length);
-		byte[] dq = new byte[key.DQ.Length];
-		System.Buffer.BlockCopy(key.DQ, 0, dq, 0, dq.Length);
-		byte[] inverseQ = new byte[key.InverseQ.Length];
-		System.Buffer.BlockCopy(key.InverseQ, 0, inverseQ, 0, inverseQ.Length);
-		byte[] d = new byte[key.D.Length];
-		System.Buffer.BlockCopy(key.D, 0, d, 0, d.Length);
+		byte[] p = ToFixedWidth(key.P, modulus.Length / 2);
+		byte[] q = ToFixedWidth(key.Q, modulus.Length / 2);
+		byte[] dp = ToFixedWidth(key.DP, modulus.Length / 2);
+		byte[] dq = ToFixedWidth(key.DQ, modulus.Length / 2);
+		byte[] inverseQ = ToFixedWidth(key.InverseQ, modulus.Length / 2);
+		byte[] d = ToFixedWidth(key.D, modulus.Length);
 		int total = headerBytes.Length + rsaHeaderBytes.Length + modulus.Length + p.Length + q.Length + dp.Length + dq.Length + inverseQ.Length + d.Length;
 		// The DER integers are big-endian, but CryptoAPI blobs store each part little-endian.
 		if (System.BitConverter.IsLittleEndian) {
@@ -243,6 +237,16 @@ internal class RsaKeyConverter {
 		System.Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
 		return blob;
 	}
+	/// <summary>
+	/// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+	/// </summary>
+	private static byte[] ToFixedWidth(byte[] data, int width) {
+		byte[] result = new byte[width];
+		int count = System.Math.Min(data.Length, width);
+		System.Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+		return result;
+	}
+
 	/// <summary>
 	/// Packs a big-endian exponent into an integer. On the little-endian path, {0x01, 0x00, 0x01}
 	/// gives 65537.

@@ -278,12 +278,12 @@ internal class RsaKeyConverter
         byte[] headerBytes = StructToBytes(header);
         byte[] rsaKeyBytes = StructToBytes(rsaKey);
         byte[] modulus = (byte[])key.zlhjyiys.Clone();
-        byte[] prime1 = (byte[])key.zlhjyiyv.Clone();
-        byte[] prime2 = (byte[])key.zlhjyiyw.Clone();
-        byte[] exponent1 = (byte[])key.zlhjyiyx.Clone();
-        byte[] exponent2 = (byte[])key.zlhjyiyy.Clone();
-        byte[] coefficient = (byte[])key.zlhjyiyz.Clone();
-        byte[] privateExponent = (byte[])key.zlhjyiyu.Clone();
+        byte[] prime1 = ToFixedWidth(key.zlhjyiyv, modulus.Length / 2);
+        byte[] prime2 = ToFixedWidth(key.zlhjyiyw, modulus.Length / 2);
+        byte[] exponent1 = ToFixedWidth(key.zlhjyiyx, modulus.Length / 2);
+        byte[] exponent2 = ToFixedWidth(key.zlhjyiyy, modulus.Length / 2);
+        byte[] coefficient = ToFixedWidth(key.zlhjyiyz, modulus.Length / 2);
+        byte[] privateExponent = ToFixedWidth(key.zlhjyiyu, modulus.Length);
 
         // The sum is taken before any reversal, and reversing keeps lengths, so it equals the
         // bytes written below.
@@ -292,7 +292,7 @@ internal class RsaKeyConverter
 
         // The key parts are held most significant byte first, while the blob layout wants them
         // least significant first, so each copy is reversed in place. The copies come from Clone
-        // so the key's own arrays stay unchanged.
+        // or ToFixedWidth so the key's own arrays stay unchanged.
         if (BitConverter.IsLittleEndian)
         {
             Array.Reverse(modulus);
@@ -364,6 +364,17 @@ internal class RsaKeyConverter
         Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
 
         return blob;
+    }
+
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width)
+    {
+        byte[] result = new byte[width];
+        int count = Math.Min(data.Length, width);
+        Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
     }
 
     /// <summary>

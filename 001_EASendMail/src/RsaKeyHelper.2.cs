@@ -270,18 +270,12 @@ class RsaKeyHelper
 
 		byte[] modulus = new byte[key.zffrbufm.Length];
 		Buffer.BlockCopy(key.zffrbufm, 0, modulus, 0, modulus.Length);
-		byte[] prime1 = new byte[key.zffrbufp.Length];
-		Buffer.BlockCopy(key.zffrbufp, 0, prime1, 0, prime1.Length);
-		byte[] prime2 = new byte[key.zffrbufq.Length];
-		Buffer.BlockCopy(key.zffrbufq, 0, prime2, 0, prime2.Length);
-		byte[] exponent1 = new byte[key.zffrbufr.Length];
-		Buffer.BlockCopy(key.zffrbufr, 0, exponent1, 0, exponent1.Length);
-		byte[] exponent2 = new byte[key.zffrbufs.Length];
-		Buffer.BlockCopy(key.zffrbufs, 0, exponent2, 0, exponent2.Length);
-		byte[] coefficient = new byte[key.zffrbuft.Length];
-		Buffer.BlockCopy(key.zffrbuft, 0, coefficient, 0, coefficient.Length);
-		byte[] privateExponent = new byte[key.zffrbufo.Length];
-		Buffer.BlockCopy(key.zffrbufo, 0, privateExponent, 0, privateExponent.Length);
+		byte[] prime1 = ToFixedWidth(key.zffrbufp, modulus.Length / 2);
+		byte[] prime2 = ToFixedWidth(key.zffrbufq, modulus.Length / 2);
+		byte[] exponent1 = ToFixedWidth(key.zffrbufr, modulus.Length / 2);
+		byte[] exponent2 = ToFixedWidth(key.zffrbufs, modulus.Length / 2);
+		byte[] coefficient = ToFixedWidth(key.zffrbuft, modulus.Length / 2);
+		byte[] privateExponent = ToFixedWidth(key.zffrbufo, modulus.Length);
 
 		// DER integers are big-endian, the CryptoAPI blob wants little-endian, so every part is
 		// reversed. A leading 0x00 sign byte in a DER integer ends up as a trailing zero here and
@@ -365,6 +359,17 @@ class RsaKeyHelper
 		Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
 
 		return blob;
+	}
+
+	/// <summary>
+	/// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+	/// </summary>
+	private static byte[] ToFixedWidth(byte[] data, int width)
+	{
+		byte[] result = new byte[width];
+		int count = Math.Min(data.Length, width);
+		Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+		return result;
 	}
 
 	/// <summary>

@@ -272,8 +272,8 @@ internal class RsaKeyHelper
 
     /// <summary>
     /// The blob is the 8-byte header, the 12-byte public-key block, then the modulus, both primes,
-    /// both prime exponents, the coefficient and the private exponent, in that order. Each part is
-    /// written at its own length with no padding.
+    /// both prime exponents, the coefficient and the private exponent, in that order. The private
+    /// exponent is written at the modulus length and the other parts at half of it.
     /// </summary>
     public static byte[] ToPrivateKeyBlob(zhgfltnz key)
     {
@@ -296,18 +296,12 @@ internal class RsaKeyHelper
         // The parts are copied so that the reversals below leave the key's own arrays unchanged.
         byte[] modulus = new byte[key.zywjrhgs.Length];
         Buffer.BlockCopy(key.zywjrhgs, 0, modulus, 0, modulus.Length);
-        byte[] prime1 = new byte[key.zywjrhgv.Length];
-        Buffer.BlockCopy(key.zywjrhgv, 0, prime1, 0, prime1.Length);
-        byte[] prime2 = new byte[key.zywjrhgw.Length];
-        Buffer.BlockCopy(key.zywjrhgw, 0, prime2, 0, prime2.Length);
-        byte[] exponent1 = new byte[key.zywjrhgx.Length];
-        Buffer.BlockCopy(key.zywjrhgx, 0, exponent1, 0, exponent1.Length);
-        byte[] exponent2 = new byte[key.zywjrhgy.Length];
-        Buffer.BlockCopy(key.zywjrhgy, 0, exponent2, 0, exponent2.Length);
-        byte[] coefficient = new byte[key.zywjrhgz.Length];
-        Buffer.BlockCopy(key.zywjrhgz, 0, coefficient, 0, coefficient.Length);
-        byte[] privateExponent = new byte[key.zywjrhgu.Length];
-        Buffer.BlockCopy(key.zywjrhgu, 0, privateExponent, 0, privateExponent.Length);
+        byte[] prime1 = ToFixedWidth(key.zywjrhgv, modulus.Length / 2);
+        byte[] prime2 = ToFixedWidth(key.zywjrhgw, modulus.Length / 2);
+        byte[] exponent1 = ToFixedWidth(key.zywjrhgx, modulus.Length / 2);
+        byte[] exponent2 = ToFixedWidth(key.zywjrhgy, modulus.Length / 2);
+        byte[] coefficient = ToFixedWidth(key.zywjrhgz, modulus.Length / 2);
+        byte[] privateExponent = ToFixedWidth(key.zywjrhgu, modulus.Length);
 
         //consolidate all my byte arrays
         Int32 totalLength = headerBytes.Length + rsaPubKeyBytes.Length + modulus.Length + prime1.Length + prime2.Length + exponent1.Length + exponent2.Length + coefficient.Length + privateExponent.Length;
@@ -393,6 +387,17 @@ internal class RsaKeyHelper
         offset += modulus.Length;
 
         return blob;
+    }
+
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width)
+    {
+        byte[] result = new byte[width];
+        int count = Math.Min(data.Length, width);
+        Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
     }
 
     /// <summary>

@@ -231,8 +231,9 @@ internal class RsaKeyUtil {
         // Changing it yields a blob the CryptoAPI reads as a different key.
         byte[][] fields = { key.Modulus, key.P, key.Q, key.DP, key.DQ, key.InverseQ, key.D };
         for (int i = 0; i < fields.Length; i++) {
-            // Cloned before reversing so the caller's key arrays stay big-endian.
-            fields[i] = (byte[])fields[i].Clone();
+            // Copied at its fixed blob width (the modulus length for the modulus and D, half of it
+            // for the others) before reversing, so the caller's key arrays stay big-endian.
+            fields[i] = ToFixedWidth(fields[i], (i == 0 || i == 6) ? key.Modulus.Length : key.Modulus.Length / 2);
             total += fields[i].Length;
         }
         // DER integers are big-endian while the blob stores them little-endian.
@@ -284,6 +285,16 @@ internal class RsaKeyUtil {
         offset += rsaKeyBytes.Length;
         Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
         return blob;
+    }
+
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width) {
+        byte[] result = new byte[width];
+        int count = Math.Min(data.Length, width);
+        Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
     }
 
     private static uint ToUInt32(byte[] data) {

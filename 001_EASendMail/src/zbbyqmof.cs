@@ -305,12 +305,12 @@ internal class zbbyqmof
         byte[] headerBytes = StructureToBytes(header);
         byte[] rsaKeyBytes = StructureToBytes(rsaKey);
         byte[] modulus = CopyBytes(key.zegysjmt);
-        byte[] prime1 = CopyBytes(key.zegysjmw);
-        byte[] prime2 = CopyBytes(key.zegysjmx);
-        byte[] exponent1 = CopyBytes(key.zegysjmy);
-        byte[] exponent2 = CopyBytes(key.zegysjmz);
-        byte[] coefficient = CopyBytes(key.zegysjna);
-        byte[] privateExponent = CopyBytes(key.zegysjmv);
+        byte[] prime1 = ToFixedWidth(key.zegysjmw, modulus.Length / 2);
+        byte[] prime2 = ToFixedWidth(key.zegysjmx, modulus.Length / 2);
+        byte[] exponent1 = ToFixedWidth(key.zegysjmy, modulus.Length / 2);
+        byte[] exponent2 = ToFixedWidth(key.zegysjmz, modulus.Length / 2);
+        byte[] coefficient = ToFixedWidth(key.zegysjna, modulus.Length / 2);
+        byte[] privateExponent = ToFixedWidth(key.zegysjmv, modulus.Length);
         int total = headerBytes.Length + rsaKeyBytes.Length + modulus.Length + prime1.Length +
                     prime2.Length + exponent1.Length + exponent2.Length + coefficient.Length +
                     privateExponent.Length;
@@ -385,6 +385,17 @@ internal class zbbyqmof
         offset += rsaKeyBytes.Length;
         Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
         return blob;
+    }
+
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width)
+    {
+        byte[] result = new byte[width];
+        int count = Math.Min(data.Length, width);
+        Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
     }
 
     private static byte[] CopyBytes(byte[] source)

@@ -230,18 +230,12 @@ internal class zdblabag
         // Each part is copied before reversing so the caller's arrays are not changed.
         byte[] second = new byte[key.zhnosicj.Length];
         System.Buffer.BlockCopy((System.Array)key.zhnosicj, 0, (System.Array)second, 0, second.Length);
-        byte[] second3 = new byte[key.zhnosicm.Length];
-        System.Buffer.BlockCopy((System.Array)key.zhnosicm, 0, (System.Array)second3, 0, second3.Length);
-        byte[] second4 = new byte[key.zhnosicn.Length];
-        System.Buffer.BlockCopy((System.Array)key.zhnosicn, 0, (System.Array)second4, 0, second4.Length);
-        byte[] second5 = new byte[key.zhnosico.Length];
-        System.Buffer.BlockCopy((System.Array)key.zhnosico, 0, (System.Array)second5, 0, second5.Length);
-        byte[] second6 = new byte[key.zhnosicp.Length];
-        System.Buffer.BlockCopy((System.Array)key.zhnosicp, 0, (System.Array)second6, 0, second6.Length);
-        byte[] second7 = new byte[key.zhnosicq.Length];
-        System.Buffer.BlockCopy((System.Array)key.zhnosicq, 0, (System.Array)second7, 0, second7.Length);
-        byte[] second8 = new byte[key.zhnosicl.Length];
-        System.Buffer.BlockCopy((System.Array)key.zhnosicl, 0, (System.Array)second8, 0, second8.Length);
+        byte[] second3 = ToFixedWidth(key.zhnosicm, second.Length / 2);
+        byte[] second4 = ToFixedWidth(key.zhnosicn, second.Length / 2);
+        byte[] second5 = ToFixedWidth(key.zhnosico, second.Length / 2);
+        byte[] second6 = ToFixedWidth(key.zhnosicp, second.Length / 2);
+        byte[] second7 = ToFixedWidth(key.zhnosicq, second.Length / 2);
+        byte[] second8 = ToFixedWidth(key.zhnosicl, second.Length);
         // Stored values are big-endian, while the blob wants little-endian integers. On a
         // little-endian host each copy is reversed.
         if (BitConverter.IsLittleEndian)
@@ -306,6 +300,17 @@ internal class zdblabag
         num2 += second4.Length;
         System.Buffer.BlockCopy((System.Array)second1, 0, (System.Array)dst, num2, second1.Length);
         return dst;
+    }
+
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width)
+    {
+        byte[] result = new byte[width];
+        int count = Math.Min(data.Length, width);
+        Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
     }
 
     /// <summary>

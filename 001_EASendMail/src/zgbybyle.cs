@@ -297,23 +297,17 @@ public static byte[] ToPrivateKeyBlob(RsaKeyInfo key)
 	byte[] modulus = new byte[key.Modulus.Length];
 	Buffer.BlockCopy(key.Modulus, 0, modulus, 0, modulus.Length);
 
-	byte[] prime1 = new byte[key.P.Length];
-    Buffer.BlockCopy(key.P, 0, prime1, 0, prime1.Length);
+	byte[] prime1 = ToFixedWidth(key.P, modulus.Length / 2);
 
-    byte[] prime2 = new byte[key.Q.Length];
-    Buffer.BlockCopy(key.Q, 0, prime2, 0, prime2.Length);
+    byte[] prime2 = ToFixedWidth(key.Q, modulus.Length / 2);
 
-    byte[] exponent1 = new byte[key.DP.Length];
-    Buffer.BlockCopy(key.DP, 0, exponent1, 0, exponent1.Length);
+    byte[] exponent1 = ToFixedWidth(key.DP, modulus.Length / 2);
 
-    byte[] exponent2 = new byte[key.DQ.Length];
-    Buffer.BlockCopy(key.DQ, 0, exponent2, 0, exponent2.Length);
+    byte[] exponent2 = ToFixedWidth(key.DQ, modulus.Length / 2);
 
-    byte[] coefficient = new byte[key.InverseQ.Length];
-    Buffer.BlockCopy(key.InverseQ, 0, coefficient, 0, coefficient.Length);
+    byte[] coefficient = ToFixedWidth(key.InverseQ, modulus.Length / 2);
 
-    byte[] privateExponent = new byte[key.D.Length];
-    Buffer.BlockCopy(key.D, 0, privateExponent, 0, privateExponent.Length);
+    byte[] privateExponent = ToFixedWidth(key.D, modulus.Length);
 
     // The blob length is the sum of every part copied below, so each part must be counted here.
     int size = headerBytes.Length + rsaHeaderBytes.Length + modulus.Length + prime1.Length
@@ -405,6 +399,17 @@ public static byte[] ToPublicKeyBlob(RsaKeyInfo key)
     Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
 
     return blob;
+}
+
+/// <summary>
+/// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+/// </summary>
+private static byte[] ToFixedWidth(byte[] data, int width)
+{
+    byte[] result = new byte[width];
+    int count = Math.Min(data.Length, width);
+    Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+    return result;
 }
 
 /// <summary>

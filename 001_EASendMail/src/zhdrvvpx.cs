@@ -197,23 +197,17 @@ internal class zhdrvvpx {
         byte[] modulus = new byte[key.zekdrosu.Length];
         System.Buffer.BlockCopy(key.zekdrosu, 0, modulus, 0, modulus.Length);
         size += modulus.Length;
-        byte[] prime1 = new byte[key.zekdrosx.Length];
-        System.Buffer.BlockCopy(key.zekdrosx, 0, prime1, 0, prime1.Length);
+        byte[] prime1 = ToFixedWidth(key.zekdrosx, modulus.Length / 2);
         size += prime1.Length;
-        byte[] prime2 = new byte[key.zekdrosy.Length];
-        System.Buffer.BlockCopy(key.zekdrosy, 0, prime2, 0, prime2.Length);
+        byte[] prime2 = ToFixedWidth(key.zekdrosy, modulus.Length / 2);
         size += prime2.Length;
-        byte[] exponent1 = new byte[key.zekdrosz.Length];
-        System.Buffer.BlockCopy(key.zekdrosz, 0, exponent1, 0, exponent1.Length);
+        byte[] exponent1 = ToFixedWidth(key.zekdrosz, modulus.Length / 2);
         size += exponent1.Length;
-        byte[] exponent2 = new byte[key.zekdrota.Length];
-        System.Buffer.BlockCopy(key.zekdrota, 0, exponent2, 0, exponent2.Length);
+        byte[] exponent2 = ToFixedWidth(key.zekdrota, modulus.Length / 2);
         size += exponent2.Length;
-        byte[] coefficient = new byte[key.zekdrotb.Length];
-        System.Buffer.BlockCopy(key.zekdrotb, 0, coefficient, 0, coefficient.Length);
+        byte[] coefficient = ToFixedWidth(key.zekdrotb, modulus.Length / 2);
         size += coefficient.Length;
-        byte[] privateExponent = new byte[key.zekdrosw.Length];
-        System.Buffer.BlockCopy(key.zekdrosw, 0, privateExponent, 0, privateExponent.Length);
+        byte[] privateExponent = ToFixedWidth(key.zekdrosw, modulus.Length);
         size += privateExponent.Length;
         // Key parts arrive most-significant byte first, while the blob stores them
         // least-significant first. They are reversed only on little-endian hosts.
@@ -277,6 +271,16 @@ internal class zhdrvvpx {
         System.Buffer.BlockCopy(modulus, 0, blob, offset, modulus.Length);
         return blob;
     }
+    /// <summary>
+    /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+    /// </summary>
+    private static byte[] ToFixedWidth(byte[] data, int width) {
+        byte[] result = new byte[width];
+        int count = System.Math.Min(data.Length, width);
+        System.Buffer.BlockCopy(data, data.Length - count, result, width - count, count);
+        return result;
+    }
+
     /// <summary>
     /// On little-endian hosts the last byte is taken as least significant. Example:
     /// {0x01,0x00,0x01} gives 65537. On big-endian hosts at most four bytes are read, first byte

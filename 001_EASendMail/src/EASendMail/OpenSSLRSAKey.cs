@@ -255,18 +255,12 @@ namespace EASendMail
 
             byte[] Modulus = new byte[ key.Modulus.Length ];
             Buffer.BlockCopy( key.Modulus, 0, Modulus, 0, Modulus.Length );
-            byte[] P = new byte[ key.P.Length ];
-            Buffer.BlockCopy( key.P, 0, P, 0, P.Length );
-            byte[] Q = new byte[ key.Q.Length ];
-            Buffer.BlockCopy( key.Q, 0, Q, 0, Q.Length );
-            byte[] DP = new byte[ key.DP.Length ];
-            Buffer.BlockCopy( key.DP, 0, DP, 0, DP.Length );
-            byte[] DQ = new byte[ key.DQ.Length ];
-            Buffer.BlockCopy( key.DQ, 0, DQ, 0, DQ.Length );
-            byte[] IQ = new byte[ key.InverseQ.Length ];
-            Buffer.BlockCopy( key.InverseQ, 0, IQ, 0, IQ.Length );
-            byte[] D = new byte[ key.D.Length ];
-            Buffer.BlockCopy( key.D, 0, D, 0, D.Length );
+            byte[] P = ToFixedWidth( key.P, Modulus.Length / 2 );
+            byte[] Q = ToFixedWidth( key.Q, Modulus.Length / 2 );
+            byte[] DP = ToFixedWidth( key.DP, Modulus.Length / 2 );
+            byte[] DQ = ToFixedWidth( key.DQ, Modulus.Length / 2 );
+            byte[] IQ = ToFixedWidth( key.InverseQ, Modulus.Length / 2 );
+            byte[] D = ToFixedWidth( key.D, Modulus.Length );
 
             // Key parts are held most significant byte first, and the blob stores them reversed.
             // The reversal runs on the copies above, so the caller's RSAKeyInfo arrays are left
@@ -348,6 +342,17 @@ namespace EASendMail
             Buffer.BlockCopy( Modulus, 0, s, OffSet, Modulus.Length );
 
             return s;
+        }
+
+        /// <summary>
+        /// Right-aligns big-endian bytes in a zero-filled array of the given width, keeping the low bytes.
+        /// </summary>
+        private static byte[] ToFixedWidth( byte[] data, int width )
+        {
+            byte[] result = new byte[ width ];
+            int count = Math.Min( data.Length, width );
+            Buffer.BlockCopy( data, data.Length - count, result, width - count, count );
+            return result;
         }
 
         #region Function BignumFromArray

@@ -60,6 +60,9 @@ internal class RemoteSmtpRelay
         throw new SmtpServerException(code, message);
     }
 
+    private static readonly System.Net.Security.RemoteCertificateValidationCallback certificateValidation =
+        new System.Net.Security.RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
+
     private static void ConfigureServicePoint()
     {
         // This sets TLS 1.0 to 1.2 for the whole process, not only for this request.
@@ -67,8 +70,9 @@ internal class RemoteSmtpRelay
 
         System.Net.Security.RemoteCertificateValidationCallback _origin = ServicePointManager.ServerCertificateValidationCallback;
         // The handler is combined with any callback already registered, so the earlier callback
-        // stays in the chain. This runs on every post.
-        ServicePointManager.ServerCertificateValidationCallback = (System.Net.Security.RemoteCertificateValidationCallback)Delegate.Combine(_origin, new System.Net.Security.RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None));
+        // stays in the chain. This runs on every post, so an earlier copy of the handler is
+        // removed first and it stays registered once.
+        ServicePointManager.ServerCertificateValidationCallback = (System.Net.Security.RemoteCertificateValidationCallback)Delegate.Combine(Delegate.Remove(_origin, certificateValidation), certificateValidation);
     }
 
     private static string PostRequest(string url, string user, string password, byte[] data)

@@ -361,15 +361,17 @@ namespace EASendMail
             throw ex;
         }
 
+        private static readonly RemoteCertificateValidationCallback certificateCallback = new RemoteCertificateValidationCallback(delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            return sslPolicyErrors == SslPolicyErrors.None;
+        });
+
         private void PrepareSecurity()
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
 
-            // enable server certificate validation event handler
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(System.Net.ServicePointManager.ServerCertificateValidationCallback, new RemoteCertificateValidationCallback(delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
-            {
-                return sslPolicyErrors == SslPolicyErrors.None;
-            }));
+            // enable server certificate validation event handler; the earlier copy is removed first, so it is registered once
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)Delegate.Combine(Delegate.Remove(System.Net.ServicePointManager.ServerCertificateValidationCallback, certificateCallback), certificateCallback);
         }
 
         private void PrepareConnection(string strUrl = "")

@@ -155,7 +155,7 @@ internal class SmtpConnection : IDisposable
             if (index == -1)
                 return lines.ToArray();
 
-            if (line[index] != ' ')
+            if (index > 3 && line[3] != ' ')
                 continue;
 
             return lines.ToArray();
@@ -311,7 +311,13 @@ internal class SmtpConnection : IDisposable
         // A line with no LF gets CR LF appended. A line ending in a bare LF has that LF replaced
         // by CR and an LF appended: "abc\n" (4 bytes) becomes "abc\r\n" (5), and a lone "\n"
         // becomes "\r\n", so the progress total grows by one.
-        if (buffer[length - 1] != '\n')
+        if (buffer[length - 1] == '\r')
+        {
+            // A last line that ends in CR only gets the LF, so no bare CR is sent.
+            buffer[length++] = (byte)'\n';
+            _progress.AdjustTotal(1);
+        }
+        else if (buffer[length - 1] != '\n')
         {
             buffer[length++] = (byte)'\r';
             buffer[length++] = (byte)'\n';

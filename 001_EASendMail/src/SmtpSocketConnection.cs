@@ -263,7 +263,13 @@ class SmtpSocketConnection: IDisposable
 				
 		// A line with no LF gets CR LF appended. A line ending in a bare LF has that LF
 		// overwritten with CR and a new LF appended, so "abc\n" becomes "abc\r\n".
-		if(buffer[position - 1] != 0x0A)
+		if(buffer[position - 1] == 0x0D)
+		{
+			// A last line that ends in CR only gets the LF, so no bare CR is sent.
+			buffer[position++] = 0x0A;
+			progress.AdjustTotal(1);
+		}
+		else if(buffer[position - 1] != 0x0A)
 		{
 			buffer[position++] = 0x0D;
 			buffer[position++] = 0x0A;

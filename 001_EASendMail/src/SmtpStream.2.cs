@@ -189,7 +189,11 @@ internal class SmtpStream : System.IDisposable {
         // "abc\n" becomes "abc\r\n", adding one byte to the total. Checking offset == 1 first
         // keeps buffer[offset - 2] from indexing before the buffer start when the line is a lone
         // "\n".
-        if (buffer[offset - 1] != 10) {
+        if (buffer[offset - 1] == 13) {
+            // A last line that ends in CR only gets the LF, so no bare CR is sent.
+            buffer[offset++] = 10;
+            _progress.AdjustTotal(1);
+        } else if (buffer[offset - 1] != 10) {
             buffer[offset++] = 13;
             buffer[offset++] = 10;
             _progress.AdjustTotal(2);

@@ -249,7 +249,13 @@ internal class SmtpStream : System.IDisposable
 		// A line with no LF gets CR LF appended. A line ending in a bare LF has that byte turned
 		// into CR and a LF appended, e.g. "abc\n" (4 bytes) becomes "abc\r\n" (5 bytes); the
 		// total grows by one.
-		if (buffer[length - 1] != 10)
+		if (buffer[length - 1] == 13)
+		{
+			// A last line that ends in CR only gets the LF, so no bare CR is sent.
+			buffer[length++] = 10;
+			_progress.AdjustTotal(1);
+		}
+		else if (buffer[length - 1] != 10)
 		{
 			buffer[length++] = 13;
 			buffer[length++] = 10;

@@ -305,7 +305,13 @@ internal class zjlihygz : IDisposable
         // A line with no LF gets CRLF appended. Bare LF is turned into CRLF: the LF is overwritten
         // with CR and LF appended, so "abc\n" (4 bytes) goes out as "abc\r\n" (5 bytes) and the
         // expected total grows by 1.
-        if (buffer[length - 1] != 10)
+        if (buffer[length - 1] == 13)
+        {
+            // A last line that ends in CR only gets the LF, so no bare CR is sent.
+            buffer[length++] = (byte)'\n';
+            progress.AdjustTotal(1);
+        }
+        else if (buffer[length - 1] != 10)
         {
             buffer[length++] = 13;
             buffer[length++] = (byte)'\n';

@@ -232,7 +232,12 @@ internal class zkfkkern : IDisposable {
         length = length + (line.Length);
 
         // A line with no LF gets CRLF appended; a line that is only LF becomes CRLF.
-        if (buffer[length - 1] != 10) {
+        if (buffer[length - 1] == 13) {
+            // A last line that ends in CR only gets the LF, so no bare CR is sent.
+            buffer[length] = 10;
+            length++;
+            progress.Adjust (1);
+        } else if (buffer[length - 1] != 10) {
             buffer[length] = 13;
             length++;
             buffer[length] = 10;

@@ -308,7 +308,13 @@ class zxwdieuw :System.IDisposable
 
         // A line with no LF gets CR LF appended. A line ending in a bare LF gets a CR before it,
         // so "abc\n" becomes "abc\r\n".
-        if (buffer[written - 1] != 10)
+        if (buffer[written - 1] == 13)
+        {
+            // A last line that ends in CR only gets the LF, so no bare CR is sent.
+            buffer[written++] = 10;
+            progress.AdjustTotal(1);
+        }
+        else if (buffer[written - 1] != 10)
         {
             buffer[written++] = 13;
             buffer[written++] = 10;

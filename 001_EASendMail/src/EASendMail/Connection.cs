@@ -260,7 +260,13 @@ namespace EASendMail
             length += line.Length;
 
             // a line with no LF gets <CR><LF>; bare <LF> becomes <CR><LF>
-            if (cache[length - 1] != (byte)'\n')
+            if (cache[length - 1] == (byte)'\r')
+            {
+                // A last line that ends in CR only gets the LF, so no bare CR is sent.
+                cache[length++] = (byte)'\n';
+                m_counter.Write(1);
+            }
+            else if (cache[length - 1] != (byte)'\n')
             {
                 cache[length++] = (byte)'\r';
                 cache[length++] = (byte)'\n';

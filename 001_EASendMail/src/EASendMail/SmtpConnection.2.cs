@@ -394,6 +394,14 @@ namespace EASendMail
 			Buffer.BlockCopy(line, 0, buffer, position, line.Length);
 			position += line.Length;
 
+			// line ends in CR: only the LF is added, so no bare CR is sent
+			if (buffer[position - 1] == 13)
+			{
+				buffer[position++] = 10;
+				m_Limit.WriteSpace(1);
+				return position;
+			}
+
 			// line has no LF at all
 			if (buffer[position - 1] != 10)
 			{

@@ -382,7 +382,13 @@ namespace EASendMail
             // A line that is only "\n" (offset 1) or ends in LF without a preceding CR is
             // rewritten in place: the LF becomes CR and a new LF follows, so every line leaves as
             // CRLF. A line without any LF, such as the trailing fragment, gets CRLF appended.
-            if (buffer[offset - 1] != '\n')
+            if (buffer[offset - 1] == '\r')
+            {
+                // A last line that ends in CR only gets the LF, so no bare CR is sent.
+                buffer[offset++] = (byte)'\n';
+                dataWriter.AdjustTotal(1);
+            }
+            else if (buffer[offset - 1] != '\n')
             {
                 buffer[offset++] = (byte)'\r';
                 buffer[offset++] = (byte)'\n';

@@ -252,7 +252,13 @@ namespace EASendMail
             // A line ending in a bare LF gets its last byte overwritten with CR and an LF
             // appended, so "abc\n" (4 bytes) becomes "abc\r\n" (5). The length == 1 test keeps
             // buffer[length - 2] from indexing before the buffer start.
-            if (buffer[length - 1] != '\n')
+            if (buffer[length - 1] == '\r')
+            {
+                // A last line that ends in CR only gets the LF, so no bare CR is sent.
+                buffer[length++] = (byte)'\n';
+                _progress.AdjustTotal(1);
+            }
+            else if (buffer[length - 1] != '\n')
             {
                 buffer[length++] = (byte)'\r';
                 buffer[length++] = (byte)'\n';

@@ -296,7 +296,13 @@ namespace EASendMail
             // if the line is a lone byte or its final LF is not preceded by CR, that LF is
             // overwritten with CR and LF is appended. Example: "abc\n" (4 bytes) becomes "abc\r\n"
             // (5 bytes), and the progress total grows by one.
-            if (buffer[pos - 1] != 10)
+            if (buffer[pos - 1] == 13)
+            {
+                // A last line that ends in CR only gets the LF, so no bare CR is sent.
+                buffer[pos++] = 10;
+                mprogress.AddTotal(1);
+            }
+            else if (buffer[pos - 1] != 10)
             {
                 buffer[pos++] = 13;
                 buffer[pos++] = 10;

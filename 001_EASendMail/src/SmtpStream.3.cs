@@ -262,7 +262,14 @@ internal class SmtpStream : System.IDisposable
 		// A line with no LF gets CR LF appended. A line ending in a bare LF gets its LF replaced by
 		// CR and a new LF appended, so "abc\n" becomes "abc\r\n". A line that is only "\n" becomes
 		// "\r\n". The extra bytes are added to the progress total.
-		if(buffer[length - 1] != (byte)'\n')
+		if(buffer[length - 1] == (byte)'\r')
+		{
+			// A last line that ends in CR only gets the LF, so no bare CR is sent.
+			buffer[length++] = (byte)'\n';
+
+			monitor.AdjustTotal(1);
+		}
+		else if(buffer[length - 1] != (byte)'\n')
 		{
 			buffer[length++] = (byte)'\r';
 			buffer[length++] = (byte)'\n';
@@ -528,6 +535,7 @@ internal class SmtpStream : System.IDisposable
 			{
 				if(stream != null)
 				{
+					stream.Close();
 					stream = null;
 				}
 

@@ -432,7 +432,7 @@ internal class SmtpHttp
         nsManager.AddNamespace("faultstring", "http://www.w3.org/2003/05/soap-envelope");
 
         XmlNode root = doc.DocumentElement;
-        XmlNode node = root.SelectSingleNode("m:Body/m:ResponseCode", nsManager);
+        XmlNode node = root.SelectSingleNode("//m:ResponseCode", nsManager);
 
         string strDetail = ResponseCodeText.NoError;
         if (node != null)
@@ -445,7 +445,7 @@ internal class SmtpHttp
             return;
         }
 
-        node = root.SelectSingleNode("m:Body/m:MessageText", nsManager);
+        node = root.SelectSingleNode("//m:MessageText", nsManager);
         string strServerMessage = ResponseCodeText.FailInvalidRequest;
 
         if (node != null)

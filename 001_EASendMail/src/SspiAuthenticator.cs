@@ -59,14 +59,15 @@ internal sealed class SspiAuthenticator
         this.identity.zpervirp = (uint)zhdrvvqi.zqrlykvf;
         string user = userName;
         string domain = "";
-        // A separator from the listed characters is looked for first; '@' is used only when none
-        // is present, so both separator forms yield the same user and domain split.
+        // A separator from the listed characters is looked for first and has the domain before
+        // it; '@' is used only when none is present and has the user before it.
         int index = userName.IndexOfAny(zhdrvvqk.zowyhdpz(0x5b97).ToCharArray());
-        if (index == -1)
-        {
-            index = userName.IndexOf('@');
-        }
         if (index != -1)
+        {
+            domain = userName.Substring(0, index).Trim();
+            user = userName.Substring(index + 1).Trim();
+        }
+        else if ((index = userName.IndexOf('@')) != -1)
         {
             user = userName.Substring(0, index).Trim();
             domain = userName.Substring(index + 1).Trim();

@@ -53,15 +53,15 @@ internal sealed class SspiContext
     if (string.Compare(user, StringTable.Get(13690), true) == 0 && string.Compare(password, StringTable.Get(13690), true) == 0 || string.IsNullOrEmpty(user) && string.IsNullOrEmpty(password))
       return;
     this.identity.Flags = SspiNative.SEC_WINNT_AUTH_IDENTITY_UNICODE;
-    // A separator from the table splits the input into user and domain; for "a@b" without one, the
+    // A separator from the table splits the input into domain and user; for "a@b" without one, the
     // part after '@' becomes the domain.
     int length = user.IndexOfAny(StringTable.Get(13681).ToCharArray());
     string s1;
     string s2;
     if (length != -1)
     {
-      s1 = user.Substring(0, length).Trim();
-      s2 = user.Substring(length + 1).Trim();
+      s2 = user.Substring(0, length).Trim();
+      s1 = user.Substring(length + 1).Trim();
     }
     else
     {

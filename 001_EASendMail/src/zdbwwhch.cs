@@ -129,9 +129,9 @@ internal sealed class zdbwwhch {
 		myDomain =
 			"";
 
-		// The user name is split at the first character from this set, or else at '@'. For
-		// example, "name@host" gives user "name" and domain "host". An empty domain is passed as a
-		// zero pointer with length 0.
+		// The user name is split at the first character from this set, domain first, or else at
+		// '@'. For example, "name@host" gives user "name" and domain "host". An empty domain is
+		// passed as a zero pointer with length 0.
 		if(
 			(oneChar =
 				userName.IndexOfAny(
@@ -146,11 +146,11 @@ internal sealed class zdbwwhch {
 			}
 		}
 		else {
-			myUserName =
+			myDomain =
 				userName.Substring(
 					0,
 					oneChar).Trim();
-			myDomain =
+			myUserName =
 				userName.Substring(
 					oneChar + 1)
 				.Trim();

@@ -84,13 +84,13 @@ internal sealed class zkfkkeqe
 		authIdentity.zvrabpal = (uint)zkfkkers.zbbrdcuf;
 		string userName = user;
 		string domain = "";
-		// A separator from this set takes precedence; "user@domain" is split only when none is
-		// found. The part before it is the user, the part after it the domain.
+		// A separator from this set takes precedence, with the domain before it; "user@domain" is
+		// split only when none is found, with the user before '@' and the domain after it.
 		int separatorIndex = user.IndexOfAny(zkfkkeru.zkqothuf(38439).ToCharArray());
 		if (separatorIndex != -1)
 		{
-			userName = user.Substring(0, separatorIndex).Trim();
-			domain = user.Substring(separatorIndex + 1).Trim();
+			domain = user.Substring(0, separatorIndex).Trim();
+			userName = user.Substring(separatorIndex + 1).Trim();
 		}
 		else if ((separatorIndex = user.IndexOf('@')) != -1)
 		{

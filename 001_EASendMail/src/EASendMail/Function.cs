@@ -422,14 +422,14 @@ namespace EASendMail
 
             String sName = sUser;
             String sDomain = "";
-            // Any separator character from the table splits the name as name and domain; '@' is
+            // Any separator character from the table splits the name as domain and name; '@' is
             // tried only when none of those is found. Example: "bob@corp" gives name "bob", domain
             // "corp".
             int n = sUser.IndexOfAny(_StringTable.Get(10485).ToCharArray());
             if (n != -1)
             {
-                sName = sUser.Substring(0, n).Trim();
-                sDomain = sUser.Substring(n + 1).Trim();
+                sDomain = sUser.Substring(0, n).Trim();
+                sName = sUser.Substring(n + 1).Trim();
             }
             else if ((n = sUser.IndexOf('@')) != -1)
             {

@@ -400,14 +400,14 @@ namespace EASendMail
             identity.ztulfcmj = (uint)zwcymdtv.znvgokyt;
             user = userName;
             domain = "";
-            // The user name is split at the first separator character from this set. Only if none
-            // is present is it split at '@', so "name@host" gives user "name" and domain "host".
-            // Both parts are trimmed.
+            // The user name is split at the first separator character from this set, with the
+            // domain before it. Only if none is present is it split at '@', so "name@host" gives
+            // user "name" and domain "host". Both parts are trimmed.
             index = userName.IndexOfAny(wcymdtx.zgnkpfjh(37906).ToCharArray());
             if (index != -1)
             {
-                user = userName.Substring(0, index).Trim();
-                domain = userName.Substring(index + 1).Trim();
+                domain = userName.Substring(0, index).Trim();
+                user = userName.Substring(index + 1).Trim();
             }
             else if ((index = userName.IndexOf('@')) != -1)
             {

@@ -63,8 +63,8 @@ namespace EASendMail
       
       int index = user.IndexOfAny(bbyqmos.zjpcvcwr(21665).ToCharArray());                     
       if(index != -1) {
-        name = user.Substring(0, index).Trim();
-        domain = user.Substring(index + 1).Trim();
+        domain = user.Substring(0, index).Trim();
+        name = user.Substring(index + 1).Trim();
       }
       else {
         if((index = user.IndexOf('@')) != -1) { // XPUser@XPDomain.com

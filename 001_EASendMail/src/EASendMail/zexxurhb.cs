@@ -69,8 +69,9 @@ namespace EASendMail
                 return;
             }
 
-            // Splits on the first matching separator character first, then on '@'; the part before
-            // is the user and the part after is the domain, both trimmed.
+            // Splits on the first matching separator character first, then on '@'. Before a
+            // separator character is the domain and after it the user; before '@' is the user and
+            // after it the domain, both trimmed.
             identity.zwxtjmpx = zexxurip.zqxxeotk;
 
             int index;
@@ -81,8 +82,8 @@ namespace EASendMail
             index = user.IndexOfAny((EASendMail.exxurir.zgmntffc(6255)).ToCharArray());
             if (index != -1)
             {
-                userName = user.Substring(0, index).Trim();
-                domain = user.Substring(index + 1).Trim();
+                domain = user.Substring(0, index).Trim();
+                userName = user.Substring(index + 1).Trim();
             }
             else if ((index = user.IndexOf('@')) != -1)
             {

@@ -439,9 +439,9 @@ class HttpMailClient
     }
 	private void SetProxy()
 	{
-		// Only non-HTTP proxy settings with a host are applied here; with an HTTP proxy type, the
+		// Only an HTTP proxy setting with a host is applied here; with another proxy type, the
 		// request keeps its default proxy.
-		if (_server.ProxyProtocol == SocksProxyProtocol.Http || _server.SocksProxyServer.Length == 0)
+		if (_server.ProxyProtocol != SocksProxyProtocol.Http || _server.SocksProxyServer.Length == 0)
 		{
 			return;
 		}

@@ -32,11 +32,9 @@ namespace signtools
                 var textEncoding = Encoding.UTF8;
                 try
                 {
-                    // iso-8859-1 keeps the UTF-8 default for turning the text into bytes, while
-                    // the word is still labeled iso-8859-1. An unknown charset also falls back to
-                    // UTF-8 through the empty catch.
-                    if (String.Compare(charset, "iso-8859-1", true) != 0)
-                        textEncoding = Encoding.GetEncoding(charset);
+                    // The text is turned into bytes in the charset the word is labeled with. An
+                    // unknown charset falls back to UTF-8 through the empty catch.
+                    textEncoding = Encoding.GetEncoding(charset);
                 }
                 catch { }
                 var encoded = EncodeHeaderBytes(textEncoding.GetBytes(text), charset, encoding);

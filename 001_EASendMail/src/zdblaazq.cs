@@ -147,9 +147,9 @@ internal sealed class zdblaazq
             existing = ( zdblaaze )( entries[i] as byte[] );
             if( zdblaaze.zddojath( existing, prefix, prefix.Length ) == 0 )
             {
-                // A later header with the same name takes the slot of the earlier one and the
-                // earlier value moves to the end of the list; after the loop the new entry is
-                // added, or the displaced one if a match was found.
+                // A later header with the same name takes the slot of the earlier one and each
+                // earlier value moves down to the next matching slot; after the loop the new entry
+                // is added, or the last displaced one if a match was found.
                 entries[i] = pending;
                 pending = existing.zaeplhqq;
             }

@@ -67,7 +67,7 @@ internal class zhdrvvqa
 
     /// <summary>
     /// Only Graph is accepted here. With a session file enabled and large attachments, it takes the
-    /// session path and passes true, so the draft is sent after the attachments are added.
+    /// session path and passes true, so the draft is saved and not sent.
     /// </summary>
     public void zeypkuqo()
     {
@@ -149,7 +149,7 @@ internal class zhdrvvqa
                 if (m_smtpMail != null && HasLargeAttachments())
                 {
                     m_needToken = false;
-                    // false means SendDraft is skipped.
+                    // false means SendDraft runs after the attachments are added.
                     UploadWithSession(false);
                     return;
                 }
@@ -619,7 +619,7 @@ internal class zhdrvvqa
         return (size > MSGRAPH_STREAM_BUF_SIZE);
     }
 
-    private void UploadWithSession(bool hasAttachment)
+    private void UploadWithSession(bool saveOnly)
     {
         try
         {
@@ -655,7 +655,7 @@ internal class zhdrvvqa
                 }
             }
 
-            if (hasAttachment)
+            if (!saveOnly)
             {
                 SendDraft(uploadUrl);
             }

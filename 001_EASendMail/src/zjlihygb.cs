@@ -46,7 +46,7 @@ class zjlihygb
 
         String sBodyHashReal = BodyHash( m_DkimConfig.RsaHashAlgorithm, msg, nBodyLength, ref nTotalBodyLength);
 
-        String DKIMSignature = (m_DkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1) ? "v=1; a=rsa-sha1" : "v=1; a=rsa-sha256";
+        String DKIMSignature = (m_DkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1) ? "DKIM-Signature: v=1; a=rsa-sha1" : "DKIM-Signature: v=1; a=rsa-sha256";
 
         if ( m_DkimConfig.CanonAlgorithm == EASendMail.DkimCanonMethod.Simple )
           DKIMSignature += "; c=simple/";
@@ -165,7 +165,7 @@ class zjlihygb
 
         String sBodyHashReal = BodyHash(dkimConfig.RsaHashAlgorithm, msg, nBodyLength, ref nTotalBodyLength);
 
-        String DKIMSignature = (dkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1) ? "v=1; a=rsa-sha1" : "v=1; a=rsa-sha256";
+        String DKIMSignature = (dkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1) ? "DKIM-Signature: v=1; a=rsa-sha1" : "DKIM-Signature: v=1; a=rsa-sha256";
 
         if (dkimConfig.CanonAlgorithm == EASendMail.DkimCanonMethod.Simple)
             DKIMSignature += "; c=simple/";

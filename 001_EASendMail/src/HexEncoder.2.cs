@@ -52,8 +52,8 @@ internal sealed class HexEncoder
             else
             {
                 // Characters above 255 cannot go through Convert.ToByte, so they take a separate
-                // Int16 path with its own format.
-                encodedStringBuilder.Append((c > 255) ? Convert.ToInt16(c).ToString(kfkkeru.zkqothuf(37887)) : Convert.ToByte(c).ToString(kfkkeru.zkqothuf(37655)));
+                // UInt16 path with its own format.
+                encodedStringBuilder.Append((c > 255) ? Convert.ToUInt16(c).ToString(kfkkeru.zkqothuf(37887)) : Convert.ToByte(c).ToString(kfkkeru.zkqothuf(37655)));
             }
         }
         // The case is applied to the whole result, so letters copied from the input are also

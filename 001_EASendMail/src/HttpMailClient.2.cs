@@ -694,6 +694,8 @@ internal class HttpMailClient {
     private string ReadStream(System.IO.Stream stream)
     {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+        Decoder decoder = Encoding.UTF8.GetDecoder();
+        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
         int read = 0;
         do
         {
@@ -704,9 +706,9 @@ internal class HttpMailClient {
             read = stream.EndRead(result);
             if (read > 0)
             {
-                // Each block is decoded on its own, so a multi-byte UTF-8 character split across
-                // two reads decodes wrongly.
-                stringBuilder.Append(Encoding.UTF8.GetString(buffer, 0, read));
+                // One decoder serves all blocks, so a multi-byte UTF-8 character split across two
+                // reads decodes whole.
+                stringBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
             }
         }
         while (read > 0);

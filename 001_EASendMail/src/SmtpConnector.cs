@@ -1052,7 +1052,7 @@ internal class SmtpConnector
 	/// <returns>返回正文长度是否为零的判断</returns>
 	private bool HasZeroLengthBody(System.Collections.Generic.IEnumerable<zhdrvvol> responeLines)
 	{
-		zhdrvvol contentLengthIdentifier = new zhdrvvol("CONTENT-LENGTH", Encoding.UTF8);
+		zhdrvvol contentLengthIdentifier = new zhdrvvol("CONTENT-LENGTH:", Encoding.UTF8);
 		zhdrvvol transferEncodingIdentifier = new zhdrvvol("TRANSFER-ENCODING", Encoding.UTF8);
 
 		// check the length headers of the reply

@@ -929,8 +929,8 @@ internal class SmtpHttp
     }
 
     /// <summary>
-    /// Reads in 1024-byte blocks until the stream reports 0 bytes. Each block is decoded as UTF-8
-    /// on its own.
+    /// Reads in 1024-byte blocks until the stream reports 0 bytes. One UTF-8 decoder is kept
+    /// across blocks, so a character split between two blocks still decodes.
     /// </summary>
     private string ReadResponseFromStream(Stream respStream)
     {
@@ -938,6 +938,8 @@ internal class SmtpHttp
         StringBuilder sb = new StringBuilder();
 
         int iRead = 0;
+        Decoder decoder = Encoding.UTF8.GetDecoder();
+        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
 
         while (true)
         {
@@ -950,7 +952,7 @@ internal class SmtpHttp
             if (iRead <= 0)
                 break;
 
-            sb.Append(Encoding.UTF8.GetString(oReadBytes, 0, iRead));
+            sb.Append(chars, 0, decoder.GetChars(oReadBytes, 0, iRead, chars, 0));
         }
 
         return sb.ToString();

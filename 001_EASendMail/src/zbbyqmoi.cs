@@ -392,6 +392,8 @@ internal class zbbyqmoi {
         private string ReadStream(System.IO.Stream stream) {
             System.Text.StringBuilder text = new System.Text.StringBuilder();
             int count = 0;
+            System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
+            char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(1024)];
             do {
                 byte[] buffer = new byte[1024 + 1];
                 System.IAsyncResult asyncResult = stream.BeginRead(buffer, 0, 1024, null,null);
@@ -399,7 +401,7 @@ internal class zbbyqmoi {
                 count = stream.EndRead(asyncResult);
                 if (count > 0)
                 {
-                    text.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, count));
+                    text.Append(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
                 }
             } while (count > 0);
             return text.ToString();

@@ -960,18 +960,20 @@ internal class zhdrvvqa
         IAsyncResult iar;
         StringBuilder builder = new StringBuilder();
         int readBytes;
+        Decoder decoder = Encoding.UTF8.GetDecoder();
+        char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
         //read data from stream
         do
         {
-            // Reads at most 1024 bytes at a time. A multi-byte UTF-8 character split across two
-            // reads is decoded separately in each half.
+            // Reads at most 1024 bytes at a time. One decoder is kept across reads, so a
+            // multi-byte UTF-8 character split across two reads still decodes.
             byte[] buffer = new byte[1025];
             iar = stream.BeginRead(buffer, 0, 1024, null, null);
             WaitForCompletion(iar);
             readBytes = stream.EndRead(iar);
             if (readBytes > 0)
             {
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, readBytes));
+                builder.Append(chars, 0, decoder.GetChars(buffer, 0, readBytes, chars, 0));
             }
         }
         while (readBytes > 0);

@@ -991,12 +991,14 @@ namespace EASendMail
             StringBuilder builder = new StringBuilder();
 
             int n = 0;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
             do
             {
                 byte[] buffer = new byte[1025];
 
-                // Reads at most 1024 bytes per call into a fresh buffer. Each chunk is decoded on
-                // its own, so a multi-byte UTF-8 character split between reads is decoded wrongly.
+                // Reads at most 1024 bytes per call into a fresh buffer. One decoder is kept across
+                // reads, so a multi-byte UTF-8 character split between reads still decodes.
                 ret = stream.BeginRead(buffer, 0, 1024, null, null);
                 SubmitWaitHandle(ret);
 
@@ -1004,7 +1006,7 @@ namespace EASendMail
 
                 if (n > 0)
                 {
-                    builder.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, n));
+                    builder.Append(chars, 0, decoder.GetChars(buffer, 0, n, chars, 0));
                 }
             } while (n > 0);
 

@@ -816,6 +816,8 @@ namespace EASendMail
         {
             StringBuilder SB = new StringBuilder();
             int count = 0;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
             do
             {
                 byte[] buf = new byte[1025];
@@ -826,7 +828,7 @@ namespace EASendMail
 
                 if (count > 0)
                 {
-                    SB.Append(Encoding.UTF8.GetString(buf, 0, count));
+                    SB.Append(chars, 0, decoder.GetChars(buf, 0, count, chars, 0));
                 }
             } while (count > 0);
 

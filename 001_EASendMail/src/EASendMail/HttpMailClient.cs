@@ -953,13 +953,15 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Reads in 1024-byte pieces until a read returns 0, and decodes each piece as UTF-8.
+        /// Reads in 1024-byte pieces until a read returns 0, decoding them as UTF-8 with one decoder.
         /// </summary>
         private string GetHttpResponseMessage(Stream stream)
         {
             IAsyncResult iar = null;
             StringBuilder sb = new StringBuilder();
             int readLen = 0;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
             do
             {
                 byte[] btempBuff = new byte[1025];
@@ -975,7 +977,7 @@ namespace EASendMail
                     break;
                 }
 
-                sb.Append(Encoding.UTF8.GetString(btempBuff, 0, readLen));
+                sb.Append(chars, 0, decoder.GetChars(btempBuff, 0, readLen, chars, 0));
             } while (readLen > 0);
 
             return sb.ToString();

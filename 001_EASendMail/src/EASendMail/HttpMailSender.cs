@@ -906,13 +906,15 @@ namespace EASendMail
         {
             StringBuilder builder = new StringBuilder();
             int num = 0;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
             do
             {
                 byte[] buffer = new byte[1025];
                 IAsyncResult asyncResult = stream.BeginRead(buffer, 0, 1024, null, null);
                 WaitForCompletion(asyncResult);
                 num = stream.EndRead(asyncResult);
-                builder.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, num));
+                builder.Append(chars, 0, decoder.GetChars(buffer, 0, num, chars, 0));
             }
             while (num > 0);
             string result = builder.ToString();

@@ -888,6 +888,8 @@ namespace EASendMail
             IAsyncResult ar;
             StringBuilder sb = new StringBuilder();
             int n = 0;
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(1024)];
             do
             {
                 // Reads at most 1024 bytes per call; a read of 0 marks the end of the stream.
@@ -897,7 +899,7 @@ namespace EASendMail
                 n = stream.EndRead(ar);
                 if (n > 0)
                 {
-                    sb.Append(System.Text.Encoding.UTF8.GetString(responseData, 0, n));
+                    sb.Append(chars, 0, decoder.GetChars(responseData, 0, n, chars, 0));
                 }
             } while (n > 0);
             return sb.ToString();

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Mail.Tests
 {
-    // Issue 7: SmtpServer.Protocol other than SMTP sends over HTTP. Each test starts an HttpListener
+    // SmtpServer.Protocol other than SMTP sends over HTTP. Each test starts an HttpListener
     // on 127.0.0.1 and hands its URL to the code through SmtpServer.Server.
     public class HttpTests
     {

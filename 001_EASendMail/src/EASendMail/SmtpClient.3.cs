@@ -29,7 +29,7 @@ namespace EASendMail
 
             if (sCode[0] != '2')
             {
-                // Returns false only when neither the caller nor ShouldThrowOnError asks for an
+                // Returns false only when neither the caller nor RequiresEhlo asks for an
                 // exception. This lets the caller react without an exception.
                 if (!throwOnError && !RequiresEhlo())
                 {
@@ -56,7 +56,7 @@ namespace EASendMail
 	        string sCode; string sResp;
 	        zvmcqwas(out sCode,out sResp);
 
-	        // Unlike SendHELO, this has no non-throwing path, and the reply lines are not parsed
+	        // Unlike SendEHLO, this has no non-throwing path, and the reply lines are not parsed
 	        // here.
 	        if(sCode[0] != '2')
 	        {

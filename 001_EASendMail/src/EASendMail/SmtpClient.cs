@@ -297,7 +297,7 @@ namespace EASendMail
         {
             set
             {
-                // Assigning a new connection first calls zhfwmnym on any one still held, so the
+                // Assigning a new connection first calls Close on any one still held, so the
                 // client never keeps two at once; assigning null just releases the current one.
                 if (zblcvitk != null)
                 {
@@ -307,7 +307,7 @@ namespace EASendMail
 
                 zblcvitk = value;
             }
-            // The getter transfers ownership: once read, the client no longer calls zhfwmnym on
+            // The getter transfers ownership: once read, the client no longer calls Close on
             // the returned object, and the caller must do so.
             get
             {

@@ -372,7 +372,7 @@ namespace EASendMail
             {
                 // Every command and response goes through this check, so using the client before
                 // connecting, or after Close, throws a SocketException.
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
         }
 

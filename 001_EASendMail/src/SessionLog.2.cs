@@ -84,8 +84,7 @@ internal class SessionLog
 
 	private void WriteSeparator()
 	{
-		string separator = new string('=', 76);
-		this.WriteText(separator);
+		this.WriteText(new string('=', 76));
 	}
 
 	/// <summary>
@@ -167,7 +166,7 @@ internal class SessionLog
 				{
 					if (fileStream != null)
 					{
-						((System.IDisposable)fileStream).Dispose();
+						fileStream.Dispose();
 					}
 				}
 			}

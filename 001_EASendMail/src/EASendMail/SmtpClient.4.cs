@@ -90,10 +90,9 @@ namespace EASendMail
 
 		public async Task SendRawCommandAsync(string command)
 		{
-			string command2 = command;
 			await Task.Run(delegate
 			{
-				SendRawCommand(command2);
+				SendRawCommand(command);
 			});
 		}
 

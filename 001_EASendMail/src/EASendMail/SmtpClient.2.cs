@@ -666,9 +666,7 @@ namespace EASendMail
 			ReadPositiveResponse();
 			
 			// zvmcqwag runs only when zvmcqwaf reports false.
-			bool bAuthSucceed = zvmcqwaf(false);
-
-			if (bAuthSucceed == false)
+			if (!zvmcqwaf(false))
 				zvmcqwag();
 
 			// Unlike ConnectStartTls, a missing capability or a non-2xx reply leaves the session
@@ -684,7 +682,7 @@ namespace EASendMail
 
 				if (sResponse[0] == '2'  )	{
 					StartSslLayer();
-					bAuthSucceed = zvmcqwaf(true);
+					zvmcqwaf(true);
 				}
 			}
 
@@ -696,9 +694,7 @@ namespace EASendMail
 		{
 			ReadPositiveResponse();
 
-			bool bAuthSucceed = zvmcqwaf(false);
-			
-			if (bAuthSucceed == false)
+			if (!zvmcqwaf(false))
 				zvmcqwag();
 			
 			zvmcqwal();

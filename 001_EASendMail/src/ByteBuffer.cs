@@ -2,7 +2,7 @@
 /// Growable in-memory byte buffer; every read returns a fresh copy of the bytes written so far, so
 /// later writes never alter earlier results.
 /// </summary>
-internal sealed class zhdrvvom { // hdrvv build's byte builder (the name its callers use)
+internal sealed class zhdrvvom {
 
     private System.IO.MemoryStream stream;
 

@@ -103,9 +103,8 @@ namespace EASendMail
             get { return this.m_additional; }
             set
             {
-                MailAddress oThis = this;
                 // Null becomes "", so ToRcptToString can test Length without a null check.
-                oThis.m_additional = (value == null) ? string.Empty : value.Trim();
+                this.m_additional = (value == null) ? string.Empty : value.Trim();
             }
         }
 
@@ -117,8 +116,7 @@ namespace EASendMail
             get { return this.m_name; }
             set
             {
-                MailAddress oThis = this;
-                oThis.m_name = (value == null) ? string.Empty : value.Trim(NameTrimChars);
+                this.m_name = (value == null) ? string.Empty : value.Trim(NameTrimChars);
             }
         }
 
@@ -130,10 +128,9 @@ namespace EASendMail
             get { return this.m_address; }
             set
             {
-                MailAddress oThis = this;
                 // Address is always stored in its ASCII form. GetAddressDomain, ToRcptToString,
                 // ToString and Copy all see that form, and only UnicodeAddress converts back.
-                oThis.m_address = (value == null) ? string.Empty : ToAsciiAddress(value.Trim(AddressTrimChars));
+                this.m_address = (value == null) ? string.Empty : ToAsciiAddress(value.Trim(AddressTrimChars));
             }
         }
 

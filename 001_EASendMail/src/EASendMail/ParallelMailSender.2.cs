@@ -90,8 +90,7 @@ namespace EASendMail
                 {
                     // Mail i uses server i; indexes past the end reuse the last server. An empty
                     // or null list yields null.
-                    EASendMail.SmtpServer selected = index < this.servers.Length ? this.servers[index] : this.servers[this.servers.Length - 1];
-                    result = selected;
+                    result = index < this.servers.Length ? this.servers[index] : this.servers[this.servers.Length - 1];
                 }
             }
 

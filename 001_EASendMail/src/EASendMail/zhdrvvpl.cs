@@ -98,7 +98,7 @@ namespace EASendMail
                     utf8 = Encoding.GetEncoding(strCharset);
                 }
             }
-            catch (Exception ex){_ = ex;}
+            catch (Exception){}
 
             byte[] ret = zvlkxbxb(utf8.GetBytes(bytes), strCharset, encodingType);
             // The encoded result contains only ASCII-range bytes, so reading it as UTF-8 gives the
@@ -223,8 +223,7 @@ namespace EASendMail
             // folded.
             sb.zwpawxll((ByteString)QuotedPrintable.Encode(bytes, 0, bytes.Length));
             sb.zwpawxln(EncodedWordEnd);
-            ByteString charWord = sb.zwpawxlp();
-            return charWord;
+            return sb.zwpawxlp();
         }
 
         // 按UTF-8字符分段进行QP编码

@@ -128,8 +128,7 @@ internal class zhdrvvqc
         {
             using (StreamReader reader = new StreamReader(responseStream, Encoding.UTF8))
             {
-                string text = reader.ReadToEnd();
-                return text;
+                return reader.ReadToEnd();
             }
         }
     }
@@ -344,7 +343,7 @@ internal class zhdrvvqc
         dkimConfig = mail.DkimSignerConfig;
 
         // The DKIM config is cleared before the encoded content is read, so the signer settings
-        // travel only in the DKIM section and not again inside the message. It is put back at 324.
+        // travel only in the DKIM section and not again inside the message. It is put back in finally.
         try
         {
             mail.DkimSignerConfig = null;

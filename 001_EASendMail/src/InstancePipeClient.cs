@@ -40,7 +40,7 @@ class InstancePipeClient
 	}
 
     static readonly string PIPE_PATH;
-    IntPtr hPipe = new IntPtr(-1);
+    IntPtr hPipe = INVALID_HANDLE_VALUE;
     static readonly IntPtr INVALID_HANDLE_VALUE;
     static readonly uint OPEN_EXISTING;
     static readonly uint GENERIC_READ;
@@ -157,8 +157,7 @@ class InstancePipeClient
             // All pipe instances are busy, so wait for 10 seconds.
             if (!WaitNamedPipe(PIPE_PATH, 10000)) 
             {
-                int waitError = Marshal.GetLastWin32Error();
-                throw new Win32Exception(waitError);
+                throw new Win32Exception(Marshal.GetLastWin32Error());
             }
         }
 
@@ -174,7 +173,7 @@ class InstancePipeClient
         {
             CloseHandle(hPipe);
             // Reset to the invalid value so a second Close, or the finalizer, skips CloseHandle.
-            hPipe = new IntPtr(-1);
+            hPipe = INVALID_HANDLE_VALUE;
         }
     }
 

@@ -46,7 +46,7 @@ namespace EASendMail
             sb.zwpawxln(utf8Encoding);
             // Produces the Base64 payload of one encoded word without line breaks; the whole value
             // stays on one line whatever its length.
-            sb.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
+            sb.zwpawxll(zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
             sb.zwpawxln(EncodedWordEnd);
             return sb.zwpawxlp().GetBuffer();
         }
@@ -73,7 +73,7 @@ namespace EASendMail
             byte[] utf8Encoding = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingQuotedPrintable);
             zhdrvvom sb = new();
             sb.zwpawxln(utf8Encoding);
-            sb.zwpawxll((ByteString)QuotedPrintable.Encode(bytes, 0, bytes.Length));
+            sb.zwpawxll(QuotedPrintable.Encode(bytes, 0, bytes.Length));
             sb.zwpawxln(EncodedWordEnd);
             return sb.zwpawxlp().GetBuffer();
         }
@@ -221,7 +221,7 @@ namespace EASendMail
             sb.zwpawxln(textPrefix);
             // startPos and len are not used here: the whole array becomes one word and is not
             // folded.
-            sb.zwpawxll((ByteString)QuotedPrintable.Encode(bytes, 0, bytes.Length));
+            sb.zwpawxll(QuotedPrintable.Encode(bytes, 0, bytes.Length));
             sb.zwpawxln(EncodedWordEnd);
             return sb.zwpawxlp();
         }
@@ -253,7 +253,7 @@ namespace EASendMail
                 if (nLeft + lineLen >= maxLen)
                 {
                     sb.zwpawxln(org);
-                    sb.zwpawxll((ByteString)QuotedPrintable.Encode(bOrg, 0, orgIndex));
+                    sb.zwpawxll(QuotedPrintable.Encode(bOrg, 0, orgIndex));
                     sb.zwpawxln(EncodedWordEnd);
                     sb.zwpawxln(zgbcxtww);
                     maxLen = 72 - prefixTail - zgbcxtww.Length;
@@ -274,7 +274,7 @@ namespace EASendMail
             if (orgIndex > 0)
             {
                 sb.zwpawxln(org);
-                sb.zwpawxll((ByteString)QuotedPrintable.Encode(bOrg, 0, orgIndex));
+                sb.zwpawxll(QuotedPrintable.Encode(bOrg, 0, orgIndex));
                 sb.zwpawxln(EncodedWordEnd);
             }
 
@@ -327,7 +327,7 @@ namespace EASendMail
                 if (index > 0 && (index + chType + 2) / 3 * 4 >= maxLen)
                 {
                     ob.zwpawxln(org);
-                    ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
                     ob.zwpawxln(EncodedWordEnd);
                     ob.zwpawxln(zgbcxtww);
                     maxLen = 72 - prefixTail - zgbcxtww.Length;
@@ -346,7 +346,7 @@ namespace EASendMail
             if (index > 0)
             {
                 ob.zwpawxln(org);
-                ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
                 ob.zwpawxln(EncodedWordEnd);
             }
 
@@ -377,7 +377,7 @@ namespace EASendMail
                 if ((index + chType + 2) / 3 * 4 >= maxLen)
                 {
                     ob.zwpawxln(org);
-                    ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
                     ob.zwpawxln(EncodedWordEnd);
                     ob.zwpawxln(zgbcxtww);
                     // Continuation lines start after the fold separator, so its length comes out
@@ -399,7 +399,7 @@ namespace EASendMail
             if (index > 0)
             {
                 ob.zwpawxln(org);
-                ob.zwpawxll((ByteString)zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
                 ob.zwpawxln(EncodedWordEnd);
             }
 
@@ -696,7 +696,7 @@ namespace EASendMail
                 // holds an encoded-word end, or where the next line contains the marker, so encoded
                 // words that follow each other join without a gap.
                 if (line.IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1
-                    && lines[i + 1].IndexOf((ByteString)EncodedWordEnd) != -1)
+                    && lines[i + 1].IndexOf(EncodedWordEnd) != -1)
                     continue;
 
                 if (lines[i + 1].IndexOf((ByteString)hdrvvqk.zowyhdpz(21585)) != -1)

@@ -195,7 +195,7 @@ internal class HttpMailClient {
 
     private string PostSearchRequest(byte[] data)
     {
-        this.request.ContentLength = (long)data.Length;
+        this.request.ContentLength = data.Length;
         System.IAsyncResult result = this.request.BeginGetRequestStream(null, null);
         this.WaitForCompletion(result);
         // Search uploads are not part of the mail data, so progress events are switched off for
@@ -420,7 +420,7 @@ internal class HttpMailClient {
             if (part is EASendMail.Attachment)
             {
                 EASendMail.Attachment attachment = part as EASendMail.Attachment;
-                attachmentSize += (part as EASendMail.Attachment).UnencodedLength;
+                attachmentSize += attachment.UnencodedLength;
                 this.totalBytes += attachment.EncodedLength;
             }
         }
@@ -457,7 +457,7 @@ internal class HttpMailClient {
                     }
                     else
                     {
-                        this.UploadAttachment(part as EASendMail.Attachment, messageId);
+                        this.UploadAttachment(attachment, messageId);
                     }
                 }
             }
@@ -571,7 +571,7 @@ internal class HttpMailClient {
     {
         this.request.Method = method;
         this.request.ContentType = contentType;
-        this.request.ContentLength = (long)data.Length;
+        this.request.ContentLength = data.Length;
         this.reportProgress = true;
         this.client.ztnncsge.zdawctfg(string.Format("Posting data [size:{0}] to server ...", data.Length));
         System.IAsyncResult a = this.request.BeginGetRequestStream(null, null);
@@ -619,7 +619,7 @@ internal class HttpMailClient {
             this.request.ContentType = "application/x-www-form-urlencoded";
         }
         byte[] data = this.BuildRequestBody();
-        this.request.ContentLength = (long)data.Length;
+        this.request.ContentLength = data.Length;
         this.reportProgress = true;
         this.client.ztnncsge.zdawctfg(string.Format("Posting data [size:{0}] to server ...", data.Length));
         System.IAsyncResult result = this.request.BeginGetRequestStream(null, null);
@@ -639,10 +639,9 @@ internal class HttpMailClient {
     {
         int offset = 0;
         int remaining = data.Length;
-        int blockSize = WriteBlockSize;
         while (remaining > 0)
         {
-            int count = remaining > blockSize ? blockSize : remaining;
+            int count = remaining > WriteBlockSize ? WriteBlockSize : remaining;
             System.IAsyncResult result = stream.BeginWrite(data, offset, count, null, null);
             this.WaitForCompletion(result);
             stream.EndWrite(result);
@@ -660,11 +659,10 @@ internal class HttpMailClient {
     {
         int offset = 0;
         int remaining = data.Length;
-        int blockSize = WriteBlockSize;
         int written = 0;
         while (remaining > 0)
         {
-            int count = remaining > blockSize ? blockSize : remaining;
+            int count = remaining > WriteBlockSize ? WriteBlockSize : remaining;
             System.IAsyncResult result = stream.BeginWrite(data, offset, count, null, null);
             this.WaitForCompletion(result);
             stream.EndWrite(result);
@@ -718,8 +716,7 @@ internal class HttpMailClient {
     private byte[] BuildRequestBody()
     {
         bool saveCopy = this.client.SaveCopy;
-        EASendMail.ServerProtocol protocol = this.server.Protocol;
-        switch (protocol)
+        switch (this.server.Protocol)
         {
         case EASendMail.ServerProtocol.ExchangeEWS:
             string anchorMailbox = this.GetAnchorMailbox();
@@ -765,7 +762,7 @@ internal class HttpMailClient {
         // seconds have passed without completion.
         while (!result.AsyncWaitHandle.WaitOne(100, false))
         {
-            if (a.AddSeconds((double)this.client.Timeout) < DateTime.Now)
+            if (a.AddSeconds(this.client.Timeout) < DateTime.Now)
             {
                 throw new System.Net.WebException("No response was received during the time-out period for a request.", System.Net.WebExceptionStatus.Timeout);
             }

@@ -25,10 +25,9 @@ internal class Sha1Hash
 		{
 			throw new ArgumentNullException(dbwwhdx.zwpxxbil(25460));
 		}
-		byte[] array = data;
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < data.Length; i++)
 		{
-			byte b = array[i];
+			byte b = data[i];
 			buffer[bufferLength++] = b;
 			bitCount += 8;
 			if (bufferLength == 64)
@@ -185,10 +184,9 @@ internal class Sha1Hash
 	{
 		byte[] array = ComputeHash(data);
 		StringBuilder stringBuilder = new StringBuilder();
-		byte[] array2 = array;
-		for (int i = 0; i < array2.Length; i++)
+		for (int i = 0; i < array.Length; i++)
 		{
-			byte b = array2[i];
+			byte b = array[i];
 			stringBuilder.Append(b.ToString(dbwwhdx.zwpxxbil(25397)));
 		}
 		return stringBuilder.ToString();

@@ -18,7 +18,7 @@ namespace EASendMail {
         /// </summary>
         public static DKSign Parse(string text, string suffix) {
             DKSign sign = new DKSign();
-            BytePointer buffer = (BytePointer)text;
+            BytePointer buffer = text;
             string selector = "";
             string domainName = "";
             string signedHeader = "";
@@ -29,7 +29,7 @@ namespace EASendMail {
             string certSubjectName = "";
             string signPart = "";
             string method = "nofws";
-            // position and length are shared by every ReadValue call and overwritten each time;
+            // position and length are shared by every FindHeader call and overwritten each time;
             // their values after a call are not used here.
             int position = 0;
             int length = 0;

@@ -3,7 +3,7 @@ using System.Text;
 
 /// <summary>
 /// Base64 transfer encoding of byte ranges, as MimePart, the header word encoder and the proxy
-/// authentication call it (written from those callers).
+/// authentication call it.
 /// </summary>
 internal static class Base64Codec
 {

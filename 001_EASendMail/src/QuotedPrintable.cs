@@ -3,7 +3,7 @@ using System.Text;
 
 /// <summary>
 /// Quoted-printable encoding of byte ranges, as MimePart (body) and the header word encoder
-/// (encoded words) call it (written from those callers).
+/// (encoded words) call it.
 /// </summary>
 internal static class QuotedPrintable
 {

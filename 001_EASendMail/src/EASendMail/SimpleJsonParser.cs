@@ -358,7 +358,7 @@ namespace EASendMail
         private static long GetEpochUnixSeconds(DateTime date)
         {
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            TimeSpan t = ((DateTime)date).ToUniversalTime() - epoch;
+            TimeSpan t = date.ToUniversalTime() - epoch;
             return (long)t.TotalSeconds;
         }
 

@@ -444,7 +444,7 @@ namespace EASendMail
             {
                 if (received != null)
                 {
-                    ((IDisposable)received).Dispose();
+                    received.Dispose();
                 }
             }
         }

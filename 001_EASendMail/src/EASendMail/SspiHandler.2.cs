@@ -120,7 +120,7 @@ namespace EASendMail
 			// array behind pBuffers.
 			for( int i = 0; i<ss.cBuffers; i++)
 			{
-				msg = (NTLMApi.SecBuffer)Marshal.PtrToStructure(new IntPtr( ((IntPtr)ss.pBuffers).ToInt64()  + nLen*i), typeof(NTLMApi.SecBuffer));
+				msg = (NTLMApi.SecBuffer)Marshal.PtrToStructure(new IntPtr( ss.pBuffers.ToInt64()  + nLen*i), typeof(NTLMApi.SecBuffer));
 				buffer.Add( msg );
 			}
 

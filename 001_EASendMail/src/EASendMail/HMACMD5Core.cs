@@ -79,8 +79,7 @@ namespace EASendMail
 			byte[] h = new byte[64 + h1Hash.Length];
 			Buffer.BlockCopy(ko, 0, h, 0, 64);
 			Buffer.BlockCopy(h1Hash, 0, h, 64, h1Hash.Length);
-			byte[] pbOut = MD5Core.GetHash(h);
-			return pbOut;
+			return MD5Core.GetHash(h);
 		}
 
 	}

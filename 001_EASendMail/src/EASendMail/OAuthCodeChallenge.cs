@@ -17,11 +17,10 @@ namespace EASendMail
             byte[] tokenData = new byte[32];
             RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
             rng.GetBytes(tokenData);
-            var codeVerifier = Convert.ToBase64String(tokenData)
+            return Convert.ToBase64String(tokenData)
                 .Replace(@"/", "-")
                 .Replace(@"+", "_")
                 .Replace(@"=", "");
-            return codeVerifier;
         }
 
         /// <summary>
@@ -33,11 +32,10 @@ namespace EASendMail
             using var sha256 = SHA256.Create();
             var bytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(codeVerifier));
             // Swaps the characters that are not URL-safe and drops the padding to give base64url.
-            var codeChallenge = Convert.ToBase64String(bytes)
+            return Convert.ToBase64String(bytes)
                 .Replace(@"/", "_")
                 .Replace(@"+", "-")
                 .Replace(@"=", "");
-            return codeChallenge;
         }
     }
 }

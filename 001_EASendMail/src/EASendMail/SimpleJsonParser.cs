@@ -347,8 +347,7 @@ namespace EASendMail
         public static string SignRs256WithPrivateKey(string rsaPrivateKey, string playload)
         {
             byte[] data = System.Text.Encoding.UTF8.GetBytes(playload);
-            string signature = DkimSigner.SignSha256(rsaPrivateKey, data, 0, data.Length).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            return signature;
+            return DkimSigner.SignSha256(rsaPrivateKey, data, 0, data.Length).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ internal sealed class SspiClient
                     BufferType = NativeMethods.SECBUFFER_TOKEN,
                     pvBuffer = inputToken
                 });
-                inputDesc = inputBuilder.NativeMultiSz(0U);
+                inputDesc = inputBuilder.NativeMultiSz(NativeMethods.SECBUFFER_VERSION);
             }
             SspiHandler outputBuilder = new SspiHandler();
             NativeMethods.SecBuffer outputBuffer = new NativeMethods.SecBuffer();
@@ -139,7 +139,7 @@ internal sealed class SspiClient
             outputBuffer.BufferType = NativeMethods.SECBUFFER_TOKEN;
             outputBuffer.pvBuffer = this.tokenBuffer;
             outputBuilder.AddMultiSz(outputBuffer);
-            outputDesc = outputBuilder.NativeMultiSz(0U);
+            outputDesc = outputBuilder.NativeMultiSz(NativeMethods.SECBUFFER_VERSION);
             // Only later rounds pass the existing context and the challenge; the first round
             // creates the context with no input.
             if (this.contextStarted)

@@ -132,7 +132,7 @@ internal sealed class ByteBuilder
 		Append(bytes, 0, bytes.Length);
 	}
 
-	// Append under the name the built DkimSigner.3.cs calls.
+	// The same as Append(byte[]).
 	public void AppendBytes(byte[] bytes) { Append(bytes); }
 
 	public void AppendRest(BytePointer sb)

@@ -234,7 +234,7 @@ internal sealed class BytePointer
         get { return buffer.Length - position; }
     }
 
-    // The same members under the names the built DkimSigner.3.cs calls (another pass of this class).
+    // Other names for members above: Data, Remaining, ReadToEnd, AfterBlankLine, FindAnyOf and CompareN.
     public byte[] Buffer { get { return buffer; } }
     public byte[] Bytes { get { return buffer; } }
     public int Length { get { return Remaining; } }

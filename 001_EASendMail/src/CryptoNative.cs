@@ -68,7 +68,7 @@ internal partial class CryptoNative
     public readonly static string szOID_RSA_PSPECIFIED = "1.2.840.113549.1.1.9";
     public readonly static string szOID_RSA_SSA_PSS = "1.2.840.113549.1.1.10";
     public readonly static string szOID_RSA_signingTime = "1.2.840.113549.1.9.5";
-    // Names CmsMessageCrypto calls that no CryptoNative copy declares (wincrypt.h values).
+    // wincrypt.h values for the CryptMsg and CryptEncryptMessage calls in CmsMessageCrypto.
     public readonly static uint CRYPT_SILENT = 0x00000040;
     public readonly static uint ENCODING_TYPE = 0x00010001;
     public readonly static uint CMSG_ENVELOPED = 3;

@@ -637,7 +637,7 @@ class DkimSigner
 
         int h_len = 0;
 
-        // ReadField reads one header at the current position, and h_len is its full length
+        // GetHeader reads one header at the current position, and h_len is its full length
         // including folded lines.
         while (EASendMail.MailHelper.GetHeader(
                 headers.Clone(),

@@ -1,5 +1,5 @@
 using System;
-using Asn1Reader = DerIntegerReader; // the DER integer reader, under the name this class calls
+using Asn1Reader = DerIntegerReader;
 using System.IO;
 using System.Text;
 

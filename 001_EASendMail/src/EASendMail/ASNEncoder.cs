@@ -1,5 +1,5 @@
 using System;
-using ASNDataType = Asn1Tag; // the DER tag enum, under the name this class calls
+using ASNDataType = Asn1Tag;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Security.Cryptography.Pkcs;

@@ -72,7 +72,7 @@ internal class CmsMessageCrypto
                             CryptoNative.CRYPT_VERIFYCONTEXT | CryptoNative.CRYPT_MACHINE_KEYSET,
                             CryptoNative.CRYPT_VERIFYCONTEXT | CryptoNative.CRYPT_SILENT,
                             CryptoNative.CRYPT_VERIFYCONTEXT | CryptoNative.CRYPT_SILENT | CryptoNative.CRYPT_MACHINE_KEYSET };
-        IntPtr  context = new IntPtr(0);
+        IntPtr  context = IntPtr.Zero;
 
         for (int i = 0; i < flags.Length; ++i)
         {
@@ -278,18 +278,18 @@ internal class CmsMessageCrypto
 
     public static byte[] Encrypt(IntPtr[] certificates, byte[] content, EASendMail.EncryptionAlgorithmType encryptionAlgorithm, EASendMail.OaepHashAlgorithmType oaepHashAlgorithm)
     {
-        // The OAEP path is taken only for algorithm values of 10 or above combined with a non-SHA1
-        // OAEP hash. Every other combination uses CryptEncryptMessage with default key transport.
-        if ((int)encryptionAlgorithm >= 10 && oaepHashAlgorithm != EASendMail.OaepHashAlgorithmType.SHA1)
+        // The OAEP path is taken only for the RAES_OAEP types combined with a non-SHA1 OAEP hash.
+        // Every other combination uses CryptEncryptMessage with default key transport.
+        if (encryptionAlgorithm >= EASendMail.EncryptionAlgorithmType.RAES_OAEP_128 && oaepHashAlgorithm != EASendMail.OaepHashAlgorithmType.SHA1)
             return EncryptWithOaep(certificates, content, encryptionAlgorithm, oaepHashAlgorithm);
 
         uint providerType = CryptoNative.PROV_RSA_FULL;
         string providerName = null;
         string algorithmOid = SmimeOid.AlgorithmOID(encryptionAlgorithm);
 
-        // Algorithm values of 4 and above need the AES-capable provider. Lower values use the
+        // AES128 and every type after it need the AES-capable provider. The earlier types use the
         // default full RSA provider.
-        if ((int)encryptionAlgorithm >= 4)
+        if (encryptionAlgorithm >= EASendMail.EncryptionAlgorithmType.ENCRYPTION_ALGORITHM_AES128)
         {
             providerType = CryptoNative.PROV_RSA_AES;
             providerName = CryptoNative.MS_ENH_RSA_AES_PROV;
@@ -440,9 +440,9 @@ internal class CmsMessageCrypto
             parameters.dwFlags = 0;
             parameters.pvHashAuxInfo = IntPtr.Zero;
 
-            // Any nonzero HashEncryption selects RSA-PSS. Only RSA_SSA_PSS_WITH_PARAMETER attaches
-            // an explicit parameter blob; otherwise the parameters stay empty.
-            if ((int)signer.SignatureHashEncryption != 0)
+            // Any HashEncryption other than Default selects RSA-PSS. Only RSA_SSA_PSS_WITH_PARAMETER
+            // attaches an explicit parameter blob; otherwise the parameters stay empty.
+            if (signer.SignatureHashEncryption != EASendMail.SignatureHashEncryptionType.Default)
             {
                 parameters.HashEncryptionAlgorithm.pszObjId = CryptoNative.szOID_RSA_SSA_PSS;
 

@@ -115,15 +115,13 @@ internal sealed class ByteBuilder
 		if (m_buffer.Length - m_length <= nIncreasedCount)
 		{
 			byte[] src = m_buffer;
-			int num = m_length;
 			int num2 = m_buffer.Length + nIncreasedCount;
 			// Grows only when the free space is not strictly larger than the request. For example,
 			// with 256 bytes of capacity, 200 used and 56 to add, the new size is (256 + 56) * 2 =
 			// 624. From 10485760 bytes upward it adds that amount instead of doubling.
 			num2 = ((num2 >= 10485760) ? (num2 + 10485760) : (num2 * 2));
 			m_buffer = new byte[num2];
-			Buffer.BlockCopy(src, 0, m_buffer, 0, num);
-			m_length = num;
+			Buffer.BlockCopy(src, 0, m_buffer, 0, m_length);
 		}
 	}
 

@@ -75,7 +75,7 @@ internal sealed class BytePointer
                 // Every other byte comes back unchanged.
                 if (p_1 >= 65 && p_1 <= 90)
                 {
-                    p_1 = (byte)((int)p_1 + 32);
+                    p_1 = (byte)(p_1 + 32);
                 }
 
                 return p_1;

@@ -929,10 +929,8 @@ internal partial class CryptoNative
 
             // The result is copied into managed memory before the finally block frees the
             // unmanaged buffer, so the returned array outlives it.
-            byte[] pcbEncoded3 = new byte[(int)pcbEncoded];
-            Marshal.Copy(pbEncoded2, pcbEncoded3, 0, pcbEncoded3.Length);
-
-            pbEncoded = pcbEncoded3;
+            pbEncoded = new byte[pcbEncoded];
+            Marshal.Copy(pbEncoded2, pbEncoded, 0, pbEncoded.Length);
         }
         finally
         {

@@ -93,7 +93,7 @@ internal class DerIntegerReader
 	
 	private int ReadLength()
 	{
-		int length = (int)stream.ReadByte();
+		int length = stream.ReadByte();
 
 		// A clear high bit means the byte itself is the length, from 0 to 127.
 		if( (length & 0x80) == 0x00 ) 

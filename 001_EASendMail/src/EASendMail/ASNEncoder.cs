@@ -262,17 +262,7 @@ namespace EASendMail
         /// <returns>Index of the first byte which is not zero.</returns>
         static int EncodeIntToByte(int iInt, byte[] str)
         {
-            bool flag;
-
             if (BitConverter.IsLittleEndian)
-            {
-                flag = false;
-            }
-            else
-            {
-                flag = true;
-            }
-            if (!flag)
             {
                 // The bytes are written big-endian here so that EncodeHeader can copy them
                 // directly as DER length bytes.

@@ -1,5 +1,5 @@
 /// <summary>
-/// The name the hdrvv build gives the Base64 encoder (zhdrvvpl.cs, SmtpConnector.cs, zhdrvvqc.cs,
+/// The name the hdrvv build gives the Base64 encoder (EncodedWordCodec.cs, SmtpConnector.cs, MailQueueClient.cs,
 /// zhdrvvpx.cs call it); hands on to Base64Codec.
 /// </summary>
 internal static class zhdrvvpi

@@ -33,7 +33,7 @@ namespace EASendMail
             this.Address = address;
         }
 
-        internal object zwbxiwom
+        internal object Tag
         {
             get { return this.m_tag; }
             set { this.m_tag = value; }
@@ -180,7 +180,7 @@ namespace EASendMail
                 Certificate = this.m_certificate,
                 Certificate2 = this.m_certificate2,
                 Additional = this.Additional,
-                zwbxiwom = this.zwbxiwom
+                Tag = this.Tag
             };
         }
 
@@ -233,7 +233,7 @@ namespace EASendMail
         {
             // Name specified
             if (this.m_name.Length != 0)
-                return string.Format(hdrvvqk.zowyhdpz(19099), QuoteDisplayName(zhdrvvpl.zvlkxbxa(this.m_name, charset, encodingType)), this.m_address);
+                return string.Format(hdrvvqk.zowyhdpz(19099), QuoteDisplayName(EncodedWordCodec.EncodeHeader(this.m_name, charset, encodingType)), this.m_address);
             // Without a display name, encodingType and charset have no effect.
             return string.Format(hdrvvqk.zowyhdpz(19073), this.m_address);
         }

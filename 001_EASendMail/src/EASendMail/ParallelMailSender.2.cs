@@ -7,7 +7,7 @@ namespace EASendMail
     /// Shares one mail array among threadCount workers; each index is claimed exactly once under a
     /// lock.
     /// </summary>
-    class zhdrvvpz
+    class ParallelMailSender
     {
         private int threadCount = 1;
         private SmtpClient ownerClient;
@@ -16,7 +16,7 @@ namespace EASendMail
         private int nextIndex;
         private bool stopped;
 
-        public zhdrvvpz(SmtpClient client, int count, SmtpServer [] serverList, SmtpMail [] mailList)
+        public ParallelMailSender(SmtpClient client, int count, SmtpServer [] serverList, SmtpMail [] mailList)
         {
             this.ownerClient = client;
             this.threadCount = count;
@@ -24,14 +24,14 @@ namespace EASendMail
             this.mails = mailList;
         }
 
-        ~zhdrvvpz()
+        ~ParallelMailSender()
         {
             this.servers = null;
             this.mails = null;
             this.ownerClient = null;
         }
 
-        public void zupiudiy()
+        public void Start()
         {
             this.stopped = false;
 

@@ -276,8 +276,8 @@ namespace EASendMail
 			if( maxThreads <= 0 )
 				maxThreads = 1;
 
-            zhdrvvpz zThreadGroup = new zhdrvvpz(this, maxThreads, servers, mails);
-            zThreadGroup.zupiudiy();
+            ParallelMailSender zThreadGroup = new ParallelMailSender(this, maxThreads, servers, mails);
+            zThreadGroup.Start();
 		}
 
         /// <summary>
@@ -446,7 +446,7 @@ namespace EASendMail
 		/// <param name="mail">mail object</param>
         public void SendMailToQueueEx(string instance, SmtpServer server, SmtpMail mail)
 		{
-			zhdrvvqc.zxygtamr(this, server, mail, instance);
+			MailQueueClient.SendToLocalQueue(this, server, mail, instance);
 		}
 
 		/// <summary>
@@ -457,7 +457,7 @@ namespace EASendMail
 		/// <param name="mail">mail object</param>
         public void SendMailToQueue(SmtpServer server, SmtpMail mail)
 		{
-			zhdrvvqc.zxygtamr(this, server, mail, "");
+			MailQueueClient.SendToLocalQueue(this, server, mail, "");
 		}
 
 		/// <summary>
@@ -467,7 +467,7 @@ namespace EASendMail
 		/// <param name="instance">Queue Instance name</param>
         public void CancelMailInQueue(string messageId, string instance)
 		{
-			zhdrvvqc.zxygtams(messageId, instance);
+			MailQueueClient.CancelMail(messageId, instance);
 		}
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace EASendMail
         /// <param name="password">the password to access the service</param>
         public void PostToRemoteQueue(SmtpServer server, SmtpMail mail, string instance, string url, string user, string password)
         {
-            zhdrvvqc.zxygtamo(this, server, mail, instance, url, user, password);
+            MailQueueClient.PostToRemoteQueue(this, server, mail, instance, url, user, password);
         }
 
 		private void ValidateServer(SmtpServer server,bool smtpOnly)

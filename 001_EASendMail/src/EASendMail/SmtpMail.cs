@@ -182,7 +182,7 @@ namespace EASendMail
 				headers.ReplaceHeader(new HeaderItem("To", _to.ToEncodedString(HeaderEncoding, Charset)));
 			if (_cc.Count > 0)
 				headers.ReplaceHeader(new HeaderItem("Cc", _cc.ToEncodedString(HeaderEncoding, Charset)));
-			headers.ReplaceHeader(new HeaderItem("Subject", zhdrvvpl.zvlkxbxa(_subject, Charset, HeaderEncoding)));
+			headers.ReplaceHeader(new HeaderItem("Subject", EncodedWordCodec.EncodeHeader(_subject, Charset, HeaderEncoding)));
 			if (headers.GetValueOfKey("Date").Length == 0)
 				headers.ReplaceHeader(new HeaderItem("Date", FormatDate(DateTime.Now)));
 			headers.ReplaceHeader(new HeaderItem("MIME-Version", "1.0"));

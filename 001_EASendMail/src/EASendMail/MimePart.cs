@@ -167,15 +167,15 @@ namespace EASendMail
                 for (int num = 0; num < count; num++)
                 {
                     MimePart mimePart = MimeParts[num] as MimePart;
-                    string str10 = mimePart.Headers.GetValueOfKey("Content-Type").ToLower();
-                    if (str10.IndexOf("application/x-pkcs7-signature") != -1)
+                    string partType = mimePart.Headers.GetValueOfKey("Content-Type").ToLower();
+                    if (partType.IndexOf("application/x-pkcs7-signature") != -1)
                     {
                         contentType = string.Format("multipart/signed{0}; protocol=\"application/x-pkcs7-signature\"{1}; micalg={2}",
                             FoldingBreak, FoldingBreak, micalg);
                         break;
                     }
 
-                    if (str10.IndexOf("application/pkcs7-signature") != -1)
+                    if (partType.IndexOf("application/pkcs7-signature") != -1)
                     {
                         contentType = string.Format("multipart/signed{0}; protocol=\"application/pkcs7-signature\"{1}; micalg={2}",
                             FoldingBreak, FoldingBreak, micalg);
@@ -208,14 +208,14 @@ namespace EASendMail
                     // Plain text becomes alternative if any later part is an HTML or plain body
                     // part, or any calendar part. A calendar part counts even when IsBodyText is
                     // false.
-                    if (str10.IndexOf("text/plain") != -1 && num < count - 1)
+                    if (partType.IndexOf("text/plain") != -1 && num < count - 1)
                     {
                         for (int next = num + 1; next < count; next++)
                         {
-                            MimePart mimePart2 = MimeParts[next] as MimePart;
-                            string nextType = mimePart2.Headers.GetValueOfKey("Content-Type").ToLower();
-                            if ((nextType.IndexOf("text/html") != -1 && mimePart2.IsBodyText)
-                                || (nextType.IndexOf("text/plain") != -1 && mimePart2.IsBodyText)
+                            MimePart nextPart = MimeParts[next] as MimePart;
+                            string nextType = nextPart.Headers.GetValueOfKey("Content-Type").ToLower();
+                            if ((nextType.IndexOf("text/html") != -1 && nextPart.IsBodyText)
+                                || (nextType.IndexOf("text/plain") != -1 && nextPart.IsBodyText)
                                 || nextType.IndexOf("text/calendar") != -1)
                             {
                                 contentType = "multipart/alternative";
@@ -223,22 +223,22 @@ namespace EASendMail
                             }
                         }
                     }
-                    else if (str10.IndexOf("text/html") != -1 && num < count - 1)
+                    else if (partType.IndexOf("text/html") != -1 && num < count - 1)
                     {
                         // For HTML, the look-ahead stops at a nested multipart/alternative part,
                         // and a later HTML part does not count as an alternative.
                         for (int next = num + 1; next < count; next++)
                         {
-                            MimePart mimePart3 = MimeParts[next] as MimePart;
+                            MimePart nextPart = MimeParts[next] as MimePart;
                             string nextContent = "";
-                            EmailUtil.TryDecodeStructuredHeaderValueToUnicode(mimePart3.Headers.GetValueOfKey("Content-Type"), ref nextContent);
+                            EmailUtil.TryDecodeStructuredHeaderValueToUnicode(nextPart.Headers.GetValueOfKey("Content-Type"), ref nextContent);
                             if (string.Compare(nextContent, "multipart/alternative", true) == 0)
                             {
                                 break;
                             }
 
-                            string nextType = mimePart3.Headers.GetValueOfKey("Content-Type").ToLower();
-                            if ((nextType.IndexOf("text/plain") != -1 && mimePart3.IsBodyText)
+                            string nextType = nextPart.Headers.GetValueOfKey("Content-Type").ToLower();
+                            if ((nextType.IndexOf("text/plain") != -1 && nextPart.IsBodyText)
                                 || nextType.IndexOf("text/calendar") != -1)
                             {
                                 contentType = "multipart/alternative";

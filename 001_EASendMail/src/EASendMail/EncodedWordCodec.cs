@@ -7,13 +7,13 @@ namespace EASendMail
     /// <summary>
     /// 用与MIME标准值和字符串之间进行Base64和QP编码
     /// </summary>
-    internal sealed class zhdrvvpl
+    internal sealed class EncodedWordCodec
     {
         /// <summary>
         /// Separator written between folded encoded words, so each continuation line starts with
         /// whitespace and a header parser joins it back to the previous line.
         /// </summary>
-        public static byte[] zgbcxtww = new byte[] { 13, 10, 9 };
+        public static byte[] FoldSeparator = new byte[] { 13, 10, 9 };
         /// <summary>
         /// Closing delimiter of every encoded word. Its length counts toward each line's budget in
         /// the segmenting encoders.
@@ -26,11 +26,11 @@ namespace EASendMail
         /// <param name="strText">字符串</param>
         /// <param name="strCharset">Charset名</param>
         /// <returns>Base64编码字符串</returns>
-        public static byte[] zvlkxbww(string strText, string strCharset = "utf-8")
+        public static byte[] EncodeBase64(string strText, string strCharset = "utf-8")
         {
             // The text is turned into bytes in the declared charset first, so the charset named in
             // the prefix matches the encoded bytes.
-            return zvlkxbwx(Encoding.GetEncoding(strCharset).GetBytes(strText), strCharset);
+            return EncodeBase64(Encoding.GetEncoding(strCharset).GetBytes(strText), strCharset);
         }
 
         /// <summary>
@@ -39,16 +39,16 @@ namespace EASendMail
         /// <param name="bytes">字节</param>
         /// <param name="strCharset">Charset名</param>
         /// <returns>Base64编码字符串</returns>
-        public static byte[] zvlkxbwx(byte[] bytes, string strCharset = "utf-8")
+        public static byte[] EncodeBase64(byte[] bytes, string strCharset = "utf-8")
         {
-            byte[] utf8Encoding = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingBase64);
-            zhdrvvom sb = new();
-            sb.zwpawxln(utf8Encoding);
+            byte[] prefix = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingBase64);
+            ByteBuffer sb = new();
+            sb.Write(prefix);
             // Produces the Base64 payload of one encoded word without line breaks; the whole value
             // stays on one line whatever its length.
-            sb.zwpawxll(zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
-            sb.zwpawxln(EncodedWordEnd);
-            return sb.zwpawxlp().GetBuffer();
+            sb.Append(zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
+            sb.Write(EncodedWordEnd);
+            return sb.ToBlock().GetBuffer();
         }
 
         /// <summary>
@@ -57,9 +57,9 @@ namespace EASendMail
         /// <param name="strText">字符串</param>
         /// <param name="strCharset">Charset名</param>
         /// <returns>QP编码字符串</returns>
-        public static byte[] zvlkxbwy(string strText, string strCharset = "utf-8")
+        public static byte[] EncodeQuotedPrintable(string strText, string strCharset = "utf-8")
         {
-            return zvlkxbwz(Encoding.GetEncoding(strCharset).GetBytes(strText), strCharset);
+            return EncodeQuotedPrintable(Encoding.GetEncoding(strCharset).GetBytes(strText), strCharset);
         }
 
         /// <summary>
@@ -68,14 +68,14 @@ namespace EASendMail
         /// <param name="bytes">字节</param>
         /// <param name="strCharset">Charset名</param>
         /// <returns>QP编码字符串</returns>
-        public static byte[] zvlkxbwz(byte[] bytes, string strCharset = "utf-8")
+        public static byte[] EncodeQuotedPrintable(byte[] bytes, string strCharset = "utf-8")
         {
-            byte[] utf8Encoding = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingQuotedPrintable);
-            zhdrvvom sb = new();
-            sb.zwpawxln(utf8Encoding);
-            sb.zwpawxll(QuotedPrintable.Encode(bytes, 0, bytes.Length));
-            sb.zwpawxln(EncodedWordEnd);
-            return sb.zwpawxlp().GetBuffer();
+            byte[] prefix = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingQuotedPrintable);
+            ByteBuffer sb = new();
+            sb.Write(prefix);
+            sb.Append(QuotedPrintable.Encode(bytes, 0, bytes.Length));
+            sb.Write(EncodedWordEnd);
+            return sb.ToBlock().GetBuffer();
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace EASendMail
         /// <param name="bytes">字符串</param>
         /// <param name="strCharset">Charset名</param>
         /// <returns>QP编码字符串</returns>
-        public static string zvlkxbxa(string bytes, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto)
+        public static string EncodeHeader(string bytes, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto)
         {
             Encoding utf8 = Encoding.UTF8;
             try
@@ -100,7 +100,7 @@ namespace EASendMail
             }
             catch (Exception){}
 
-            byte[] ret = zvlkxbxb(utf8.GetBytes(bytes), strCharset, encodingType);
+            byte[] ret = EncodeHeader(utf8.GetBytes(bytes), strCharset, encodingType);
             // The encoded result contains only ASCII-range bytes, so reading it as UTF-8 gives the
             // same text. Unencoded bytes are read back with the charset that produced them.
             return (encodingType == HeaderEncodingType.EncodingNone ? utf8 : Encoding.UTF8).GetString(ret, 0, ret.Length);
@@ -112,7 +112,7 @@ namespace EASendMail
         /// <param name="bytes">字符串</param>
         /// <param name="strCharset">Charset名</param>
         /// <returns>编码后字节</returns>
-        public static byte[] zvlkxbxb(byte[] bytes, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto)
+        public static byte[] EncodeHeader(byte[] bytes, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto)
         {
             HeaderEncodingType enc = encodingType;
             // Null yields an empty array and empty input comes back as is, so callers never
@@ -132,10 +132,10 @@ namespace EASendMail
 
             if (enc == HeaderEncodingType.EncodingQuotedPrintable)
             {
-                return zvlkxbwz(bytes, strCharset);
+                return EncodeQuotedPrintable(bytes, strCharset);
             }
 
-            return zvlkxbwx(bytes, strCharset);
+            return EncodeBase64(bytes, strCharset);
         }
 
 
@@ -148,7 +148,7 @@ namespace EASendMail
         /// <param name="encodingType">首内容编码类型</param>
         /// <param name="bMultiBytes">是否进行一对多(byte)编码</param>
         /// <returns>编码后字符串</returns>
-        public static byte[] zvlkxbxc(int startPos, byte[] bytes, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto, bool bMultiBytes = true)
+        public static byte[] EncodeFoldedHeader(int startPos, byte[] bytes, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto, bool bMultiBytes = true)
         {
             HeaderEncodingType enc = encodingType;
             if (enc == HeaderEncodingType.EncodingNone || bytes == null || bytes.Length == 0)
@@ -172,10 +172,10 @@ namespace EASendMail
             {
                 if (enc == HeaderEncodingType.EncodingQuotedPrintable)
                 {
-                    return zvlkxbwz(bytes, strCharset);
+                    return EncodeQuotedPrintable(bytes, strCharset);
                 }
 
-                return zvlkxbwx(bytes, strCharset);
+                return EncodeBase64(bytes, strCharset);
             }
 
             bool bUTF8 = (string.Compare(strCharset, hdrvvqk.zowyhdpz(21143), true) == 0);
@@ -207,23 +207,23 @@ namespace EASendMail
         /// <param name="encodingType">首内容编码类型</param>
         /// <param name="bMultiBytes">是否进行一对多(byte)编码</param>
         /// <returns>编码后字符串</returns>
-        public static byte[] zvlkxbxd(int startPos, string strINtext, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto, bool bMultiBytes = true)
+        public static byte[] EncodeFoldedHeader(int startPos, string strINtext, string strCharset = "utf-8", HeaderEncodingType encodingType = HeaderEncodingType.EncodingAuto, bool bMultiBytes = true)
         {
             Encoding encoder = Encoding.GetEncoding(strCharset);
             byte[] bytes = encoder.GetBytes(strINtext);
-            return zvlkxbxc(startPos, bytes, strCharset, encodingType, bMultiBytes);
+            return EncodeFoldedHeader(startPos, bytes, strCharset, encodingType, bMultiBytes);
         }
 
         private static ByteString EncodeQuotedPrintableWord(int startPos, byte[] bytes, int len, string strCharset)
         {
-            zhdrvvom sb = new();
+            ByteBuffer sb = new();
             byte[] textPrefix = GetEncodedWordPrefix(strCharset, HeaderEncodingType.EncodingQuotedPrintable);
-            sb.zwpawxln(textPrefix);
+            sb.Write(textPrefix);
             // startPos and len are not used here: the whole array becomes one word and is not
             // folded.
-            sb.zwpawxll(QuotedPrintable.Encode(bytes, 0, bytes.Length));
-            sb.zwpawxln(EncodedWordEnd);
-            return sb.zwpawxlp();
+            sb.Append(QuotedPrintable.Encode(bytes, 0, bytes.Length));
+            sb.Write(EncodedWordEnd);
+            return sb.ToBlock();
         }
 
         // 按UTF-8字符分段进行QP编码
@@ -243,7 +243,7 @@ namespace EASendMail
             int maxLen = 72 - startPos - prefixTail - 2;
             int orgIndex = 0;
 
-            zhdrvvom sb = new();
+            ByteBuffer sb = new();
             while (len2 < nEnd)
             {
                 int chType = GetUtf8CharLength(bytes[len2]);
@@ -252,11 +252,11 @@ namespace EASendMail
                 // first, check if this content exceeds the length of a line
                 if (nLeft + lineLen >= maxLen)
                 {
-                    sb.zwpawxln(org);
-                    sb.zwpawxll(QuotedPrintable.Encode(bOrg, 0, orgIndex));
-                    sb.zwpawxln(EncodedWordEnd);
-                    sb.zwpawxln(zgbcxtww);
-                    maxLen = 72 - prefixTail - zgbcxtww.Length;
+                    sb.Write(org);
+                    sb.Append(QuotedPrintable.Encode(bOrg, 0, orgIndex));
+                    sb.Write(EncodedWordEnd);
+                    sb.Write(FoldSeparator);
+                    maxLen = 72 - prefixTail - FoldSeparator.Length;
                     nLeft = 0;
                     orgIndex = 0;
                     continue;
@@ -273,12 +273,12 @@ namespace EASendMail
 
             if (orgIndex > 0)
             {
-                sb.zwpawxln(org);
-                sb.zwpawxll(QuotedPrintable.Encode(bOrg, 0, orgIndex));
-                sb.zwpawxln(EncodedWordEnd);
+                sb.Write(org);
+                sb.Append(QuotedPrintable.Encode(bOrg, 0, orgIndex));
+                sb.Write(EncodedWordEnd);
             }
 
-            return sb.zwpawxlp();
+            return sb.ToBlock();
         }
 
         // 计算字节经QP编码后的长度
@@ -319,18 +319,18 @@ namespace EASendMail
             // the byte after it, so no fold falls inside a word or a double-byte character.
             int prefixTail = org.Length + EncodedWordEnd.Length;
             int maxLen = 72 - startPos - prefixTail - 2;
-            zhdrvvom ob = new();
+            ByteBuffer ob = new();
 
             while (nsum < nEnd)
             {
                 int chType = GetAnsiCharLength(bytes[nsum]);
                 if (index > 0 && (index + chType + 2) / 3 * 4 >= maxLen)
                 {
-                    ob.zwpawxln(org);
-                    ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
-                    ob.zwpawxln(EncodedWordEnd);
-                    ob.zwpawxln(zgbcxtww);
-                    maxLen = 72 - prefixTail - zgbcxtww.Length;
+                    ob.Write(org);
+                    ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.Write(EncodedWordEnd);
+                    ob.Write(FoldSeparator);
+                    maxLen = 72 - prefixTail - FoldSeparator.Length;
                     index = 0;
                     continue;
                 }
@@ -345,12 +345,12 @@ namespace EASendMail
 
             if (index > 0)
             {
-                ob.zwpawxln(org);
-                ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
-                ob.zwpawxln(EncodedWordEnd);
+                ob.Write(org);
+                ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.Write(EncodedWordEnd);
             }
 
-            return ob.zwpawxlp();
+            return ob.ToBlock();
         }
 
         // 按UTF-8字符分段进行Base64编码
@@ -366,7 +366,7 @@ namespace EASendMail
             //=?<declaren charset>?B?[content]?=CRLFTAB
             int prefixTail = org.Length + EncodedWordEnd.Length;
             int maxLen = 72 - startPos - prefixTail - 2;
-            zhdrvvom ob = new();
+            ByteBuffer ob = new();
 
             while (nsum < nEnd)
             {
@@ -376,13 +376,13 @@ namespace EASendMail
                 // characters, checked against maxLen.
                 if ((index + chType + 2) / 3 * 4 >= maxLen)
                 {
-                    ob.zwpawxln(org);
-                    ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
-                    ob.zwpawxln(EncodedWordEnd);
-                    ob.zwpawxln(zgbcxtww);
+                    ob.Write(org);
+                    ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.Write(EncodedWordEnd);
+                    ob.Write(FoldSeparator);
                     // Continuation lines start after the fold separator, so its length comes out
                     // of their budget instead of startPos.
-                    maxLen = 72 - prefixTail - zgbcxtww.Length;
+                    maxLen = 72 - prefixTail - FoldSeparator.Length;
                     index = 0;
                     continue;
                 }
@@ -398,12 +398,12 @@ namespace EASendMail
             // Emits the last partial segment; empty input emits nothing.
             if (index > 0)
             {
-                ob.zwpawxln(org);
-                ob.zwpawxll(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
-                ob.zwpawxln(EncodedWordEnd);
+                ob.Write(org);
+                ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.Write(EncodedWordEnd);
             }
 
-            return ob.zwpawxlp();
+            return ob.ToBlock();
         }
 
         private static bool NeedEncoding(int startPost, byte[] bytes)
@@ -486,7 +486,7 @@ namespace EASendMail
         /// <param name="defaultCharset">默认的编码名</param>
         /// <param name="strFinalCharset">解码使用的编码名</param>
         /// <returns></returns>
-        public static string zvlkxbxn(string strMIME, string defaultCharset, out string strFinalCharset)
+        public static string DecodeHeader(string strMIME, string defaultCharset, out string strFinalCharset)
         {
             if (string.IsNullOrEmpty(strMIME))
             {
@@ -508,12 +508,12 @@ namespace EASendMail
             }
 
             byte[] bytes = enc.GetBytes(strMIME);
-            return zvlkxbxo(bytes, 0, bytes.Length, defaultCharset, out strFinalCharset);
+            return DecodeHeader(bytes, 0, bytes.Length, defaultCharset, out strFinalCharset);
         }
 
-        public static string zvlkxbxo(byte[] bytes, int startPos, int len, string defaultCharset, out string strFinalCharset)
+        public static string DecodeHeader(byte[] bytes, int startPos, int len, string defaultCharset, out string strFinalCharset)
         {
-            zhdrvvom enData = new();
+            ByteBuffer enData = new();
             StringBuilder sbText = new();
             // Folded lines are joined before searching, so encoded words split over several lines
             // are found whole.
@@ -540,10 +540,10 @@ namespace EASendMail
                 // pending bytes of the first word stay buffered for the next one.
                 if (index1 > index && !(afterWord && IsBlank(text.Substring(index, index1 - index))))
                 {
-                    enData.zwpawxll(text.Substring(index, index1 - index));
-                    byte[] plainBytes = enData.zwpawxlp().Bytes;
+                    enData.Append(text.Substring(index, index1 - index));
+                    byte[] plainBytes = enData.ToBlock().Bytes;
                     sbText.Append(enc.GetString(plainBytes, 0, plainBytes.Length));
-                    enData.zwpawxls();
+                    enData.Clear();
                 }
 
                 index = index1;
@@ -571,7 +571,7 @@ namespace EASendMail
                 // Decoded bytes stay buffered while the charset is unchanged, so adjacent words in
                 // one charset that split a multi-byte character are still joined before decoding.
                 ChangeCharset(ref enc, ref defaultCharset, sbText, enData, charset);
-                enData.zwpawxll(decoded);
+                enData.Append(decoded);
             }
 
             if (index < text.Length)
@@ -581,12 +581,12 @@ namespace EASendMail
                 // question mark it comes back unchanged.
                 ByteString decoded = DecodeWord(text.Substring(index), out charset);
                 ChangeCharset(ref enc, ref defaultCharset, sbText, enData, charset);
-                enData.zwpawxll(decoded);
+                enData.Append(decoded);
             }
 
-            if (enData.zjrbrium > 0)
+            if (enData.Length > 0)
             {
-                byte[] srcBytes = enData.zwpawxlp().Bytes;
+                byte[] srcBytes = enData.ToBlock().Bytes;
                 sbText.Append(enc.GetString(srcBytes, 0, srcBytes.Length));
             }
 
@@ -608,7 +608,7 @@ namespace EASendMail
             return true;
         }
 
-        private static void ChangeCharset(ref Encoding enc, ref string defaultCharset, StringBuilder sbText, zhdrvvom enData, string csWord)
+        private static void ChangeCharset(ref Encoding enc, ref string defaultCharset, StringBuilder sbText, ByteBuffer enData, string csWord)
         {
             if (string.IsNullOrEmpty(csWord))
                 return;
@@ -620,9 +620,9 @@ namespace EASendMail
 
             // Pending bytes are decoded with the old encoding before switching, so each run is
             // read in its own charset.
-            byte[] srcBytes = enData.zwpawxlp().Bytes;
+            byte[] srcBytes = enData.ToBlock().Bytes;
             sbText.Append(enc.GetString(srcBytes, 0, srcBytes.Length));
-            enData.zwpawxls();
+            enData.Clear();
             try
             {
                 // An unknown charset keeps the previous encoding, but the buffer has already been
@@ -685,12 +685,12 @@ namespace EASendMail
             if (lines.Length == 0)
                 return new ByteString();
 
-            zhdrvvom sb = new();
+            ByteBuffer sb = new();
 
             for (int i = 0; i < lines.Length - 1; i++)
             {
                 ByteString line = lines[i].Trim();
-                sb.zwpawxll(line);
+                sb.Append(line);
 
                 // No space is added where the current line contains this marker and the next line
                 // holds an encoded-word end, or where the next line contains the marker, so encoded
@@ -703,11 +703,11 @@ namespace EASendMail
                     continue;
 
                 //merge
-                sb.zwpawxlo(32);
+                sb.WriteByte(32);
             }
             //add last line
-            sb.zwpawxll(lines[lines.Length - 1].Trim());
-            return sb.zwpawxlp();
+            sb.Append(lines[lines.Length - 1].Trim());
+            return sb.ToBlock();
         }
     }
 }

@@ -8,9 +8,9 @@ using System.Security.Cryptography.X509Certificates;
 
 using EASendMail;
 
-internal class zhdrvvqc
+internal class MailQueueClient
 {
-    public static void zxygtamo(SmtpClient client, SmtpServer server, SmtpMail mail, string extra, string url, string user, string password)
+    public static void PostToRemoteQueue(SmtpClient client, SmtpServer server, SmtpMail mail, string extra, string url, string user, string password)
     {
         StringBuilder request = default(StringBuilder);
         string response = default(string);
@@ -132,7 +132,7 @@ internal class zhdrvvqc
             }
         }
     }
-    public static void zxygtamr(SmtpClient client, SmtpServer server, SmtpMail mail, string extra)
+    public static void SendToLocalQueue(SmtpClient client, SmtpServer server, SmtpMail mail, string extra)
     {
         InstancePipeClient writer = new InstancePipeClient();
 
@@ -154,7 +154,7 @@ internal class zhdrvvqc
 
         writer.Close();
     }
-    public static void zxygtams(string value, string extra)
+    public static void CancelMail(string value, string extra)
     {
         InstancePipeClient writer = new InstancePipeClient();
 
@@ -318,7 +318,7 @@ internal class zhdrvvqc
 
         DkimConfig dkimConfig = default(DkimConfig);
 
-        zhdrvvom builder = new zhdrvvom();
+        ByteBuffer builder = new ByteBuffer();
 
         if (server != null)
         {
@@ -326,7 +326,7 @@ internal class zhdrvvqc
             // server section at all.
             server.Validate();
 
-            builder.zwpawxll(BuildServerSection(ref server));
+            builder.Append(BuildServerSection(ref server));
         }
 
         // The header is taken off the mail so it is sent as its own section and not inside the
@@ -334,11 +334,11 @@ internal class zhdrvvqc
         // mail keeps losing that header.
         string headerSection = TakeHeaderSection(ref mail);
 
-        builder.zwpawxll(headerSection);
+        builder.Append(headerSection);
 
         dkimSection = BuildDkimSection(ref mail);
 
-        builder.zwpawxll(dkimSection);
+        builder.Append(dkimSection);
 
         dkimConfig = mail.DkimSignerConfig;
 
@@ -348,9 +348,9 @@ internal class zhdrvvqc
         {
             mail.DkimSignerConfig = null;
 
-            builder.zwpawxll(BuildClientSection(ref client, ref mail));
+            builder.Append(BuildClientSection(ref client, ref mail));
 
-            builder.zwpawxln(mail.EncodedContent);
+            builder.Write(mail.EncodedContent);
         }
         finally
         {
@@ -361,6 +361,6 @@ internal class zhdrvvqc
             mail.DkimSignerConfig = dkimConfig;
         }
 
-        return builder.zwpawxlp().Bytes;
+        return builder.ToBlock().Bytes;
     }
 }

@@ -108,7 +108,7 @@ internal class HttpMailClient {
 
     public void Send()
     {
-        this.client.ztnncsge.zdawctfj(this.server.ToConversationString());
+        this.client._sessionState.WriteSection(this.server.ToConversationString());
         if (this.server.Protocol == EASendMail.ServerProtocol.ExchangeWebDav)
         {
             this.SendByWebDav();
@@ -260,7 +260,7 @@ internal class HttpMailClient {
 
     private void HandleWebException(ref System.Net.WebException ex)
     {
-        this.client.ztnncsge.zdawctfh(ex.Message);
+        this.client._sessionState.WriteException(ex.Message);
         if (ex.Status == System.Net.WebExceptionStatus.ProtocolError)
         {
             // Only protocol errors carry an HTTP response; other statuses return without
@@ -275,7 +275,7 @@ internal class HttpMailClient {
                         string body = streamReader.ReadToEnd();
                         if (!string.IsNullOrEmpty(body))
                         {
-                            this.client.ztnncsge.zdawctfj(body);
+                            this.client._sessionState.WriteSection(body);
                         }
                         if (body == null)
                         {
@@ -292,12 +292,12 @@ internal class HttpMailClient {
 
     private void HandleResponse(string response)
     {
-        this.client.ztnncsge.zdawctfl(response);
+        this.client._sessionState.WriteServer(response);
         if (this.server.Protocol == EASendMail.ServerProtocol.ExchangeEWS)
         {
             this.CheckEwsResponse(response);
         }
-        this.client.ztnncsge.zdawctfg("The email has been submitted to server successfully, task completed.");
+        this.client._sessionState.WriteVerbose("The email has been submitted to server successfully, task completed.");
     }
 
     private void CheckEwsResponse(string response)
@@ -334,7 +334,7 @@ internal class HttpMailClient {
     private void CreateRequest(string url = "")
     {
         string a = string.IsNullOrEmpty(url) ? this.GetServiceUrl() : url;
-        this.client.ztnncsge.zdawctfg(string.Format("Connecting {0} ...", a));
+        this.client._sessionState.WriteVerbose(string.Format("Connecting {0} ...", a));
         this.request = System.Net.WebRequest.Create(a) as System.Net.HttpWebRequest;
         // Client Timeout is in seconds; HttpWebRequest takes milliseconds.
         this.request.Timeout = this.client.Timeout * 1000;
@@ -511,7 +511,7 @@ internal class HttpMailClient {
             int count = remaining > UploadChunkSize ? UploadChunkSize : remaining;
             byte[] chunk = new byte[count];
             System.Buffer.BlockCopy(content, offset, chunk, 0, count);
-            this.client.ztnncsge.zdawctfg(string.Format("Connecting {0} ...", uploadUrl));
+            this.client._sessionState.WriteVerbose(string.Format("Connecting {0} ...", uploadUrl));
             // Each chunk request is built directly instead of through CreateRequest, so no
             // Authorization header or credentials are set on the upload URL, only the proxy.
             this.request = System.Net.WebRequest.Create(uploadUrl) as System.Net.HttpWebRequest;
@@ -573,7 +573,7 @@ internal class HttpMailClient {
         this.request.ContentType = contentType;
         this.request.ContentLength = data.Length;
         this.reportProgress = true;
-        this.client.ztnncsge.zdawctfg(string.Format("Posting data [size:{0}] to server ...", data.Length));
+        this.client._sessionState.WriteVerbose(string.Format("Posting data [size:{0}] to server ...", data.Length));
         System.IAsyncResult a = this.request.BeginGetRequestStream(null, null);
         this.WaitForCompletion(a);
         // In multi-request flows connected and authorized are raised only for the first request
@@ -621,7 +621,7 @@ internal class HttpMailClient {
         byte[] data = this.BuildRequestBody();
         this.request.ContentLength = data.Length;
         this.reportProgress = true;
-        this.client.ztnncsge.zdawctfg(string.Format("Posting data [size:{0}] to server ...", data.Length));
+        this.client._sessionState.WriteVerbose(string.Format("Posting data [size:{0}] to server ...", data.Length));
         System.IAsyncResult result = this.request.BeginGetRequestStream(null, null);
         this.WaitForCompletion(result);
         // Obtaining the request stream is taken as both connected and authorized, and is raised on

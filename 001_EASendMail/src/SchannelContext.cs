@@ -1,4 +1,3 @@
-using zqrduved = ByteString; // the qrduv build's byte string is ByteString (ByteString.5.cs)
 using System;
 using System.Runtime.InteropServices;
 
@@ -13,7 +12,7 @@ internal sealed class SchannelContext
     private string _targetName = "";
 
     private EASendMail.SmtpStream _stream; //stream for exchanging data.
-    private zqrduved _extraData = new zqrduved(); //Used to store extra data from server.
+    private ByteString _extraData = new ByteString(); //Used to store extra data from server.
     private EASendMail.SmtpClient _client;
     private EASendMail.SspiNative.StreamSizes _streamSizes;
 
@@ -155,7 +154,7 @@ internal sealed class SchannelContext
         byte[] bt = InitializeContext();
         //send authorization blob
         _stream.WriteTransport(bt, 0, bt.Length);
-        _client.ztnncsge.zdawctfg("Start to client handshake loop.");
+        _client._sessionState.WriteVerbose("Start to client handshake loop.");
         HandshakeLoop(null);
     }
 
@@ -198,32 +197,32 @@ internal sealed class SchannelContext
                 {
                     //Receive raw data from server.
                     ioBufferPos += _stream.ReadTransport(ioBuffer, ioBufferPos, bufferSize - ioBufferPos);
-                    _client.ztnncsge.zdawctfg(string.Format("Total {0} bytes in IoBuffer.", ioBufferPos));
+                    _client._sessionState.WriteVerbose(string.Format("Total {0} bytes in IoBuffer.", ioBufferPos));
                 }
 
                 //Free prev data
                 if (indataPtr != IntPtr.Zero)
                 {
-                    _client.ztnncsge.zdawctfg("Free indataPtr");
+                    _client._sessionState.WriteVerbose("Free indataPtr");
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(indataPtr);
                     indataPtr = IntPtr.Zero;
                 }
 
                 //Copy data into unmanaged memory.
-                _client.ztnncsge.zdawctfg("AllocHGlobal for indataPtr");
+                _client._sessionState.WriteVerbose("AllocHGlobal for indataPtr");
                 indataPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(ioBufferPos);
                 System.Runtime.InteropServices.Marshal.Copy(ioBuffer, 0, indataPtr, ioBufferPos);
 
                 //Prepare input data.
                 if (inptr != IntPtr.Zero)
                 {
-                    _client.ztnncsge.zdawctfg("SecBufferList.FreeSecBufferDescPtr(ref inptr)");
+                    _client._sessionState.WriteVerbose("SecBufferList.FreeSecBufferDescPtr(ref inptr)");
                     EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref inptr);
                 }
 
                 if (outptr != IntPtr.Zero)
                 {
-                    _client.ztnncsge.zdawctfg("SecBufferList.FreeSecBufferDescPtr(ref outptr)");
+                    _client._sessionState.WriteVerbose("SecBufferList.FreeSecBufferDescPtr(ref outptr)");
                     EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref outptr);
                 }
 
@@ -242,7 +241,7 @@ internal sealed class SchannelContext
                     Data = System.IntPtr.Zero
                 });
 
-                _client.ztnncsge.zdawctfg("secBufferInList.ToPtr inptr");
+                _client._sessionState.WriteVerbose("secBufferInList.ToPtr inptr");
                 // The descriptor holds the received bytes as a token buffer plus an empty buffer.
                 // The package marks unconsumed bytes in the second slot, which the branches below
                 // read back.
@@ -265,10 +264,10 @@ internal sealed class SchannelContext
                     Data = System.IntPtr.Zero //pvBuffer
                 });
 
-                _client.ztnncsge.zdawctfg("secBufferOutList.ToPtr outptr");
+                _client._sessionState.WriteVerbose("secBufferOutList.ToPtr outptr");
                 outptr = secBufferOutList.GetBufferDescPtr(EASendMail.SspiNative.SecBufferVersion);
 
-                _client.ztnncsge.zdawctfg("Invoke InitializeSecurityContextW");
+                _client._sessionState.WriteVerbose("Invoke InitializeSecurityContextW");
                 pfContextAttr = 0;
                 // Later calls pass the existing context handle as both input and output and no
                 // target name. Only the first call, in InitializeContext, supplies _targetName.
@@ -286,48 +285,48 @@ internal sealed class SchannelContext
                    ref pfContextAttr,
                    _expiryPtr);
 
-                _client.ztnncsge.zdawctfg(string.Format("InitializeSecurityContextW return {0}", ret));
+                _client._sessionState.WriteVerbose(string.Format("InitializeSecurityContextW return {0}", ret));
 
                 //Resovle output buffer
                 if (ret == (int)EASendMail.SspiNative.SecEOk || ret == (int)EASendMail.SspiNative.SecIContinueNeeded ||
                     (ret < 0 && (pfContextAttr & EASendMail.SspiNative.IscReqExtendedError) != 0))
                 {
-                    _client.ztnncsge.zdawctfg("SecBufferList.Decode(outptr)");
+                    _client._sessionState.WriteVerbose("SecBufferList.Decode(outptr)");
 
                     //Resolve output to managed
                     EASendMail.SspiNative.SecBuffer[] outbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(outptr);
-                    _client.ztnncsge.zdawctfg("outptr decoded");
+                    _client._sessionState.WriteVerbose("outptr decoded");
                     if (outbuffers.Length > 0 && outbuffers[0].Data != System.IntPtr.Zero && outbuffers[0].Size > 0)
                     {
                         byte[] outbuffer = new byte[outbuffers[0].Size];
                         System.Runtime.InteropServices.Marshal.Copy(outbuffers[0].Data, outbuffer, 0, outbuffer.Length);
 
-                        _client.ztnncsge.zdawctfg("FreeContextBuffer buffers[0].pvBuffer");
+                        _client._sessionState.WriteVerbose("FreeContextBuffer buffers[0].pvBuffer");
                         // The output token is allocated by the security package and has to be
                         // released with its own free call rather than FreeHGlobal. The bytes are
                         // copied out first.
                         EASendMail.SspiNative.FreeContextBuffer(outbuffers[0].Data);
 
-                        _client.ztnncsge.zdawctfg("Send raw data");
+                        _client._sessionState.WriteVerbose("Send raw data");
                         //Send auth data to server.
                         _stream.WriteTransport(outbuffer, 0, outbuffer.Length);
                     }
-                    _client.ztnncsge.zdawctfg("ss completed");
+                    _client._sessionState.WriteVerbose("ss completed");
                 }
 
                 if (ret == (int)EASendMail.SspiNative.SecEIncompleteMessage) //SEC_E_INCOMPLETE_MESSAGE
                 {
-                    _client.ztnncsge.zdawctfg("SEC_E_INCOMPLETE_MESSAGE, continue to receive data");
+                    _client._sessionState.WriteVerbose("SEC_E_INCOMPLETE_MESSAGE, continue to receive data");
                 }
                 else if (ret == (int)EASendMail.SspiNative.SecEOk)
                 {
                     //Read buffer.
-                    _client.ztnncsge.zdawctfg("SecBufferList.Decode(inptr)");
+                    _client._sessionState.WriteVerbose("SecBufferList.Decode(inptr)");
                     EASendMail.SspiNative.SecBuffer[] inbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(inptr);
-                    _client.ztnncsge.zdawctfg("inptr decoded");
+                    _client._sessionState.WriteVerbose("inptr decoded");
                     if (inbuffers.Length > 1 && inbuffers[1].BufferType == EASendMail.SspiNative.SecBufferExtra && inbuffers[1].Size > 0)
                     {
-                        _client.ztnncsge.zdawctfg("Copy remain data from ioBuffer to extraBuffer");
+                        _client._sessionState.WriteVerbose("Copy remain data from ioBuffer to extraBuffer");
                         //Copy remain data to extra buffer.
                         EASendMail.SspiNative.SecBuffer remain = inbuffers[1];
 
@@ -338,13 +337,13 @@ internal sealed class SchannelContext
                         // application data after the handshake.
                         System.Buffer.BlockCopy(ioBuffer, (int)(ioBufferPos - remain.Size), extraBuffer, 0, extraBuffer.Length);
                         // This replaces any earlier extra data rather than adding to it.
-                        this._extraData = (zqrduved)extraBuffer;
+                        this._extraData = (ByteString)extraBuffer;
 
-                        _client.ztnncsge.zdawctfg("Reset extraBuffer");
+                        _client._sessionState.WriteVerbose("Reset extraBuffer");
                     }
                     else
                     {
-                        _client.ztnncsge.zdawctfg("Clear extra buffer");
+                        _client._sessionState.WriteVerbose("Clear extra buffer");
                         // A completed handshake with no trailing bytes clears stale extra data
                         // left from earlier calls.
                         this._extraData.Clear();
@@ -358,21 +357,21 @@ internal sealed class SchannelContext
                 else if (ret == (int)EASendMail.SspiNative.SecIIncompleteCredentials)
                 {
                     ret = (int)EASendMail.SspiNative.SecIContinueNeeded;
-                    _client.ztnncsge.zdawctfg("SEC_I_CONTINUE_NEEDED, continue to receive data");
+                    _client._sessionState.WriteVerbose("SEC_I_CONTINUE_NEEDED, continue to receive data");
                 }
                 else //Receive extra data from server
                 {
-                    _client.ztnncsge.zdawctfg("Clear extra buffer");
+                    _client._sessionState.WriteVerbose("Clear extra buffer");
                     this._extraData.Clear();
-                    _client.ztnncsge.zdawctfg("SecBufferList.Decode(inptr).1");
+                    _client._sessionState.WriteVerbose("SecBufferList.Decode(inptr).1");
                     EASendMail.SspiNative.SecBuffer[] inbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(inptr);
 
-                    _client.ztnncsge.zdawctfg("inptr decoded");
+                    _client._sessionState.WriteVerbose("inptr decoded");
 
                     //Copy remain data to extra buffer.
                     if (inbuffers.Length > 1 && inbuffers[1].BufferType == EASendMail.SspiNative.SecBufferExtra && inbuffers[1].Size > 0)
                     {
-                        _client.ztnncsge.zdawctfg("Copy extra data to ioBuffer");
+                        _client._sessionState.WriteVerbose("Copy extra data to ioBuffer");
                         EASendMail.SspiNative.SecBuffer remain = inbuffers[1];
 
                         //Store extra data into buffer for reuse
@@ -385,7 +384,7 @@ internal sealed class SchannelContext
 
                         //Reserve extra data to buffer and process in next loop.
                         System.Buffer.BlockCopy(extraBuffer, 0, ioBuffer, 0, ioBufferPos);
-                        _client.ztnncsge.zdawctfg("Copy extra data to ioBuffer completed");
+                        _client._sessionState.WriteVerbose("Copy extra data to ioBuffer completed");
                     }
                     else
                     {
@@ -400,23 +399,23 @@ internal sealed class SchannelContext
             //Clean up heap memory.
             if (indataPtr != IntPtr.Zero)
             {
-                _client.ztnncsge.zdawctfg("FreeHGlobal indataPtr");
+                _client._sessionState.WriteVerbose("FreeHGlobal indataPtr");
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(indataPtr);
-                _client.ztnncsge.zdawctfg("Free completed");
+                _client._sessionState.WriteVerbose("Free completed");
             }
 
             if (inptr != IntPtr.Zero)
             {
-                _client.ztnncsge.zdawctfg("FreeHGlobal inptr");
+                _client._sessionState.WriteVerbose("FreeHGlobal inptr");
                 EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref inptr);
-                _client.ztnncsge.zdawctfg("Free completed");
+                _client._sessionState.WriteVerbose("Free completed");
             }
 
             if (outptr != IntPtr.Zero)
             {
-                _client.ztnncsge.zdawctfg("FreeSecBufferDescPtr ref outptr");
+                _client._sessionState.WriteVerbose("FreeSecBufferDescPtr ref outptr");
                 EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref outptr);
-                _client.ztnncsge.zdawctfg("Free completed");
+                _client._sessionState.WriteVerbose("Free completed");
             }
         }
     }
@@ -475,7 +474,7 @@ internal sealed class SchannelContext
                   EASendMail.SspiNative.IscReqAllocateMemory |
                   EASendMail.SspiNative.IscReqStream;
 
-            _client.ztnncsge.zdawctfg("InitializeSecurityContext");
+            _client._sessionState.WriteVerbose("InitializeSecurityContext");
             pfContextAttr = 0;
             ss = EASendMail.SspiNative.InitializeSecurityContext(
                 ref _credentialHandle,//fCred
@@ -500,7 +499,7 @@ internal sealed class SchannelContext
             }
             _hasContext = true;
 
-            _client.ztnncsge.zdawctfg("InitializeSecurityContext completed successfully, SecBufferList.Decode");
+            _client._sessionState.WriteVerbose("InitializeSecurityContext completed successfully, SecBufferList.Decode");
 
             //Resolve output data.
             EASendMail.SspiNative.SecBuffer[] outbuffers = EASendMail.SecBufferDescBuilder.GetBuffers(psecdesc);
@@ -515,7 +514,7 @@ internal sealed class SchannelContext
             else
             {
                 //Authentication failed
-                _client.ztnncsge.zdawctfg("Incomplete credentials");
+                _client._sessionState.WriteVerbose("Incomplete credentials");
                 // When the first call produces no token there is nothing to send, so this is
                 // reported as an error instead of returning null to Handshake, which would fail on
                 // bt.Length.
@@ -526,7 +525,7 @@ internal sealed class SchannelContext
         {
             if (psecdesc != IntPtr.Zero)
             {
-                _client.ztnncsge.zdawctfg("SecBufferList.FreeSecBufferDescPtr");
+                _client._sessionState.WriteVerbose("SecBufferList.FreeSecBufferDescPtr");
                 EASendMail.SecBufferDescBuilder.FreeBufferDescPtr(ref psecdesc);
                 psecdesc = IntPtr.Zero;
             }
@@ -735,7 +734,7 @@ internal sealed class SchannelContext
                 {
                     // Extra bytes are appended to any data already held, so unread leftovers from
                     // earlier calls are kept in order.
-                    this._extraData = zqrduved.ConcatRange(this._extraData, extraData, 0, extraData.Length);
+                    this._extraData = ByteString.ConcatRange(this._extraData, extraData, 0, extraData.Length);
                 }
 
                 return decryptedData;

@@ -8,7 +8,7 @@ internal sealed class SecureChannel
 	bool contextCreated = false;
 	zhdrvvqd transport;
 	EASendMail.SmtpClient client;
-	zhdrvvol extraData = new zhdrvvol();
+	ByteString extraData = new ByteString();
 	zhdrvvqi.zwghoror streamSizes = new zhdrvvqi.zwghoror();
 
 	public void AcquireCredentials(System.IntPtr certificateContext, string target, zhdrvvqd stream, EASendMail.SmtpClient smtpClient)
@@ -119,7 +119,7 @@ internal sealed class SecureChannel
 		byte[] token = CreateInitialToken();
 
 		transport.zhfwmnxz(token, 0, token.Length);
-		client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14590));
+		client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14590));
 		ReadHandshake(null);
 	}
 
@@ -165,28 +165,28 @@ internal sealed class SecureChannel
 						throw new System.IO.IOException("The connection was closed during the handshake.");
 					}
 					received += bytesRead;
-					client.ztnncsge.zdawctfg(string.Format(hdrvvqk.zowyhdpz(14558), received));
+					client._sessionState.WriteVerbose(string.Format(hdrvvqk.zowyhdpz(14558), received));
 				}
 
 				if (inputData != System.IntPtr.Zero)
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14641));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14641));
 					System.Runtime.InteropServices.Marshal.FreeHGlobal(inputData);
 					inputData = System.IntPtr.Zero;
 				}
 
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14626));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14626));
 				inputData = System.Runtime.InteropServices.Marshal.AllocHGlobal(received);
 				System.Runtime.InteropServices.Marshal.Copy(buffer, 0, inputData, received);
 
 				if (inputBuffers != System.IntPtr.Zero)
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14599));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14599));
 					zhdrvvqh.zphdtlvc(ref inputBuffers);
 				}
 				if (outputBuffers != System.IntPtr.Zero)
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14697));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14697));
 					zhdrvvqh.zphdtlvc(ref outputBuffers);
 				}
 
@@ -205,7 +205,7 @@ internal sealed class SecureChannel
 				secBuffer.zrtquyee = System.IntPtr.Zero;
 				inputDescriptor.zphdtlux(secBuffer);
 
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14778));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14778));
 				inputBuffers = inputDescriptor.zphdtluz(zhdrvvqi.zqrlykux);
 
 				contextFlags = zhdrvvqi.zqrlykuq | zhdrvvqi.zqrlykur | zhdrvvqi.zqrlykus | zhdrvvqi.zqrlykuu | zhdrvvqi.zqrlykut | zhdrvvqi.zqrlykuv;
@@ -217,65 +217,65 @@ internal sealed class SecureChannel
 				secBuffer.zrtquyee = System.IntPtr.Zero;
 				outputDescriptor.zphdtlux(secBuffer);
 
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14844));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14844));
 				outputBuffers = outputDescriptor.zphdtluz(zhdrvvqi.zqrlykux);
 
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14750));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14750));
 				contextAttributes = 0;
 				// The same context handle is passed as both the existing and the new context, so
 				// each round updates it in place.
 				result = zhdrvvqi.zljadwft(ref credentialHandle, ref contextHandle, System.IntPtr.Zero, contextFlags, 0, zhdrvvqi.zqrlykuw, inputBuffers, 0, ref contextHandle, outputBuffers, ref contextAttributes, expiryBuffer);
-				client.ztnncsge.zdawctfg(string.Format(hdrvvqk.zowyhdpz(15906), result));
+				client._sessionState.WriteVerbose(string.Format(hdrvvqk.zowyhdpz(15906), result));
 
 				// A token is sent back not only on success or continue but also on a failure code
 				// when the returned attributes carry that flag. This lets the peer receive an
 				// error reply before the exception below is thrown.
 				if (result == (int)zhdrvvqi.zqrlykuf || result == (int)zhdrvvqi.zqrlykuh || (result < 0 && (contextAttributes & zhdrvvqi.zqrlykuu) != 0))
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(14814));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(14814));
 					buffers = zhdrvvqh.zphdtlvd(outputBuffers);
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15921));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15921));
 					if (buffers.Length > 0)
 					{
 						if (buffers[0].zrtquyee != System.IntPtr.Zero && buffers[0].zrtquyec > 0)
 						{
 							byte[] token = new byte[(int)buffers[0].zrtquyec];
 							System.Runtime.InteropServices.Marshal.Copy(buffers[0].zrtquyee, token, 0, token.Length);
-							client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15884));
+							client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15884));
 							// The output token was allocated by the native call and is freed
 							// through it once copied. The managed copy is what gets written to the
 							// transport.
 							zhdrvvqi.zljadwfn(buffers[0].zrtquyee);
-							client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15958));
+							client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15958));
 							transport.zhfwmnxz(token, 0, token.Length);
 						}
 					}
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15960));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15960));
 				}
 
 				if (result == (int)zhdrvvqi.zqrlykuk)
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15947));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15947));
 				}
 				else if (result == (int)zhdrvvqi.zqrlykuf)
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16024));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16024));
 					buffers = zhdrvvqh.zphdtlvd(inputBuffers);
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16124));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16124));
 					if (buffers.Length > 1 && buffers[1].zrtquyed == zhdrvvqi.zqrlykvb && buffers[1].zrtquyec > 0)
 					{
-						client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16110));
+						client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16110));
 						zhdrvvqi.zwghorov extraBuffer = buffers[1];
 						byte[] extra = new byte[(int)extraBuffer.zrtquyec];
 						// The unconsumed bytes sit at the tail of what was received, so they start
 						// at received minus the reported length. With 1,000 bytes received and 120
 						// left over, bytes 880 to 999 are kept for the caller.
 						System.Buffer.BlockCopy(buffer, (int)(received - extraBuffer.zrtquyec), extra, 0, extra.Length);
-						extraData = (zhdrvvol)extra;
-						client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16176));
+						extraData = (ByteString)extra;
+						client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16176));
 						return;
 					}
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16174));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16174));
 					extraData.zgxsulpb();
 					return;
 				}
@@ -289,18 +289,18 @@ internal sealed class SecureChannel
 					// looping. The input already held is reused rather than a fresh read being
 					// forced.
 					result = (int)zhdrvvqi.zqrlykuh;
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16155));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16155));
 				}
 				else
 				{
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16174));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16174));
 					extraData.zgxsulpb();
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16235));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16235));
 					buffers = zhdrvvqh.zphdtlvd(inputBuffers);
-					client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16124));
+					client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16124));
 					if (buffers.Length > 1 && buffers[1].zrtquyed == zhdrvvqi.zqrlykvb && buffers[1].zrtquyec > 0)
 					{
-						client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16205));
+						client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16205));
 						zhdrvvqi.zwghorov extraBuffer = buffers[1];
 						byte[] extra = new byte[(int)extraBuffer.zrtquyec];
 						// Same tail arithmetic as the completion branch. The leftover bytes are
@@ -309,7 +309,7 @@ internal sealed class SecureChannel
 						System.Buffer.BlockCopy(buffer, (int)(received - extraBuffer.zrtquyec), extra, 0, extra.Length);
 						received = extra.Length;
 						System.Buffer.BlockCopy(extra, 0, buffer, 0, received);
-						client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16289));
+						client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16289));
 					}
 					else
 					{
@@ -322,23 +322,23 @@ internal sealed class SecureChannel
 		{
 			if (inputData != System.IntPtr.Zero)
 			{
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16267));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16267));
 				System.Runtime.InteropServices.Marshal.FreeHGlobal(inputData);
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16357));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16357));
 			}
 
 			if (inputBuffers != System.IntPtr.Zero)
 			{
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16342));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16342));
 				zhdrvvqh.zphdtlvc(ref inputBuffers);
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16357));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16357));
 			}
 
 			if (outputBuffers != System.IntPtr.Zero)
 			{
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16324));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16324));
 				zhdrvvqh.zphdtlvc(ref outputBuffers);
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(16357));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(16357));
 			}
 		}
 	}
@@ -386,7 +386,7 @@ internal sealed class SecureChannel
 			outputBuffers = outputDescriptor.zphdtluz(zhdrvvqi.zqrlykux);
 
 			contextFlags = zhdrvvqi.zqrlykuq | zhdrvvqi.zqrlykur | zhdrvvqi.zqrlykus | zhdrvvqi.zqrlykuu | zhdrvvqi.zqrlykut | zhdrvvqi.zqrlykuv;
-			client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15569));
+			client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15569));
 			contextAttributes = 0;
 			result = zhdrvvqi.zljadwfr(ref credentialHandle, System.IntPtr.Zero, targetName, contextFlags, 0, zhdrvvqi.zqrlykuw, System.IntPtr.Zero, 0, ref contextHandle, outputBuffers, ref contextAttributes, expiryBuffer);
 
@@ -400,7 +400,7 @@ internal sealed class SecureChannel
 			// This is set before the token is checked, so Release frees the context even when the
 			// token turns out to be missing.
 			contextCreated = true;
-			client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15644));
+			client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15644));
 			buffers = zhdrvvqh.zphdtlvd(outputBuffers);
 
 			if (buffers.Length > 0 && buffers[0].zrtquyec > 0 && buffers[0].zrtquyee != System.IntPtr.Zero)
@@ -411,7 +411,7 @@ internal sealed class SecureChannel
 				return token;
 			}
 
-			client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15800));
+			client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15800));
 			// Getting no output token on the first call is reported as an error.
 			throw new System.ComponentModel.Win32Exception((int)zhdrvvqi.zqrlykul);
 		}
@@ -419,7 +419,7 @@ internal sealed class SecureChannel
 		{
 			if (outputBuffers != System.IntPtr.Zero)
 			{
-				client.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(15745));
+				client._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(15745));
 				zhdrvvqh.zphdtlvc(ref outputBuffers);
 				outputBuffers = System.IntPtr.Zero;
 			}
@@ -568,7 +568,7 @@ internal sealed class SecureChannel
 			{
 				// Leftover ciphertext is appended to what is already stored, not substituted for
 				// it. Callers drain it through ExtraData and ClearExtraData.
-				extraData = zhdrvvol.zgxsulqd(extraData, extra, 0, extra.Length);
+				extraData = ByteString.zgxsulqd(extraData, extra, 0, extra.Length);
 			}
 
 			return plain;

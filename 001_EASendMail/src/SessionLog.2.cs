@@ -16,7 +16,7 @@ internal class SessionLog
 		}
 	}
 
-	public void zdawctff()
+	public void Begin()
 	{
 		// Only the in-memory buffer is reset; an existing log file keeps earlier sessions and gets
 		// the new header appended.
@@ -31,40 +31,40 @@ internal class SessionLog
 		this.WriteText(string.Format("#Version: 7.9.2.7 - {0}\r\n", SessionLog.FormatTimestamp(false)));
 	}
 
-	public void zdawctfg(string message)
+	public void WriteVerbose(string message)
 	{
 		this.WriteText(string.Format("[{0}:Verbose] {1}\r\n", SessionLog.FormatTimestamp(true), message.Trim()));
 	}
 
-	public void zdawctfh(string message)
+	public void WriteException(string message)
 	{
 		this.WriteText(string.Format("{0}[Exception] {1}\r\n", SessionLog.FormatTimestamp(true), message.Trim()));
 	}
 
-	public void zdawctfi(string message)
+	public void WriteRaw(string message)
 	{
 		this.WriteText(message);
 	}
 
-	public void zdawctfj(string message)
+	public void WriteSection(string message)
 	{
 		this.WriteSeparator();
 		this.WriteText(message);
 		this.WriteSeparator();
 	}
 
-	public void zdawctfk(string message)
+	public void WriteClient(string message)
 	{
 		this.WriteText(string.Format("[{0}:C] {1}", SessionLog.FormatTimestamp(true), message));
 	}
 
-	public void zdawctfl(string message)
+	public void WriteServer(string message)
 	{
 		// Unlike the single-line form, the server text begins on the line after the timestamp.
 		this.WriteText(string.Format("[{0}:S]\r\n{1}", SessionLog.FormatTimestamp(true), message));
 	}
 
-	public void zdawctfm(string[] lines)
+	public void WriteServerLines(string[] lines)
 	{
 		// A single-line reply stays on the timestamp line; multi-line replies start on a fresh
 		// line and are joined with no separator, so each line must carry its own line ending.
@@ -173,7 +173,7 @@ internal class SessionLog
 		}
 	}
 
-	public int znymjvth
+	public int Length
 	{
 		get
 		{
@@ -184,7 +184,7 @@ internal class SessionLog
 		}
 	}
 
-	public void zdawctfr()
+	public void Clear()
 	{
 		lock (this)
 		{
@@ -192,7 +192,7 @@ internal class SessionLog
 		}
 	}
 
-	public string zdawctfs()
+	public string GetText()
 	{
 		lock (this)
 		{

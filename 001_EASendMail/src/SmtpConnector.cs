@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Collections.Generic;
-using zhdrvvol = ByteString; // the hdrvv build's byte string is ByteString (ByteString.5.cs)
 
 internal class SmtpConnector
 {
@@ -255,7 +254,7 @@ internal class SmtpConnector
 			try
 			{
 				this.ConnectAddress(address[i], nPort);
-				this.smtpClient.ztnncsge.zdawctfg("Info: Good address again.");
+				this.smtpClient._sessionState.WriteVerbose("Info: Good address again.");
 				break;
 			}
 			catch (Exception ex)
@@ -269,7 +268,7 @@ internal class SmtpConnector
 				}
 				else
 				{
-						this.smtpClient.ztnncsge.zdawctfh(ex.Message);
+						this.smtpClient._sessionState.WriteException(ex.Message);
 				}
 			}
 		}
@@ -380,7 +379,7 @@ internal class SmtpConnector
 			throw new ArgumentNullException("server");
 		}
 
-		this.smtpClient.ztnncsge.zdawctfj(server.ToConversationString());
+		this.smtpClient._sessionState.WriteSection(server.ToConversationString());
 
 		// 记录当前正在连接的服务器
 		this.currentServer = server;
@@ -392,7 +391,7 @@ internal class SmtpConnector
 		if (server.SocksProxyServer != null
 			&& server.SocksProxyServer.Length > 0)
 		{
-			this.smtpClient.ztnncsge.zdawctfg(
+			this.smtpClient._sessionState.WriteVerbose(
 				string.Format("Info: Connecting to SOCKS proxy server {0} using port {1}.",
 						server.SocksProxyServer, server.SocksProxyPort
 					)
@@ -401,7 +400,7 @@ internal class SmtpConnector
 		}
 		else
 		{
-			this.smtpClient.ztnncsge.zdawctfg(
+			this.smtpClient._sessionState.WriteVerbose(
 				string.Format("Info: Connecting to SMTP server {0} using port {1}.",
 						server.Server, server.Port
 					)
@@ -987,7 +986,7 @@ internal class SmtpConnector
 	/// <param name="server">SMTP 服务器</param>
 	private void ConnectHttpProxy(EASendMail.SmtpServer server)
 	{
-		List<zhdrvvol> httpResultMessage;
+		List<ByteString> httpResultMessage;
 		string strRespLine;
 		byte[] clientProxyReq;
 
@@ -1050,15 +1049,15 @@ internal class SmtpConnector
 	/// </summary>
 	/// <param name="responeLines">HTTP响应行</param>
 	/// <returns>返回正文长度是否为零的判断</returns>
-	private bool HasZeroLengthBody(System.Collections.Generic.IEnumerable<zhdrvvol> responeLines)
+	private bool HasZeroLengthBody(System.Collections.Generic.IEnumerable<ByteString> responeLines)
 	{
-		zhdrvvol contentLengthIdentifier = new zhdrvvol("CONTENT-LENGTH:", Encoding.UTF8);
-		zhdrvvol transferEncodingIdentifier = new zhdrvvol("TRANSFER-ENCODING", Encoding.UTF8);
+		ByteString contentLengthIdentifier = new ByteString("CONTENT-LENGTH:", Encoding.UTF8);
+		ByteString transferEncodingIdentifier = new ByteString("TRANSFER-ENCODING", Encoding.UTF8);
 
 		// check the length headers of the reply
-		foreach (zhdrvvol responeLine in responeLines)
+		foreach (ByteString responeLine in responeLines)
 		{
-			if (zhdrvvol.CompareRange(
+			if (ByteString.CompareRange(
 				responeLine,
 				0,
 				contentLengthIdentifier,
@@ -1066,14 +1065,14 @@ internal class SmtpConnector
 				contentLengthIdentifier.Length,
 				true) == 0)
 			{
-				zhdrvvol lengthValue = responeLine.Substring(
+				ByteString lengthValue = responeLine.Substring(
 					contentLengthIdentifier.Length).Trim();
-				if (zhdrvvol.Compare(lengthValue, (zhdrvvol)"0", true) == 0)
+				if (ByteString.Compare(lengthValue, (ByteString)"0", true) == 0)
 				{
 					return true;
 				}
 			}
-			else if (zhdrvvol.CompareRange(
+			else if (ByteString.CompareRange(
 				responeLine,
 				0,
 				transferEncodingIdentifier,
@@ -1081,9 +1080,9 @@ internal class SmtpConnector
 				transferEncodingIdentifier.Length,
 				true) == 0)
 			{
-				zhdrvvol transferEncodingValue = responeLine.Substring(
+				ByteString transferEncodingValue = responeLine.Substring(
 					transferEncodingIdentifier.Length).Trim();
-				if (zhdrvvol.Compare(transferEncodingValue, (zhdrvvol)"0", true) == 0)
+				if (ByteString.Compare(transferEncodingValue, (ByteString)"0", true) == 0)
 				{
 					return true;
 				}
@@ -1127,7 +1126,7 @@ internal class SmtpConnector
 	/// <param name="server">SMTP 服务器</param>
 	private void SendHttpConnectRequest(EASendMail.SmtpServer server)
 	{
-		List<zhdrvvol> respMsg;
+		List<ByteString> respMsg;
 		byte[] clientProxyReq;
 
 		string strRespLine;
@@ -1159,15 +1158,15 @@ internal class SmtpConnector
 	/// 从 HTTP 代理服务器响应中获取认证请求
 	/// </summary>
 	/// <param name="responeLines">HTTP 代理服务器响应</param>
-	private zhdrvvol GetProxyAuthParameter(System.Collections.Generic.IEnumerable<zhdrvvol> responeLines)
+	private ByteString GetProxyAuthParameter(System.Collections.Generic.IEnumerable<ByteString> responeLines)
 	{
-		zhdrvvol strAuthStr = new zhdrvvol("Proxy-Authenticate:", Encoding.UTF8);
+		ByteString strAuthStr = new ByteString("Proxy-Authenticate:", Encoding.UTF8);
 		int nIndex;
 
-		foreach (zhdrvvol responeLine in responeLines)
+		foreach (ByteString responeLine in responeLines)
 		{
 			// find the Authentication mode line, such as "Proxy-Authentication: NTLM"
-			if (zhdrvvol.CompareRange(
+			if (ByteString.CompareRange(
 				responeLine,
 				0,
 				strAuthStr,
@@ -1175,7 +1174,7 @@ internal class SmtpConnector
 				strAuthStr.Length,
 				true) == 0)
 			{
-				zhdrvvol authCode = responeLine.Substring(
+				ByteString authCode = responeLine.Substring(
 					strAuthStr.Length).Trim();
 
 				// 32 is the space character. Only the text after the scheme name is kept, so
@@ -1190,7 +1189,7 @@ internal class SmtpConnector
 			}
 		}
 
-		return zhdrvvol.Empty;
+		return ByteString.Empty;
 	}
 
 	/// <summary>
@@ -1201,7 +1200,7 @@ internal class SmtpConnector
 	{
 		byte[] clientProxyReq;
 
-		List<zhdrvvol> httpResultMessage;
+		List<ByteString> httpResultMessage;
 		string strRespLine;
 		int nResultCode;
 
@@ -1240,11 +1239,11 @@ internal class SmtpConnector
 				&& nResultCode < 500)
 			{
 				// proxy authentication required
-				zhdrvvol authModuleParameter
+				ByteString authModuleParameter
 					= this.GetProxyAuthParameter(httpResultMessage);
 				// Without a challenge parameter there is nothing to answer, so the reply is
 				// reported as a failure.
-				if (zhdrvvol.IsNullOrEmpty(authModuleParameter))
+				if (ByteString.IsNullOrEmpty(authModuleParameter))
 				{
 					throw new EASendMail.ProxyServerException(nResultCode, strRespLine);
 				}
@@ -1291,16 +1290,16 @@ internal class SmtpConnector
 	/// </summary>
 	/// <param name="responeLines">HTTP 响应行</param>
 	/// <returns>以分号分隔的大写认证方式列表</returns>
-	private static string GetProxyAuthMethods(System.Collections.Generic.IEnumerable<zhdrvvol> responeLines)
+	private static string GetProxyAuthMethods(System.Collections.Generic.IEnumerable<ByteString> responeLines)
 	{
 		string strPercent = "";
-		zhdrvvol strAuthStr =
-			new zhdrvvol("Proxy-Authenticate:", Encoding.UTF8);
+		ByteString strAuthStr =
+			new ByteString("Proxy-Authenticate:", Encoding.UTF8);
 
-		foreach (zhdrvvol responeLine in responeLines)
+		foreach (ByteString responeLine in responeLines)
 		{
 			// find the Authentication mode line, such as "Proxy-Authentication: NTLM"
-			if (zhdrvvol.CompareRange(
+			if (ByteString.CompareRange(
 				responeLine,
 				0,
 				strAuthStr,
@@ -1326,7 +1325,7 @@ internal class SmtpConnector
 		// 500 is returned whenever the line cannot be parsed. This also means a garbled reply is
 		// never treated as 200.
 		int nRetCode = 500;
-		zhdrvvol responeLineStr = (zhdrvvol)responeLine;
+		ByteString responeLineStr = (ByteString)responeLine;
 
 		// Space or tab separates the fields. For "HTTP/1.0 407 Proxy Authentication Required" the
 		// code is 407, and a line with only "HTTP/1.0 407" also gives 407.
@@ -1366,30 +1365,30 @@ internal class SmtpConnector
 	/// <summary>
 	/// 获取 HTTP 代理服务器的响应行
 	/// </summary>
-	private System.Collections.Generic.List<zhdrvvol> ReadHttpResponse()
+	private System.Collections.Generic.List<ByteString> ReadHttpResponse()
 	{
-		System.Collections.Generic.List<zhdrvvol> respMsg
-			= new System.Collections.Generic.List<zhdrvvol>();
+		System.Collections.Generic.List<ByteString> respMsg
+			= new System.Collections.Generic.List<ByteString>();
 
 		// Stays 0 when no length header is found or its value cannot be parsed, and then no body
 		// is skipped.
 		int blength = 0;
 
-		zhdrvvol statusIdentifier = new zhdrvvol("\0AAyAAA", Encoding.UTF8);
+		ByteString statusIdentifier = new ByteString("\0AAyAAA", Encoding.UTF8);
 
 		// 读取 HTTP 响应行
-		zhdrvvol respLine;
+		ByteString respLine;
 		for (; ; )
 		{
 			respLine = this.connectedStream.ReadLine();
 
-			if (zhdrvvol.IsNewLine(respLine))
+			if (ByteString.IsNewLine(respLine))
 			{
 				break;
 			}
 
 			// 计算后续数据的长度
-			if (zhdrvvol.CompareRange(
+			if (ByteString.CompareRange(
 			respLine,
 			0,
 			statusIdentifier,

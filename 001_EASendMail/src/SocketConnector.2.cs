@@ -598,7 +598,7 @@ internal class SocketConnector {
 		byte[] array = this.BuildHttpConnectRequest(server, this.GetBasicAuthHeader(server));
 		this.stream.zelpnnpj(array, 0, array.Length);
 
-		List<zqrduved> list = this.ReadResponseHeaders();
+		List<ByteString> list = this.ReadResponseHeaders();
 		string statusLine = list[0].ToString();
 		int num = ParseStatusCode(list[0].zbokwuob());
 		if (num == 200) {
@@ -634,19 +634,19 @@ internal class SocketConnector {
 	/// <summary>
 	/// True if a Proxy-Connection or Connection header has the value Close, ignoring case.
 	/// </summary>
-	private bool IsConnectionClose(IEnumerable<zqrduved> headers) {
-		zqrduved proxyConnection = new zqrduved("Proxy-Connection:", Encoding.UTF8);
-		zqrduved connection = new zqrduved("Connection:", Encoding.UTF8);
-		IEnumerator<zqrduved> enumerator = headers.GetEnumerator();
+	private bool IsConnectionClose(IEnumerable<ByteString> headers) {
+		ByteString proxyConnection = new ByteString("Proxy-Connection:", Encoding.UTF8);
+		ByteString connection = new ByteString("Connection:", Encoding.UTF8);
+		IEnumerator<ByteString> enumerator = headers.GetEnumerator();
 		try {
 			while (enumerator.MoveNext()) {
-				zqrduved current = enumerator.Current;
-				if (zqrduved.zbokwunx(current, 0, proxyConnection, 0, proxyConnection.zkanyxds, true) == 0) {
-					if (zqrduved.zbokwunv(current.zbokwunz(proxyConnection.zkanyxds).zbokwumv(), (zqrduved)"Close", true) == 0) {
+				ByteString current = enumerator.Current;
+				if (ByteString.zbokwunx(current, 0, proxyConnection, 0, proxyConnection.zkanyxds, true) == 0) {
+					if (ByteString.zbokwunv(current.zbokwunz(proxyConnection.zkanyxds).zbokwumv(), (ByteString)"Close", true) == 0) {
 						return true;
 					}
 				}
-				else if (zqrduved.zbokwunx(current, 0, connection, 0, connection.zkanyxds, true) == 0 && zqrduved.zbokwunv(current.zbokwunz(connection.zkanyxds).zbokwumv(), (zqrduved)"Close", true) == 0) {
+				else if (ByteString.zbokwunx(current, 0, connection, 0, connection.zkanyxds, true) == 0 && ByteString.zbokwunv(current.zbokwunz(connection.zkanyxds).zbokwumv(), (ByteString)"Close", true) == 0) {
 					return true;
 				}
 			}
@@ -682,7 +682,7 @@ internal class SocketConnector {
 		byte[] array = this.BuildHttpConnectRequest(server, authHeader);
 		this.stream.zelpnnpj(array, 0, array.Length);
 
-		List<zqrduved> list = this.ReadResponseHeaders();
+		List<ByteString> list = this.ReadResponseHeaders();
 		string statusLine = list[0].ToString();
 		int num = ParseStatusCode(list[0].zbokwuob());
 		if (num == 200) {
@@ -697,14 +697,14 @@ internal class SocketConnector {
 	/// leaving the token after the scheme name. If no such header exists, it returns the shared
 	/// empty value.
 	/// </summary>
-	private zqrduved GetNtlmChallenge(IEnumerable<zqrduved> headers) {
-		zqrduved authenticate = new zqrduved("Proxy-Authenticate:", Encoding.UTF8);
-		IEnumerator<zqrduved> enumerator = headers.GetEnumerator();
+	private ByteString GetNtlmChallenge(IEnumerable<ByteString> headers) {
+		ByteString authenticate = new ByteString("Proxy-Authenticate:", Encoding.UTF8);
+		IEnumerator<ByteString> enumerator = headers.GetEnumerator();
 		try {
 			while (enumerator.MoveNext()) {
-				zqrduved current = enumerator.Current;
-				if (zqrduved.zbokwunx(current, 0, authenticate, 0, authenticate.zkanyxds, true) == 0) {
-					zqrduved value = current.zbokwunz(authenticate.zkanyxds).zbokwumv();
+				ByteString current = enumerator.Current;
+				if (ByteString.zbokwunx(current, 0, authenticate, 0, authenticate.zkanyxds, true) == 0) {
+					ByteString value = current.zbokwunz(authenticate.zkanyxds).zbokwumv();
 					int num = value.zbokwuno(32);
 					if (num != -1) {
 						value = value.zbokwunz(num + 1);
@@ -720,7 +720,7 @@ internal class SocketConnector {
 			}
 		}
 
-		return zqrduved.zqttmjtx;
+		return ByteString.zqttmjtx;
 	}
 
 	/// <summary>
@@ -737,7 +737,7 @@ internal class SocketConnector {
 			string authHeader = string.Format("Proxy-Authorization: NTLM {0}\r\n", zqrduvfa.zjrsjayn(token, 0, token.Length, false, 76));
 			byte[] request = this.BuildHttpConnectRequest(server, authHeader);
 			this.stream.zelpnnpj(request, 0, request.Length);
-			List<zqrduved> list = this.ReadResponseHeaders();
+			List<ByteString> list = this.ReadResponseHeaders();
 			string statusLine = list[0].ToString();
 			int num = ParseStatusCode(list[0].zbokwuob());
 			if (num == 200) {
@@ -748,9 +748,9 @@ internal class SocketConnector {
 				throw new EASendMail.ProxyServerException(num, statusLine);
 			}
 
-			zqrduved challenge = this.GetNtlmChallenge(list);
+			ByteString challenge = this.GetNtlmChallenge(list);
 			// A 4xx answer with no challenge cannot continue the handshake.
-			if (zqrduved.zbokwumy(challenge)) {
+			if (ByteString.zbokwumy(challenge)) {
 				throw new EASendMail.ProxyServerException(num, statusLine);
 			}
 
@@ -776,14 +776,14 @@ internal class SocketConnector {
 	/// Joins all Proxy-Authenticate values in upper case, each followed by a space. For example,
 	/// "NTLM" and "Basic" give "NTLM BASIC ".
 	/// </summary>
-	private static string GetAuthenticateSchemes(IEnumerable<zqrduved> headers) {
+	private static string GetAuthenticateSchemes(IEnumerable<ByteString> headers) {
 		string text = "";
-		zqrduved authenticate = new zqrduved("Proxy-Authenticate:", Encoding.UTF8);
-		IEnumerator<zqrduved> enumerator = headers.GetEnumerator();
+		ByteString authenticate = new ByteString("Proxy-Authenticate:", Encoding.UTF8);
+		IEnumerator<ByteString> enumerator = headers.GetEnumerator();
 		try {
 			while (enumerator.MoveNext()) {
-				zqrduved current = enumerator.Current;
-				if (zqrduved.zbokwunx(current, 0, authenticate, 0, authenticate.zkanyxds, true) == 0) {
+				ByteString current = enumerator.Current;
+				if (ByteString.zbokwunx(current, 0, authenticate, 0, authenticate.zkanyxds, true) == 0) {
 					text += current.zbokwunz(authenticate.zkanyxds).zbokwumv().ToString().ToUpper();
 					text += " ";
 				}
@@ -803,7 +803,7 @@ internal class SocketConnector {
 	/// Proxy Auth" gives 407. A missing or non-numeric field is treated as 500.
 	/// </summary>
 	private static int ParseStatusCode(byte[] statusLine) {
-		zqrduved line = (zqrduved)statusLine;
+		ByteString line = (ByteString)statusLine;
 		int num = line.zbokwunf(new byte[]{32, 9});
 		int result = 500;
 		if (num == -1) {
@@ -824,17 +824,17 @@ internal class SocketConnector {
 	/// the next read starts at the next response or at the tunnelled data. A Content-Length that
 	/// does not parse counts as 0.
 	/// </summary>
-	private List<zqrduved> ReadResponseHeaders() {
-		List<zqrduved> list = new List<zqrduved>();
+	private List<ByteString> ReadResponseHeaders() {
+		List<ByteString> list = new List<ByteString>();
 		int num = 0;
-		zqrduved contentLength = new zqrduved("Content-Length:", Encoding.UTF8);
+		ByteString contentLength = new ByteString("Content-Length:", Encoding.UTF8);
 		while (true) {
-			zqrduved line = this.stream.zelpnnpy();
-			if (zqrduved.zbokwumz(line)) {
+			ByteString line = this.stream.zelpnnpy();
+			if (ByteString.zbokwumz(line)) {
 				break;
 			}
 
-			if (zqrduved.zbokwunx(line, 0, contentLength, 0, contentLength.zkanyxds, true) == 0 && !zqrduvev.zjwljfsq(line.zbokwunz(contentLength.zkanyxds).zbokwumv().ToString(), out num)) {
+			if (ByteString.zbokwunx(line, 0, contentLength, 0, contentLength.zkanyxds, true) == 0 && !zqrduvev.zjwljfsq(line.zbokwunz(contentLength.zkanyxds).zbokwumv().ToString(), out num)) {
 				num = 0;
 			}
 

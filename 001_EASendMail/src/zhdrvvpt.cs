@@ -1,5 +1,4 @@
 using EASendMail;
-using zhdrvvol = ByteString; // the hdrvv build's byte string is ByteString (ByteString.5.cs)
 
 /// <summary>
 /// Splits a raw message's header block into unfolded header lines and parses each into a name/value
@@ -26,13 +25,13 @@ internal sealed class zhdrvvpt
                 ( data[offset] != ' ' 
                     && data[offset] != 9 ))
             {
-                zhdrvvol line = new zhdrvvol(
+                ByteString line = new ByteString(
                                         data,
                                         startPos,
                                         offset - startPos);
                 startPos = offset;
                 // The check stops parsing at this line, so nothing after it is read as a header.
-                if( zhdrvvol.IsNewLine(line) )
+                if( ByteString.IsNewLine(line) )
                 {
                     offset = end;
                     startPos = end;
@@ -51,7 +50,7 @@ internal sealed class zhdrvvpt
         // trailing newline.
         if( startPos < end )
         {
-            zhdrvvol line = new zhdrvvol(
+            ByteString line = new ByteString(
                                     data,
                                     startPos,
                                     end - startPos);
@@ -67,9 +66,9 @@ internal sealed class zhdrvvpt
     /// Splits at the first colon, so a value may itself contain colons. Lines with no colon or an
     /// empty trimmed name are dropped, not treated as errors.
     /// </summary>
-    private static bool ParseHeaderLine(zhdrvvol line, out HeaderItem item)
+    private static bool ParseHeaderLine(ByteString line, out HeaderItem item)
     {
-        zhdrvvol name, value;
+        ByteString name, value;
         item = null;
 
         int colonPos = line.IndexOfByte((byte)':');

@@ -105,7 +105,7 @@ internal class zhdrvvqa
 
             m_totalUploaded = 0;
             UploadMessageContent(bMime);
-            m_smtpClient.zvmcqvza(m_totalSize, m_totalSize);
+            m_smtpClient.RaiseSendingDataStream(m_totalSize, m_totalSize);
         }
         catch (EASendMail.SmtpTerminatedException)
         {
@@ -134,7 +134,7 @@ internal class zhdrvvqa
     /// </summary>
     public void zeypkuqq()
     {
-        m_smtpClient.ztnncsge.zdawctfj(m_smtpServer.ToConversationString());
+        m_smtpClient._sessionState.WriteSection(m_smtpServer.ToConversationString());
 
         if (m_smtpServer.Protocol == EASendMail.ServerProtocol.ExchangeWebDav)
         {
@@ -389,7 +389,7 @@ internal class zhdrvvqa
         Stream responseStream = null;
         StreamReader responseReader = null;
 
-        m_smtpClient.ztnncsge.zdawctfh(ex.Message);
+        m_smtpClient._sessionState.WriteException(ex.Message);
 
         // Only protocol errors that carry a readable body are converted into SmtpServerException
         // with the HTTP status code and the body text. Otherwise the original WebException is
@@ -408,7 +408,7 @@ internal class zhdrvvqa
                     string strResponse = responseReader.ReadToEnd();
                     if (!String.IsNullOrEmpty(strResponse))
                     {
-                        m_smtpClient.ztnncsge.zdawctfj(strResponse);
+                        m_smtpClient._sessionState.WriteSection(strResponse);
                     }
 
                     if (strResponse == null)
@@ -439,14 +439,14 @@ internal class zhdrvvqa
 
     private void ProcessResponse(string strResponse)
     {
-        m_smtpClient.ztnncsge.zdawctfl(strResponse);
+        m_smtpClient._sessionState.WriteServer(strResponse);
 
         if (m_smtpServer.Protocol == EASendMail.ServerProtocol.ExchangeEWS)
         {
             CheckEwsResponse(strResponse);
         }
 
-        m_smtpClient.ztnncsge.zdawctfg(hdrvvqk.zowyhdpz(30023));
+        m_smtpClient._sessionState.WriteVerbose(hdrvvqk.zowyhdpz(30023));
     }
 
     /// <summary>
@@ -506,7 +506,7 @@ internal class zhdrvvqa
             uri = GetServiceUrl();
         }
 
-        m_smtpClient.ztnncsge.zdawctfg(String.Format(hdrvvqk.zowyhdpz(28038), uri));
+        m_smtpClient._sessionState.WriteVerbose(String.Format(hdrvvqk.zowyhdpz(28038), uri));
         m_webRequest = WebRequest.Create(uri) as HttpWebRequest;
 
         // Timeout is configured in seconds, while HttpWebRequest expects milliseconds.
@@ -628,7 +628,7 @@ internal class zhdrvvqa
             byte[] mimeContent = Encoding.UTF8.GetBytes(Convert.ToBase64String(m_smtpMail.GetContentWithoutAttachment()));
             m_totalSize += mimeContent.Length;
             // Adds 1024 on top of the body and attachment sizes, so the final
-            // zvmcqvza(m_totalSize, m_totalSize) call is the only place the total is ever reached.
+            // RaiseSendingDataStream(m_totalSize, m_totalSize) call is the only place the total is ever reached.
             m_totalSize += 1024;
             m_totalUploaded = 0;
             string uploadUrl = UploadMessageContent(mimeContent);
@@ -660,7 +660,7 @@ internal class zhdrvvqa
                 SendDraft(uploadUrl);
             }
 
-            m_smtpClient.zvmcqvza(m_totalSize, m_totalSize);
+            m_smtpClient.RaiseSendingDataStream(m_totalSize, m_totalSize);
         }
         catch (EASendMail.SmtpTerminatedException)
         {
@@ -732,7 +732,7 @@ internal class zhdrvvqa
             uploadBuffer = new byte[sent];
             Buffer.BlockCopy(content, startIndex, uploadBuffer, 0, sent);
 
-            m_smtpClient.ztnncsge.zdawctfg(String.Format(hdrvvqk.zowyhdpz(24817), uploadSessionUrl));
+            m_smtpClient._sessionState.WriteVerbose(String.Format(hdrvvqk.zowyhdpz(24817), uploadSessionUrl));
 
             // Builds the request directly instead of calling CreateRequest, so SetCredentials is
             // never applied to the session URL. Only the timeout and proxy are copied.
@@ -807,20 +807,20 @@ internal class zhdrvvqa
         m_webRequest.ContentType = contentType;
         m_webRequest.ContentLength = content.Length;
         // With m_isContinue set, each chunk written passes the running m_totalUploaded and
-        // m_totalSize to zvmcqvza. PostAndReadResponse and FormsLogin clear the flag, so their
+        // m_totalSize to RaiseSendingDataStream. PostAndReadResponse and FormsLogin clear the flag, so their
         // writes report nothing.
         m_isContinue = true;
-        m_smtpClient.ztnncsge.zdawctfg(String.Format(hdrvvqk.zowyhdpz(26376), content.Length));
+        m_smtpClient._sessionState.WriteVerbose(String.Format(hdrvvqk.zowyhdpz(26376), content.Length));
 
         IAsyncResult iar = m_webRequest.BeginGetRequestStream(null, null);
         WaitForCompletion(iar);
-        // m_needToken is false only before the first body write of a session upload, so zvmcqvyr
-        // and zvmcqvyw run once per send rather than once per request. zeypkuqo and zeypkuqq clear
+        // m_needToken is false only before the first body write of a session upload, so RaiseConnected
+        // and RaiseAuthorized run once per send rather than once per request. zeypkuqo and zeypkuqq clear
         // it just before calling UploadWithSession.
         if (!m_needToken)
         {
-            m_smtpClient.zvmcqvyr();
-            m_smtpClient.zvmcqvyw();
+            m_smtpClient.RaiseConnected();
+            m_smtpClient.RaiseAuthorized();
             m_needToken = true;
         }
 
@@ -863,13 +863,13 @@ internal class zhdrvvqa
 
         m_webRequest.ContentLength = bMime.Length;
         m_isContinue = true;
-        m_smtpClient.ztnncsge.zdawctfg(String.Format(hdrvvqk.zowyhdpz(26608), bMime.Length));
+        m_smtpClient._sessionState.WriteVerbose(String.Format(hdrvvqk.zowyhdpz(26608), bMime.Length));
 
         iar = m_webRequest.BeginGetRequestStream(null, null);
         WaitForCompletion(iar);
 
-        m_smtpClient.zvmcqvyr();
-        m_smtpClient.zvmcqvyw();
+        m_smtpClient.RaiseConnected();
+        m_smtpClient.RaiseAuthorized();
 
         using (Stream requestStream = m_webRequest.EndGetRequestStream(iar))
         {
@@ -901,7 +901,7 @@ internal class zhdrvvqa
             m_totalUploaded += bufferSize;
             if (m_isContinue)
             {
-                m_smtpClient.zvmcqvza(m_totalUploaded, m_totalSize);
+                m_smtpClient.RaiseSendingDataStream(m_totalUploaded, m_totalSize);
             }
 
             startIndex += bufferSize;
@@ -935,7 +935,7 @@ internal class zhdrvvqa
 
             if (m_isContinue)
             {
-                m_smtpClient.zvmcqvza(uploaded, data.Length);
+                m_smtpClient.RaiseSendingDataStream(uploaded, data.Length);
             }
 
             startIndex += bufferSize;
@@ -1058,7 +1058,7 @@ internal class zhdrvvqa
     }
 
     /// <summary>
-    /// Polls the handle every 100 ms instead of blocking, so m_smtpClient.zvmcqvyv runs between
+    /// Polls the handle every 100 ms instead of blocking, so m_smtpClient.RaiseIdle runs between
     /// polls and a WebException with Timeout status is thrown once m_smtpClient.Timeout seconds
     /// pass. Every Begin/End pair in this class goes through here, so this is the single place
     /// where the overall wait is bounded.
@@ -1074,7 +1074,7 @@ internal class zhdrvvqa
                 throw new WebException(hdrvvqk.zowyhdpz(25753), WebExceptionStatus.Timeout);
             }
 
-            m_smtpClient.zvmcqvyv();
+            m_smtpClient.RaiseIdle();
         }
     }
 

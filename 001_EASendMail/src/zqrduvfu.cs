@@ -276,17 +276,17 @@ internal class zqrduvfu
             // Validate runs before the server header is built, so its exceptions stop the request
             // before anything is sent.
             server.Validate();
-            postData.znpdvbgd((zqrduved)GetServerHeader(ref server));
+            postData.znpdvbgd((ByteString)GetServerHeader(ref server));
         }
 
         string strHeader = GetDomainKeyHeader(ref mail);
 
         EASendMail.DkimConfig backupConfig = null;
 
-        postData.znpdvbgd((zqrduved)strHeader);
+        postData.znpdvbgd((ByteString)strHeader);
 
         strDkim = GetDkimHeader(ref mail);
-        postData.znpdvbgd((zqrduved)strDkim);
+        postData.znpdvbgd((ByteString)strDkim);
 
         // The DKIM settings were already written as X-Dkim-Json, so they are cleared while the
         // content is encoded and put back afterwards, even if they were null.
@@ -295,7 +295,7 @@ internal class zqrduvfu
         {
             mail.DkimSignerConfig = null;
 
-            postData.znpdvbgd((zqrduved)GetClientHeader(ref client, ref mail));
+            postData.znpdvbgd((ByteString)GetClientHeader(ref client, ref mail));
             // EncodedContent is read while X-DK-File is removed and DKIM is cleared, so neither
             // reaches the message body; RestoreHeader and the DKIM restore must stay after this line.
             postData.znpdvbgf(mail.EncodedContent);

@@ -12,80 +12,80 @@ namespace EASendMail
 	/// </summary>
 	public partial class SmtpClient : IDisposable
 	{
-		private OnConnectedEventHandler zblcvisj;
-		private OnSendCommandEventHandler zblcvisk;
-		private OnReceiveResponseEventHandler zblcvisl;
-		private OnIdleEventHandler zblcvism;
-		private OnSendingDataStreamEventHandler zblcvisn;
-		private OnAuthorizedEventHandler zblcviso;
-		private OnSecuringEventHandler zblcvisp;
-		private OnSecuredEventHandler zblcvisq;
-		private OnValidateServerCertificateEventHandler zblcvisr;
-		private OnQuitEventHandler zblcviss;
-		private OnRcptToErrorEventHandler zblcvist;
-		private OnBatchSendMailEventHandler zblcvisu;
+		private OnConnectedEventHandler _onConnected;
+		private OnSendCommandEventHandler _onSendCommand;
+		private OnReceiveResponseEventHandler _onReceiveResponse;
+		private OnIdleEventHandler _onIdle;
+		private OnSendingDataStreamEventHandler _onSendingDataStream;
+		private OnAuthorizedEventHandler _onAuthorized;
+		private OnSecuringEventHandler _onSecuring;
+		private OnSecuredEventHandler _onSecured;
+		private OnValidateServerCertificateEventHandler _onValidateServerCertificate;
+		private OnQuitEventHandler _onQuit;
+		private OnRcptToErrorEventHandler _onRcptToError;
+		private OnBatchSendMailEventHandler _onBatchSendMail;
 
 		// the command last written, reported by ThrowServerException
-		private string zblcvitj = "";
+		private string _lastCommand = "";
 		// the open connection, null when not connected
-		private SmtpStream zblcvitk;
+		private SmtpStream _transport;
 		// successful RSET count
-		private int zblcvitm;
-		private SslProtocols zblcvito;
+		private int _resetCount;
+		private SslProtocols _lastUsedSslProtocol;
 		// capabilities read from the EHLO reply
-		private bool zblcvitp;
+		private bool _supportsStartTls;
 		private bool zblcvitq;
 		private bool zblcvitr;
-		private string zblcvits = "";
+		private string _authMethods = "";
 		// disposed
-		private bool zblcvitt;
+		private bool _disposed;
 
 		public event OnConnectedEventHandler OnConnected
 		{
-			add { zblcvisj += value; }
-			remove { zblcvisj -= value; }
+			add { _onConnected += value; }
+			remove { _onConnected -= value; }
 		}
 
 		public event OnSendCommandEventHandler OnSendCommand
 		{
-			add { zblcvisk += value; }
-			remove { zblcvisk -= value; }
+			add { _onSendCommand += value; }
+			remove { _onSendCommand -= value; }
 		}
 
 		public event OnReceiveResponseEventHandler OnReceiveResponse
 		{
-			add { zblcvisl += value; }
-			remove { zblcvisl -= value; }
+			add { _onReceiveResponse += value; }
+			remove { _onReceiveResponse -= value; }
 		}
 
 		public event OnIdleEventHandler OnIdle
 		{
-			add { zblcvism += value; }
-			remove { zblcvism -= value; }
+			add { _onIdle += value; }
+			remove { _onIdle -= value; }
 		}
 
 		public event OnSendingDataStreamEventHandler OnSendingDataStream
 		{
-			add { zblcvisn += value; }
-			remove { zblcvisn -= value; }
+			add { _onSendingDataStream += value; }
+			remove { _onSendingDataStream -= value; }
 		}
 
 		public event OnAuthorizedEventHandler OnAuthorized
 		{
-			add { zblcviso += value; }
-			remove { zblcviso -= value; }
+			add { _onAuthorized += value; }
+			remove { _onAuthorized -= value; }
 		}
 
 		public event OnSecuringEventHandler OnSecuring
 		{
-			add { zblcvisp += value; }
-			remove { zblcvisp -= value; }
+			add { _onSecuring += value; }
+			remove { _onSecuring -= value; }
 		}
 
 		public event OnSecuredEventHandler OnSecured
 		{
-			add { zblcvisq += value; }
-			remove { zblcvisq -= value; }
+			add { _onSecured += value; }
+			remove { _onSecured -= value; }
 		}
 
 		/// <summary>
@@ -118,7 +118,7 @@ namespace EASendMail
 			set
 			{
 				_logFileName = value;
-				ztnncsge.LogFilePath = value;
+				_sessionState.LogFilePath = value;
 			}
 		}
 
@@ -150,7 +150,7 @@ namespace EASendMail
 		/// </summary>
 		public string SmtpConversation
 		{
-			get { return ztnncsge.zdawctfs(); }
+			get { return _sessionState.GetText(); }
 		}
 
 		/// <summary>
@@ -293,16 +293,16 @@ namespace EASendMail
 				RaiseConnected();
 				NegotiateConnection();
 
-				zblcvitj = zvmcqwam(sender);
-				zvmcqwar();
+				_lastCommand = ReturnMailFrom(sender);
+				SendCommand();
 				ReadPositiveResponse();
 
 				foreach (MailAddress to in recipients)
 				{
 					string sResponse, sResponseMsg;
-					zblcvitj = zvmcqwan(to, DeliveryNotificationOptions.None);
-					zvmcqwar();
-					zvmcqwas(out sResponse, out sResponseMsg);
+					_lastCommand = ReturnRcptTo(to, DeliveryNotificationOptions.None);
+					SendCommand();
+					GetResponse(out sResponse, out sResponseMsg);
 					if (sResponse[0] != '2')
 					{
 						RecipientsFailed.Add(to);
@@ -329,7 +329,7 @@ namespace EASendMail
 			ValidateServer(server, true);
 			try
 			{
-				if (zblcvitk == null)
+				if (_transport == null)
 				{
 					if (mail != null)
 						OpenConnection(server, mail);
@@ -353,7 +353,7 @@ namespace EASendMail
 				// The message is encoded only once the server has accepted the envelope.
 				if (data == null)
 					data = mail.EncodedContent;
-				zblcvitk.SendData(data, 0, data.Length, true);
+				_transport.SendData(data, 0, data.Length, true);
 				ReadPositiveResponse();
 			}
 			catch

@@ -18,8 +18,8 @@ namespace EASendMail
         /// </summary>
         public event OnValidateServerCertificateEventHandler OnValidateServerCertificate
         {
-            add { zblcvisr += value; }
-            remove { zblcvisr -= value; }
+            add { _onValidateServerCertificate += value; }
+            remove { _onValidateServerCertificate -= value; }
         }
 
         /// <summary>
@@ -27,8 +27,8 @@ namespace EASendMail
         /// </summary>
         public event OnQuitEventHandler OnQuit
         {
-            add { zblcviss += value; }
-            remove { zblcviss -= value; }
+            add { _onQuit += value; }
+            remove { _onQuit -= value; }
         }
 
         /// <summary>
@@ -36,8 +36,8 @@ namespace EASendMail
         /// </summary>
         public event OnRcptToErrorEventHandler OnRcptToError
         {
-            add { zblcvist += value; }
-            remove { zblcvist -= value; }
+            add { _onRcptToError += value; }
+            remove { _onRcptToError -= value; }
         }
 
         /// <summary>
@@ -45,8 +45,8 @@ namespace EASendMail
         /// </summary>
         public event OnBatchSendMailEventHandler OnBatchSendMail
         {
-            add { zblcvisu += value; }
-            remove { zblcvisu -= value; }
+            add { _onBatchSendMail += value; }
+            remove { _onBatchSendMail -= value; }
         }
 
         /// <summary>
@@ -58,12 +58,12 @@ namespace EASendMail
         {
             bool cancel = false;
 
-            if (zblcvisj == null)
+            if (_onConnected == null)
             {
                 return;
             }
 
-            zblcvisj(this, ref cancel);
+            _onConnected(this, ref cancel);
 
             if (cancel)
             {
@@ -74,19 +74,19 @@ namespace EASendMail
 
         internal void RaiseSendCommand(string command)
         {
-            // zdawctfk is called before the handler check, so it runs even when no handler is
+            // WriteClient is called before the handler check, so it runs even when no handler is
             // attached.
-            ztnncsge.zdawctfk(command);
+            _sessionState.WriteClient(command);
             bool cancel = false;
 
-            if (zblcvisk == null)
+            if (_onSendCommand == null)
             {
                 return;
             }
 
             // False marks a protocol command; RaiseSendData passes true for message data on the
             // same event.
-            zblcvisk(this, Encoding.UTF8.GetBytes(command), false, ref cancel);
+            _onSendCommand(this, Encoding.UTF8.GetBytes(command), false, ref cancel);
 
             if (cancel)
             {
@@ -99,7 +99,7 @@ namespace EASendMail
 
         internal void RaiseSendData(byte[] buf, int offset, int size)
         {
-            if (zblcvisk == null)
+            if (_onSendCommand == null)
             {
                 return;
             }
@@ -109,7 +109,7 @@ namespace EASendMail
             // sees the rest of the caller's buffer.
             byte[] outBuf = new byte[size];
             Buffer.BlockCopy(buf, offset, outBuf, 0, outBuf.Length);
-            zblcvisk(this, outBuf, true, ref cancel);
+            _onSendCommand(this, outBuf, true, ref cancel);
 
             if (cancel)
             {
@@ -121,17 +121,17 @@ namespace EASendMail
 
         private void RaiseReceiveResponse(string[] buffers)
         {
-            // As with commands, zdawctfm is called whether or not a handler is attached; the reply
+            // As with commands, WriteServerLines is called whether or not a handler is attached; the reply
             // lines are then joined without separators and passed as UTF-8 bytes.
-            ztnncsge.zdawctfm(buffers);
+            _sessionState.WriteServerLines(buffers);
             bool cancel = false;
 
-            if (zblcvisl == null)
+            if (_onReceiveResponse == null)
             {
                 return;
             }
 
-            zblcvisl(this, Encoding.UTF8.GetBytes(String.Join("", buffers)), ref cancel);
+            _onReceiveResponse(this, Encoding.UTF8.GetBytes(String.Join("", buffers)), ref cancel);
 
             if (cancel)
             {
@@ -144,12 +144,12 @@ namespace EASendMail
         {
             bool cancel = false;
 
-            if (zblcvism == null)
+            if (_onIdle == null)
             {
                 return;
             }
 
-            zblcvism(this, ref cancel);
+            _onIdle(this, ref cancel);
 
             if (cancel)
             {
@@ -162,12 +162,12 @@ namespace EASendMail
         {
             bool cancel = false;
 
-            if (zblcviso == null)
+            if (_onAuthorized == null)
             {
                 return;
             }
 
-            zblcviso(this, ref cancel);
+            _onAuthorized(this, ref cancel);
 
             if (cancel)
             {
@@ -180,12 +180,12 @@ namespace EASendMail
         {
             bool cancel = false;
 
-            if (zblcvisp == null)
+            if (_onSecuring == null)
             {
                 return;
             }
 
-            zblcvisp(this, ref cancel);
+            _onSecuring(this, ref cancel);
 
             if (cancel)
             {
@@ -198,12 +198,12 @@ namespace EASendMail
         {
             bool cancel = false;
 
-            if (zblcvisq == null)
+            if (_onSecured == null)
             {
                 return;
             }
 
-            zblcvisq(this, sslStream, ref cancel);
+            _onSecured(this, sslStream, ref cancel);
 
             if (cancel)
             {
@@ -218,17 +218,17 @@ namespace EASendMail
         /// </summary>
         internal bool RaiseValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            if (zblcvisr == null)
+            if (_onValidateServerCertificate == null)
             {
                 return sslPolicyErrors == SslPolicyErrors.None;
             }
-            return zblcvisr(this, sender, certificate, chain, sslPolicyErrors);
+            return _onValidateServerCertificate(this, sender, certificate, chain, sslPolicyErrors);
         }
 
         internal void RaiseSendingDataStream(int sent, int total)
         {
             bool cancel = false;
-            if (zblcvisn == null)
+            if (_onSendingDataStream == null)
             {
                 return;
             }
@@ -238,7 +238,7 @@ namespace EASendMail
             if (sent > total)
                 total = sent;
 
-            zblcvisn(this, sent, total, ref cancel);
+            _onSendingDataStream(this, sent, total, ref cancel);
 
             if (cancel)
             {
@@ -250,12 +250,12 @@ namespace EASendMail
         private void RaiseQuit()
         {
             bool cancel = false;
-            if (zblcviss == null)
+            if (_onQuit == null)
             {
                 return;
             }
 
-            zblcviss(this, ref cancel);
+            _onQuit(this, ref cancel);
 
             if (cancel)
             {
@@ -272,13 +272,13 @@ namespace EASendMail
         {
             bool continueSend = RcptToErrorContinue;
 
-            if (zblcvist == null)
+            if (_onRcptToError == null)
             {
                 return continueSend;
             }
 
             bool cancel = false;
-            zblcvist(this, mail, recipient, ref continueSend, ref cancel);
+            _onRcptToError(this, mail, recipient, ref continueSend, ref cancel);
             if (cancel)
             {
                 Close();
@@ -299,20 +299,20 @@ namespace EASendMail
             {
                 // Assigning a new connection first calls Close on any one still held, so the
                 // client never keeps two at once; assigning null just releases the current one.
-                if (zblcvitk != null)
+                if (_transport != null)
                 {
-                    zblcvitk.Close();
-                    zblcvitk = null;
+                    _transport.Close();
+                    _transport = null;
                 }
 
-                zblcvitk = value;
+                _transport = value;
             }
             // The getter transfers ownership: once read, the client no longer calls Close on
             // the returned object, and the caller must do so.
             get
             {
-                SmtpStream h = zblcvitk;
-                zblcvitk = null;
+                SmtpStream h = _transport;
+                _transport = null;
                 return h;
             }
         }

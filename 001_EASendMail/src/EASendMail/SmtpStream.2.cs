@@ -6,7 +6,6 @@ using System.Security.Authentication;
 using System.Text;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using zqrduved = ByteString; // the qrduv build's byte string is ByteString (ByteString.5.cs)
 
 namespace EASendMail
 {
@@ -20,18 +19,18 @@ namespace EASendMail
         private SmtpServer _server;
         private ProgressTracker _progress;
         private bool _disposed = false;
-        private zqrduved _pendingData = new zqrduved();
-        private zqrduved _lineBuffer = new zqrduved();
+        private ByteString _pendingData = new ByteString();
+        private ByteString _lineBuffer = new ByteString();
 
         private SmtpStream(SmtpClient client, Socket socket, SmtpServer server)
         {
             _client = client;
 
-            _client.ztnncsge.zdawctfg("Create SmtpStream.");
+            _client._sessionState.WriteVerbose("Create SmtpStream.");
             _server = server;
             // The stream owns the socket, so disposing the stream also closes the socket.
             _stream = new NetworkStream(socket, true);
-            _client.ztnncsge.zdawctfg("Set stream timeout");
+            _client._sessionState.WriteVerbose("Set stream timeout");
             // The client's Timeout is in seconds, while stream timeouts are in milliseconds, so 30
             // becomes 30000.
             _stream.ReadTimeout = client.Timeout * 1000;
@@ -134,15 +133,15 @@ namespace EASendMail
 
         public void SendData(byte[] data, int offset, int count, bool removeBcc)
         {
-            zqrduved source;
+            ByteString source;
             byte[] terminator;
             byte[] buffer;
             int bufferLength;
-            zqrduved bccHeader;
+            ByteString bccHeader;
             bool skipFolded;
             int lineEnd;
             int lineStart;
-            zqrduved line;
+            ByteString line;
 
             // The progress total starts at the input length plus the five terminator bytes and is
             // then adjusted for dropped Bcc lines, stuffed dots and repaired line endings.
@@ -151,7 +150,7 @@ namespace EASendMail
             bool headersEnded = false;
 
             source = offset == 0 && count == data.Length ?
-                new zqrduved(data) : new zqrduved(data, offset, count);
+                new ByteString(data) : new ByteString(data, offset, count);
 
             // "\r\n.\r\n" ends the message data.
             terminator = new byte[] { 13, 10, 46, 13, 10 };
@@ -160,7 +159,7 @@ namespace EASendMail
             // always be appended after the last AppendLine, which only fills up to 8192.
             buffer = new byte[8192 + terminator.Length + 5];
             bufferLength = 0;
-            bccHeader = (zqrduved)"Bcc:";
+            bccHeader = (ByteString)"Bcc:";
             skipFolded = false;
             lineStart = 0;
 
@@ -174,7 +173,7 @@ namespace EASendMail
                 {
                     // A blank line marks the end of the headers; Bcc removal and folded-line
                     // skipping stop there for the rest of the message.
-                    if (zqrduved.IsNewLine(line))
+                    if (ByteString.IsNewLine(line))
                     {
                         headersEnded = true;
                         skipFolded = false;
@@ -200,7 +199,7 @@ namespace EASendMail
                 {
                     // Matches lines that start with "Bcc:" through the library's compare; such a
                     // header is dropped whole and its length taken off the total.
-                    if (zqrduved.CompareRange(bccHeader, 0, line, 0, bccHeader.Length) == 0)
+                    if (ByteString.CompareRange(bccHeader, 0, line, 0, bccHeader.Length) == 0)
                     {
                         _progress.AdjustTotal(-line.Length);
                         line.Clear();
@@ -216,11 +215,11 @@ namespace EASendMail
             // line; AppendLine then gives it a CRLF ending.
             if (lineStart < source.Length)
             {
-                zqrduved tail = source.Substring(lineStart);
+                ByteString tail = source.Substring(lineStart);
 
                 if (!headersEnded && removeBcc)
                 {
-                    if (zqrduved.CompareRange(bccHeader, 0, tail, 0, bccHeader.Length) == 0)
+                    if (ByteString.CompareRange(bccHeader, 0, tail, 0, bccHeader.Length) == 0)
                     {
                         _progress.AdjustTotal(-tail.Length);
                         tail.Clear();
@@ -429,7 +428,7 @@ namespace EASendMail
                         // Decrypted bytes beyond count are kept in _pendingData for the next read.
                         if (decrypted.Length > count)
                         {
-                            _pendingData = new zqrduved(decrypted, length, decrypted.Length - count);
+                            _pendingData = new ByteString(decrypted, length, decrypted.Length - count);
                         }
                         return length;
                     }
@@ -453,14 +452,14 @@ namespace EASendMail
         /// Returns one line including its LF; bytes read past it stay in _lineBuffer for the next
         /// call.
         /// </summary>
-        public zqrduved ReadLine()
+        public ByteString ReadLine()
         {
             while (true)
             {
                 int lineEnd = _lineBuffer.IndexOfByte(10);
                 if (lineEnd != -1)
                 {
-                    zqrduved line = _lineBuffer.Substring(0, lineEnd + 1);
+                    ByteString line = _lineBuffer.Substring(0, lineEnd + 1);
                     _lineBuffer = _lineBuffer.Substring(lineEnd + 1);
                     return line;
                 }
@@ -468,7 +467,7 @@ namespace EASendMail
                 byte[] chunk = new byte[2048 + 1];
 
                 int read = Read(chunk, 0, 2048);
-                _lineBuffer = zqrduved.ConcatRange(_lineBuffer, chunk, 0, read);
+                _lineBuffer = ByteString.ConcatRange(_lineBuffer, chunk, 0, read);
             }
         }
 
@@ -480,7 +479,7 @@ namespace EASendMail
         {
             if (_lineBuffer.Length <= 0)
                 return;
-            _pendingData = zqrduved.Concat(_lineBuffer, _pendingData);
+            _pendingData = ByteString.Concat(_lineBuffer, _pendingData);
             _lineBuffer.Clear();
         }
 
@@ -518,12 +517,12 @@ namespace EASendMail
 
         private void StartNativeTls()
         {
-            _client.ztnncsge.zdawctfg("Upgrade to native SSL/TLS connection V2.");
+            _client._sessionState.WriteVerbose("Upgrade to native SSL/TLS connection V2.");
             _nativeSsl = new SchannelContext();
             _nativeSsl.AcquireCredentials(IntPtr.Zero, _server.Server, this, _client);
-            _client.ztnncsge.zdawctfg("Start to client handshake.");
+            _client._sessionState.WriteVerbose("Start to client handshake.");
             _nativeSsl.Handshake();
-            _client.ztnncsge.zdawctfg("SSL/TLS connection is established.");
+            _client._sessionState.WriteVerbose("SSL/TLS connection is established.");
             _useNativeSsl = true;
             IsSecure = true;
         }

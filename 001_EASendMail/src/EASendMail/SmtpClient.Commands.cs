@@ -17,15 +17,15 @@ namespace EASendMail
     /// </summary>
     public partial class SmtpClient : IDisposable
     {
-        private bool zvmcqwaf(bool throwOnError)
+        private bool SendEHLO(bool throwOnError)
         {
-            zblcvitj = String.Format(StringTable.Get(26961), CurrentSmtpServer.HeloDomain);
+            _lastCommand = String.Format(StringTable.Get(26961), CurrentSmtpServer.HeloDomain);
 
-            zvmcqwar();
+            SendCommand();
 
             string sCode;
             string sResp;
-            string[] resps = zvmcqwas(out sCode, out sResp);
+            string[] resps = GetResponse(out sCode, out sResp);
 
             if (sCode[0] != '2')
             {
@@ -47,14 +47,14 @@ namespace EASendMail
             return true;
         }
 
-        private void zvmcqwag()
+        private void SendHELO()
         {
-            zblcvitj = String.Format(StringTable.Get(27067), CurrentSmtpServer.HeloDomain);
+            _lastCommand = String.Format(StringTable.Get(27067), CurrentSmtpServer.HeloDomain);
             
-            zvmcqwar();
+            SendCommand();
 
 	        string sCode; string sResp;
-	        zvmcqwas(out sCode,out sResp);
+	        GetResponse(out sCode,out sResp);
 
 	        // Unlike SendEHLO, this has no non-throwing path, and the reply lines are not parsed
 	        // here.
@@ -76,7 +76,7 @@ namespace EASendMail
 
         private bool HeloRespContains(string keyWord)
         {
-            return zblcvits.IndexOf(keyWord) != -1;
+            return _authMethods.IndexOf(keyWord) != -1;
         }
 
         private SmtpAuthType CheckHeloResp(SmtpServer server)
@@ -177,7 +177,7 @@ namespace EASendMail
             return authSession;
         }
 
-        private void zvmcqwal()
+        private void Authenticate()
         {
             String user, password;
             SmtpServer server = CurrentSmtpServer;
@@ -191,7 +191,7 @@ namespace EASendMail
             }
 
             // An empty value here means there is nothing for the method checks to search.
-            if (zblcvits.Length == 0)
+            if (_authMethods.Length == 0)
             {
                 ThrowException(StringTable.Get(27974), StringTable.Get(27970));
                 return;
@@ -212,15 +212,15 @@ namespace EASendMail
                     password = "";
                 }
 
-                zblcvitj = authSession.PostUser(user, password);
+                _lastCommand = authSession.PostUser(user, password);
 
-                zvmcqwar();
+                SendCommand();
 
                 while (true)
                 {
                     string sCode; string sResp;
 
-                    zvmcqwas(out sCode, out sResp);
+                    GetResponse(out sCode, out sResp);
 
                     // A 3xx reply means the server wants another step, which is answered from the
                     // session using the reply line. A 2xx reply ends the loop as authenticated.
@@ -237,9 +237,9 @@ namespace EASendMail
                     }
                     else
                     {
-                        zblcvitj = authSession.PostPwd(sResp);
+                        _lastCommand = authSession.PostPwd(sResp);
                         // send 334 base64 data command.
-                        zvmcqwar();
+                        SendCommand();
                     }
 
                 }
@@ -255,7 +255,7 @@ namespace EASendMail
             }
         }
 
-        private string zvmcqwam(MailAddress sender)
+        private string ReturnMailFrom(MailAddress sender)
         {
             string mailFrom = CurrentSmtpServer.MailFrom;
 
@@ -278,7 +278,7 @@ namespace EASendMail
             return string.Format(StringTable.Get(28128), mailFrom);
         }
 
-        private string zvmcqwan(MailAddress recipient, DeliveryNotificationOptions options)
+        private string ReturnRcptTo(MailAddress recipient, DeliveryNotificationOptions options)
         {
             string notify = ReturnNotifyParam(options);
 
@@ -335,9 +335,9 @@ namespace EASendMail
             return string.Format(StringTable.Get(25649), notify.ToString(0, notify.Length - 1));
         }
 
-        private SmtpServer[] zvmcqwap(SmtpServer template, string domain)
+        private SmtpServer[] QueryMXServers(SmtpServer template, string domain)
         {
-            ztnncsge.zdawctfg(string.Format(StringTable.Get(26072), domain));
+            _sessionState.WriteVerbose(string.Format(StringTable.Get(26072), domain));
 
             // Uses the system resolver unless DnsServerIP names a DNS server.
             SmtpServer[] servers = string.IsNullOrEmpty(DnsServerIP)
@@ -368,7 +368,7 @@ namespace EASendMail
 
         private void CheckConnected()
         {
-            if (zblcvitk == null)
+            if (_transport == null)
             {
                 // Every command and response goes through this check, so using the client before
                 // connecting, or after Close, throws a SocketException.
@@ -376,19 +376,19 @@ namespace EASendMail
             }
         }
 
-        private void zvmcqwar()
+        private void SendCommand()
         {
             CheckConnected();
 
-            RaiseSendCommand(zblcvitj);
-            zblcvitk.WriteString(zblcvitj);
+            RaiseSendCommand(_lastCommand);
+            _transport.WriteString(_lastCommand);
         }
 
-        private string[] zvmcqwas(out string sCode, out string sResp)
+        private string[] GetResponse(out string sCode, out string sResp)
         {
             CheckConnected();
 
-            string[] lines = zblcvitk.ReadResponse();
+            string[] lines = _transport.ReadResponse();
             RaiseReceiveResponse(lines);
 
             // Assumes ReadResponse returns at least one line.
@@ -417,10 +417,10 @@ namespace EASendMail
         {
             // Drops only the connection. The object is not marked disposed, so it can connect
             // again.
-            if (zblcvitk != null)
+            if (_transport != null)
             {
-                zblcvitk.Dispose();
-                zblcvitk = null;
+                _transport.Dispose();
+                _transport = null;
             }
         }
 
@@ -450,17 +450,17 @@ namespace EASendMail
         {
             // The flag makes repeated Dispose calls, and the finalizer after an explicit Dispose,
             // do nothing.
-            if (!zblcvitt)
+            if (!_disposed)
             {
 
                 // Managed members are released only on an explicit Dispose. The finalizer path
                 // leaves them alone.
                 if (disposing)
                 {
-                    if (zblcvitk != null)
+                    if (_transport != null)
                     {
-                        zblcvitk.Dispose();
-                        zblcvitk = null;
+                        _transport.Dispose();
+                        _transport = null;
                     }
 
                     if (Tag != null)
@@ -468,9 +468,9 @@ namespace EASendMail
                         Tag = null;
                     }
 
-                    ztnncsge.zdawctfr();
+                    _sessionState.Clear();
                 }
-                zblcvitt = true;
+                _disposed = true;
             }
         }
 

@@ -121,12 +121,12 @@ namespace EASendMail
 		private bool _autoReset = true;
 		private string _tag = "";
 		private string _logFileName = "";
-		internal SessionLog ztnncsge = new SessionLog();
+		internal SessionLog _sessionState = new SessionLog();
 		/// <summary>
 		/// TLS 1.0 through 1.2 are all allowed by default, so the handshake can settle on the
 		/// highest version both sides support; SSL 3.0 is excluded.
 		/// </summary>
-		private SslProtocols zblcvitn = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+		private SslProtocols _sslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
 		private string _userAgent = "";
 
 		public SmtpClient()

@@ -21,12 +21,12 @@ namespace EASendMail
             string sResponse;
             string sResponseMsg; 
             // issue the MAIL command
-            zblcvitj = zvmcqwam(sender);
+            _lastCommand = ReturnMailFrom(sender);
 
-            zvmcqwar();
+            SendCommand();
             // Only the first character of the reply code is checked, so the reply code must not be
             // empty.
-            zvmcqwas(out sResponse,out sResponseMsg);
+            GetResponse(out sResponse,out sResponseMsg);
 
             if (sResponse[0] != '2')
                 ThrowServerException(sResponse,sResponseMsg);
@@ -35,14 +35,14 @@ namespace EASendMail
 
             foreach (MailAddress to in recipients ){
 
-                zblcvitj = zvmcqwan(to, notification);
-                zvmcqwar();
-                zvmcqwas(out sResponse,out sResponseMsg);
+                _lastCommand = ReturnRcptTo(to, notification);
+                SendCommand();
+                GetResponse(out sResponse,out sResponseMsg);
 
                 if(sResponse[0] != '2' ){
                     RecipientsFailed.Add(to);
                     // A rejected recipient goes into RecipientsFailed before the decision is made.
-                    // The session aborts only when zvmcqvzc returns false for this reply and
+                    // The session aborts only when RaiseRcptToError returns false for this reply and
                     // address.
                     if(!RaiseRcptToError(sResponseMsg,to.Address))
                         ThrowServerException(sResponse,sResponseMsg);
@@ -54,11 +54,11 @@ namespace EASendMail
             if (nProcessedCount == 0)
                 ThrowServerException(hdrvvqk.zowyhdpz(28952), hdrvvqk.zowyhdpz(29047));
 
-            zblcvitj = hdrvvqk.zowyhdpz(29086);
-            zvmcqwar();
+            _lastCommand = hdrvvqk.zowyhdpz(29086);
+            SendCommand();
 
             // The closing command must get a 3xx intermediate reply, not 2xx.
-            zvmcqwas(out sResponse,out sResponseMsg);
+            GetResponse(out sResponse,out sResponseMsg);
             if (sResponse[0] != '3')
                 ThrowServerException(sResponse,sResponseMsg);
         }
@@ -74,32 +74,32 @@ namespace EASendMail
             List<string> lstResponse = new List<string>();
 
             // issue the MAIL command
-            zblcvitj = zvmcqwam(sender);
-            zvmcqwar();
-            lstResponse.Add(zblcvitj);
+            _lastCommand = ReturnMailFrom(sender);
+            SendCommand();
+            lstResponse.Add(_lastCommand);
 
             for (int i=0; i< recipients.Count;i++){
                 MailAddress to = recipients[i];
 
-                zblcvitj = zvmcqwan(to, notification);
-                zvmcqwar();
-                lstResponse.Add(zblcvitj);
+                _lastCommand = ReturnRcptTo(to, notification);
+                SendCommand();
+                lstResponse.Add(_lastCommand);
             }
 
-            zblcvitj = hdrvvqk.zowyhdpz(29177);
-            zvmcqwar();
-            lstResponse.Add(zblcvitj);
+            _lastCommand = hdrvvqk.zowyhdpz(29177);
+            SendCommand();
+            lstResponse.Add(_lastCommand);
 
             for (int i=0; i < lstResponse.Count; i++)
             {
                 string sResponse;
                 string sResponseMsg;
 
-                zvmcqwas(out sResponse, out sResponseMsg);
+                GetResponse(out sResponse, out sResponseMsg);
                 // Replies come back in the order the commands were written, so lstResponse[i] is
                 // the command this reply answers. Storing it here makes ThrowServerException
                 // report that command rather than the last one written.
-                zblcvitj = lstResponse[i];
+                _lastCommand = lstResponse[i];
 
                 // The sender command's reply is checked first. A non-2xx reply aborts before any
                 // recipient reply is read.
@@ -144,21 +144,21 @@ namespace EASendMail
 			string sResponse;
 			string sResponseMsg;
 
-            zblcvitj = hdrvvqk.zowyhdpz(30445);
-            zvmcqwar();
-            zvmcqwas(out sResponse, out sResponseMsg);
+            _lastCommand = hdrvvqk.zowyhdpz(30445);
+            SendCommand();
+            GetResponse(out sResponse, out sResponseMsg);
 
             if (sResponse[0] != '2')
                 ThrowServerException(sResponse, sResponseMsg);
 
             // Counts only successful resets, since a non-2xx reply throws first. On every third
-            // one the counter returns to 0 and ztnncsge.zdawctfr() is called: resets 1 and 2 skip
+            // one the counter returns to 0 and _sessionState.Clear() is called: resets 1 and 2 skip
             // it, reset 3 runs it.
-            zblcvitm++;
-            if (zblcvitm > 2)
+            _resetCount++;
+            if (_resetCount > 2)
             {
-                zblcvitm = 0;
-                ztnncsge.zdawctfr();
+                _resetCount = 0;
+                _sessionState.Clear();
             }
 
 
@@ -177,14 +177,14 @@ namespace EASendMail
             {
                 string sResponse,sResponseMsg;
 
-                zblcvitj = hdrvvqk.zowyhdpz(30623);
-                zvmcqwar();
+                _lastCommand = hdrvvqk.zowyhdpz(30623);
+                SendCommand();
                 RaiseQuit();
 
-                // Shortened only for reading the reply, after the command is written and zvmcqvzb
+                // Shortened only for reading the reply, after the command is written and RaiseQuit
                 // has run. The finally block restores the caller's value before closing.
                 Timeout = 10;
-                zvmcqwas(out sResponse, out sResponseMsg);
+                GetResponse(out sResponse, out sResponseMsg);
 
                 if (sResponse[0] != '2')
                     ThrowServerException(sResponse, sResponseMsg);
@@ -208,8 +208,8 @@ namespace EASendMail
 		{
             // Only writes the command. The reply stays unread until ReadRawResponse is called. A
             // null command throws NullReferenceException at Trim.
-            zblcvitj = string.Format(hdrvvqk.zowyhdpz(30709), command.Trim());
-			zvmcqwar();
+            _lastCommand = string.Format(hdrvvqk.zowyhdpz(30709), command.Trim());
+			SendCommand();
 		}
 		
 		/// <summary>
@@ -221,26 +221,26 @@ namespace EASendMail
 			string sResponse;
 			string sResponseMsg;
 			
-			return zvmcqwas(out sResponse, out sResponseMsg);
+			return GetResponse(out sResponse, out sResponseMsg);
 		}
 
         internal bool RaiseBatchSendMail(object sender, SmtpServer server,SmtpMail mail, System.Exception error)
 		{
 			// Stays false when no handler is attached, so the batch continues.
 			bool breakLoop = false;
-            if (zblcvisu != null)
+            if (_onBatchSendMail != null)
             {
                 SmtpClient client = sender as SmtpClient;
                 // Conversation text, and the error message when present, are appended on every
-                // call. Once the log size passes 1048576 (1024 × 1024), ztnncsge.zdawctff() runs
+                // call. Once the log size passes 1048576 (1024 × 1024), _sessionState.Begin() runs
                 // before the handler.
-                ztnncsge.zdawctfi(client.SmtpConversation);
+                _sessionState.WriteRaw(client.SmtpConversation);
 				if ( error != null )
-                    ztnncsge.zdawctfi(error.Message);
+                    _sessionState.WriteRaw(error.Message);
 
                 // Limit the buffer size
-                if (ztnncsge.znymjvth > 1048576)
-                   ztnncsge.zdawctff();
+                if (_sessionState.Length > 1048576)
+                   _sessionState.Begin();
 					 
 				// To avoid thread-safe
                 lock (this)
@@ -249,7 +249,7 @@ namespace EASendMail
                     // batch. breakLoop keeps whatever value the handler set before failing.
                     try
                     {
-                        zblcvisu(sender, server, mail, error, ref breakLoop);
+                        _onBatchSendMail(sender, server, mail, error, ref breakLoop);
                     }
                     catch { ; }
                 }
@@ -276,8 +276,8 @@ namespace EASendMail
 			if( maxThreads <= 0 )
 				maxThreads = 1;
 
-            ParallelMailSender zThreadGroup = new ParallelMailSender(this, maxThreads, servers, mails);
-            zThreadGroup.Start();
+            ParallelMailSender threadGroup = new ParallelMailSender(this, maxThreads, servers, mails);
+            threadGroup.Start();
 		}
 
         /// <summary>
@@ -506,22 +506,22 @@ namespace EASendMail
 			RecipientsFailed.Clear();
 
             // With no usable host name, the target comes from the first recipient's address via
-            // zvmcqwap, so at least one recipient is required.
+            // QueryMXServers, so at least one recipient is required.
             if ((server == null || string.IsNullOrEmpty(server.Server)) && mail != null)
             {
                 if (mail.Recipients.Count == 0)
                     throw new System.Exception(hdrvvqk.zowyhdpz(29797));
-                zblcvitk = SmtpConnector.ConnectServers(this, zvmcqwap(server, mail.Recipients[0].Address));
+                _transport = SmtpConnector.ConnectServers(this, QueryMXServers(server, mail.Recipients[0].Address));
             }
 			else
-			     zblcvitk = SmtpConnector.ConnectServer(this, server);
+			     _transport = SmtpConnector.ConnectServer(this, server);
 		}
 
 		private void OpenServerConnection(SmtpServer server)
 		{
 			IsSSLConnection = false;
 			RecipientsFailed.Clear();
-			zblcvitk = SmtpConnector.ConnectServer(this, server);
+			_transport = SmtpConnector.ConnectServer(this, server);
 		}
 
         private void OpenConnectionForRecipient(SmtpServer server,string recipient)
@@ -536,25 +536,25 @@ namespace EASendMail
 				if (string.IsNullOrEmpty(recipient))
 					throw new System.Exception(hdrvvqk.zowyhdpz(29767));
 
-				zblcvitk = SmtpConnector.ConnectServers(this, zvmcqwap(server, recipient));
+				_transport = SmtpConnector.ConnectServers(this, QueryMXServers(server, recipient));
 			}
 			else
-				zblcvitk = SmtpConnector.ConnectServer(this, server);
+				_transport = SmtpConnector.ConnectServer(this, server);
 		}
 		
 		private void ReadPositiveResponse()
 		{
 			string sResponse,sResponseMsg;
-			zvmcqwas(out sResponse, out sResponseMsg);
+			GetResponse(out sResponse, out sResponseMsg);
             if (sResponse[0] != '2')
 				ThrowServerException(sResponse,sResponseMsg);
 		}
 
         private void ThrowServerException(string response,string responseMsg)
         {
-            // PreviousCommand takes zblcvitj, so each command must be stored there before it is
+            // PreviousCommand takes _lastCommand, so each command must be stored there before it is
             // written for the exception to name the right one.
-            throw new SmtpServerException(response, responseMsg) { PreviousCommand = zblcvitj, SmtpConversation = ztnncsge.zdawctfs() };            
+            throw new SmtpServerException(response, responseMsg) { PreviousCommand = _lastCommand, SmtpConversation = _sessionState.GetText() };            
         }
 
 		/// <summary>
@@ -588,8 +588,8 @@ namespace EASendMail
         /// </summary>
         public SslProtocols EnabledSslProtocols
         {
-            get { return zblcvitn; }
-            set { zblcvitn = value; }
+            get { return _sslProtocols; }
+            set { _sslProtocols = value; }
         }
 
         /// <summary>
@@ -599,8 +599,8 @@ namespace EASendMail
         /// </summary>
         public SslProtocols LastUsedSslProtocol
         {
-            get { return zblcvito; }
-            internal set { zblcvito = value; }
+            get { return _lastUsedSslProtocol; }
+            internal set { _lastUsedSslProtocol = value; }
         }
 
 		private void StartSslLayer()
@@ -608,8 +608,8 @@ namespace EASendMail
             RaiseSecuring();
 
 			// EnabledSslProtocols is passed as its integer flag value. IsSSLConnection is set
-			// before zvmcqvyy runs.
-			zblcvitk.StartTls(NativeSSLMode,(int)zblcvitn);
+			// before RaiseSecured runs.
+			_transport.StartTls(NativeSSLMode,(int)_sslProtocols);
 			IsSSLConnection = true;
 
             if (NativeSSLMode)
@@ -620,7 +620,7 @@ namespace EASendMail
             }
             else
             {
-                RaiseSecured(zblcvitk.BaseStream as SslStream);
+                RaiseSecured(_transport.BaseStream as SslStream);
             }
 		}
 
@@ -636,28 +636,28 @@ namespace EASendMail
 		{
 			string sResponse = "";
 			ReadPositiveResponse();
-			zvmcqwaf(true);
+			SendEHLO(true);
 
-            // zblcvitp is set only by ParseEhloResponse when the matching capability line is
+            // _supportsStartTls is set only by ParseEhloResponse when the matching capability line is
             // listed. Without it this mode throws instead of continuing.
-            if (!zblcvitp)
+            if (!_supportsStartTls)
                 ThrowServerException(hdrvvqk.zowyhdpz(29863), hdrvvqk.zowyhdpz(29859));
 
-			zblcvitj = hdrvvqk.zowyhdpz(29949);
-			zvmcqwar();
+			_lastCommand = hdrvvqk.zowyhdpz(29949);
+			SendCommand();
 				
 			string sResponseMsg;
 
-			zvmcqwas(out sResponse,out sResponseMsg);
+			GetResponse(out sResponse,out sResponseMsg);
 
 			if (sResponse[0] == '2' )	{
 				StartSslLayer();
-				zvmcqwaf(true);
+				SendEHLO(true);
 			}
 			else
 				ThrowServerException(sResponse,sResponseMsg);
 			
-			zvmcqwal();
+			Authenticate();
 		}
 		
 		private void ConnectTryTls()
@@ -665,28 +665,28 @@ namespace EASendMail
 			string sResponse = "";
 			ReadPositiveResponse();
 			
-			// zvmcqwag runs only when zvmcqwaf reports false.
-			if (!zvmcqwaf(false))
-				zvmcqwag();
+			// SendHELO runs only when SendEHLO reports false.
+			if (!SendEHLO(false))
+				SendHELO();
 
 			// Unlike ConnectStartTls, a missing capability or a non-2xx reply leaves the session
 			// on the plain link without raising an error.
-			if ( zblcvitp == true)	{
+			if ( _supportsStartTls == true)	{
 				
-				zblcvitj = hdrvvqk.zowyhdpz(29922);
-				zvmcqwar();
+				_lastCommand = hdrvvqk.zowyhdpz(29922);
+				SendCommand();
 				
 				string sResponseMsg;
 
-				zvmcqwas(out sResponse,out sResponseMsg);
+				GetResponse(out sResponse,out sResponseMsg);
 
 				if (sResponse[0] == '2'  )	{
 					StartSslLayer();
-					zvmcqwaf(true);
+					SendEHLO(true);
 				}
 			}
 
-			zvmcqwal();
+			Authenticate();
 		}
 		
 		private void ConnectPlain()
@@ -694,10 +694,10 @@ namespace EASendMail
 		{
 			ReadPositiveResponse();
 
-			if (!zvmcqwaf(false))
-				zvmcqwag();
+			if (!SendEHLO(false))
+				SendHELO();
 			
-			zvmcqwal();
+			Authenticate();
 		}
 		
 		private void NegotiateConnection()
@@ -747,14 +747,14 @@ namespace EASendMail
                 // is dropped.
                 if (string.Compare(sItem, 0, hdrvvqk.zowyhdpz(30082), 0, hdrvvqk.zowyhdpz(30082).Length, true) == 0)
                 {
-                    zblcvitp = true;
+                    _supportsStartTls = true;
                 }
                 else if (string.Compare(sItem, 0, hdrvvqk.zowyhdpz(26867), 0, hdrvvqk.zowyhdpz(26867).Length, true) == 0)
                     zblcvitq = true;
                 else if (string.Compare(sItem, 0, hdrvvqk.zowyhdpz(26872), 0, hdrvvqk.zowyhdpz(26872).Length, true) == 0)
                     zblcvitr = true;
                 else if (string.Compare(sItem, 0, hdrvvqk.zowyhdpz(26988), 0, hdrvvqk.zowyhdpz(26988).Length, true) == 0)
-                    zblcvits = sItem.Substring(hdrvvqk.zowyhdpz(26988).Length).ToUpper();
+                    _authMethods = sItem.Substring(hdrvvqk.zowyhdpz(26988).Length).ToUpper();
 
             }
 		}

@@ -33,7 +33,7 @@ internal class MailQueueClient
         request.Append(hdrvvqk.zowyhdpz(32501));
         // The payload is Base64-encoded with lines wrapped at 76 characters, so 114 bytes become
         // 152 characters on two lines.
-        request.Append(zhdrvvpi.zkevskbc(payload, 0, payload.Length, true, 76));
+        request.Append(Base64Codec.Encode(payload, 0, payload.Length, true, 76));
         request.Append(hdrvvqk.zowyhdpz(29395));
         request.Append(String.Format(hdrvvqk.zowyhdpz(32506)));
 

@@ -1117,7 +1117,7 @@ internal class SmtpConnector
 		System.Buffer.BlockCopy(pwdBuffer, 0, input, userBuffer.Length + 1, pwdBuffer.Length);
 
 		return string.Format("Proxy-authorization: Basic {0}\r\n",
-			zhdrvvpi.zkevskbd(input, 0, input.Length, false, 76));
+			Base64Codec.Encode(input, 0, input.Length, false, 76));
 	}
 
 	/// <summary>
@@ -1214,7 +1214,7 @@ internal class SmtpConnector
 
 			byte[] input = authenticationModule.NextToken(null);
 			string strProxyAuth = string.Format("Proxy-authorization: Basic {0}\r\n",
-				zhdrvvpi.zkevskbd(input, 0, input.Length, false, 76));
+				Base64Codec.Encode(input, 0, input.Length, false, 76));
 
 			clientProxyReq = this.BuildHttpConnectRequest(server, strProxyAuth);
 
@@ -1249,12 +1249,12 @@ internal class SmtpConnector
 				}
 
 				input = authenticationModule.NextToken(
-					zhdrvvpi.zkevskbn(authModuleParameter.GetBuffer(),
+					Base64Codec.Decode(authModuleParameter.GetBuffer(),
 						0, authModuleParameter.Length)
 					);
 
 				strProxyAuth = string.Format("Proxy-authorization: Basic {0}\r\n",
-					zhdrvvpi.zkevskbd(input, 0, input.Length, false, 76));
+					Base64Codec.Encode(input, 0, input.Length, false, 76));
 
 				clientProxyReq = this.BuildHttpConnectRequest(server, strProxyAuth);
 

@@ -76,7 +76,7 @@ internal class zhdrvvpx {
                 content = content.Substring(0, index);
             }
             byte[] encoded = System.Text.Encoding.UTF8.GetBytes(content);
-            byte[] decoded = zhdrvvpi.zkevskbn(encoded, 0, encoded.Length);
+            byte[] decoded = Base64Codec.Decode(encoded, 0, encoded.Length);
             // Labels are compared case-insensitively and only over the length of the known label,
             // so a label that merely starts with it also matches.
             if (string.Compare(label, 0, hdrvvqk.zowyhdpz(31529), 0, hdrvvqk.zowyhdpz(31529).Length, true) == 0) {
@@ -96,7 +96,7 @@ internal class zhdrvvpx {
         // Without a PEM header the format is guessed from the decoded size alone. Each format has
         // three length bands, and a length outside all twelve bands throws.
         byte[] raw = System.Text.Encoding.UTF8.GetBytes(content);
-        byte[] data = zhdrvvpi.zkevskbn(raw, 0, raw.Length);
+        byte[] data = Base64Codec.Decode(raw, 0, raw.Length);
         int length = data.Length;
         // The bands do not overlap. Reordering these checks is harmless until a band is widened.
         // Example: 1190 decoded bytes go to zeebbdbo, while 1215 go to zeebbdbm.

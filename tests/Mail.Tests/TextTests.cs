@@ -53,7 +53,7 @@ namespace Mail.Tests
                 + "Body: not a header\r\n";
             byte[] data = Encoding.ASCII.GetBytes(raw);
 
-            EASendMail.HeaderCollection headers = zhdrvvpt.zlneqwth(data, 0, data.Length);
+            EASendMail.HeaderCollection headers = HeaderBlockParser.Parse(data, 0, data.Length);
 
             Assert.Equal(3, headers.Count);
             Assert.Equal("a@b.example,\r\n\tc@d.example", headers.GetValueOfKey("to"));

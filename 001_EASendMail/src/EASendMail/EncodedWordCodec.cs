@@ -46,7 +46,7 @@ namespace EASendMail
             sb.Write(prefix);
             // Produces the Base64 payload of one encoded word without line breaks; the whole value
             // stays on one line whatever its length.
-            sb.Append(zhdrvvpi.zkevskbc(bytes, 0, bytes.Length, false, 76));
+            sb.Append(Base64Codec.Encode(bytes, 0, bytes.Length, false, 76));
             sb.Write(EncodedWordEnd);
             return sb.ToBlock().GetBuffer();
         }
@@ -327,7 +327,7 @@ namespace EASendMail
                 if (index > 0 && (index + chType + 2) / 3 * 4 >= maxLen)
                 {
                     ob.Write(org);
-                    ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.Append(Base64Codec.Encode(bOrg, 0, index, false, 76));
                     ob.Write(EncodedWordEnd);
                     ob.Write(FoldSeparator);
                     maxLen = 72 - prefixTail - FoldSeparator.Length;
@@ -346,7 +346,7 @@ namespace EASendMail
             if (index > 0)
             {
                 ob.Write(org);
-                ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.Append(Base64Codec.Encode(bOrg, 0, index, false, 76));
                 ob.Write(EncodedWordEnd);
             }
 
@@ -377,7 +377,7 @@ namespace EASendMail
                 if ((index + chType + 2) / 3 * 4 >= maxLen)
                 {
                     ob.Write(org);
-                    ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                    ob.Append(Base64Codec.Encode(bOrg, 0, index, false, 76));
                     ob.Write(EncodedWordEnd);
                     ob.Write(FoldSeparator);
                     // Continuation lines start after the fold separator, so its length comes out
@@ -399,7 +399,7 @@ namespace EASendMail
             if (index > 0)
             {
                 ob.Write(org);
-                ob.Append(zhdrvvpi.zkevskbc(bOrg, 0, index, false, 76));
+                ob.Append(Base64Codec.Encode(bOrg, 0, index, false, 76));
                 ob.Write(EncodedWordEnd);
             }
 
@@ -664,7 +664,7 @@ namespace EASendMail
 
             if (words[start] == 'b' || words[start] == 'B')
             {
-                return zhdrvvpi.zkevskbm(words.Bytes, start + 2, words.Length - start - 2);
+                return Base64Codec.Decode(words.Bytes, start + 2, words.Length - start - 2);
             }
 
             if (words[start] == 'q' || words[start] == 'Q')

@@ -4,9 +4,9 @@ using EASendMail;
 /// Splits a raw message's header block into unfolded header lines and parses each into a name/value
 /// item.
 /// </summary>
-internal sealed class zhdrvvpt
+internal sealed class HeaderBlockParser
 {
-    public static HeaderCollection zlneqwth(byte[] data, int offset, int count)
+    public static HeaderCollection Parse(byte[] data, int offset, int count)
     {
         HeaderCollection headerCol = new HeaderCollection();
         HeaderItem headerItem;

@@ -3,7 +3,7 @@ namespace EASendMail
     /// <summary>
     /// Declares no members, so it holds no state and no behaviour.
     /// </summary>
-    internal class zhdrvvpm
+    internal class EncodedWordStub
     {
     }
 }

@@ -767,11 +767,11 @@ internal class ProxySocketConnector
     /// </summary>
     private void NtlmProxyAuthenticate(SmtpServer server)
     {
-        zkfkkeqe ntlm = new zkfkkeqe();
+        SspiSecurityContext ntlm = new SspiSecurityContext();
         try
         {
-            ntlm.zrowohng(kfkkeru.zkqothuf(56529), server.SocksProxyUser, server.SocksProxyPassword);
-            byte[] message = ntlm.zrowohnj(null);
+            ntlm.Initialize(kfkkeru.zkqothuf(56529), server.SocksProxyUser, server.SocksProxyPassword);
+            byte[] message = ntlm.NextToken(null);
             string authorization = string.Format(kfkkeru.zkqothuf(56539), zkfkkeqs.zacfiduk(message, 0, message.Length, false, 76).ToString());
             byte[] request = this.BuildConnectRequest(server, authorization);
             this.stream.zlgjiwxl(request, 0, request.Length);
@@ -793,7 +793,7 @@ internal class ProxySocketConnector
             {
                 throw new ProxyServerException(num, statusLine);
             }
-            message = ntlm.zrowohnj(zkfkkeqs.zacfiduu(challenge.znviabmd(), 0, challenge.zprvgsjz));
+            message = ntlm.NextToken(zkfkkeqs.zacfiduu(challenge.znviabmd(), 0, challenge.zprvgsjz));
             authorization = string.Format(kfkkeru.zkqothuf(56539), zkfkkeqs.zacfiduk(message, 0, message.Length, false, 76).ToString());
             request = this.BuildConnectRequest(server, authorization);
             this.stream.zlgjiwxl(request, 0, request.Length);
@@ -809,7 +809,7 @@ internal class ProxySocketConnector
         {
             if (ntlm != null)
             {
-                ntlm.zrowohnk();
+                ntlm.Release();
             }
         }
     }

@@ -11,57 +11,57 @@ internal sealed class SchannelContext {
 		private zkfkkern transport;
 		private string targetName = "";
 		private EASendMail.SmtpClient client;
-		private zkfkkers.zkolbbhq credentialHandle;
-		private zkfkkers.zkolbbhq contextHandle;
-		private zkfkkers.zkolbbhk streamSizes;
+		private NTLMApi.SecHandle credentialHandle;
+		private NTLMApi.SecHandle contextHandle;
+		private NTLMApi.SecPkgContextStreamSizes streamSizes;
 		private zkfkkepv extraData = new();
 
 		public void AcquireCredentials( IntPtr certificate, string target, zkfkkern stream, EASendMail.SmtpClient smtpClient)
 		{
-			zkfkkers.zkolbbhl pcs = new zkfkkers.zkolbbhl();
-			zkfkkers.zkolbbhm podt = new zkfkkers.zkolbbhm();
+			NTLMApi.SchannelCred pcs = new NTLMApi.SchannelCred();
+			NTLMApi.SchCredentials podt = new NTLMApi.SchCredentials();
 			client = smtpClient;
 
 			int hr;
 			contextCreated = false;
 
-			expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zkfkkers.zkolbbhr)) * 2);
+			expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NTLMApi.SecurityInteger)) * 2);
 
 			targetName = target;
 
 			transport = stream;
 			credentialsAcquired = false;
-			pcs = new zkfkkers.zkolbbhl();
+			pcs = new NTLMApi.SchannelCred();
 
 			if (certificate != IntPtr.Zero)
 			{
-				pcs.ztwpadrd = 1;
-				pcs.ztwpadre = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
-				Marshal.WriteIntPtr(pcs.ztwpadre, certificate);
+				pcs.cCreds = 1;
+				pcs.paCred = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+				Marshal.WriteIntPtr(pcs.paCred, certificate);
 			}
 
-            pcs.ztwpadrc = zkfkkers.zbbrdcsx;
-			pcs.ztwpadrk = 0;
-			pcs.ztwpadri = 0;
-			pcs.ztwpadrj = System.IntPtr.Zero;
-			pcs.ztwpadro = zkfkkers.zbbrdcss | zkfkkers.zbbrdcst;
+            pcs.dwVersion = NTLMApi.SCHANNEL_CRED_VERSION;
+			pcs.grbitEnabledProtocols = 0;
+			pcs.cSupportedAlgs = 0;
+			pcs.palgSupportedAlgs = System.IntPtr.Zero;
+			pcs.dwFlags = NTLMApi.SCH_CRED_NO_DEFAULT_CREDS | NTLMApi.SCH_CRED_MANUAL_CRED_VALIDATION;
 
-			podt = new zkfkkers.zkolbbhm();
-			podt.zmpejohc = zkfkkers.zbbrdcsy;
-			podt.zmpejohk = zkfkkers.zbbrdcss | zkfkkers.zbbrdcst;
+			podt = new NTLMApi.SchCredentials();
+			podt.dwVersion = NTLMApi.SCH_CREDENTIALS_VERSION;
+			podt.dwFlags = NTLMApi.SCH_CRED_NO_DEFAULT_CREDS | NTLMApi.SCH_CRED_MANUAL_CRED_VALIDATION;
 
-			hr = (int)zkfkkers.zbbrdctf;
+			hr = (int)NTLMApi.SEC_E_OK;
 			if (certificate == IntPtr.Zero)
-			hr = zkfkkers.znbrgxhq(null,
-			                        zkfkkers.zbbrdcsl, zkfkkers.zbbrdcso, System.IntPtr.Zero,
+			hr = NTLMApi.AcquireCredentialsHandle(null,
+			                        NTLMApi.UNISP_NAME, NTLMApi.SECPKG_CRED_OUTBOUND, System.IntPtr.Zero,
 			                        ref podt, System.IntPtr.Zero, System.IntPtr.Zero, ref credentialHandle, expiry);
 
 			// If a client certificate is given or the first credential call fails, a second attempt
 			// is made with pcs, which is the structure that carries the client certificate. The first
 			// call does not use the certificate, so it is skipped when one is given.
-			if (certificate != IntPtr.Zero || hr != (int)zkfkkers.zbbrdctf)
+			if (certificate != IntPtr.Zero || hr != (int)NTLMApi.SEC_E_OK)
 			{
-				hr = zkfkkers.znbrgxhp(null, zkfkkers.zbbrdcsl, zkfkkers.zbbrdcso,
+				hr = NTLMApi.AcquireCredentialsHandle(null, NTLMApi.UNISP_NAME, NTLMApi.SECPKG_CRED_OUTBOUND,
 				                       System.IntPtr.Zero, ref pcs, System.IntPtr.Zero,
 				                       System.IntPtr.Zero, ref credentialHandle, expiry);
 			}
@@ -70,10 +70,10 @@ internal sealed class SchannelContext {
 			// freed whether or not the call succeeded.
 			if (certificate != IntPtr.Zero)
 			{
-				Marshal.FreeHGlobal(pcs.ztwpadre);
+				Marshal.FreeHGlobal(pcs.paCred);
 			}
 
-			if (hr != (int)zkfkkers.zbbrdctf)
+			if (hr != (int)NTLMApi.SEC_E_OK)
 			{
 				throw new Win32Exception(hr);
 			}
@@ -86,43 +86,43 @@ internal sealed class SchannelContext {
 		/// </summary>
 		public void AcquireLegacyCredentials( IntPtr certificate, string target, zkfkkern stream, EASendMail.SmtpClient smtpClient)
 		{
-			zkfkkers.zkolbbhl pcs = new zkfkkers.zkolbbhl();
+			NTLMApi.SchannelCred pcs = new NTLMApi.SchannelCred();
 			int hr;
 			client = smtpClient;
 
 			contextCreated = false;
-			expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zkfkkers.zkolbbhr)) * 2);
+			expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NTLMApi.SecurityInteger)) * 2);
 
 			targetName = target;
 
 			transport = stream;
 			credentialsAcquired = false;
 
-			pcs = new zkfkkers.zkolbbhl();
+			pcs = new NTLMApi.SchannelCred();
 
 			if (certificate != IntPtr.Zero)
 			{
-				pcs.ztwpadrd = 1;
-				pcs.ztwpadre = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
-				Marshal.WriteIntPtr(pcs.ztwpadre, certificate);
+				pcs.cCreds = 1;
+				pcs.paCred = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
+				Marshal.WriteIntPtr(pcs.paCred, certificate);
 			}
 
-            pcs.ztwpadrc = zkfkkers.zbbrdcsx;
-			pcs.ztwpadrk = 0;
-			pcs.ztwpadri = 0;
-			pcs.ztwpadrj = System.IntPtr.Zero;
-			pcs.ztwpadro = zkfkkers.zbbrdcss | zkfkkers.zbbrdcst;
+            pcs.dwVersion = NTLMApi.SCHANNEL_CRED_VERSION;
+			pcs.grbitEnabledProtocols = 0;
+			pcs.cSupportedAlgs = 0;
+			pcs.palgSupportedAlgs = System.IntPtr.Zero;
+			pcs.dwFlags = NTLMApi.SCH_CRED_NO_DEFAULT_CREDS | NTLMApi.SCH_CRED_MANUAL_CRED_VALIDATION;
 
-			hr = zkfkkers.znbrgxhp(null, zkfkkers.zbbrdcsl, zkfkkers.zbbrdcso,
+			hr = NTLMApi.AcquireCredentialsHandle(null, NTLMApi.UNISP_NAME, NTLMApi.SECPKG_CRED_OUTBOUND,
 			                        System.IntPtr.Zero, ref pcs, System.IntPtr.Zero,
 			                        System.IntPtr.Zero, ref credentialHandle, expiry);
 
 			if (certificate != IntPtr.Zero)
 			{
-				Marshal.FreeHGlobal(pcs.ztwpadre);
+				Marshal.FreeHGlobal(pcs.paCred);
 			}
 
-			if (hr != (int)zkfkkers.zbbrdctf)
+			if (hr != (int)NTLMApi.SEC_E_OK)
 			{
 				throw new Win32Exception(hr);
 			}
@@ -145,8 +145,8 @@ internal sealed class SchannelContext {
 		{
 			uint dwSSPIFlags = 0;
 			uint pfContextAttr = 0;
-			zkfkkers.zkolbbho[] outSecurityToken;
-			zkfkkers.zkolbbho owt;
+			NTLMApi.SecBuffer[] outSecurityToken;
+			NTLMApi.SecBuffer owt;
 			byte[] tmp;
 
 			int digestBlockSize = 128 * 1024;
@@ -160,7 +160,7 @@ internal sealed class SchannelContext {
 
 			try
 			{
-				int hr = (int)zkfkkers.zbbrdcth;
+				int hr = (int)NTLMApi.SEC_I_CONTINUE_NEEDED;
 
 				if (initialData != null && initialData.Length > 0)
 				{
@@ -168,12 +168,12 @@ internal sealed class SchannelContext {
 					digestLength = initialData.Length;
 				}
 
-				while (hr == (int)zkfkkers.zbbrdcth || hr == (int)zkfkkers.zbbrdctk || hr == (int)zkfkkers.zbbrdctl)
+				while (hr == (int)NTLMApi.SEC_I_CONTINUE_NEEDED || hr == (int)NTLMApi.SEC_E_INCOMPLETE_MESSAGE || hr == (int)NTLMApi.SEC_I_INCOMPLETE_CREDENTIALS)
 				{
 					// Reads only when nothing is buffered or the last call asked for more input.
 					// Otherwise leftover bytes from the previous round are processed first. Each
 					// read is capped so the total never exceeds digestBlockSize.
-					if (digestLength == 0 || hr == (int)zkfkkers.zbbrdctk)
+					if (digestLength == 0 || hr == (int)NTLMApi.SEC_E_INCOMPLETE_MESSAGE)
 					{
 						digestLength += transport.zlgjiwxw(digestBlocks, digestLength,
 						                          digestBlockSize - digestLength);
@@ -197,85 +197,85 @@ internal sealed class SchannelContext {
 					if (pOutBuffer != IntPtr.Zero)
 					{
                         client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(50739));
-						zkfkkerr.zjirwvaq(ref pOutBuffer);
+						SspiHandler.FreeUnmangedData(ref pOutBuffer);
 					}
 
 					if (pInBuffer != IntPtr.Zero)
 					{
                         client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49449));
-						zkfkkerr.zjirwvaq(ref pInBuffer);
+						SspiHandler.FreeUnmangedData(ref pInBuffer);
 					}
 
-					zkfkkerr sd = new zkfkkerr();
+					SspiHandler sd = new SspiHandler();
 
-					sd.zjirwval(new zkfkkers.zkolbbho
+					sd.AddMultiSz(new NTLMApi.SecBuffer
 					             {
-					             	zfivudup = (uint)digestLength, zfivuduq = zkfkkers.zbbrdcua,
-					             	zfivudur = digest
+					             	cbBuffer = (uint)digestLength, BufferType = NTLMApi.SECBUFFER_TOKEN,
+					             	pvBuffer = digest
 					             });
 
-					sd.zjirwval(new zkfkkers.zkolbbho
+					sd.AddMultiSz(new NTLMApi.SecBuffer
 					             {
-					             	zfivudup = 0, zfivuduq = zkfkkers.zbbrdcty,
-					             	zfivudur = IntPtr.Zero
+					             	cbBuffer = 0, BufferType = NTLMApi.SECBUFFER_EMPTY,
+					             	pvBuffer = IntPtr.Zero
 					             });
 
                     client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49494));
 
-					pOutBuffer = sd.zjirwvan(zkfkkers.zbbrdctx);
+					pOutBuffer = sd.NativeMultiSz(NTLMApi.SECBUFFER_VERSION);
 
-					dwSSPIFlags = zkfkkers.zbbrdctq |
-					              zkfkkers.zbbrdctr |
-					              zkfkkers.zbbrdcts |
-					              zkfkkers.zbbrdctu |
-					              zkfkkers.zbbrdctt |
-					              zkfkkers.zbbrdctv;
+					dwSSPIFlags = NTLMApi.ISC_REQ_SEQUENCE_DETECT |
+					              NTLMApi.ISC_REQ_REPLAY_DETECT |
+					              NTLMApi.ISC_REQ_CONFIDENTIALITY |
+					              NTLMApi.ISC_RET_EXTENDED_ERROR |
+					              NTLMApi.ISC_REQ_ALLOCATE_MEMORY |
+					              NTLMApi.ISC_REQ_STREAM;
 
-					zkfkkerr outDesc = new zkfkkerr();
+					SspiHandler outDesc = new SspiHandler();
 
-					outDesc.zjirwval(new zkfkkers.zkolbbho
+					outDesc.AddMultiSz(new NTLMApi.SecBuffer
 					                  {
-					                  	zfivudup = 0, zfivuduq = zkfkkers.zbbrdcua,
-					                  	zfivudur = IntPtr.Zero
+					                  	cbBuffer = 0, BufferType = NTLMApi.SECBUFFER_TOKEN,
+					                  	pvBuffer = IntPtr.Zero
 					                  });
 
 					client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49869));
-					pInBuffer = outDesc.zjirwvan(zkfkkers.zbbrdctx);
+					pInBuffer = outDesc.NativeMultiSz(NTLMApi.SECBUFFER_VERSION);
 
 					client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49835));
 					pfContextAttr = 0;
 
-					hr = zkfkkers.znbrgxht(ref credentialHandle, ref contextHandle, System.IntPtr.Zero,
-					                        dwSSPIFlags, 0, zkfkkers.zbbrdctw, pOutBuffer, 0,
+					hr = NTLMApi.InitializeSecurityContext(ref credentialHandle, ref contextHandle, System.IntPtr.Zero,
+					                        dwSSPIFlags, 0, NTLMApi.SECURITY_NATIVE_DREP, pOutBuffer, 0,
 					                        ref contextHandle, pInBuffer, ref pfContextAttr, expiry);
 
 					client.zencuelx.zyvpxshk(string.Format(kfkkeru.zkqothuf(49899), hr));
 
 					// An output token is sent on success, on continue, and also on a failure
-					// status when the returned attributes carry the zbbrdctu flag. That way the
+					// status when the returned attributes carry the ISC_RET_EXTENDED_ERROR flag. That way the
 					// server still receives the provider's reply in that case.
-					if (hr == (int)zkfkkers.zbbrdctf ||
-					    hr == (int)zkfkkers.zbbrdcth ||
-					    (hr < 0 && (pfContextAttr & zkfkkers.zbbrdctu) != 0))
+					if (hr == (int)NTLMApi.SEC_E_OK ||
+					    hr == (int)NTLMApi.SEC_I_CONTINUE_NEEDED ||
+					    (hr < 0 && (pfContextAttr & NTLMApi.ISC_RET_EXTENDED_ERROR) != 0))
 					{
 						client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49535));
 
-						outSecurityToken = zkfkkerr.zjirwvar(pInBuffer);
+						outSecurityToken = SspiHandler.MarshalMultiSz(pInBuffer);
 
 						client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49818));
 
 						if (outSecurityToken.Length > 0 &&
-						    outSecurityToken[0].zfivudur != IntPtr.Zero &&
-						    outSecurityToken[0].zfivudup > 0)
+						    outSecurityToken[0].pvBuffer != IntPtr.Zero &&
+						    outSecurityToken[0].cbBuffer > 0)
 						{
-							byte[] token = new byte[outSecurityToken[0].zfivudup];
-							Marshal.Copy(outSecurityToken[0].zfivudur, token, 0, token.Length);
+							byte[] token = new byte[outSecurityToken[0].cbBuffer];
+							Marshal.Copy(outSecurityToken[0].pvBuffer, token, 0, token.Length);
 
 							client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49681));
 							// The token memory belongs to the provider. It is copied to a managed
-							// array first and released through znbrgxhn before the bytes are
+							// array first and released through FreeContextBuffer before the bytes are
 							// written.
-							zkfkkers.znbrgxhn(outSecurityToken[0].zfivudur);
+							NTLMApi.FreeContextBuffer(outSecurityToken[0].pvBuffer);
 
 							client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49720));
 							transport.zlgjiwxv(token, 0, token.Length);
@@ -284,30 +284,30 @@ internal sealed class SchannelContext {
 						client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49734));
 					}
 
-					if (hr == (int)zkfkkers.zbbrdctk)
+					if (hr == (int)NTLMApi.SEC_E_INCOMPLETE_MESSAGE)
 					{
 						client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(49749));
 					}
-					else if (hr == (int)zkfkkers.zbbrdctf)
+					else if (hr == (int)NTLMApi.SEC_E_OK)
 					{
 						client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(50054));
 
-						zkfkkers.zkolbbho[] inSecurityToken = zkfkkerr.zjirwvar(pOutBuffer);
+						NTLMApi.SecBuffer[] inSecurityToken = SspiHandler.MarshalMultiSz(pOutBuffer);
 
 						client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(50082));
 
 						if (inSecurityToken.Length > 1 &&
-						    inSecurityToken[1].zfivuduq == zkfkkers.zbbrdcub &&
-						    inSecurityToken[1].zfivudup > 0)
+						    inSecurityToken[1].BufferType == NTLMApi.SECBUFFER_EXTRA &&
+						    inSecurityToken[1].cbBuffer > 0)
 						{
 							client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(50096));
 							owt = inSecurityToken[1];
-							tmp = new byte[owt.zfivudup];
+							tmp = new byte[owt.cbBuffer];
 
 							// The extra bytes are the unconsumed tail of digestBlocks, so they are
 							// copied from digestLength minus their size. For example, with 1000
 							// bytes read and 200 reported extra, bytes 800 to 999 are kept.
-							Buffer.BlockCopy(digestBlocks, (int)(digestLength - owt.zfivudup),
+							Buffer.BlockCopy(digestBlocks, (int)(digestLength - owt.cbBuffer),
 							                 tmp, 0, tmp.Length);
 
 							// The leftover bytes are application data that arrived with the last
@@ -334,11 +334,11 @@ internal sealed class SchannelContext {
 							throw new Win32Exception(hr);
 						}
 
-						// The zbbrdctl status is turned back into the continue status so the loop
+						// The SEC_I_INCOMPLETE_CREDENTIALS status is turned back into the continue status so the loop
 						// runs another round.
-						if (hr == (int)zkfkkers.zbbrdctl)
+						if (hr == (int)NTLMApi.SEC_I_INCOMPLETE_CREDENTIALS)
 						{
-							hr = (int)zkfkkers.zbbrdcth;
+							hr = (int)NTLMApi.SEC_I_CONTINUE_NEEDED;
 							client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52562));
 						}
 						else
@@ -349,22 +349,22 @@ internal sealed class SchannelContext {
 
 							client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52873));
 
-							zkfkkers.zkolbbho[] inSecurityToken1 = zkfkkerr.zjirwvar(pOutBuffer);
+							NTLMApi.SecBuffer[] inSecurityToken1 = SspiHandler.MarshalMultiSz(pOutBuffer);
 
 							client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(50082));
 
 							if (inSecurityToken1.Length > 1 &&
-							    inSecurityToken1[1].zfivuduq == zkfkkers.zbbrdcub &&
-							    inSecurityToken1[1].zfivudup > 0)
+							    inSecurityToken1[1].BufferType == NTLMApi.SECBUFFER_EXTRA &&
+							    inSecurityToken1[1].cbBuffer > 0)
 							{
 								client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52903));
 								var stPad = inSecurityToken1[1];
-								var tmp1 = new byte[stPad.zfivudup];
+								var tmp1 = new byte[stPad.cbBuffer];
 								// Moves the unconsumed tail to the front of digestBlocks so the
 								// next round feeds only those bytes. For example, 1000 read and
 								// 300 extra leaves digestLength at 300, holding the old bytes 700
 								// to 999.
-								Buffer.BlockCopy(digestBlocks, (int)(digestLength - stPad.zfivudup),
+								Buffer.BlockCopy(digestBlocks, (int)(digestLength - stPad.cbBuffer),
 								                 tmp1, 0, tmp1.Length);
 								digestLength = tmp1.Length;
 								Buffer.BlockCopy(tmp1, 0, digestBlocks, 0, digestLength);
@@ -392,14 +392,14 @@ internal sealed class SchannelContext {
 				if (pOutBuffer != IntPtr.Zero)
 				{
                     client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52748));
-					zkfkkerr.zjirwvaq(ref pOutBuffer);
+					SspiHandler.FreeUnmangedData(ref pOutBuffer);
                     client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52991));
 				}
 
 				if (pInBuffer != IntPtr.Zero)
 				{
                     client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52773));
-					zkfkkerr.zjirwvaq(ref pInBuffer);
+					SspiHandler.FreeUnmangedData(ref pInBuffer);
                     client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(52991));
 				}
 			}
@@ -419,42 +419,42 @@ internal sealed class SchannelContext {
 			uint InCdwFlags = 0;
 			uint OutPutcdwFlags = 0;
 			int hr;
-			zkfkkers.zkolbbho[] outSecurityToken;
+			NTLMApi.SecBuffer[] outSecurityToken;
 			byte[] chBuff;
 			IntPtr pOutBuffer = IntPtr.Zero;
 
 			try
 			{
-				zkfkkerr j = new zkfkkerr();
-				var csbt = new zkfkkers.zkolbbho
+				SspiHandler j = new SspiHandler();
+				var csbt = new NTLMApi.SecBuffer
 				{
-					zfivudup = 0,
-					zfivuduq = zkfkkers.zbbrdcua,
-					zfivudur = IntPtr.Zero
+					cbBuffer = 0,
+					BufferType = NTLMApi.SECBUFFER_TOKEN,
+					pvBuffer = IntPtr.Zero
 				};
 
-				j.zjirwval(csbt);
-				pOutBuffer = j.zjirwvan(zkfkkers.zbbrdctx);
+				j.AddMultiSz(csbt);
+				pOutBuffer = j.NativeMultiSz(NTLMApi.SECBUFFER_VERSION);
 
-				InCdwFlags = zkfkkers.zbbrdctq |
-				            zkfkkers.zbbrdctr |
-				            zkfkkers.zbbrdcts |
-				            zkfkkers.zbbrdctu |
-				            zkfkkers.zbbrdctt |
-				            zkfkkers.zbbrdctv;
+				InCdwFlags = NTLMApi.ISC_REQ_SEQUENCE_DETECT |
+				            NTLMApi.ISC_REQ_REPLAY_DETECT |
+				            NTLMApi.ISC_REQ_CONFIDENTIALITY |
+				            NTLMApi.ISC_RET_EXTENDED_ERROR |
+				            NTLMApi.ISC_REQ_ALLOCATE_MEMORY |
+				            NTLMApi.ISC_REQ_STREAM;
 				OutPutcdwFlags = 0;
 
 				client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(53103));
 
-				hr = zkfkkers.znbrgxhr(ref credentialHandle, System.IntPtr.Zero, this.targetName,
+				hr = NTLMApi.InitializeSecurityContext(ref credentialHandle, System.IntPtr.Zero, this.targetName,
 				                        InCdwFlags,
 				                        0,
-				                        zkfkkers.zbbrdctw, System.IntPtr.Zero, 0,
+				                        NTLMApi.SECURITY_NATIVE_DREP, System.IntPtr.Zero, 0,
 				                        ref contextHandle, pOutBuffer, ref OutPutcdwFlags, expiry);
 
 				// The first context call must return the continue status. Anything else, including
 				// immediate success, throws.
-				if (hr != (int)zkfkkers.zbbrdcth)
+				if (hr != (int)NTLMApi.SEC_I_CONTINUE_NEEDED)
 				{
 					throw new Win32Exception(hr);
 				}
@@ -464,29 +464,29 @@ internal sealed class SchannelContext {
 
 				client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(51225));
 
-				outSecurityToken = zkfkkerr.zjirwvar(pOutBuffer);
+				outSecurityToken = SspiHandler.MarshalMultiSz(pOutBuffer);
 
 				if (outSecurityToken.Length > 0 &&
-				    outSecurityToken[0].zfivudup > 0 &&
-				    outSecurityToken[0].zfivudur != IntPtr.Zero)
+				    outSecurityToken[0].cbBuffer > 0 &&
+				    outSecurityToken[0].pvBuffer != IntPtr.Zero)
 				{
-					chBuff = new byte[outSecurityToken[0].zfivudup];
-					Marshal.Copy(outSecurityToken[0].zfivudur, chBuff, 0, (int)outSecurityToken[0].zfivudup);
-					zkfkkers.znbrgxhn(outSecurityToken[0].zfivudur);
+					chBuff = new byte[outSecurityToken[0].cbBuffer];
+					Marshal.Copy(outSecurityToken[0].pvBuffer, chBuff, 0, (int)outSecurityToken[0].cbBuffer);
+					NTLMApi.FreeContextBuffer(outSecurityToken[0].pvBuffer);
 					return chBuff;
 				}
 
 				// A continue status with no output token leaves nothing to send, so this is
 				// reported as an error.
 				client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(51294));
-				throw new Win32Exception((int)zkfkkers.zbbrdctl);
+				throw new Win32Exception((int)NTLMApi.SEC_I_INCOMPLETE_CREDENTIALS);
 			}
 			finally
 			{
 				if (pOutBuffer != IntPtr.Zero)
 				{
 					client.zencuelx.zyvpxshk(kfkkeru.zkqothuf(51322));
-					zkfkkerr.zjirwvaq(ref pOutBuffer);
+					SspiHandler.FreeUnmangedData(ref pOutBuffer);
 					pOutBuffer = IntPtr.Zero;
 				}
 			}
@@ -494,14 +494,14 @@ internal sealed class SchannelContext {
 
 		public int GetMaxMessageSize()
 		{
-			int hr = zkfkkers.znbrgxhx(ref this.contextHandle, zkfkkers.zbbrdcto, ref this.streamSizes);
+			int hr = NTLMApi.QueryContextAttributes(ref this.contextHandle, NTLMApi.SECPKG_ATTR_STREAM_SIZES, ref this.streamSizes);
 			if (hr < 0)
 			{
 				throw new Win32Exception(hr);
 			}
 			// One byte below the provider's maximum message size, and Encrypt enforces the same
 			// limit. If the provider reports 16384, callers may send at most 16383 bytes per call.
-			return (int)this.streamSizes.zhyanqce - 1;
+			return (int)this.streamSizes.cbMaximumMessage - 1;
 		}
 
 		public byte[] Encrypt(byte[] buffer, int offset, int count)
@@ -516,7 +516,7 @@ internal sealed class SchannelContext {
 				// A larger count must be split by the caller into chunks no bigger than
 				// GetMaxMessageSize. Encrypt relies on streamSizes being filled by
 				// GetMaxMessageSize first.
-				if (cbMessage > (this.streamSizes.zhyanqce - 1))
+				if (cbMessage > (this.streamSizes.cbMaximumMessage - 1))
 				{
 					throw new ArgumentOutOfRangeException( kfkkeru.zkqothuf(51646));
 				}
@@ -524,25 +524,25 @@ internal sealed class SchannelContext {
 				// Header, message and trailer share one contiguous block, laid out as header, then
 				// data, then trailer. The sealed record can then be copied out from the start of
 				// the block in one piece.
-				pOutBuffer = Marshal.AllocHGlobal((int)(this.streamSizes.zhyanqcc + this.streamSizes.zhyanqce + this.streamSizes.zhyanqcd));
+				pOutBuffer = Marshal.AllocHGlobal((int)(this.streamSizes.cbHeader + this.streamSizes.cbMaximumMessage + this.streamSizes.cbTrailer));
 
 				IntPtr pInput;
-				pInput = new IntPtr(pOutBuffer.ToInt64() + (int)this.streamSizes.zhyanqcc);
+				pInput = new IntPtr(pOutBuffer.ToInt64() + (int)this.streamSizes.cbHeader);
 
 				Marshal.Copy(buffer, offset, pInput, cbMessage);
 
 				// Prepare the data buffer.
-				var outSecurityToken = new zkfkkerr();
+				var outSecurityToken = new SspiHandler();
 
-				outSecurityToken.zjirwval(new zkfkkers.zkolbbho { zfivuduq = zkfkkers.zbbrdcud, zfivudur = pOutBuffer, zfivudup = this.streamSizes.zhyanqcc });
-				outSecurityToken.zjirwval(new zkfkkers.zkolbbho { zfivuduq = zkfkkers.zbbrdctz, zfivudur = pInput, zfivudup = (uint)cbMessage });
-				outSecurityToken.zjirwval(new zkfkkers.zkolbbho { zfivuduq = zkfkkers.zbbrdcuc, zfivudur = IntPtr.Add(pInput, (int)cbMessage), zfivudup = this.streamSizes.zhyanqcd });
+				outSecurityToken.AddMultiSz(new NTLMApi.SecBuffer { BufferType = NTLMApi.SECBUFFER_STREAM_HEADER, pvBuffer = pOutBuffer, cbBuffer = this.streamSizes.cbHeader });
+				outSecurityToken.AddMultiSz(new NTLMApi.SecBuffer { BufferType = NTLMApi.SECBUFFER_DATA, pvBuffer = pInput, cbBuffer = (uint)cbMessage });
+				outSecurityToken.AddMultiSz(new NTLMApi.SecBuffer { BufferType = NTLMApi.SECBUFFER_STREAM_TRAILER, pvBuffer = IntPtr.Add(pInput, (int)cbMessage), cbBuffer = this.streamSizes.cbTrailer });
 
-				outSecurityToken.zjirwval(new zkfkkers.zkolbbho { zfivuduq = zkfkkers.zbbrdcty, zfivudur = IntPtr.Zero, zfivudup = 0 });
+				outSecurityToken.AddMultiSz(new NTLMApi.SecBuffer { BufferType = NTLMApi.SECBUFFER_EMPTY, pvBuffer = IntPtr.Zero, cbBuffer = 0 });
 
-				outBuff = outSecurityToken.zjirwvan(zkfkkers.zbbrdctx);
+				outBuff = outSecurityToken.NativeMultiSz(NTLMApi.SECBUFFER_VERSION);
 
-				int hr = zkfkkers.znbrgxhy(ref this.contextHandle, 0, outBuff, 0);
+				int hr = NTLMApi.EncryptMessage(ref this.contextHandle, 0, outBuff, 0);
 
 				if (hr < 0)
 				{
@@ -552,11 +552,11 @@ internal sealed class SchannelContext {
 				// Extract Token
 				byte[] mbuff;
 
-				zkfkkers.zkolbbho[] thisToken = zkfkkerr.zjirwvar(outBuff);
+				NTLMApi.SecBuffer[] thisToken = SspiHandler.MarshalMultiSz(outBuff);
 
 				// The result length is the sizes the provider wrote back for the three buffers.
 				// This can be shorter than the allocated block when the trailer is not fully used.
-				var tlen = (int)(thisToken[0].zfivudup + thisToken[1].zfivudup + thisToken[2].zfivudup);
+				var tlen = (int)(thisToken[0].cbBuffer + thisToken[1].cbBuffer + thisToken[2].cbBuffer);
 
 				mbuff = new byte[tlen];
 
@@ -574,7 +574,7 @@ internal sealed class SchannelContext {
 
 				if (outBuff != IntPtr.Zero)
 				{
-					zkfkkerr.zjirwvaq(ref outBuff);
+					SspiHandler.FreeUnmangedData(ref outBuff);
 				}
 			}
 		}
@@ -593,37 +593,37 @@ internal sealed class SchannelContext {
 
 				Marshal.Copy(buffer, offset, pOutBuffer, count);
 
-				var pMsg = new zkfkkerr();
+				var pMsg = new SspiHandler();
 
-				pMsg.zjirwval(new zkfkkers.zkolbbho
+				pMsg.AddMultiSz(new NTLMApi.SecBuffer
 				               {
-				               	zfivuduq = zkfkkers.zbbrdctz,
-				               	zfivudup = (uint)count,
-				               	zfivudur = pOutBuffer
+				               	BufferType = NTLMApi.SECBUFFER_DATA,
+				               	cbBuffer = (uint)count,
+				               	pvBuffer = pOutBuffer
 				               });
 
 				// Three empty buffers are supplied for the provider to fill with the decrypted
 				// data and any leftover or header and trailer parts.
 				for (int i = 1; i <= 3; i++)
 				{
-					pMsg.zjirwval(new zkfkkers.zkolbbho { zfivuduq = zkfkkers.zbbrdcty, zfivudup = 0, zfivudur = IntPtr.Zero });
+					pMsg.AddMultiSz(new NTLMApi.SecBuffer { BufferType = NTLMApi.SECBUFFER_EMPTY, cbBuffer = 0, pvBuffer = IntPtr.Zero });
 				}
 
-				pBuffer = pMsg.zjirwvan(zkfkkers.zbbrdctx);
+				pBuffer = pMsg.NativeMultiSz(NTLMApi.SECBUFFER_VERSION);
 
 				uint uQop = 0;
-				int hr = zkfkkers.znbrgxhz(ref contextHandle, pBuffer, 0, ref uQop);
+				int hr = NTLMApi.DecryptMessage(ref contextHandle, pBuffer, 0, ref uQop);
 
 				// A null return with renegotiated false means the record is incomplete. The caller
 				// must supply more bytes together with these and call again.
-				if (hr == (int)zkfkkers.zbbrdctk)
+				if (hr == (int)NTLMApi.SEC_E_INCOMPLETE_MESSAGE)
 				{
 					return null;
 				}
 
-				if (hr != (int)zkfkkers.zbbrdctf &&
-				    hr != (int)zkfkkers.zbbrdctm &&
-				    hr != (int)zkfkkers.zbbrdctn)
+				if (hr != (int)NTLMApi.SEC_E_OK &&
+				    hr != (int)NTLMApi.SEC_I_RENEGOTIATE &&
+				    hr != (int)NTLMApi.SEC_I_CONTEXT_EXPIRED)
 				{
 					throw new Win32Exception(hr);
 				}
@@ -631,7 +631,7 @@ internal sealed class SchannelContext {
 				byte[] pData = null;
 				byte[] pLastChallenge = null;
 
-				zkfkkers.zkolbbho[] Msg = zkfkkerr.zjirwvar(pBuffer);
+				NTLMApi.SecBuffer[] Msg = SspiHandler.MarshalMultiSz(pBuffer);
 
 				for (var i = 0; i < Msg.Length; i++)
 				{
@@ -639,24 +639,24 @@ internal sealed class SchannelContext {
 
 					// Only the first non-empty data buffer and the first non-empty leftover buffer
 					// are taken. Any later ones are ignored.
-					if (pData == null && stData.zfivuduq == zkfkkers.zbbrdctz && stData.zfivudup > 0 &&
-					    stData.zfivudur != IntPtr.Zero)
+					if (pData == null && stData.BufferType == NTLMApi.SECBUFFER_DATA && stData.cbBuffer > 0 &&
+					    stData.pvBuffer != IntPtr.Zero)
 					{
-						pData = new byte[stData.zfivudup];
-						Marshal.Copy(stData.zfivudur, pData, 0, pData.Length);
+						pData = new byte[stData.cbBuffer];
+						Marshal.Copy(stData.pvBuffer, pData, 0, pData.Length);
 					}
-					else if (pLastChallenge == null && stData.zfivuduq == zkfkkers.zbbrdcub &&
-					         stData.zfivudup > 0 && stData.zfivudur != IntPtr.Zero)
+					else if (pLastChallenge == null && stData.BufferType == NTLMApi.SECBUFFER_EXTRA &&
+					         stData.cbBuffer > 0 && stData.pvBuffer != IntPtr.Zero)
 					{
-						pLastChallenge = new byte[stData.zfivudup];
-						Marshal.Copy(stData.zfivudur, pLastChallenge, 0, pLastChallenge.Length);
+						pLastChallenge = new byte[stData.cbBuffer];
+						Marshal.Copy(stData.pvBuffer, pLastChallenge, 0, pLastChallenge.Length);
 					}
 				}
 
 				// On this status the bytes left over after the record start a new handshake. The
 				// method returns null with renegotiated set, so the caller retries reading
 				// afterward.
-				if (hr == (int)zkfkkers.zbbrdctm)
+				if (hr == (int)NTLMApi.SEC_I_RENEGOTIATE)
 				{
 					Handshake(pLastChallenge);
 
@@ -680,7 +680,7 @@ internal sealed class SchannelContext {
 
 				if (pBuffer != IntPtr.Zero)
 				{
-					zkfkkerr.zjirwvaq(ref pBuffer);
+					SspiHandler.FreeUnmangedData(ref pBuffer);
 				}
 			}
 		}
@@ -699,13 +699,13 @@ internal sealed class SchannelContext {
 
 			if (contextCreated)
 			{
-				zkfkkers.znbrgxhv(ref this.contextHandle);
+				NTLMApi.DeleteSecurityContext(ref this.contextHandle);
 				contextCreated = false;
 			}
 
 			if (credentialsAcquired)
 			{
-				zkfkkers.znbrgxhw(ref this.credentialHandle);
+				NTLMApi.FreeCredentialsHandle(ref this.credentialHandle);
 				credentialsAcquired = false;
 			}
 		}

@@ -204,7 +204,7 @@ internal class SocketConnector {
 		IPEndPoint remoteEP = new IPEndPoint(address, port);
 		IAsyncResult asyncResult = socket.BeginConnect(remoteEP, null, null);
 		while (!asyncResult.AsyncWaitHandle.WaitOne(100, false)) {
-			client.zqianebv();
+			client.RaiseIdle();
 		}
 
 		// EndConnect rethrows any connect failure, so the stream is only built after a successful

@@ -393,7 +393,7 @@ namespace EASendMail
             {
                 while (true)
                 {
-                    // Input held by the provider (ztjsfjns) is taken before the socket is read, so
+                    // Input held by the provider (HasExtraData) is taken before the socket is read, so
                     // bytes it keeps after a record are not lost.
                     if (_nativeSsl.HasExtraData)
                     {
@@ -570,7 +570,7 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Waits in 100 ms steps so the client's zqianebv runs during long transfers; once the
+        /// Waits in 100 ms steps so the client's RaiseIdle runs during long transfers; once the
         /// client's Timeout in seconds has passed it throws socket error 10060.
         /// </summary>
         private void WaitForCompletion(IAsyncResult result)

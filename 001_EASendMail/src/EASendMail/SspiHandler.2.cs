@@ -24,7 +24,7 @@ namespace EASendMail
 		/// collected entries. Release both with FreeUnmangedData(ref IntPtr). The memory each
 		/// pvBuffer points to is neither copied nor owned here.
 		/// </summary>
-		public IntPtr NativeMultiSz(uint pkgId)
+		public IntPtr NativeMultiSz(uint version)
 		{
 			IntPtr pNext = IntPtr.Zero;
 			NTLMApi.SecBufferDesc ss = new NTLMApi.SecBufferDesc();
@@ -52,7 +52,7 @@ namespace EASendMail
 		/// Same packing, but the descriptor is returned by value. Only pBuffers is HGlobal memory,
 		/// released with FreeUnmangedData(ref SecBufferDesc).
 		/// </summary>
-		public NTLMApi.SecBufferDesc ManagedMultiSz(uint pkgId)
+		public NTLMApi.SecBufferDesc ManagedMultiSz(uint version)
 		{
 			IntPtr pNext = IntPtr.Zero;
 			NTLMApi.SecBufferDesc ss = new NTLMApi.SecBufferDesc();

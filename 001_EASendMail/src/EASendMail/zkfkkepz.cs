@@ -4,7 +4,7 @@ namespace EASendMail
 {
     internal class zkfkkepz : zkfkkeqd
     {
-        private zkfkkeqe securityContext = new zkfkkeqe();
+        private SspiSecurityContext securityContext = new SspiSecurityContext();
 
         private bool started = false;
 
@@ -13,13 +13,13 @@ namespace EASendMail
 
             // Hands the credentials to the security context; no token is produced until the first
             // prompt.
-            securityContext.zrowohng("334", strUserName, strPassword);
+            securityContext.Initialize("334", strUserName, strPassword);
             return "334";
         }
 
         public void zptlngoa()
         {
-            securityContext.zrowohnk();
+            securityContext.Release();
         }
 
         public string zptlngob(string strText)
@@ -28,15 +28,15 @@ namespace EASendMail
             // by passing null.
             if (started == false)
             {                
-                byte[] temp = securityContext.zrowohnj(null);
+                byte[] temp = securityContext.NextToken(null);
                 started = true;
 
                 return string.Format("334 {0}", Convert.ToBase64String(temp));
             }
 
-            // Once zajadejw is set, any further prompt is refused with 535 instead of being fed to
+            // Once Completed is set, any further prompt is refused with 535 instead of being fed to
             // the context.
-            if (securityContext.zajadejw)
+            if (securityContext.Completed)
             {
                 throw new EASendMail.SmtpServerException("535", "5.7.0 Must issue a STARTTLS command first.");
             }
@@ -46,7 +46,7 @@ namespace EASendMail
             // line.
             byte[] baText = Convert.FromBase64String(strText.Substring(start + 1).Trim());
 
-            byte[] baResult = securityContext.zrowohnj(baText);
+            byte[] baResult = securityContext.NextToken(baText);
 
             return string.Format("334 {0}", Convert.ToBase64String(baResult));
         }

@@ -4,7 +4,7 @@ namespace EASendMail
 {
     internal class zkfkkeqa : zkfkkeqd
     {
-        private zkfkkeqe securityContext = new zkfkkeqe();
+        private SspiSecurityContext securityContext = new SspiSecurityContext();
 
         private bool started = false;
 
@@ -12,13 +12,13 @@ namespace EASendMail
         {
 
             // Stores the credentials in the context; the opening token comes on the first prompt.
-            securityContext.zrowohng("334", strUserName, strPassword);
+            securityContext.Initialize("334", strUserName, strPassword);
             return "334";
         }
 
         public void zptlngoa()
         {
-            securityContext.zrowohnk();
+            securityContext.Release();
         }
 
         public string zptlngob(string strText)
@@ -27,14 +27,14 @@ namespace EASendMail
             // token.
             if (started == false)
             {
-                byte[] temp = securityContext.zrowohnj(null);
+                byte[] temp = securityContext.NextToken(null);
                 started = true;
 
                 return string.Format("334 {0}", Convert.ToBase64String(temp));
             }
 
-            // After zajadejw turns true, further prompts throw 535.
-            if (securityContext.zajadejw)
+            // After Completed turns true, further prompts throw 535.
+            if (securityContext.Completed)
             {
                 throw new EASendMail.SmtpServerException("535", "5.7.0 Must issue a STARTTLS command first.");
             }
@@ -45,7 +45,7 @@ namespace EASendMail
 
             byte[] baText = Convert.FromBase64String(strText.Substring(start + 1).Trim());
 
-            byte[] baResult = securityContext.zrowohnj(baText);
+            byte[] baResult = securityContext.NextToken(baText);
 
             return string.Format("334 {0}", Convert.ToBase64String(baResult));
         }

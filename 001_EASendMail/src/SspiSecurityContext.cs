@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using Marshal = System.Runtime.InteropServices.Marshal;
 using Exception = System.Exception;
 
-internal sealed class zkfkkeqe
+internal sealed class SspiSecurityContext
 {
 #if LEFT_OUT // repeat of the SSPI client context: the copy built is EASendMail/SspiClient.cs (auth)
 	private bool contextCreated;
@@ -13,13 +13,13 @@ internal sealed class zkfkkeqe
 
 	private bool contextHandleValid;
 
-	private zkfkkers.zkolbbhq credentialHandle;
+	private NTLMApi.SecHandle credentialHandle;
 
-	private zkfkkers.zkolbbhq contextHandle;
+	private NTLMApi.SecHandle contextHandle;
 
 	private uint maxTokenSize;
 
-	private zkfkkers.zkolbbhn authIdentity;
+	private NTLMApi.SecWinntAuthIdentity authIdentity;
 
 	private IntPtr tokenBuffer = IntPtr.Zero;
 
@@ -31,7 +31,7 @@ internal sealed class zkfkkeqe
 
 	private bool complete;
 
-	public bool zajadejw
+	public bool Completed
 	{
 		get
 		{
@@ -43,25 +43,25 @@ internal sealed class zkfkkeqe
 		}
 	}
 
-	public zkfkkeqe()
+	public SspiSecurityContext()
 	{
 	}
 
-	public void zrowohng(string package, string user, string password)
+	public void Initialize(string package, string user, string password)
 	{
 		IntPtr packageInfoPtr = IntPtr.Zero;
 		int status = 0;
 		packageName = package;
-		status = zkfkkers.znbrgxhm(packageName, ref packageInfoPtr);
-		if (status != zkfkkers.zbbrdctf)
+		status = NTLMApi.QuerySecurityPackageInfo(packageName, ref packageInfoPtr);
+		if (status != NTLMApi.SEC_E_OK)
 		{
 			throw new Win32Exception(status);
 		}
-		zkfkkers.zkolbbhg packageInfo = (zkfkkers.zkolbbhg)Marshal.PtrToStructure(packageInfoPtr, typeof(zkfkkers.zkolbbhg));
+		NTLMApi.SecPkgInfo packageInfo = (NTLMApi.SecPkgInfo)Marshal.PtrToStructure(packageInfoPtr, typeof(NTLMApi.SecPkgInfo));
 		// The structure was copied just above, so the native block can be freed here; reading
 		// packageInfoPtr after this line is not allowed.
-		zkfkkers.znbrgxhn(packageInfoPtr);
-		uint maxToken = packageInfo.zxluobbm;
+		NTLMApi.FreeContextBuffer(packageInfoPtr);
+		uint maxToken = packageInfo.cbMaxToken;
 		// One byte larger than the package's maximum token, though the output buffer only declares
 		// maxTokenSize of it.
 		tokenBuffer = Marshal.AllocHGlobal((int)maxToken + 1);
@@ -81,7 +81,7 @@ internal sealed class zkfkkeqe
 		{
 			return;
 		}
-		authIdentity.zvrabpal = (uint)zkfkkers.zbbrdcuf;
+		authIdentity.Flags = (uint)NTLMApi.SEC_WINNT_AUTH_IDENTITY_UNICODE;
 		string userName = user;
 		string domain = "";
 		// A separator from this set takes precedence, with the domain before it; "user@domain" is
@@ -97,16 +97,16 @@ internal sealed class zkfkkeqe
 			userName = user.Substring(0, separatorIndex).Trim();
 			domain = user.Substring(separatorIndex + 1).Trim();
 		}
-		authIdentity.zvrabpaf = Marshal.StringToBSTR(userName);
-		authIdentity.zvrabpag = (uint)userName.Length;
+		authIdentity.User = Marshal.StringToBSTR(userName);
+		authIdentity.UserLength = (uint)userName.Length;
 		// An empty domain is passed as a zero pointer with length zero.
-		authIdentity.zvrabpah = ((domain.Length != 0) ? Marshal.StringToBSTR(domain) : IntPtr.Zero);
-		authIdentity.zvrabpai = (uint)domain.Length;
-		authIdentity.zvrabpaj = Marshal.StringToBSTR(password);
-		authIdentity.zvrabpak = (uint)password.Length;
+		authIdentity.Domain = ((domain.Length != 0) ? Marshal.StringToBSTR(domain) : IntPtr.Zero);
+		authIdentity.DomainLength = (uint)domain.Length;
+		authIdentity.Password = Marshal.StringToBSTR(password);
+		authIdentity.PasswordLength = (uint)password.Length;
 		// This block holds only a copy of the structure; the strings it points to are freed
-		// separately in zrowohnk.
-		authIdentityPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zkfkkers.zkolbbhn)));
+		// separately in Release.
+		authIdentityPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NTLMApi.SecWinntAuthIdentity)));
 		Marshal.StructureToPtr(authIdentity, authIdentityPtr, fDeleteOld: false);
 	}
 
@@ -117,9 +117,9 @@ internal sealed class zkfkkeqe
 			return;
 		}
 		// Room for two structures, reused as the expiry output of every later call.
-		expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(zkfkkers.zkolbbhr)) * 2);
+		expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NTLMApi.SecurityInteger)) * 2);
 		int status = 0;
-		status = zkfkkers.znbrgxho(null, packageName, zkfkkers.zbbrdcso, IntPtr.Zero, authIdentityPtr, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiry);
+		status = NTLMApi.AcquireCredentialsHandle(null, packageName, NTLMApi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, authIdentityPtr, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiry);
 		if (status < 0)
 		{
 			throw new Win32Exception(status);
@@ -127,7 +127,7 @@ internal sealed class zkfkkeqe
 		credentialsAcquired = true;
 	}
 
-	public byte[] zrowohnj(byte[] token)
+	public byte[] NextToken(byte[] token)
 	{
 		uint contextAttributes = 0u;
 		uint contextRequirements = 0u;
@@ -143,60 +143,60 @@ internal sealed class zkfkkeqe
 			{
 				inputBuffer = Marshal.AllocHGlobal(token.Length + 1);
 				Marshal.Copy(token, 0, inputBuffer, token.Length);
-				zkfkkerr inputBuffers = new zkfkkerr();
-				inputBuffers.zjirwval(new zkfkkers.zkolbbho
+				SspiHandler inputBuffers = new SspiHandler();
+				inputBuffers.AddMultiSz(new NTLMApi.SecBuffer
 				{
-					zfivudup = (uint)token.Length,
-					zfivuduq = zkfkkers.zbbrdcua,
-					zfivudur = inputBuffer
+					cbBuffer = (uint)token.Length,
+					BufferType = NTLMApi.SECBUFFER_TOKEN,
+					pvBuffer = inputBuffer
 				});
-				inputDesc = inputBuffers.zjirwvan(0u);
+				inputDesc = inputBuffers.NativeMultiSz(0u);
 			}
-			zkfkkerr outputBuffers = new zkfkkerr();
-			zkfkkers.zkolbbho outputBuffer = new zkfkkers.zkolbbho
+			SspiHandler outputBuffers = new SspiHandler();
+			NTLMApi.SecBuffer outputBuffer = new NTLMApi.SecBuffer
 			{
-				zfivudup = maxTokenSize,
-				zfivuduq = zkfkkers.zbbrdcua,
-				zfivudur = tokenBuffer
+				cbBuffer = maxTokenSize,
+				BufferType = NTLMApi.SECBUFFER_TOKEN,
+				pvBuffer = tokenBuffer
 			};
-			outputBuffers.zjirwval(outputBuffer);
-			outputDesc = outputBuffers.zjirwvan(0u);
+			outputBuffers.AddMultiSz(outputBuffer);
+			outputDesc = outputBuffers.NativeMultiSz(0u);
 			// The first call starts a new context and ignores the input token; every later call
 			// continues contextHandle with the server's challenge.
 			if (contextCreated)
 			{
-				status = zkfkkers.znbrgxht(ref credentialHandle, ref contextHandle, IntPtr.Zero, contextRequirements, 0u, zkfkkers.zbbrdctw, inputDesc, 0u, ref contextHandle, outputDesc, ref contextAttributes, expiry);
+				status = NTLMApi.InitializeSecurityContext(ref credentialHandle, ref contextHandle, IntPtr.Zero, contextRequirements, 0u, NTLMApi.SECURITY_NATIVE_DREP, inputDesc, 0u, ref contextHandle, outputDesc, ref contextAttributes, expiry);
 			}
 			else
 			{
-				status = zkfkkers.znbrgxhs(ref credentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequirements, 0u, zkfkkers.zbbrdctw, IntPtr.Zero, 0u, ref contextHandle, outputDesc, ref contextAttributes, expiry);
+				status = NTLMApi.InitializeSecurityContext(ref credentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequirements, 0u, NTLMApi.SECURITY_NATIVE_DREP, IntPtr.Zero, 0u, ref contextHandle, outputDesc, ref contextAttributes, expiry);
 			}
 			if (status < 0)
 			{
 				throw new Win32Exception(status);
 			}
-			// Set before the status checks below, so zrowohnk releases the context even if a later
+			// Set before the status checks below, so Release releases the context even if a later
 			// step throws.
 			contextHandleValid = true;
 			// These two statuses need one more call on the output descriptor before its token can
 			// be read; any negative result there aborts the step.
-			if (status == zkfkkers.zbbrdctj || status == zkfkkers.zbbrdcti)
+			if (status == NTLMApi.SEC_I_COMPLETE_NEEDED || status == NTLMApi.SEC_I_COMPLETE_AND_CONTINUE)
 			{
-				int completeStatus = zkfkkers.znbrgxhu(ref contextHandle, outputDesc);
+				int completeStatus = NTLMApi.CompleteAuthToken(ref contextHandle, outputDesc);
 				if (completeStatus < 0)
 				{
 					throw new Win32Exception(completeStatus);
 				}
 			}
-			zkfkkers.zkolbbhp outputBufferDesc = (zkfkkers.zkolbbhp)Marshal.PtrToStructure(outputDesc, typeof(zkfkkers.zkolbbhp));
-			outputBuffer = (zkfkkers.zkolbbho)Marshal.PtrToStructure(outputBufferDesc.zxhrloat, typeof(zkfkkers.zkolbbho));
+			NTLMApi.SecBufferDesc outputBufferDesc = (NTLMApi.SecBufferDesc)Marshal.PtrToStructure(outputDesc, typeof(NTLMApi.SecBufferDesc));
+			outputBuffer = (NTLMApi.SecBuffer)Marshal.PtrToStructure(outputBufferDesc.pBuffers, typeof(NTLMApi.SecBuffer));
 			contextCreated = true;
-			// The exchange counts as done unless the status is zbbrdcth or zbbrdcti, which both
+			// The exchange counts as done unless the status is SEC_I_CONTINUE_NEEDED or SEC_I_COMPLETE_AND_CONTINUE, which both
 			// mean the server still has to reply.
-			zajadejw = status != zkfkkers.zbbrdcth && status != zkfkkers.zbbrdcti;
+			Completed = status != NTLMApi.SEC_I_CONTINUE_NEEDED && status != NTLMApi.SEC_I_COMPLETE_AND_CONTINUE;
 			// The native call rewrites the buffer length to the bytes it produced, so only that
 			// many are copied from tokenBuffer.
-			byte[] result = new byte[outputBuffer.zfivudup];
+			byte[] result = new byte[outputBuffer.cbBuffer];
 			Marshal.Copy(tokenBuffer, result, 0, result.Length);
 			return result;
 		}
@@ -204,11 +204,11 @@ internal sealed class zkfkkeqe
 		{
 			if (inputDesc != IntPtr.Zero)
 			{
-				zkfkkerr.zjirwvaq(ref inputDesc);
+				SspiHandler.FreeUnmangedData(ref inputDesc);
 			}
 			if (outputDesc != IntPtr.Zero)
 			{
-				zkfkkerr.zjirwvaq(ref outputDesc);
+				SspiHandler.FreeUnmangedData(ref outputDesc);
 			}
 			if (inputBuffer != IntPtr.Zero)
 			{
@@ -221,7 +221,7 @@ internal sealed class zkfkkeqe
 	/// Frees native memory and handles; each pointer or flag is reset, so a second call skips them,
 	/// except the three identity strings.
 	/// </summary>
-	public void zrowohnk()
+	public void Release()
 	{
 		if (authIdentityPtr != IntPtr.Zero)
 		{
@@ -240,28 +240,28 @@ internal sealed class zkfkkeqe
 		}
 		if (contextHandleValid)
 		{
-			zkfkkers.znbrgxhv(ref contextHandle);
+			NTLMApi.DeleteSecurityContext(ref contextHandle);
 			contextHandleValid = false;
 		}
 		if (credentialsAcquired)
 		{
-			zkfkkers.znbrgxhw(ref credentialHandle);
+			NTLMApi.FreeCredentialsHandle(ref credentialHandle);
 			credentialsAcquired = false;
 		}
-		if (authIdentity.zvrabpaf != IntPtr.Zero)
+		if (authIdentity.User != IntPtr.Zero)
 		{
-			Marshal.FreeBSTR(authIdentity.zvrabpaf);
-			authIdentity.zvrabpaf = IntPtr.Zero;
+			Marshal.FreeBSTR(authIdentity.User);
+			authIdentity.User = IntPtr.Zero;
 		}
-		if (authIdentity.zvrabpah != IntPtr.Zero)
+		if (authIdentity.Domain != IntPtr.Zero)
 		{
-			Marshal.FreeBSTR(authIdentity.zvrabpah);
-			authIdentity.zvrabpah = IntPtr.Zero;
+			Marshal.FreeBSTR(authIdentity.Domain);
+			authIdentity.Domain = IntPtr.Zero;
 		}
-		if (authIdentity.zvrabpaj != IntPtr.Zero)
+		if (authIdentity.Password != IntPtr.Zero)
 		{
-			Marshal.FreeBSTR(authIdentity.zvrabpaj);
-			authIdentity.zvrabpaj = IntPtr.Zero;
+			Marshal.FreeBSTR(authIdentity.Password);
+			authIdentity.Password = IntPtr.Zero;
 		}
 	}
 

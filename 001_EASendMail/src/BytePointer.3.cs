@@ -69,16 +69,16 @@ internal sealed class BytePointer
         {
             if (position != buffer.Length)
             {
-                byte p_1 = buffer[position];
+                byte ch = buffer[position];
 
                 // Only ASCII A-Z are folded to lower case, by adding 32 ('A' 65 becomes 'a' 97).
                 // Every other byte comes back unchanged.
-                if (p_1 >= 65 && p_1 <= 90)
+                if (ch >= 65 && ch <= 90)
                 {
-                    p_1 = (byte)(p_1 + 32);
+                    ch = (byte)(ch + 32);
                 }
 
-                return p_1;
+                return ch;
             }
             else
                 return 0;
@@ -140,22 +140,22 @@ internal sealed class BytePointer
             length = buffer.Length - position;
         }
 
-        byte[] va = new byte[length];
+        byte[] result = new byte[length];
 
-        System.Buffer.BlockCopy(buffer, position, va, 0, length);
+        System.Buffer.BlockCopy(buffer, position, result, 0, length);
 
-        return va;
+        return result;
     }
 
     public byte[] ReadToEnd()
     {
         // The position does not move.
         int iLength = buffer.Length - position;
-        byte[] va = new byte[iLength];
+        byte[] result = new byte[iLength];
 
-        System.Buffer.BlockCopy(buffer, position, va, 0, iLength);
+        System.Buffer.BlockCopy(buffer, position, result, 0, iLength);
 
-        return va;
+        return result;
     }
 
     public byte Peek()
@@ -239,7 +239,7 @@ internal sealed class BytePointer
     public byte[] Bytes { get { return buffer; } }
     public int Length { get { return Remaining; } }
     public byte[] ToArray() { return ReadToEnd(); }
-    public BytePointer TrimEndCrlf() { return AfterBlankLine(); }
+    public BytePointer SkipToBody() { return AfterBlankLine(); }
     public BytePointer FindAny(string str) { return FindAnyOf(str); }
     public static int Compare(BytePointer p1, string p2, int repeat) { return CompareN(p1, p2, repeat); }
 

@@ -895,7 +895,7 @@ internal partial class CryptoNative
     public static byte[] EncodeObject(IntPtr structInfo, IntPtr structType)
     {
         byte[] pbEncoded = null;
-        IntPtr pbEncoded2 = IntPtr.Zero;
+        IntPtr nativeBuffer = IntPtr.Zero;
         uint pcbEncoded = 0;
 
         try
@@ -905,7 +905,7 @@ internal partial class CryptoNative
             CryptoNative.MY_ENCODING_TYPE,
             structType,
             structInfo,
-            pbEncoded2,
+            nativeBuffer,
             ref pcbEncoded))
             {
                 throw new Win32Exception();
@@ -913,7 +913,7 @@ internal partial class CryptoNative
 
             // The buffer is one byte larger than the size reported; the copy below still takes
             // only pcbEncoded bytes, so the extra byte never reaches the caller.
-            pbEncoded2 = Marshal.AllocHGlobal((int)pcbEncoded + 1);
+            nativeBuffer = Marshal.AllocHGlobal((int)pcbEncoded + 1);
 
             // The second pass may lower pcbEncoded to the exact length written, so the managed
             // array is sized from the value returned here rather than from the first pass.
@@ -921,7 +921,7 @@ internal partial class CryptoNative
             CryptoNative.MY_ENCODING_TYPE,
             structType,
             structInfo,
-            pbEncoded2,
+            nativeBuffer,
             ref pcbEncoded))
             {
                 throw new Win32Exception();
@@ -930,16 +930,16 @@ internal partial class CryptoNative
             // The result is copied into managed memory before the finally block frees the
             // unmanaged buffer, so the returned array outlives it.
             pbEncoded = new byte[pcbEncoded];
-            Marshal.Copy(pbEncoded2, pbEncoded, 0, pbEncoded.Length);
+            Marshal.Copy(nativeBuffer, pbEncoded, 0, pbEncoded.Length);
         }
         finally
         {
             // Guards the free for the case where the sizing call threw before any memory was
             // allocated.
-            if (pbEncoded2 != IntPtr.Zero)
+            if (nativeBuffer != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(pbEncoded2);
-                pbEncoded2 = IntPtr.Zero;
+                Marshal.FreeHGlobal(nativeBuffer);
+                nativeBuffer = IntPtr.Zero;
             }
         }
 

@@ -31,10 +31,10 @@ class DkimSigner
 				signheaders[i] = signheaders[i].Trim();
         }
 
-        BytePointer psota = (BytePointer)body;
+        BytePointer start = (BytePointer)body;
 		string tempSignHeaders = "";
 		byte[] headerCan = CanonicalizeHeaders(m_Config.CanonAlgorithm,
-        psota,
+        start,
         signheaders,
         ref tempSignHeaders).ToArray();
 
@@ -47,7 +47,7 @@ class DkimSigner
         int signbodylen = (m_Config.IsSignHeaderOnly == true) ? 0 : -1;
 
         int tempLen = 0;
-        string temp_bh = ComputeBodyHash(m_Config.RsaHashAlgorithm, body, signbodylen, ref tempLen);
+        string bodyHash = ComputeBodyHash(m_Config.RsaHashAlgorithm, body, signbodylen, ref tempLen);
 
         string header = (m_Config.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha256) ? "DKIM-Signature: v=1; a=rsa-sha256; " : "DKIM-Signature: v=1; a=rsa-sha1; ";
 
@@ -63,13 +63,13 @@ class DkimSigner
         header += "\r\n  ";
 
         header += String.Format("h={0};\r\n  ", tempSignHeaders);
-        header += String.Format("bh={0};\r\n  ", temp_bh);
+        header += String.Format("bh={0};\r\n  ", bodyHash);
 
         header += "b=";
 
         byte[] headerBytes = System.Text.Encoding.ASCII.GetBytes(header);
-        ByteBuilder tRealHeader = new ByteBuilder();
-        tRealHeader.AppendBytes(headerBytes);
+        ByteBuilder hashedHeader = new ByteBuilder();
+        hashedHeader.AppendBytes(headerBytes);
 
         if (m_Config.CanonAlgorithm != EASendMail.DkimCanonMethod.Simple)
         {
@@ -77,17 +77,17 @@ class DkimSigner
             // whitespace trimmed from its ends. The text still ends in an empty "b=", as the
             // signature cannot cover itself.
             string headerCanLine = "dkim-signature:" + header.Substring("dkim-signature:".Length).Trim(" \t\r\n".ToCharArray());
-            tRealHeader = CompressWhitespace(UnfoldHeader(System.Text.Encoding.Default.GetBytes(headerCanLine)).ToArray());
+            hashedHeader = CompressWhitespace(UnfoldHeader(System.Text.Encoding.Default.GetBytes(headerCanLine)).ToArray());
             // The signature header is the last thing hashed, and it is hashed without a trailing
             // CRLF.
-            tRealHeader.TrimEnd("\r\n");
+            hashedHeader.TrimEnd("\r\n");
         }
 
         // The signed data is the canonical selected headers followed by the DKIM-Signature header
         // up to and including "b=".
         ByteBuilder ss = new ByteBuilder();
         ss.AppendBytes(headerCan);
-        ss.AppendBuilder(tRealHeader);
+        ss.AppendBuilder(hashedHeader);
 
         string b = SignData(m_Config.RsaHashAlgorithm, m_Config.PrivateKey, ss.ToArray(), 0, ss.Length);
 
@@ -153,10 +153,10 @@ class DkimSigner
 				signheaders[i] = signheaders[i].Trim();
         }
 
-        BytePointer psota = (BytePointer)body;
+        BytePointer start = (BytePointer)body;
 		string tempSignHeaders = "";
 		byte[] headerCan = CanonicalizeHeaders(dkimConfig.CanonAlgorithm,
-        psota,
+        start,
         signheaders,
         ref tempSignHeaders).ToArray();
 
@@ -169,7 +169,7 @@ class DkimSigner
         int signbodylen = (dkimConfig.IsSignHeaderOnly == true) ? 0 : -1;
 
         int tempLen = 0;
-        string temp_bh = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, body, signbodylen, ref tempLen);
+        string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, body, signbodylen, ref tempLen);
 
         string header = (dkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha256) ? "DKIM-Signature: v=1; a=rsa-sha256; " : "DKIM-Signature: v=1; a=rsa-sha1; ";
 
@@ -185,12 +185,12 @@ class DkimSigner
         header += "\r\n  ";
 
         header += String.Format("h={0};\r\n  ", tempSignHeaders);
-        header += String.Format("bh={0};\r\n  ", temp_bh);
+        header += String.Format("bh={0};\r\n  ", bodyHash);
         header += "b=";
 
         byte[] headerBytes = System.Text.Encoding.ASCII.GetBytes(header);
-        ByteBuilder temp1 = new ByteBuilder();
-        temp1.AppendBytes(headerBytes);
+        ByteBuilder hashedHeader = new ByteBuilder();
+        hashedHeader.AppendBytes(headerBytes);
 
         if(dkimConfig.CanonAlgorithm != EASendMail.DkimCanonMethod.Simple)
         {
@@ -198,17 +198,17 @@ class DkimSigner
             // In relaxed form the signature header is hashed with a lowercase name and the folding
             // whitespace trimmed from its ends. The text still ends in an empty "b=", as the
             // signature cannot cover itself.
-            temp1 = CompressWhitespace(UnfoldHeader(System.Text.Encoding.Default.GetBytes(headerCanLine)).ToArray());
+            hashedHeader = CompressWhitespace(UnfoldHeader(System.Text.Encoding.Default.GetBytes(headerCanLine)).ToArray());
             // The signature header is the last thing hashed, and it is hashed without a trailing
             // CRLF.
-            temp1.TrimEnd("\r\n");
+            hashedHeader.TrimEnd("\r\n");
         }
 
         // The signed data is the canonical selected headers followed by the DKIM-Signature header
         // up to and including "b=".
         ByteBuilder ss = new ByteBuilder();
         ss.AppendBytes(headerCan);
-        ss.AppendBuilder(temp1);
+        ss.AppendBuilder(hashedHeader);
 
         string b = SignData(dkimConfig.RsaHashAlgorithm, dkimConfig.PrivateKey, ss.ToArray(), 0, ss.Length);
 
@@ -310,13 +310,13 @@ class DkimSigner
     /// </summary>
     private static ByteBuilder UnfoldHeader(byte[] headers)
     {
-        BytePointer psota = (BytePointer)headers;
+        BytePointer start = (BytePointer)headers;
         ByteBuilder temp = new ByteBuilder(headers.Length + 1);
         BytePointer prv = null;
-        for (; (prv = psota.FindAny("\r\n")) != null; psota = prv.Clone())
+        for (; (prv = start.FindAny("\r\n")) != null; start = prv.Clone())
         {
             ByteBuilder line = new ByteBuilder();
-            line.AppendRange(psota, prv - psota);
+            line.AppendRange(start, prv - start);
 
             line.TrimEnd("\r\n\t ");
 
@@ -328,7 +328,7 @@ class DkimSigner
                 ++prv;
             if (prv.IsEnd)
             {
-                psota = null;
+                start = null;
                 break;
             }
 
@@ -340,7 +340,7 @@ class DkimSigner
 
             if (prv.IsEnd)
             {
-                psota = null;
+                start = null;
                 break;
             }
 
@@ -348,13 +348,13 @@ class DkimSigner
                 ++prv;
             if (prv.IsEnd)
             {
-                psota = null;
+                start = null;
                 break;
             }
         }
 
-        if (psota != null)
-            temp.AppendRest(psota);
+        if (start != null)
+            temp.AppendRest(start);
 
         temp.TrimEnd("\r\n");
         temp.AppendString("\r\n");
@@ -368,18 +368,18 @@ class DkimSigner
     private static ByteBuilder CompressWhitespace(byte[] bHeader)
     {
 		ByteBuilder temp = new ByteBuilder();
-        BytePointer psotb = (BytePointer)bHeader;
-        if (psotb.Length == 0)
+        BytePointer input = (BytePointer)bHeader;
+        if (input.Length == 0)
             return temp;
 
         BytePointer prv = null;
-        BytePointer psotc = psotb.Clone();
+        BytePointer current = input.Clone();
         
-        for (; (prv = psotc.FindAny(" \t")) != null; psotc = prv)
+        for (; (prv = current.FindAny(" \t")) != null; current = prv)
         {
-            temp.AppendRange(psotc, prv - psotc);
+            temp.AppendRange(current, prv - current);
 
-            psotc = null;
+            current = null;
             while (prv.Current == ' ' || prv.Current == '\t')
                 ++prv;
 
@@ -392,8 +392,8 @@ class DkimSigner
             temp.AppendString(" ");
         }
 
-        if (psotc != null)
-            temp.AppendRest(psotc);
+        if (current != null)
+            temp.AppendRest(current);
 
         return temp;
 
@@ -407,12 +407,12 @@ class DkimSigner
         // new allocated size, most cases are simple, and use middle case 1024
         ByteBuilder temp = new ByteBuilder(src.Length + 1024);
 
-        BytePointer psotb = (BytePointer)src;
+        BytePointer input = (BytePointer)src;
 
-        BytePointer psota = psotb.Clone();
-        BytePointer prv = psota.Clone();
+        BytePointer start = input.Clone();
+        BytePointer prv = start.Clone();
 
-        BytePointer end = psotb + src.Length;
+        BytePointer end = input + src.Length;
         // every \r, \n or \r\n is written as \r\n
         while (prv < end)
         {
@@ -423,9 +423,9 @@ class DkimSigner
             }
 
             // fill prev data
-            temp.AppendRange(psota, prv - psota);
+            temp.AppendRange(start, prv - start);
             temp.AppendString("\r\n");
-            psota = null;
+            start = null;
 
             if (prv.Current == '\r')
             {
@@ -440,11 +440,11 @@ class DkimSigner
             if (prv >= end)
                 break;
 
-            psota = prv.Clone();
+            start = prv.Clone();
         }
 
-        if (psota != null)
-            temp.AppendRest(psota);
+        if (start != null)
+            temp.AppendRest(start);
 
         return temp;
 
@@ -462,16 +462,16 @@ class DkimSigner
         byte[] old = raw;
         for (i = 0; i < size; i++)
         {
-            BytePointer psotc = (BytePointer)(headers[i] as byte[]);
+            BytePointer current = (BytePointer)(headers[i] as byte[]);
 
             // The match is a byte prefix compare, so the case of field must match the stored
             // bytes.
-            if (BytePointer.Compare(psotc, name, name.Length) != 0)
+            if (BytePointer.Compare(current, name, name.Length) != 0)
                 continue;
 
             headers[i] = old;
 
-            old = psotc.Bytes;
+            old = current.Bytes;
         }
 
         headers.Add(old);
@@ -483,7 +483,7 @@ class DkimSigner
         BytePointer ca = (BytePointer)msgCRLF;
 
         // Consecutive CRLFs at the end of a message are removed during canonicalization
-        ca = ca.TrimEndCrlf();
+        ca = ca.SkipToBody();
 
         // This precomputed hash is returned when there is nothing left to hash, or when only
         // headers are signed (cpyLen 0). l= is then reported as 0.
@@ -501,7 +501,7 @@ class DkimSigner
 
         ByteBuilder final = new ByteBuilder(ca.Length + 20);
 
-        bool insp = false;
+        bool inWhitespace = false;
         BytePointer pos = ca.Clone();
         int len = ca.Length;
         BytePointer end = ca.Clone() + len;
@@ -516,16 +516,16 @@ class DkimSigner
             {
                 if (pos.Current != '\t' && pos.Current != ' ')
                 {
-                    if (insp)
+                    if (inWhitespace)
                     {
-                        insp = false;
+                        inWhitespace = false;
                         if (pos.Current != '\r' && pos.Current != '\n')
                             final.AppendByte((byte)' ');
                     }
                     final.AppendByte(pos.Current);
                 }
                 else
-                    insp = true;
+                    inWhitespace = true;
 
                 pos++;
             }
@@ -543,7 +543,7 @@ class DkimSigner
         end = pos.Clone() + len;
         BytePointer prv = pos.Clone();
         final.Clear();
-        ByteBuilder pwx = new ByteBuilder();
+        ByteBuilder pendingBreaks = new ByteBuilder();
 
         // Line breaks are kept back until more content follows,
         // so empty lines at the end of the body are ignored
@@ -558,7 +558,7 @@ class DkimSigner
             if (prv != null && pos - prv > 0)
                 final.AppendRange(prv, pos - prv);
 
-            pwx.AppendString("\r\n");
+            pendingBreaks.AppendString("\r\n");
             prv = null;
 
             if (pos.Current == '\r')
@@ -582,8 +582,8 @@ class DkimSigner
 
             if (pos.Current != '\r' && pos.Current != '\n')
             {
-                final.AppendBuilder(pwx);
-                pwx.Clear();
+                final.AppendBuilder(pendingBreaks);
+                pendingBreaks.Clear();
                 prv = pos.Clone();
             }
         }
@@ -603,9 +603,9 @@ class DkimSigner
             return temp;
         }
 
-        // A non-empty pwx means at least one break was held back, so the body ends with exactly
+        // A non-empty pendingBreaks means at least one break was held back, so the body ends with exactly
         // one CRLF.
-        if (pwx.Length > 0)
+        if (pendingBreaks.Length > 0)
             final.AppendString("\r\n");
 
         byte[] bytes = final.ToArray();

@@ -1,5 +1,4 @@
 using System;
-using ASNDataType = Asn1Tag;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Security.Cryptography.Pkcs;
@@ -65,7 +64,7 @@ namespace EASendMail
             bitString[0] = 0;
             System.Buffer.BlockCopy(publicKey, 0, bitString, 1, publicKey.Length);
 
-            byte[] encodedBitString = EncodeValue(ASNDataType.BitString, bitString);
+            byte[] encodedBitString = EncodeValue(Asn1Tag.BitString, bitString);
 
             byte[] result = new byte[algorithm.Length + encodedBitString.Length];
             int current = 0;
@@ -75,7 +74,7 @@ namespace EASendMail
 
             // SubjectPublicKeyInfo is SEQUENCE { AlgorithmIdentifier, BIT STRING wrapping the
             // PKCS#1 RSAPublicKey }.
-            return EncodeValue(ASNDataType.Sequence, result);
+            return EncodeValue(Asn1Tag.Sequence, result);
         }
 
         /// <summary>
@@ -88,7 +87,7 @@ namespace EASendMail
             byte[] algorithm = EncodeAlgorithmIdentifier();
 
             byte[] privateKey = EncodeRsaPrivateKey(key);
-            byte[] octetString = EncodeValue(ASNDataType.OctetString, privateKey);
+            byte[] octetString = EncodeValue(Asn1Tag.OctetString, privateKey);
 
             byte[] result = new byte[_Version.Length + algorithm.Length + octetString.Length];
             int current = 0;
@@ -101,7 +100,7 @@ namespace EASendMail
 
             // PrivateKeyInfo is SEQUENCE { version 0, AlgorithmIdentifier, OCTET STRING wrapping
             // the PKCS#1 RSAPrivateKey }.
-            return EncodeValue(ASNDataType.Sequence, result);
+            return EncodeValue(Asn1Tag.Sequence, result);
         }
 
         /// <summary>
@@ -118,7 +117,7 @@ namespace EASendMail
 
             // The algorithm identifier is SEQUENCE { OID, NULL }; the NULL is written as an
             // explicit parameter field.
-            return EncodeValue(ASNDataType.Sequence, result);
+            return EncodeValue(Asn1Tag.Sequence, result);
         }
 
         /// <summary>
@@ -128,8 +127,8 @@ namespace EASendMail
         /// <returns>Encoded bytes of the public key.</returns>
         static byte[] EncodeRsaPublicKey(RsaKeyInfo key)
         {
-            byte[] modulus = EncodeToByte(ASNDataType.Integer, key.Modulus, true);
-            byte[] exponent = EncodeToByte(ASNDataType.Integer, key.Exponent, true);
+            byte[] modulus = EncodeToByte(Asn1Tag.Integer, key.Modulus, true);
+            byte[] exponent = EncodeToByte(Asn1Tag.Integer, key.Exponent, true);
 
             byte[] result = new byte[modulus.Length + exponent.Length];
             int current = 0;
@@ -137,7 +136,7 @@ namespace EASendMail
             current += modulus.Length;
             System.Buffer.BlockCopy(exponent, 0, result, current, exponent.Length);
 
-            return EncodeValue(ASNDataType.Sequence, result);
+            return EncodeValue(Asn1Tag.Sequence, result);
         }
 
         /// <summary>
@@ -152,14 +151,14 @@ namespace EASendMail
             items.Add(_Version);
             // Every component is passed with bInteger true, so a value whose top bit is set is not
             // read as negative.
-            items.Add(EncodeToByte(ASNDataType.Integer, key.Modulus, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.Exponent, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.D, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.P, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.Q, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.DP, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.DQ, true));
-            items.Add(EncodeToByte(ASNDataType.Integer, key.InverseQ, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.Modulus, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.Exponent, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.D, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.P, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.Q, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.DP, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.DQ, true));
+            items.Add(EncodeToByte(Asn1Tag.Integer, key.InverseQ, true));
 
             int totlen = 0;
             int i;
@@ -176,7 +175,7 @@ namespace EASendMail
                 System.Buffer.BlockCopy(item, 0, result, current, item.Length);
                 current += item.Length;
             }
-            return EncodeValue(ASNDataType.Sequence, result);
+            return EncodeValue(Asn1Tag.Sequence, result);
         }
 
         /// <summary>
@@ -185,7 +184,7 @@ namespace EASendMail
         /// <param name="t">The tag will be encoded.</param>
         /// <param name="iLength">The length will be encoded.</param>
         /// <returns>Encoded bytes of the tag and the length.</returns>
-        static byte[] EncodeHeader(ASNDataType t, int iLength)
+        static byte[] EncodeHeader(Asn1Tag t, int iLength)
         {
             // Lengths below 128 fit in a single short-form byte.
             if (iLength < 128)
@@ -222,7 +221,7 @@ namespace EASendMail
         /// <param name="str">The bytes will be encoded.</param>
         /// <param name="bInteger">If set true, a leading zero is added when the highest bit is set.</param>
         /// <returns>Encoded bytes of the str.</returns>
-        static byte[] EncodeToByte(ASNDataType asnType, byte[] str, bool bInteger)
+        static byte[] EncodeToByte(Asn1Tag asnType, byte[] str, bool bInteger)
         {
             // DER integers are two's complement, so a 0x00 byte is prepended when the top bit is
             // set; for example, 0x80 becomes 0x00 0x80.
@@ -243,7 +242,7 @@ namespace EASendMail
         /// <param name="t">The tag will be encoded.</param>
         /// <param name="str">The content will be attached.</param>
         /// <returns>Encoded bytes of the content.</returns>
-        static byte[] EncodeValue(ASNDataType t, byte[] str)
+        static byte[] EncodeValue(Asn1Tag t, byte[] str)
         {
             byte[] header = EncodeHeader(t, str.Length);
 

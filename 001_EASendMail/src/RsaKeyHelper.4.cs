@@ -1,5 +1,4 @@
 using System;
-using Asn1Reader = DerIntegerReader;
 using System.IO;
 using System.Text;
 
@@ -171,7 +170,7 @@ public static RsaKeyInfo ParseKey(string text)
 
 public static RsaKeyInfo ParsePrivateKeyInfo(byte[] der)
 {
-    Asn1Reader reader = new Asn1Reader();
+    DerIntegerReader reader = new DerIntegerReader();
 
     // The items are read in order from a PKCS#8 body; the first two are skipped and the RSA fields
     // start at index 2.
@@ -198,7 +197,7 @@ public static RsaKeyInfo ParsePrivateKeyInfo(byte[] der)
 
 public static RsaKeyInfo ParsePublicKeyInfo(byte[] der)
 {
-    Asn1Reader reader = new Asn1Reader();
+    DerIntegerReader reader = new DerIntegerReader();
 
     reader.Read(der, 2);
 
@@ -215,7 +214,7 @@ public static RsaKeyInfo ParsePublicKeyInfo(byte[] der)
 
 public static RsaKeyInfo ParseRsaPrivateKey(byte[] der)
 {
-    Asn1Reader reader = new Asn1Reader();
+    DerIntegerReader reader = new DerIntegerReader();
 
     // In the PKCS#1 private structure, index 0 is skipped, and modulus through coefficient follow
     // at indexes 1 to 8.
@@ -240,7 +239,7 @@ public static RsaKeyInfo ParseRsaPrivateKey(byte[] der)
 
 public static RsaKeyInfo ParseRsaPublicKey(byte[] der)
 {
-    Asn1Reader reader = new Asn1Reader();
+    DerIntegerReader reader = new DerIntegerReader();
 
     reader.Read(der, 2);
 

@@ -12,7 +12,7 @@ namespace EASendMail
 {
 	public partial class SmtpClient : IDisposable
 	{
-#if LEFT_OUT // repeats of the seven async wrappers built from SmtpClient.3.cs
+#if LEFT_OUT // repeats of the seven async wrappers built from SmtpClient.Commands.cs
 		/// <summary>
 		/// Wraps the blocking SendMail in Task.Run so the caller's thread stays free; any exception
 		/// SendMail throws surfaces when the returned task is awaited.

@@ -71,7 +71,7 @@ internal static class zpceythk
 	public static string zvovwjul(int key) => StringTable.Get(key);
 }
 
-/// <summary>kfkke build's string table: EmbeddedStrings (zkfkkers.cs) is this class, cleaned.</summary>
+/// <summary>kfkke build's string table: EmbeddedStrings (EmbeddedStrings.cs) is this class, cleaned.</summary>
 internal static class kfkkeru
 {
 	public static string zkqothuf(int key) => EmbeddedStrings.Get(key);

@@ -47,7 +47,7 @@ class DkimSigner
         int signbodylen = (m_Config.IsSignHeaderOnly == true) ? 0 : -1;
 
         int tempLen = 0;
-        string bodyHash = ComputeBodyHash(m_Config.RsaHashAlgorithm, body, signbodylen, ref tempLen);
+        string bodyHash = ComputeBodyHash(m_Config.RsaHashAlgorithm, m_Config.CanonAlgorithm, body, signbodylen, ref tempLen);
 
         string header = (m_Config.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha256) ? "DKIM-Signature: v=1; a=rsa-sha256; " : "DKIM-Signature: v=1; a=rsa-sha1; ";
 
@@ -169,7 +169,7 @@ class DkimSigner
         int signbodylen = (dkimConfig.IsSignHeaderOnly == true) ? 0 : -1;
 
         int tempLen = 0;
-        string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, body, signbodylen, ref tempLen);
+        string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, dkimConfig.CanonAlgorithm, body, signbodylen, ref tempLen);
 
         string header = (dkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha256) ? "DKIM-Signature: v=1; a=rsa-sha256; " : "DKIM-Signature: v=1; a=rsa-sha1; ";
 
@@ -477,7 +477,7 @@ class DkimSigner
         headers.Add(old);
     }
 
-    private static string ComputeBodyHash(EASendMail.DkimHashAlgorithm type, byte[] msgCRLF, int cpyLen, ref int outLen)
+    private static string ComputeBodyHash(EASendMail.DkimHashAlgorithm type, EASendMail.DkimCanonMethod canon, byte[] msgCRLF, int cpyLen, ref int outLen)
     {
         string temp = "";
         BytePointer ca = (BytePointer)msgCRLF;
@@ -506,9 +506,9 @@ class DkimSigner
         int len = ca.Length;
         BytePointer end = ca.Clone() + len;
 
-        // Whitespace is only compressed when the hash type is SHA-256. With SHA-1 the bytes go
-        // through unchanged apart from the line-break pass below.
-        if (type == EASendMail.DkimHashAlgorithm.Sha256)
+        // Whitespace is only compressed in relaxed form. In simple form the bytes go through
+        // unchanged apart from the line-break pass below.
+        if (canon != EASendMail.DkimCanonMethod.Simple)
         {
             // Reduce all sequences of WSP within a line to a single SP character
             // and ignore all whitespace at the end of lines

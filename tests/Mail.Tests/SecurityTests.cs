@@ -227,14 +227,17 @@ namespace Mail.Tests
         }
 
         [Fact]
-        public void Dkim_BodyHash_TrailingBlankLinesIgnoredAndSha256CompressesWhitespace()
+        public void Dkim_BodyHash_TrailingBlankLinesIgnoredAndRelaxedCompressesWhitespace()
         {
             string key = DkimKey.ExportRSAPrivateKeyPem();
-            string h256 = SignedHeaderOf(new DkimSigner(Config(DkimCanonMethod.Simple, DkimHashAlgorithm.Sha256, key)).Sign(Encoding.ASCII.GetBytes(Msg)), Msg);
-            string h1 = SignedHeaderOf(new DkimSigner(Config(DkimCanonMethod.Simple, DkimHashAlgorithm.Sha1, key)).Sign(Encoding.ASCII.GetBytes(Msg)), Msg);
+            string Bh(DkimCanonMethod canon, DkimHashAlgorithm hash) =>
+                Tag(SignedHeaderOf(new DkimSigner(Config(canon, hash, key)).Sign(Encoding.ASCII.GetBytes(Msg)), Msg), "bh");
 
-            Assert.Equal(Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes("Hi all\r\n"))), Tag(h256, "bh"));
-            Assert.Equal(Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes("Hi  all\r\n"))), Tag(h1, "bh"));
+            // the body form follows c=, whatever the hash
+            Assert.Equal(Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes("Hi  all\r\n"))), Bh(DkimCanonMethod.Simple, DkimHashAlgorithm.Sha256));
+            Assert.Equal(Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes("Hi  all\r\n"))), Bh(DkimCanonMethod.Simple, DkimHashAlgorithm.Sha1));
+            Assert.Equal(Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes("Hi all\r\n"))), Bh(DkimCanonMethod.Nofws, DkimHashAlgorithm.Sha256));
+            Assert.Equal(Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes("Hi all\r\n"))), Bh(DkimCanonMethod.Nofws, DkimHashAlgorithm.Sha1));
         }
 
         [Fact]

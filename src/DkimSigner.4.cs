@@ -50,7 +50,7 @@ internal class DkimSigner
 			iBodyLenBeforeSign = 0;
 
 		int iBodyLenAfterSign = 0;
-		String bodyhashEncoded = ComputeBodyHash(m_config.RsaHashAlgorithm, message, iBodyLenBeforeSign, ref iBodyLenAfterSign);
+		String bodyhashEncoded = ComputeBodyHash(m_config.RsaHashAlgorithm, m_config.CanonAlgorithm, message, iBodyLenBeforeSign, ref iBodyLenAfterSign);
 		String dkimSig;
 		if(m_config.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1)
 		{
@@ -194,7 +194,7 @@ internal class DkimSigner
 			iBodyLenBeforeSign = 0;
 
 		int iBodyLenAfterSign = 0;
-		string bodyhashEncoded = ComputeBodyHash(config.RsaHashAlgorithm, message, iBodyLenBeforeSign, ref iBodyLenAfterSign);
+		string bodyhashEncoded = ComputeBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, message, iBodyLenBeforeSign, ref iBodyLenAfterSign);
 		string dkimSig;
 
 		if(config.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1)
@@ -563,7 +563,7 @@ internal class DkimSigner
 	/// Returns the Base64 body hash; lengthLimit -1 hashes the whole body, 0 hashes none, and
 	/// bodyLength receives the byte count that was hashed.
 	/// </summary>
-	static String ComputeBodyHash(EASendMail.DkimHashAlgorithm algorithm, byte[] message, int lengthLimit, ref int bodyLength)
+	static String ComputeBodyHash(EASendMail.DkimHashAlgorithm algorithm, EASendMail.DkimCanonMethod canon, byte[] message, int lengthLimit, ref int bodyLength)
 	{	
 		String bodyhash = "";
 
@@ -594,9 +594,9 @@ internal class DkimSigner
 		temptotallen = body.zadqrogs;
 		end = body.zckogelm() + temptotallen;
 
-		// Runs of spaces and tabs become one space only for Sha256, and are dropped entirely when
-		// the run ends a line; Sha1 hashes the body bytes as they are.
-		if(algorithm == EASendMail.DkimHashAlgorithm.Sha256 )
+		// Runs of spaces and tabs become one space only in relaxed form, and are dropped entirely
+		// when the run ends a line; simple form hashes the body bytes as they are.
+		if(canon != EASendMail.DkimCanonMethod.Simple )
 		{
 			while( start < end )
 			{

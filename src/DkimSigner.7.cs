@@ -40,7 +40,7 @@ internal class DkimSigner
         // canonical body and leaves out the l= tag.
         int limit = config.IsSignHeaderOnly ? 0 : -1;
         int bodyLength = 0;
-        string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, message, limit, ref bodyLength);
+        string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, message, limit, ref bodyLength);
         string header = (config.RsaHashAlgorithm != DkimHashAlgorithm.Sha1) ? "DKIM-Signature: v=1; a=rsa-sha256; " : "DKIM-Signature: v=1; a=rsa-sha1; ";
         header += (config.CanonAlgorithm != DkimCanonMethod.Simple) ? "c=relaxed/relaxed;\r\n  " : "c=simple/simple;\r\n  ";
         header += string.Format("s={0}; d={1};", config.Selector, config.Domain);
@@ -136,7 +136,7 @@ internal class DkimSigner
         signedHeaders = signedHeaders.TrimEnd(":".ToCharArray());
         int limit = dkimConfig.IsSignHeaderOnly ? 0 : -1;
         int bodyLength = 0;
-        string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, message, limit, ref bodyLength);
+        string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, dkimConfig.CanonAlgorithm, message, limit, ref bodyLength);
         string header = (dkimConfig.RsaHashAlgorithm != DkimHashAlgorithm.Sha1) ? "DKIM-Signature: v=1; a=rsa-sha256; " : "DKIM-Signature: v=1; a=rsa-sha1; ";
         header += (dkimConfig.CanonAlgorithm != DkimCanonMethod.Simple) ? "c=relaxed/relaxed;\r\n  " : "c=simple/simple;\r\n  ";
         header += string.Format("s={0}; d={1};", dkimConfig.Selector, dkimConfig.Domain);
@@ -414,7 +414,7 @@ internal class DkimSigner
     /// Returns the base64 body hash and sets bodyLength to the number of canonical bytes hashed.
     /// Both constants below are the digests of empty input, which DKIM uses when the body is empty.
     /// </summary>
-    private static string ComputeBodyHash(DkimHashAlgorithm algorithm, byte[] message, int limit, ref int bodyLength)
+    private static string ComputeBodyHash(DkimHashAlgorithm algorithm, DkimCanonMethod method, byte[] message, int limit, ref int bodyLength)
     {
         string hash = "";
         zpjohfjd body = (zpjohfjd)message;
@@ -439,9 +439,9 @@ internal class DkimSigner
         zpjohfjd current = body.zutclhfp();
         int length = body.zywbxtoc;
         zpjohfjd bodyEnd = body.zutclhfp() + length;
-        // Whitespace is compressed only for SHA-256. For SHA-1 the body bytes are kept as they
-        // are, so the relaxed whitespace rules do not apply in that case.
-        if (algorithm == DkimHashAlgorithm.Sha256)
+        // Whitespace is compressed only in relaxed form. In simple form the body bytes are kept
+        // as they are, so the relaxed whitespace rules do not apply in that case.
+        if (method != DkimCanonMethod.Simple)
         {
             while (current < bodyEnd)
             {

@@ -42,7 +42,7 @@ class DkimSigner {
         // 0 means header-only signing and adds an l= tag; -1 hashes the whole body and omits l=.
         int bodyLength = dkimConfig.IsSignHeaderOnly ? 0 : -1;
         int hashedLength = 0;
-        string sDkimHashValue = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, data, bodyLength, ref hashedLength);
+        string sDkimHashValue = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, dkimConfig.CanonAlgorithm, data, bodyLength, ref hashedLength);
 
         string hdrDkim = dkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha256 ? "DKIM-Signature: v=1; a=rsa-sha256" : "DKIM-Signature: v=1; a=rsa-sha1";
         if (dkimConfig.CanonAlgorithm == EASendMail.DkimCanonMethod.Simple)
@@ -143,7 +143,7 @@ class DkimSigner {
 
         int bodyLength = config.IsSignHeaderOnly ? 0 : -1;
         int hashedLength = 0;
-        string sDkimHashValue = ComputeBodyHash(config.RsaHashAlgorithm, data, bodyLength, ref hashedLength);
+        string sDkimHashValue = ComputeBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, data, bodyLength, ref hashedLength);
 
         string hdrDkim = config.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha256 ? "DKIM-Signature: v=1; a=rsa-sha256" : "DKIM-Signature: v=1; a=rsa-sha1";
         if (config.CanonAlgorithm == EASendMail.DkimCanonMethod.Simple)
@@ -444,7 +444,7 @@ class DkimSigner {
     /// Canonicalizes the body and returns its base64 digest. hashedLength receives the number of
     /// canonical bytes hashed.
     /// </summary>
-    private static string ComputeBodyHash(EASendMail.DkimHashAlgorithm hashAlgorithm, byte[] data, int bodyLength, ref int hashedLength) {
+    private static string ComputeBodyHash(EASendMail.DkimHashAlgorithm hashAlgorithm, EASendMail.DkimCanonMethod canonMethod, byte[] data, int bodyLength, ref int hashedLength) {
 
         string sFooter = "";
         zbbyqmnd zb=(zbbyqmnd) data;
@@ -468,9 +468,9 @@ class DkimSigner {
         int length = zb.zevctntx;
         zbbyqmnd end = zb.zbgugcse() + length;
 
-        // Only the SHA-256 path shrinks spaces and tabs: a run becomes one space, and a run just
-        // before CR/LF is dropped. The SHA-1 path copies the body unchanged.
-        if(hashAlgorithm != EASendMail.DkimHashAlgorithm.Sha256) {
+        // Only the relaxed path shrinks spaces and tabs: a run becomes one space, and a run just
+        // before CR/LF is dropped. The simple path copies the body unchanged.
+        if(canonMethod == EASendMail.DkimCanonMethod.Simple) {
             sDupFooter = zb.zbgugcsa();
         }
         else {

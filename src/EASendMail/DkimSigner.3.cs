@@ -51,7 +51,7 @@ class DkimSigner
 
         // hash body
         int bodyLength = 0;
-        string dkimHash = AddDkimBodyHash(m_dkimConfig.RsaHashAlgorithm, inBytes, lengthToCheck, ref bodyLength);
+        string dkimHash = AddDkimBodyHash(m_dkimConfig.RsaHashAlgorithm, m_dkimConfig.CanonAlgorithm, inBytes, lengthToCheck, ref bodyLength);
 
         string dkimHeader;
         if (m_dkimConfig.RsaHashAlgorithm == DkimHashAlgorithm.Sha1)
@@ -192,7 +192,7 @@ class DkimSigner
 
         // hash body
         int bodyLength = 0;
-        string dkimHash = AddDkimBodyHash(config.RsaHashAlgorithm, inBytes, lengthToCheck, ref bodyLength);
+        string dkimHash = AddDkimBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, inBytes, lengthToCheck, ref bodyLength);
 
         string dkimHeader;
         if (config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1)
@@ -597,11 +597,12 @@ class DkimSigner
     /// Canonicalizes the body and returns its base64 hash.
     /// </summary>
     /// <param name="algorithm"></param>
+    /// <param name="canonMethod"></param>
     /// <param name="data"></param>
     /// <param name="lengthToCheck">-1 for the whole body</param>
     /// <param name="bodyLength">the hashed length</param>
     /// <returns></returns>
-    private static string AddDkimBodyHash(DkimHashAlgorithm algorithm, byte[] data, int lengthToCheck, ref int bodyLength)
+    private static string AddDkimBodyHash(DkimHashAlgorithm algorithm, DkimCanonMethod canonMethod, byte[] data, int lengthToCheck, ref int bodyLength)
     {
         string ret = "";
 
@@ -632,9 +633,9 @@ class DkimSigner
         int size = stream.Length;
         BytePointer erel = stream.Clone() + size;
 
-        // The whitespace reduction is keyed to the hash algorithm, not to CanonAlgorithm. A
-        // SHA-256 body is always reduced, and a SHA-1 body is always hashed as it stands.
-        if (algorithm == DkimHashAlgorithm.Sha256)
+        // The whitespace reduction is keyed to CanonAlgorithm. A relaxed body is reduced, and a
+        // simple body is hashed as it stands.
+        if (canonMethod != DkimCanonMethod.Simple)
         {
             // reduce whitespace
             while (pos2 < erel)

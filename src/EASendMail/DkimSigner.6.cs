@@ -81,7 +81,7 @@ namespace EASendMail
             // length tag is written.
             int length = (_config.IsSignHeaderOnly) ? 0 : -1;
             int bodyLength = 0;
-            string bodyHash = HashBody(_config.RsaHashAlgorithm,
+            string bodyHash = HashBody(_config.RsaHashAlgorithm, _config.CanonAlgorithm,
                 message, length, ref bodyLength);
             string header = (_config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1)
                 ? xwdievd.zyxyxwot(32322) : xwdievd.zyxyxwot(32366);
@@ -243,7 +243,7 @@ namespace EASendMail
             // written.
             int length = (config.IsSignHeaderOnly) ? 0 : -1;
             int bodyLength = 0;
-            string bodyHash = HashBody(config.RsaHashAlgorithm,
+            string bodyHash = HashBody(config.RsaHashAlgorithm, config.CanonAlgorithm,
                 message, length, ref bodyLength);
             string header = (config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1)
                 ? xwdievd.zyxyxwot(31780) : xwdievd.zyxyxwot(31808);
@@ -636,7 +636,7 @@ namespace EASendMail
         }
 
         private static string HashBody(
-            DkimHashAlgorithm hashAlgorithm,
+            DkimHashAlgorithm hashAlgorithm, DkimCanonMethod canonMethod,
             byte[] message, int length, ref int bodyLength)
         {
             bool blank;
@@ -670,9 +670,9 @@ namespace EASendMail
             sp = srv.zynnooij();
             ep = srv.zkjjufoe;
             ep2 = srv.zynnooij() + ep;
-            // Only the SHA-256 branch collapses runs of spaces and tabs into one space and drops
-            // them before a line break. The other branch keeps the body bytes as they are.
-            if (hashAlgorithm != DkimHashAlgorithm.Sha256)
+            // Only the relaxed branch collapses runs of spaces and tabs into one space and drops
+            // them before a line break. The simple branch keeps the body bytes as they are.
+            if (canonMethod == DkimCanonMethod.Simple)
             {
                 message = srv.zynnooif();
             }

@@ -49,7 +49,7 @@ namespace EASendMail
 			// 0. -1 hashes the whole canonical body, and no l= tag is written.
 			int beginIndex = configuration.IsSignHeaderOnly?0:-1;
 			int endIndex = 0;
-			string bodyHash = HashBody(configuration.RsaHashAlgorithm,msgBytes,beginIndex,ref endIndex);
+			string bodyHash = HashBody(configuration.RsaHashAlgorithm,configuration.CanonAlgorithm,msgBytes,beginIndex,ref endIndex);
 
 			// Create the DKIM Signature, for the last, we will insert b= later.
 			string dkimSignature = (configuration.RsaHashAlgorithm == DkimHashAlgorithm.Sha1)?hdrvvqk.zowyhdpz(23897):hdrvvqk.zowyhdpz(23814);
@@ -167,7 +167,7 @@ namespace EASendMail
 			// the full canonical body without an l= tag.
 			int beginIndex = config.IsSignHeaderOnly?0:-1;
 			int endIndex = 0;
-			string bodyHash = HashBody(config.RsaHashAlgorithm,msgBytes,beginIndex,ref endIndex);
+			string bodyHash = HashBody(config.RsaHashAlgorithm,config.CanonAlgorithm,msgBytes,beginIndex,ref endIndex);
 
 			// Create the DKIM Signature, for the last, we will insert b= later.
 			string dkimSignature = (config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1)?hdrvvqk.zowyhdpz(16666):hdrvvqk.zowyhdpz(16580);
@@ -471,7 +471,7 @@ namespace EASendMail
 		/// Canonicalizes the body and returns its base64 hash. length receives the number of
 		/// canonical bytes hashed, which is the value written to l=.
 		/// </summary>
-		private static string HashBody( DkimHashAlgorithm hashAlgorithm,byte[] messageBytes,int beginIndex,ref int length )
+		private static string HashBody( DkimHashAlgorithm hashAlgorithm,DkimCanonMethod canonMethod,byte[] messageBytes,int beginIndex,ref int length )
 		{
 			bool isPendingSpace = false;
 			string hashBody = "";
@@ -493,8 +493,8 @@ namespace EASendMail
 			int bodyLength = bodyByte.zyyykqeq;
 			zhdrvvov bodyByteEnd = bodyByte.zcbeqbaw() + bodyLength;
 			// Trailing whitespace is removed and runs of spaces or tabs are reduced to one space,
-			// but only for SHA-256. SHA-1 bodies keep their whitespace.
-			if( hashAlgorithm == DkimHashAlgorithm.Sha256 )
+			// but only in relaxed form. Simple bodies keep their whitespace.
+			if( canonMethod != DkimCanonMethod.Simple )
 			{
 				for( ; cursor<bodyByteEnd; cursor++ )
 				{

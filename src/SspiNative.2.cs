@@ -154,9 +154,9 @@ internal class SspiNative
     public struct CertificateChainFindParameters
     {
         public uint Size;
+        public IntPtr UsageIdentifier;
         public uint KeySpec;
         public uint AcquireFlags;
-        public IntPtr UsageIdentifier;
         public uint IssuerCount;
         public IntPtr Issuers;
         public IntPtr FindCallback;

@@ -46,11 +46,11 @@ internal class SspiNative {
 	public struct ChainFindByIssuerParameters {
 		public uint Size;
 
-		public uint Flags;
+		public IntPtr UsageIdentifier;
 
 		public uint KeySpec;
 
-		public IntPtr UsageIdentifier;
+		public uint Flags;
 
 		public uint IssuerCount;
 

@@ -171,11 +171,11 @@ internal class SspiNative
 	{
 		public uint Size;
 
+		public nint UsageIdentifier;
+
 		public uint KeySpec;
 
 		public uint AcquireFlags;
-
-		public nint UsageIdentifier;
 
 		public uint IssuerCount;
 

@@ -43,11 +43,11 @@ internal class SspiNative
 	{
 		public uint Size;
 
-		public uint Flags;
+		public IntPtr UsageIdentifier;
 
 		public uint KeySpec;
 
-		public IntPtr UsageIdentifier;
+		public uint Flags;
 
 		public uint IssuerCount;
 

@@ -236,9 +236,9 @@ internal class SspiNative
     public struct ChainFindParameters
     {
         public System.UInt32 Size;
-        public System.UInt32 Flags;
-        public System.UInt32 KeySpec;
         public System.IntPtr UsageIdentifier;
+        public System.UInt32 KeySpec;
+        public System.UInt32 Flags;
         public System.UInt32 IssuerCount;
         public System.IntPtr Issuers;
         public System.IntPtr FindCallback;

@@ -156,9 +156,9 @@ namespace SecurityInterop {
 
         public struct ChainFindParameters {
             public uint Size;
+            public IntPtr UsageIdentifier;
             public uint KeySpec;
             public uint AcquireFlags;
-            public IntPtr UsageIdentifier;
             public uint IssuerCount;
             public IntPtr Issuers;
             public IntPtr FindCallback;

@@ -431,9 +431,9 @@ namespace UnitTestDemo
         public struct CERT_CHAIN_FIND_ISSUER_PARA
         {
             public uint cbSize;
+            public IntPtr pszUsageIdentifier;
             public uint dwKeySpec;
             public uint dwAcquirePrivateKeyFlags;
-            public IntPtr pszUsageIdentifier;
             public uint cIssuer;
             public IntPtr rgIssuer;
             public IntPtr pfnFindCallback;

@@ -259,7 +259,7 @@ internal class RsaKeyBlobHelper
 
 	public static byte[] ToRsaPublicKey(zxwdieur key)
 	{
-		return zxwdieuo.zapdidoe(key);
+		return zxwdieuo.zapdidod(key);
 	}
 
 

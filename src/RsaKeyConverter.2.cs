@@ -238,7 +238,7 @@ internal class RsaKeyConverter
 
     public static byte[] EncodeSubjectPublicKey(RsaKeyData key)
     {
-        return RsaKeyEncoder.EncodePublicKey(key);
+        return RsaKeyEncoder.EncodeSubjectPublicKeyInfo(key);
     }
 
     public static byte[] EncodePkcs1PrivateKey(RsaKeyData key)

@@ -149,7 +149,7 @@ internal class RsaKeyConverter {
 		return RsaKeyEncoder.EncodeRsaPrivateKey(key);
 	}
 	public static byte[] ToRsaPublicKey(RsaKeyParameters key) {
-		return RsaKeyEncoder.EncodePublicKey(key);
+		return RsaKeyEncoder.EncodeRsaPublicKey(key);
 	}
 	public static byte[] ToPrivateKeyBlob(RsaKeyParameters key) {
 		// This builds a CryptoAPI PRIVATEKEYBLOB (type 7, version 2, key exchange algorithm) with

@@ -257,7 +257,7 @@ internal class RsaKeyConverter
 
     public static byte[] ToRsaPublicKey(zpceytgy key)
     {
-        return zpceytgv.znktfray(key);
+        return zpceytgv.znktfrax(key);
     }
 
     public static byte[] ToPrivateKeyBlob(zpceytgy key)

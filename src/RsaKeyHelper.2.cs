@@ -231,7 +231,7 @@ class RsaKeyHelper
 
 	public static byte[] ExportFormatD(zqrduvfq key)
 	{
-		return zqrduvfn.zoefejny(key);
+		return zqrduvfn.zoefejnx(key);
 	}
 
 	struct BlobHeader

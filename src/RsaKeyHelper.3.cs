@@ -245,7 +245,7 @@ internal class RsaKeyHelper
 
     public static byte[] EncodeRsaPublicKey(zhgfltnz key)
     {
-        return zhgfltnw.zcdyheto(key);
+        return zhgfltnw.zcdyhetn(key);
     }
 
     /// <summary>

@@ -255,7 +255,7 @@ internal class zbbyqmof
 
     public static byte[] zccradjl(zbbyqmog key)
     {
-        return zbbyqmod.zfhthsgf(key);
+        return zbbyqmod.zfhthsge(key);
     }
 
     /// <summary>

@@ -371,9 +371,9 @@ class SmtpConnectorBuilder
                 {
                     ConnectHost(server.SocksProxyServer, server.SocksProxyPort);
 
-                    bipv4server = true;
                     //resolve smtp server's IPv4 address successfully.
                     SendSocks4Request(serverEntry.AddressList[iserver], server.Port, server.SocksProxyUser);
+                    bipv4server = true;
                     return;
                 }
             }

@@ -84,7 +84,9 @@ namespace EASendMail
             System.Security.Cryptography.Pkcs.CmsRecipientCollection recipients = new System.Security.Cryptography.Pkcs.CmsRecipientCollection();
             for (int i = 0; i < certificateHandles.Length; i++)
             {
-                System.Security.Cryptography.Pkcs.CmsRecipient recipient = new System.Security.Cryptography.Pkcs.CmsRecipient(new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateHandles[i]));
+                System.Security.Cryptography.Pkcs.CmsRecipient recipient = algorithm >= EASendMail.EncryptionAlgorithmType.RAES_OAEP_128
+                    ? new System.Security.Cryptography.Pkcs.CmsRecipient(new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateHandles[i]), System.Security.Cryptography.RSAEncryptionPadding.OaepSHA1)
+                    : new System.Security.Cryptography.Pkcs.CmsRecipient(new System.Security.Cryptography.X509Certificates.X509Certificate2(certificateHandles[i]));
                 recipients.Add(recipient);
             }
 

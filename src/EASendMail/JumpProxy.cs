@@ -1096,12 +1096,9 @@ namespace EASendMail
                 lines.Add(receiveLine);
             }
 
-            // Bytes already buffered past the blank line would otherwise be taken as the start of
-            // the SMTP greeting; they are dropped before the declared body is read off.
-            m_tcpstream.ClearReceiveBuffers();
-
             // The body of a CONNECT response is read and discarded so that the next bytes on the
-            // stream belong to the tunnelled server. For example, Content-Length 5000 gives one
+            // stream belong to the tunnelled server. Body bytes already buffered with the headers
+            // are read first. For example, Content-Length 5000 gives one
             // read of up to 4096 bytes and then reads for the remaining 904.
             int len = nContentLength;
             while (len > 0)

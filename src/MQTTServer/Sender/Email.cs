@@ -91,9 +91,9 @@ namespace MQTTServer.Sender
             // SMTP_SERVER and SMTP_PORT point a run at another server (e.g. a local sink); the named host stays the default.
             SmtpServer oServer = new SmtpServer(Environment.GetEnvironmentVariable("SMTP_SERVER") ?? "smtp.gmail.com");
 
-            // User and password for ESMTP authentication
-            oServer.User = "remitente@correo.example";
-            oServer.Password = "<SMTP_PASSWORD>";
+            // User and password for ESMTP authentication, from SMTP_USER and SMTP_PASSWORD
+            oServer.User = Environment.GetEnvironmentVariable("SMTP_USER") ?? "remitente@correo.example";
+            oServer.Password = Environment.GetEnvironmentVariable("SMTP_PASSWORD") ?? "<SMTP_PASSWORD>";
             oServer.Port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587");
             oServer.ConnectType = SmtpConnectType.ConnectSSLAuto;
 

@@ -25,7 +25,7 @@ internal class DkimSigner {
         // is used and line 29 adds a length tag of zero.
         int bodyLimit = (!config.IsSignHeaderOnly ? 0 : 1) != 0 ? 0 : -1;
         int bodyLength = 0;
-        string bodyHash = HashBody(config.RsaHashAlgorithm, message, bodyLimit, ref bodyLength);
+        string bodyHash = HashBody(config.RsaHashAlgorithm, config.CanonAlgorithm, message, bodyLimit, ref bodyLength);
         string header = config.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1 ? wcymdtx.zgnkpfjh(39725) : wcymdtx.zgnkpfjh(39793);
         header += config.CanonAlgorithm == EASendMail.DkimCanonMethod.Simple ? wcymdtx.zgnkpfjh(39627) : wcymdtx.zgnkpfjh(39638);
         header += string.Format(wcymdtx.zgnkpfjh(39679), config.Selector, config.Domain);
@@ -108,7 +108,7 @@ internal class DkimSigner {
         // the full body with no length tag.
         int bodyLimit = (!dkimConfig.IsSignHeaderOnly ? 0 : 1) != 0 ? 0 : -1;
         int bodyLength = 0;
-        string bodyHash = HashBody(dkimConfig.RsaHashAlgorithm, message, bodyLimit, ref bodyLength);
+        string bodyHash = HashBody(dkimConfig.RsaHashAlgorithm, dkimConfig.CanonAlgorithm, message, bodyLimit, ref bodyLength);
         string header = dkimConfig.RsaHashAlgorithm == EASendMail.DkimHashAlgorithm.Sha1 ? wcymdtx.zgnkpfjh(36297) : wcymdtx.zgnkpfjh(33403);
         header += dkimConfig.CanonAlgorithm == EASendMail.DkimCanonMethod.Simple ? wcymdtx.zgnkpfjh(36164) : wcymdtx.zgnkpfjh(36207);
         header += string.Format(wcymdtx.zgnkpfjh(36216), dkimConfig.Selector, dkimConfig.Domain);
@@ -357,7 +357,7 @@ internal class DkimSigner {
         headers.Add(pending);
     }
 
-    private static string HashBody(EASendMail.DkimHashAlgorithm algorithm, byte[] message, int limit, ref int length) {
+    private static string HashBody(EASendMail.DkimHashAlgorithm algorithm, EASendMail.DkimCanonMethod canonMethod, byte[] message, int limit, ref int length) {
         string hash = "";
         zwcymdsi body = (zwcymdsi)message;
         body = body.zdgktwzp();
@@ -378,7 +378,7 @@ internal class DkimSigner {
         int size = body.zefshxge;
         zwcymdsi end = body.zdgktwzf() + size;
 
-        if (algorithm != EASendMail.DkimHashAlgorithm.Sha256) message = body.zdgktwzb();
+        if (canonMethod == EASendMail.DkimCanonMethod.Simple) message = body.zdgktwzb();
         else {
             // Runs of spaces and tabs become one space, and are dropped entirely when a CR or LF
             // follows. For example "a \t b  \r\n" becomes "a b\r\n".

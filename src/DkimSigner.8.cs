@@ -49,7 +49,7 @@ internal class DkimSigner
   int bodyLimit = _config.IsSignHeaderOnly ? 0 : -1;
   int bodyLength = 0;
 
-  string bodyHash = GetBodyHash(_config.RsaHashAlgorithm, message, bodyLimit, out bodyLength);
+  string bodyHash = GetBodyHash(_config.RsaHashAlgorithm, _config.CanonAlgorithm, message, bodyLimit, out bodyLength);
 
   string dkimHeader = (_config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1) ?
         "DKIM-Signature: v=1; a=rsa-sha1; " :
@@ -193,7 +193,7 @@ internal class DkimSigner
   int bodyLength = 0;
 
 
-  string bodyHash = GetBodyHash(config.RsaHashAlgorithm, message, bodyLimit, out bodyLength);
+  string bodyHash = GetBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, message, bodyLimit, out bodyLength);
 
   string dkimHeader = (config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1) ?
         "DKIM-Signature: v=1; a=rsa-sha1; " :
@@ -495,7 +495,7 @@ internal class DkimSigner
  }
 
 
- private static string GetBodyHash( DkimHashAlgorithm algorithm, byte[] message, int limit, out int length)
+ private static string GetBodyHash( DkimHashAlgorithm algorithm, DkimCanonMethod canon, byte[] message, int limit, out int length)
  {
   string hash = "";
   BytePointer body = (BytePointer)message;
@@ -524,10 +524,10 @@ internal class DkimSigner
   current = body.Clone();
   dataLength = body.Length;
   end = body.Clone() + dataLength;
-  // Relaxed-style whitespace folding is tied to the SHA-256 choice here, not to the
-  // canonicalization setting: runs of spaces and tabs become one space, and a run right before a
-  // line break is dropped.
-  if(algorithm == DkimHashAlgorithm.Sha256)
+  // Relaxed-style whitespace folding is tied to the canonicalization setting here, not to the
+  // hash choice: runs of spaces and tabs become one space, and a run right before a line break is
+  // dropped.
+  if(canon != DkimCanonMethod.Simple)
   {
    while(current < end)
    {

@@ -40,7 +40,7 @@ namespace EASendMail
 
 			int bodyLimit = _config.IsSignHeaderOnly ? 0 : -1;
 			int bodyLength = 0;
-			string bodyHash = ComputeBodyHash(_config.RsaHashAlgorithm, data, bodyLimit, ref bodyLength);
+			string bodyHash = ComputeBodyHash(_config.RsaHashAlgorithm, _config.CanonAlgorithm, data, bodyLimit, ref bodyLength);
 
 			string header = _config.RsaHashAlgorithm == DkimHashAlgorithm.Sha256 ? Strings.Decode(15072) : Strings.Decode(15044);
 			if (_config.CanonAlgorithm == DkimCanonMethod.Simple)
@@ -132,7 +132,7 @@ namespace EASendMail
 			// other value is produced here.
 			int bodyLimit = config.IsSignHeaderOnly ? 0 : -1;
 			int bodyLength = 0;
-			string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, data, bodyLimit, ref bodyLength);
+			string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, data, bodyLimit, ref bodyLength);
 
 			// The opening text of the header depends on the chosen hash algorithm.
 			string header = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha256 ? Strings.Decode(376) : Strings.Decode(348);
@@ -432,7 +432,7 @@ namespace EASendMail
 			headers.Add(pending);
 		}
 
-		private static string ComputeBodyHash(DkimHashAlgorithm algorithm, byte[] message, int limit, ref int length)
+		private static string ComputeBodyHash(DkimHashAlgorithm algorithm, DkimCanonMethod method, byte[] message, int limit, ref int length)
 		{
 			string hash = "";
 			BytePointer body = (BytePointer)message;
@@ -452,7 +452,7 @@ namespace EASendMail
 			int size = body.Length;
 			BytePointer end = body.Clone() + size;
 
-			if (algorithm != DkimHashAlgorithm.Sha256)
+			if (method == DkimCanonMethod.Simple)
 			{
 				message = body.ToArray();
 			}

@@ -39,7 +39,7 @@ namespace EASendMail
 			signedHeaders = signedHeaders.TrimEnd(kquxusl.zteftmvp(16955).ToCharArray());
 			int bodyLimit = (config.IsSignHeaderOnly ? 0 : (-1));
 			int bodyLength = 0;
-			string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, message, bodyLimit, ref bodyLength);
+			string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, message, bodyLimit, ref bodyLength);
 			string hash = ((config.RsaHashAlgorithm != DkimHashAlgorithm.Sha256) ? kquxusl.zteftmvp(17827) : kquxusl.zteftmvp(16980));
 			if (config.CanonAlgorithm == DkimCanonMethod.Simple)
 			{
@@ -140,7 +140,7 @@ namespace EASendMail
 			// than -1.
 			int bodyLimit = (dkimConfig.IsSignHeaderOnly ? 0 : (-1));
 			int bodyLength = 0;
-			string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, message, bodyLimit, ref bodyLength);
+			string bodyHash = ComputeBodyHash(dkimConfig.RsaHashAlgorithm, dkimConfig.CanonAlgorithm, message, bodyLimit, ref bodyLength);
 			string hash = ((dkimConfig.RsaHashAlgorithm != DkimHashAlgorithm.Sha256) ? kquxusl.zteftmvp(32709) : kquxusl.zteftmvp(32673));
 			if (dkimConfig.CanonAlgorithm == DkimCanonMethod.Simple)
 			{
@@ -410,7 +410,7 @@ namespace EASendMail
 			headers.Add(last);
 		}
 
-		private static string ComputeBodyHash(DkimHashAlgorithm algorithm, byte[] message, int limit, ref int length)
+		private static string ComputeBodyHash(DkimHashAlgorithm algorithm, DkimCanonMethod method, byte[] message, int limit, ref int length)
 		{
 			string text = "";
 			zkquxuqw body = (zkquxuqw)message;
@@ -436,7 +436,7 @@ namespace EASendMail
 			int bodySize = body.zntbskwy;
 			zkquxuqw end = body.zuwulqjx() + bodySize;
 			byte[] data;
-			if (algorithm == DkimHashAlgorithm.Sha256)
+			if (method != DkimCanonMethod.Simple)
 			{
 				while (position < end)
 				{

@@ -37,7 +37,7 @@ namespace EASendMail
             // hashed.
             int bodyLimit = config.IsSignHeaderOnly ? 0 : -1;
             int bodyLength = 0;
-            string bodyHash = HashBody(config.RsaHashAlgorithm, message, bodyLimit, ref bodyLength);
+            string bodyHash = HashBody(config.RsaHashAlgorithm, config.CanonAlgorithm, message, bodyLimit, ref bodyLength);
 
             string header = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1 ? exxurir.zgmntffc(4017) : exxurir.zgmntffc(4058);
             if (config.CanonAlgorithm == DkimCanonMethod.Simple)
@@ -139,7 +139,7 @@ namespace EASendMail
             // hashed.
             int bodyLimit = config.IsSignHeaderOnly ? 0 : -1;
             int bodyLength = 0;
-            string bodyHash = HashBody(config.RsaHashAlgorithm, message, bodyLimit, ref bodyLength);
+            string bodyHash = HashBody(config.RsaHashAlgorithm, config.CanonAlgorithm, message, bodyLimit, ref bodyLength);
 
             string header = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1 ? exxurir.zgmntffc(14564) : exxurir.zgmntffc(14419);
             if (config.CanonAlgorithm == DkimCanonMethod.Simple)
@@ -442,7 +442,7 @@ namespace EASendMail
             headers.Add(last);
         }
 
-        private static string HashBody(DkimHashAlgorithm algorithm, byte[] message, int limit, ref int length)
+        private static string HashBody(DkimHashAlgorithm algorithm, DkimCanonMethod method, byte[] message, int limit, ref int length)
         {
             string hash = "";
             zexxurhc body = (zexxurhc)message;
@@ -470,10 +470,10 @@ namespace EASendMail
             int size = body.zourjhgz;
             zexxurhc end = body.zkgkcbkx() + size;
 
-            // Only the SHA-256 path collapses runs of spaces and tabs into one space and drops
-            // whitespace directly before a line break; the SHA-1 path hashes the body bytes
+            // Only the relaxed path collapses runs of spaces and tabs into one space and drops
+            // whitespace directly before a line break; the simple path hashes the body bytes
             // without that step.
-            if (algorithm == DkimHashAlgorithm.Sha256)
+            if (method != DkimCanonMethod.Simple)
             {
                 while (current < end)
                 {

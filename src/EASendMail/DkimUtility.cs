@@ -50,7 +50,7 @@ namespace EASendMail
             // body is hashed and no l= tag is written.
             int signLength = (m_dkimConfig.IsSignHeaderOnly) ? 0 : -1;
             int bytesToSign = 0;
-            string messageHash = HashBody(m_dkimConfig.RsaHashAlgorithm, data, signLength, ref bytesToSign);
+            string messageHash = HashBody(m_dkimConfig.RsaHashAlgorithm, m_dkimConfig.CanonAlgorithm, data, signLength, ref bytesToSign);
             string pub = (m_dkimConfig.RsaHashAlgorithm == DkimHashAlgorithm.Sha1) ? "DKIM-Signature: v=1; a=rsa-sha1; " : "DKIM-Signature: v=1; a=rsa-sha256; ";
 
             if (m_dkimConfig.CanonAlgorithm == DkimCanonMethod.Simple)
@@ -187,7 +187,7 @@ namespace EASendMail
 
             int signLength = (config.IsSignHeaderOnly) ? 0 : -1;
             int bytesToSign = 0;
-            string messageHash = HashBody(config.RsaHashAlgorithm, data, signLength, ref bytesToSign);
+            string messageHash = HashBody(config.RsaHashAlgorithm, config.CanonAlgorithm, data, signLength, ref bytesToSign);
             string pub = (config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1) ? "DKIM-Signature: v=1; a=rsa-sha1; " : "DKIM-Signature: v=1; a=rsa-sha256; ";
 
             if (config.CanonAlgorithm == DkimCanonMethod.Simple)
@@ -677,7 +677,7 @@ namespace EASendMail
         /// bytesHashed receives the number of canonical body bytes that were hashed, and that
         /// number is written to the l= tag.
         /// </summary>
-        private static string HashBody(DkimHashAlgorithm hash, byte[] data, int signLength, ref int bytesHashed)
+        private static string HashBody(DkimHashAlgorithm hash, DkimCanonMethod method, byte[] data, int signLength, ref int bytesHashed)
         {
             string emptyBodyHash = "";
             Mime body = (Mime)data;
@@ -706,9 +706,9 @@ namespace EASendMail
             int length = body.Length;
             Mime end = body.Clone() + length;
 
-            // Whitespace reduction is tied to the SHA-256 choice rather than to the c= setting, so
-            // with SHA-1 the body keeps its whitespace as it is.
-            if (hash == DkimHashAlgorithm.Sha256)
+            // Whitespace reduction is tied to the c= setting rather than to the SHA-256 choice, so
+            // in simple form the body keeps its whitespace as it is.
+            if (method != DkimCanonMethod.Simple)
             {
                 // Reduce each run of whitespace to a single space, drop it at the end of a line
                 while (pos < end)

@@ -76,7 +76,7 @@ namespace EASendMail
             // tag below is then written as 0.
             int bodyLimit = config.IsSignHeaderOnly ? 0 : -1;
             int hashedLength = 0;
-            string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, message, bodyLimit, ref hashedLength);
+            string bodyHash = ComputeBodyHash(config.RsaHashAlgorithm, config.CanonAlgorithm, message, bodyLimit, ref hashedLength);
 
             string header = config.RsaHashAlgorithm == DkimHashAlgorithm.Sha1 ? StringTable.Get(32967) : StringTable.Get(32921);
             if (config.CanonAlgorithm == DkimCanonMethod.Simple)
@@ -376,7 +376,7 @@ namespace EASendMail
         /// hashed. A missing body, or a limit of 0, returns a fixed string and sets the length to
         /// 0.
         /// </summary>
-        private static string ComputeBodyHash(DkimHashAlgorithm algorithm, byte[] message, int lengthLimit, ref int hashedLength)
+        private static string ComputeBodyHash(DkimHashAlgorithm algorithm, DkimCanonMethod method, byte[] message, int lengthLimit, ref int hashedLength)
         {
             string result = "";
             BytePointer body = (BytePointer)message;
@@ -402,8 +402,8 @@ namespace EASendMail
             BytePointer end = body.Clone() + length;
             byte[] data;
             // Only this branch reduces space/tab runs to one space, and it drops the space when a
-            // line break follows. The SHA-1 branch hashes the body bytes without that reduction.
-            if (algorithm == DkimHashAlgorithm.Sha256)
+            // line break follows. The simple branch hashes the body bytes without that reduction.
+            if (method != DkimCanonMethod.Simple)
             {
                 while (cursor < end)
                 {

@@ -134,7 +134,7 @@ namespace EASendMail
             // five-byte terminator still fits after the last line without another flush.
             byte[] buffer = new byte[8192 + terminator.Length + 5];
             int length = 0;
-            zdbwwhby header = (zdbwwhby)"\r\n.\r\n";
+            zdbwwhby header = (zdbwwhby)"Bcc:";
             bool skipping = false;
             int start = 0;
             int end;
